@@ -1,0 +1,40 @@
+/*
+ * The kinds of boiler component, numbered from None = 0 in declaration order.
+ */
+namespace Communication.Common.Api.Requests.Components
+{
+    public enum ComponentType
+    {
+        None,
+        SystemInfo,
+        HeatingCircuit,
+        HotWaterTank,
+        Solar,
+        SolarCircuit,
+        Buffer,
+        Boiler,
+        SecondaryBoiler,
+        Ignition,
+        DifferentialRegulator,
+        CirculationPump,
+        ElectricHydraulicPump,
+        Cascade,
+        Discharge,
+        FeedSystem,
+        AnalogModule,
+        CoreModule,
+        DigitalModule,
+        HeatingCircuitModule,
+        HydraulicModule,
+        PelletModule,
+        ReturnFlowMixingValveModule,
+        RoomControlModule,
+        ThermostatController,
+
+        /// <summary>
+        /// Undefined is fixed at int.MaxValue, so adding new kinds before it never changes its
+        /// value. Inserting before other members does shift theirs.
+        /// </summary>
+        Undefined = int.MaxValue
+    }
+}

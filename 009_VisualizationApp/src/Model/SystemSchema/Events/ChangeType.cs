@@ -1,0 +1,7 @@
+namespace Visualization.App.Model.SystemSchema.Events
+{
+    /// <summary>
+    /// Whether an element was added or removed.
+    /// </summary>
+    internal enum ChangeType { Added, Removed }
+}

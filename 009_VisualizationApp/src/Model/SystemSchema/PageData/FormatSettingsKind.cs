@@ -1,0 +1,14 @@
+namespace Visualization.App.Model.SystemSchema.PageData
+{
+    /// <summary>
+    /// Default applies when no threshold rule matches; the others compare the value with a
+    /// threshold.
+    /// </summary>
+    internal enum FormatSettingsKind
+    {
+        Default,
+        BelowThreshold,
+        AboveThreshold,
+        Equals
+    }
+}

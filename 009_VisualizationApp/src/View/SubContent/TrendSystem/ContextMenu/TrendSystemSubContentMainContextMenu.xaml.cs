@@ -1,0 +1,24 @@
+using System.Windows.Controls;
+
+namespace Visualization.App.View.SubContent.TrendSystem.ContextMenu
+{
+	/// <summary>
+	/// Represents the main context menu in sub content of the trend system.
+	/// </summary>
+	public partial class TrendSystemSubContentMainContextMenu : System.Windows.Controls.ContextMenu
+	{
+		#region Constructors
+
+		/// <summary>
+		/// Creates a new Instance.
+		/// </summary>
+		public TrendSystemSubContentMainContextMenu()
+		{
+			// Loads the XAML definition, which declares no items, so any items must be added
+			// afterwards.
+			InitializeComponent();
+		}
+
+		#endregion
+	}
+}
