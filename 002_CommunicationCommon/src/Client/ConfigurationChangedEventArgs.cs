@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Communication.Common.Api.Requests.Configurations;
 
 namespace Communication.Common.Client
 {

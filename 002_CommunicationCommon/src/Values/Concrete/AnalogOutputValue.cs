@@ -1,6 +1,6 @@
 /*
  * Holds an int output level, a percentage according to its summary, together with the ValueMode
- * that produced it. Construction rejects ValueMode.Undefined. Two factories build automatic values
+ * that produced it. Construction rejects ValueMode.None. Two factories build automatic values
  * at level 0, or manual values at a given level. Equals and == require the exact runtime type, an
  * equal Timestamp and equal mode and level, while EqualsIgnoreTimestamp compares only mode and
  * level. The hash uses only mode and level, so it stays consistent with both comparisons.
@@ -40,9 +40,9 @@ namespace Communication.Common.Values.Concrete
                                  bool isEditable)
             : base(id, timeStamp, value, isEditable)
         {
-            // Undefined is refused with an ArgumentException naming valueMode, so every instance
-            // carries a mode other than Undefined.
-            if (valueMode == ValueMode.Undefined)
+            // None is refused with an ArgumentException naming valueMode, so every instance
+            // carries a mode other than None.
+            if (valueMode == ValueMode.None)
             {
                 throw new ArgumentException("A value mode needs to be specified!", nameof(valueMode));
             }

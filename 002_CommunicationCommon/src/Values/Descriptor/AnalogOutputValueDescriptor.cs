@@ -15,7 +15,7 @@ namespace Communication.Common.Values.Descriptor
 
         public override DescriptorType DescriptorType => DescriptorType.AnalogOutput;
 
-        public AnalogOutputValueDescriptor(string id) : base(id, new AnalogOutputValue("fixed", IValue.TIME_STAMP_DEFAULT, MIN_VALUE, ValueMode.Automatic), new AnalogOutputValue("fixed", IValue.TIME_STAMP_DEFAULT, MAX_VALUE, ValueMode.Manual))
+        public AnalogOutputValueDescriptor(string id) : base(id, new AnalogOutputValue("fixed", IValue.TIME_STAMP_DEFAULT, MIN_VALUE, ValueMode.Automatic, true), new AnalogOutputValue("fixed", IValue.TIME_STAMP_DEFAULT, MAX_VALUE, ValueMode.Manual, true))
         {
         }
     }

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Text;
 using Communication.Common.Api.Requests;
 using Communication.Common.Data.Text;
-using Communication.Common.Data.Text.Data;
 
 namespace Communication.Common.Values.Descriptor
 {

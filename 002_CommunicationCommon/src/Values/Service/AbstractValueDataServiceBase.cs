@@ -167,7 +167,7 @@ namespace Communication.Common.Values.Service
             _LastConnectionStatusChangedEventArgs = connectionStatusChangedEvent;
             // On disconnect the cached values are stale, so they are dropped before anyone is
             // told.
-            if (connectionStatusChangedEvent.Status == Communication.Common.Client.ConnectionState.Disconnected)
+            if (connectionStatusChangedEvent.Status == Communication.Common.Client.ConnectionStatus.Disconnected)
             {
                 lock (ValueCacheLock)
                 {

@@ -40,5 +40,13 @@ namespace Communication.Common.Values.Service
                 if (!_SubscribedIds.Contains(id)) _SubscribedIds.Add(id);
             }
         }
+
+        public void RemoveIds(IEnumerable<string> ids)
+        {
+            foreach (var id in ids)
+            {
+                _SubscribedIds.Remove(id);
+            }
+        }
     }
 }

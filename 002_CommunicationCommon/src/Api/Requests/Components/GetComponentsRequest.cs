@@ -6,7 +6,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using Communicator.Response;
-using ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.Common.Api.Requests.Components
 {
@@ -41,13 +41,13 @@ namespace Communication.Common.Api.Requests.Components
             Components = components;
             // Omitting the hardware list yields an empty array, so HardwareComponents can be
             // enumerated without a null check.
-            HardwareComponents = hardwareComponents ?? System.Array.Empty<Component>();
+            HardwareComponents = hardwareComponents ?? global::System.Array.Empty<Component>();
         }
 
         public GetComponentsResponse(StatusCode responseCode) : base(responseCode)
         {
-            Components = System.Array.Empty<Component>();
-            HardwareComponents = System.Array.Empty<Component>();
+            Components = global::System.Array.Empty<Component>();
+            HardwareComponents = global::System.Array.Empty<Component>();
         }
     }
 }

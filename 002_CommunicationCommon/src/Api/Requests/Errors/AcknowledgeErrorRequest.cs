@@ -6,7 +6,7 @@
 using System;
 using System.Threading;
 using Communicator.Response;
-using ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.Common.Api.Requests.Errors
 {

@@ -7,7 +7,7 @@ using System.Threading;
 using Communication.Common.Api.Requests.Values;
 using Communication.Common.Values;
 using Communicator.Response;
-using ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.Common.Api.Requests.Forcing
 {

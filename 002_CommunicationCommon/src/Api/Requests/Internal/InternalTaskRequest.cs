@@ -4,7 +4,7 @@
  */
 using System.Threading;
 using Communicator.Response;
-using ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.Common.Api.Requests.Internal
 {

@@ -8,7 +8,7 @@ using System.Threading;
 using Communication.Common.Data;
 using Communication.Common.Data.Text;
 using Communicator.Response;
-using ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.Common.Api.Requests.Lang
 {

@@ -6,7 +6,7 @@
 using System.Threading;
 using Communication.Common.Data;
 using Communicator.Response;
-using ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.Common.Api.Requests.Lang
 {

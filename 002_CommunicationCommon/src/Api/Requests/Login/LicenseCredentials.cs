@@ -10,7 +10,6 @@
 using System;
 using System.Security;
 
-using Common.Exceptions;
 using Common.Licensing;
 
 namespace Communication.Common.Api.Requests.Login
