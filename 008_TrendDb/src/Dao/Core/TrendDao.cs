@@ -410,6 +410,9 @@ namespace Trend.Db.Dao.Core
             DeleteOnDispose = connectionString.IsTemporary;
             DatabaseFile = connectionString.FileName;
 
+            _MemoryCache = new List<TrendValuesEntry>();
+            _MemoryCacheLock = new object();
+
             CheckFileExist(connectionString.FileName, mode);
             OpenDatabaseFile(connectionString, maxSizeInBytes: maxSizeInBytes);
             SetVersionAndMigrateIfNecessary();
@@ -422,8 +425,6 @@ namespace Trend.Db.Dao.Core
                 this.EnsureIndex();
 
             _PageState = PageState.PageStart;
-            _MemoryCache = new List<TrendValuesEntry>();
-            _MemoryCacheLock = new object();
             
             // The known range is rebuilt from the stored pages. Without pages it stays at zero,
             // and the first added values set it.
@@ -1235,8 +1236,8 @@ namespace Trend.Db.Dao.Core
 
         private void TrimEvents(long maxDeleteTimestamp)
         {
-            // Events are matched on _id against a millisecond timestamp.
-            var eventIdsForDeletion = _DbConnectionEvents.Find(Query.LTE("_id", maxDeleteTimestamp))
+            // Events are matched on their timestamp.
+            var eventIdsForDeletion = _DbConnectionEvents.Find(Query.LTE("timestamp", maxDeleteTimestamp))
                                                          .Select(x => new BsonValue(x.Id)).ToArray();
             if (eventIdsForDeletion.Any())
             {
@@ -1250,7 +1251,7 @@ namespace Trend.Db.Dao.Core
                     _Logger.Fatal($"[{nameof(TrendDao)}.{nameof(TrimEvents)}] Deleted 0/{numPrimitiveId} events (stage 0). NO EVENTS HAVE BEEN DELETED!");
             }
 
-            eventIdsForDeletion = _DbErrorLog.Find(Query.LTE("_id", maxDeleteTimestamp))
+            eventIdsForDeletion = _DbErrorLog.Find(Query.LTE("timestamp", maxDeleteTimestamp))
                                              .Select(x => new BsonValue(x.Id)).ToArray();
             if (eventIdsForDeletion.Any())
             {
@@ -1341,8 +1342,6 @@ namespace Trend.Db.Dao.Core
             if (_Disposed)
                 return;
 
-            _Disposed = true;
-
             // Temporary databases drop cached values instead of flushing them, since the file is
             // deleted below.
             if (!DeleteOnDispose)
@@ -1363,6 +1362,8 @@ namespace Trend.Db.Dao.Core
                     _MemoryCache.Clear();
                 }
             }
+
+            _Disposed = true;
 
             if (_SerializationUtil != null)
                 _SerializationUtil.OnUnknownInternalIdCallback = null;
