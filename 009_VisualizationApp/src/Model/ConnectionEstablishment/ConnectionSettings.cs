@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using Communication.Common.Api.Requests.Login;
-using Communication.Common.Client.ConnectArguments;
+using static Communication.Common.Client.ConnectArguments;
 using Communication.DirectEthernet;
 using Common;
 using Logging;

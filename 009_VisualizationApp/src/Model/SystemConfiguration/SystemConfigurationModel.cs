@@ -12,7 +12,7 @@ using Communication.Connection;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
 using log4net;
-using Visualization.App.Logging;
+using Logging;
 using Visualization.App.Model.Common.DataSources;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.Common.ImportExport;

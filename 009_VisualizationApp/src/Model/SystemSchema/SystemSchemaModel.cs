@@ -120,43 +120,6 @@ namespace Visualization.App.Model.SystemSchema
     }
 
     /// <summary>
-    /// Represents a schema model
-    /// </summary>
-    internal interface ISystemSchemaModel
-    {
-        /// <summary>
-        /// Event fired whenever the overall available values changes.
-        /// </summary>
-        event Action OnOverallAvailableValuesChanged;
-
-        /// <summary>
-        /// Gets a connections' cache key for passed connection ID if found.
-        /// </summary>
-        /// <param name="connectionId">The connection ID</param>
-        /// <param name="key">The found <see cref="ConnectionCacheKey"/></param>
-        bool TryGetCacheKeyForConnectionId(string connectionId, out ConnectionCacheKey key);
-
-        /// <summary>
-        /// Gets the source for the passed source ID.
-        /// </summary>
-        /// <param name="sourceId">The source ID.</param>
-        /// <returns>The found <see cref="ISystemSchemaSource"/> or null if the source id wasn't known.</returns>
-        ISystemSchemaSource GetSchemaSource(string sourceId);
-
-        /// <summary>
-        /// Gets the available values for all sources.
-        /// </summary>
-        /// <returns>A <see cref="Task"/> instance.</returns>
-        Task<IReadOnlyDictionary<ConnectionAndValueKey, AvailableValueInfo>> GetAvailableValuesForAllSourcesAsync();
-
-        /// <summary>
-        /// Called whenever the settings of a controller have changed.
-        /// </summary>
-        /// <param name="e">The event args.</param>
-        void OnControllerConfigurationChanged(ConfigurationChangedEventArgs e);
-    }
-
-    /// <summary>
     /// Fills the per-source maps through the add and remove overrides below and builds the combined
     /// value list on demand from the stored schema sources.
     /// </summary>

@@ -8,7 +8,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Visualization.App.Annotations;
+using JetBrains.Annotations;
 
 #nullable enable
 

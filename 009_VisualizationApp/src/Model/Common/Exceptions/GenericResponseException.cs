@@ -4,7 +4,7 @@
  * cancellation, timeout, not-supported and unauthorized, and Error for every other code.
  */
 using System;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Visualization.App.ViewModel.Dialog.Generic;
 
 #nullable enable

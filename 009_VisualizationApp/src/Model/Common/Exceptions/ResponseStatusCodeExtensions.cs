@@ -4,7 +4,7 @@
  * generic unknown-error text, so the method never fails for an unexpected code.
  * GenericResponseException uses this mapping for its default message.
  */
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Visualization.App.Model.Common.Localization;
 
 #nullable enable

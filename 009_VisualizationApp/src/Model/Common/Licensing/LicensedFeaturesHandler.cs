@@ -17,7 +17,7 @@ namespace Visualization.App.Model.Common.Licensing
     using System.ComponentModel;
     using System.Linq;
     using System.Runtime.CompilerServices;
-    using Annotations;
+    using JetBrains.Annotations;
         
     internal sealed class LicensedFeaturesHandler : ILicensedFeaturesHandler, INotifyPropertyChanged
     {

@@ -24,11 +24,9 @@ using GalaSoft.MvvmLight.Ioc;
 
 using Microsoft.Win32;
 
-using Visualization.App.Model.Alerts;
-using Visualization.App.Model.Navigation;
 
 using CommonLicensing = Common.Licensing;
-using Logging = Visualization.App.Core.Logging;
+using Logging;
 
 namespace Visualization.App.Model.Common.Licensing
 {

@@ -9,7 +9,6 @@ using System;
 
 using GalaSoft.MvvmLight.Ioc;
 
-using Visualization.App.Model.Navigation;
 
 namespace Visualization.App.Model.Common.Licensing
 {

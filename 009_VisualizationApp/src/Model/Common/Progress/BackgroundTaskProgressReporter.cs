@@ -7,15 +7,12 @@
  * dispose, SetNextHandleIfNecessary moves to the next queued handle that is not disposed, but only
  * once the current handle has stopped running.
  */
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using Visualization.App.Model.Common.ImportExport;
-using Visualization.App.ViewModel.Common;
-using Visualization.App.ViewModel.Common.Messages;
 using static Visualization.App.Model.Common.Progress.Notification;
 
 namespace Visualization.App.Model.Common.Progress

@@ -9,7 +9,6 @@ using Communication.Connection;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
 using log4net;
-using Tracking;
 using Visualization.App.Model.Common.DataSources;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.Common.DataSources.Manager;

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using Common;
-using Common.Contracts;
 using log4net;
 using LiteDB;
 

@@ -9,8 +9,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ZENROVEX.MVVM.Command;
-using ZENROVEX.MVVM.Navigation;
+using CDE.MVVM.Command;
+using CDE.MVVM.Navigation;
 using Common.Settings;
 using Common.Util;
 using Communication.Common.Caching;
@@ -52,7 +52,7 @@ namespace Visualization.App.Model.Plugins.OpcServer
         /// </summary>
         private readonly SemaphoreSlim _StartStopSemaphore = new SemaphoreSlim(1, 1);
 
-        private ZENROVEX.MVVM.Command.IErrorHandler _ErrorHandler;
+        private CDE.MVVM.Command.IErrorHandler _ErrorHandler;
         private Plugin.OPC.Server.IOpcServerPlugin _OpcUaServerPlugin;
 
         private bool _IsRunning;
@@ -88,7 +88,7 @@ namespace Visualization.App.Model.Plugins.OpcServer
         public event Action<bool> OnHasStaticConfigurationErrorsChanged;
 
 
-        public void Initialize(ZENROVEX.MVVM.Command.IErrorHandler errorHandler)
+        public void Initialize(CDE.MVVM.Command.IErrorHandler errorHandler)
         {
             _Logger.Info($"[OpcUaPluginManager.Initialize]");
 

@@ -7,7 +7,7 @@ using Communication.Common.Data.Configuration;
 using Communication.Connection;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
-using Visualization.App.Logging;
+using Logging;
 using Visualization.App.Model.Common.DataSources.Info;
 
 namespace Visualization.App.Model.SystemConfiguration.Source

@@ -60,36 +60,6 @@ namespace Visualization.App.Model.SystemSchema.Source
     }
 
     /// <summary>
-    /// Represents an asynchronous subscription helper
-    /// </summary>
-    /// <seealso cref="ISubscriptionHelper" />
-    internal interface ISubscriptionHelper
-    {
-        /// <summary>
-        /// Adds the subscription for the passed <see cref="ConnectionCacheKey" /> and value id.
-        /// </summary>
-        /// <param name="key">The key.</param>
-        void AddSubscription(ConnectionAndValueKey key);
-
-        /// <summary>
-        /// Adds the range of subscriptions.
-        /// </summary>
-        /// <param name="subscriptions">The subscriptions.</param>
-        void AddSubscriptionRange(IEnumerable<ConnectionAndValueKey> subscriptions);
-
-        /// <summary>
-        /// Removes the subscription for the passed <see cref="ConnectionCacheKey" /> and value id.
-        /// </summary>
-        /// <param name="key">The key.</param>
-        void RemoveSubscription(ConnectionAndValueKey key);
-
-        /// <summary>
-        /// Clears all subscriptions
-        /// </summary>
-        void ClearSubscriptions();
-    }
-
-    /// <summary>
     /// Implements the counting and forwarding; it registers itself with the data-source manager on
     /// construction and unregisters in Dispose.
     /// </summary>

@@ -3,7 +3,6 @@ using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Caching;
 using Communication.Common.Client;
-using Communication.Common.Extensions;
 using Communication.Common.Values;
 using Communication.Connection;
 using Communication.Manager;

@@ -766,7 +766,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 if (!Directory.Exists(path))
                 {
                     var isCreated = false;
-                    if (!Logging.DirectoryUtil.TryCreateDirectoryWithPermissions(path, ref isCreated))
+                    if (!Logging.DirectoryUtil.TryCreateDirectoryWithPermissions(path, out isCreated))
                     {
                         Directory.CreateDirectory(path);
                     }

@@ -43,7 +43,7 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
             string? dirName = Path.GetDirectoryName(Path.GetFullPath(filePath));
             var fileMode = overrideExisting ? FileMode.Create : FileMode.CreateNew;
 
-            bool createdDirSuccessfully = DirectoryUtil.TryCreateDirectoryWithPermissions(dirName);
+            bool createdDirSuccessfully = DirectoryUtil.TryCreateDirectoryWithPermissions(dirName, out _);
             _FileStream = new FileStream(_FilePath, fileMode, FileAccess.Write, FileShare.None);
             _StreamWriter = new StreamWriter(_FileStream, encoding);
         }

@@ -93,7 +93,7 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
         /// </summary>
         public IReadOnlyList<string> NextEntry()
         {
-            string? line = _StreamReader!.ReadLine(shouldRemoveReadLine: false);
+            string? line = _StreamReader!.ReadLine(doForceStream: false);
             return SplitEntry(line);
         }
 
@@ -109,7 +109,7 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
 
         public string NextLine()
         {
-            return _StreamReader!.ReadLine(shouldRemoveReadLine: false);
+            return _StreamReader!.ReadLine(doForceStream: false);
         }
 
         public string PeekNextLine()

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using log4net;
-using Visualization.App.Model.Common.File;
 using Visualization.App.Model.Common.ImportExport;
 using Visualization.App.Model.Plugins.OpcServer.Config;
 using Visualization.App.Properties;
@@ -217,7 +216,7 @@ namespace Visualization.App.Model.Plugins.OpcServer.IO
             
             var owner = dir;
             var permissionsCorrected = false;
-            if (!Logging.DirectoryUtil.TryCreateDirectoryWithPermissions(owner, ref permissionsCorrected))
+            if (!Logging.DirectoryUtil.TryCreateDirectoryWithPermissions(owner, out permissionsCorrected))
             {
                 Logging.Logger.Default().Warn($"Try to create missing directories without correcting permissions.");
                 Directory.CreateDirectory(dir);

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Communication.Common.Data.Configuration;
 using log4net;
-using Visualization.App.Logging;
+using Logging;
 using Visualization.App.Model.Common.ImportExport;
 using Visualization.App.Model.Common.ImportExport.Checksum;
 using Visualization.App.Model.Common.ImportExport.Csv;

@@ -5,15 +5,7 @@ using System.Linq;
 using Common.Data;
 using Visualization.App.Model.Common.ImportExport;
 using Visualization.App.Model.Common.ImportExport.Checksum;
-using Visualization.App.Model.Common.ImportExport.FileExport;
-using Visualization.App.Model.Common.ImportExport.Spreadsheet;
 using Visualization.App.Model.TrendSystem.Config.Tabs;
-using Visualization.App.Model.TrendSystem.DataStores;
-using Visualization.App.Model.TrendSystem.DataStores.Meta;
-using Visualization.App.Model.TrendSystem.IO.Export.ExcelExport;
-using Visualization.App.Model.TrendSystem.TrendControl;
-using Visualization.App.Model.TrendSystem.TrendControl.Interfaces;
-using Visualization.App.Model.TrendSystem.TrendManagement;
 
 // ReSharper disable once CheckNamespace
 namespace Visualization.App.Model.TrendSystem.IO.Export

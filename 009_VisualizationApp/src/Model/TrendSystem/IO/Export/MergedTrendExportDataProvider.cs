@@ -7,8 +7,6 @@ using Trend.Db.Dao;
 using Trend.Db.Poco;
 using Trend.Db.Util;
 using Visualization.App.Model.TrendSystem.Config.Tabs;
-using Visualization.App.Model.TrendSystem.DataStores.Meta;
-using Visualization.App.Model.TrendSystem.TrendControl.TrendExportDataProviders;
 
 namespace Visualization.App.Model.TrendSystem.IO.Export
 {

@@ -13,7 +13,6 @@ using Communication.Common.Api.Requests.Components;
 using Communication.Common.Values;
 using Communication.REST.ModelApi.Data;
 using Communication.REST.ModelApi.Data.Shared;
-using Communication.REST.ModelApi.Data.Shared.Dto;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using log4net;
 using Newtonsoft.Json.Linq;
@@ -260,7 +259,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
             {
                 string path = targetDirectory.FullName;
                 var permissionWritable = false;
-                Logging.DirectoryUtil.TryCreateDirectoryWithPermissions(path, ref permissionWritable);
+                Logging.DirectoryUtil.TryCreateDirectoryWithPermissions(path, out permissionWritable);
             }
 
             ZipArchive zipArchive = ZipFile.OpenRead(zipFilePath);

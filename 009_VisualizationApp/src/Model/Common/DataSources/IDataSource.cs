@@ -1,0 +1,18 @@
+using Visualization.App.Model.Common.DataSources.Info;
+
+namespace Visualization.App.Model.Common.DataSources
+{
+    internal interface IDataSource
+    {
+        AbstractDataSourceInfo DataSourceInfo { get; }
+    }
+
+    internal interface ILiveDataSource : IDataSource
+    {
+    }
+
+    internal interface IImportedDataSource : IDataSource
+    {
+        ImportedDataSourceInfo.Category DataSourceCategory { get; }
+    }
+}
