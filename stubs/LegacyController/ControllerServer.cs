@@ -404,9 +404,9 @@ namespace LegacyController
                     }
 
                     break;
-                case 0x51: // system and boiler condition from the operation mode
+                case 0x51: // system and boiler condition from the operation mode and the remote control
                     var mode = _Parameters.First(x => x.Id == 11).Value;
-                    var boiler = (byte)(mode == 0 ? 0 : 2);
+                    var boiler = (byte)(mode == 0 || _RemoteControl == REMOTE_OFF ? 0 : 2);
                     p.Add((byte)mode);
                     p.Add(boiler);
                     p.AddRange(TEXT.GetBytes(StringText(7, mode) + ";" + StringText(31, boiler)));
@@ -703,7 +703,8 @@ namespace LegacyController
         private const byte SELECTION_MENU = 1, INTEGER_READONLY = 3, INTEGER_PARAMETER = 7, BINARY_OUTPUT = 17,
                            ANALOG_OUTPUT = 18, OPERATION_MODE = 47, UNSIGNED_READONLY = 70;
         private const byte HEATING_TIME_IMAGE = 31;
-        private const byte AREA_BOILER = 0x01, AREA_ERROR = 0x20, AREA_WARNING = 0x40;
+        private const ushort REMOTE_OFF = 2;
+        private const byte AREA_BOILER = 0x01, AREA_WARNING = 0x10, AREA_ERROR = 0x20;
         private const byte EVENT_ARRIVED = 1, EVENT_ACK = 2, EVENT_GONE = 3;
 
         /// <summary>
@@ -820,7 +821,7 @@ namespace LegacyController
         private static readonly (short List, short Value, string Text)[] STRING_TEXTS =
         {
             (7, 0, "Off"), (7, 1, "Automatic"), (7, 2, "Heating"),
-            (30, 0, "Off"), (30, 1, "Comfort"), (30, 2, "Set back"),
+            (30, 0, "Off"), (30, 1, "Automatic"), (30, 2, "Extra heating"), (30, 3, "Lowering"),
             (31, 0, "Off"), (31, 1, "Ignition"), (31, 2, "Heating"),
         };
 
