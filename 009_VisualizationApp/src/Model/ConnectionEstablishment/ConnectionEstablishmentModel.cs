@@ -81,7 +81,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
             if (!SimpleIoc.Default.GetInstance<ILicensedFeaturesHandler>().IsMultiSession && dsm.GetLiveDataSourceInfos().Any()
                 && settings.LoginCredentials is not LicenseCredentialsBase { LicenseContent.MultiSession: true })
             {
-                return ConnectResult.FromError(ConnectResultCode.RemoteWrongLocalTime, new ApplicationException());
+                return ConnectResult.FromError(ConnectResultCode.TimeDifference, new ApplicationException());
             }
 
             var isDirectEthernet = settings.ConnectMode == ConnectionType.IpDirect;
@@ -110,7 +110,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                         await SetupDirectEthernetConnectionAsync(settings).ConfigureAwait(false);
                     }
 
-                    return ConnectResult.FromError(ConnectResultCode.DirectEthernetSetupFailed, ex);
+                    return ConnectResult.FromError(ConnectResultCode.InterfaceError, ex);
                 }
             }
 
@@ -141,7 +141,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                 // The connection is retried at most once after a time sync that moved the
                 // controller's clock. A second TimeSyncDifferentLogsSource result is returned to
                 // the caller as it is.
-                if (result?.ResultCode == ConnectResultCode.TimeSyncDifferentLogsSource)
+                if (result?.ResultCode == ConnectResultCode.RequiresAutoReconnect)
                 {
                     hasAlreadyRetried = true;
                 }
@@ -150,7 +150,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                 // connection is re-established.
                 result = await CreateConnectionInternalAsync(arguments, entry, progressEventHandler, cancellationToken).ConfigureAwait(false);
             }
-            while (result?.ResultCode == ConnectResultCode.TimeSyncDifferentLogsSource && !hasAlreadyRetried);
+            while (result?.ResultCode == ConnectResultCode.RequiresAutoReconnect && !hasAlreadyRetried);
 
             if (!result.WasSuccessful)
             {
@@ -651,11 +651,11 @@ namespace Visualization.App.Model.ConnectionEstablishment
             }
             catch (TaskCanceledException)
             {
-                result = ConnectResult.FromError(ConnectResultCode.UserAborted);
+                result = ConnectResult.FromError(ConnectResultCode.Cancelled);
             }
             catch (ObjectDisposedException)
             {
-                result = ConnectResult.FromError(ConnectResultCode.UserAborted);
+                result = ConnectResult.FromError(ConnectResultCode.Cancelled);
             }
 
             if (result == null || !result.WasSuccessful)
@@ -727,7 +727,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                                 var timestampResponse = boilerConnection.SetSystemDateTimeAsync(new SetSystemDateTimeRequest(dateTime, cancellationToken));
                                 if (timestampResponse.Result.StatusCode != ResponseState.StatusCode.Success)
                                 {
-                                    timeLicenseValidation = ConnectResult.FromError(ConnectResultCode.TimeSyncFailed);
+                                    timeLicenseValidation = ConnectResult.FromError(ConnectResultCode.TimeDifference);
                                     _Logger.Warn($"Failed to synchronize time");
                                 }
                                 else
@@ -738,7 +738,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                                     // limit counts as a failed sync.
                                     if ((controllerTime.ToUniversalTime() - dateTime.ToUniversalTime()).TotalMinutes > MAX_TIME_SYNC_DIFF_MINUTES)
                                     {
-                                        timeLicenseValidation = ConnectResult.FromError(ConnectResultCode.TimeSyncFailed);
+                                        timeLicenseValidation = ConnectResult.FromError(ConnectResultCode.TimeDifference);
                                         _Logger.Warn($"Synced time does not match: Sent {dateTime.ToLongTimeString()}, Received {response.DateTime.ToLongTimeString()}");
                                     }
                                 }
@@ -749,7 +749,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                                     // This is returned even when the sync above failed. It makes
                                     // CreateConnectionAsync reconnect, so that logs are read again
                                     // against the changed controller time.
-                                    return ConnectResult.FromError(ConnectResultCode.TimeSyncDifferentLogsSource);
+                                    return ConnectResult.FromError(ConnectResultCode.RequiresAutoReconnect);
                                 }
 
                                 break;
@@ -757,7 +757,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                                 timeLicenseValidation = await ValidateLicenseWithControllerTimeAsync(boilerConnection, dataSrcManager, cancellationToken).ConfigureAwait(true);
                                 break;
                             default:
-                                timeLicenseValidation = ConnectResult.FromError(ConnectResultCode.TimeSyncFailed);
+                                timeLicenseValidation = ConnectResult.FromError(ConnectResultCode.TimeDifference);
                                 break;
                         }
                     }
@@ -781,7 +781,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
             if (!response.WasSuccessful)
             {
                 Logger.Default().Error($"[{nameof(ConnectionEstablishmentModel)}.{nameof(ValidateLicenseWithControllerTimeAsync)}] Failed to fetch target system time!");
-                return ConnectResult.FromError(ConnectResultCode.TimeSyncFailed);
+                return ConnectResult.FromError(ConnectResultCode.TimeDifference);
             }
 
             if (LicenseTimeCrossCheck(response))
@@ -792,7 +792,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
             // The data source is closed here because the licence does not hold at the controller's
             // time. The caller then closes it again when it sees the error.
             await dataSrcManager.CloseDataSourceAsync(boilerConnection.ConnectionInfo.ConnectionId, false, true).ConfigureAwait(true);
-            return ConnectResult.FromError(ConnectResultCode.RemoteWrongLocalTime);
+            return ConnectResult.FromError(ConnectResultCode.TimeDifference);
         }
 
         private static bool LicenseTimeCrossCheck(GetSystemDateTimeResponse response)
@@ -1314,7 +1314,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
 
             var loadedLicense = FileHandling.ReadLicense(licenseCredentials.LicenseFileContent, out var isStation);
 
-            var checkResult = loadedLicense.CheckLicense(isStation, DateTime.Now, true);
+            var checkResult = loadedLicense.CheckLicense(isStation, DateTime.Now, true, true);
             // ValidNoVisuPermission is also accepted, so a licence without visualisation
             // permission can still connect.
             if (checkResult is not LicenseResult.Valid and not LicenseResult.ValidNoVisuPermission)
@@ -1325,19 +1325,19 @@ namespace Visualization.App.Model.ConnectionEstablishment
                 switch (checkResult)
                 {
                     case LicenseResult.NotLoaded:
-                        licenseConnectResult = ConnectResultCode.LicenseFileNotLoaded;
+                        licenseConnectResult = ConnectResultCode.LoginLicenseLoadFailed;
                         break;
                     case LicenseResult.Invalid:
-                        licenseConnectResult = ConnectResultCode.LicenseInvalidContent;
+                        licenseConnectResult = ConnectResultCode.LoginLicenseInvalidContent;
                         break;
                     case LicenseResult.Expired:
-                        licenseConnectResult = ConnectResultCode.LicenseExpired;
+                        licenseConnectResult = ConnectResultCode.LoginLicenseExpired;
                         break;
                     case LicenseResult.ValidNotAllowed:
-                        licenseConnectResult = ConnectResultCode.LicenseForbiddenByMes;
+                        licenseConnectResult = ConnectResultCode.LoginLicenseNotAllowedDomainRestriction;
                         break;
                     default:
-                        licenseConnectResult = ConnectResultCode.LicenseInvalid;
+                        licenseConnectResult = ConnectResultCode.LoginLicenseInvalidContent;
                         break;
                 }
 

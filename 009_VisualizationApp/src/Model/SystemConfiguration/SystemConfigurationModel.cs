@@ -63,7 +63,7 @@ namespace Visualization.App.Model.SystemConfiguration
         /// </summary>
         protected override Task<bool> OnSourceAddedInternalAsync(AbstractDataSourceInfo sourceInfo)
         {
-            if (sourceInfo.SourceType == DataSourceType.Live)
+            if (sourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
                 return Task.FromResult(CreateLiveDataSource(sourceInfo));
             }
@@ -318,7 +318,7 @@ namespace Visualization.App.Model.SystemConfiguration
         /// </summary>
         private bool CreateLiveDataSource(AbstractDataSourceInfo sourceInfo)
         {
-            if (sourceInfo.SourceType != DataSourceType.Live)
+            if (sourceInfo.SourceType != DataSourceType.ConnectedBoiler)
             {
                 _Logger.Error("Called CreateLiveDataSource for an imported file!");
                 return false;

@@ -90,7 +90,7 @@ namespace Visualization.App.Model.TrendSystem
 
             lock (_SourceIdLookupTableLock)
             {
-                if (sourceInfo.SourceType == global::Common.DataSourceType.Controller)
+                if (sourceInfo.SourceType == global::Common.DataSourceType.ConnectedBoiler)
                 {
                     var instance = SimpleIoc.Default.GetInstance<Communication.Manager.IBoilerConnectionsManager>();
 
@@ -147,7 +147,7 @@ namespace Visualization.App.Model.TrendSystem
                 _Logger.Error("Failed to update existing trend configuration models with new trend data source.");
             }
 
-            if (sourceInfo.SourceType == global::Common.DataSourceType.Controller)
+            if (sourceInfo.SourceType == global::Common.DataSourceType.ConnectedBoiler)
             {
                 if (sourceInfo is LiveDataSourceInfo liveDataSourceInfo)
                 {
@@ -205,7 +205,7 @@ namespace Visualization.App.Model.TrendSystem
 
             // The auto export manager is told about the removal even when no trend source instance
             // was found for the controller.
-            if (sourceInfo.SourceType == global::Common.DataSourceType.Controller)
+            if (sourceInfo.SourceType == global::Common.DataSourceType.ConnectedBoiler)
             {
                 var trendExportManager = SimpleIoc.Default.GetInstance<IAutoTrendExportManager>();
                 trendExportManager.OnSourceRemove(sourceInfo.SourceId);
@@ -400,7 +400,7 @@ namespace Visualization.App.Model.TrendSystem
 
         /// <summary>
         /// Fetches an existing configuration model.<br />
-        /// Only available for <see cref="global::Common.DataSourceType.Controller"/> at the moment.
+        /// Only available for <see cref="global::Common.DataSourceType.ConnectedBoiler"/> at the moment.
         /// </summary>
         /// <param name="constantSourceId">The constant source identifier.</param>
         /// <returns>
@@ -741,7 +741,7 @@ namespace Visualization.App.Model.TrendSystem
 
             ITrendDataSource primaryDataSource;
 
-            if (sourceInfo.SourceType == global::Common.DataSourceType.Controller)
+            if (sourceInfo.SourceType == global::Common.DataSourceType.ConnectedBoiler)
             {
                 var instance = SimpleIoc.Default.GetInstance<Communication.Manager.IBoilerConnectionsManager>();
 
@@ -872,7 +872,7 @@ namespace Visualization.App.Model.TrendSystem
 
             switch (primaryDataSource.DataSourceInfo.SourceType)
             {
-                case global::Common.DataSourceType.Controller:
+                case global::Common.DataSourceType.ConnectedBoiler:
 
                     // Live views start at the default visible range, ending now on the local
                     // clock.
@@ -883,7 +883,7 @@ namespace Visualization.App.Model.TrendSystem
 
                     break;
 
-                case global::Common.DataSourceType.Import:
+                case global::Common.DataSourceType.Imported:
 
                     // Imported views start with the full recorded range.
                     initialTimeRange = new TimeStampRange(primaryDataSource.AvailableDataRange.Start,
@@ -899,7 +899,7 @@ namespace Visualization.App.Model.TrendSystem
 
             // Makes sure the range is not too big for imported trend sources.
             // This may happen if a end-time was re-calculated that is above the actual data.
-            if (primaryDataSource.DataSourceInfo.SourceType == global::Common.DataSourceType.Import)
+            if (primaryDataSource.DataSourceInfo.SourceType == global::Common.DataSourceType.Imported)
             {
                 // An end past the available data is cut back to the last recorded value.
                 if (range.EndMs > primaryDataSource.AvailableDataRange.EndMs)
@@ -925,7 +925,7 @@ namespace Visualization.App.Model.TrendSystem
 
             // Only live views load continuously. Imported data does not change, so the loader
             // starts paused.
-            if (primaryDataSource.DataSourceInfo.SourceType == global::Common.DataSourceType.Controller)
+            if (primaryDataSource.DataSourceInfo.SourceType == global::Common.DataSourceType.ConnectedBoiler)
             {
                 dataService.Resume();
             }
@@ -947,7 +947,7 @@ namespace Visualization.App.Model.TrendSystem
         private bool InitializeTrendConfigurationModel(ITrendDataSource primaryDataSource, int configIndex,
             out TrendTabsConfigurationModel configurationModel)
         {
-            if (primaryDataSource.DataSourceInfo.SourceType == global::Common.DataSourceType.Controller)
+            if (primaryDataSource.DataSourceInfo.SourceType == global::Common.DataSourceType.ConnectedBoiler)
             {
                 var connectionManager = SimpleIoc.Default.GetInstance<Communication.Manager.IBoilerConnectionsManager>();
                 var connection = connectionManager.GetConnection(primaryDataSource.DataSourceInfo.SourceId);
@@ -982,7 +982,7 @@ namespace Visualization.App.Model.TrendSystem
                         now), false);
                 
                 // Continuous update keeps the live range moving with time.
-                defaultRange.EnableContinuousUpdateMode();
+                defaultRange.EnableContinuousUpdateMode(true);
 
                 configurationModel = new TrendTabsConfigurationModel(
                     primaryDataSource.ConstantSourceId, cacheKey, configIndex, this,

@@ -66,7 +66,7 @@ namespace Visualization.App.Model.Diagnosis.Errors
         {
             // Only live sources are handled here; any other source type gets no entry in this
             // model and still reports true.
-            if (sourceInfo.SourceType == DataSourceType.Live)
+            if (sourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
                 var connection = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(sourceInfo.SourceId);
 

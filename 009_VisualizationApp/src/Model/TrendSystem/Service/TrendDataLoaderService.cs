@@ -902,7 +902,7 @@ namespace Visualization.App.Model.TrendSystem.Service
                     serviceInvokeRequested = true;
                     reachedEnd = true;
 
-                    if (source.DataSourceInfo.SourceType == DataSourceType.RealTimeMeasurement)
+                    if (source.DataSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
                     {
                         UpdateSegmentedTrendLinesLastValue(source, availableSourceRange.End);
                     }
@@ -1043,7 +1043,7 @@ namespace Visualization.App.Model.TrendSystem.Service
             IReadOnlyList<ITrendDataSource> realtimeSources;
             lock (_DataSourcesLock)
             {
-                realtimeSources = _DataSources.Values.Where(x => x.DataSourceInfo.SourceType == DataSourceType.RealTimeMeasurement)
+                realtimeSources = _DataSources.Values.Where(x => x.DataSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
                                  .ToList();
             }
             foreach (ITrendDataSource src in realtimeSources)

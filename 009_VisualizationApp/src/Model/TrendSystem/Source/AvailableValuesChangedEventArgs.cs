@@ -6,7 +6,7 @@ namespace Visualization.App.Model.TrendSystem.Source
     {
         public AbstractDataSourceInfo SourceInfo { get; }
 
-        public bool IsConnection => SourceInfo.SourceType == global::Common.DataSourceType.Connection;
+        public bool IsConnection => SourceInfo.SourceType == global::Common.DataSourceType.ConnectedBoiler;
 
         public AvailableValuesChangedEventArgs(AbstractDataSourceInfo sourceInfo)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Visualization.App.Model.Common.ImportExport;
 
 namespace Visualization.App.Model.Common.DataSources.Info
@@ -33,6 +34,8 @@ namespace Visualization.App.Model.Common.DataSources.Info
         public DateTime CreationTimestamp { get; }
 
         public string FilePath { get; }
+
+        public string FileName => Path.GetFileName(FilePath);
 
         public FileHeader FileHeader { get; }
     }

@@ -53,7 +53,7 @@ namespace Visualization.App.Model.Diagnosis.Errors.Source
             // Failed responses become exceptions: OperationCanceledException when the boiler
             // reports a cancel or the token is set, otherwise GenericResponseException with the
             // status code.
-            if (response.StatusCode == ResponseState.StatusCode.Canceled || cancellationToken.IsCancellationRequested)
+            if (response.StatusCode == ResponseState.StatusCode.Cancelled || cancellationToken.IsCancellationRequested)
             {
                 throw new OperationCanceledException("Canceled fetching error log entries.", cancellationToken);
             }

@@ -1,0 +1,35 @@
+using Communication.Common.Values;
+
+namespace Visualization.App.Model.TrendSystem
+{
+    /// <summary>
+    /// Describes one recorded value of a source.
+    /// </summary>
+    internal interface ITrendLine
+    {
+        enum Type
+        {
+            Numeric,
+            Boolean,
+            Digital,
+            StringList,
+            IntStringPair
+        }
+
+        Type ValueType { get; }
+
+        string SourceId { get; }
+
+        string ValueId { get; }
+
+        string Name { get; }
+
+        int SortingIndex { get; set; }
+
+        string Unit { get; }
+
+        TrendScaleInfo DefaultTrendScaleInfo { get; }
+
+        ValueCategory ValueCategory { get; set; }
+    }
+}
