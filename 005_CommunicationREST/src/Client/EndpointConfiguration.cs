@@ -1,5 +1,5 @@
 using Communication.Common.Client;
-using Communication.REST.Logging;
+using Logging;
 
 namespace Communication.REST.Client;
 

@@ -34,7 +34,6 @@ using JetBrains.Annotations;
 using Logging;
 using Communication.Common.Api.Requests;
 using Communication.REST.ModelApi.Protocol.v0_0_1;
-using Communication.REST.Web;
 using Common;
 
 namespace Communication.REST.Client

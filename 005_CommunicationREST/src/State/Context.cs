@@ -5,7 +5,7 @@ using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Api.Requests.Info;
 using Communication.Common.Api.Requests.Login;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.Common.Client;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;

@@ -22,7 +22,6 @@ using Communication.Common.Api.Requests.Login;
 using Communication.Common.Api.Requests.Reset;
 using Communication.Common.Api.Requests.System;
 using Communication.Common.Api.Requests.Values;
-using Communication.Common.Extensions;
 using Communication.REST.Exceptions;
 using Communication.REST.RestApi.Shared.Requests;
 using Communication.REST.State;
@@ -30,6 +29,7 @@ using Communication.REST.State.States;
 using Communicator.Response;
 using log4net;
 using Logging;
+using ResponseState = Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.REST.RestApi.Shared
 {

@@ -7,7 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Common.Util;
-using Communication.Common.Api.IBoilerApi;
+using static Communication.Common.Api.IBoilerApi;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.Forcing;
@@ -24,7 +24,6 @@ using Communication.REST.ModelApi.Data;
 using Communication.REST.ModelApi.Protocol;
 using Communication.REST.ModelApi.Protocol.Shared.Def;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
-using Communication.REST.ModelApi.Protocol.v1_1_3.Def;
 using Communication.REST.RestApi.Shared;
 using Communication.REST.RestApi.Shared.Requests;
 using Communication.REST.RestApi.v0_0_9.Generated.Api;
@@ -32,6 +31,7 @@ using Communication.REST.RestApi.v0_0_9.Generated.Client;
 using Communication.REST.RestApi.v0_0_9.Generated.Model;
 using Communication.REST.State;
 using Version = Communication.Common.Data.Version;
+using LoginResponse = Communication.Common.Api.Requests.Login.LoginResponse;
 
 // ReSharper disable AccessToDisposedClosure
 

@@ -5,7 +5,6 @@ using Communication.Common.Api.Requests;
 using Communication.Common.Client;
 using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.Service;
-using Communication.REST.WebSockets;
 using log4net;
 
 namespace Communication.REST.State.States

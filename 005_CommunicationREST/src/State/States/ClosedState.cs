@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Communication.Common.Client;
-using Communication.Common.xBOLService.Scriptables;
 using Communication.REST.RestApi.Shared.Requests;
 
 namespace Communication.REST.State.States

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Common.Util;
 using Communication.Common.Api.Requests;
 using Communication.Common.Client;
-using Communication.Common.xBOLService;
-using Communication.Common.xBOLService.Scriptables;
 using Communication.REST.RestApi.Shared.Requests;
 
 namespace Communication.REST.State.States

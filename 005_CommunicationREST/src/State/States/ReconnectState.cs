@@ -13,7 +13,6 @@ using Communication.Common.Values;
 using Communication.REST.Client;
 using Communication.REST.Exceptions;
 using Communication.REST.Pairing;
-using Communication.REST.State.Event;
 using Communication.REST.WebSocket;
 using Logging;
 using Org.BouncyCastle.Security;

@@ -15,7 +15,7 @@ namespace Communication.REST.State.States
         /// <summary>
         /// Gets the event.
         /// </summary>
-        public Event.Event Event { get; }
+        public Event Event { get; }
 
         /// <summary>
         /// Initializes a new instance of <see cref="StateTransitionTrigger" />.
@@ -26,7 +26,7 @@ namespace Communication.REST.State.States
         /// <param name="event">
         /// The event.
         /// </param>
-        public StateTransitionTrigger( State sourceState, Event.Event @event )
+        public StateTransitionTrigger( State sourceState, Event @event )
         {
             SourceState = sourceState;
             Event       = @event;

@@ -21,7 +21,7 @@ namespace Communication.REST.ModelApi.Data.Shared
         /// <summary>
         /// The version of the converter.
         /// </summary>
-        Version Version { get; }
+        System.Version Version { get; }
 
         /* Payload Conversion methods */
 

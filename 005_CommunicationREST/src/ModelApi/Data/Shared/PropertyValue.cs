@@ -11,6 +11,15 @@ internal readonly struct PropertyValue
    public string PropertyName { get; }
    public object? Value { get; }
 
+   /// <summary>
+   /// Values of the "OperationMode" property of manual values.
+   /// </summary>
+   public enum ModeId
+   {
+      Normal = 0,
+      Manual = 1
+   }
+
    public PropertyValue(string objectId, string propertyName, object? value)
    {
       ObjectId = objectId ?? throw new ArgumentNullException(nameof(objectId));

@@ -17,7 +17,7 @@ using Communication.Common.Values.Concrete;
 using Communication.Common.Values.Descriptor;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Data.Shared;
-using Communication.REST.ModelApi.Data.Shared.CommonDefinitions;
+using static Communication.REST.ModelApi.Data.Shared.CommonDefinitions;
 using Communication.REST.ModelApi.Data.v0_2_5.Generated;
 using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Common;
-using Common.Data.StateDb;
 using Common.Util;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
@@ -19,10 +18,8 @@ using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Json.Model;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Messages;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Messages.Def;
-using Communication.REST.ModelApi.Protocol.v0_0_1.Messages.Def.Values;
 using Newtonsoft.Json.Linq;
 using Communication.Common;
-using Communication.REST.ModelApi.Data.Shared.Attribute;
 using Logging;
 
 namespace Communication.REST.ModelApi.Protocol.v0_0_1
@@ -225,6 +222,12 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1
             throw new ModelApiProtocolException(errorMessage);
         }
         
+        public Result GetCustomerInformation(IModelApiMessage responseMessage, out CustomerInformation customerInformation)
+        {
+            // The builder has no customer information request in this version either.
+            throw new NotImplementedException("GetCustomerInformation not implemented yet!");
+        }
+
         public Result GetErrorLogs(IModelApiMessage errorLogsMessage, out IReadOnlyCollection<ErrorLogEntry> errorLogs, out int historySize)
         {
             IModelApiDtoConverter modelApiDtoConverter = EnsureModelApiDtoConverter();

@@ -1,26 +1,21 @@
 using System;
 using System.Runtime.CompilerServices;
 using Common;
-using Common.Data.StateDb;
 using Common.Util;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.Info;
 using Communication.Common.Api.Requests.Login;
-using Communication.Common.Api.Requests.Permissions;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Data.Shared;
 using Communication.REST.ModelApi.Protocol.Shared;
-using Communication.REST.ModelApi.Protocol.Shared.Api;
 using Communication.REST.ModelApi.Protocol.Shared.Def;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Json;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Messages;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Messages.Def;
-using Communication.REST.ModelApi.Protocol.v0_0_1.Messages.Def.Values;
 using Communication.Common;
-using Communication.REST.ModelApi.Data.Shared.Attribute;
 using Logging;
 
 namespace Communication.REST.ModelApi.Protocol.v0_0_1

@@ -5,7 +5,7 @@
  */
 using System.Threading;
 using Communication.Common.Api.Requests;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communicator.Response;
 
 namespace Communication.REST.RestApi.Shared.Requests

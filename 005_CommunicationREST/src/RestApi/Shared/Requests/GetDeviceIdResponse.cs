@@ -3,7 +3,7 @@
  * constructor leaves DeviceId null.
  */
 using Communication.Common.Api.Requests;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.REST.RestApi.Shared.Requests
 {

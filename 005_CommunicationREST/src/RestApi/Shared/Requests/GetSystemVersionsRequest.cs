@@ -4,7 +4,7 @@
  * error results.
  */
 using System.Threading;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communicator.Response;
 
 namespace Communication.REST.RestApi.Shared.Requests

@@ -3,7 +3,7 @@
  * GetUiStructureResponse, the type GetErrorResponse is expected to return for it.
  */
 using System.Threading;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communicator.Response;
 
 namespace Communication.REST.RestApi.Shared.Requests

@@ -3,7 +3,7 @@
  * components to the base; a null structure passes nulls to the base and leaves UiStructure null.
  */
 using Communication.Common.Api.Requests.Components;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 
 namespace Communication.REST.RestApi.Shared.Requests

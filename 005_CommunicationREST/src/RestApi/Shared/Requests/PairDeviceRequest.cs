@@ -3,7 +3,7 @@
  * code, so error results have neither API key nor certificate.
  */
 using System.Threading;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communicator.Response;
 
 namespace Communication.REST.RestApi.Shared.Requests

@@ -4,7 +4,7 @@
  * must check the status first.
  */
 using Communication.Common.Api.Requests;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.REST.RestApi.Shared.Requests
 {

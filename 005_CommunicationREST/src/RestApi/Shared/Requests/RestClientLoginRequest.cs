@@ -3,7 +3,7 @@
  * code, used when the login call fails or is unsupported.
  */
 using System.Threading;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communicator.Response;
 
 namespace Communication.REST.RestApi.Shared.Requests

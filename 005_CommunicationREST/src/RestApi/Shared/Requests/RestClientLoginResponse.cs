@@ -3,7 +3,7 @@
  * while the status-code constructor leaves both null.
  */
 using Communication.Common.Api.Requests;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.REST.RestApi.Shared.Requests
 {

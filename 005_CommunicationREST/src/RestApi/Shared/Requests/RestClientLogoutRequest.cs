@@ -3,7 +3,7 @@
  * GetErrorResponse returns the type ExecuteRequest expects.
  */
 using System.Threading;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 using Communicator.Response;
 
 namespace Communication.REST.RestApi.Shared.Requests

@@ -2,7 +2,7 @@
  * Logout result with no payload, where only the status code tells success from failure.
  */
 using Communication.Common.Api.Requests;
-using Communication.Common.Api.Requests.ResponseState;
+using static Communication.Common.Api.Requests.ResponseState;
 
 namespace Communication.REST.RestApi.Shared.Requests
 {

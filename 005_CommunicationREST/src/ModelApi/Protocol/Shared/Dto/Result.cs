@@ -1,7 +1,5 @@
 namespace Communication.REST.ModelApi.Protocol.Shared.Dto
 {
-    using Common.Api.DataSource;
-    using Common.Api.Responses;
     using Common.Data.Text;
 
     /// <summary>

@@ -2,6 +2,7 @@ using Communication.REST.ModelApi.Data.Shared;
 using Communication.REST.ModelApi.Protocol.Shared.Def;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using Communication.REST.ModelApi.Protocol.Shared.Json;
+using Communication.REST.ModelApi.Protocol.v0_0_1.Json.Model;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Messages;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Messages.Def;
 using Communication.REST.Utils;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Common;
-using Common.Data.StateDb;
 using Common.Util;
 using Communication.Common.Api.Requests.Login;
 using Communication.REST.ModelApi.Data.Shared;
@@ -123,6 +122,135 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Messages
             if (messageInfo.MessageType != MessageType.AccessorsWithResults)
                 throw new System.ArgumentException("Message type value does not match the actual used implementation.");
             AccessorsWithResults = accessorsWithResults ?? throw new ArgumentNullException(nameof(accessorsWithResults));
+        }
+    }
+
+    /// <summary>
+    /// Changes pushed by the device, one entry per changed model.
+    /// </summary>
+    internal class ModelChangesMessage : AbstractMessage
+    {
+        /// <summary>
+        /// One changed model with its change code and the time of the change.
+        /// </summary>
+        internal sealed class ModelChange
+        {
+            public ChangeCode ChangeCode { get; }
+            public IBaseModel Model { get; }
+            public DateTime Timestamp { get; }
+
+            public ModelChange(ChangeCode changeCode, IBaseModel model, DateTime timestamp)
+            {
+                ChangeCode = changeCode;
+                Model = model;
+                Timestamp = timestamp;
+            }
+        }
+
+        public IReadOnlyList<ModelChange> Changes { get; }
+
+        public ModelChangesMessage(IMessageInfo messageInfo, IReadOnlyList<ModelChange> changes) : base(messageInfo)
+        {
+            if (messageInfo.MessageType != MessageType.ModelChanges)
+                throw new System.ArgumentException("Message type value does not match the actual used implementation.");
+            Changes = changes ?? throw new ArgumentNullException(nameof(changes));
+        }
+    }
+
+    /// <summary>
+    /// Command or event with its code, an optional payload of models and, in responses, a result.
+    /// </summary>
+    internal class CustomMessage : AbstractMessage
+    {
+        public int CustomCode { get; }
+        public ICollection<IBaseModel> Payload { get; set; }
+        public Result Result { get; }
+
+        public CustomMessage(string messageId, string participantId, int customCode)
+            : base(MessageType.Custom, MessageCode.Custom, messageId, participantId)
+        {
+            CustomCode = customCode;
+        }
+
+        public CustomMessage(IMessageInfo messageInfo, int customCode, ICollection<IBaseModel> payload, Result result) : base(messageInfo)
+        {
+            if (messageInfo.MessageType != MessageType.Custom)
+                throw new System.ArgumentException("Message type value does not match the actual used implementation.");
+            CustomCode = customCode;
+            Payload = payload;
+            Result = result;
+        }
+    }
+
+    /// <summary>
+    /// Request naming models by their ids, e.g. to get their values.
+    /// </summary>
+    internal class ModelIdsMessage : AbstractMessage
+    {
+        public IReadOnlyList<string> Ids { get; }
+
+        public ModelIdsMessage(MessageCode messageCode, string messageId, string participantId, IReadOnlyList<string> ids)
+            : base(MessageType.ModelIds, messageCode, messageId, participantId)
+        {
+            Ids = ids ?? throw new ArgumentNullException(nameof(ids));
+        }
+    }
+
+    /// <summary>
+    /// Response that pairs each model id with its own result.
+    /// </summary>
+    internal class ModelIdsWithResultsMessage : AbstractMessage
+    {
+        public IReadOnlyList<ValueTuple<string, Result>> ModelIdsAndResults { get; }
+
+        public ModelIdsWithResultsMessage(IMessageInfo messageInfo, IReadOnlyList<ValueTuple<string, Result>> modelIdsAndResults) : base(messageInfo)
+        {
+            if (messageInfo.MessageType != MessageType.ModelIdsWithResults)
+                throw new System.ArgumentException("Message type value does not match the actual used implementation.");
+            ModelIdsAndResults = modelIdsAndResults ?? throw new ArgumentNullException(nameof(modelIdsAndResults));
+        }
+    }
+
+    /// <summary>
+    /// Request carrying whole models, e.g. to set a time schedule.
+    /// </summary>
+    internal class ModelsMessage : AbstractMessage
+    {
+        public IReadOnlyList<IBaseModel> BaseModels { get; }
+
+        public ModelsMessage(MessageCode messageCode, string messageId, string participantId, IReadOnlyList<IBaseModel> baseModels)
+            : base(MessageType.Models, messageCode, messageId, participantId)
+        {
+            BaseModels = baseModels ?? throw new ArgumentNullException(nameof(baseModels));
+        }
+    }
+
+    /// <summary>
+    /// Response that pairs each model with its own result.
+    /// </summary>
+    internal class ModelsWithResultsMessage : AbstractMessage
+    {
+        public IReadOnlyList<ValueTuple<IBaseModel, Result>> ModelsAndResults { get; }
+
+        public ModelsWithResultsMessage(IMessageInfo messageInfo, IReadOnlyList<ValueTuple<IBaseModel, Result>> modelsAndResults) : base(messageInfo)
+        {
+            if (messageInfo.MessageType != MessageType.ModelsWithResults)
+                throw new System.ArgumentException("Message type value does not match the actual used implementation.");
+            ModelsAndResults = modelsAndResults ?? throw new ArgumentNullException(nameof(modelsAndResults));
+        }
+    }
+
+    /// <summary>
+    /// Request setting single properties of models.
+    /// </summary>
+    internal class PropertiesMessage : AbstractMessage
+    {
+        public IReadOnlyList<Property> Properties { get; }
+
+        public PropertiesMessage(MessageCode messageCode, string messageId, string participantId, IReadOnlyList<Property> properties)
+            : base(MessageType.Properties, messageCode, messageId, participantId)
+        {
+            Properties = properties ?? throw new ArgumentNullException(nameof(properties));
         }
     }
 }

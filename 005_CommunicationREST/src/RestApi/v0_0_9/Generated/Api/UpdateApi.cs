@@ -1,5 +1,4 @@
 using System;
-using RestSharp;
 using Communication.REST.RestApi.v0_0_9.Generated.Client;
 using Communication.REST.RestApi.v0_0_9.Generated.Model;
 
