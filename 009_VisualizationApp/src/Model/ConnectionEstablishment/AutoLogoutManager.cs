@@ -27,7 +27,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
     {
         private const int AUTO_LOGOUT_MINUTES = 180;
         private const int RESCHEDULE_ON_ERROR_MINUTES = 2;
-        private const Permission LOGOUT_PERMISSION_MIN = Permission.ExtendedServicePermission;
+        private const Permission LOGOUT_PERMISSION_MIN = Permission.Service;
 
         /// <summary>
         /// Holds at most one timer per connection ID. All access goes through _LogoutTimersLock

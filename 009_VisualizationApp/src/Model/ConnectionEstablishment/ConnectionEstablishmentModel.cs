@@ -189,7 +189,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
             entry.CacheKey = CacheKey.FromConnectionCacheKey(connection.ConnectionInfo.CacheKey);
             // The permission is stored only when credentials are saved. Otherwise the history
             // shows no privileges.
-            entry.Permission = settings.DoSaveCredentials ? connection.StatusInfo.CurrentPermission : Permission.NoPrivileges;
+            entry.Permission = settings.DoSaveCredentials ? connection.StatusInfo.CurrentPermission : Permission.Everyone;
 
             historyModel.AddOrUpdateEntry(entry);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using ProgressChangedEventArgs = Visualization.App.Model.Common.ImportExport.ProgressChangedEventArgs;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -141,7 +142,7 @@ namespace Visualization.App.Model.SystemConfiguration
         /// the IBN importer. Any failure, including an unsupported extension, comes back as a
         /// failed ImportResult and is not thrown.
         /// </summary>
-        public async Task<(ImportResult result, IImportedDataSource dataSource)> ImportConfigurationAsync(string filePath, EventHandler<ProgressChangedEventArgs> progressEventHandler, CancellationToken cancellationToken)
+        public async Task<(ImportResult importResult, IImportedDataSource resultSource)> ImportConfigurationAsync(string filePath, EventHandler<ProgressChangedEventArgs> progressEventHandler, CancellationToken cancellationToken)
         {
             _Logger.Info($"[ImportConfigurationAsync] filePath='{filePath}'");
             AbstractSystemConfigurationCsvImporter importer = null;

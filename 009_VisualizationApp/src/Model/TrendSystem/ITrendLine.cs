@@ -24,12 +24,12 @@ namespace Visualization.App.Model.TrendSystem
 
         string Name { get; }
 
-        int SortingIndex { get; set; }
+        int SortingIndex { get; }
 
         string Unit { get; }
 
         TrendScaleInfo DefaultTrendScaleInfo { get; }
 
-        ValueCategory ValueCategory { get; set; }
+        ValueCategory ValueCategory { get; }
     }
 }

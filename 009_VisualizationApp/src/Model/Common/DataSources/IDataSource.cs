@@ -9,6 +9,7 @@ namespace Visualization.App.Model.Common.DataSources
 
     internal interface ILiveDataSource : IDataSource
     {
+        new LiveDataSourceInfo DataSourceInfo { get; }
     }
 
     internal interface IImportedDataSource : IDataSource

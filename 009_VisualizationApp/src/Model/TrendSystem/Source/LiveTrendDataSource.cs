@@ -262,7 +262,7 @@ namespace Visualization.App.Model.TrendSystem.Source
 
                 // Recording uses at least the CalibratePID level, or the user's level if it is
                 // higher.
-                Permission recordingFilterPermission = Permission.CalibratePID;
+                Permission recordingFilterPermission = Permission.Service;
                 if (mode == TrendLineFilter.Recording)
                 {
                     var currentPermission = _Connection.StatusInfo.CurrentPermission;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Communication.Common.Api.Requests.Info;
 using Communication.Common.Data;
-using Communication.Common.Util.Ranges;
 using Version = Communication.Common.Data.Version;
 using BoilerControllerType = Common.BoilerControllerType;
 using Logging;
