@@ -1246,7 +1246,7 @@ namespace Visualization.App.ViewModel
             }
            
             // Check if notification type = USER_INTERACTION -> Overlay (top center of the app)
-            if (e.NotificationType == NotificationType.UserInteraction) {    
+            if (e.NotificationType == Notification.Type.Dialog) {    
                 var notificationDialogVm = GenericDialogViewModel.Builder()
                                             .SetTitle(e.Title ?? string.Empty)
                                             .SetDescription(e.Message ?? string.Empty)

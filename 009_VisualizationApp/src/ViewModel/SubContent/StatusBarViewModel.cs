@@ -140,7 +140,7 @@ namespace Visualization.App.ViewModel.SubContent
 
       switch (SelectedTabSourceInfo.SourceType)
       {
-        case DataSourceType.Connection:
+        case DataSourceType.ConnectedBoiler:
           var conn = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(SelectedTabSourceInfo.SourceId);
           if (conn != null)
           {
@@ -151,7 +151,7 @@ namespace Visualization.App.ViewModel.SubContent
             StartUpTimeTimer(_ConnectionInfo.ConnectedTimestamp);
           }
           break;
-        case DataSourceType.Import:
+        case DataSourceType.Imported:
           var importedInfo = SelectedTabSourceInfo as ImportedDataSourceInfo;
           if (importedInfo != null)
             ImportedAtTimestamp = (importedInfo.  CreationTimestamp > DateTime.UnixEpoch ? importedInfo.CreationTimestamp : importedInfo.ImportTimestamp)
@@ -173,13 +173,13 @@ namespace Visualization.App.ViewModel.SubContent
 
       switch (SelectedTabSourceInfo.SourceType)
       {
-        case DataSourceType.Connection:
+        case DataSourceType.ConnectedBoiler:
           var connection = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(SelectedTabSourceInfo.SourceId);
           connection?.DataService.UnregisterObserver(this);
-          goto case DataSourceType.Import;
+          goto case DataSourceType.Imported;
         default:
           throw new InvalidOperationException($"Data source type '{SelectedTabSourceInfo.SourceType.ToString()}' cannot be handled by the status bar.");
-        case DataSourceType.Import:
+        case DataSourceType.Imported:
           // Reset needed members
           if (_UpTimeTimer != null)
           {

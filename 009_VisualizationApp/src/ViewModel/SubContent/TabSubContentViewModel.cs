@@ -47,7 +47,7 @@ namespace Visualization.App.ViewModel.SubContent
         Logger.Error($"[{this.GetType().Name}.HandleNavigateAsync] Tried to navigate to a target ({destination?.GetType().Name}) which does not inherit from TabSubContentViewModel. Navigation request denied.");
         return Task.FromResult(false);
       }
-      else if (TabSourceInfo.SourceType == DataSourceType.Import)
+      else if (TabSourceInfo.SourceType == DataSourceType.Imported)
       {
         Logger.Error($"[{this.GetType().Name}.HandleNavigateAsync] Tried to navigate to a target ({destination.GetType().Name}), " +
                      $"but navigation is not allowed since the data source type is an imported file!");

@@ -103,7 +103,7 @@ namespace Visualization.App.ViewModel.Tab
 
             // Only connections subscribe to controller events. Imported files have no live
             // connection.
-            if (tabSourceInfo.SourceType == DataSourceType.CONNECTION)
+            if (tabSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
                 // watch over responses by the controller
                 RegisterConnectionStatusChanges();
@@ -121,7 +121,7 @@ namespace Visualization.App.ViewModel.Tab
             var importedFileCategory = (tabSourceInfo as ImportedDataSourceInfo)?.DataSourceCategory;
             // Only connections and trend recording files get a trend handle. Every other tab
             // leaves it null.
-            if (tabSourceInfo.SourceType != DataSourceType.CONNECTION &&
+            if (tabSourceInfo.SourceType != DataSourceType.ConnectedBoiler &&
                 importedFileCategory != ImportedDataSourceInfo.Category.TrendRecording)
                 return;
 
@@ -208,7 +208,7 @@ namespace Visualization.App.ViewModel.Tab
             }
         }
 
-        public bool IsImportedFile => SourceInfo.SourceType == DataSourceType.IMPORTED;
+        public bool IsImportedFile => SourceInfo.SourceType == DataSourceType.Imported;
 
         public bool IsHidden
         {
@@ -502,7 +502,7 @@ namespace Visualization.App.ViewModel.Tab
             _TrendSystemHandle?.Dispose();
 
             // only connections have subscribed events
-            if (SourceInfo.SourceType != DataSourceType.CONNECTION) return;
+            if (SourceInfo.SourceType != DataSourceType.ConnectedBoiler) return;
 
             var boilerConnection = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>()
                 .GetConnection(SourceInfo.SourceId);
@@ -554,7 +554,7 @@ namespace Visualization.App.ViewModel.Tab
         /// </summary>
         public void OnPrepareClose(bool isClosing)
         {
-            if (SourceInfo.SourceType != DataSourceType.CONNECTION) return;
+            if (SourceInfo.SourceType != DataSourceType.ConnectedBoiler) return;
 
             if (isClosing)
             {
@@ -760,7 +760,7 @@ namespace Visualization.App.ViewModel.Tab
             // Reset to hidden first. The menu is shown only for connections whose controller type
             // is listed below.
             DoShowManualOperationMenu = false;
-            if (SourceInfo.SourceType == DataSourceType.IMPORTED)
+            if (SourceInfo.SourceType == DataSourceType.Imported)
                 return;
 
             var manager = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>();
@@ -1117,7 +1117,7 @@ namespace Visualization.App.ViewModel.Tab
                 if (_IsDisposed)
                     return;
                 
-                if (this.SourceInfo.SourceType != DataSourceType.CONNECTION)
+                if (this.SourceInfo.SourceType != DataSourceType.ConnectedBoiler)
                 {
                     Logger.Error("Tried to toggle forcing for a non-connection source.");
                     return;

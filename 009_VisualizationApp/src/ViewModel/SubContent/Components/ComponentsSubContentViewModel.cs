@@ -85,7 +85,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
 
             // The view model reads live connection, user and forcing state, so any other source
             // type is rejected at construction.
-            if (tabSourceInfo.SourceType != DataSourceType.Live)
+            if (tabSourceInfo.SourceType != DataSourceType.ConnectedBoiler)
                 throw new System.InvalidOperationException($"The {_LogClassName} should only be used for live data sources (a connection to a boiler)!");
 
             _ConnectionId = tabSourceInfo.SourceId;
@@ -174,7 +174,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
             // selected nodes.
             SaveExpandedAndSelectedNodes(saveInstance);
 
-            if (TabSourceInfo.SourceType == DataSourceType.Live)
+            if (TabSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
                 var configHandler = SimpleIoc.Default.GetInstance<Communication.Manager.IBoilerConnectionsManager>().GetConnection(TabSourceInfo.SourceId);
                 // Unsubscribing here pairs with the subscription in SetupForcing, which every
@@ -444,7 +444,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
 
         private void SetupForcing()
         {
-            if (TabSourceInfo.SourceType != DataSourceType.Live)
+            if (TabSourceInfo.SourceType != DataSourceType.ConnectedBoiler)
                 return;
 
             var connectionId = TabSourceInfo.SourceId;

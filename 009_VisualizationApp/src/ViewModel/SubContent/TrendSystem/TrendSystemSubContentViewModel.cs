@@ -407,7 +407,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
             _TrendSystemHandle = handle ?? throw new ArgumentNullException(nameof(handle));
             _TabsConfigurationModel = _TrendSystemHandle.ConfigurationModel;
 
-            if (TabSourceInfo.SourceType == DataSourceType.Live)
+            if (TabSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
                 // Defaults
                 _OxyPlotWrapper.MinimumAllowedRange = ITrendModel.DEFAULT_VISIBLE_RANGE_LIVE;

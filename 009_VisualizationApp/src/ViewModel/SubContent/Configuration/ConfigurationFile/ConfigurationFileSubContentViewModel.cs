@@ -1085,7 +1085,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
 
         private void OnDataSourceRenamed(object sender, DataSourceManagerEventArgs e)
         {
-            if (e.DataSourceInfo.SourceType == DataSourceType.CONNECTION)
+            if (e.DataSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
                 RaisePropertyChanged(nameof(CompatibleConnections));
             }

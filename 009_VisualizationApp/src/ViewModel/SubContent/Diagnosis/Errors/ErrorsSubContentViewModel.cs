@@ -241,7 +241,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
                 BindingOperations.EnableCollectionSynchronization(VisibleErrorLogEntries, _VisibleErrorLogEntriesLock);
             }, System.Windows.Threading.DispatcherPriority.Normal);
 
-            if (TabSourceInfo.SourceType == DataSourceType.Controller)
+            if (TabSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
                 var connection = SimpleIoc.Default.GetInstance<Communication.Manager.IBoilerConnectionsManager>().GetConnection(TabSourceInfo.SourceId);
                 // Acknowledging needs a live connection that reports the feature. With no
@@ -294,7 +294,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
         public IAsyncCommand<ErrorEntry> AcknowledgeErrorCommand => _AcknowledgeErrorCommand ?? (_AcknowledgeErrorCommand = new AsyncCommand<ErrorEntry>(async (errorEntry) =>
         {
             // Acknowledging talks to the controller, so imported files are rejected outright.
-            if (TabSourceInfo.SourceType != DataSourceType.Controller)
+            if (TabSourceInfo.SourceType != DataSourceType.ConnectedBoiler)
             {
                 throw new InvalidOperationException("Errors can only be acknowledged for live sources!");
             }

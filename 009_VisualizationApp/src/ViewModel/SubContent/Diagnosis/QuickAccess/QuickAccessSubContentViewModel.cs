@@ -136,7 +136,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.QuickAccess
 
         private IPEndPoint? GetTargetIpEndPoint()
         {
-            if (TabSourceInfo.SourceType != DataSourceType.CLX)
+            if (TabSourceInfo.SourceType != DataSourceType.ConnectedBoiler)
             {
                 return null;
             }
