@@ -6,7 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Visualization.App.Annotations;
+using JetBrains.Annotations;
 
 namespace Visualization.App.View.Controls
 {

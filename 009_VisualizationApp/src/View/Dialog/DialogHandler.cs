@@ -17,7 +17,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Visualization.App.Logging;
+using Logging;
 using Visualization.App.Model.Common.Exceptions;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.ViewModel.Dialog.Generic;

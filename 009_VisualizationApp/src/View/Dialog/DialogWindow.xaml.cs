@@ -9,6 +9,7 @@ using System;
 using System.Windows;
 using System.Windows.Interop;
 using System.ComponentModel;
+using System.Threading.Tasks;
 using CDE.MVVM.Navigation;
 
 namespace Visualization.App.View.Dialog
@@ -107,6 +108,41 @@ namespace Visualization.App.View.Dialog
         public void SetDoAllowClose()
         {
             DoAllowClose = true;
+        }
+
+        /// <summary>
+        /// Shows the window (modal, or modeless when minimizing is allowed) and closes it once the task has
+        /// completed and the window has been visible for at least <paramref name="minShowDurationMs"/>.
+        /// </summary>
+        /// <returns>The result of <see cref="Window.ShowDialog"/>; null for a modeless window.</returns>
+        public bool? ShowDialogUntilTaskCompletion(Task task, int minShowDurationMs, bool allowMinimize)
+        {
+            CloseOnCompletionAsync(task, minShowDurationMs);
+
+            if (allowMinimize)
+            {
+                Show();
+                return null;
+            }
+
+            return ShowDialog();
+        }
+
+        private async void CloseOnCompletionAsync(Task task, int minShowDurationMs)
+        {
+            var minShowDelay = Task.Delay(Math.Max(0, minShowDurationMs));
+            try
+            {
+                await task.ConfigureAwait(true);
+            }
+            catch (Exception)
+            {
+                // A failed dialog task closes the window as well; its caller sees the failure.
+            }
+
+            await minShowDelay.ConfigureAwait(true);
+            SetDoAllowClose();
+            Close();
         }
 
         protected override void OnClosing(CancelEventArgs e)

@@ -11,7 +11,7 @@ using System.Windows.Media;
 namespace Visualization.App.View.Helper {
     internal static class VisualTreeHelperExtensions {
 
-        public static T FindVisualChild<T>(DependencyObject obj, bool includeParent = false) where T : DependencyObject {
+        public static T FindVisualChild<T>(this DependencyObject obj, bool includeParent = false) where T : DependencyObject {
             if (includeParent) {
                 if (obj is T directMatch) {
                     return directMatch;
@@ -39,7 +39,7 @@ namespace Visualization.App.View.Helper {
             return null;
         }
 
-        public static T FindParent<T>(DependencyObject child, bool includeChild = false) where T : DependencyObject {
+        public static T FindParent<T>(this DependencyObject child, bool includeChild = false) where T : DependencyObject {
             if (includeChild) {
                 if (child is T directMatch) {
                     return directMatch;

@@ -3,7 +3,7 @@
  * markup.
  */
 using System.Windows.Controls;
-using Visualization.App.View.Behavior;
+using Visualization.App.View.Helper.Behaviors;
 
 namespace Visualization.App.View.Dialog.SystemConfiguration
 {
