@@ -130,6 +130,22 @@ namespace Communication.Common.Api
 
             GetSystemConfiguration,
             SetSystemConfiguration,
+
+            // Data a controller may offer, asked for by the REST client
+            PrimaryCircuitTemperatures,
+            SecondaryCircuitTemperatures,
+            DhwTemperatures,
+            HeatStorageTankTemperatures,
+            InletOutletPressure,
+            InletOutletTemperature,
+            VentingTemperatues,
+            OutdoorTemperature,
+            CurrentPower,
+            DhwOperationHours,
+            DhwPumpOperationHours,
+            HeatingOperationHours,
+            MaintenanceDue,
+            UpdatesAvailable,
         }
     }
 }

@@ -142,7 +142,7 @@ namespace Communication.REST.Client
 
             // This progress stage is raised on the caller's thread before the background task
             // starts.
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.ConnectionVerified));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Connecting));
 
             // Session setup runs on the thread pool; any exception it throws is logged and turned
             // into Failed, so the returned task completes with a result code rather than faulting.
@@ -156,7 +156,7 @@ namespace Communication.REST.Client
                 catch (Exception ex)
                 {
                     _Logger.Error("[RestApiClient.ConnectAsync] An exception occurred.", ex);
-                    return ConnectResultCode.Failed;
+                    return ConnectResultCode.UnknownError;
                 }
             });
         }
@@ -212,7 +212,7 @@ namespace Communication.REST.Client
         /// <summary>
         /// Gets the current used permission of the user.
         /// </summary>
-        public Permission CurrentPermission => _Context.CurrentUserPermission ?? Permission.Anonymous;
+        public Permission CurrentPermission => _Context.CurrentUserPermission ?? Permission.Everyone;
 
         ///<inheritdoc cref="ILowLevelApiClient.SetProxy"/>
         void IApiClient.SetProxy(IConnectionProxy? connectionProxy)
@@ -229,7 +229,7 @@ namespace Communication.REST.Client
         public Variant<IValueDescriptor, string> BoilerPlantName { get; }
 
         ///<inheritdoc cref="ILowLevelApiClient.ConnectedControllerType"/>
-        public BoilerControllerType ConnectedControllerType => BoilerControllerType.ModelApi;
+        public BoilerControllerType ConnectedControllerType => BoilerControllerType.Nxg;
 
         ///<inheritdoc cref="ILowLevelApiClient.ConnectionStatus"/>
         public ConnectionStatus ConnectionStatus => _Context.GetConnectionStatus().Item1;
@@ -358,7 +358,7 @@ namespace Communication.REST.Client
             if (request?.Credentials is null)
             {
                 _Logger.Warn("[RestApiClient.LoginRequest] Did not provide any login credentials.");
-                return new LoginResponse(LoginFailureReason.UserOrPasswordError);
+                return new LoginResponse(LoginFailureReason.InvalidCredentials);
             }
 
             LoginResponse response;
@@ -399,7 +399,7 @@ namespace Communication.REST.Client
             if (_Context.CurrentUserPermission is null)
             {
                 _Logger.Warn("[RestApiClient.LogoutRequest] No user was logged in at the time.");
-                return new LogoutResponse(ResponseState.StatusCode.Ok);
+                return new LogoutResponse(ResponseState.StatusCode.Success);
             }
 
             var response = ((IBoilerApi)_Context.RestApiImpl).ProcessRequest(request);

@@ -135,7 +135,7 @@ namespace Communication.REST.Pairing
 
             // Ensure we have a cache directory
             bool existed = false;
-            DirectoryUtil.TryCreateDirectoryWithPermissions(cacheDir, ref existed);
+            DirectoryUtil.TryCreateDirectoryWithPermissions(cacheDir, out existed);
 
             // Ensure write access if DB doesn't exist yet
             var path = Path.Combine(CacheDirectoryUtil.CacheRootDir, "nxg.db");

@@ -81,8 +81,8 @@ namespace Communication.REST.State
 			double lastHealth = Health;
 
 			// is communication error
-			bool commError = responseCode == ResponseState.StatusCode.SERVER_ERROR
-				|| responseCode == ResponseState.StatusCode.INFO_VAR_UNKNOWN;
+			bool commError = responseCode == ResponseState.StatusCode.ServiceUnavailable
+				|| responseCode == ResponseState.StatusCode.InvalidResponse;
 
 			AddSample(commError ? HEALTH_MIN : HEALTH_MAX);
 

@@ -182,7 +182,7 @@ namespace Communication.REST.State
         /// </summary>
         /// <param name="status">The connection status to cache.</param>
         /// <param name="health">The health value to cache.</param>
-        public void UpdateConnectionStatus(ConnectionStatus status, double health)
+        public void UpdateConnectionStatus(ConnectionStatus status, double health = 0)
         {
             // Health is logged with one decimal, e.g. 0.8333 shows as 0.8.
             Logging.Logger.Default().Info($"[{nameof(Context)}.{nameof(UpdateConnectionStatus)}] Status={status}, health={health:N1}");

@@ -82,7 +82,7 @@ namespace Communication.REST.RestApi.Shared
 
             // Starts as Unknown so the finally block still has a value if GetErrorResponse itself
             // throws. In that case Unknown is what gets reported.
-            var responseStatusCode = ResponseState.StatusCode.Unknown;
+            var responseStatusCode = ResponseState.StatusCode.UnknownError;
             try
             {
                 var response = requestFunction(request);
@@ -184,42 +184,42 @@ namespace Communication.REST.RestApi.Shared
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetSystemVersionsRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetSystemVersionsResponse(ResponseState.StatusCode.Unsupported);
+            return new GetSystemVersionsResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetDeviceIdResponse ProcessRequest(GetDeviceIdRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetDeviceIdRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetDeviceIdResponse(ResponseState.StatusCode.Unsupported);
+            return new GetDeviceIdResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual PairDeviceResponse ProcessRequest(PairDeviceRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(PairDeviceRequest)}]"
                        + " Attempted to call not supported request.");
-            return new PairDeviceResponse(ResponseState.StatusCode.Unsupported);
+            return new PairDeviceResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual RestClientLoginResponse ProcessRequest(RestClientLoginRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(RestClientLoginRequest)}]"
                        + " Attempted to call not supported request.");
-            return new RestClientLoginResponse(ResponseState.StatusCode.Unsupported);
+            return new RestClientLoginResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual RestClientLogoutResponse ProcessRequest(RestClientLogoutRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(RestClientLogoutRequest)}]"
                        + " Attempted to call not supported request.");
-            return new RestClientLogoutResponse(ResponseState.StatusCode.Unsupported);
+            return new RestClientLogoutResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetUiStructureResponse ProcessRequest(GetUiStructureRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetUiStructureResponse)}]"
                          + " Attempted to call not supported request.");
-            return new GetUiStructureResponse(ResponseState.StatusCode.Unsupported);
+            return new GetUiStructureResponse(ResponseState.StatusCode.NotSupported);
         }
 
         /// <summary>
@@ -267,13 +267,13 @@ namespace Communication.REST.RestApi.Shared
 
                 case NotSupportedException _:
                     logStacktrace = true;
-                    statusCode = ResponseState.StatusCode.Unsupported;
+                    statusCode = ResponseState.StatusCode.NotSupported;
                     sb.AppendLine(statusCode.ToString());
                     break;
 
                 case ModelApiProtocolException _:
                     logStacktrace = true;
-                    statusCode = ResponseState.StatusCode.InternalError;
+                    statusCode = ResponseState.StatusCode.UnknownError;
                     sb.AppendLine(statusCode.ToString());
                     break;
 
@@ -292,7 +292,7 @@ namespace Communication.REST.RestApi.Shared
                         // Exceptions nobody recognises become Unknown and are logged with their
                         // stack trace.
                         logStacktrace = true;
-                        statusCode = ResponseState.StatusCode.Unknown;
+                        statusCode = ResponseState.StatusCode.UnknownError;
                         sb.AppendLine(statusCode.ToString());
                     }
 
@@ -345,147 +345,147 @@ namespace Communication.REST.RestApi.Shared
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(PingRequest)}]"
                        + " Attempted to call not supported request.");
-            return new PongResponse(ResponseState.StatusCode.Unsupported);
+            return new PongResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual LoginResponse ProcessRequest(LoginRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(LoginRequest)}]"
                        + " Attempted to call not supported request.");
-            return new LoginResponse(ResponseState.StatusCode.Unsupported);
+            return new LoginResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual LogoutResponse ProcessRequest(LogoutRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(LogoutRequest)}]"
                        + " Attempted to call not supported request.");
-            return new LogoutResponse(ResponseState.StatusCode.Unsupported);
+            return new LogoutResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetComponentsResponse ProcessRequest(GetComponentsRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetComponentsRequest)}]"
                       + " Attempted to call not supported request. Consider using the GetUiStructureRequest instead!");
-            return new GetComponentsResponse(ResponseState.StatusCode.Unsupported);
+            return new GetComponentsResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetValuesResponse ProcessRequest(GetValuesRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetValuesRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetValuesResponse(ResponseState.StatusCode.Unsupported);
+            return new GetValuesResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual SetValueResponse ProcessRequest(SetValueRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(SetValueRequest)}]"
                        + " Attempted to call not supported request.");
-            return new SetValueResponse(ResponseState.StatusCode.Unsupported);
+            return new SetValueResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual ForceValueResponse ProcessRequest(ForceValueRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(ForceValueRequest)}]"
                        + " Attempted to call not supported request.");
-            return new ForceValueResponse(ResponseState.StatusCode.Unsupported);
+            return new ForceValueResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual EnableForcingResponse ProcessRequest(EnableForcingRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(EnableForcingRequest)}]"
                        + " Attempted to call not supported request.");
-            return new EnableForcingResponse(ResponseState.StatusCode.Unsupported);
+            return new EnableForcingResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetLanguageFileResponse ProcessRequest(GetLanguageFileRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetLanguageFileRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetLanguageFileResponse(ResponseState.StatusCode.Unsupported);
+            return new GetLanguageFileResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetVersionsResponse ProcessRequest(GetVersionsRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetVersionsRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetVersionsResponse(ResponseState.StatusCode.Unsupported);
+            return new GetVersionsResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetCustomerInfoResponse ProcessRequest(GetCustomerInfoRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetCustomerInfoRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetCustomerInfoResponse(ResponseState.StatusCode.Unsupported);
+            return new GetCustomerInfoResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual SetCustomerInfoResponse ProcessRequest(SetCustomerInfoRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(SetCustomerInfoRequest)}]"
                        + " Attempted to call not supported request.");
-            return new SetCustomerInfoResponse(ResponseState.StatusCode.Unsupported);
+            return new SetCustomerInfoResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetErrorLogsResponse ProcessRequest(GetErrorLogsRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetErrorLogsRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetErrorLogsResponse(ResponseState.StatusCode.Unsupported);
+            return new GetErrorLogsResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual AcknowledgeErrorResponse ProcessRequest(AcknowledgeErrorRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(AcknowledgeErrorRequest)}]"
                        + " Attempted to call not supported request.");
-            return new AcknowledgeErrorResponse(ResponseState.StatusCode.Unsupported);
+            return new AcknowledgeErrorResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual GetSystemDateTimeResponse ProcessRequest(GetSystemDateTimeRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(GetSystemDateTimeRequest)}]"
                        + " Attempted to call not supported request.");
-            return new GetSystemDateTimeResponse(ResponseState.StatusCode.Unsupported);
+            return new GetSystemDateTimeResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual SetSystemDateTimeResponse ProcessRequest(SetSystemDateTimeRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(SetSystemDateTimeRequest)}]"
                        + " Attempted to call not supported request.");
-            return new SetSystemDateTimeResponse(ResponseState.StatusCode.Unsupported);
+            return new SetSystemDateTimeResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual ResetResponse ProcessRequest(ResetRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(ResetRequest)}]"
                        + " Attempted to call not supported request.");
-            return new ResetResponse(ResponseState.StatusCode.Unsupported);
+            return new ResetResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual SetBoilerLanguageResponse ProcessRequest(SetBoilerLanguageRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(SetBoilerLanguageRequest)}]"
                        + " Attempted to call not supported request.");
-            return new SetBoilerLanguageResponse(ResponseState.StatusCode.Unsupported);
+            return new SetBoilerLanguageResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual RemoteControlResponse ProcessRequest(RemoteControlRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(RemoteControlRequest)}]"
                        + " Attempted to call not supported request.");
-            return new RemoteControlResponse(ResponseState.StatusCode.Unsupported);
+            return new RemoteControlResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual TriggerFunctionResponse ProcessRequest(TriggerFunctionRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(TriggerFunctionRequest)}]"
                        + " Attempted to call not supported request.");
-            return new TriggerFunctionResponse(ResponseState.StatusCode.Unsupported);
+            return new TriggerFunctionResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual SetBoilerReleaseCodeResponse ProcessRequest(SetBoilerReleaseCodeRequest request)
         {
             Logger.Error($"[{nameof(AbstractRestApi)}.{nameof(SetBoilerReleaseCodeRequest)}]"
                        + " Attempted to call not supported request.");
-            return new SetBoilerReleaseCodeResponse(ResponseState.StatusCode.Unsupported);
+            return new SetBoilerReleaseCodeResponse(ResponseState.StatusCode.NotSupported);
         }
 
         /// <summary>
@@ -495,14 +495,14 @@ namespace Communication.REST.RestApi.Shared
         {
             Logger.Warn($"[{nameof(AbstractRestApi)}.{nameof(GetSystemConfigurationRequest)}]"
                       + " Attempted to call not supported request.");
-            return new GetSystemConfigurationResponse(ResponseState.StatusCode.Unsupported);
+            return new GetSystemConfigurationResponse(ResponseState.StatusCode.NotSupported);
         }
 
         public virtual SetSystemConfigurationResponse ProcessRequest(SetSystemConfigurationRequest request)
         {
             Logger.Warn($"[{nameof(AbstractRestApi)}.{nameof(SetSystemConfigurationRequest)}]"
                       + " Attempted to call not supported request.");
-            return new SetSystemConfigurationResponse(ResponseState.StatusCode.Unsupported);
+            return new SetSystemConfigurationResponse(ResponseState.StatusCode.NotSupported);
         }
 
         /// <summary>
@@ -513,7 +513,7 @@ namespace Communication.REST.RestApi.Shared
         {
             Logger.Warn($"[{nameof(AbstractRestApi)}.{nameof(InternalTaskRequest)}]"
                       + " Attempted to call not supported request.");
-            return new InternalTaskResponse(request.TaskId, ResponseState.StatusCode.Unsupported);
+            return new InternalTaskResponse(request.TaskId, ResponseState.StatusCode.NotSupported);
         }
     }
 }

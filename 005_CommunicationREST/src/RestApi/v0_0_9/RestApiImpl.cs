@@ -117,19 +117,19 @@ namespace Communication.REST.RestApi.v0_0_9
                     errorCode = ResponseState.StatusCode.Success;
                     break;
                 case HttpStatusCode.BadRequest:
-                    errorCode = ResponseState.StatusCode.InvalidRequest;
+                    errorCode = ResponseState.StatusCode.BadRequest;
                     break;
                 case HttpStatusCode.Unauthorized:
-                    errorCode = ResponseState.StatusCode.AuthError;
+                    errorCode = ResponseState.StatusCode.Unauthorized;
                     break;
                 case HttpStatusCode.Forbidden:
-                    errorCode = ResponseState.StatusCode.AuthError;
+                    errorCode = ResponseState.StatusCode.Unauthorized;
                     break;
                 case HttpStatusCode.GatewayTimeout:
                     errorCode = ResponseState.StatusCode.Timeout;
                     break;
                 default:
-                    errorCode = ResponseState.StatusCode.Error;
+                    errorCode = ResponseState.StatusCode.UnknownError;
                     break;
             }
 
@@ -178,7 +178,7 @@ namespace Communication.REST.RestApi.v0_0_9
                             $"[RestApiImpl].GetSystemVersionsRequest] Failed to parse " +
                             $"REST API version ('{modelVersion.RestApiVersion}')!"
                         );
-                        return new GetSystemVersionsResponse(ResponseState.StatusCode.ParseError);
+                        return new GetSystemVersionsResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     if (!System.Version.TryParse(modelVersion.ModelApiProtocolVersion, out var modelApiProtocolVersion))
@@ -265,13 +265,13 @@ namespace Communication.REST.RestApi.v0_0_9
                     if (string.IsNullOrWhiteSpace(apiKey))
                     {
                         Logger.Fatal($"[{nameof(RestApiImpl)}.{nameof(PairDeviceRequest)}] Received API key was null or empty.");
-                        return new PairDeviceResponse(ResponseState.StatusCode.ParseError);
+                        return new PairDeviceResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     if (string.IsNullOrWhiteSpace(pairingCode))
                     {
                         Logger.Fatal($"[{nameof(RestApiImpl)}.{nameof(PairDeviceRequest)}] Code was null or empty. This is not supported at the moment.");
-                        return new PairDeviceResponse(ResponseState.StatusCode.ParseError);
+                        return new PairDeviceResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     var newConfiguration = ApiConfiguration.Clone();
@@ -298,7 +298,7 @@ namespace Communication.REST.RestApi.v0_0_9
                     if (string.IsNullOrWhiteSpace(certAsString))
                     {
                         Logger.Fatal($"[{nameof(RestApiImpl)}.{nameof(PairDeviceRequest)}] Received empty server certificate.");
-                        return new PairDeviceResponse(ResponseState.StatusCode.ParseError);
+                        return new PairDeviceResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     X509Certificate2 serverCertificate;
@@ -309,7 +309,7 @@ namespace Communication.REST.RestApi.v0_0_9
                     catch (Exception ex)
                     {
                         Logger.Fatal($"[{nameof(RestApiImpl)}.{nameof(PairDeviceRequest)}] Failed to interpret server certificate.", ex);
-                        return new PairDeviceResponse(ResponseState.StatusCode.Error);
+                        return new PairDeviceResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     return new PairDeviceResponse(apiKey, serverCertificate);
@@ -340,7 +340,7 @@ namespace Communication.REST.RestApi.v0_0_9
                         Logger.Fatal(
                             $"[RestApiImpl].RestClientLoginRequest] Received an empty token!"
                         );
-                        return new RestClientLoginResponse(ResponseState.StatusCode.ParseError);
+                        return new RestClientLoginResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     if (string.IsNullOrWhiteSpace(loginResponse.WebsocketUrl))
@@ -348,7 +348,7 @@ namespace Communication.REST.RestApi.v0_0_9
                         Logger.Fatal(
                             $"[RestApiImpl].RestClientLoginRequest] Received an empty websocket URL!"
                         );
-                        return new RestClientLoginResponse(ResponseState.StatusCode.ParseError);
+                        return new RestClientLoginResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     return new RestClientLoginResponse(
@@ -391,7 +391,7 @@ namespace Communication.REST.RestApi.v0_0_9
                 {
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(getUiStructureRequest)))
                     {
-                        return new GetUiStructureResponse(ResponseState.StatusCode.Error);
+                        return new GetUiStructureResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     var msg = modelApiProtocol.MessageBuilder.BuildGetUiStructureMessage();
@@ -422,7 +422,7 @@ namespace Communication.REST.RestApi.v0_0_9
                     catch (TemplateParserException ex)
                     {
                         Logger.Fatal($"[{nameof(RestApiImpl)}.{nameof(GetUiStructureRequest)}] Parsing the UI structure failed!", ex);
-                        return new GetUiStructureResponse(ResponseState.StatusCode.ParseError);
+                        return new GetUiStructureResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     if (uiStructure.InitialValues == null || uiStructure.InitialValues.Count == 0)
@@ -433,7 +433,7 @@ namespace Communication.REST.RestApi.v0_0_9
                     if (string.IsNullOrWhiteSpace(uiStructure.FacilityId))
                     {
                         Logger.Error($"[{nameof(RestApiImpl)}.{nameof(GetUiStructureRequest)}] Facility ID was null or empty!");
-                        return new GetUiStructureResponse(ResponseState.StatusCode.ParseError);
+                        return new GetUiStructureResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     return new GetUiStructureResponse(uiStructure);
@@ -449,7 +449,7 @@ namespace Communication.REST.RestApi.v0_0_9
                 {
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(LoginRequest)))
                     {
-                        return new LoginResponse(ResponseState.StatusCode.Error);
+                        return new LoginResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     User currentUser = Context.CurrentUser;
@@ -457,18 +457,18 @@ namespace Communication.REST.RestApi.v0_0_9
                     {
                         case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn
                             when null != currentUser:
-                        case LoginCredentials.CredentialsType.LoginAsGuest:
+                        case LoginCredentials.CredentialsType.License:
                             break;
                         case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn when null == currentUser:
                             Logger.Error($"[{nameof(RestApiImpl)}.{nameof(LoginRequest)}] " +
                                          $"Cannot use credentials of type {request.Credentials.Type} if no user is logged in yet.");
-                            return new LoginResponse(LoginFailureReason.ServerError);
-                        case LoginCredentials.CredentialsType.LoginWithUserPassword:
-                        case LoginCredentials.CredentialsType.ChangePrivilege:
+                            return new LoginResponse(LoginFailureReason.UnknownError);
+                        case LoginCredentials.CredentialsType.UserAndPassword:
+                        case LoginCredentials.CredentialsType.UserCode:
                         default:
                             Logger.Error($"[{nameof(RestApiImpl)}.{nameof(LoginRequest)}] " +
                                          $"Unsupported credentials of type: {request.Credentials.Type}");
-                            return new LoginResponse(LoginFailureReason.ServerError);
+                            return new LoginResponse(LoginFailureReason.UnknownError);
                     }
 
                     var msg = modelApiProtocol.MessageBuilder.BuildChangeUserMessage(request.Credentials);
@@ -489,9 +489,9 @@ namespace Communication.REST.RestApi.v0_0_9
                     if (result.ResultCode != ResultCode.Success)
                     {
                         Logger.Error($"[{nameof(RestApiImpl)}.{nameof(LoginRequest)}] Received an error: {result}; FailureReason: {failureReason}");
-                        return failureReason != LoginFailureReason.Unknown ? 
+                        return failureReason != LoginFailureReason.UnknownError ? 
                             new LoginResponse(failureReason) : 
-                            new LoginResponse(ResponseState.StatusCode.ParseError);
+                            new LoginResponse(ResponseState.StatusCode.InvalidResponse);
                     }
 
                     if (request.Credentials is ChangePermissionAlreadyLoggedInCredentials cpal)
@@ -515,7 +515,7 @@ namespace Communication.REST.RestApi.v0_0_9
                 {
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(LogoutRequest)))
                     {
-                        return new LogoutResponse(ResponseState.StatusCode.Error);
+                        return new LogoutResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     var msg = modelApiProtocol.MessageBuilder.BuildChangeUserMessage(null);
@@ -564,7 +564,7 @@ namespace Communication.REST.RestApi.v0_0_9
 
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(GetValuesRequest)))
                     {
-                        return new GetValuesResponse(ResponseState.StatusCode.Error);
+                        return new GetValuesResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     var msg = modelApiProtocol.MessageBuilder.BuildGetValuesMessage(getValuesRequest.ValueIds);
@@ -607,12 +607,12 @@ namespace Communication.REST.RestApi.v0_0_9
                     if (null == request.NewValue)
                     {
                         Logger.Error($"[{nameof(RestApiImpl)}.{nameof(SetValueRequest)}] Value was null.");
-                        return new SetValueResponse(ResponseState.StatusCode.InvalidRequest);
+                        return new SetValueResponse(ResponseState.StatusCode.BadRequest);
                     }
 
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(SetValueRequest)))
                     {
-                        return new SetValueResponse(ResponseState.StatusCode.Error);
+                        return new SetValueResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     var msg = modelApiProtocol.MessageBuilder.BuildSetValueMessage(setValueRequest.NewValue);
@@ -651,10 +651,10 @@ namespace Communication.REST.RestApi.v0_0_9
             EnableForcingResponse ProcessEnableForcing(EnableForcingRequest enableForcingRequest)
             {
                 if (enableForcingRequest.ActivateForcing &&
-                    Context.CurrentUserPermission < Permission.ChangeAllParameters)
+                    Context.CurrentUserPermission < Permission.Service)
                 {
                     Logger.Error($"[{nameof(RestApiImpl)}.{nameof(EnableForcingRequest)}] Insufficient user permission to activate forcing.");
-                    return new EnableForcingResponse(ResponseState.StatusCode.InsufficientPermission);
+                    return new EnableForcingResponse(ResponseState.StatusCode.Forbidden);
                 }
 
                 Context.IsForcingEnabled = enableForcingRequest.ActivateForcing;
@@ -675,7 +675,7 @@ namespace Communication.REST.RestApi.v0_0_9
                     if (!Context.IsForcingEnabled)
                     {
                         Logger.Error($"[{nameof(RestApiImpl)}.{nameof(ForceValueRequest)}] Forcing was disabled.");
-                        return new ForceValueResponse(ResponseState.StatusCode.InsufficientPermission);
+                        return new ForceValueResponse(ResponseState.StatusCode.Forbidden);
                     }
 
                     var setValueRequest = new SetValueRequest(
@@ -702,13 +702,13 @@ namespace Communication.REST.RestApi.v0_0_9
                 {
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(GetLanguageFileRequest)))
                     {
-                        return new GetLanguageFileResponse(ResponseState.StatusCode.Error);
+                        return new GetLanguageFileResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     for (var i = 0; i < 3; ++i)
                     {
-                        var lang = i == 1 ? Language.German_CH :
-                            i == 2 ? Language.English_US : // Prefer English for fallback
+                        var lang = i == 1 ? Language.German :
+                            i == 2 ? Language.English : // Prefer English for fallback
                             languageFileRequest.Language;
 
                         var msg         = modelApiProtocol.MessageBuilder.BuildGetLanguageFileMessage(lang);
@@ -762,7 +762,7 @@ namespace Communication.REST.RestApi.v0_0_9
                     }
 
                     Logger.Error($"[{nameof(RestApiImpl)}.{nameof(GetLanguageFileRequest)}] No valid language-file found.");
-                    return new GetLanguageFileResponse(ResponseState.StatusCode.ParseError);
+                    return new GetLanguageFileResponse(ResponseState.StatusCode.InvalidResponse);
                 },
                 request
             );
@@ -778,7 +778,7 @@ namespace Communication.REST.RestApi.v0_0_9
                     if (boilerSoftwareVersion == null)
                     {
                         Logger.Fatal($"[{nameof(RestApiImpl)}.{nameof(GetVersionsRequest)}] Version is not cached from initial GetSystemConfigurationRequest");
-                        return new GetVersionsResponse(ResponseState.StatusCode.Error);
+                        return new GetVersionsResponse(ResponseState.StatusCode.UnknownError);
                     }
                     
                     return new GetVersionsResponse(boilerSoftwareVersion, new List<Version>(0));
@@ -805,7 +805,7 @@ namespace Communication.REST.RestApi.v0_0_9
             return ExecuteRequest(
                 setCustomerInfoRequest =>
                 {
-                    return new SetCustomerInfoResponse(ResponseState.StatusCode.NotAvailable);
+                    return new SetCustomerInfoResponse(ResponseState.StatusCode.NotSupported);
                 }, request
             );
         }
@@ -817,7 +817,7 @@ namespace Communication.REST.RestApi.v0_0_9
                 {
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(GetErrorLogsRequest)))
                     {
-                        return new GetErrorLogsResponse(ResponseState.StatusCode.Error);
+                        return new GetErrorLogsResponse(ResponseState.StatusCode.UnknownError);
                     }
 
                     var firstIndex = 0;
@@ -876,7 +876,7 @@ namespace Communication.REST.RestApi.v0_0_9
                 {
                     if (!EnsureModelApi(out var modelApiProtocol, nameof(AcknowledgeErrorRequest)))
                     {
-                        return new AcknowledgeErrorResponse(ResponseState.StatusCode.Error);
+                        return new AcknowledgeErrorResponse(ResponseState.StatusCode.UnknownError);
                     }
                     
                     var msg = modelApiProtocol.MessageBuilder.BuildAcknowledgeErrorMessage(acknowledgeErrorRequest.ErrorKey);
@@ -956,6 +956,20 @@ namespace Communication.REST.RestApi.v0_0_9
             );
         }
 
+        /// <summary>
+        /// Takes the user of a login or logout into the context. A user below the forcing
+        /// permission ends forcing, the same way a request to disable it does.
+        /// </summary>
+        private void UpdateUserAndDeactivateForcingIfNecessary(User newUser)
+        {
+            Context.CurrentUser = newUser;
+            if (Context.IsForcingEnabled && (newUser?.CurrentPermission ?? Permission.Everyone) < RestApiDefinitions.MIN_PERMISSION_FORCING)
+            {
+                Context.IsForcingEnabled = false;
+                RequestResetForcedValues();
+            }
+        }
+
         private bool EnsureModelApi(out IModelApiProtocol modelApiProtocol, string logTag)
         {
             modelApiProtocol = Context.ModelApiImpl;
@@ -997,11 +1011,11 @@ namespace Communication.REST.RestApi.v0_0_9
                 case ResultCode.Success:
                     return ResponseState.StatusCode.Success;
                 case ResultCode.Failure:
-                    return ResponseState.StatusCode.Error;
+                    return ResponseState.StatusCode.UnknownError;
                 case ResultCode.NotReady:
-                    return ResponseState.StatusCode.NotReady;
+                    return ResponseState.StatusCode.ServiceUnavailable;
                 default:
-                    return ResponseState.StatusCode.Error;
+                    return ResponseState.StatusCode.UnknownError;
             }
         }
 
@@ -1011,7 +1025,7 @@ namespace Communication.REST.RestApi.v0_0_9
             if (!EnsureModelApi(out var modelApiProtocol, nameof(RequestResetForcedValues)))
             {
                 Logger.Fatal($"[{nameof(RestApiImpl)}.{nameof(RequestResetForcedValues)}] Model API was not set.");
-                return ResponseState.StatusCode.Error;
+                return ResponseState.StatusCode.UnknownError;
             }
             var msg = modelApiProtocol.MessageBuilder.BuildResetForcedValuesMessage();
             var dialogRequestMessage = new ModelApiMessage(modelApiProtocol.SerializeMessage(msg));

@@ -46,10 +46,10 @@ namespace Communication.REST.State.States
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.BeforeConnected));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Connecting));
 
             Context.RemoteCertificateValidator.SetTrustedCertificate(null);
 
@@ -66,7 +66,7 @@ namespace Communication.REST.State.States
 
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
             var restApiVersionRequest = new GetSystemVersionsRequest(cancellationToken);
@@ -105,33 +105,33 @@ namespace Communication.REST.State.States
                               $"Min={versionNotSupportedException.MinVersion}, Max={versionNotSupportedException.MaxVersion}, " +
                               $"Requested={versionNotSupportedException.RequestedVersion}", versionNotSupportedException);
                 return versionNotSupportedException.RequestedVersion > versionNotSupportedException.MaxVersion ? 
-                    ConnectResultCode.ClientVersionTooOld : ConnectResultCode.ClientVersionUnsupported;
+                    ConnectResultCode.VersionIncompatibleVisuUpdateRequired : ConnectResultCode.VersionIncompatibleDeviceProtocolOutdated;
             }
 
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
             var api = Context.RestApiImpl;
             if (api == null)
             {
                 Logger.Fatal($"[{GetType().Name}.{nameof(ConnectInitializeApiClientAsync)}] REST API was null.");
-                return ConnectResultCode.InternalClientError;
+                return ConnectResultCode.UnknownError;
             }
 
             var modelApi = Context.ModelApiImpl;
             if (modelApi == null)
             {
                 Logger.Fatal($"[{GetType().Name}.{nameof(ConnectInitializeApiClientAsync)}] Model API protocol was null.");
-                return ConnectResultCode.InternalClientError;
+                return ConnectResultCode.UnknownError;
             }
 
             var modelApiDataParser = modelApi.DtoConverter;
             if (modelApiDataParser == null)
             {
                 Logger.Fatal($"[{GetType().Name}.{nameof(ConnectInitializeApiClientAsync)}] Model API data parser was null.");
-                return ConnectResultCode.InternalClientError;
+                return ConnectResultCode.UnknownError;
             }
 
             return ConnectResultCode.Success;
@@ -147,10 +147,10 @@ namespace Communication.REST.State.States
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.DeviceId));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.LoadInitialData));
 
             var getDeviceIdRequest = new GetDeviceIdRequest(cancellationToken);
             var getDeviceIdResponse = Context.RestApiImpl.ProcessRequest(getDeviceIdRequest);
@@ -164,7 +164,7 @@ namespace Communication.REST.State.States
             if (string.IsNullOrWhiteSpace(getDeviceIdResponse.DeviceId))
             {
                 Logger.Warn($"[{GetType().Name}.{nameof(ConnectGetDeviceId)}] The received device ID was null or empty!");
-                return ConnectResultCode.ServerCommunicationError;
+                return ConnectResultCode.ProtocolError;
             }
 
             Context.DeviceId = getDeviceIdResponse.DeviceId;
@@ -182,15 +182,15 @@ namespace Communication.REST.State.States
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Authenticating));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Authenticate));
 
             if (string.IsNullOrWhiteSpace(deviceId))
             {
                 Logger.Fatal($"[{GetType().Name}.{nameof(ConnectAuthenticateClient)}] Device ID was null or empty!");
-                return ConnectResultCode.InternalClientError;
+                return ConnectResultCode.UnknownError;
             }
 
             using (var pairingInfoDao = Context.GetPairingInfoDao(isReadOnly: true))
@@ -198,7 +198,7 @@ namespace Communication.REST.State.States
                 if (!pairingInfoDao.TryGetPairingInfo(deviceId, out var apiKey, out var serverCertificate))
                 {
                     Logger.Fatal($"[{GetType().Name}.{nameof(ConnectAuthenticateClient)}] Could not fetch API key!");
-                    return ConnectResultCode.InternalClientError;
+                    return ConnectResultCode.UnknownError;
                 }
 
                 var api = Context.RestApiImpl;
@@ -206,7 +206,7 @@ namespace Communication.REST.State.States
                 if (serverCertificate == null)
                 {
                     Logger.Fatal($"[{GetType().Name}.{nameof(ConnectAuthenticateClient)}] Server certificate was null!");
-                    return ConnectResultCode.InternalClientError;
+                    return ConnectResultCode.UnknownError;
                 }
 
                 Context.RemoteCertificateValidator.SetTrustedCertificate(serverCertificate);
@@ -223,7 +223,7 @@ namespace Communication.REST.State.States
                     Logger.Warn($"[{GetType().Name}.{nameof(ConnectAuthenticateClient)}] " +
                                  $"Client authentication failed: {response.StatusCode}");
 
-                    if (response.StatusCode == ResponseState.StatusCode.PermissionDeniedByBoiler)
+                    if (response.StatusCode == ResponseState.StatusCode.Unauthorized)
                     {
                         throw new InvalidKeyException("API key seems to be invalid!");
                     }
@@ -235,7 +235,7 @@ namespace Communication.REST.State.States
                 if (!DecodeJwtToken(jwtToken, out var sessionId))
                 {
                     Logger.Error($"[{GetType().Name}.{nameof(ConnectAuthenticateClient)}] Invalid token or cannot process the token.");
-                    return ConnectResultCode.ServerCommunicationError;
+                    return ConnectResultCode.ProtocolError;
                 }
 
                 var newApiConfiguration = new ApiConfiguration(api.ApiConfiguration, jwtToken);
@@ -247,7 +247,7 @@ namespace Communication.REST.State.States
                 {
                     Logger.Error($"[{GetType().Name}.{nameof(ConnectAuthenticateClient)}] " +
                                   $"Failed to parse websocket endpoint: '{websocketEndpointString}'");
-                    return ConnectResultCode.ServerCommunicationError;
+                    return ConnectResultCode.ProtocolError;
                 }
 
                 Context.WebSocketEndpointInfo = websocketInfo;
@@ -270,17 +270,17 @@ namespace Communication.REST.State.States
 
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Authenticating));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Authenticate));
 
             bool doAllowAnonymousUser = arguments.DoIgnoreInvalidCredentials;
             if (arguments.LoginCredentials == null && !doAllowAnonymousUser)
             {
                 Logger.Error($"[{GetType().Name}.{nameof(ConnectAuthenticateUser)}] " +
                               $"No credentials for login specified and invalid credentials are not ignored.");
-                return ConnectResultCode.InvalidCredentials;
+                return ConnectResultCode.InvalidLoginCredentials;
             }
 
             var api = Context.RestApiImpl;
@@ -297,38 +297,38 @@ namespace Communication.REST.State.States
                     return ConnectResultCode.Success;
                 }
 
-                if (response.StatusCode == ResponseState.StatusCode.DeniedByServer)
+                if (response.StatusCode == ResponseState.StatusCode.Forbidden)
                 {
                     return ConvertResponseCodeToConnectResult(response.StatusCode);
                 }
 
-                if (!doAllowAnonymousUser && response.StatusCode == ResponseState.StatusCode.PermissionDeniedByBoiler)
+                if (!doAllowAnonymousUser && response.StatusCode == ResponseState.StatusCode.Unauthorized)
                 {
                     Logger.Warn($"[{GetType().Name}.{nameof(ConnectAuthenticateUser)}] " +
                                  "Authentication failed due to invalid credentials.");
                     
                     switch (response.LoginFailureReason)
                     {
-                        case LoginFailureReason.Other:
-                            return ConnectResultCode.InvalidCredentials;
+                        case LoginFailureReason.UnknownError:
+                            return ConnectResultCode.InvalidLoginCredentials;
                         case LoginFailureReason.UserMissing:
-                            return ConnectResultCode.LoginFailureUserMissing;
-                        case LoginFailureReason.InvalidPassword:
-                            return ConnectResultCode.LoginFailureInvalidPassword;
+                            return ConnectResultCode.InvalidLoginCredentials;
+                        case LoginFailureReason.InvalidCredentials:
+                            return ConnectResultCode.InvalidLoginCredentials;
                         case LoginFailureReason.FullAccessBlocked:
-                            return ConnectResultCode.LoginFailureFullAccessBlocked;
+                            return ConnectResultCode.InvalidLoginCredentials;
                         case LoginFailureReason.GuestAccessBlocked:
-                            return ConnectResultCode.LoginFailureGuestAccessBlocked;
+                            return ConnectResultCode.InvalidLoginCredentials;
                         case LoginFailureReason.PasswordExpired:
-                            return ConnectResultCode.LoginFailurePasswordExpired;
+                            return ConnectResultCode.InvalidLoginCredentials;
                         case LoginFailureReason.NewPasswordInvalid:
-                            return ConnectResultCode.LoginFailureNewPasswordInvalid;
+                            return ConnectResultCode.InvalidLoginCredentials;
                         default:
-                            return ConnectResultCode.InternalClientError;
+                            return ConnectResultCode.UnknownError;
                     }
                 }
                 
-                if (response.StatusCode != ResponseState.StatusCode.PermissionDeniedByBoiler)
+                if (response.StatusCode != ResponseState.StatusCode.Unauthorized)
                 {
                     return ConvertResponseCodeToConnectResult(response.StatusCode);
                 }
@@ -336,7 +336,7 @@ namespace Communication.REST.State.States
 
             if (!doAllowAnonymousUser)
             {
-                return ConnectResultCode.InvalidCredentials;
+                return ConnectResultCode.InvalidLoginCredentials;
             }
 
             Logger.Debug($"[{GetType().Name}.{nameof(ConnectAuthenticateUser)}] Skipping user login.");
@@ -352,12 +352,12 @@ namespace Communication.REST.State.States
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
             var api = Context.RestApiImpl;
 
-            if (arguments.SynchronizeTime != ConnectArguments.TimeSyncOption.DoSync)
+            if (arguments.SynchronizeTime != ConnectArguments.TimeSyncOption.SyncTimeOfController)
             {
                 var resultCode = QueryTimeDifference(out var timeDiff, cancellationToken);
                 if (resultCode == ConnectResultCode.Success)
@@ -367,16 +367,16 @@ namespace Communication.REST.State.States
                 return resultCode;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.TimeSync));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.SynchronizeTime));
 
             var startTimeNow = DateTime.UtcNow;
             var synchronizeTimeRequest = new SetSystemDateTimeRequest(startTimeNow, cancellationToken);
             var synchronizeTimeResponse = api.ProcessRequest(synchronizeTimeRequest);
             Context.TimeDifference = synchronizeTimeResponse.DateTime.Subtract(startTimeNow);
 
-            if (synchronizeTimeResponse.StatusCode == ResponseState.StatusCode.Canceled)
+            if (synchronizeTimeResponse.StatusCode == ResponseState.StatusCode.Cancelled)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
             if (synchronizeTimeResponse.StatusCode != ResponseState.StatusCode.Success)
@@ -404,10 +404,10 @@ namespace Communication.REST.State.States
             if (cancellationToken.IsCancellationRequested)
             {
                 uiStructure = null;
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.GeneralInformation));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.LoadMenu));
 
             var api = Context.RestApiImpl;
             var defaultConfig = api.ApiConfiguration.Clone();
@@ -435,7 +435,7 @@ namespace Communication.REST.State.States
                         if (cancellationToken.IsCancellationRequested)
                         {
                             uiStructure = null;
-                            return ConnectResultCode.Aborted;
+                            return ConnectResultCode.Cancelled;
                         }
 
                         if (!uiStructureResponse.WasSuccessful)
@@ -451,7 +451,7 @@ namespace Communication.REST.State.States
                 {
                     Logger.Error($"[{GetType().Name}.{nameof(ConnectLoadUiStructure)}] " +
                                   "Received UI structure was null.");
-                    return ConnectResultCode.InternalClientError;
+                    return ConnectResultCode.UnknownError;
                 }
 
                 var initialValuesCount = uiStructure.InitialValues?.Count ?? 0;
@@ -478,34 +478,34 @@ namespace Communication.REST.State.States
                 case ResponseState.StatusCode.Success:
                     return ConnectResultCode.Success;
 
-                case ResponseState.StatusCode.ClientError:
-                    return ConnectResultCode.InternalClientError;
+                case ResponseState.StatusCode.BadRequest:
+                    return ConnectResultCode.UnknownError;
 
-                case ResponseState.StatusCode.DeniedByServer:
+                case ResponseState.StatusCode.Forbidden:
                     return isInitialRequest ? 
-                        ConnectResultCode.ServerInOtherState :
-                        ConnectResultCode.ServerBusy;
+                        ConnectResultCode.ProtocolError :
+                        ConnectResultCode.NotReachable;
 
-                case ResponseState.StatusCode.InternalError:
-                    return ConnectResultCode.ServerCommunicationError;
+                case ResponseState.StatusCode.UnknownError:
+                    return ConnectResultCode.ProtocolError;
 
-                case ResponseState.StatusCode.ServerCommunicationError:
-                    return ConnectResultCode.InternalClientError;
+                case ResponseState.StatusCode.Timeout:
+                    return ConnectResultCode.UnknownError;
 
-                case ResponseState.StatusCode.Canceled:
-                    return ConnectResultCode.Aborted;
+                case ResponseState.StatusCode.Cancelled:
+                    return ConnectResultCode.Cancelled;
 
-                case ResponseState.StatusCode.InvalidMessageFormat:
-                    return ConnectResultCode.ServerCommunicationError;
+                case ResponseState.StatusCode.InvalidResponse:
+                    return ConnectResultCode.ProtocolError;
 
-                case ResponseState.StatusCode.UnknownResponse:
-                    return ConnectResultCode.InternalClientError;
+                case ResponseState.StatusCode.ValidationFailed:
+                    return ConnectResultCode.UnknownError;
 
-                case ResponseState.StatusCode.PermissionDeniedByBoiler:
-                    return ConnectResultCode.InvalidCredentials;
+                case ResponseState.StatusCode.Unauthorized:
+                    return ConnectResultCode.InvalidLoginCredentials;
 
                 default:
-                    return ConnectResultCode.InternalClientError;
+                    return ConnectResultCode.UnknownError;
             }
         }
 
@@ -519,16 +519,16 @@ namespace Communication.REST.State.States
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return ConnectResultCode.Aborted;
+                return ConnectResultCode.Cancelled;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Pairing));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Pair));
 
             var deviceId = Context.DeviceId;
             if (string.IsNullOrWhiteSpace(deviceId))
             {
                 Logger.Fatal($"[{GetType().Name}.{nameof(PairDevice)}] Device ID was null or empty!");
-                return ConnectResultCode.InternalClientError;
+                return ConnectResultCode.UnknownError;
             }
 
             var pairingRequest = new PairDeviceRequest(cancellationToken);

@@ -36,7 +36,7 @@ namespace Communication.REST.State.States
         public override async Task OnEnterAsync()
         {
             await base.OnEnterAsync().ConfigureAwait(false);
-            Context.RaiseOnConfigurationChanged(new ConfigurationChangedEventArgs(EventReason.Internal));
+            Context.RaiseOnConfigurationChanged(new ConfigurationChangedEventArgs(EventReason.ComponentsChanging));
 
             // The reload runs in the background so that entering the state does not block.
             // OnExitAsync waits for it to finish.
@@ -87,10 +87,10 @@ namespace Communication.REST.State.States
             var task = _ReloadTask;
             if (task != null) await task.ConfigureAwait(false);
             
-            // EventReason.ConnectionQuality is reported whenever the reload did not succeed,
+            // EventReason.ComponentsChangingAborted is reported whenever the reload did not succeed,
             // including a timeout or a cancel.
             Context.RaiseOnConfigurationChanged(_WasSuccessful ? 
-                new ConfigurationChangedEventArgs(EventReason.Ok) : new ConfigurationChangedEventArgs(EventReason.ConnectionQuality));
+                new ConfigurationChangedEventArgs(EventReason.ComponentsChanged) : new ConfigurationChangedEventArgs(EventReason.ComponentsChangingAborted));
         }
 
         /// <summary>

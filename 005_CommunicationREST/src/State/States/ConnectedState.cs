@@ -64,7 +64,7 @@ namespace Communication.REST.State.States
                 }
         
                 // Health restarts at full, matching the status of 1 set next.
-                _ConnectionQualityHelper.Reset(minHealth: 1);
+                _ConnectionQualityHelper.Reset(health: 1);
                 Context.UpdateConnectionStatus(ConnectionStatus.Connected, 1);
 
                 // Emulate change events for the initial values.
@@ -87,7 +87,7 @@ namespace Communication.REST.State.States
                 // above throws.
                 if (Context.Cache.GetConfigurationChangedFlag())
                 {
-                    Context.RaiseOnConfigurationChanged(new ConfigurationChangedEventArgs(EventReason.Ok));
+                    Context.RaiseOnConfigurationChanged(new ConfigurationChangedEventArgs(EventReason.ComponentsChanged));
                     Context.Cache.ResetConfigurationChangedFlag();
                 }
             }
@@ -118,12 +118,12 @@ namespace Communication.REST.State.States
             var connectionHealth = _ConnectionQualityHelper.Health;
             if (connectionHealth < TRIGGER_REPEATED_TIMEOUT_CONN_QUALITY_THRESHOLD)
             {
-                Context.UpdateConnectionStatus(ConnectionStatus.PartiallyConnected, connectionHealth);
+                Context.UpdateConnectionStatus(ConnectionStatus.ConnectedUnstable, connectionHealth);
                 Context.PostEvent(Event.RestApiRepeatedTimeouts);
             }
             else if (connectionHealth < TRIGGER_BAD_CONN_QUALITY_THRESHOLD)
             {
-                Context.UpdateConnectionStatus(ConnectionStatus.PartiallyConnected, connectionHealth);
+                Context.UpdateConnectionStatus(ConnectionStatus.ConnectedUnstable, connectionHealth);
             }
             else
             {
@@ -150,7 +150,7 @@ namespace Communication.REST.State.States
             {
                 Logger.Fatal($"[{nameof(ConnectedState)}.{nameof(OnSessionKeepAlive)}] Current REST API implementation was null.");
                 // A missing REST API counts as a failed ping, which switches to the fast interval.
-                response = new Common.Api.Requests.System.GetSystemDateTimeResponse(ResponseState.StatusCode.UnknownRestClient);
+                response = new Common.Api.Requests.System.GetSystemDateTimeResponse(ResponseState.StatusCode.UnknownError);
             }
             else
             {

@@ -37,7 +37,7 @@ namespace Communication.REST.State.States
             // path does not post CloseRequested.
             if (_CancellationToken.IsCancellationRequested)
             {
-                ResultCode = ConnectResultCode.USER_REQUESTED_CANCELLATION;
+                ResultCode = ConnectResultCode.Cancelled;
                 return;
             }
 
@@ -69,13 +69,13 @@ namespace Communication.REST.State.States
             catch (Exception e)
             {
                 Logger.Fatal("[InitialConnectState.OnEnterAsync] An exception was thrown.", e);
-                ResultCode = ConnectResultCode.UNSPECIFIED_ERROR;
+                ResultCode = ConnectResultCode.UnknownError;
             }
             finally
             {
                 // Every result other than SUCCESS, including cancellation and exceptions, asks the
                 // context to close the connection.
-                if (ResultCode != ConnectResultCode.SUCCESS)
+                if (ResultCode != ConnectResultCode.Success)
                     Context.PostEvent(Event.CloseRequested);
             }
         }
@@ -93,7 +93,7 @@ namespace Communication.REST.State.States
             if (string.IsNullOrEmpty(targetEndpoint))
             {
                 Logger.Fatal("[InitialConnectState.ConnectAsync] Failed to define target endpoint.");
-                return ConnectResultCode.UNSPECIFIED_ERROR;
+                return ConnectResultCode.UnknownError;
             }
 
             Logger.Info($"[InitialConnectState.ConnectAsync] Target: {targetEndpoint}");
@@ -102,14 +102,14 @@ namespace Communication.REST.State.States
             // the context state set by earlier ones.
             var connectResult = await ConnectInitializeApiClientAsync(arguments, progressEventHandler, cancellationToken)
                 .ConfigureAwait(false);
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 Logger.Warn($"[InitialConnectState.ConnectAsync] API initialization failed: {connectResult}");
                 return connectResult;
             }
 
             connectResult = ConnectGetDeviceId(progressEventHandler, cancellationToken);
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 Logger.Warn($"[InitialConnectState.ConnectAsync] Fetching device ID failed: {connectResult}");
                 return connectResult;
@@ -121,7 +121,7 @@ namespace Communication.REST.State.States
             {
                 Logger.Info($"[InitialConnectState.ConnectAsync] Device '{Context.DeviceId}' requires pairing.");
                 connectResult = PairDevice(progressEventHandler, cancellationToken);
-                if (connectResult != ConnectResultCode.SUCCESS)
+                if (connectResult != ConnectResultCode.Success)
                 {
                     Logger.Warn($"[InitialConnectState.ConnectAsync] Pairing failed: {connectResult}");
                     return connectResult;
@@ -152,10 +152,10 @@ namespace Communication.REST.State.States
                 Context.RemoteCertificateValidator.OnCertificateError -= CertificateInvalidHandler;
             }
 
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 if (wasCertificateInvalid)
-                    connectResult = ConnectResultCode.INVALID_CERTIFICATE;
+                    connectResult = ConnectResultCode.InvalidServerCertificate;
 
                 Logger.Warn($"[InitialConnectState.ConnectAsync] Client authentication failed: {connectResult}");
                 return connectResult;
@@ -167,7 +167,7 @@ namespace Communication.REST.State.States
             // SaveUserCredentials has used them.
             using var _ = loginCredentials as IDisposable;
 
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 Logger.Warn($"[InitialConnectState.ConnectAsync] User authentication failed: {connectResult}");
                 return connectResult;
@@ -176,21 +176,21 @@ namespace Communication.REST.State.States
             Context.SaveUserCredentials(loginCredentials);
 
             connectResult = ConnectVerifyAllowedTarget(arguments, progressEventHandler, cancellationToken);
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 Logger.Warn($"[InitialConnectState.ConnectAsync] Verification of allowed target ID failed: {connectResult}");
                 return connectResult;
             }
 
             connectResult = ConnectSynchronizeTime(arguments, progressEventHandler, cancellationToken);
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 Logger.Warn($"[InitialConnectState.ConnectAsync] Time synchronization failed: {connectResult}");
                 return connectResult;
             }
 
             connectResult = ConnectLoadUiStructure(progressEventHandler, cancellationToken, out var structure);
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 // The initial values cache is cleared on failure, so values from an earlier
                 // connection are not kept.
@@ -207,7 +207,7 @@ namespace Communication.REST.State.States
             if (string.IsNullOrWhiteSpace(structure.FacilityId))
             {
                 Logger.Error($"[InitialConnectState.ConnectAsync] Facility ID was null or empty!");
-                return ConnectResultCode.INVALID_API_VERSION;
+                return ConnectResultCode.VersionIncompatibleDeviceProtocolOutdated;
             }
 
             // Parsing uses the invariant culture, so for example "1234" gives 1234 whatever the
@@ -215,7 +215,7 @@ namespace Communication.REST.State.States
             if (!long.TryParse(structure.FacilityId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedFacilityId))
             {
                 Logger.Error($"[InitialConnectState.ConnectAsync] Facility ID '{structure.FacilityId}' could not be parsed as long!");
-                return ConnectResultCode.UNSPECIFIED_ERROR;
+                return ConnectResultCode.UnknownError;
             }
 
             // This replaces the BoilerInformation set by ConnectVerifyAllowedTarget with a new
@@ -226,39 +226,39 @@ namespace Communication.REST.State.States
             };
 
             connectResult = ConnectLoadLanguageFile(arguments, progressEventHandler, cancellationToken);
-            if (connectResult != ConnectResultCode.SUCCESS)
+            if (connectResult != ConnectResultCode.Success)
             {
                 Logger.Warn($"[InitialConnectState.ConnectAsync] Fetching language file failed: {connectResult}");
                 return connectResult;
             }
 
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.CREATING_NOTIFICATION_CHANNEL));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Connecting));
 
             var webSocketWrapper = Context.WebSocket;
             var endpointInfo = Context.WebSocketEndpointInfo;
             var webSocketEndpoint = Client.EndpointConfiguration.GetWebsocketEndpoint(arguments, endpointInfo.Port, endpointInfo.IsSecureWebSocket);
             var ok = webSocketWrapper.Connect(new Uri(webSocketEndpoint, UriKind.Absolute), 7000);
             if (!ok)
-                return ConnectResultCode.NO_MESSAGE_CHANNEL;
+                return ConnectResultCode.NotReachable;
 
             // This is checked only after the channel is open. A late cancellation still fails the
             // connect, and OnEnterAsync then requests a close.
             if (cancellationToken.IsCancellationRequested)
-                return ConnectResultCode.USER_REQUESTED_CANCELLATION;
+                return ConnectResultCode.Cancelled;
 
             // Reconnect arguments are stored only after every step has succeeded.
             SaveReconnectArguments(arguments);
-            return ConnectResultCode.SUCCESS;
+            return ConnectResultCode.Success;
         }
 
         private ConnectResultCode ConnectVerifyAllowedTarget(ConnectArguments arguments, EventHandler<ConnectProgressEventArgs> progressEventHandler, CancellationToken cancellationToken)
         {
             if (cancellationToken.IsCancellationRequested)
-                return ConnectResultCode.USER_REQUESTED_CANCELLATION;
+                return ConnectResultCode.Cancelled;
 
             if (progressEventHandler != null)
             {
-                progressEventHandler.Invoke(this, new ConnectProgressEventArgs(ConnectStage.READING_APPLICATION_VERSIONS));
+                progressEventHandler.Invoke(this, new ConnectProgressEventArgs(ConnectStage.LoadInitialData));
             }
 
             // Versions are requested before customer info. The context fields are assigned only
@@ -273,7 +273,7 @@ namespace Communication.REST.State.States
             }
 
             if (cancellationToken.IsCancellationRequested)
-                return ConnectResultCode.USER_REQUESTED_CANCELLATION;
+                return ConnectResultCode.Cancelled;
 
             var customerInfoResponse =
                 restApiImpl.ProcessRequest(new GetCustomerInfoRequest(cancellationToken));
@@ -290,22 +290,22 @@ namespace Communication.REST.State.States
             // facility-based BoilerInformation set later.
             if (arguments.IsControllerIdLicensedCallback != null && !arguments.IsControllerIdLicensedCallback(customerInfoResponse.BoilerInformation))
             {
-                return ConnectResultCode.SYSTEM_NOT_LICENSED;
+                return ConnectResultCode.NoLicense;
             }
 
-            return ConnectResultCode.SUCCESS;
+            return ConnectResultCode.Success;
         }
 
         private ConnectResultCode ConnectLoadLanguageFile(ConnectArguments arguments,
             EventHandler<ConnectProgressEventArgs> progressEventHandler, CancellationToken cancellationToken)
         {
             if (cancellationToken.IsCancellationRequested)
-                return ConnectResultCode.USER_REQUESTED_CANCELLATION;
+                return ConnectResultCode.Cancelled;
 
             if (progressEventHandler != null)
             {
                 progressEventHandler.Invoke(this,
-                    new ConnectProgressEventArgs(ConnectStage.READING_CURRENT_VALUES));
+                    new ConnectProgressEventArgs(ConnectStage.LoadValues));
             }
 
             // The cached language file is cleared before the request, so a failed fetch leaves no
@@ -314,7 +314,7 @@ namespace Communication.REST.State.States
             var response = (Context.RestApiImpl as IRestApi).ProcessRequest(new GetLanguageFileRequest(arguments.Language, cancellationToken));
             return !response.WasSuccessful
                 ? ConvertResponseCodeToConnectResult(response.StatusCode, false)
-                : ConnectResultCode.SUCCESS;
+                : ConnectResultCode.Success;
         }
 
         private void SaveReconnectArguments(ConnectArguments arguments)

@@ -142,7 +142,7 @@ namespace Communication.REST.State.States
                                 webSocket.Disconnect("Disconnecting for clean state when attempting to perform a clean reconnect.");
                             }
 
-                            Context.UpdateConnectionStatus(ConnectionStatus.Reconnecting);
+                            Context.UpdateConnectionStatus(ConnectionStatus.Connecting);
 
                             var arguments = GetReconnectArguments();
                             ConnectResultCode connectResultCode;
@@ -212,7 +212,7 @@ namespace Communication.REST.State.States
                 builder.SetLoginCredentials(credentials);
                 builder.SetDoIgnoreInvalidCredentials(true);
                 builder.SetDoDeleteCache(false);
-                builder.SetSynchronizeTime(ConnectArguments.TimeSyncOption.SyncOnPermissionChange);
+                builder.SetSynchronizeTime(ConnectArguments.TimeSyncOption.JustValidate);
 
                 return builder.Build();
             }
@@ -298,7 +298,7 @@ namespace Communication.REST.State.States
                 using ( var pairingInfoDao = Context.GetPairingInfoDao() )
                 {
                     pairingInfoDao.DeletePairingInfo(Context.DeviceId);
-                    resultCode = ConnectResultCode.InvalidApiKey;
+                    resultCode = ConnectResultCode.InvalidLoginCredentials;
                 }
             }
 
@@ -358,7 +358,7 @@ namespace Communication.REST.State.States
                         if ( uiStructure == null )
                         {
                             Logger.Warn($"[{nameof(ReconnectState)}.{nameof(ReconnectAsync)}] UI structure was null.");
-                            return ConnectResultCode.Fail;
+                            return ConnectResultCode.UnknownError;
                         }
 
                         Context.Cache.UpdateInitialValuesCache(uiStructure.InitialValues);
@@ -390,7 +390,7 @@ namespace Communication.REST.State.States
                 if ( !webSocket.Connect(new Uri(webSocketEndpoint), 7000) )
                 {
                     Logger.Warn($"[{nameof(ReconnectState)}.{nameof(ReconnectAsync)}] Failed to connect web socket.");
-                    return ConnectResultCode.CouldNotConnectWebsocket;
+                    return ConnectResultCode.NotReachable;
                 }
 
                 Logger.Info($"[{nameof(ReconnectState)}.{nameof(ReconnectAsync)}] Reconnected successfully. Configuration changed: {isConfigurationChanged}");
@@ -444,7 +444,7 @@ namespace Communication.REST.State.States
 
             var valueIds = animatedComponents.Concat(remainingComponents)
                                              .SelectMany(x => x.GetAllValueDescriptors())
-                                             .Where(x => x.ValueCategory != ValueCategory.Detail)
+                                             .Where(x => x.ValueCategory != ValueCategory.GroupingEntry)
                                              .Select(x => x.Id)
                                              .Distinct()
                                              .ToList();
@@ -471,7 +471,7 @@ namespace Communication.REST.State.States
             if ( values == null || values.Count == 0 )
             {
                 Logger.Error($"[{nameof(ReconnectState)}.{nameof(LoadAllComponentValues)}] Received no values!");
-                return ConnectResultCode.Fail;
+                return ConnectResultCode.UnknownError;
             }
 
             // Log which values in detail (if any) were missing

@@ -37,6 +37,11 @@ namespace Communication.Common.Api.Requests.Login
             /// <see cref="ChangePermissionAlreadyLoggedInCredentials"/>
             /// </summary>
             ChangePermissionAlreadyLoggedIn,
+
+            /// <summary>
+            /// Credentials of the pairing of a REST client; never saved for a later login.
+            /// </summary>
+            Pairing,
         }
 
         /// <summary>

@@ -14,6 +14,11 @@ namespace Communication.Common.Api.Requests.Login
         LicenseInvalidCertificate,
         LicenseNoRootCA,
         LicenseInvalidSignature,
-        UnknownError
+        UnknownError,
+        UserMissing,
+        FullAccessBlocked,
+        GuestAccessBlocked,
+        PasswordExpired,
+        NewPasswordInvalid
     }
 }

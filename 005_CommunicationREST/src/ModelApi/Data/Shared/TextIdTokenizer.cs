@@ -23,7 +23,7 @@ internal static class TextIdTokenizer
       // A whitespace-only string is kept as constant text instead of being tokenized into nothing.
       if (string.IsNullOrWhiteSpace(textId))
       {
-         return new ConstantTextId(textId, doAppendDot: true, doCapitalizeFirstLetter: true);
+         return new ConstantTextId(textId, doAddSpaceBefore: true, doAddSpaceAfter: true);
       }
 
       string[] tokensRaw = textId.Split(TOKEN_SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
@@ -52,7 +52,7 @@ internal static class TextIdTokenizer
 
       if (string.IsNullOrWhiteSpace(textId))
       {
-         return new ConstantTextId(textId, doAppendDot: true, doCapitalizeFirstLetter: true);
+         return new ConstantTextId(textId, doAddSpaceBefore: true, doAddSpaceAfter: true);
       }
 
       string[] tokensRaw = textId.Split(TOKEN_SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
@@ -144,7 +144,7 @@ internal static class TextIdTokenizer
 
       if (token.StartsWith(CONST_TEXT_TOKEN_QUOTES) && token.EndsWith(CONST_TEXT_TOKEN_QUOTES))
       {
-         return new ConstantTextId(token.Trim(CONST_TEXT_TOKEN_QUOTES), doAppendDot: true, doCapitalizeFirstLetter: true);
+         return new ConstantTextId(token.Trim(CONST_TEXT_TOKEN_QUOTES), doAddSpaceBefore: true, doAddSpaceAfter: true);
       }
 
       return new TextId(token);
@@ -163,7 +163,7 @@ internal static class TextIdTokenizer
 
       if (token.StartsWith(CONST_TEXT_TOKEN_QUOTES) && token.EndsWith(CONST_TEXT_TOKEN_QUOTES))
       {
-         return new ConstantTextId(token.Trim(CONST_TEXT_TOKEN_QUOTES), doAppendDot: true, doCapitalizeFirstLetter: true);
+         return new ConstantTextId(token.Trim(CONST_TEXT_TOKEN_QUOTES), doAddSpaceBefore: true, doAddSpaceAfter: true);
       }
 
       return new PlaceholderTextId(token, placeholder, placeholderValue);

@@ -18,6 +18,7 @@ using Communication.Common.Values.Descriptor;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Data.Shared;
 using static Communication.REST.ModelApi.Data.Shared.CommonDefinitions;
+using static Communication.REST.ModelApi.Data.v0_2_5.ModelApiDtoConverterDefs;
 using Communication.REST.ModelApi.Data.v0_2_5.Generated;
 using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
@@ -158,7 +159,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             switch (credentials?.Type)
             {
                 case LoginCredentials.CredentialsType.License: return BuildLicenseFilePayload(credentials);
-                case LoginCredentials.CredentialsType.ChangeUserAlreadyLoggedIn: return BuildChangeUserRolePayload(credentials);
+                case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn: return BuildChangeUserRolePayload(credentials);
             }
             // License and change-of-role are the only credential types this version supports.
             throw new NotSupportedException($"Credentials of type '{credentials?.Type}' are not supported by this version.");
@@ -179,15 +180,15 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 // InvalidReason None alone does not mean success. The separate IsValid flag
                 // decides between a successful login and InvalidCredentials.
                 case LicenseInvalidReason.None: return interpretedLicenseFile.IsValid ? LoginFailureReason.None : LoginFailureReason.InvalidCredentials;
-                case LicenseInvalidReason.InvalidLicenseContent: return LoginFailureReason.NotLicensed;
-                case LicenseInvalidReason.NotValidYet: return LoginFailureReason.NotStarted;
-                case LicenseInvalidReason.Expired: return LoginFailureReason.Expired;
-                case LicenseInvalidReason.InvalidCertificate: return LoginFailureReason.NotLicensedCertFailed;
-                case LicenseInvalidReason.NoRootCA: return LoginFailureReason.NotLicensedCertFailedNoRootCert;
-                case LicenseInvalidReason.InvalidSignature: return LoginFailureReason.NotLicensedCertNotAccepted;
+                case LicenseInvalidReason.InvalidLicenseContent: return LoginFailureReason.LicenseInvalidContent;
+                case LicenseInvalidReason.NotValidYet: return LoginFailureReason.LicenseNotValidYet;
+                case LicenseInvalidReason.Expired: return LoginFailureReason.LicenseExpired;
+                case LicenseInvalidReason.InvalidCertificate: return LoginFailureReason.LicenseInvalidCertificate;
+                case LicenseInvalidReason.NoRootCA: return LoginFailureReason.LicenseNoRootCA;
+                case LicenseInvalidReason.InvalidSignature: return LoginFailureReason.LicenseInvalidSignature;
                 // Both Usb and InternalError are reported to the app as UsbError.
-                case LicenseInvalidReason.Usb: return LoginFailureReason.UsbError;
-                case LicenseInvalidReason.InternalError: return LoginFailureReason.UsbError;
+                case LicenseInvalidReason.Usb: return LoginFailureReason.UnknownError;
+                case LicenseInvalidReason.InternalError: return LoginFailureReason.UnknownError;
                 case LicenseInvalidReason.Empty: return LoginFailureReason.InvalidCredentials;
                 // An unmapped reason throws instead of silently allowing a login.
                 default: throw new ModelApiDataException($"Mapping for '{interpretedLicenseFile.InvalidReason}' is not implemented!");
@@ -251,7 +252,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 case ManualFloatValue manualFloatValue:
                     switch (manualFloatValue.Mode)
                     {
-                        case ValueMode.Normal:
+                        case ValueMode.Automatic:
                             // In Normal mode only the mode is sent. A manual value is sent only
                             // together with Manual mode, so the device gets the mode switch and
                             // the new value as one update.
@@ -276,14 +277,14 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 // DigitalValue stores the mode and the value as a pair, read as Value.mode and
                 // Value.value.
                 case DigitalValue manualBoolValue:
-                    switch (manualBoolValue.Value.mode)
+                    switch (manualBoolValue.Value.ValueMode)
                     {
-                        case ValueMode.Normal:
+                        case ValueMode.Automatic:
                             yield return new PropertyValue(value.Id, "OperationMode", PropertyValue.ModeId.Normal);
                             break;
                         case ValueMode.Manual:
                             yield return new PropertyValue(value.Id, "OperationMode", PropertyValue.ModeId.Manual);
-                            yield return new PropertyValue(value.Id, "ManualValue", manualBoolValue.Value.value);
+                            yield return new PropertyValue(value.Id, "ManualValue", manualBoolValue.Value.IsTurnedOn);
                             break;
                         default: throw new InvalidOperationException("Value mode not implemented!");
                     }
@@ -299,7 +300,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 case ManualStringSelectionValue manualStringListValue:
                     switch (manualStringListValue.Mode)
                     {
-                        case ValueMode.Normal:
+                        case ValueMode.Automatic:
                             yield return new PropertyValue(value.Id, "OperationMode", PropertyValue.ModeId.Normal);
                             break;
                         case ValueMode.Manual:
@@ -353,7 +354,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 // access.
                 Error error = ConvertToBo(historyEntry.Error);
                 ulong timeStamp = historyEntry.TimeStamp;
-                var eventTimestamp = timeStamp.DateTimeFromUtcSeconds();
+                var eventTimestamp = DateTimeExtensions.DateTimeFromUtcSeconds(timeStamp);
                 ErrorLogEventFlags eventFlags = ConvertToBo(historyEntry.ErrorEvent);
                 ITextId eventText = TextIdTokenizer.Parse(historyEntry.Error?.ErrorDescription);
 
@@ -425,23 +426,23 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
         {
             switch (lang)
             {
-                case Common.Data.Language.Deutsch: return LanguageTypeUI.DE;
+                case Common.Data.Language.German: return LanguageTypeUI.DE;
                 case Common.Data.Language.English: return LanguageTypeUI.EN;
-                case Common.Data.Language.Francais: return LanguageTypeUI.FR;
-                case Common.Data.Language.Italiano: return LanguageTypeUI.IT;
-                case Common.Data.Language.Slovenski: return LanguageTypeUI.SL;
-                case Common.Data.Language.Cesky: return LanguageTypeUI.CS;
-                case Common.Data.Language.Polski: return LanguageTypeUI.PL;
-                case Common.Data.Language.Svenska: return LanguageTypeUI.SV;
-                case Common.Data.Language.Espanol: return LanguageTypeUI.ES;
-                case Common.Data.Language.Magyar: return LanguageTypeUI.HU;
-                case Common.Data.Language.Suomi: return LanguageTypeUI.FI;
-                case Common.Data.Language.Dansk: return LanguageTypeUI.DA;
-                case Common.Data.Language.Nederlands: return LanguageTypeUI.NL;
+                case Common.Data.Language.French: return LanguageTypeUI.FR;
+                case Common.Data.Language.Italian: return LanguageTypeUI.IT;
+                case Common.Data.Language.Slovenian: return LanguageTypeUI.SL;
+                case Common.Data.Language.Czech: return LanguageTypeUI.CS;
+                case Common.Data.Language.Polish: return LanguageTypeUI.PL;
+                case Common.Data.Language.Swedish: return LanguageTypeUI.SV;
+                case Common.Data.Language.Spanish: return LanguageTypeUI.ES;
+                case Common.Data.Language.Hungarian: return LanguageTypeUI.HU;
+                case Common.Data.Language.Finnish: return LanguageTypeUI.FI;
+                case Common.Data.Language.Danish: return LanguageTypeUI.DA;
+                case Common.Data.Language.Dutch: return LanguageTypeUI.NL;
                 case Common.Data.Language.Russian: return LanguageTypeUI.RU;
-                case Common.Data.Language.Srpski: return LanguageTypeUI.SR;
-                case Common.Data.Language.Hrvatski: return LanguageTypeUI.HR;
-                case Common.Data.Language.Slovensky: return LanguageTypeUI.SK;
+                case Common.Data.Language.Serbian: return LanguageTypeUI.SR;
+                case Common.Data.Language.Croatian: return LanguageTypeUI.HR;
+                case Common.Data.Language.Slovak: return LanguageTypeUI.SK;
                 // Default is not a concrete language and cannot be requested. The caller must
                 // resolve it to a real language first.
                 case Common.Data.Language.Default: throw new InvalidOperationException($"Cannot use 'Default' as parameter here!");
@@ -555,18 +556,18 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             switch (errorDto.ErrorSeverity)
             {
                 case ErrorSeverity.Warning: severity = Common.Api.Requests.Errors.Severity.Warning; break;
-                case ErrorSeverity.Fault: severity = Common.Api.Requests.Errors.Severity.Fault; break;
+                case ErrorSeverity.Fault: severity = Common.Api.Requests.Errors.Severity.Error; break;
                 case ErrorSeverity.Alarm: severity = Common.Api.Requests.Errors.Severity.Alarm; break;
                 // Unknown severities are logged and treated as Fault.
                 default:
                     Logging.Logger.Default().Error($"[{nameof(ModelApiDtoConverter)}.{nameof(ConvertToBo)}] Enum mapping for error severity '{errorDto.ErrorSeverity}' not implemented!");
-                    severity = Common.Api.Requests.Errors.Severity.Fault;
+                    severity = Common.Api.Requests.Errors.Severity.Error;
                     break;
             }
 
             // The timestamp is in UTC seconds, the same as in the history entries.
             ulong timeStamp = errorDto.TimeStamp;
-            var timestampDate = timeStamp.DateTimeFromUtcSeconds();
+            var timestampDate = DateTimeExtensions.DateTimeFromUtcSeconds(timeStamp);
 
             var errorBo = new Error(errorKeyBo, severity, timestampDate, errorDto.IsSolved, errorDto.IsAcknowledged);
 
@@ -581,8 +582,8 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             switch (errorEvent)
             {
                 case ErrorEvent.Acknowledged: return ErrorLogEventFlags.Acknowledged;
-                case ErrorEvent.Gone: return ErrorLogEventFlags.Gone;
-                case ErrorEvent.Occurred: return ErrorLogEventFlags.Occurred;
+                case ErrorEvent.Gone: return ErrorLogEventFlags.Solved;
+                case ErrorEvent.Occurred: return ErrorLogEventFlags.Created;
                 // Unrecognised events map to None rather than throwing.
                 default: return ErrorLogEventFlags.None;
             }
@@ -684,7 +685,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
         {
             // This guard repeats the dispatch check so the cast below cannot fail for other
             // credential types.
-            if (credentials.Type != LoginCredentials.CredentialsType.ChangeUserAlreadyLoggedIn)
+            if (credentials.Type != LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn)
             {
                 throw new InvalidOperationException($"Cannot call this method with credentials of type '{credentials.Type}'!");
             }
@@ -1009,7 +1010,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
                 // The type is mapped a second time in BuildComponent. An unmapped type therefore
                 // raises the exception counter twice.
-                if (doProcessSystemComponent && MapComponentType(parsedComponent, ref componentOtherExceptionCounter) == ComponentType.System)
+                if (doProcessSystemComponent && MapComponentType(parsedComponent, ref componentOtherExceptionCounter) == ComponentType.SystemInfo)
                 {
                     // A system component without a facility ID aborts the whole template, unlike
                     // most other template defects.
@@ -1055,7 +1056,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
                 if (parsedComponent.ComponentMenu != null)
                 {
-                    IEnumerable<Submenu> submenus = GrabSubmenus(parsedComponent.ComponentMenu.AdditionalProperties, KEY_MENU_SUBMENUS, false, nameof(ParseComponentsInternal));
+                    IEnumerable<Submenu> submenus = GrabSubmenus(parsedComponent.ComponentMenu.AdditionalProperties, MENU_SUB_MENU, false, nameof(ParseComponentsInternal));
                     // Submenus become children of the component's value tree. Unsupported menu
                     // types return null and are left out.
                     foreach (Submenu submenu in submenus ?? Enumerable.Empty<Submenu>())
@@ -1106,7 +1107,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             IValueDescriptor captionValueDescriptor = availableValues.FirstOrDefault(x => x.Name == COMPONENT_CAPTION_VALUE_NAME);
             // The system component is allowed to have no caption. Any other component without one
             // is counted as a mandatory violation but is still built.
-            if (captionValueDescriptor == null && type != ComponentType.System)
+            if (captionValueDescriptor == null && type != ComponentType.SystemInfo)
             {
                 //Note: In almost all cases we need this name, otherwise no caption can be shown to the user.
                 // Some components like the System component don't have x.
@@ -1124,8 +1125,8 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             writableComponent.Name = $"{productId}.{parsedComponent.ComponentIndex}"; // Something like: "Boiler.0", "HeatingCircuit.15", etc.
             // Components are shown as menus, readable by everybody and never writable or
             // overridable.
-            writableComponent.ValueCategory = ValueCategory.Menu;
-            writableComponent.ReadPermission = Permission.Everybody;
+            writableComponent.ValueCategory = ValueCategory.GroupingEntry;
+            writableComponent.ReadPermission = Permission.Everyone;
             writableComponent.WritePermission = Permission.None;
             writableComponent.IsOverridable = false;
 
@@ -1174,23 +1175,23 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 // Unknown. "EmvTest" maps to Unknown deliberately, without an error.
                 type = parsedComponent.Type switch
                 {
-                    "System" => ComponentType.System,
+                    "System" => ComponentType.SystemInfo,
 
                     "HeatingCircuit" => ComponentType.HeatingCircuit,
                     "Boiler" => ComponentType.Boiler,
                     "SecondaryBoiler" => ComponentType.SecondaryBoiler,
-                    "DHW" => ComponentType.DomesticHotWater,
-                    "BufferTank" => ComponentType.BufferTank,
+                    "DHW" => ComponentType.HotWaterTank,
+                    "BufferTank" => ComponentType.Buffer,
 
                     "Solar" => ComponentType.Solar,
                     "SolarCircuit" => ComponentType.SolarCircuit,
 
                     "Cascade" => ComponentType.Cascade,
-                    "DifferenceControl" => ComponentType.DifferenceControl,
+                    "DifferenceControl" => ComponentType.DifferentialRegulator,
 
                     "CirculationPump" => ComponentType.CirculationPump,
                     "FeedSystem" => ComponentType.FeedSystem,
-                    "NetworkPump" => ComponentType.NetworkPump,
+                    "NetworkPump" => ComponentType.ElectricHydraulicPump,
 
                     "AnalogModule" => ComponentType.AnalogModule,
                     "CoreModule" => ComponentType.CoreModule,
@@ -1202,7 +1203,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
                     "RoomControlModule" => ComponentType.RoomControlModule,
                     "ThermostatController" => ComponentType.ThermostatController,
-                    "EmvTest" => ComponentType.Unknown,
+                    "EmvTest" => ComponentType.Undefined,
                     _ => throw new ArgumentOutOfRangeException(nameof(parsedComponent), "Component type mapping for '" + parsedComponent.Type + "' is not implemented.")
                 };
             }
@@ -1210,7 +1211,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             {
                 Logger.Error($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildComponent)}] {ex.Message}", ex);
                 otherExceptionCounter++;
-                type = ComponentType.Unknown;
+                type = ComponentType.Undefined;
             }
 
             return type;
@@ -1312,10 +1313,10 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
                     // The ID is also mandatory at the parser level. The blank check catches empty
                     // strings that the grab does not reject.
-                    var valueId = AbstractTemplateParser.GrabStringValue(componentValueMetadata.AdditionalProperties, KEY_VALUE_ID, true, nameof(BuildValueDescriptors));
+                    var valueId = AbstractTemplateParser.GrabStringValue(componentValueMetadata.AdditionalProperties, VALUE_ID, true, nameof(BuildValueDescriptors));
                     if (String.IsNullOrWhiteSpace(valueId))
                     {
-                        throw new MandatoryValueException($"Mandatory field '{KEY_VALUE_ID}' was null or empty!");
+                        throw new MandatoryValueException($"Mandatory field '{VALUE_ID}' was null or empty!");
                     }
 
                     // A missing initial value is only recorded. The descriptor is still built,
@@ -1393,15 +1394,15 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
         private TreeNode<IValueDescriptor> BuildTreeNode(Submenu parsedSubmenu, IReadOnlyDictionary<string, IValueDescriptor> valueDescriptors)
         {
             // Only basic submenus are supported. Any other type drops the whole subtree.
-            if (parsedSubmenu.Type != SubmenuType.Basic)
+            if (parsedSubmenu.Type != SubmenuType.BasicMenu)
             {
                 Logger.Warn($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildTreeNode)}] Unsupported menu type '{parsedSubmenu.Type}'");
                 return null;
             }
 
             // The menu's value ID becomes the ID of the menu node descriptor.
-            var menuValueId = AbstractTemplateParser.GrabStringValue(parsedSubmenu.AdditionalProperties, KEY_VALUE_ID, true, nameof(BuildTreeNode));
-            ITextId textId = AbstractTemplateParser.GrabTextId(parsedSubmenu.AdditionalProperties, KEY_TEXT_ID, false, nameof(BuildTreeNode));
+            var menuValueId = AbstractTemplateParser.GrabStringValue(parsedSubmenu.AdditionalProperties, VALUE_ID, true, nameof(BuildTreeNode));
+            ITextId textId = AbstractTemplateParser.GrabTextId(parsedSubmenu.AdditionalProperties, VALUE_META_TEXT_ID, false, nameof(BuildTreeNode));
             if (textId == null)
             {
                 Logger.Warn($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildTreeNode)}] 'TextId' for menu was null or empty.");
@@ -1413,8 +1414,8 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             // everybody and writable by nobody.
             var paramObject = new StringValueDescriptor(menuValueId);
             IValueDescriptorWritable writableParamObject = paramObject;
-            writableParamObject.ValueCategory = ValueCategory.Menu;
-            writableParamObject.ReadPermission = Permission.Everybody;
+            writableParamObject.ValueCategory = ValueCategory.GroupingEntry;
+            writableParamObject.ReadPermission = Permission.Everyone;
             writableParamObject.WritePermission = Permission.None;
 
             // The menu caption and info text are derived from one text ID.
@@ -1423,7 +1424,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
             var node = new TreeNode<IValueDescriptor>(paramObject);
 
-            IEnumerable<ValueRefMenu> valueRefMenu = GrabValueRefMenus(parsedSubmenu.AdditionalProperties, KEY_MENU_VALUES, false, nameof(BuildTreeNode));
+            IEnumerable<ValueRefMenu> valueRefMenu = GrabValueRefMenus(parsedSubmenu.AdditionalProperties, MENU_SUB_MENU_VALUES, false, nameof(BuildTreeNode));
             // Referenced values are added before the nested submenus, which sets the display order
             // in the menu tree.
             foreach (ValueRefMenu menuValue in valueRefMenu ?? Enumerable.Empty<ValueRefMenu>())
@@ -1438,7 +1439,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             }
 
             // Submenus nest recursively, depending only on how deeply the template nests them.
-            IEnumerable<Submenu> subMenus = GrabSubmenus(parsedSubmenu.AdditionalProperties, KEY_MENU_SUBMENUS, false, nameof(BuildTreeNode));
+            IEnumerable<Submenu> subMenus = GrabSubmenus(parsedSubmenu.AdditionalProperties, MENU_SUB_MENU, false, nameof(BuildTreeNode));
             foreach (Submenu submenu in subMenus ?? Enumerable.Empty<Submenu>())
             {
                 // Every nested submenu gets its own node. Unsupported ones are dropped with their
@@ -1535,11 +1536,11 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
             // The value itself is mandatory. Min, max and default are optional and stay null when
             // absent.
-            float value = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE, true, nameof(BuildFloatValue)).Unpack();
+            float value = AbstractTemplateParser.GrabFloatValue(properties, VALUE, true, nameof(BuildFloatValue)).Unpack();
 
-            float? min = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_MIN, false, nameof(BuildFloatValue));
-            float? max = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_MAX, false, nameof(BuildFloatValue));
-            float? defaultValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildFloatValue));
+            float? min = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_NUMERIC_MIN_VALUE, false, nameof(BuildFloatValue));
+            float? max = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_NUMERIC_MAX_VALUE, false, nameof(BuildFloatValue));
+            float? defaultValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildFloatValue));
 
             return new FloatValue(valueId, timestamp, value, isEditable, min, max, defaultValue);
         }
@@ -1552,11 +1553,11 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             IDictionary<string, object> properties = facilityValueItem.AdditionalProperties;
             GrabCommonValueProperties(properties, out var valueId, out var isEditable);
 
-            float value = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE, true, nameof(BuildLimitedFloatValue)).Unpack();
+            float value = AbstractTemplateParser.GrabFloatValue(properties, VALUE, true, nameof(BuildLimitedFloatValue)).Unpack();
 
-            float? min = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_MIN, false, nameof(BuildLimitedFloatValue));
-            float? max = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_MAX, false, nameof(BuildLimitedFloatValue));
-            float? defaultValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildLimitedFloatValue));
+            float? min = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_NUMERIC_MIN_VALUE, false, nameof(BuildLimitedFloatValue));
+            float? max = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_NUMERIC_MAX_VALUE, false, nameof(BuildLimitedFloatValue));
+            float? defaultValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildLimitedFloatValue));
 
             // The reference values are mandatory only for editable values.
             float? minReferenceValue = AbstractTemplateParser.GrabFloatValue(properties, "MinRefValue", isEditable, nameof(BuildLimitedFloatValue));
@@ -1584,14 +1585,14 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
             // The text value may hold a literal string. A default text ID is corrected only when
             // one is present.
-            var value = AbstractTemplateParser.GrabStringValue(properties, VALUE_KEY_VALUE, true, nameof(BuildTextValue));
+            var value = AbstractTemplateParser.GrabStringValue(properties, VALUE, true, nameof(BuildTextValue));
 
-            int? minLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE_MIN_LENGTH, false, nameof(BuildTextValue));
-            int? maxLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE_MAX_LENGTH, false, nameof(BuildTextValue));
-            ITextId defaultTextId = AbstractTemplateParser.GrabTextId(properties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildTextValue));
+            int? minLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_META_TEXT_MIN_LENGTH, false, nameof(BuildTextValue));
+            int? maxLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_META_TEXT_MAX_LENGTH, false, nameof(BuildTextValue));
+            ITextId defaultTextId = AbstractTemplateParser.GrabTextId(properties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildTextValue));
             if (defaultTextId != null)
             {
-                defaultTextId = TextIdTokenizer.GetCorrectedTextId(defaultTextId, TOKEN_TRANSLATION_GENERIC);
+                defaultTextId = TextIdTokenizer.GetCorrectedTextId(defaultTextId, TEXT_ID_DEFAULT_PREFIX);
             }
 
             return new TextValue(valueId, timestamp, value, isEditable, minLength, maxLength, defaultTextId);
@@ -1610,10 +1611,10 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             GrabCommonValueProperties(properties, out var valueId, out var isEditable);
 
             // String values carry no text ID, only their lengths.
-            var value = AbstractTemplateParser.GrabStringValue(properties, VALUE_KEY_VALUE, true, nameof(BuildStringValue));
+            var value = AbstractTemplateParser.GrabStringValue(properties, VALUE, true, nameof(BuildStringValue));
 
-            int? minLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE_MIN_LENGTH, false, nameof(BuildStringValue));
-            int? maxLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE_MAX_LENGTH, false, nameof(BuildStringValue));
+            int? minLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_META_TEXT_MIN_LENGTH, false, nameof(BuildStringValue));
+            int? maxLength = AbstractTemplateParser.GrabIntValue(properties, VALUE_META_TEXT_MAX_LENGTH, false, nameof(BuildStringValue));
 
             return new StringValue(valueId, timestamp, value, isEditable, minLength, maxLength);
         }
@@ -1636,7 +1637,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             GrabCommonValueProperties(properties, out string valueId, out bool isEditable);
 
             // A missing boolean value throws through Unpack, because the field is mandatory.
-            var value = AbstractTemplateParser.GrabBoolValue(properties, VALUE_KEY_VALUE, true, nameof(BuildBoolValue))
+            var value = AbstractTemplateParser.GrabBoolValue(properties, VALUE, true, nameof(BuildBoolValue))
                                               .Unpack();
 
             return new BooleanValue(valueId, timestamp, value, isEditable);
@@ -1661,7 +1662,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             IDictionary<string, object> properties = facilityValueItem.AdditionalProperties;
             GrabCommonValueProperties(properties, out string valueId, out bool isEditable);
 
-            var modeIntId = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_OPERATION_MODE, true, nameof(BuildManualBoolValue))
+            var modeIntId = AbstractTemplateParser.GrabIntValue(properties, VALUE_OPERATION_MODE, true, nameof(BuildManualBoolValue))
                                                   .Unpack();
 
             bool value;
@@ -1670,13 +1671,13 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             // be absent.
             if (modeIntId == (int)PropertyValue.ModeId.Normal)
             {
-                value = AbstractTemplateParser.GrabBoolValue(properties, VALUE_KEY_VALUE, true, nameof(BuildManualBoolValue))
+                value = AbstractTemplateParser.GrabBoolValue(properties, VALUE, true, nameof(BuildManualBoolValue))
                                               .Unpack();
-                valueMode = ValueMode.Normal;
+                valueMode = ValueMode.Automatic;
             }
             else if (modeIntId == (int)PropertyValue.ModeId.Manual)
             {
-                value = AbstractTemplateParser.GrabBoolValue(properties, VALUE_KEY_MANUAL_VALUE, true, nameof(BuildManualBoolValue))
+                value = AbstractTemplateParser.GrabBoolValue(properties, VALUE_MANUAL_VALUE, true, nameof(BuildManualBoolValue))
                                               .Unpack();
                 valueMode = ValueMode.Manual;
             }
@@ -1695,27 +1696,27 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             IDictionary<string, object> properties = facilityValueItem.AdditionalProperties;
             GrabCommonValueProperties(properties, out string valueId, out bool isEditable);
 
-            var value = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE, true, nameof(BuildManualNumberValue))
+            var value = AbstractTemplateParser.GrabFloatValue(properties, VALUE, true, nameof(BuildManualNumberValue))
                                               .Unpack();
 
-            var manualValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_MANUAL_VALUE, true, nameof(BuildManualNumberValue))
+            var manualValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_MANUAL_VALUE, true, nameof(BuildManualNumberValue))
                                                     .Unpack();
 
-            var modeIntId = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_OPERATION_MODE, true, nameof(BuildManualNumberValue))
+            var modeIntId = AbstractTemplateParser.GrabIntValue(properties, VALUE_OPERATION_MODE, true, nameof(BuildManualNumberValue))
                                                   .Unpack();
 
             // Operation modes other than Normal and Manual throw, and the item is counted as a
             // parser exception.
             ValueMode modeEnum = modeIntId switch
             {
-                (int)PropertyValue.ModeId.Normal => ValueMode.Normal,
+                (int)PropertyValue.ModeId.Normal => ValueMode.Automatic,
                 (int)PropertyValue.ModeId.Manual => ValueMode.Manual,
                 _ => throw new TemplateParserException($"Unknown operation mode integer '{modeIntId}'")
             };
 
-            var min = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_MIN, false, nameof(BuildManualNumberValue));
-            var max = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_MAX, false, nameof(BuildManualNumberValue));
-            var defaultValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildManualNumberValue));
+            var min = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_NUMERIC_MIN_VALUE, false, nameof(BuildManualNumberValue));
+            var max = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_NUMERIC_MAX_VALUE, false, nameof(BuildManualNumberValue));
+            var defaultValue = AbstractTemplateParser.GrabFloatValue(properties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildManualNumberValue));
 
             return new ManualFloatValue(valueId, timestamp, value, manualValue, modeEnum, isEditable, min, max, defaultValue);
         }
@@ -1737,7 +1738,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             GrabCommonValueProperties(properties, out string valueId, out bool isEditable);
 
 
-            DateTime value = AbstractTemplateParser.GrabDateTimeValue(properties, VALUE_KEY_VALUE, true, nameof(BuildDateTimeValue))
+            DateTime value = AbstractTemplateParser.GrabDateTimeValue(properties, VALUE, true, nameof(BuildDateTimeValue))
                                                    .Unpack();
 
             // The DateTimeOffset constructor takes the offset from the Kind of the parsed
@@ -1774,12 +1775,12 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
             // The selected value is an integer key into the possible-values list, not the text
             // itself.
-            var value = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE, true, nameof(BuildStringListValue))
+            var value = AbstractTemplateParser.GrabIntValue(properties, VALUE, true, nameof(BuildStringListValue))
                                               .Unpack();
 
-            int? defaultValue = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildStringListValue));
+            int? defaultValue = AbstractTemplateParser.GrabIntValue(properties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildStringListValue));
             // The list of selectable values is required only when the value is editable.
-            var selectablePossibleValues = AbstractTemplateParser.GrabIntArrayValue(properties, VALUE_KEY_SELECTABLE_POSSIBLE_VALUES, isEditable, nameof(BuildStringListValue));
+            var selectablePossibleValues = AbstractTemplateParser.GrabIntArrayValue(properties, VALUE_META_STRING_LIST_SELECTABLE_POSSIBLE_VALUES, isEditable, nameof(BuildStringListValue));
 
             return new StringSelectionValue(valueId, timestamp, value, isEditable, selectablePossibleValues, defaultValue);
         }
@@ -1810,7 +1811,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             IDictionary<string, object> properties = facilityValueItem.AdditionalProperties;
             GrabCommonValueProperties(properties, out string valueId, out bool isEditable);
 
-            var modeIntId = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_OPERATION_MODE, true, nameof(BuildManualStringListValue))
+            var modeIntId = AbstractTemplateParser.GrabIntValue(properties, VALUE_OPERATION_MODE, true, nameof(BuildManualStringListValue))
                                                   .Unpack();
 
             // In Normal mode the manual value stays 0. In Manual mode the Value stays 0. Only the
@@ -1820,13 +1821,13 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             ValueMode modeEnum;
             if (modeIntId == (int)PropertyValue.ModeId.Normal)
             {
-                value = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE, true, nameof(BuildManualStringListValue))
+                value = AbstractTemplateParser.GrabIntValue(properties, VALUE, true, nameof(BuildManualStringListValue))
                                               .Unpack();
-                modeEnum = ValueMode.Normal;
+                modeEnum = ValueMode.Automatic;
             }
             else if (modeIntId == (int)PropertyValue.ModeId.Manual)
             {
-                manualValue = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_MANUAL_VALUE, true, nameof(BuildManualStringListValue))
+                manualValue = AbstractTemplateParser.GrabIntValue(properties, VALUE_MANUAL_VALUE, true, nameof(BuildManualStringListValue))
                                                     .Unpack();
                 modeEnum = ValueMode.Manual;
             }
@@ -1835,8 +1836,8 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 throw new TemplateParserException($"Unknown operation mode integer '{modeIntId}'");
             }
 
-            int? defaultValue = AbstractTemplateParser.GrabIntValue(properties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildManualStringListValue));
-            var selectablePossibleValues = AbstractTemplateParser.GrabIntArrayValue(properties, VALUE_KEY_SELECTABLE_POSSIBLE_VALUES, isEditable, nameof(BuildManualStringListValue));
+            int? defaultValue = AbstractTemplateParser.GrabIntValue(properties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildManualStringListValue));
+            var selectablePossibleValues = AbstractTemplateParser.GrabIntArrayValue(properties, VALUE_META_STRING_LIST_SELECTABLE_POSSIBLE_VALUES, isEditable, nameof(BuildManualStringListValue));
 
             return new ManualStringSelectionValue(valueId, timestamp, value, manualValue, modeEnum, isEditable, selectablePossibleValues, defaultValue);
         }
@@ -1894,13 +1895,13 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             IDictionary<string, object> properties = facilityValueItem.AdditionalProperties;
             GrabCommonValueProperties(properties, out string valueId, out bool isEditable);
 
-            var jsonValue = AbstractTemplateParser.GrabValue(properties, VALUE_KEY_VALUE, true, nameof(BuildTimeScheduleValue));
+            var jsonValue = AbstractTemplateParser.GrabValue(properties, VALUE, true, nameof(BuildTimeScheduleValue));
             // A null value in the JSON also fails this type check. jsonValue.GetType() in the
             // message then throws NullReferenceException, which callers count as another
             // exception.
             if (!(jsonValue is JObject json))
             {
-                throw new TemplateParserException($"Value for '{VALUE_KEY_VALUE}' was of unexpected type. Expected: 'JObject', Actual: '{jsonValue.GetType().Name}'. Caller: {nameof(BuildTimeScheduleValue)}");
+                throw new TemplateParserException($"Value for '{VALUE}' was of unexpected type. Expected: 'JObject', Actual: '{jsonValue.GetType().Name}'. Caller: {nameof(BuildTimeScheduleValue)}");
             }
 
             Generated.TimeSchedule schedule;
@@ -1949,8 +1950,8 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
         {
             // Every value builder requires both the ID and the Editable flag. A missing one throws
             // before the value is built.
-            id = AbstractTemplateParser.GrabStringValue(additionalProperties, KEY_VALUE_ID, true, nameof(GrabCommonValueProperties));
-            isEditable = AbstractTemplateParser.GrabBoolValue(additionalProperties, VALUE_KEY_EDITABLE, true, nameof(GrabCommonValueProperties))
+            id = AbstractTemplateParser.GrabStringValue(additionalProperties, VALUE_ID, true, nameof(GrabCommonValueProperties));
+            isEditable = AbstractTemplateParser.GrabBoolValue(additionalProperties, VALUE_IS_EDITABLE, true, nameof(GrabCommonValueProperties))
                                                .Unpack();
         }
 
@@ -2111,18 +2112,18 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             var additionalProperties = parsedValue.AdditionalProperties;
             Generated.ValueCategory valueCategory = parsedValue.ValueCategory;
 
-            ITextId unit = GrabUnitValue(additionalProperties, UNIT_KEY_ID, UNIT_KEY_TEXT, false, nameof(BuildFloatValueDescriptor));
-            var decimalPlacesCount = AbstractTemplateParser.GrabIntValue(additionalProperties, VALUE_KEY_VALUE_DECIMALS, true, nameof(BuildFloatValueDescriptor))
+            ITextId unit = GrabUnitValue(additionalProperties, VALUE_META_UNIT_ID, VALUE_META_UNIT_TEXT_ID, false, nameof(BuildFloatValueDescriptor));
+            var decimalPlacesCount = AbstractTemplateParser.GrabIntValue(additionalProperties, VALUE_META_NUMERIC_DECIMALS, true, nameof(BuildFloatValueDescriptor))
                                                            .Unpack();
 
             FloatValueDescriptor valueDescriptor;
 
             if (valueCategory == Generated.ValueCategory.LiveValue)
             {
-                var min = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_KEY_VALUE_MIN, true, nameof(BuildFloatValueDescriptor))
+                var min = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_META_NUMERIC_MIN_VALUE, true, nameof(BuildFloatValueDescriptor))
                                                 .Unpack();
 
-                var max = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_KEY_VALUE_MAX, true, nameof(BuildFloatValueDescriptor))
+                var max = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_META_NUMERIC_MAX_VALUE, true, nameof(BuildFloatValueDescriptor))
                                                 .Unpack();
 
                 // Equal min and max are allowed and only logged.
@@ -2131,11 +2132,11 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                     Logger.Warn($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildFloatValueDescriptor)}] Equal value for minimum and maximum: {min}");
                 }
 
-                var stepWidth = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_KEY_VALUE_STEP_WIDTH, false, nameof(BuildFloatValueDescriptor));
+                var stepWidth = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_META_NUMERIC_STEP_WIDTH, false, nameof(BuildFloatValueDescriptor));
 
                 // The default comes from the metadata, then from the initial value, and finally
                 // falls back to min.
-                var defaultValue = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildFloatValueDescriptor)) ?? initialFloatValue?.DefaultValue;
+                var defaultValue = AbstractTemplateParser.GrabFloatValue(additionalProperties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildFloatValueDescriptor)) ?? initialFloatValue?.DefaultValue;
 
                 // -1 marks that no step width is given. The explicit assignment below sets the
                 // step width again when one is present.
@@ -2169,11 +2170,11 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             var additionalProperties = parsedValue.AdditionalProperties;
             Generated.ValueCategory valueCategory = parsedValue.ValueCategory;
 
-            ITextId defaultTextId = AbstractTemplateParser.GrabTextId(additionalProperties, VALUE_KEY_VALUE_DEFAULT, false, nameof(BuildTextValueDescriptor));
+            ITextId defaultTextId = AbstractTemplateParser.GrabTextId(additionalProperties, VALUE_META_DEFAULT_VALUE, false, nameof(BuildTextValueDescriptor));
             
             // The correction runs even on a null text ID, so the fallbacks below rely on it
             // passing null through.
-            defaultTextId = TextIdTokenizer.GetCorrectedTextId(defaultTextId, TOKEN_TRANSLATION_GENERIC);
+            defaultTextId = TextIdTokenizer.GetCorrectedTextId(defaultTextId, TEXT_ID_DEFAULT_PREFIX);
 
             if (defaultTextId == null)
             {
@@ -2193,10 +2194,10 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             // Live text values require both length bounds.
             if (valueCategory == Generated.ValueCategory.LiveValue)
             {
-                var minLength = AbstractTemplateParser.GrabIntValue(additionalProperties, VALUE_KEY_VALUE_MIN_LENGTH, true, nameof(BuildTextValueDescriptor))
+                var minLength = AbstractTemplateParser.GrabIntValue(additionalProperties, VALUE_META_TEXT_MIN_LENGTH, true, nameof(BuildTextValueDescriptor))
                                                       .Unpack();
 
-                var maxLength = AbstractTemplateParser.GrabIntValue(additionalProperties, VALUE_KEY_VALUE_MAX_LENGTH, true, nameof(BuildTextValueDescriptor))
+                var maxLength = AbstractTemplateParser.GrabIntValue(additionalProperties, VALUE_META_TEXT_MAX_LENGTH, true, nameof(BuildTextValueDescriptor))
                                                       .Unpack();
 
                 valueDescriptor = new TextValueDescriptor(valueId, defaultTextId, minLength, maxLength);
@@ -2258,7 +2259,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
             // Note: TextIds, View, IconId, etc. All this data still needs to be parsed, it's not available here yet!
 
-            IReadOnlyDictionary<int, StringSelectionOption> possibleValues = GrabPossibleStringSelectionValues(parsedValue, PARAMETER_KEY_POSSIBLE_VALUES, true, nameof(BuildStringSelectionValueDescriptor));
+            IReadOnlyDictionary<int, StringSelectionOption> possibleValues = GrabPossibleStringSelectionValues(parsedValue, VALUE_META_STRING_LIST_POSSIBLE_VALUES, true, nameof(BuildStringSelectionValueDescriptor));
 
             // Options may be empty when the template has no list, which leads to a selection with
             // no choices.
@@ -2290,7 +2291,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
             // Note: TextIds, View, IconId, etc. All this data still needs to be parsed, it's not available here yet!
 
-            IReadOnlyDictionary<int, StringSelectionOption> possibleValues = GrabPossibleStringSelectionValues(parsedValue, PARAMETER_KEY_POSSIBLE_VALUES, true, nameof(BuildManualStringSelectionValueDescriptor));
+            IReadOnlyDictionary<int, StringSelectionOption> possibleValues = GrabPossibleStringSelectionValues(parsedValue, VALUE_META_STRING_LIST_POSSIBLE_VALUES, true, nameof(BuildManualStringSelectionValueDescriptor));
             var valueDescriptor = new ManualStringSelectionValueDescriptor(valueId, possibleValues);
 
             ApplyCommonValues(valueDescriptor, parsedValue);
@@ -2298,7 +2299,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             IValueDescriptorWritable writableValueDescriptor = valueDescriptor;
             // These settings are applied after ApplyCommonValues on purpose, so they override the
             // category, overridability and write permission from the template.
-            writableValueDescriptor.ValueCategory = ValueCategory.LiveValue;
+            writableValueDescriptor.ValueCategory = ValueCategory.CurrentValue;
             writableValueDescriptor.IsOverridable = true;
             writableValueDescriptor.WritePermission = Permission.Nobody;
 
@@ -2360,7 +2361,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             // whatever the template says.
             writableValueDescriptor.IsOverridable = true;
             writableValueDescriptor.WritePermission = Permission.Nobody;
-            writableValueDescriptor.ValueCategory = ValueCategory.LiveValue;
+            writableValueDescriptor.ValueCategory = ValueCategory.CurrentValue;
 
             return valueDescriptor;
         }
@@ -2390,7 +2391,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             // built.
             writableValueDescriptor.IsOverridable = true;
             writableValueDescriptor.WritePermission = Permission.Nobody;
-            writableValueDescriptor.ValueCategory = ValueCategory.LiveValue;
+            writableValueDescriptor.ValueCategory = ValueCategory.CurrentValue;
 
             return valueDescriptor;
         }
@@ -2421,7 +2422,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 Logger.Warn($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildDateTimeDescriptor)}] Changed write permission to 'Nobody' since editing such value is not supported yet.");
                 IValueDescriptorWritable writableValueDescriptor = valueDescriptor;
                 writableValueDescriptor.WritePermission = Permission.Nobody;
-                writableValueDescriptor.ValueCategory = ValueCategory.LiveValue;
+                writableValueDescriptor.ValueCategory = ValueCategory.CurrentValue;
             }
 
             return valueDescriptor;
@@ -2502,29 +2503,29 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             var additionalProperties = parsedValue.AdditionalProperties;
 
             // The name is mandatory. A missing name throws before any other field is set.
-            var name = AbstractTemplateParser.GrabStringValue(additionalProperties, PARAMETER_KEY_NAME, true, nameof(ApplyCommonValues));
+            var name = AbstractTemplateParser.GrabStringValue(additionalProperties, VALUE_META_NAME, true, nameof(ApplyCommonValues));
 
             ITextId textId, fullTextId;
-            // With a placeholder value, FORMAT_PLACEHOLDER in the text IDs is replaced by that
+            // With a placeholder value, TEXT_ID_PLACEHOLDER in the text IDs is replaced by that
             // value, for example by the component index.
             if (placeholderValue == null)
             {
-                textId = AbstractTemplateParser.GrabTextId(additionalProperties, PARAMETER_KEY_TEXT_ID, true, nameof(ApplyCommonValues));
-                fullTextId = AbstractTemplateParser.GrabTextId(additionalProperties, PARAMETER_KEY_TEXT_ID_FULL, false, nameof(ApplyCommonValues));
+                textId = AbstractTemplateParser.GrabTextId(additionalProperties, VALUE_META_TEXT_ID, true, nameof(ApplyCommonValues));
+                fullTextId = AbstractTemplateParser.GrabTextId(additionalProperties, VALUE_META_FULL_QUALIFIED_TEXT_ID, false, nameof(ApplyCommonValues));
             }
             else
             {
                 textId = AbstractTemplateParser.GrabTextId(additionalProperties,
-                                                             PARAMETER_KEY_TEXT_ID,
+                                                             VALUE_META_TEXT_ID,
                                                              true,
-                                                             FORMAT_PLACEHOLDER,
+                                                             TEXT_ID_PLACEHOLDER,
                                                              placeholderValue,
                                                              nameof(ApplyCommonValues));
 
                 fullTextId = AbstractTemplateParser.GrabTextId(additionalProperties,
-                                                                 PARAMETER_KEY_TEXT_ID_FULL,
+                                                                 VALUE_META_FULL_QUALIFIED_TEXT_ID,
                                                                  false,
-                                                                 FORMAT_PLACEHOLDER,
+                                                                 TEXT_ID_PLACEHOLDER,
                                                                  placeholderValue,
                                                                  nameof(ApplyCommonValues));
             }
@@ -2540,11 +2541,11 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             switch (valueCategory)
             {
                 case Generated.ValueCategory.Parameter: valueCategoryIndependent = ValueCategory.Parameter; break;
-                case Generated.ValueCategory.LiveValue: valueCategoryIndependent = ValueCategory.LiveValue; break;
+                case Generated.ValueCategory.LiveValue: valueCategoryIndependent = ValueCategory.CurrentValue; break;
                 // Manual values are treated as live values that can be overridden.
                 case Generated.ValueCategory.ManualValue:
                     valueIsOverridable = true;
-                    valueCategoryIndependent = ValueCategory.LiveValue;
+                    valueCategoryIndependent = ValueCategory.CurrentValue;
                     break;
                 case Generated.ValueCategory.INVALID:
                 // INVALID and unknown categories throw, which makes the whole descriptor fail.
@@ -2572,7 +2573,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             ApplyTextIds(writableValueDescriptor, textId);
 
             // The full caption may be null. A null is passed through the correction.
-            writableValueDescriptor.FullQualifiedCaptionTextId = TextIdTokenizer.GetCorrectedTextId(fullTextId, TOKEN_TRANSLATION_GENERIC);
+            writableValueDescriptor.FullQualifiedCaptionTextId = TextIdTokenizer.GetCorrectedTextId(fullTextId, TEXT_ID_DEFAULT_PREFIX);
         }
 
         #endregion
@@ -2589,8 +2590,8 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
             // The info text is derived from the same ID, using the info token instead of the
             // generic one.
-            writableValueDescriptor.CaptionTextId = TextIdTokenizer.GetCorrectedTextId(textId, TOKEN_TRANSLATION_GENERIC);
-            writableValueDescriptor.InfoTextId = TextIdTokenizer.GetCorrectedTextId(textId, TOKEN_TRANSLATION_INFO);
+            writableValueDescriptor.CaptionTextId = TextIdTokenizer.GetCorrectedTextId(textId, TEXT_ID_DEFAULT_PREFIX);
+            writableValueDescriptor.InfoTextId = TextIdTokenizer.GetCorrectedTextId(textId, TEXT_ID_INFO_PREFIX);
         }
 
         private static ITextId GrabUnitValue(IDictionary<string, object> additionalProperties,
@@ -2614,7 +2615,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 return null;
             }
 
-            textId = TextIdTokenizer.GetCorrectedTextId(textId, TOKEN_TRANSLATION_GENERIC);
+            textId = TextIdTokenizer.GetCorrectedTextId(textId, TEXT_ID_DEFAULT_PREFIX);
             return textId;
 
         }
@@ -2657,7 +2658,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 // Parsing runs before the blank check, and its result is replaced when the TextId
                 // is blank.
                 ITextId textId = TextIdTokenizer.Parse(value.TextId);
-                textId = TextIdTokenizer.GetCorrectedTextId(textId, TOKEN_TRANSLATION_GENERIC);
+                textId = TextIdTokenizer.GetCorrectedTextId(textId, TEXT_ID_DEFAULT_PREFIX);
                 // A blank TextId replaces the parsed ID with a constant caption. For example, key
                 // 3 gives "Value 3 (no text-ID)".
                 if (String.IsNullOrWhiteSpace(value.TextId))
@@ -2670,7 +2671,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 Permission? permission = ConvertPermission(value.WritePermission, false, nameof(GrabPossibleStringSelectionValues));
 
                 // An option without a write permission can be selected by everybody.
-                var selectionOption = new StringSelectionOption(key, textId, icon, permission ?? Permission.Everybody);
+                var selectionOption = new StringSelectionOption(key, textId, icon, permission ?? Permission.Everyone);
 
                 // With duplicate keys the first option wins.
                 if (!possibleValues.TryAdd(selectionOption.Key, selectionOption))

@@ -88,8 +88,8 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1
             // Logout?
             if (credentials == null)
             {
-                int commandCode = converter.GetCommandCode(ModelApiCommand.LogoutLicenseUser);
-                return new CustomMessage(GetNewMessageId(), ParticipantId, commandCode);
+                int logoutCommandCode = converter.GetCommandCode(ModelApiCommand.LogoutLicenseUser);
+                return new CustomMessage(GetNewMessageId(), ParticipantId, logoutCommandCode);
             }
 
             // Change or login
@@ -105,12 +105,12 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1
 
                 // A license plus a password maps to the role change used while logged in with a
                 // license.
-                case LoginCredentials.CredentialsType.LicenseAndPassword:
+                case LoginCredentials.CredentialsType.ChangePermissionAlreadyLoggedIn:
                     modelApiCommand = ModelApiCommand.ChangeUserRoleWhenLoggedInWithLicense;
                     break;
 
                 // Password-only logins and any unknown types have no command in this API version.
-                case LoginCredentials.CredentialsType.Password:
+                case LoginCredentials.CredentialsType.UserAndPassword:
                 default:
                     throw new NotSupportedException($"Credentials of type '{credentials.Type}' are not supported by this version.");
             }

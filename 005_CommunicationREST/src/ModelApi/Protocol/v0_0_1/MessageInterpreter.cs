@@ -114,7 +114,7 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1
             // unchecked, which may be null.
             if (IsCustomMessageWithCommandCode(changeUserMessage, ModelApiCommand.LogoutLicenseUser, result: out var returnResult))
             {
-                user = new User(Permission.FactoryUser);
+                user = new User(Permission.Customer);
                 failureReason = LoginFailureReason.None;
                 return returnResult;
             }

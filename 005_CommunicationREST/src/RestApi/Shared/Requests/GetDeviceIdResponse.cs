@@ -11,7 +11,7 @@ namespace Communication.REST.RestApi.Shared.Requests
     {
         public string DeviceId { get; }
 
-        public GetDeviceIdResponse(string deviceId) : base(StatusCode.Ok)
+        public GetDeviceIdResponse(string deviceId) : base(StatusCode.Success)
         {
             DeviceId = deviceId;
         }

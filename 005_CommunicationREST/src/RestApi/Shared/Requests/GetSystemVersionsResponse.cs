@@ -21,7 +21,7 @@ namespace Communication.REST.RestApi.Shared.Requests
 
         public GetSystemVersionsResponse(
             Version softwareVersion, Version restApiVersion, Version modelApiProtocolVersion, 
-            Version modelApiDataVersion) : base(StatusCode.Ok)
+            Version modelApiDataVersion) : base(StatusCode.Success)
         {
             SoftwareVersion = softwareVersion;
             RestApiVersion = restApiVersion;

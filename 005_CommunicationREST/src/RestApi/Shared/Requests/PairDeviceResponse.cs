@@ -16,7 +16,7 @@ namespace Communication.REST.RestApi.Shared.Requests
 
         public PairDeviceResponse(
             string apiKey,
-            System.Security.Cryptography.X509Certificates.X509Certificate2 serverCertificate) : base(StatusCode.Ok)
+            System.Security.Cryptography.X509Certificates.X509Certificate2 serverCertificate) : base(StatusCode.Success)
         {
             ApiKey = apiKey;
             Certificate = serverCertificate;

@@ -12,7 +12,7 @@ namespace Communication.REST.RestApi.Shared.Requests
         public string WebSocketUrl { get; }
         public string JwtToken { get; }
 
-        public RestClientLoginResponse(string webSocketUrl, string jwtToken) : base(StatusCode.Ok)
+        public RestClientLoginResponse(string webSocketUrl, string jwtToken) : base(StatusCode.Success)
         {
             WebSocketUrl = webSocketUrl;
             JwtToken = jwtToken;
