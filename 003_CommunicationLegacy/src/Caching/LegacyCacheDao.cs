@@ -108,7 +108,7 @@ namespace Communication.Legacy.Caching
             // A zero version or undefined language would put entries from different firmware or
             // language under a shared key, so both are rejected before anything touches the disk.
             if (softwareVersion.Equals(Version.ZeroVersion)) throw new ArgumentOutOfRangeException("softwareVersion", "The software version needs to be set");
-            if (language == Language.Undefined) throw new ArgumentOutOfRangeException("language", "The legacy cache is language specific");
+            if (language == Language.Default) throw new ArgumentOutOfRangeException("language", "The legacy cache is language specific");
 
             _Logger = Logging.Logger.Default();
             var cacheKey = new ConnectionCacheKey(softwareVersion, boilerId);

@@ -1,10 +1,12 @@
 using Common;
 using Communication.Common.Api.Requests;
+using Permission = Communication.Common.Api.Requests.Permission;
 using Communication.Common.Data.Collections;
 using Communication.Common.Data.Configuration;
 using Communication.Common.Data.Text;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
+using AnalogOutputValue = Communication.Common.Values.Concrete.AnalogOutputValue;
 using Communication.Common.Values.Descriptor;
 using Communication.Legacy.Caching;
 using Communication.Legacy.Ibn.Data;
@@ -398,15 +400,15 @@ namespace Communication.Legacy.Ibn
 				}
 			}
 
-			switch (descriptor.ValueCategory)
+			switch (descriptor.DescriptorType)
 			{
-				case ValueCategory.Float:
-				case ValueCategory.Int:
-				case ValueCategory.IntTuple:
-				case ValueCategory.Hour:
-				case ValueCategory.ModuleConfiguration:
-				case ValueCategory.Time:
-				case ValueCategory.Analog:
+				case DescriptorType.FloatValue:
+				case DescriptorType.IntValue:
+				case DescriptorType.IntStringPair:
+				case DescriptorType.PointOfTime:
+				case DescriptorType.ModuleConfiguration:
+				case DescriptorType.DateTime:
+				case DescriptorType.AnalogOutput:
 					newEntry = new IbnFileValueEntry
 					{
 						ValueCaption = caption,
@@ -415,7 +417,7 @@ namespace Communication.Legacy.Ibn
 					break;
 				// Only string selections carry the parameter id, written invariantly, which
 				// switches the entry to the InternalId form.
-				case ValueCategory.StringSelection:
+				case DescriptorType.StringSelection:
 					newEntry = new IbnFileValueEntry
 					{
 						ValueCaption = caption,
@@ -423,9 +425,9 @@ namespace Communication.Legacy.Ibn
 						InternalId = internalId.ToString(CultureInfo.InvariantCulture),
 					};
 					break;
-				case ValueCategory.Boolean:
-				case ValueCategory.Digital:
-				case ValueCategory.ManualOperation:
+				case DescriptorType.Boolean:
+				case DescriptorType.Digital:
+				case DescriptorType.ManualOperation:
 				default:
 					newEntry = null;
 					return false;

@@ -125,7 +125,7 @@ namespace Communication.Legacy.InternalApi
         /// <summary>
         /// Expressing the current state of the connection the the boiler.
         /// </summary>
-        public ConnectionStatus CurrentConnectionStatus { get; private set; } = ConnectionStatus.Reconnecting;
+        public ConnectionStatus CurrentConnectionStatus { get; private set; } = ConnectionStatus.Connecting;
 
         public BoilerControllerType BoilerControllerType { get; }
 
@@ -168,11 +168,11 @@ namespace Communication.Legacy.InternalApi
             BoilerControllerType = type;
             switch (type)
             {
-                case BoilerControllerType.Ltc:
+                case BoilerControllerType.Ltc3200:
                     _MessageParser = new Ltc3200MessageParser(this);
                     _MessageBuilder = new Ltc3200MessageBuilder();
                     break;
-                case BoilerControllerType.Sps:
+                case BoilerControllerType.Sps4000:
                     _MessageParser = new Sps4000MessageParser(this);
                     _MessageBuilder = new Sps4000MessageBuilder();
                     break;
@@ -189,7 +189,7 @@ namespace Communication.Legacy.InternalApi
             _ParserThreadKeepAlive = true;
             _ParserThread = new Thread(ParseContinuous)
             {
-                Name = nameof(LegacyApi) + '-' + nameof(OperationHandler)
+                Name = "LegacyApi" + '-' + nameof(OperationHandler)
             };
             _ParserThread.Start();
         }
@@ -1348,27 +1348,27 @@ namespace Communication.Legacy.InternalApi
             // means every stored result failed.
             if (health > CONNECTION_HEALTH_THRESHOLD_UNSTABLE)
             {
-                newConnectionStatus = ConnectionStatus.Stable;
+                newConnectionStatus = ConnectionStatus.Connected;
             }
             else if (health < 0.1)
             {
                 // A zero-health result while already reconnecting stays Reconnecting, so the
                 // status does not bounce between Disconnected and Reconnecting on each failed
                 // poll.
-                newConnectionStatus = CurrentConnectionStatus == ConnectionStatus.Reconnecting
-                    ? ConnectionStatus.Reconnecting
+                newConnectionStatus = CurrentConnectionStatus == ConnectionStatus.Connecting
+                    ? ConnectionStatus.Connecting
                     : ConnectionStatus.Disconnected;
             }
             else
             {
-                newConnectionStatus = ConnectionStatus.Unstable;
+                newConnectionStatus = ConnectionStatus.ConnectedUnstable;
             }
 
             // handle initial connection (ensure at least four successful responses when transitioning from status
             // unstable to connected)
             if (_IsInReconnect)
             {
-                if (newConnectionStatus == ConnectionStatus.Stable)
+                if (newConnectionStatus == ConnectionStatus.Connected)
                 {
                     // A single success after a reconnect gives health 1 with only one stored code.
                     // This check holds the status at Unstable until four results exist, so Stable
@@ -1376,7 +1376,7 @@ namespace Communication.Legacy.InternalApi
                     if (_LastStatusErrorCodes.Count < ERROR_STATE_MAX_SAVED_STATES)
                     {
                         // wait until four communication results have been determined
-                        newConnectionStatus = ConnectionStatus.Unstable;
+                        newConnectionStatus = ConnectionStatus.ConnectedUnstable;
                     }
                     else
                     {
@@ -1384,12 +1384,12 @@ namespace Communication.Legacy.InternalApi
                         _IsInReconnect = false;
                     }
                 }
-                else if (newConnectionStatus == ConnectionStatus.Unstable)
+                else if (newConnectionStatus == ConnectionStatus.ConnectedUnstable)
                 {
                     // only a single communication result is available => keep reconnecting
                     if (_LastStatusErrorCodes.Count <= 1)
                     {
-                        newConnectionStatus = ConnectionStatus.Reconnecting;
+                        newConnectionStatus = ConnectionStatus.Connecting;
                     }
                 }
             }
@@ -1399,14 +1399,14 @@ namespace Communication.Legacy.InternalApi
             switch (newConnectionStatus)
             {
                 case ConnectionStatus.Disconnected:
-                case ConnectionStatus.Reconnecting:
+                case ConnectionStatus.Connecting:
                     // This blocks the calling thread for the backoff time before every reestablish
                     // attempt. The caller's request is held up by that long whenever health falls
                     // to zero.
                     Thread.Sleep(RECONNECT_ATTEMPT_BACKOFF_TIME_MS);
 
                     // update the status in case the reconnection attempt runs in parallel
-                    UpdateConnectionStatus(ConnectionStatus.Reconnecting, health);
+                    UpdateConnectionStatus(ConnectionStatus.Connecting, health);
                     // The flag is set before the medium is reestablished, so the next results go
                     // through the stricter four-result rule above.
                     _IsInReconnect = true;
@@ -1416,7 +1416,7 @@ namespace Communication.Legacy.InternalApi
                         case ICommunicationAdapter.ReestablishResult.NotSupported:
                             _Logger.Error("Connection reestablishing not supported by the adapter");
                             break;
-                        case ICommunicationAdapter.ReestablishResult.Successful:
+                        case ICommunicationAdapter.ReestablishResult.Success:
                             _Logger.Info("New connection established successfully");
                             // The window is emptied after a new connection, so failures from the
                             // old link do not count against the new one. It also makes the count
@@ -1450,13 +1450,13 @@ namespace Communication.Legacy.InternalApi
             }
 
             // ignore update stable => already in 'connected' state
-            if (status == ConnectionStatus.Stable && CurrentConnectionStatus == ConnectionStatus.Stable)
+            if (status == ConnectionStatus.Connected && CurrentConnectionStatus == ConnectionStatus.Connected)
             {
                 return;
             }
 
             // log update
-            if (status == ConnectionStatus.Unstable && CurrentConnectionStatus != ConnectionStatus.Unstable)
+            if (status == ConnectionStatus.ConnectedUnstable && CurrentConnectionStatus != ConnectionStatus.ConnectedUnstable)
             {
                 _Logger.Warn($"Connection is getting unstable. Health={health}");
             }
@@ -1464,11 +1464,11 @@ namespace Communication.Legacy.InternalApi
             {
                 _Logger.Warn($"Connection lost. Health={health}");
             }
-            else if (status == ConnectionStatus.Reconnecting && CurrentConnectionStatus != ConnectionStatus.Reconnecting)
+            else if (status == ConnectionStatus.Connecting && CurrentConnectionStatus != ConnectionStatus.Connecting)
             {
                 _Logger.Info($"Connection is being established. Health={health}");
             }
-            else if (status == ConnectionStatus.Stable)
+            else if (status == ConnectionStatus.Connected)
             {
                 _Logger.Info($"Connection established and healthy again. Health={health}");
             }

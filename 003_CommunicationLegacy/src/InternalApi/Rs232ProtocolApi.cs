@@ -436,7 +436,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetMenuListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetMenuListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetMenuListEntryNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out menuEntries, receivedItemsCountHandler, cancellationToken);
         }
 
@@ -457,7 +457,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetParameterListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetParameterListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetParameterListNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out parameterEntries, receivedItemsCountHandler, cancellation);
         }
 
@@ -478,7 +478,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetCurrentValuesListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetCurrentValuesListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetCurrentValuesListEntryNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out currentValueEntries, receivedItemsCountHandler, cancellation);
         }
 
@@ -499,7 +499,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetHeatingTimesListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetHeatingTimesListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetHeatingTimesListEntryNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out heatingTimeEntries, 
                 receivedItemsCountHandler, cancellation);
         }
@@ -521,7 +521,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetInfoTextsListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetInfoTextsListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetInfoTextsListEntryNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out infoTexts, 
                 receivedItemsCountHandler, cancellation);
         }
@@ -543,7 +543,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetErrorsListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetErrorsListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetErrorsListEntryNextOrSameAgain;
             var error = RequestList(
                 firstEntryCmd, 
                 furtherEntriesCmd, 
@@ -574,7 +574,7 @@ namespace Communication.Legacy.InternalApi
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetErrorsNew;
             // New errors start with their own command but continue with the regular error-list
             // "next" command.
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetErrorsListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetErrorsListEntryNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out errorListEntries, receivedItemsCountHandler, cancellation);
         }
 
@@ -595,7 +595,7 @@ namespace Communication.Legacy.InternalApi
             }
             // BCU returns the whole configuration in one reply. The other controller types return
             // it as a list that is paged with the SPS list commands.
-            if (_OperationHandler!.BoilerControllerType == BoilerControllerType.BCU)
+            if (_OperationHandler!.BoilerControllerType == BoilerControllerType.Ltc3200)
             {
                 (response, ErrorCode bcuErrorCode) = _OperationHandler.GetBoilerConfiguration(cancellation);
                 return bcuErrorCode;
@@ -628,7 +628,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetParameterTextsListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetParameterTextsListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetParameterTextsListEntryNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out parameterTexts, receivedItemsCountHandler, cancellation);
         }
 
@@ -650,7 +650,7 @@ namespace Communication.Legacy.InternalApi
             }
             
             const MessageBuilderDefs.CommandId firstEntryCmd = MessageBuilderDefs.CommandId.GetUnitTextsListEntry;
-            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.ExternalSubCommandGetUnitTextsListEntryNext;
+            const MessageBuilderDefs.CommandId furtherEntriesCmd = MessageBuilderDefs.CommandId.GetUnitTextsListEntryNextOrSameAgain;
             return RequestList(firstEntryCmd, furtherEntriesCmd, out unitTexts, receivedItemsCountHandler, cancellation);
         }
 
@@ -986,7 +986,7 @@ namespace Communication.Legacy.InternalApi
         public bool TryGetGroupFromAreaTypeFlags(AreaTypeFlags areaTypeFlags, out ErrorGroup errorGroup)
         {
             // Every SPS error is reported as a boiler error, whatever the flags say.
-            if (this.BoilerControllerType == BoilerControllerType.SPS)
+            if (this.BoilerControllerType == BoilerControllerType.Sps4000)
             {
                 errorGroup = ErrorGroup.Boiler;
                 return true;
@@ -1000,7 +1000,7 @@ namespace Communication.Legacy.InternalApi
             }
             if (areaTypeFlags.HasFlag(AreaTypeFlags.Delivery))
             {
-                errorGroup = ErrorGroup.Heating;
+                errorGroup = ErrorGroup.Delivery;
                 return true;
             }
             if (areaTypeFlags.HasFlag(AreaTypeFlags.Environment))
@@ -1025,7 +1025,7 @@ namespace Communication.Legacy.InternalApi
             // Warning.
             if (areaTypeFlags.HasFlag(AreaTypeFlags.Alarm))
             {
-                severity = Severity.Severe;
+                severity = Severity.Alarm;
                 return true;
             }
 
@@ -1038,7 +1038,7 @@ namespace Communication.Legacy.InternalApi
             if (areaTypeFlags.HasFlag(AreaTypeFlags.Info))
             {
                 // On BCU the Info flag is raised to a warning.
-                severity = this.BoilerControllerType == BoilerControllerType.BCU ? Severity.Warning : Severity.Information;
+                severity = this.BoilerControllerType == BoilerControllerType.Ltc3200 ? Severity.Warning : Severity.Info;
                 return true;
             }
 
@@ -1057,26 +1057,26 @@ namespace Communication.Legacy.InternalApi
         /// Tries to set an <see cref="ErrorLogEventFlags"/> from an <see cref="ErrorEvent"/>.
         /// </summary>
         /// <param name="eventStatus">The event status flag.</param>
-        /// <param name="eventFlags">The resulting flags if the call is successful, otherwise <see cref="ErrorLogEventFlags.NoEvent"/>.</param>
+        /// <param name="eventFlags">The resulting flags if the call is successful, otherwise <see cref="ErrorLogEventFlags.None"/>.</param>
         /// <returns>True if the cast was successfully, otherwise false.</returns>
         public static bool TryGetEventFlagsFromAreaTypeFlags(ErrorEvent eventStatus, out ErrorLogEventFlags eventFlags)
         {
-            eventFlags = ErrorLogEventFlags.NoEvent;
+            eventFlags = ErrorLogEventFlags.None;
             if (eventStatus == ErrorEvent.Arrived)
             {
-                eventFlags = ErrorLogEventFlags.Arrived;
+                eventFlags = ErrorLogEventFlags.Created;
                 return true;
             }
 
             if (eventStatus == ErrorEvent.Ack)
             {
-                eventFlags = ErrorLogEventFlags.Ack;
+                eventFlags = ErrorLogEventFlags.Acknowledged;
                 return true;
             }
 
             if (eventStatus == ErrorEvent.Gone)
             {
-                eventFlags = ErrorLogEventFlags.Gone;
+                eventFlags = ErrorLogEventFlags.Solved;
                 return true;
             }
             //invalid state
@@ -1228,14 +1228,14 @@ namespace Communication.Legacy.InternalApi
                 return ErrorCode.Cancellation;
             }
 
-            if (category == ValueCategory.MenuGrouping)
+            if (category == ValueCategory.GroupingEntry)
             {
                 _Logger.Error("Tried to request the values of a menu grouping entries (which do not have any actual values)!");
                 responseValues = new List<IValue>(0);
                 return ErrorCode.NotSupported;
             }
-            if (category == ValueCategory.Current
-                || category == ValueCategory.StatusCode)
+            if (category == ValueCategory.CurrentValue
+                || category == ValueCategory.CounterValue)
             {
                 // Status-code entries are read with the same current-values command as ordinary
                 // current values.
@@ -1261,7 +1261,7 @@ namespace Communication.Legacy.InternalApi
             {
                 return RequestAnalogOutputValuesById(idsAndTypes, out responseValues, progressAction, cancellationToken);
             }
-            if (category == ValueCategory.HeatingTimes)
+            if (category == ValueCategory.TimeSchedule)
             {
                 return RequestHeatingTimesById(idsAndTypes, out responseValues, progressAction, cancellationToken);
             }
@@ -1269,7 +1269,7 @@ namespace Communication.Legacy.InternalApi
             {
                 return RequestStaticValuesById(idsAndTypes, out responseValues, progressAction, cancellationToken);
             }
-            if (category == ValueCategory.ModuleAccessControl)
+            if (category == ValueCategory.State)
             {
                 //filter
                 var heatingCircuits = idsAndTypes.Where(x => x.DisplayType == MenuEntryDisplayType.HeatingCircuitOperationMode).Select(x => x.RawId).ToList();
@@ -1337,10 +1337,10 @@ namespace Communication.Legacy.InternalApi
                 ValueCategory category = UniqueIdUtil.GetCategory(type);
                 // This is a defensive check, because the status-code category can also reach this
                 // method. Entries of any other category are skipped and not converted.
-                if (category != ValueCategory.Current)
+                if (category != ValueCategory.CurrentValue)
                 {
                     _Logger.Error(
-                        $"Internal value mapping error while parsing 'current values response'. Expected value category: {ValueCategory.Current}, Actual: {category}");
+                        $"Internal value mapping error while parsing 'current values response'. Expected value category: {ValueCategory.CurrentValue}, Actual: {category}");
                     continue;
                 }
 
@@ -1377,7 +1377,7 @@ namespace Communication.Legacy.InternalApi
                 else
                 {
                     //note: legacy supports long values only! See also below
-                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), false, IntValue.IntType.Signed);
+                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), false, IntValue.IntType.Int32T);
                 }
             }
             else if (type == MenuEntryDisplayType.IntegerUnsignedReadonly)
@@ -1398,7 +1398,7 @@ namespace Communication.Legacy.InternalApi
                 else
                 {
                     //note: legacy supports long values only! See also below
-                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), false, IntValue.IntType.Unsigned);
+                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), false, IntValue.IntType.UInt32T);
                 }
             }
             else if (type == MenuEntryDisplayType.StringReadonly)
@@ -1408,7 +1408,7 @@ namespace Communication.Legacy.InternalApi
                         rawId,
                         rawValue.Int16Value,
                         RawValueScalingUtil.ValueType.ActualValue);
-                return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), false, IntValue.IntType.Signed);
+                return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), false, IntValue.IntType.Int32T);
             }
             else if (type == MenuEntryDisplayType.StringReadonlyRemoteAdjuster)
             {
@@ -1421,7 +1421,7 @@ namespace Communication.Legacy.InternalApi
                 // the connected version. This is why ConnectedBoilerVersion must be known before
                 // this conversion runs.
                 innerValue += MessageParserDefs.GetPartySwitchValueOffset(BoilerControllerType, _OperationHandler!.ConnectedBoilerVersion);
-                return new IntValue(id, timeStamp, innerValue, false, IntValue.IntType.Signed);
+                return new IntValue(id, timeStamp, innerValue, false, IntValue.IntType.Int32T);
             }
 
             _Logger.Error($"Value interpretation (current value) not implemented for menu entry display type {((byte)type).ToHexString()} ({(byte)type}):"
@@ -1528,7 +1528,7 @@ namespace Communication.Legacy.InternalApi
                 }
                 else
                 {
-                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), true, IntValue.IntType.Signed);
+                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(value)), true, IntValue.IntType.Int32T);
                 }
             }
             else if (type == MenuEntryDisplayType.BooleanParameter)
@@ -1553,11 +1553,11 @@ namespace Communication.Legacy.InternalApi
                     return new IntTupleValue(id, timeStamp, partOne, partTwo, rawResult);
                 }
 
-                return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(innerValue)), true, IntValue.IntType.Signed);
+                return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(innerValue)), true, IntValue.IntType.Int32T);
             }
             else if (type == MenuEntryDisplayType.PumpControllerMode)
             {
-                if (BoilerControllerType == BoilerControllerType.SPS)
+                if (BoilerControllerType == BoilerControllerType.Sps4000)
                 {
                     //the only where the free-text string value is correct for the communication API
                     //because it is not scaled and the value received by the boiler is machine(OS) independent UTF-8.
@@ -1574,7 +1574,7 @@ namespace Communication.Legacy.InternalApi
                 else
                 {
                     double doubleValue = _RawValueScalingUtil.ConvertFromRawValue(RawValueScalingInformation.Category.Parameter, rawId, rawValue.Value, RawValueScalingUtil.ValueType.ActualValue);
-                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(doubleValue)), true, IntValue.IntType.Signed);
+                    return new IntValue(id, timeStamp, Convert.ToInt32(Math.Round(doubleValue)), true, IntValue.IntType.Int32T);
                 }
             }
             else if (type == MenuEntryDisplayType.PumpConfigurationMenu
@@ -1650,7 +1650,7 @@ namespace Communication.Legacy.InternalApi
                 int innerValue = Convert.ToInt32((byte)reply.State);
                 var value = new IntValue(
                     UniqueIdUtil.ToUniqueId(internalRawId, MenuEntryDisplayType.HeatingCircuitOperationMode),
-                    GetTimestampNow(), innerValue, false, IntValue.IntType.Signed);
+                    GetTimestampNow(), innerValue, false, IntValue.IntType.Int32T);
                 
                 progressAction?.Invoke(value);
                 values.Add(value);
@@ -1705,7 +1705,7 @@ namespace Communication.Legacy.InternalApi
                 int innerValue = Convert.ToInt32((byte)reply.State);
                 var value = new IntValue(
                     UniqueIdUtil.ToUniqueId(internalRawId, MenuEntryDisplayType.ShowOperationalState),
-                    GetTimestampNow(), innerValue, false, IntValue.IntType.Signed);
+                    GetTimestampNow(), innerValue, false, IntValue.IntType.Int32T);
 
                 progressAction?.Invoke(value);
                 values.Add(value);
@@ -1765,7 +1765,7 @@ namespace Communication.Legacy.InternalApi
                     continue;
                 }
 
-                ValueMode mode = rawValue.IsAutomaticMode ? ValueMode.AutomaticMode : ValueMode.ManualMode;
+                ValueMode mode = rawValue.IsAutomaticMode ? ValueMode.Automatic : ValueMode.Manual;
 
                 var value = new DigitalValue(id, dateTimeNow, rawValue.IsTurnedOn, mode, true);
                 values.Add(value);
@@ -1832,7 +1832,7 @@ namespace Communication.Legacy.InternalApi
                     continue;
                 }
 
-                ValueMode mode = rawValue.IsAutomaticMode ? ValueMode.AutomaticMode : ValueMode.ManualMode;
+                ValueMode mode = rawValue.IsAutomaticMode ? ValueMode.Automatic : ValueMode.Manual;
                 int intValue = rawValue.Value;
 
                 var value = new AnalogOutputValue(id, dateTimeNow, intValue, mode, true);
@@ -1900,7 +1900,7 @@ namespace Communication.Legacy.InternalApi
                     continue;
                 }
 
-                ValueMode mode = rawValue.IsAutomaticMode ? ValueMode.AutomaticMode : ValueMode.ManualMode;
+                ValueMode mode = rawValue.IsAutomaticMode ? ValueMode.Automatic : ValueMode.Manual;
 
                 var value = new DigitalValue(id, dateTimeNow, rawValue.IsTurnedOn, mode, true);
                 values.Add(value);
@@ -2027,10 +2027,10 @@ namespace Communication.Legacy.InternalApi
                 HeatingTimeListEntryReply receivedValueReply = response;
 
                 ValueCategory category = UniqueIdUtil.GetCategory(type);
-                if (category != ValueCategory.HeatingTimes)
+                if (category != ValueCategory.TimeSchedule)
                 {
                     _Logger.Error("Internal value mapping error while parsing heating time response. "
-                        + $"Expected value category: {ValueCategory.HeatingTimes}, Actual: {category}"
+                        + $"Expected value category: {ValueCategory.TimeSchedule}, Actual: {category}"
                         + $"\nRaw-ID: {receivedRawId}"
                         + $"\nRaw-Value: {receivedValueReply}"
                         + $"\nMenu entry display type: {((byte)type).ToHexString()} ({(byte)type})");
@@ -2163,12 +2163,12 @@ namespace Communication.Legacy.InternalApi
                 responseValues = new List<IValue>(0);
                 return ErrorCode.Cancellation;
             }
-            if (category == ValueCategory.MenuGrouping)
+            if (category == ValueCategory.GroupingEntry)
             {
                 throw new ArgumentException("Tried to set the value of a menu grouping entry!", nameof(category));
             }
-            if (category == ValueCategory.Current
-                || category == ValueCategory.StatusCode) //see also: IsCurrentValueForForcingDisplayType
+            if (category == ValueCategory.CurrentValue
+                || category == ValueCategory.CounterValue) //see also: IsCurrentValueForForcingDisplayType
             {
                 (bool success, (ErrorCode responseError, IReadOnlyCollection<IValue>? responseValuesForCategory)) = 
                     ExecuteWithForcingEnabled(() => (RequestSetCounterValuesById(valuesForCategory, out IReadOnlyCollection<IValue>? responseValuesForCounter, 
@@ -2204,7 +2204,7 @@ namespace Communication.Legacy.InternalApi
             {
                 return RequestForceAnalogOutputValuesById(valuesForCategory, out responseValues, cancellationToken);
             }
-            if (category == ValueCategory.HeatingTimes)
+            if (category == ValueCategory.TimeSchedule)
             {
                 return RequestSetHeatingTimesById(valuesForCategory, out responseValues, cancellationToken);
             }
@@ -2381,7 +2381,7 @@ namespace Communication.Legacy.InternalApi
                 if (parameterValue is StringValue stringValue)
                 {
                     //should only be mapped to a free-text string for SPS
-                    if (BoilerControllerType != BoilerControllerType.SPS)
+                    if (BoilerControllerType != BoilerControllerType.Sps4000)
                     {
                         _Logger.Error("Tried to parse raw parameter value as string, which should only be for the SPS a free-text string value."
                                + $"\nRaw-ID: {rawId}"
@@ -2547,7 +2547,7 @@ namespace Communication.Legacy.InternalApi
                 SetCounterMode counterMode = isFixedCounterId 
                     ? ReservedValueIds.CounterValues.GetModeForFixedIdCounterValue(rawId)
                     : SetCounterMode.CounterArrayValue;
-                if (counterMode == SetCounterMode.None)
+                if (counterMode == SetCounterMode.Undefined)
                 {
                     _Logger.Error($"Invalid counter mode for setting a counter value! Value: {counterValue}, Raw ID: {rawId}");
                     responseValues = new List<IValue>(0);
@@ -2697,8 +2697,8 @@ namespace Communication.Legacy.InternalApi
 
                 var rawValue = new DigitalInputValue
                 {
-                    IsTurnedOn = castedInputValue.Value.digitalValue,
-                    IsAutomaticMode = castedInputValue.Value.modeValue == ValueMode.AutomaticMode
+                    IsTurnedOn = castedInputValue.Value.IsTurnedOn,
+                    IsAutomaticMode = castedInputValue.Value.ValueMode == ValueMode.Automatic
                 };
 
                 var request = new SetDigitalInputCall { Id = rawId, Value = rawValue };
@@ -2732,7 +2732,7 @@ namespace Communication.Legacy.InternalApi
                     if (responseError2 == ErrorCode.Success)
                     {
                         //request again (not too important, if something fails we know the current raw ID)
-                        ValueMode newValueMode = response2.Values[0].IsAutomaticMode ? ValueMode.AutomaticMode : ValueMode.ManualMode;
+                        ValueMode newValueMode = response2.Values[0].IsAutomaticMode ? ValueMode.Automatic : ValueMode.Manual;
                         newParamValue = new DigitalValue(inputValue.Id, GetTimestampNow(), response2.Values[0].IsTurnedOn, newValueMode, true);
                     }
                     else 
@@ -2745,7 +2745,7 @@ namespace Communication.Legacy.InternalApi
                 }
                 else
                 {
-                    newParamValue = new DigitalValue(inputValue.Id, GetTimestampNow(), response.Value.IsTurnedOn, ValueMode.ManualMode, true);
+                    newParamValue = new DigitalValue(inputValue.Id, GetTimestampNow(), response.Value.IsTurnedOn, ValueMode.Manual, true);
                 }
                 values.Add(newParamValue);
 
@@ -2803,8 +2803,8 @@ namespace Communication.Legacy.InternalApi
 
                 var rawValue = new DigitalOutputValue
                 {
-                    IsTurnedOn = castedOutputValue.Value.digitalValue,
-                    IsAutomaticMode = castedOutputValue.Value.modeValue == ValueMode.AutomaticMode
+                    IsTurnedOn = castedOutputValue.Value.IsTurnedOn,
+                    IsAutomaticMode = castedOutputValue.Value.ValueMode == ValueMode.Automatic
                 };
 
                 var request = new SetDigitalOutputCall { Id = rawId, Value = rawValue };
@@ -2836,7 +2836,7 @@ namespace Communication.Legacy.InternalApi
                     if (responseError2 == ErrorCode.Success)
                     {
                         //request again (not too important, if something fails we know the current raw ID)
-                        ValueMode newValueMode = response2.Values[0].IsAutomaticMode ? ValueMode.AutomaticMode : ValueMode.ManualMode;
+                        ValueMode newValueMode = response2.Values[0].IsAutomaticMode ? ValueMode.Automatic : ValueMode.Manual;
                         newParamValue = new DigitalValue(outputValue.Id, GetTimestampNow(), response2.Values[0].IsTurnedOn, newValueMode, true);
                     }
                     else 
@@ -2850,7 +2850,7 @@ namespace Communication.Legacy.InternalApi
                 }
                 else
                 {
-                    newParamValue = new DigitalValue(outputValue.Id, GetTimestampNow(), response.Value.IsTurnedOn, ValueMode.ManualMode, true);
+                    newParamValue = new DigitalValue(outputValue.Id, GetTimestampNow(), response.Value.IsTurnedOn, ValueMode.Manual, true);
                 }
                 values.Add(newParamValue);
 
@@ -2981,7 +2981,7 @@ namespace Communication.Legacy.InternalApi
 
                 var request = new SetAnalogOutputCall {
                     Id = rawId, 
-                    IsAutomaticMode = castedOutputValue.ValueMode == ValueMode.AutomaticMode, 
+                    IsAutomaticMode = castedOutputValue.ValueMode == ValueMode.Automatic, 
                     ManualOperationPercentage = Convert.ToByte(castedOutputValue.Value)
                 };
                 (SetAnalogOutputReply response, ErrorCode responseError) = _OperationHandler!.SetAnalogOutput(request, cancellationToken);
@@ -2997,7 +2997,7 @@ namespace Communication.Legacy.InternalApi
                 }
 
                 var newParamValue = new AnalogOutputValue(analogOutputValue.Id, GetTimestampNow(), response.ValuePercentage,
-                    response.IsAutomaticMode ? ValueMode.AutomaticMode : ValueMode.ManualMode, true);
+                    response.IsAutomaticMode ? ValueMode.Automatic : ValueMode.Manual, true);
                 values.Add(newParamValue);
             }
             responseValues = values;
@@ -3029,7 +3029,7 @@ namespace Communication.Legacy.InternalApi
                 IValue heatingTimeValue = heatingTimes[i];
                 short rawId = UniqueIdUtil.FromUniqueId(heatingTimeValue.Id, out MenuEntryDisplayType type);
                 ValueCategory category = UniqueIdUtil.GetCategory(type);
-                if (category != ValueCategory.HeatingTimes)
+                if (category != ValueCategory.TimeSchedule)
                 {
                     _Logger.Error($"Tried to set an heating (switching) times value with a value of the category {category}."
                                 + $"\nRaw-ID: {rawId}"
@@ -3084,7 +3084,7 @@ namespace Communication.Legacy.InternalApi
 
             // Forcing is only switched on and back off when it was not already enabled, so an
             // existing forcing state is left untouched.
-            bool alreadyEnabled = visualizationStatus.Status.IsFlagSet(VisualizationStatusFlag.ForcingEnabledXORInvalidPin);
+            bool alreadyEnabled = visualizationStatus.Status.IsFlagSet(VisualizationStatusFlag.ForcingIsEnabled);
             try
             {
                 if (!alreadyEnabled)

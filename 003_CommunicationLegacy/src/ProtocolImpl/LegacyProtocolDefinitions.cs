@@ -20,7 +20,7 @@ namespace Communication.Legacy.ProtocolImpl
         public const byte NEXT_ENTRY = 0x01;
         public const byte SAME_ENTRY = 0x00;
 
-        public static readonly Version MIN_VERSION_LTC3200 = new Version(50);
+        public static readonly Version MIN_VERSION_LTC3200 = new Version(50, 0, 0, 0);
     }
 
     internal static class ControlCharacters
@@ -54,12 +54,12 @@ namespace Communication.Legacy.ProtocolImpl
 
     internal static class SoftwareVersionDeviceTypesMapping
     {
-        public static readonly Version VERSION_C70_MIN = new Version(2);
-        public static readonly Version VERSION_PP65_MIN = new Version(1);
+        public static readonly Version VERSION_C70_MIN = new Version(2, 0, 0, 0);
+        public static readonly Version VERSION_PP65_MIN = new Version(1, 0, 0, 0);
     }
 
     internal static class SoftwareVersionSpecialHandlingDefinitions
     {
-        public static readonly Version VERSION_SPS_MIN_CACHING = new Version(1, 9);
+        public static readonly Version VERSION_SPS_MIN_CACHING = new Version(1, 9, 0, 0);
     }
 }

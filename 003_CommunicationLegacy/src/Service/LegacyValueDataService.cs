@@ -33,7 +33,7 @@ namespace Communication.Legacy.Service
     /// </summary>
     internal class LegacyValueDataService : AbstractValueDataServiceBase
     {
-        private const HighResolutionTimerBase.Mode TIMER_ACCURACY = HighResolutionTimerBase.Mode.ForceHighResolution;
+        private const HighResolutionTimerBase.Mode TIMER_ACCURACY = HighResolutionTimerBase.Mode.MostAccurate;
         private const string TIMER_THREAD_NAME = "LegacyValueDataService-Thread";
 
         /// <summary>
@@ -330,7 +330,7 @@ namespace Communication.Legacy.Service
 
             // Even a successful reply is ignored while the proxy reports Disconnected or Lost.
             ConnectionStatus connectionStatus = _ConnectionProxy.ConnectionStatus;
-            if (connectionStatus == ConnectionStatus.Disconnected || connectionStatus == ConnectionStatus.Lost)
+            if (connectionStatus == ConnectionStatus.Disconnected || connectionStatus == ConnectionStatus.Disconnected)
             {
                 return Task.CompletedTask;
             }
@@ -591,7 +591,7 @@ namespace Communication.Legacy.Service
             UniqueIdUtil.FromUniqueId(valueId, out MenuEntryDisplayType displayType);
             var category = UniqueIdUtil.GetCategory(displayType);
 
-            return category != ValueCategory.Heatingtime && category != ValueCategory.HeatingtimeList;
+            return category != ValueCategory.TimeSchedule && category != ValueCategory.TimeSchedule;
         }
 
         /// <summary>

@@ -2,12 +2,11 @@ using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Data.Collections;
 using Communication.Common.Data.Text;
-using Communication.Common.Util;
 using Communication.Common.Values;
 using Communication.Common.Values.Descriptor;
 using Communication.Legacy.Caching;
 using Communication.Legacy.ProtocolImpl;
-using Communication.Legacy.Util.Capabilities;
+using Permission = Communication.Common.Api.Requests.Permission;
 using Common;
 using Common.Util;
 using Logging;
@@ -87,18 +86,18 @@ namespace Communication.Legacy.Util
 
             // add remaining components due to misc entry type
             Component undefinedComponent = new Component("undefined_component",
-                ComponentType.MISC_UNDEFINED_ENTRY_TYPE);
+                ComponentType.Undefined);
             {
                 // The undefined component is always added, even when it has no children, so
                 // callers always get at least one component.
                 IValueDescriptorWritable writableUndefinedComponent = undefinedComponent;
                 writableUndefinedComponent.CaptionTextId = new AppResourceTextId("UNDEFINED_COMPONENT");
-                writableUndefinedComponent.ValueCategory = ValueCategory.GROUPING;
+                writableUndefinedComponent.ValueCategory = ValueCategory.GroupingEntry;
                 writableUndefinedComponent.IsOverridable = false;
                 // Read permission None with an always-visible configuration means only the
                 // children's own checks decide what a client sees.
                 writableUndefinedComponent.ReadPermission = Permission.None;
-                writableUndefinedComponent.WritePermission = Permission.SuperuserElseNone;
+                writableUndefinedComponent.WritePermission = Permission.Developer;
                 writableUndefinedComponent.ConfigurationInfo = ValueDescriptorUtil.GetAlwaysVisibleConfigurationInfo();
 
                 foreach (TreeNode<IValueDescriptor> node in remainingNodes)
@@ -173,7 +172,7 @@ namespace Communication.Legacy.Util
                 writableComponent.WritePermission = fullComponent.WritePermission;
                 writableComponent.Unit = fullComponent.UnitTextId;
                 writableComponent.ValueCategory = fullComponent.ValueCategory;
-                writableComponent.ConfigurationInfo = fullComponent.ConfigurationInfo;
+                writableComponent.ConfigurationInfo = ((IValueDescriptor)fullComponent).ConfigurationInfo;
 
                 visibleComponents.Add(visibleComponent);
             }
@@ -205,7 +204,7 @@ namespace Communication.Legacy.Util
             // A synthetic GROUPING root holds the visible top-level entries and does not take the
             // caption of any source node.
             var entryRootValueDescriptor = new StringValueDescriptor("root");
-            ((IValueDescriptorWritable)entryRootValueDescriptor).ValueCategory = ValueCategory.GROUPING;
+            ((IValueDescriptorWritable)entryRootValueDescriptor).ValueCategory = ValueCategory.GroupingEntry;
 
             var rootEntry = new TreeNode<ValueDescriptorLegacyWrapper>(new ValueDescriptorLegacyWrapper(
                 entryRootValueDescriptor, new MenuListEntryReply {Caption = "root"}));
@@ -244,9 +243,9 @@ namespace Communication.Legacy.Util
             // returning false.
             return type switch
             {
-                BoilerControllerType.LTC3200 =>
+                BoilerControllerType.Ltc3200 =>
                     TryGetComponentTypeForLtc3200(entry, out componentType, out counter),
-                BoilerControllerType.SPS4000 =>
+                BoilerControllerType.Sps4000 =>
                     TryGetComponentTypeForSps4000(entry, out componentType, out counter),
                 _ => throw new ArgumentException("Invalid boiler controller type used inside the legacy API!"),
             };
@@ -274,42 +273,42 @@ namespace Communication.Legacy.Util
                 if (entry.NextLevel == 100)
                 {
                     // root: "general environment data" menu entry
-                    componentType = ComponentType.OVERVIEW;
+                    componentType = ComponentType.SystemInfo;
                 }
                 else if (entry.NextLevel == 580)
                 {
                     // root: ecos menu entry
-                    componentType = ComponentType.ECOS;
+                    componentType = ComponentType.Ecos;
                 }
                 else if (entry.NextLevel == 500)
                 {
                     // root: chimney sweep
-                    componentType = ComponentType.CHIMNEY_SWEEPER;
+                    componentType = ComponentType.ChimneySweeper;
                 }
                 else if (entry.NextLevel == 590)
                 {
                     // root: "device configuration" menu entry
-                    componentType = ComponentType.DEVICE_CONFIGURATION;
+                    componentType = ComponentType.DeviceConfiguration;
                 }
                 else if (entry.NextLevel == 560)
                 {
                     // root: maintenance control menu
-                    componentType = ComponentType.MAINTENANCE_CONTROL;
+                    componentType = ComponentType.MaintenanceControl;
                 }
                 else if (entry.NextLevel == 570)
                 {
                     // root: "bus modules" menu entry
-                    componentType = ComponentType.BUS_MODULES;
+                    componentType = ComponentType.BusModules;
                 }
                 else if (entry.NextLevel == 600)
                 {
                     // root: boiler menu
-                    componentType = ComponentType.BOILER_MENU;
+                    componentType = ComponentType.BoilerMenu;
                 }
                 else if (entry.NextLevel == 700)
                 {
                     // root: "value monitoring" menu entry
-                    componentType = ComponentType.OVERVIEW;
+                    componentType = ComponentType.SystemInfo;
                     // Value monitoring shares the OVERVIEW type, so counter 2 keeps it apart from
                     // the general overview, whose counter is null.
                     counter = 2;
@@ -318,18 +317,18 @@ namespace Communication.Legacy.Util
                          entry.NextLevel == 1106 || entry.NextLevel == 1113)
                 {
                     // root: menus belonging to hydraulic overview menus (0-3 buffer storage tanks, hot water tank, solar menu)
-                    componentType = ComponentType.HYDRAULIC_OVERVIEWS;
+                    componentType = ComponentType.HydraulicOverviews;
                 }
                 else if (entry.NextLevel == 2604)
                 {
                     // root: "display brightness" menu entry
-                    componentType = ComponentType.DISPLAY_BRIGHTNESS;
+                    componentType = ComponentType.DisplayBrightness;
                 }
             }
             else if (entry.CurrentLevel == 200 && (entry.NextLevel >= 2100 && entry.NextLevel <= 2170))
             {
                 // second order under boiler
-                componentType = ComponentType.BOILER;
+                componentType = ComponentType.Boiler;
                 // Levels step by 10 and start at 2100, so the counter is 1-based. Example: 2130 /
                 // 10 = 213, 213 - 210 + 1 = 4.
                 counter = (entry.NextLevel / 10) - 210 + 1;
@@ -337,7 +336,7 @@ namespace Communication.Legacy.Util
             else if (entry.CurrentLevel == 300 && (entry.NextLevel >= 3100 && entry.NextLevel <= 3270))
             {
                 // second order under heating circuits
-                componentType = ComponentType.HEATING_CIRCUIT;
+                componentType = ComponentType.HeatingCircuit;
                 // Example: 3270 / 10 - 310 + 1 = 18, the highest heating circuit accepted by the
                 // range check.
                 counter = (entry.NextLevel / 10) - 310 + 1;
@@ -345,7 +344,7 @@ namespace Communication.Legacy.Util
             else if (entry.CurrentLevel == 400 && (entry.NextLevel >= 4100 && entry.NextLevel <= 4130))
             {
                 // second order under heating error histories
-                componentType = ComponentType.HEATING_CIRCUIT_ERROR_HISTORY;
+                componentType = ComponentType.HeatingCircuitErrorHistory;
                 // Example: 4100 gives 1 and 4130 gives 4.
                 counter = (entry.NextLevel / 10) - 410 + 1;
             }
@@ -361,7 +360,7 @@ namespace Communication.Legacy.Util
             {
                 // On SPS4000 every root-level entry becomes one mixed configuration component, and
                 // no deeper entry becomes a component.
-                componentType = ComponentType.MISC_MIXED_CONFIGURATION;
+                componentType = ComponentType.MixedConfiguration;
                 counter = null;
                 return true;
             }
@@ -376,7 +375,7 @@ namespace Communication.Legacy.Util
         {
             // Validate before traversal so an unsupported type throws once here, and not from
             // inside the traversal callback.
-            if (type != BoilerControllerType.LTC3200 && type != BoilerControllerType.SPS4000) // explicit check for special case
+            if (type != BoilerControllerType.Ltc3200 && type != BoilerControllerType.Sps4000) // explicit check for special case
             {
                 throw new ArgumentException("Invalid boiler controller type used inside the legacy API!");
             }
@@ -472,7 +471,7 @@ namespace Communication.Legacy.Util
             writableComponent.InfoTextId = rootValueDescriptor.InfoTextId;
             writableComponent.Unit = null;
             writableComponent.IsOverridable = false;
-            writableComponent.ValueCategory = ValueCategory.GROUPING;
+            writableComponent.ValueCategory = ValueCategory.GroupingEntry;
             writableComponent.ReadPermission = rootValueDescriptor.ReadPermission;
             writableComponent.WritePermission = rootValueDescriptor.WritePermission;
             writableComponent.ConfigurationInfo = rootValueDescriptor.ConfigurationInfo;
@@ -484,7 +483,7 @@ namespace Communication.Legacy.Util
         {
             // A status exists only for types that carry a counter, and only boilers and heating
             // circuits get one.
-            if (type == ComponentType.UNDEFINED || !typeCounter.HasValue)
+            if (type == ComponentType.Undefined || !typeCounter.HasValue)
             {
                 return null;
             }
@@ -495,14 +494,14 @@ namespace Communication.Legacy.Util
             var counterValue = System.Convert.ToInt16(typeCounter.Value);
             switch (type)
             {
-                case ComponentType.HEATING_CIRCUIT:
+                case ComponentType.HeatingCircuit:
                     {
                         int itemCounter = counterValue;
                         valueDescriptor =
                             ValueDescriptorUtil.CreateHeatingCircuitStatusValueDescriptor(in itemCounter, stringParameterTexts);
                         break;
                     }
-                case ComponentType.BOILER:
+                case ComponentType.Boiler:
                     {
                         int itemCounter = counterValue;
                         valueDescriptor =
@@ -685,7 +684,7 @@ namespace Communication.Legacy.Util
 
                 PruneGroupingEntryLeaves(child);
 
-                if (child.Value.ValueCategory == ValueCategory.GROUPING && child.Children.Count == 0)
+                if (child.Value.ValueCategory == ValueCategory.GroupingEntry && child.Children.Count == 0)
                 {
                     root.RemoveChild(child);
                 }
@@ -700,7 +699,7 @@ namespace Communication.Legacy.Util
 
                 PruneGroupingEntryLeaves(child);
 
-                if (child.Value.ValueDescriptor.ValueCategory == ValueCategory.GROUPING && child.Children.Count == 0)
+                if (child.Value.ValueDescriptor.ValueCategory == ValueCategory.GroupingEntry && child.Children.Count == 0)
                 {
                     root.RemoveChild(child);
                 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Communication.Legacy.ProtocolImpl;
 using System.Linq;
 using Communication.Common.Api.Requests;
+using Permission = Communication.Common.Api.Requests.Permission;
 using Communication.Common.Values;
 
 namespace Communication.Legacy.Util

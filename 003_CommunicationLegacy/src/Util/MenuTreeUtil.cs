@@ -59,9 +59,11 @@ namespace Communication.Legacy.Util
 
             // The synthetic root carries the caption "root" and is the node the visible tree
             // copies as its own root.
+            IValueDescriptorWritable rootDescriptor = new StringValueDescriptor("root");
+            rootDescriptor.ValueCategory = ValueCategory.GroupingEntry;
             var root = new TreeNode<ValueDescriptorLegacyWrapper>(
                 new ValueDescriptorLegacyWrapper(
-                    new StringValueDescriptor("root") {ValueCategory = ValueCategory.General},
+                    rootDescriptor,
                     new MenuListEntryReply {Caption = "root"}));
 
             GenerateTreeRecursive(root, 1, menuEntries, type, parameterEntries, currentValueEntries, stringParameterTexts, counterValuesInformation);
@@ -71,7 +73,7 @@ namespace Communication.Legacy.Util
                 // Move all its children one level up.
                 // This is required because within the HEATING category "Time Programme" an additional level is inserted by LTCWin.
                 var secondLevel = root.Children.FirstOrDefault(x => x.Value.MenuEntry.ListIndex == 1
-                                                                    && UniqueIdUtil.GetCategory(x.Value.MenuEntry.DisplayType) == ValueCategory.General
+                                                                    && UniqueIdUtil.GetCategory(x.Value.MenuEntry.DisplayType) == ValueCategory.GroupingEntry
                                                                     && x.Children.Count > 0
                                                                     && string.IsNullOrWhiteSpace(x.Value.MenuEntry.Caption));
 

@@ -16,7 +16,7 @@ namespace Communication.Legacy.Util
         /// </summary>
         /// <param name="legacyType">The object to convert.</param>
         /// <returns>A converted object.</returns>
-        public static TimeFrameLegacy ToCommonType(HeatingTimePhase legacyType)
+        public static TimeFrameLegacy ToCommonType(this HeatingTimePhase legacyType)
         {
             // Start and end are taken over unchanged as total minutes.
             bool tmp = legacyType.IsEnabled;
@@ -28,7 +28,7 @@ namespace Communication.Legacy.Util
         /// </summary>
         /// <param name="commonType">The object to convert.</param>
         /// <returns>A converted object.</returns>
-        public static HeatingTimePhase ToLegacyType(TimeFrameLegacy commonType)
+        public static HeatingTimePhase ToLegacyType(this TimeFrameLegacy commonType)
         {
             // Copies the enabled flag and the start and end times in total minutes one to one,
             // reversing ToCommonType.

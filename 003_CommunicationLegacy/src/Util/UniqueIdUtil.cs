@@ -59,7 +59,7 @@ internal static class UniqueIdUtil
     {
         // Selection entries and reserved time schedule entries are keyed by their list index
         // instead of the parameter id.
-        if (GetCategory(entry.DisplayType) == ValueCategory.Selection ||
+        if (GetCategory(entry.DisplayType) == ValueCategory.GroupingEntry ||
             entry.DisplayType == MenuEntryDisplayType.TimeScheduleReserved)
         {
             return ToUniqueId(entry.ListIndex, entry.DisplayType);
@@ -145,16 +145,16 @@ internal static class UniqueIdUtil
             case MenuEntryDisplayType.StringReadonly:
             case MenuEntryDisplayType.StringReadonlyRemoteAdjuster:
             case MenuEntryDisplayType.IntegerUnsignedReadonly:
-                return ValueCategory.Setting;
+                return ValueCategory.CurrentValue;
             case MenuEntryDisplayType.BinaryInputManipulatable:
-                return ValueCategory.InputBool;
+                return ValueCategory.DigitalInput;
             case MenuEntryDisplayType.BinaryOutputManipulatable:
-                return ValueCategory.OutputBool;
+                return ValueCategory.DigitalOutput;
             case MenuEntryDisplayType.AnalogOutputManipulatable:
             case MenuEntryDisplayType.TwoValuesEntry:
-                return ValueCategory.OutputAnalog;
+                return ValueCategory.AnalogOutput;
             case MenuEntryDisplayType.ManualOperationBinaryOutput:
-                return ValueCategory.TwoValues;
+                return ValueCategory.ManualOperation;
             case MenuEntryDisplayType.SelectionMenu:
             case MenuEntryDisplayType.SelectionMenu2:
             case MenuEntryDisplayType.SelectionMenu3:
@@ -163,25 +163,25 @@ internal static class UniqueIdUtil
             case MenuEntryDisplayType.SelectionMenuOptions:
             case MenuEntryDisplayType.AssignDisplay:
             case MenuEntryDisplayType.AssignDisplaySelection:
-                return ValueCategory.Selection;
+                return ValueCategory.GroupingEntry;
             case MenuEntryDisplayType.ShowOperationalState:
             case MenuEntryDisplayType.HeatingCircuitOperationMode:
-                return ValueCategory.Operation;
+                return ValueCategory.State;
             case MenuEntryDisplayType.ConfigurationMenu:
             case MenuEntryDisplayType.OptionsMenu:
             case MenuEntryDisplayType.OptionsMenuIfNoConfiguration:
             case MenuEntryDisplayType.MenuSelectionSmallText:
-                return ValueCategory.Menu;
+                return ValueCategory.StaticValue;
             default:
                 // Codes without an explicit case fall back to Selection, except 222 and 223, which
                 // get their own category.
                 byte code = (byte)displayType;
                 if (code == 222 || code == 223)
                 {
-                    return ValueCategory.DefaultCase;
+                    return ValueCategory.TimeSchedule;
                 }
 
-                return ValueCategory.Selection;
+                return ValueCategory.GroupingEntry;
         }
     }
     

@@ -10,6 +10,8 @@ using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
 using Communication.Common.Values.Descriptor;
 using Communication.Legacy.ProtocolImpl;
+using Permission = Communication.Common.Api.Requests.Permission;
+using Common;
 using Common.Util;
 using log4net;
 using Logging;
@@ -95,7 +97,7 @@ namespace Communication.Legacy.Util
                     break;
                 case MenuEntryDisplayType.PumpControllerMode:
                     // On Ltc64 this is free text. Other types choose from string list 18.
-                    if(type == BoilerControllerType.Ltc64)
+                    if(type == BoilerControllerType.Sps4000)
                         {
                         result = CreateFreeTextStringParameterDescriptor(valueId);
                         isReadonly = false;
@@ -108,10 +110,10 @@ namespace Communication.Legacy.Util
                     int listId;
                     switch(type)
                         {
-                        case BoilerControllerType.Ltc32:
+                        case BoilerControllerType.Ltc3200:
                             listId = 5;
                             break;
-                        case BoilerControllerType.Ltc64:
+                        case BoilerControllerType.Sps4000:
                             // Ltc64 uses the parameter ID as the string list ID, except for
                             // parameter 442, which shares list 5 with Ltc32. Other controller
                             // types are rejected.
@@ -186,7 +188,7 @@ namespace Communication.Legacy.Util
                 case MenuEntryDisplayType.TimeScheduleReserved:
                     // Only Ltc32 has a weekly schedule layout. Other types show the entry as plain
                     // text.
-                    result = type == BoilerControllerType.Ltc32
+                    result = type == BoilerControllerType.Ltc3200
                         ? CreateTimeScheduleParameterDescriptor(valueId, menuListEntry, ref additionalErrorInfo)
                         : CreateStringValueDescriptor(valueId);
                     isReadonly = false;
@@ -238,9 +240,9 @@ namespace Communication.Legacy.Util
                     result = CreateStringValueDescriptor(valueId);
                     // Off Ltc32 these entries are shown as configuration menus, and the later
                     // default category step is skipped for them.
-                    if(type != BoilerControllerType.Ltc32)
+                    if(type != BoilerControllerType.Ltc3200)
                         {
-                        result.ValueCategory = ValueCategory.ConfigurationMenu;
+                        result.ValueCategory = ValueCategory.StaticValue;
                         skipDefaultValueCategoryAssignment = true;
                         }
 
@@ -278,7 +280,7 @@ namespace Communication.Legacy.Util
 
             // Only entries that ended up as InfoText can become counters. This runs after the
             // category is assigned, because that assignment can change the category.
-            if(counterValuesInformation != null && result.ValueCategory == ValueCategory.InfoText)
+            if(counterValuesInformation != null && result.ValueCategory == ValueCategory.CurrentValue)
                 {
                 AdjustToCounterValueIfNecessary(counterValuesInformation, rawParamId, menuListEntry.DisplayType, result);
                 }
@@ -381,7 +383,7 @@ namespace Communication.Legacy.Util
                 return null;
                 }
 
-            valueDescriptor.ValueCategory = ValueCategory.Readonly;
+            valueDescriptor.ValueCategory = ValueCategory.State;
             valueDescriptor.WritePermission = Permission.None;
             valueDescriptor.ConfigurationInfo = GetAlwaysVisibleConfigurationInfo();
             return valueDescriptor;
@@ -402,7 +404,7 @@ namespace Communication.Legacy.Util
                 return null;
                 }
 
-            valueDescriptor.ValueCategory = ValueCategory.Readonly;
+            valueDescriptor.ValueCategory = ValueCategory.State;
             valueDescriptor.WritePermission = Permission.None;
             valueDescriptor.ConfigurationInfo = GetAlwaysVisibleConfigurationInfo();
             return valueDescriptor;
@@ -417,21 +419,17 @@ namespace Communication.Legacy.Util
 
         private static IValueDescriptorWritable CreateStringValueDescriptor(string valueId)
             {
-            var valueDescriptor = new StringValueDescriptor(valueId)
-                {
-                IsOverridable = false,
-                WritePermission = Permission.None,
-                ValueCategory = ValueCategory.InfoText
-                };
+            IValueDescriptorWritable valueDescriptor = new StringValueDescriptor(valueId);
+            valueDescriptor.IsOverridable = false;
+            valueDescriptor.WritePermission = Permission.None;
+            valueDescriptor.ValueCategory = ValueCategory.CurrentValue;
             return valueDescriptor;
             }
 
         private static IValueDescriptorWritable CreateConfigurationSelectionMenuValueDescriptor(string valueId, in MenuListEntryReply menuEntry, out bool skipDefaultValueCategoryAssignment)
             {
-            var valueDescriptor = new StringValueDescriptor(valueId)
-                {
-                IsOverridable = false
-                };
+            IValueDescriptorWritable valueDescriptor = new StringValueDescriptor(valueId);
+            valueDescriptor.IsOverridable = false;
             // With no next level there is no submenu, so the entry keeps its default category.
             if(menuEntry.NextLevel == 0)
                 {
@@ -439,7 +437,7 @@ namespace Communication.Legacy.Util
                 return valueDescriptor; // no subsequent options
                 }
 
-            valueDescriptor.ValueCategory = ValueCategory.ConfigurationMenu;
+            valueDescriptor.ValueCategory = ValueCategory.StaticValue;
             skipDefaultValueCategoryAssignment = true;
             return valueDescriptor;
             }
@@ -453,11 +451,9 @@ namespace Communication.Legacy.Util
             var nextLevelId = menuEntry.NextLevel;
             if(ignoredNextLevels.Contains(nextLevelId))
                 {
-                var valueDescriptor = new StringValueDescriptor(valueId)
-                    {
-                    IsOverridable = false,
-                    ValueCategory = ValueCategory.OptionMenu
-                    };
+                IValueDescriptorWritable valueDescriptor = new StringValueDescriptor(valueId);
+                valueDescriptor.IsOverridable = false;
+                valueDescriptor.ValueCategory = ValueCategory.StaticValue;
                 return valueDescriptor;
                 }
 
@@ -466,11 +462,9 @@ namespace Communication.Legacy.Util
 
         private static IValueDescriptorWritable CreateOptionsValueDescriptor(string valueId)
             {
-            var valueDescriptor = new StringValueDescriptor(valueId)
-                {
-                IsOverridable = false,
-                ValueCategory = ValueCategory.OptionMenu
-                };
+            IValueDescriptorWritable valueDescriptor = new StringValueDescriptor(valueId);
+            valueDescriptor.IsOverridable = false;
+            valueDescriptor.ValueCategory = ValueCategory.StaticValue;
             return valueDescriptor;
             }
 
@@ -514,12 +508,10 @@ namespace Communication.Legacy.Util
 
         private static IValueDescriptorWritable CreateIntValueDescriptor(string valueId, CurrentValuesListEntryReply currentValuesMeta)
             {
-            var valueDescriptor = new IntValueDescriptor(valueId)
-                {
-                IsOverridable = false,
-                Unit = UniqueIdUtil.ToCommonType(currentValuesMeta.Unit),
-                DefaultTrendScaleInfo = ExtractDefaultTrendScaleInfo(currentValuesMeta)
-                };
+            IValueDescriptorWritable valueDescriptor = new IntValueDescriptor(valueId);
+            valueDescriptor.IsOverridable = false;
+            valueDescriptor.Unit = UniqueIdUtil.ToCommonType(currentValuesMeta.Unit);
+            valueDescriptor.DefaultTrendScaleInfo = ExtractDefaultTrendScaleInfo(currentValuesMeta);
             return valueDescriptor;
             }
 
@@ -532,38 +524,30 @@ namespace Communication.Legacy.Util
 
             // Any non-zero raw default is true.
             var defaultValue = Convert.ToBoolean(metaEntry.DefaultValue);
-            var valueDescriptor = new BooleanValueDescriptor(valueId, defaultValue)
-                {
-                IsOverridable = false
-                };
+            IValueDescriptorWritable valueDescriptor = new BooleanValueDescriptor(valueId, defaultValue);
+            valueDescriptor.IsOverridable = false;
             return valueDescriptor;
             }
 
         private static IValueDescriptorWritable CreateAnalogOutputValueDescriptor(string valueId)
             {
-            var valueDescriptor = new AnalogOutputValueDescriptor(valueId)
-                {
-                IsOverridable = true,
-                Unit = new TextId("reserved_unit_percentage")
-                };
+            IValueDescriptorWritable valueDescriptor = new AnalogOutputValueDescriptor(valueId);
+            valueDescriptor.IsOverridable = true;
+            valueDescriptor.Unit = new TextId("reserved_unit_percentage");
             return valueDescriptor;
             }
 
         private static IValueDescriptorWritable CreateManualOperationValueDescriptor(string valueId)
             {
-            var valueDescriptor = new ManualOperationValueDescriptor(valueId)
-                {
-                IsOverridable = true
-                };
+            IValueDescriptorWritable valueDescriptor = new ManualOperationValueDescriptor(valueId);
+            valueDescriptor.IsOverridable = true;
             return valueDescriptor;
             }
 
         private static IValueDescriptorWritable CreateDigitalValueDescriptor(string valueId)
             {
-            var valueDescriptor = new DigitalValueDescriptor(valueId)
-                {
-                IsOverridable = true
-                };
+            IValueDescriptorWritable valueDescriptor = new DigitalValueDescriptor(valueId);
+            valueDescriptor.IsOverridable = true;
             return valueDescriptor;
             }
 
@@ -647,10 +631,8 @@ namespace Communication.Legacy.Util
                 windows.Add(new TimeScheduleWindow(equivalentDayOfWeek, windowId));
                 }
 
-            var valueDescriptor = new TimeScheduleValueDescriptorLegacy(valueId, windows)
-                {
-                IsOverridable = false
-                };
+            IValueDescriptorWritable valueDescriptor = new TimeScheduleValueDescriptorLegacy(valueId, windows);
+            valueDescriptor.IsOverridable = false;
             return valueDescriptor;
             }
 
@@ -818,20 +800,16 @@ namespace Communication.Legacy.Util
                 }
 
             additionalErrorInfo = string.Empty;
-            var valueDescriptor = new StringSelectionValueDescriptor(valueId, options)
-                {
-                IsOverridable = false
-                };
+            IValueDescriptorWritable valueDescriptor = new StringSelectionValueDescriptor(valueId, options);
+            valueDescriptor.IsOverridable = false;
             return valueDescriptor;
             }
 
         private static IValueDescriptorWritable CreateFreeTextStringParameterDescriptor(string valueId)
             {
             // Length may be 0 up to the protocol's value field limit.
-            var valueDescriptor = new StringValueDescriptor(valueId, 0, MAX_TEXT_VALUE_LENGTH)
-                {
-                IsOverridable = false
-                };
+            IValueDescriptorWritable valueDescriptor = new StringValueDescriptor(valueId, 0, MAX_TEXT_VALUE_LENGTH);
+            valueDescriptor.IsOverridable = false;
             return valueDescriptor;
             }
 
@@ -881,12 +859,10 @@ namespace Communication.Legacy.Util
 
         private static IValueDescriptorWritable CreateFloatValueDescriptor(string valueId, CurrentValuesListEntryReply currentValuesMeta)
             {
-            var valueDescriptor = new FloatValueDescriptor(valueId, (int)currentValuesMeta.DecimalPlaces)
-                {
-                IsOverridable = false,
-                Unit = UniqueIdUtil.ToCommonType(currentValuesMeta.Unit),
-                DefaultTrendScaleInfo = ExtractDefaultTrendScaleInfo(currentValuesMeta)
-                };
+            IValueDescriptorWritable valueDescriptor = new FloatValueDescriptor(valueId, (int)currentValuesMeta.DecimalPlaces);
+            valueDescriptor.IsOverridable = false;
+            valueDescriptor.Unit = UniqueIdUtil.ToCommonType(currentValuesMeta.Unit);
+            valueDescriptor.DefaultTrendScaleInfo = ExtractDefaultTrendScaleInfo(currentValuesMeta);
             return valueDescriptor;
             }
 
@@ -939,7 +915,7 @@ namespace Communication.Legacy.Util
                 return null;
                 }
 
-            return new TrendScaleInfo(nonNullValue, minBound: 0.0, maxBound: 0.0);
+            return new TrendScaleInfo(nonNullValue, valueAt0Percent: 0.0, offset: 0.0);
             }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -978,9 +954,9 @@ namespace Communication.Legacy.Util
                 {
                 switch(component.Type)
                     {
-                    case ComponentType.BoilerCircuit:
+                    case ComponentType.Boiler:
                     case ComponentType.HeatingCircuit:
-                    case ComponentType.WaterCircuit:
+                    case ComponentType.HotWaterTank:
                         UpdateFullQualifiedCaptionTextIdForComponent(component);
                         break;
                     }
@@ -1001,7 +977,7 @@ namespace Communication.Legacy.Util
                     return; // <Meta Component> handling
                     }
 
-                var fullQualifiedCaptionTextId = new CompositeTextId(componentTextId, separatorTextId, valueDesc.CaptionTextId);
+                var fullQualifiedCaptionTextId = new CompositeTextId(new[] { componentTextId, separatorTextId, valueDesc.CaptionTextId });
                 ((IValueDescriptorWritable)valueDesc).FullQualifiedCaptionTextId = fullQualifiedCaptionTextId;
                 });
             }

@@ -14,7 +14,7 @@ namespace Communication.Legacy.Ibn.Data
 		/// Fixed for this class; consumers use it to tell this configuration type apart from other
 		/// ISystemConfiguration kinds.
 		/// </summary>
-		public ISystemConfiguration.ConfigurationType Type => ISystemConfiguration.ConfigurationType.IbnConfiguration;
+		public ISystemConfiguration.ConfigurationType Type => ISystemConfiguration.ConfigurationType.Ibn;
 
 		/// <summary>
 		/// Gets the type of controller from which this configuration has been read.

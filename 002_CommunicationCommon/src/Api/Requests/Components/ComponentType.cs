@@ -31,6 +31,18 @@ namespace Communication.Common.Api.Requests.Components
         RoomControlModule,
         ThermostatController,
 
+        // Menus of the legacy controllers that are shown as components
+        Ecos,
+        ChimneySweeper,
+        DeviceConfiguration,
+        MaintenanceControl,
+        BusModules,
+        BoilerMenu,
+        HydraulicOverviews,
+        DisplayBrightness,
+        HeatingCircuitErrorHistory,
+        MixedConfiguration,
+
         /// <summary>
         /// Undefined is fixed at int.MaxValue, so adding new kinds before it never changes its
         /// value. Inserting before other members does shift theirs.

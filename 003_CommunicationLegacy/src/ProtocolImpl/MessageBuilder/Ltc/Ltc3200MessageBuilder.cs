@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Common.Util;
 using Communication.Common.Data;
 using Communication.Legacy.ProtocolImpl.MessageBuilder.Common;
+using Ltc3200MessageBuilderDefs = Communication.Legacy.ProtocolImpl.MessageParser.Ltc.Ltc3200MessageParserDefs;
 using Logging;
 using Version = Communication.Common.Data.Version;
 
@@ -111,7 +112,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Ltc
                 case MessageBuilderDefs.CommandId.GetAccessLevel:
                     return ConnectedBoilerVersion >= Ltc3200MessageBuilderDefs.VersionRestrictions.MIN_VERSION_GET_ACCESS_RIGHTS;
                 case MessageBuilderDefs.CommandId.GetInternalCounter:
-                    return ConnectedBoilerVersion >= Ltc3200MessageBuilderDefs.VersionRestrictions.MIN_VERSION_SET_INTERNAL_COUNTER;
+                    return ConnectedBoilerVersion >= Ltc3200MessageBuilderDefs.VersionRestrictions.MIN_VERSION_COUNTERS;
                 case MessageBuilderDefs.CommandId.BoilerRemoteControl:
                     return true;
                 // These Sps list commands are gated by the heating circuit state and water boiler

@@ -14,7 +14,7 @@ using Version = Communication.Common.Data.Version;
 
 namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 {
-    using ControlCharacters = MessageParserDefs.ControlCharacters;
+    using ControlCharacters = Communication.Legacy.ProtocolImpl.ControlCharacters;
 
     /// <summary>
     /// Base for the legacy protocol parsers. Bytes are fed in one at a time through ParseFrame,
@@ -73,7 +73,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             // This check runs on the raw byte, before unescaping and whatever the current state.
             // Start byte 1 followed by 0xFD always restarts framing, even in the middle of a
             // frame. Any partly received frame is dropped without being parsed.
-            if (this._PreviousByte == (byte)ControlCharacters.StartWordByte1
+            if (this._PreviousByte == LegacyProtocolDefinitions.START_1
                 && newByte == 0xFD)
             {
                 //The next byte shall be the Mode
@@ -107,7 +107,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 // shows only the bytes received since then. Leaving this state is handled by the
                 // restart check above, not here.
                 case ParserFrameState.StartWordByte1:
-                    if (newByte != (byte)ControlCharacters.StartWordByte1 && !this._PrintedSearchForFirstByte)
+                    if (newByte != LegacyProtocolDefinitions.START_1 && !this._PrintedSearchForFirstByte)
                     {
                         this.LogFrameError("Invalid start word byte. Waiting to receive new start word.");
                         this._PrintedSearchForFirstByte = true;
@@ -124,7 +124,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                     this.ResetParserFrameState();
                     break;
                 case ParserFrameState.Mode:
-                    if (newByte != (byte)MessageParserDefs.Mode.Normal)
+                    if (newByte != LegacyProtocolDefinitions.DEFAULT_MODE)
                     {
                         this.LogFrameError("Mode did not match the expected value.");
                         this.ResetParserFrameState();
@@ -149,7 +149,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 case ParserFrameState.PayloadLength:
                     // The length byte also counts the message ID byte, so 0 is rejected because an
                     // ID must always be present. Values above MAX_PAY_LENGTH are rejected as well.
-                    if (newByte > MessageParserDefs.MAX_PAY_LENGTH || newByte < 1)
+                    if (newByte > LegacyProtocolDefinitions.MAX_DATA_LEN || newByte < 1)
                     {
                         this.LogFrameError("Frame payload length exceeded allowed length.");
                         this.ResetParserFrameState();
@@ -476,7 +476,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             // signals that more entries follow.
             bool result = 1 == payload.Length;
 
-            if (result && payload.Length > 0 && payload[0] == (byte)ControlCharacters.NextStringParameterByte)
+            if (result && payload.Length > 0 && payload[0] == LegacyProtocolDefinitions.NEXT_ENTRY)
             {
                 this.LogWarning("Received empty list entry (only one byte) with 'Next' set to true.");
             }
@@ -529,9 +529,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             }
 
             // This is a minimum. Extra bytes after the caption are ignored.
-            if (MessageParserDefs.NUMBER_OF_MENU_ENTRY_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.MENU_LIST_ENTRY_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length", $"Expected minimum: {MessageParserDefs.NUMBER_OF_MENU_ENTRY_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length", $"Expected minimum: {MessageParserDefs.PayloadLengths.MENU_LIST_ENTRY_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -576,9 +576,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 return true;
             }
 
-            if (MessageParserDefs.NUMBER_OF_CURRENT_VALUE_ENTRY_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.CURRENT_VALUES_LIST_ENTRY_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.NUMBER_OF_CURRENT_VALUE_ENTRY_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.PayloadLengths.CURRENT_VALUES_LIST_ENTRY_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -642,9 +642,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 return ErrorCode.EarlyEnd;
             }
 
-            if (MessageParserDefs.NUMBER_OF_HEATING_TIME_ENTRY_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.HEATING_TIMES_LIST_ENTRY != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_HEATING_TIME_ENTRY_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.HEATING_TIMES_LIST_ENTRY}, Actual: {payload.Length}");
                 return ErrorCode.FormatError;
             }
 
@@ -681,9 +681,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 return true;
             }
 
-            if (MessageParserDefs.NUMBER_OF_INFO_TEXT_ENTRIES_SEGMENT_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.INFO_TEXTS_LIST_ENTRY_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.NUMBER_OF_INFO_TEXT_ENTRIES_SEGMENT_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.PayloadLengths.INFO_TEXTS_LIST_ENTRY_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -716,9 +716,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 return true;
             }
 
-            if (MessageParserDefs.NUMBER_OF_ERROR_ENTRY_SEGMENT_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.ERROR_LIST_ENTRY_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $" Expected minimum: {MessageParserDefs.NUMBER_OF_ERROR_ENTRY_SEGMENT_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $" Expected minimum: {MessageParserDefs.PayloadLengths.ERROR_LIST_ENTRY_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -829,14 +829,14 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new BoilerConfigurationReply();
 
-            if (payload.Length % MessageParserDefs.NUMBER_OF_BOILER_CONFIGURATION_ENTRY_BYTES != 0)
+            if (payload.Length % MessageParserDefs.PayloadLengths.BOILER_CONFIGURATION != 0)
             {
-                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_BOILER_CONFIGURATION_ENTRY_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.PayloadLengths.BOILER_CONFIGURATION}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
             // The list is sized ahead of time from the entry count.
-            msg.BoilerConfigurationCodes = new List<BoilerConfigurationEntry>(payload.Length / MessageParserDefs.NUMBER_OF_BOILER_CONFIGURATION_ENTRY_BYTES);
+            msg.BoilerConfigurationCodes = new List<BoilerConfigurationEntry>(payload.Length / MessageParserDefs.PayloadLengths.BOILER_CONFIGURATION);
 
             // The group number is the position of the entry. The first entry becomes group 0, the
             // second group 1, and so on.
@@ -866,9 +866,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
             // The layout is one group byte plus one standard configuration entry, so the length
             // must be exactly the entry size plus 1.
-            if (MessageParserDefs.NUMBER_OF_BOILER_CONFIGURATION_ENTRY_BYTES + 1 != payload.Length)
+            if (MessageParserDefs.PayloadLengths.BOILER_CONFIGURATION + 1 != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_BOILER_CONFIGURATION_ENTRY_BYTES + 1}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.BOILER_CONFIGURATION + 1}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -897,9 +897,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 return true;
             }
 
-            if (MessageParserDefs.NUMBER_OF_STRING_PARAM_ENTRY_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.STRING_PARAMETER_TEXT_ENTRY_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_STRING_PARAM_ENTRY_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length", $"Expected: multiple of {MessageParserDefs.PayloadLengths.STRING_PARAMETER_TEXT_ENTRY_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -926,9 +926,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             }
 
             // This is a minimum length check. The text after Id takes the remaining bytes.
-            if (MessageParserDefs.NUMBER_OF_UNIT_TEXT_ENTRY_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.UNIT_TEXT_ENTRY_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_UNIT_TEXT_ENTRY_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.PayloadLengths.UNIT_TEXT_ENTRY_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -948,18 +948,18 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
             // Each value has a fixed width, so the payload must be a whole multiple of it. An
             // empty payload gives an empty list.
-            if (payload.Length % MessageParserDefs.NUMBER_OF_CURRENT_VALUE_BY_ID_BYTES != 0)
+            if (payload.Length % MessageParserDefs.PayloadLengths.CURRENT_VALUES_BY_ID_BYTES_PER_VALUE != 0)
             {
-                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_CURRENT_VALUE_BY_ID_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.PayloadLengths.CURRENT_VALUES_BY_ID_BYTES_PER_VALUE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
 
-            msg.RawValues = new List<CurrentValueRaw>(payload.Length / MessageParserDefs.NUMBER_OF_CURRENT_VALUE_BY_ID_BYTES);
+            msg.RawValues = new List<CurrentValueRaw>(payload.Length / MessageParserDefs.PayloadLengths.CURRENT_VALUES_BY_ID_BYTES_PER_VALUE);
 
             // The loop counter only counts entries. The actual read position is bytePtr, which
             // Parse moves on.
-            for (int count = 0; count < payload.Length; count += MessageParserDefs.NUMBER_OF_CURRENT_VALUE_BY_ID_BYTES)
+            for (int count = 0; count < payload.Length; count += MessageParserDefs.PayloadLengths.CURRENT_VALUES_BY_ID_BYTES_PER_VALUE)
             {
                 CurrentValueRaw value = default;
                 this.ParserUtil.Parse(payload, ref bytePtr, ref value.Int16Value);
@@ -975,16 +975,16 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                        bytePtr = 0;
             var                        msg     = new AnalogOutputValuesByIdReply();
 
-            if (payload.Length % MessageParserDefs.NUMBER_OF_ANALOG_OUTPUT_BY_ID_BYTES != 0)
+            if (payload.Length % MessageParserDefs.PayloadLengths.ANALOG_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE != 0)
             {
-                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_ANALOG_OUTPUT_BY_ID_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.PayloadLengths.ANALOG_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
 
-            msg.Values = new List<AnalogOutputValue>(payload.Length / MessageParserDefs.NUMBER_OF_ANALOG_OUTPUT_BY_ID_BYTES);
+            msg.Values = new List<AnalogOutputValue>(payload.Length / MessageParserDefs.PayloadLengths.ANALOG_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE);
 
-            for (int count = 0; count < payload.Length; count += MessageParserDefs.NUMBER_OF_ANALOG_OUTPUT_BY_ID_BYTES)
+            for (int count = 0; count < payload.Length; count += MessageParserDefs.PayloadLengths.ANALOG_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE)
             {
                 AnalogOutputValue value = default;
 
@@ -994,7 +994,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 // In automatic mode, the second byte holds the value. Otherwise, the command byte
                 // itself is the manual value, and the second byte is skipped so the next entry
                 // starts at the right position.
-                if (MessageParserDefs.ANALOG_OUTPUT_COMMAND_AUTOMATIC == cmd)
+                if (MessageParserDefs.PayloadConstants.AnalogOutputValues.MODE_AUTOMATIC == cmd)
                 {
                     value.IsAutomaticMode = true;
                     this.ParserUtil.Parse(payload, ref bytePtr, ref value.Value);
@@ -1018,16 +1018,16 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                         bytePtr = 0;
             var                         msg     = new DigitalOutputValuesByIdReply();
 
-            if (payload.Length % MessageParserDefs.NUMBER_OF_DIGITAL_OUTPUT_BY_ID_BYTES != 0)
+            if (payload.Length % MessageParserDefs.PayloadLengths.DIGITAL_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE != 0)
             {
-                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_DIGITAL_OUTPUT_BY_ID_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.PayloadLengths.DIGITAL_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
 
-            msg.Values = new List<DigitalOutputValue>(payload.Length / MessageParserDefs.NUMBER_OF_DIGITAL_OUTPUT_BY_ID_BYTES);
+            msg.Values = new List<DigitalOutputValue>(payload.Length / MessageParserDefs.PayloadLengths.DIGITAL_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE);
 
-            for (int count = 0; count < payload.Length; count += MessageParserDefs.NUMBER_OF_DIGITAL_OUTPUT_BY_ID_BYTES)
+            for (int count = 0; count < payload.Length; count += MessageParserDefs.PayloadLengths.DIGITAL_OUTPUT_VALUES_BY_ID_BYTES_PER_VALUE)
             {
                 DigitalOutputValue value = default;
 
@@ -1073,16 +1073,16 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                        bytePtr = 0;
             var                        msg     = new DigitalInputValuesReply();
 
-            if (payload.Length % MessageParserDefs.NUMBER_OF_DIGITAL_INPUT_BY_ID_BYTES != 0)
+            if (payload.Length % MessageParserDefs.PayloadLengths.DIGITAL_INPUT_VALUES_BY_ID_BYTES_PER_VALUE != 0)
             {
-                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_DIGITAL_INPUT_BY_ID_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.PayloadLengths.DIGITAL_INPUT_VALUES_BY_ID_BYTES_PER_VALUE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
 
-            msg.Values = new List<DigitalInputValue>(payload.Length / MessageParserDefs.NUMBER_OF_DIGITAL_INPUT_BY_ID_BYTES);
+            msg.Values = new List<DigitalInputValue>(payload.Length / MessageParserDefs.PayloadLengths.DIGITAL_INPUT_VALUES_BY_ID_BYTES_PER_VALUE);
 
-            for (int count = 0; count < payload.Length; count += MessageParserDefs.NUMBER_OF_DIGITAL_INPUT_BY_ID_BYTES)
+            for (int count = 0; count < payload.Length; count += MessageParserDefs.PayloadLengths.DIGITAL_INPUT_VALUES_BY_ID_BYTES_PER_VALUE)
             {
                 DigitalInputValue value = default;
 
@@ -1127,14 +1127,14 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                              bytePtr = 0;
             var                              msg     = new DigitalManualOperationValuesReply();
 
-            if (payload.Length % MessageParserDefs.NUMBER_OF_DIGITAL_MANUAL_OP_BY_ID_BYTES != 0)
+            if (payload.Length % MessageParserDefs.PayloadLengths.DIGITAL_MANUAL_OPERATION_VALUES_BY_ID_BYTES_PER_VALUE != 0)
             {
-                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.NUMBER_OF_DIGITAL_MANUAL_OP_BY_ID_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: multiple of {MessageParserDefs.PayloadLengths.DIGITAL_MANUAL_OPERATION_VALUES_BY_ID_BYTES_PER_VALUE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
 
-            msg.Values = new List<DigitalManualOperationValue>(payload.Length / MessageParserDefs.NUMBER_OF_DIGITAL_MANUAL_OP_BY_ID_BYTES);
+            msg.Values = new List<DigitalManualOperationValue>(payload.Length / MessageParserDefs.PayloadLengths.DIGITAL_MANUAL_OPERATION_VALUES_BY_ID_BYTES_PER_VALUE);
 
             for (int count = 0; count < payload.Length; count++)
             {
@@ -1174,9 +1174,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             var msg     = new ParameterChangedReply();
 
             // The length must match exactly. ParamId is followed directly by the raw value.
-            if (MessageParserDefs.NUMBER_OF_PARAM_CHANGED_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.PARAMETER_CHANGED != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_PARAM_CHANGED_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.PARAMETER_CHANGED}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1206,7 +1206,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             // the status is SUCCESS.
             switch (payload.Length)
             {
-                case MessageParserDefs.NUMBER_OF_RESET_VARIANT_1_BYTES:
+                case MessageParserDefs.PayloadLengths.RESET_TO_DEFAULT_VALUES_FAIL:
                     msg.WasAccepted = false;
 
                     byte cmdResult = 0xFF;
@@ -1218,7 +1218,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
                     MessageCallback.Callback(msg, ErrorCode.Success);
                     return true;
-                case MessageParserDefs.NUMBER_OF_RESET_VARIANT_3_BYTES:
+                case MessageParserDefs.PayloadLengths.RESET_TO_DEFAULT_VALUES_SUCCESS:
                     msg.WasAccepted = true;
 
                     cmdResult = 0xFF;
@@ -1233,7 +1233,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                     MessageCallback.Callback(msg, ErrorCode.Success);
                     return true;
                 default:
-                    this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_RESET_VARIANT_1_BYTES} or {MessageParserDefs.NUMBER_OF_RESET_VARIANT_3_BYTES}, Actual: {payload.Length}");
+                    this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.RESET_TO_DEFAULT_VALUES_FAIL} or {MessageParserDefs.PayloadLengths.RESET_TO_DEFAULT_VALUES_SUCCESS}, Actual: {payload.Length}");
                     MessageCallback.Callback(msg, ErrorCode.FormatError);
                     return false;
             }
@@ -1246,9 +1246,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
             // This is a minimum length. The state texts string after the two state fields takes
             // the rest of the payload.
-            if (MessageParserDefs.NUMBER_OF_BOILER_AND_SYSTEM_CONDITION_MIN_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.BOILER_AND_SYSTEM_CONDITION_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.NUMBER_OF_BOILER_AND_SYSTEM_CONDITION_MIN_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.PayloadLengths.BOILER_AND_SYSTEM_CONDITION_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1295,10 +1295,10 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             var msg = new VersionAndSystemTimeReply();
 
             // Two lengths are accepted. The long form adds a release date at index 11.
-            if (MessageParserDefs.NUMBER_OF_VERSION_AND_SYSTEM_TIME_MIN_BYTES != payload.Length
-                && MessageParserDefs.NUMBER_OF_VERSION_AND_SYSTEM_TIME_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.SYSTEM_TIME_AND_VERSION_SHORT != payload.Length
+                && MessageParserDefs.PayloadLengths.SYSTEM_TIME_AND_VERSION_FULL != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_VERSION_AND_SYSTEM_TIME_MIN_BYTES} or {MessageParserDefs.NUMBER_OF_VERSION_AND_SYSTEM_TIME_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.SYSTEM_TIME_AND_VERSION_SHORT} or {MessageParserDefs.PayloadLengths.SYSTEM_TIME_AND_VERSION_FULL}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1317,7 +1317,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             msg.SystemTime = new DateTime(systemYear, month, day, hour, minute, second, DateTimeKind.Local);
 
             DateTime? version_release_date = null;
-            if (payload.Length == MessageParserDefs.NUMBER_OF_VERSION_AND_SYSTEM_TIME_BYTES)
+            if (payload.Length == MessageParserDefs.PayloadLengths.SYSTEM_TIME_AND_VERSION_FULL)
             {
                 // A release date that cannot be parsed leaves the date null, and the version is
                 // then built without one.
@@ -1340,9 +1340,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
         protected virtual ErrorCode ParseVersionReleaseDate(byte[] payload, out DateTime? releaseDate)
         {
-            if (payload.Length != MessageParserDefs.NUMBER_OF_VERSION_RELEASE_DATE_BYTES)
+            if (payload.Length != MessageParserDefs.PayloadConstants.SoftwareVersion.RELEASE_DATE_BYTES_COUNT)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_VERSION_RELEASE_DATE_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadConstants.SoftwareVersion.RELEASE_DATE_BYTES_COUNT}, Actual: {payload.Length}");
                 releaseDate = null;
                 return ErrorCode.FormatError;
             }
@@ -1421,9 +1421,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new VisualizationStatusFlagReply();
 
-            if (MessageParserDefs.NUMBER_OF_VISUALIZATION_STATUS_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.VISUALIZATION_STATUS_FLAG != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_VISUALIZATION_STATUS_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.VISUALIZATION_STATUS_FLAG}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1441,10 +1441,10 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
             // The customer and boiler numbers are always present. Only the longer payload also
             // carries the SAP equipment number, which the flag records.
-            if (MessageParserDefs.NUMBER_OF_CUSTOMER_AND_BOILER_DATA_MIN_BYTES != payload.Length
-                && MessageParserDefs.NUMBER_OF_CUSTOMER_AND_BOILER_DATA_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.CUSTOMER_BOILER_DATA != payload.Length
+                && MessageParserDefs.PayloadLengths.CUSTOMER_BOILER_DATA_INCLUSIVE_SAP != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_CUSTOMER_AND_BOILER_DATA_MIN_BYTES} or {MessageParserDefs.NUMBER_OF_CUSTOMER_AND_BOILER_DATA_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.CUSTOMER_BOILER_DATA} or {MessageParserDefs.PayloadLengths.CUSTOMER_BOILER_DATA_INCLUSIVE_SAP}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1452,7 +1452,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             this.ParserUtil.Parse(payload, ref bytePtr, ref msg.CustomerNumber);
             this.ParserUtil.Parse(payload, ref bytePtr, ref msg.BoilerNumber);
 
-            if (MessageParserDefs.NUMBER_OF_CUSTOMER_AND_BOILER_DATA_BYTES == payload.Length)
+            if (MessageParserDefs.PayloadLengths.CUSTOMER_BOILER_DATA_INCLUSIVE_SAP == payload.Length)
             {
                 this.ParserUtil.Parse(payload, ref bytePtr, ref msg.EquipmentNumberSap);
                 msg.IncludesEquipmentNumberSap = true;
@@ -1491,9 +1491,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new SetControllerLanguageReply();
 
-            if (MessageParserDefs.NUMBER_OF_CONTROLLER_LANGUAGE_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.SET_BOILER_CONTROLLER_LANGUAGE != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_CONTROLLER_LANGUAGE_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.SET_BOILER_CONTROLLER_LANGUAGE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1510,9 +1510,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new GetAccessRightsReply();
 
-            if (MessageParserDefs.NUMBER_OF_ACCESS_RIGHT_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.GET_ACCESS_RIGHTS != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_ACCESS_RIGHT_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.GET_ACCESS_RIGHTS}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1528,9 +1528,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new BoilerRemoteControlReply();
 
-            if (MessageParserDefs.NUMBER_OF_TURN_BOILER_ON_OFF_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.BOILER_REMOTE_CONTROL != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_TURN_BOILER_ON_OFF_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.BOILER_REMOTE_CONTROL}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1546,9 +1546,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new HeatingCircuitStateReply();
 
-            if (MessageParserDefs.NUMBER_OF_HEATING_CIRCUIT_STATE_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.HEATING_CIRCUIT_STATE != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_HEATING_CIRCUIT_STATE_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.HEATING_CIRCUIT_STATE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1567,9 +1567,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new WaterBoilerStateReply();
 
-            if (MessageParserDefs.NUMBER_OF_WATER_BOILER_STATE_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.WATER_BOILER_STATE != payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.NUMBER_OF_WATER_BOILER_STATE_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected: {MessageParserDefs.PayloadLengths.WATER_BOILER_STATE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1625,9 +1625,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             var msg     = new SetDigitalOutputReply();
 
             // This is a minimum length. Only the first byte, the mode, is read.
-            if (MessageParserDefs.NUMBER_OF_SET_DIGITAL_OUTPUT_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.SET_DIGITAL_OUTPUT_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.NUMBER_OF_SET_DIGITAL_OUTPUT_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.PayloadLengths.SET_DIGITAL_OUTPUT_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1663,9 +1663,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new SetDigitalInputReply();
 
-            if (MessageParserDefs.NUMBER_OF_SET_DIGITAL_INPUT_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.SET_DIGITAL_INPUT_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.NUMBER_OF_SET_DIGITAL_INPUT_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.PayloadLengths.SET_DIGITAL_INPUT_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1701,9 +1701,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int bytePtr = 0;
             var msg     = new SetAnalogOutputReply();
 
-            if (MessageParserDefs.NUMBER_OF_SET_ANALOG_OUTPUT_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.SET_ANALOG_OUTPUT_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.NUMBER_OF_SET_ANALOG_OUTPUT_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.PayloadLengths.SET_ANALOG_OUTPUT_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1713,11 +1713,11 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
             // The mode byte is either the automatic marker or a manual percentage from 0 to
             // ANALOG_OUTPUT_COMMAND_MAX. Any other value is rejected.
-            if (MessageParserDefs.ANALOG_OUTPUT_COMMAND_AUTOMATIC == modeB)
+            if (MessageParserDefs.PayloadConstants.AnalogOutputValues.MODE_AUTOMATIC == modeB)
             {
                 msg.IsAutomaticMode = true;
             }
-            else if (MessageParserDefs.ANALOG_OUTPUT_COMMAND_MAX >= modeB)
+            else if (MessageParserDefs.PayloadConstants.SetAnalogOutput.MANUAL_MAX >= modeB)
             {
                 msg.IsAutomaticMode  = false;
                 msg.ValuePercentage = modeB;
@@ -1738,9 +1738,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                              bytePtr = 0;
             var                              msg     = new SetManualOperationReply();
 
-            if (MessageParserDefs.NUMBER_OF_SET_MANUAL_OP_VARIABLE_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.SET_MANUAL_OPERATION_VARIABLE_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.NUMBER_OF_SET_MANUAL_OP_VARIABLE_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length.", $"Expected minimum: {MessageParserDefs.PayloadLengths.SET_MANUAL_OPERATION_VARIABLE_MIN}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1772,9 +1772,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
         {
             // Failures in this method return false without a callback. Only the sub-command
             // handlers below call the callback.
-            if (MessageParserDefs.EXTERNAL_DISP_FUNC_MIN_BYTES > payload.Length)
+            if (MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_MIN > payload.Length)
             {
-                this.LogError("Unexpected payload length.", $"Expected min: {MessageParserDefs.EXTERNAL_DISP_FUNC_MIN_BYTES}, Actual: {payload.Length}.");
+                this.LogError("Unexpected payload length.", $"Expected min: {MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_MIN}, Actual: {payload.Length}.");
                 return false;
             }
 
@@ -1782,9 +1782,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int  bytePtr    = 0;
 
             this.ParserUtil.Parse(payload, ref bytePtr, ref subCommand);
-            if (MessageParserDefs.EXTERNAL_DISP_FUNC_ACK_ERROR != subCommand
-                && MessageParserDefs.EXTERNAL_DISP_FUNC_TRIGGER_BOARD_BUTTON != subCommand
-                && MessageParserDefs.EXTERNAL_DISP_FUNC_SET_BOILER_RELEASE_CODE != subCommand)
+            if (MessageParserDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_ACK_ERROR != subCommand
+                && MessageParserDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_TRIGGER_BUTTON != subCommand
+                && MessageParserDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_BOILER_RELEASE_CODE != subCommand)
             {
                 this.LogError("Unknown sub-command byte.", "Received sub-command byte=" + StringUtils.ToHexString(subCommand));
                 return false;
@@ -1796,13 +1796,13 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             ErrorCode result;
             switch (subCommand)
             {
-                case MessageParserDefs.EXTERNAL_DISP_FUNC_ACK_ERROR:
+                case MessageParserDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_ACK_ERROR:
                     result = this.ParseExternalDisplayFunctionAcknowledgeError(subCommandPayload);
                     break;
-                case MessageParserDefs.EXTERNAL_DISP_FUNC_TRIGGER_BOARD_BUTTON:
+                case MessageParserDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_TRIGGER_BUTTON:
                     result = this.ParseExternalDisplayFunctionTriggerButton(subCommandPayload);
                     break;
-                case MessageParserDefs.EXTERNAL_DISP_FUNC_SET_BOILER_RELEASE_CODE:
+                case MessageParserDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_BOILER_RELEASE_CODE:
                     result = this.ParseExternalDisplayFunctionSetBoilerReleaseCode(subCommandPayload);
                     break;
                 default:
@@ -1819,9 +1819,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                                  bytePtr = 0;
             var                                  msg     = new AcknowledgeErrorReply();
 
-            if (MessageParserDefs.NUMBER_OF_ACK_ERROR_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_ACKNOWLEDGE_ERROR != payload.Length)
             {
-                this.LogError("Unexpected payload length for sub-command.", $"Expected: {MessageParserDefs.NUMBER_OF_ACK_ERROR_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length for sub-command.", $"Expected: {MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_ACKNOWLEDGE_ERROR}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return ErrorCode.FormatError;
             }
@@ -1837,9 +1837,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                                  bytePtr = 0;
             var                                  msg     = new TriggerMasterDisplayButtonReply();
 
-            if (MessageParserDefs.NUMBER_OF_TRIGGER_BUTTON_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_TRIGGER_BUTTON != payload.Length)
             {
-                this.LogError("Unexpected payload length for sub-command.", $"Expected: {MessageParserDefs.NUMBER_OF_TRIGGER_BUTTON_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length for sub-command.", $"Expected: {MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_TRIGGER_BUTTON}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return ErrorCode.FormatError;
             }
@@ -1863,9 +1863,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             int                                  bytePtr = 0;
             var                                  msg     = new SetBoilerReleaseReply();
 
-            if (MessageParserDefs.NUMBER_OF_RELEASE_CODE_BYTES != payload.Length)
+            if (MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_BOILER_RELEASE_CODE != payload.Length)
             {
-                this.LogError("Unexpected payload length for sub-command.", $"Expected: {MessageParserDefs.NUMBER_OF_RELEASE_CODE_BYTES}, Actual: {payload.Length}");
+                this.LogError("Unexpected payload length for sub-command.", $"Expected: {MessageParserDefs.PayloadLengths.EXTERNAL_FUNCTION_BOILER_RELEASE_CODE}, Actual: {payload.Length}");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return ErrorCode.FormatError;
             }
@@ -1897,9 +1897,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             // Each entry is a counter value followed by an ID index. The payload must be a whole
             // multiple of the entry size. An empty payload passes this check, is logged as a
             // warning below, and is still reported as Success.
-            if (0 != payload.Length % MessageParserDefs.NUMBER_OF_COUNTER_ARRAY_BYTES)
+            if (0 != payload.Length % MessageParserDefs.PayloadLengths.COUNTER_ARRAY_MULTIPLE_OF)
             {
-                this.LogError("Unexpected payload length.", $"Expected a multiple of: {MessageParserDefs.NUMBER_OF_COUNTER_ARRAY_BYTES}, Actual: {payload.Length}.");
+                this.LogError("Unexpected payload length.", $"Expected a multiple of: {MessageParserDefs.PayloadLengths.COUNTER_ARRAY_MULTIPLE_OF}, Actual: {payload.Length}.");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }
@@ -1930,9 +1930,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             var msg     = new SetInternalCounterReply();
 
             // The length must match exactly. Only the success flag is read.
-            if (payload.Length != MessageParserDefs.NUMBER_OF_SET_COUNTER_VALUE_BYTES)
+            if (payload.Length != MessageParserDefs.PayloadLengths.SET_COUNTER)
             {
-                this.LogError("Unexpected payload length.", $"Expected {MessageParserDefs.NUMBER_OF_SET_COUNTER_VALUE_BYTES}, Actual: {payload.Length}.");
+                this.LogError("Unexpected payload length.", $"Expected {MessageParserDefs.PayloadLengths.SET_COUNTER}, Actual: {payload.Length}.");
                 MessageCallback.Callback(msg, ErrorCode.FormatError);
                 return false;
             }

@@ -160,6 +160,24 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 public const int RELEASE_DATE_BYTES_COUNT = 8;
             }
         }
+        /// <summary>
+        /// Mode byte of digital inputs, outputs and manual operation variables.
+        /// </summary>
+        internal enum DigitalIOCommand : byte
+        {
+            OFF = PayloadConstants.DigitalOutputValues.MODE_MANUAL_OFF,
+            ON = PayloadConstants.DigitalOutputValues.MODE_MANUAL_ON,
+            AUTOMATIC = PayloadConstants.DigitalOutputValues.MODE_AUTOMATIC
+        }
+
+        /// <summary>
+        /// Status byte of the reset to default values reply.
+        /// </summary>
+        internal enum OperationResult : byte
+        {
+            FAILED = PayloadConstants.ResetToDefaultValues.FAILURE,
+            SUCCESS = PayloadConstants.ResetToDefaultValues.SUCCESS
+        }
         // ReSharper restore InconsistentNaming
 
         /// <summary>
@@ -237,14 +255,14 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
         public static int GetPartySwitchValueOffset(BoilerControllerType controllerType, Version softwareVersion)
         {
-            if (controllerType == BoilerControllerType.Sps)
+            if (controllerType == BoilerControllerType.Sps4000)
             {
                 if (softwareVersion >= new Version(50, 4, 4, 15))
                 {
                     return 2;
                 }
             }
-            else if (controllerType == BoilerControllerType.Ltc)
+            else if (controllerType == BoilerControllerType.Ltc3200)
             {
                 return 2;
             }

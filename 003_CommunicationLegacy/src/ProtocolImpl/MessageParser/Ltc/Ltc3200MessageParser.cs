@@ -1,6 +1,5 @@
 using Communication.Common.Data;
 using Communication.Legacy.ProtocolImpl.MessageParser.Common;
-using Communication.Legacy.ProtocolImpl.MessageParser.Ltc.Messages;
 using System.Collections.Generic;
 
 namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
@@ -55,7 +54,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 
 			if (IsShortListEntry(payload))
 			{
-				ParserUtil.Parse(payload, ref index, out msgData.Next);
+				ParserUtil.Parse(payload, ref index, ref msgData.Next);
 				MessageCallback.Callback(msgData, ErrorCode.EarlyEnd);
 				return true;
 			}
@@ -67,22 +66,22 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 			}
 
 			byte unit = 0;
-			ParserUtil.Parse(payload, ref index, out msgData.Next);
-			ParserUtil.Parse(payload, ref index, out msgData.Id);
-			ParserUtil.Parse(payload, ref index, out unit);
-			ParserUtil.Parse(payload, ref index, out msgData.DecimalPlaces);
-			ParserUtil.Parse(payload, ref index, out msgData.Scale);
-			ParserUtil.Parse(payload, ref index, out msgData.RawValue.Value);
-			ParserUtil.Parse(payload, ref index, out msgData.MinValue);
-			ParserUtil.Parse(payload, ref index, out msgData.MaxValue);
-			ParserUtil.Parse(payload, ref index, out msgData.DefaultValue);
+			ParserUtil.Parse(payload, ref index, ref msgData.Next);
+			ParserUtil.Parse(payload, ref index, ref msgData.Id);
+			ParserUtil.Parse(payload, ref index, ref unit);
+			ParserUtil.Parse(payload, ref index, ref msgData.DecimalPlaces);
+			ParserUtil.Parse(payload, ref index, ref msgData.Scale);
+			ParserUtil.Parse(payload, ref index, ref msgData.RawValue.Value);
+			ParserUtil.Parse(payload, ref index, ref msgData.MinValue);
+			ParserUtil.Parse(payload, ref index, ref msgData.MaxValue);
+			ParserUtil.Parse(payload, ref index, ref msgData.DefaultValue);
 
 			// The last 3 bytes are a limiter selector followed by one offset value, which goes to
 			// either the min or the max limit. Note that 2 selects min and 1 selects max.
 			byte limiter = 0;
 			short limitValue = 0;
-			ParserUtil.Parse(payload, ref index, out limiter);
-			ParserUtil.Parse(payload, ref index, out limitValue);
+			ParserUtil.Parse(payload, ref index, ref limiter);
+			ParserUtil.Parse(payload, ref index, ref limitValue);
 			switch (limiter)
 			{
 				case 0: // No limits
@@ -100,7 +99,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 				// An unknown limiter value is logged but not rejected. Both offsets become 0 and
 				// the entry is still reported as Success.
 				default:
-					LogError("Undefined value for parameter limiter byte.", $"Received parameter limiter byte={global::Common.Util.StringUtils.ToHexString(limiter)}");
+					LogError("Undefined value for parameter limiter byte.", $"Received parameter limiter byte={(global::Common.Util.StringUtils.ToHexString(limiter))}");
 					msgData.LimitOffsetMax = 0;
 					msgData.LimitOffsetMin = 0;
 					break;
@@ -182,9 +181,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 			}
 
 			index = 1;
-			ParserUtil.Parse(payload, ref index, out msgData.Id);
+			ParserUtil.Parse(payload, ref index, ref msgData.Id);
 			index = 7;
-			ParserUtil.Parse(payload, ref index, out msgData.RawValue.Value);
+			ParserUtil.Parse(payload, ref index, ref msgData.RawValue.Value);
 			MessageCallback.Callback(msgData, ErrorCode.Success);
 			return true;
 		}

@@ -1,6 +1,5 @@
 using Communication.Common.Data;
 using Communication.Legacy.ProtocolImpl.MessageParser.Common;
-using Communication.Legacy.ProtocolImpl.MessageParser.Sps.Messages;
 using System;
 using System.Collections.Generic;
 
@@ -73,7 +72,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			// reply goes out as EarlyEnd, which still counts as success.
 			if (IsShortListEntry(payload))
 			{
-				ParserUtil.Parse(payload, ref index, out msgData.Next);
+				ParserUtil.Parse(payload, ref index, ref msgData.Next);
 				MessageCallback.Callback(msgData, ErrorCode.EarlyEnd);
 				return true;
 			}
@@ -87,10 +86,10 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			// Layout: Next, Id, then one byte that is either the unit or 0x64 for a string
 			// parameter. At least 4 bytes are needed to reach it.
 			byte unit = 0;
-			ParserUtil.Parse(payload, ref index, out msgData.Next);
-			ParserUtil.Parse(payload, ref index, out msgData.Id);
+			ParserUtil.Parse(payload, ref index, ref msgData.Next);
+			ParserUtil.Parse(payload, ref index, ref msgData.Id);
 
-			ParserUtil.Parse(payload, ref index, out unit);
+			ParserUtil.Parse(payload, ref index, ref unit);
 			var isStringParameter = (0x64 == unit); // String param
 			msgData.IsStringParameter = isStringParameter;
 
@@ -111,7 +110,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 					return true;
 				}
 
-				ParserUtil.Parse(payload, ref index, out msgData.RawValue.StringValue);
+				ParserUtil.Parse(payload, ref index, ref msgData.RawValue.StringValue);
 				MessageCallback.Callback(msgData, ErrorCode.Success);
 				return true;
 			}
@@ -125,14 +124,14 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			// The unit is stored only for numeric entries, because in a string entry the same byte
 			// is the 0x64 marker.
 			msgData.Unit = new Variant<byte, string>(unit);
-			ParserUtil.Parse(payload, ref index, out msgData.DecimalPlaces);
-			ParserUtil.Parse(payload, ref index, out msgData.Scale);
-			ParserUtil.Parse(payload, ref index, out msgData.RawValue.Value);
-			ParserUtil.Parse(payload, ref index, out msgData.MinValue);
-			ParserUtil.Parse(payload, ref index, out msgData.MaxValue);
-			ParserUtil.Parse(payload, ref index, out msgData.DefaultValue);
-			ParserUtil.Parse(payload, ref index, out msgData.LimitOffsetMin);
-			ParserUtil.Parse(payload, ref index, out msgData.LimitOffsetMax);
+			ParserUtil.Parse(payload, ref index, ref msgData.DecimalPlaces);
+			ParserUtil.Parse(payload, ref index, ref msgData.Scale);
+			ParserUtil.Parse(payload, ref index, ref msgData.RawValue.Value);
+			ParserUtil.Parse(payload, ref index, ref msgData.MinValue);
+			ParserUtil.Parse(payload, ref index, ref msgData.MaxValue);
+			ParserUtil.Parse(payload, ref index, ref msgData.DefaultValue);
+			ParserUtil.Parse(payload, ref index, ref msgData.LimitOffsetMin);
+			ParserUtil.Parse(payload, ref index, ref msgData.LimitOffsetMax);
 
 			MessageCallback.Callback(msgData, ErrorCode.Success);
 			return true;
@@ -179,7 +178,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			}
 
 			var index = 1 + offset;
-			ParserUtil.Parse(payload, ref index, out msgData.Id);
+			ParserUtil.Parse(payload, ref index, ref msgData.Id);
 			bool isStringParameter;
 			lock (_FreeTextStringParameterIdsLock)
 			{
@@ -201,7 +200,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 				}
 				else
 				{
-					ParserUtil.Parse(payload, ref index, out msgData.RawValue.StringValue);
+					ParserUtil.Parse(payload, ref index, ref msgData.RawValue.StringValue);
 				}
 
 				MessageCallback.Callback(msgData, ErrorCode.Success);
@@ -220,7 +219,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 				}
 
 				index = 7 + offset;
-				ParserUtil.Parse(payload, ref index, out msgData.RawValue.Value);
+				ParserUtil.Parse(payload, ref index, ref msgData.RawValue.Value);
 			}
 
 			MessageCallback.Callback(msgData, ErrorCode.Success);
@@ -244,7 +243,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 				return false;
 			}
 
-			ParserUtil.Parse(payload, ref index, out msgData.ParamId);
+			ParserUtil.Parse(payload, ref index, ref msgData.ParamId);
 			bool isStringParameter;
 			lock (_FreeTextStringParameterIdsLock)
 			{
@@ -254,7 +253,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			if (isStringParameter)
 			{
 				// A string value may be empty here, since 2 bytes are enough to reach this point.
-				ParserUtil.Parse(payload, ref index, out msgData.RawValue.StringValue);
+				ParserUtil.Parse(payload, ref index, ref msgData.RawValue.StringValue);
 			}
 			else
 			{
@@ -265,7 +264,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 					return false;
 				}
 
-				ParserUtil.Parse(payload, ref index, out msgData.RawValue.Value);
+				ParserUtil.Parse(payload, ref index, ref msgData.RawValue.Value);
 			}
 
 			MessageCallback.Callback(msgData, ErrorCode.Success);
@@ -334,10 +333,10 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 				return false;
 			}
 
-			ParserUtil.Parse(payload, ref index, out msg.NextEntry);
-			ParserUtil.Parse(payload, ref index, out msg.Group);
-			ParserUtil.Parse(payload, ref index, out msg.Code);
-			ParserUtil.Parse(payload, ref index, out msg.Options);
+			ParserUtil.Parse(payload, ref index, ref msg.NextEntry);
+			ParserUtil.Parse(payload, ref index, ref msg.Group);
+			ParserUtil.Parse(payload, ref index, ref msg.Code);
+			ParserUtil.Parse(payload, ref index, ref msg.Options);
 
 			MessageCallback?.Callback(msg, ErrorCode.Success);
 			return true;
