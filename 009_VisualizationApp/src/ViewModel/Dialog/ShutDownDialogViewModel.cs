@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using CDE.MVVM;
-using CDE.MVVM.Helper;
 using System.Timers;
 using Visualization.App.Model.Common.Localization;
 

@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using Newtonsoft;
 using Microsoft.Win32;
 using System.Xml.Serialization;
-using GalaSoft.MvvmLight.CommandWpf;
 using Visualization.App.Model.History.Dao;
 using Visualization.App.ViewModel.Dialog.Connections;
 using Newtonsoft.Json;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using CDE.MVVM.Base;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
 using Communication.Common.Api;
@@ -33,7 +32,6 @@ using Visualization.App.ViewModel.SubContent.Home;
 using Visualization.App.ViewModel.SubContent.ManualOperation;
 using Visualization.App.ViewModel.SubContent.TrendSystem;
 using Visualization.App.ViewModel.ViewState.Data;
-using Visualization.App.ViewResources.Commands.Contribution;
 
 namespace Visualization.App.ViewModel.Tab
 {
@@ -807,7 +805,7 @@ namespace Visualization.App.ViewModel.Tab
                     canForce = false;
                 
                 else if (connection.ConnectionInfo.ControllerType == BoilerControllerType.LMS_105K &&
-                         connection.StatusInfo.CurrentPermission < UserPermission.SERVICE)
+                         connection.StatusInfo.CurrentPermission < Permission.Service)
                     canForce = false;
             }
             else

@@ -12,7 +12,6 @@ using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Login;
 using Communication.Connection;
 using Communication.Manager;
-using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Ioc;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.Common.DataSources.Manager;
@@ -25,6 +24,7 @@ using Visualization.App.View.Helper.ValueConverters;
 using Visualization.App.ViewModel.Dialog.Connections;
 using Visualization.App.ViewModel.Dialog.Mail;
 using Visualization.App.ViewModel.Dialog.SystemConfiguration;
+using JetBrains.Annotations;
 
 namespace Visualization.App.ViewModel.TitleBar
 {
@@ -162,7 +162,7 @@ namespace Visualization.App.ViewModel.TitleBar
 
         #region [User related properties]
 
-        private Permission _BackingFieldUserPermission = Permission.READ_ONLY;
+        private Permission _BackingFieldUserPermission = Permission.Everyone;
 
         public Permission UserPermission
         {
@@ -605,7 +605,7 @@ namespace Visualization.App.ViewModel.TitleBar
                 this.HasUserInformation = false;
                 this.UserName = string.Empty;
                 this.UserDetails = string.Empty;
-                this.UserPermission = Permission.READ_ONLY;
+                this.UserPermission = Permission.Everyone;
                 return;
             }
 
@@ -626,12 +626,12 @@ namespace Visualization.App.ViewModel.TitleBar
                                 ? userFullName
                                 : this.UserPermission switch
                                   {
-                                      Permission.READ_ONLY => ViewLocalizationManager.Instance.TXT_PERM_EVERYONE,
-                                      Permission.CUSTOMER => ViewLocalizationManager.Instance.TXT_PERM_CUSTOMER,
-                                      Permission.EXPERT => ViewLocalizationManager.Instance.TXT_PERM_EXPERT,
-                                      Permission.SERVICE => ViewLocalizationManager.Instance.TXT_PERM_SERVICE,
-                                      Permission.DEVELOPER => ViewLocalizationManager.Instance.TXT_PERM_DEVELOPER,
-                                      Permission.BLOCKED => ViewLocalizationManager.Instance.TXT_PERM_NOBODY,
+                                      Permission.Everyone => ViewLocalizationManager.Instance.TXT_PERM_EVERYONE,
+                                      Permission.Customer => ViewLocalizationManager.Instance.TXT_PERM_CUSTOMER,
+                                      Permission.Expert => ViewLocalizationManager.Instance.TXT_PERM_EXPERT,
+                                      Permission.Service => ViewLocalizationManager.Instance.TXT_PERM_SERVICE,
+                                      Permission.Developer => ViewLocalizationManager.Instance.TXT_PERM_DEVELOPER,
+                                      Permission.Nobody => ViewLocalizationManager.Instance.TXT_PERM_NOBODY,
                                       _ => string.Empty,
                                   };
 

@@ -5,7 +5,6 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
        using Communication.Common.Values.Concrete;
        using Communication.Common.Values.Descriptor;
        using Communication.Connection;
-       using GalaSoft.MvvmLight.CommandWpf;
        using Visualization.App.Model.Common.Localization;
        using Visualization.App.Utils;
 

@@ -43,7 +43,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 MaxValue = maxValue;
 
                 // Extended range for maintenance.
-                if (connection.StatusInfo.CurrentPermission >= Communication.Common.Api.Requests.Permission.Maintenance)
+                if (connection.StatusInfo.CurrentPermission >= Communication.Common.Api.Requests.Permission.Service)
                 {
                     ManualInputMinValue = DATA_TYPE_MIN_VALUE;
                     ManualInputMaxValue = DATA_TYPE_MAX_VALUE;

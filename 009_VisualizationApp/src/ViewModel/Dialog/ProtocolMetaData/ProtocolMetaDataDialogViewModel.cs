@@ -19,7 +19,6 @@ using Communication.Connection;
 using GalaSoft.MvvmLight.Ioc;
 using Visualization.App.Model.Common.Exceptions;
 using Visualization.App.Model.Common.Localization;
-using Visualization.App.Model.Data.System;
 using Visualization.App.Model.ProtocolMetaData;
 using Visualization.App.View.Dialog;
 using Visualization.App.ViewModel.Dialog.Generic;

@@ -9,7 +9,6 @@ namespace Visualization.App.ViewModel.SubContent.Components
     using Communication.Common.Api.Requests.Components;
     using Communication.Common.Caching;
     using Communication.Common.Data.Text;
-    using Communication.Common.Util;
     using Communication.Connection;
     using Communication.Common.Values;
     using Common.Util;

@@ -9,7 +9,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using Common;
 using Common.Util;
-using Communication.Common.Api.IBoilerApi;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Caching;
 using Communication.Common.Client;

@@ -14,7 +14,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
-using Common.Extensions;
 using Common.Rx;
 using Common.Util;
 using GalaSoft.MvvmLight;

@@ -1,4 +1,3 @@
-using CDE.Common.ControlExtension;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Info;
 using Communication.Common.Api.Requests.System;
@@ -7,11 +6,7 @@ using Communication.Common.Data.Configuration;
 using Communication.Connection;
 using Communication.Manager;
 using Communication.Legacy.Ibn.Data;
-using CDE.Common.Wpf.Command;
-using CDE.Common.Wpf.Dialog;
-using CDE.Common.Wpf.Localization;
 using Logging;
-using Logging.Extensions;
 using GalaSoft.MvvmLight.Ioc;
 using Microsoft.Win32;
 using System;
@@ -37,7 +32,6 @@ using Visualization.App.Model.SystemConfiguration;
 using Visualization.App.Utils;
 using Visualization.App.ViewModel.Dialog.Generic;
 using Visualization.App.ViewModel.Dialog.Mail;
-using Visualization.App.ViewModel.Menu.Action.SubMenu.Protocol.Export;
 using Visualization.App.ViewModel.SubContent;
 
 using Visualization.App.ViewModel.ViewState.Data;
@@ -46,19 +40,14 @@ using System.Windows.Data;
 using Visualization.App.Model.Common.Exceptions;
 
 using Visualization.App.Model.Common.ImportExport.Util;
-using Visualization.App.Utils.Error;
 using Visualization.App.ViewModel.Dialog.ProtocolMetaData;
 
 
 
 using Common;
 using Common.Util;
-using Common.Extensions;
-using CDE.Common.Util;
-using Visualization.App.ViewModel.Dashboard.Widgets;
 using CDE.MVVM.Navigation;
 using CDE.MVVM.Command;
-using CDE.MVVM.Tab.SubContent;
 
 namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
 {
@@ -66,7 +55,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
         IDataSourceAsyncEventListener, IDisposable
     {
         private const int MIN_PROGRESS_DURATION_MS = 250;
-        private const Permission MIN_PERMISSION_FOR_TRANSFER = Permission.USER;
+        private const Permission MIN_PERMISSION_FOR_TRANSFER = Permission.Customer;
 
         #region Property and Field
         public RangedObservableCollection<ConfigurationFileEntryViewModel> ConfigurationEntries { get; } =
@@ -455,7 +444,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                         return;
                     }
 
-                    // Permissions are compared by their order. Anything below USER is refused
+                    // Permissions are compared by their order. Anything below Customer is refused
                     // before the confirmation dialog.
                     if (connection.StatusInfo.CurrentPermission < MIN_PERMISSION_FOR_TRANSFER)
                     {

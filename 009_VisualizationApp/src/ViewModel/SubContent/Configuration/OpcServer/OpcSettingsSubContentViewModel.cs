@@ -1,5 +1,4 @@
 using Visualization.App.Model.Common.ImportExport;
-using Visualization.App.Model.Common.Extensions;
 using Visualization.App.Model.Common.DataSources.Info;
 using Visualization.App.Model.Common.Exceptions;
 using Visualization.App.Model.Common.ImportExport.Util;

@@ -16,7 +16,7 @@ using Visualization.App.Model.Diagnosis.Utils;
 using Visualization.App.Model.Settings;
 using Visualization.App.ViewModel.Dialog.Generic;
 using Visualization.App.ViewModel.ViewState.Data;
-using Logger = Common.Logging.Logger;
+using Logger = Logging.Logger;
 
 namespace Visualization.App.ViewModel.SubContent.Diagnosis.QuickAccess
 {

@@ -6,7 +6,6 @@ using Communication.Common.Api.Requests.Components;
 using Communication.Common.Caching;
 using Communication.Common.Client;
 using Communication.Common.Data.Text;
-using Communication.Common.Util.Logging;
 using Communication.Common.Values;
 using Communication.Common.Values.Service;
 using Communication.Connection;

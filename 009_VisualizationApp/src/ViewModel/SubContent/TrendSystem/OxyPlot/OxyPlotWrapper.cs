@@ -23,6 +23,7 @@ using OxyPlot.Series;
 using Visualization.App.Model.Settings;
 using Visualization.App.Model.TrendSystem;
 using Visualization.App.Model.TrendSystem.Config.Tabs;
+using Visualization.App.Model.TrendSystem.Service;
 using Visualization.App.Model.TrendSystem.Service.Callbacks;
 using Visualization.App.Model.TrendSystem.Service.Data;
 using Visualization.App.Utils;
