@@ -28,7 +28,7 @@ namespace Communication
                 }
                 else
                 {
-                    var result = request.CreateResponse(Communication.Common.Api.Requests.ResponseState.StatusCode.INTERNAL_SERVER_ERROR);
+                    var result = request.CreateResponse(Communication.Common.Api.Requests.ResponseState.StatusCode.UnknownError);
                     taskToBeCompleted.TrySetResult((T)result);
                 }
             }, actionTag);

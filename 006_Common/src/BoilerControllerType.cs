@@ -8,6 +8,7 @@ namespace Common
         Ltc3200 = 0,
         Sps4000 = 1,
         Nxg = 2,
+        Modbus = 3,
         /// <summary>
         /// Because every value is explicit, reordering members does not change their numbers.
         /// </summary>

@@ -131,6 +131,35 @@ namespace Plugin.OPC.Server {
             }
         }
 
+        public Task StartAsync(ILanguageFileResolver languageFileResolver, IValueConversionUtil valueConversionUtil) {
+            _Logger.Info($"[OpcServerPlugin] StartAsync");
+
+            _LanguageFileResolver = languageFileResolver;
+            _ValueConversionUtil  = valueConversionUtil;
+
+            _NodeManager = new NodeManager(ROOT_NODE_NAME);
+            _OpcServer   = new OpcServer(Util.PathUtil.GetBaseUrl(_ServerSettings.AddressSettings), _NodeManager);
+
+            // With credentials set, only that user is let in; without, clients connect anonymously.
+            var credentials = _ServerSettings.Credentials;
+            if (credentials != null) {
+                _OpcServer.Security.AllowAnonymous = false;
+                _OpcServer.Security.AddUser(credentials);
+            }
+
+            _OpcServer.MinimumSessionTimeout = TimeSpan.FromMilliseconds(_ServerSettings.SessionTimeoutMinMs);
+            _OpcServer.MaximumSessionTimeout = TimeSpan.FromMilliseconds(_ServerSettings.SessionTimeoutMaxMs);
+
+            _OpcServer.StateChanged += OnServerStateChanged;
+            SubscribeSessionEvents(_OpcServer, true);
+            _OpcServer.Start();
+
+            _SessionHelper    = new SessionHelper(_OpcServer);
+            _MachineEventNode = InitMachineEventNode(_NodeManager.GetRootNode());
+
+            return Task.CompletedTask;
+        }
+
         public Task StopAsync(bool doForce = false) {
             _Logger.Info($"[OpcServerPlugin] StopAsync");
 

@@ -31,7 +31,7 @@ namespace Communication.Connection {
     /// to the command queue under ConnectionId. Once closed or disposed, requests return a
     /// DisposedConnection response instead of throwing.
     /// </summary>
-    public sealed class BoilerConnection : IBoilerConnection, IBoilerConnectionInternal {
+    public sealed class BoilerConnection : IBoilerConnection, IBoilerConnectionInternal, IConnectionProxy {
 
         /// <summary>
         /// Delay before the queue action for this connection is removed after Dispose. Work still
@@ -109,7 +109,7 @@ namespace Communication.Connection {
             // DisposedConnection response rather than throwing, so callers always get a response
             // object.
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new PongResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new PongResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<PongResponse, PingRequest>(request);
@@ -118,7 +118,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public async Task<LoginResponse> LoginAsync(LoginRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return new LoginResponse(ResponseState.StatusCode.DisposedConnection);
+                return new LoginResponse(ResponseState.StatusCode.Cancelled);
             }
 
             // The user-changed event fires after every login, whatever the response state.
@@ -139,7 +139,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public async Task<LogoutResponse> LogoutAsync(LogoutRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return new LogoutResponse(ResponseState.StatusCode.DisposedConnection);
+                return new LogoutResponse(ResponseState.StatusCode.Cancelled);
             }
 
             // Same as login: the event fires once the response arrives, successful or not.
@@ -157,7 +157,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetComponentsResponse> GetComponentsAsync(GetComponentsRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetComponentsResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetComponentsResponse(ResponseState.StatusCode.Cancelled));
             }
 
             // Component lists use the REGULAR run type. All other requests use the SILENT default
@@ -168,7 +168,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetValuesResponse> GetValuesAsync(GetValuesRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetValuesResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetValuesResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<GetValuesResponse, GetValuesRequest>(request);
@@ -177,7 +177,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<SetValueResponse> SetValueAsync(SetValueRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new SetValueResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new SetValueResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<SetValueResponse, SetValueRequest>(request);
@@ -186,7 +186,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<ForceValueResponse> ForceValueAsync(ForceValueRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new ForceValueResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new ForceValueResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<ForceValueResponse, ForceValueRequest>(request);
@@ -195,7 +195,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<EnableForcingResponse> EnableForcingAsync(EnableForcingRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new EnableForcingResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new EnableForcingResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<EnableForcingResponse, EnableForcingRequest>(request);
@@ -204,7 +204,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetLanguageFileResponse> GetLanguageFilesAsync(GetLanguageFileRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetLanguageFileResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetLanguageFileResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<GetLanguageFileResponse, GetLanguageFileRequest>(request);
@@ -213,7 +213,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetVersionsResponse> GetVersionsAsync(GetVersionsRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetVersionsResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetVersionsResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<GetVersionsResponse, GetVersionsRequest>(request);
@@ -222,7 +222,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetCustomerInfoResponse> GetCustomerInfoAsync(GetCustomerInfoRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetCustomerInfoResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetCustomerInfoResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<GetCustomerInfoResponse, GetCustomerInfoRequest>(request);
@@ -231,7 +231,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<SetCustomerInfoResponse> SetCustomerInfoAsync(SetCustomerInfoRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new SetCustomerInfoResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new SetCustomerInfoResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<SetCustomerInfoResponse, SetCustomerInfoRequest>(request);
@@ -240,7 +240,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetErrorLogsResponse> GetErrorLogsAsync(GetErrorLogsRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetErrorLogsResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetErrorLogsResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<GetErrorLogsResponse, GetErrorLogsRequest>(request);
@@ -249,7 +249,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<AcknowledgeErrorResponse> AcknowledgeErrorAsync(AcknowledgeErrorRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new AcknowledgeErrorResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new AcknowledgeErrorResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<AcknowledgeErrorResponse, AcknowledgeErrorRequest>(request);
@@ -258,7 +258,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetSystemDateTimeResponse> GetSystemDateTimeAsync(GetSystemDateTimeRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetSystemDateTimeResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetSystemDateTimeResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<GetSystemDateTimeResponse, GetSystemDateTimeRequest>(request);
@@ -267,7 +267,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public async Task<SetSystemDateTimeResponse> SetSystemDateTimeAsync(SetSystemDateTimeRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return new SetSystemDateTimeResponse(ResponseState.StatusCode.DisposedConnection);
+                return new SetSystemDateTimeResponse(ResponseState.StatusCode.Cancelled);
             }
 
             // OnTimeChanged is raised after the response arrives, even if the device rejected the
@@ -287,7 +287,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<ResetResponse> ResetAsync(ResetRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new ResetResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new ResetResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<ResetResponse, ResetRequest>(request);
@@ -296,7 +296,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<SetBoilerLanguageResponse> SetBoilerLanguageAsync(SetBoilerLanguageRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new SetBoilerLanguageResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new SetBoilerLanguageResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<SetBoilerLanguageResponse, SetBoilerLanguageRequest>(request);
@@ -305,7 +305,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<RemoteControlResponse> RemoteControlAsync(RemoteControlRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new RemoteControlResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new RemoteControlResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<RemoteControlResponse, RemoteControlRequest>(request);
@@ -314,7 +314,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<TriggerFunctionResponse> TriggerFunctionAsync(TriggerFunctionRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new TriggerFunctionResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new TriggerFunctionResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<TriggerFunctionResponse, TriggerFunctionRequest>(request);
@@ -323,7 +323,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<SetBoilerReleaseCodeResponse> SetBoilerReleaseCodeAsync(SetBoilerReleaseCodeRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new SetBoilerReleaseCodeResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new SetBoilerReleaseCodeResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<SetBoilerReleaseCodeResponse, SetBoilerReleaseCodeRequest>(request);
@@ -332,7 +332,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<GetSystemConfigurationResponse> GetSystemConfigurationAsync(GetSystemConfigurationRequest request) {
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new GetSystemConfigurationResponse(ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new GetSystemConfigurationResponse(ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<GetSystemConfigurationResponse, GetSystemConfigurationRequest>(request);
@@ -343,7 +343,7 @@ namespace Communication.Connection {
             if (_IsDisposed || _IsClosed) {
                 // This response type also takes a second argument, passed as null here for the
                 // disposed case.
-                return Task.FromResult(new SetSystemConfigurationResponse(ResponseState.StatusCode.DisposedConnection, null));
+                return Task.FromResult(new SetSystemConfigurationResponse(ResponseState.StatusCode.Cancelled, null));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<SetSystemConfigurationResponse, SetSystemConfigurationRequest>(request);
@@ -365,7 +365,7 @@ namespace Communication.Connection {
             // The response keeps the request's TaskId, so the caller can match it even when the
             // connection is gone.
             if (_IsDisposed || _IsClosed) {
-                return Task.FromResult(new InternalTaskResponse(request.TaskId, ResponseState.StatusCode.DisposedConnection));
+                return Task.FromResult(new InternalTaskResponse(request.TaskId, ResponseState.StatusCode.Cancelled));
             }
 
             return CheckConfigureAndEnqueueRequestAsync<InternalTaskResponse, InternalTaskRequest>(request);
@@ -609,7 +609,7 @@ namespace Communication.Connection {
     /// </summary>
     public class ConnectionInfo {
 
-        public BoilerTypeInfo BoilerType { get; internal set; } = new BoilerTypeInfo();
+        public BoilerTypeInfo BoilerType { get; internal set; } = new BoilerTypeInfo(Common.Data.BoilerType.Unknown);
 
         public Variant<IValueDescriptor, string> BoilerPlantName { get; internal set; }
 

@@ -44,19 +44,19 @@ namespace Communication.Manager
         public IReadOnlyDictionary<string, IBoilerConnection> AvailableConnections =>
             _ConnectionsMap.ToDictionary(x => x.Key, x => x.Value);
 
-        public async Task<(ConnectResultCode _ResultCode, IBoilerConnection? _Connection)> OpenConnectionAsync(
+        public async Task<(ConnectResultCode Result, IBoilerConnection? ConnectedInstance)> OpenConnectionAsync(
             ConnectArguments? arguments, ILanguageFileHandler? languageFileHandler,
             CancellationToken cancellationToken, EventHandler<ConnectProgressEventArgs>? progressEventHandler)
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return (ConnectResultCode.Aborted, null);
+                return (ConnectResultCode.Cancelled, null);
             }
 
             if (arguments == null)
             {
                 Logger.Default().Fatal("Connect arguments were null!");
-                return (ConnectResultCode.Internal, null);
+                return (ConnectResultCode.UnknownError, null);
             }
 
             // Each attempt gets a fresh GUID, so the map key never collides with an earlier
@@ -64,8 +64,8 @@ namespace Communication.Manager
             var connId = Guid.NewGuid().ToString();
             ICommunicationAdapter? adapter = null;
             
-            if (arguments.ControllerType == BoilerControllerType.Comfort1 ||
-                arguments.ControllerType == BoilerControllerType.Comfort2)
+            if (arguments.ControllerType == BoilerControllerType.Sps4000 ||
+                arguments.ControllerType == BoilerControllerType.Ltc3200)
             {
                 try
                 {
@@ -77,7 +77,7 @@ namespace Communication.Manager
                     // nothing or disposes nothing useful.
                     adapter.SafeDispose(nameof(OpenConnectionAsync));
                     Logger.Default().Error("Failed to initialize adapter for new connection.", x);
-                    return (ConnectResultCode.InitializationError, null);
+                    return (ConnectResultCode.InterfaceError, null);
                 }
             }
 
@@ -98,7 +98,7 @@ namespace Communication.Manager
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Callers rely on Success always carrying a connection; breaking that turns into
-                // Internal below.
+                // UnknownError below.
                 if (resultCode == ConnectResultCode.Success && connection == null)
                 {
                     throw new Exception("Connection was null, although the result code success was returned!");
@@ -106,16 +106,16 @@ namespace Communication.Manager
             }
             catch (TaskCanceledException)
             {
-                resultCode = ConnectResultCode.Aborted;
+                resultCode = ConnectResultCode.Cancelled;
             }
             catch (OperationCanceledException)
             {
-                resultCode = ConnectResultCode.Aborted;
+                resultCode = ConnectResultCode.Cancelled;
             }
             catch (Exception x)
             {
                 Logger.Default().Error("Establishing connection failed", x);
-                resultCode = ConnectResultCode.Internal;
+                resultCode = ConnectResultCode.UnknownError;
             }
 
             if (resultCode == ConnectResultCode.Success)
@@ -197,21 +197,21 @@ namespace Communication.Manager
             CancellationToken cancellationToken)
         {
             IBoilerConnection? connection = null;
-            var connectResult = ConnectResultCode.Internal;
+            var connectResult = ConnectResultCode.UnknownError;
 
             try
             {
                 if (apiClient == null)
                 {
                     Logger.Default().Fatal("API client was null. Cannot establish connection!");
-                    return (ConnectResultCode.Internal, null);
+                    return (ConnectResultCode.UnknownError, null);
                 }
 
                 if (languageFileHandler == null)
                 {
                     Logger.Default()
                         .Fatal("A language file handler instance has to be provided during the connection process!");
-                    return (ConnectResultCode.Internal, null);
+                    return (ConnectResultCode.UnknownError, null);
                 }
 
                 var connString = connectArguments.ToConnectionString();
@@ -243,7 +243,7 @@ namespace Communication.Manager
                 // the same controller can both pass this check.
                 if (_ConnectionsMap.Any(x => x.Value.ConnectionInfo.CacheKey.Equals(connection.ConnectionInfo.CacheKey)))
                 {
-                    connectResult = ConnectResultCode.AlreadyConnectedTo;
+                    connectResult = ConnectResultCode.ConflictingCacheKey;
 
                     await CloseAndDisposeConnectionAsync(connection, false).ConfigureAwait(false);
 
@@ -252,7 +252,7 @@ namespace Communication.Manager
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.LanguageFile));
+                progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.LoadLanguageFile));
 
                 if (!await LoadLanguageFileIfRequired(languageFileHandler, connection,
                     connectArguments.Language).ConfigureAwait(true))
@@ -282,13 +282,13 @@ namespace Communication.Manager
             {
                 await CloseAndDisposeConnectionAsync(connection, false).ConfigureAwait(false);
 
-                connectResult = ConnectResultCode.Aborted;
+                connectResult = ConnectResultCode.Cancelled;
             }
             catch (OperationCanceledException)
             {
                 await CloseAndDisposeConnectionAsync(connection, false).ConfigureAwait(false);
 
-                connectResult = ConnectResultCode.Aborted;
+                connectResult = ConnectResultCode.Cancelled;
             }
             catch (Exception x)
             {
@@ -297,10 +297,10 @@ namespace Communication.Manager
                 await CloseAndDisposeConnectionAsync(connection, false).ConfigureAwait(false);
 
                 // An exception after a failed result keeps that specific code; only a previously
-                // successful result is downgraded to Internal.
+                // successful result is downgraded to UnknownError.
                 if (connectResult == ConnectResultCode.Success)
                 {
-                    connectResult = ConnectResultCode.Internal;
+                    connectResult = ConnectResultCode.UnknownError;
                 }
             }
 
@@ -311,15 +311,15 @@ namespace Communication.Manager
         {
             switch (type)
             {
-                case BoilerControllerType.Comfort1:
-                case BoilerControllerType.Comfort2:
+                case BoilerControllerType.Sps4000:
+                case BoilerControllerType.Ltc3200:
                     if (medium == null)
                     {
                         throw new ArgumentNullException(nameof(medium), "Legacy connections require a communication medium (serial, ethernet)!");
                     }
 
                     return new ApiClient(medium, type);
-                case BoilerControllerType.Sense2:
+                case BoilerControllerType.Nxg:
                     return new RestApiClient();
                 default:
                     throw new NotSupportedException($"This controller type ({type}) is not supported yet.");
@@ -327,7 +327,7 @@ namespace Communication.Manager
         }
 
         /// <summary>
-        /// Sense2 controllers always fetch texts; others ask the handler whether the cached texts
+        /// Nxg controllers always fetch texts; others ask the handler whether the cached texts
         /// for this cache key and language are still needed.
         /// </summary>
         private static async Task<bool> LoadLanguageFileIfRequired(ILanguageFileHandler handler, IBoilerConnection connection,
@@ -335,7 +335,7 @@ namespace Communication.Manager
         {
             var cacheKey = connection.ConnectionInfo.CacheKey;
 
-            if (connection.ConnectionInfo.ControllerType == BoilerControllerType.Sense2 ||
+            if (connection.ConnectionInfo.ControllerType == BoilerControllerType.Nxg ||
                 handler.ShouldLoadLanguageFile(cacheKey, language))
             {
                 var response = await connection.GetLanguageFilesAsync(new GetLanguageFileRequest(language)).ConfigureAwait(true);

@@ -16,6 +16,7 @@ namespace Communication.Common.Client
         LoadValues,
         LoadLanguageFile,
         LoadLogs,
-        Pair
+        Pair,
+        FinalChecks
     }
 }

@@ -38,8 +38,8 @@ namespace Plugin.OPC.Server.Configuration
     }
 
     /// <summary>
-    /// Null and any unlisted descriptor type give false. Only digital and analog state, set-back
-    /// and actual-state descriptors, plus the two analog manual kinds, pass.
+    /// Null and any unlisted descriptor type give false. Only the digital, boolean and manual
+    /// operation kinds and the float, integer and analog output kinds pass.
     /// </summary>
     public static bool IsCompatible(IValueDescriptor valueDescriptor)
     {
@@ -50,14 +50,12 @@ namespace Plugin.OPC.Server.Configuration
 
       switch (valueDescriptor.DescriptorType)
       {
-        case DescriptorType.DigitalStateDescriptor:
-        case DescriptorType.DigitalSetBackDescriptor:
-        case DescriptorType.DigitalActualStateDescriptor:
-        case DescriptorType.AnalogStateDescriptor:
-        case DescriptorType.AnalogSetBackDescriptor:
-        case DescriptorType.AnalogActualStateDescriptor:
-        case DescriptorType.AnalogManualStateDescriptor:
-        case DescriptorType.AnalogManualModeDescriptor:
+        case DescriptorType.Digital:
+        case DescriptorType.Boolean:
+        case DescriptorType.ManualOperation:
+        case DescriptorType.FloatValue:
+        case DescriptorType.IntValue:
+        case DescriptorType.AnalogOutput:
           return true;
         default:
           return false;

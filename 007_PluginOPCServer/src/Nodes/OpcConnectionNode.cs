@@ -397,7 +397,7 @@ namespace Plugin.OPC.Server.Nodes
 
             // Static-category descriptors are not mapped here; static slots are added to the map
             // only through ApplyStaticNodesConfiguration.
-            if (metaInfo.ValueDescriptor.ValueCategory == ValueCategory.StaticNode)
+            if (metaInfo.ValueDescriptor.ValueCategory == ValueCategory.GroupingEntry)
             {
                 return;
             }
@@ -468,10 +468,10 @@ namespace Plugin.OPC.Server.Nodes
         {
             switch (e.Reason)
             {
-                case EventReason.UserChanged:
+                case EventReason.VisibilityChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     break;
-                case EventReason.ComponentsConfigurationChanged:
+                case EventReason.ComponentsChanged:
                     Task.Run(async () =>
                     {
                         try
@@ -487,8 +487,8 @@ namespace Plugin.OPC.Server.Nodes
                         }
                     });
                     break;
-                case EventReason.BasicValuesChanged:
-                case EventReason.LoggingsConfigurationChanged:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     break;
                 default:
                     // An unknown reason throws inside the connection's event invocation, after
@@ -545,7 +545,7 @@ namespace Plugin.OPC.Server.Nodes
 
             var atLeastOneChildVisible = false;
 
-            var isStaticNode = metaInfo.ValueDescriptor.ValueCategory == ValueCategory.StaticNode;
+            var isStaticNode = metaInfo.ValueDescriptor.ValueCategory == ValueCategory.GroupingEntry;
 
             foreach (var child in node.Children(_OpcContext))
             {
@@ -680,7 +680,7 @@ namespace Plugin.OPC.Server.Nodes
             {
                 double f = default;
 
-                if (_ValueConversionUtil.TryConvertToNumericValue(ref value, ref f))
+                if (_ValueConversionUtil.TryConvertToNumericValue(value, out f))
                 {
                     opcNode.Value = Convert.ToSingle(f);
                     opcNode.DataType = OpcDataType.Float;
@@ -697,35 +697,35 @@ namespace Plugin.OPC.Server.Nodes
             {
                 switch (valueDescriptor.DescriptorType)
                 {
-                    case DescriptorType.Value:
-                    case DescriptorType.ApplicationMode:
+                    case DescriptorType.IntValue:
+                    case DescriptorType.AnalogOutput:
                         status = SetIntValue(opcNode, value);
                         break;
                     case DescriptorType.Boolean:
                         status = SetBooleanValue(opcNode, value);
                         break;
-                    case DescriptorType.StatusBit:
+                    case DescriptorType.ManualOperation:
                     case DescriptorType.Digital:
                         status = SetDigitalValue(opcNode, value);
                         break;
-                    case DescriptorType.Float:
+                    case DescriptorType.FloatValue:
                         status = SetFloatValue(opcNode, value);
                         break;
-                    case DescriptorType.LegacyModuleConfiguration:
+                    case DescriptorType.ModuleConfiguration:
                         status = SetModuleConfigurationValue(opcNode, value);
                         break;
-                    case DescriptorType.Error:
-                    case DescriptorType.RemainingTime:
-                    case DescriptorType.Duration:
+                    case DescriptorType.StringValue:
+                    case DescriptorType.StringSelection:
+                    case DescriptorType.IntStringPair:
                         status = SetStringValue(opcNode, valueDescriptor, value);
                         break;
                     case DescriptorType.TimeSchedule:
                         status = SetTimeScheduleValue(opcNode, valueDescriptor, value, metaInfo as OpcNodeMetaInfoTimeSchedule);
                         break;
-                    case DescriptorType.PointOfTimeValue:
+                    case DescriptorType.PointOfTime:
                         status = SetPointOfTimeValue(opcNode, value);
                         break;
-                    case DescriptorType.LegacyDateTimeValue:
+                    case DescriptorType.DateTime:
                         status = SetDateTimeValue(opcNode, value);
                         break;
                     default:
@@ -757,7 +757,7 @@ namespace Plugin.OPC.Server.Nodes
         {
             double f = default;
 
-            if (_ValueConversionUtil.TryConvertToNumericValue(ref value, ref f))
+            if (_ValueConversionUtil.TryConvertToNumericValue(value, out f))
             {
                 opcNode.Value = Convert.ToSingle(f);
                 opcNode.DataType = OpcDataType.Float;
@@ -774,21 +774,21 @@ namespace Plugin.OPC.Server.Nodes
         {
             if (value is IntValue integerValue)
             {
-                // The Unsigned16Bit case keeps the raw value, while its data type is reported as
+                // The Int64T case keeps the raw value, while its data type is reported as
                 // Int64.
                 opcNode.Value = integerValue.Type switch
                 {
-                    IntValue.IntType.Unsigned => Convert.ToUInt32(integerValue.Value),
-                    IntValue.IntType.Signed => Convert.ToInt32(integerValue.Value),
-                    IntValue.IntType.Unsigned64Bit => Convert.ToUInt64(integerValue.Value),
+                    IntValue.IntType.UInt32T => Convert.ToUInt32(integerValue.Value),
+                    IntValue.IntType.Int32T => Convert.ToInt32(integerValue.Value),
+                    IntValue.IntType.UInt64T => Convert.ToUInt64(integerValue.Value),
                     _ => integerValue.Value
                 };
                 opcNode.DataType = integerValue.Type switch
                 {
-                    IntValue.IntType.Unsigned => OpcDataType.UInt32,
-                    IntValue.IntType.Signed => OpcDataType.Int32,
-                    IntValue.IntType.Unsigned64Bit => OpcDataType.UInt64,
-                    IntValue.IntType.Unsigned16Bit => OpcDataType.Int64,
+                    IntValue.IntType.UInt32T => OpcDataType.UInt32,
+                    IntValue.IntType.Int32T => OpcDataType.Int32,
+                    IntValue.IntType.UInt64T => OpcDataType.UInt64,
+                    IntValue.IntType.Int64T => OpcDataType.Int64,
                     _ => OpcDataType.Unknown
                 };
 
@@ -909,7 +909,7 @@ namespace Plugin.OPC.Server.Nodes
         {
             bool b = default;
 
-            if (_ValueConversionUtil.TryConvertToBooleanValue(ref value, ref b))
+            if (_ValueConversionUtil.TryConvertToBooleanValue(value, out b))
             {
                 opcNode.Value = b;
                 opcNode.DataType = OpcDataType.Boolean;
@@ -1393,8 +1393,8 @@ namespace Plugin.OPC.Server.Nodes
             {
                 ConnectionStatus.Disconnected => OpcStatusCode.UncertainNoCommunicationLastUsableValue,
                 ConnectionStatus.Connected => OpcStatusCode.Good,
-                ConnectionStatus.NotSynchronized => OpcStatusCode.UncertainNoCommunicationLastUsableValue,
-                ConnectionStatus.ApiError => OpcStatusCode.UncertainLastUsableValue,
+                ConnectionStatus.Connecting => OpcStatusCode.UncertainNoCommunicationLastUsableValue,
+                ConnectionStatus.ConnectedUnstable => OpcStatusCode.UncertainLastUsableValue,
                 _ => OpcStatusCode.Uncertain
             };
             // With a connection but no value yet, the node waits for initial data; with no
@@ -1402,8 +1402,8 @@ namespace Plugin.OPC.Server.Nodes
             var hasNoValueStatus = e.Status switch
             {
                 ConnectionStatus.Disconnected => OpcStatusCode.BadNoCommunication,
-                ConnectionStatus.NotSynchronized => OpcStatusCode.BadNoCommunication,
-                ConnectionStatus.ApiError => OpcStatusCode.BadNoCommunication,
+                ConnectionStatus.Connecting => OpcStatusCode.BadNoCommunication,
+                ConnectionStatus.ConnectedUnstable => OpcStatusCode.BadNoCommunication,
                 ConnectionStatus.Connected => OpcStatusCode.BadWaitingForInitialData,
                 _ => OpcStatusCode.Uncertain
             };

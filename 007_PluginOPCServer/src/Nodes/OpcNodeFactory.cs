@@ -1,4 +1,3 @@
-using Common.Contracts;
 using Common.Util;
 
 using Communication.Common.Api.Requests.Components;
@@ -18,6 +17,7 @@ using System.Collections.Generic;
 
 using ConnectionCacheKey = Communication.Common.Caching.ConnectionCacheKey;
 using DataTypes = Plugin.OPC.Server.DataTypes;
+using ValueMode = Plugin.OPC.Server.DataTypes.ValueMode;
 
 namespace Plugin.OPC.Server.Nodes
 {
@@ -84,7 +84,7 @@ namespace Plugin.OPC.Server.Nodes
             // Components become containers rather than value nodes; a concrete Component is
             // exposed as an object node, any other component-category descriptor as a plain
             // folder.
-            if (descriptor.ValueCategory == ValueCategory.Component)
+            if (descriptor.ValueCategory == ValueCategory.GroupingEntry)
             {
                 IOpcNode opcFolderNode;
                 if (descriptor is Component)
@@ -183,14 +183,14 @@ namespace Plugin.OPC.Server.Nodes
         /// </summary>
         private string GetNodeName(IValueDescriptor descriptor)
         {
-            string nodeName = _LanguageFile.GetString(descriptor.CaptionTextId, cacheKey: _CacheKey);
+            string nodeName = _LanguageFile.GetString(descriptor.CaptionTextId, connectionKey: _CacheKey);
             if (string.IsNullOrWhiteSpace(nodeName))
             {
-                nodeName = descriptor.Id.FixInvalidCharacters(addValueIdPrefix: false, 50);
+                nodeName = PathUtil.FixInvalidCharacters(descriptor.Id, false, 50);
             }
             else
             {
-                nodeName = nodeName.FixInvalidCharacters(addValueIdPrefix: false, 50);
+                nodeName = PathUtil.FixInvalidCharacters(nodeName, false, 50);
             }
 
             return nodeName.Trim();
@@ -203,7 +203,7 @@ namespace Plugin.OPC.Server.Nodes
             string nodeDisplayName = string.Empty;
             if (descriptor.CaptionTextId != null)
             {
-                nodeDisplayName = _LanguageFile.GetString(descriptor.CaptionTextId, cacheKey: _CacheKey);
+                nodeDisplayName = _LanguageFile.GetString(descriptor.CaptionTextId, connectionKey: _CacheKey);
             }
 
             if (!string.IsNullOrEmpty(nodeDisplayName))
@@ -214,7 +214,7 @@ namespace Plugin.OPC.Server.Nodes
             string nodeDescription = string.Empty;
             if (descriptor.InfoTextId != null)
             {
-                nodeDescription = _LanguageFile.GetString(descriptor.InfoTextId, cacheKey: _CacheKey);
+                nodeDescription = _LanguageFile.GetString(descriptor.InfoTextId, connectionKey: _CacheKey);
             }
 
             if (!string.IsNullOrEmpty(nodeDescription))
@@ -383,7 +383,7 @@ namespace Plugin.OPC.Server.Nodes
             }
 
             ITextId? engineeringUnitTextId = valueDescriptor.UnitTextId;
-            string engineeringUnitString = _LanguageFile.GetString(engineeringUnitTextId, cacheKey: _CacheKey) ?? string.Empty;
+            string engineeringUnitString = _LanguageFile.GetString(engineeringUnitTextId, connectionKey: _CacheKey) ?? string.Empty;
 
             int engineeringUnitId = valueDescriptor.UnitId;
 
