@@ -245,6 +245,14 @@ namespace Visualization.App.ViewModel.Split
             return InsertTabAsync(new SourceTabViewModel(sourceInfo, Id, _PanelBusyController), false);
         }
 
+        /// <summary>
+        /// Opens a tab for <paramref name="sourceInfo"/> here unless a panel already shows it.
+        /// </summary>
+        public Task EnsureTabAsync(AbstractDataSourceInfo sourceInfo)
+        {
+            return _Host.GetTabItemsCount(sourceInfo) == 0 ? AddTabAsync(sourceInfo) : Task.CompletedTask;
+        }
+
         private Task InsertTabAsync(SourceTabViewModel tab, bool isHidden)
         {
             tab.UpdateTabHost(_PanelBusyController, Id);
