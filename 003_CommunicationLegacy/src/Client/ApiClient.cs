@@ -231,17 +231,14 @@ namespace Communication.Legacy.Client
                 }
             }
 
-            if (arguments.Language != Language.Default)
+            _ProtocolApi.RequestSetTextsLanguage(new SetRequestedTextsLanguageCall { Index = EnumConversionUtil.ToLegacyType(arguments.Language) },
+                cancellation, out _);
+            if (_ControllerType != BoilerControllerType.Sps4000 || BoilerSoftwareVersion >= SoftwareVersionSpecialHandlingDefinitions.VERSION_SPS_MIN_CACHING)
             {
-                _ProtocolApi.RequestSetTextsLanguage(new SetRequestedTextsLanguageCall { Index = EnumConversionUtil.ToLegacyType(arguments.Language) },
-                    cancellation, out _);
-                if (_ControllerType != BoilerControllerType.Sps4000 || BoilerSoftwareVersion >= SoftwareVersionSpecialHandlingDefinitions.VERSION_SPS_MIN_CACHING)
+                _CacheDao = new LegacyCacheDao(BoilerSoftwareVersion, arguments.Language, BoilerInformation.BoilerId);
+                if (arguments.DoDeleteCache)
                 {
-                    _CacheDao = new LegacyCacheDao(BoilerSoftwareVersion, arguments.Language, BoilerInformation.BoilerId);
-                    if (arguments.DoDeleteCache)
-                    {
-                        _CacheDao.DeleteCaches();
-                    }
+                    _CacheDao.DeleteCaches();
                 }
             }
 
@@ -288,13 +285,13 @@ namespace Communication.Legacy.Client
             var dao = _CacheDao;
 
             var errorCode = LoadList(ConnectStage.LoadMenu, progress, out lists.MenuEntries,
-                (out List<MenuListEntryReply> x) => dao != null && dao.TryGetMenuEntries(out x) || NoEntries(out x),
+                (out List<MenuListEntryReply> x) => dao != null && dao.HasMenuEntries() && dao.TryGetMenuEntries(out x) || NoEntries(out x),
                 x => dao?.TrySetMenuEntries(x),
                 (out List<MenuListEntryReply> x, EventHandler<int> counter) => _ProtocolApi.RequestMenuEntryList(cancellation, out x, counter));
             if (errorCode == ErrorCode.Success)
             {
                 errorCode = LoadList(ConnectStage.LoadValueInformation, progress, out lists.Parameters,
-                    (out List<ParameterListEntryReply> x) => dao != null && dao.TryGetParameterEntries(out x) || NoEntries(out x),
+                    (out List<ParameterListEntryReply> x) => dao != null && dao.HasParameterEntries() && dao.TryGetParameterEntries(out x) || NoEntries(out x),
                     x => dao?.TrySetParameterEntries(x),
                     (out List<ParameterListEntryReply> x, EventHandler<int> counter) => _ProtocolApi.RequestParameterMetaInfoList(cancellation, out x, counter));
             }
@@ -302,7 +299,7 @@ namespace Communication.Legacy.Client
             if (errorCode == ErrorCode.Success)
             {
                 errorCode = LoadList(ConnectStage.LoadValueInformation, progress, out lists.CurrentValues,
-                    (out List<CurrentValuesListEntryReply> x) => dao != null && dao.TryGetCurrentValueEntries(out x) || NoEntries(out x),
+                    (out List<CurrentValuesListEntryReply> x) => dao != null && dao.HasCurrentValuesEntries() && dao.TryGetCurrentValueEntries(out x) || NoEntries(out x),
                     x => dao?.TrySetCurrentValueEntries(x),
                     (out List<CurrentValuesListEntryReply> x, EventHandler<int> counter) => _ProtocolApi.RequestCurrentValuesMetaInfoList(cancellation, out x, counter));
             }
@@ -310,7 +307,7 @@ namespace Communication.Legacy.Client
             if (errorCode == ErrorCode.Success)
             {
                 errorCode = LoadList(ConnectStage.LoadLanguageFile, progress, out lists.StringParameterTexts,
-                    (out List<StringParameterTextsListEntryReply> x) => dao != null && dao.TryGetStringParameterTexts(out x) || NoEntries(out x),
+                    (out List<StringParameterTextsListEntryReply> x) => dao != null && dao.HasStringParameterTexts() && dao.TryGetStringParameterTexts(out x) || NoEntries(out x),
                     x => dao?.TrySetStringParameterTexts(x),
                     (out List<StringParameterTextsListEntryReply> x, EventHandler<int> counter) => _ProtocolApi.RequestStringParameterTextsList(cancellation, out x, counter));
             }
@@ -318,7 +315,7 @@ namespace Communication.Legacy.Client
             if (errorCode == ErrorCode.Success)
             {
                 errorCode = LoadList(ConnectStage.LoadLanguageFile, progress, out lists.InfoTexts,
-                    (out List<InfoTextListEntryReply> x) => dao != null && dao.TryGetInfoTexts(out x) || NoEntries(out x),
+                    (out List<InfoTextListEntryReply> x) => dao != null && dao.HasInfoTexts() && dao.TryGetInfoTexts(out x) || NoEntries(out x),
                     x => dao?.TrySetInfoTexts(x),
                     (out List<InfoTextListEntryReply> x, EventHandler<int> counter) => _ProtocolApi.RequestInfoTextsList(cancellation, out x, counter));
             }
@@ -326,7 +323,7 @@ namespace Communication.Legacy.Client
             if (errorCode == ErrorCode.Success)
             {
                 errorCode = LoadList(ConnectStage.LoadLanguageFile, progress, out lists.UnitTexts,
-                    (out List<UnitTextsListEntryReply> x) => dao != null && dao.TryGetUnitTexts(out x) || NoEntries(out x),
+                    (out List<UnitTextsListEntryReply> x) => dao != null && dao.HasUnitTexts() && dao.TryGetUnitTexts(out x) || NoEntries(out x),
                     x => dao?.TrySetUnitTexts(x),
                     (out List<UnitTextsListEntryReply> x, EventHandler<int> counter) => _ProtocolApi.RequestUnitTextsList(cancellation, out x, counter));
             }
@@ -428,7 +425,8 @@ namespace Communication.Legacy.Client
                 _ParameterDisplayTypes[entry.ParamId] = entry.DisplayType;
             }
 
-            if (!(_CacheDao != null && _CacheDao.TryGetValueDescriptors(out _MenuTree) && _CacheDao.TryGetComponents(out _Components)
+            if (!(_CacheDao != null && _CacheDao.HasValueDescriptors() && _CacheDao.HasComponents()
+                  && _CacheDao.TryGetValueDescriptors(out _MenuTree) && _CacheDao.TryGetComponents(out _Components)
                   && _MenuTree != null && _Components != null))
             {
                 _MenuTree = menuEntries.Count == 0

@@ -53,7 +53,8 @@ namespace Communication.Legacy.InternalApi
                 _Logger.Warn($"No reply of type {typeof(T).Name} within {timeoutMs} ms");
             }
 
-            HandleConnectionStatus(errorCode);
+            // A short list entry is a valid reply as well.
+            HandleConnectionStatus(errorCode == ErrorCode.EarlyEnd ? ErrorCode.Success : errorCode);
 
             if (checkForRoutineExecution && IsPeriodicHealthAndNewErrorLogCheckEnabled
                 && (DateTime.Now - _LastRoutineRequestsExecutionTime).TotalMilliseconds >= EXECUTE_ROUTINE_REQUESTS_AFTER_MS)

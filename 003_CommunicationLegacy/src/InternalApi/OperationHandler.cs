@@ -634,11 +634,6 @@ namespace Communication.Legacy.InternalApi
 
         public void Callback(VersionAndSystemTimeReply parsedData, ErrorCode errorCode)
         {
-            if (!SaveExpectedMessage(parsedData, errorCode))
-            {
-                _Logger.Error($"Unexpected message of type {parsedData.GetType()} has been received");
-            }
-
             // Update boiler controller version if the version has been received from the controller.
             // Log an error if a different version is received later on.
             if (errorCode == ErrorCode.Success && parsedData.Version > new Version(0, 0, 0, 0))
@@ -661,6 +656,13 @@ namespace Communication.Legacy.InternalApi
                     }
                 }
             }
+
+            // The reply is handed over after the version is set, so the next request is built
+            // for this version.
+            if (!SaveExpectedMessage(parsedData, errorCode))
+            {
+                _Logger.Error($"Unexpected message of type {parsedData.GetType()} has been received");
+            }
         }
 
         public void Callback(TouchVersionReply parsedData, ErrorCode errorCode)
@@ -681,15 +683,15 @@ namespace Communication.Legacy.InternalApi
 
         public void Callback(CustomerAndBoilerDataReply parsedData, ErrorCode errorCode)
         {
-            if (!SaveExpectedMessage(parsedData, errorCode))
-            {
-                _Logger.Error($"Unexpected message of type {parsedData.GetType()} has been received");
-            }
-
             if (errorCode == ErrorCode.Success)
             {
                 // update serial number sap support based on received boiler and customer data
                 _MessageBuilder.IsSapEquipmentNumberSupported = parsedData.IncludesEquipmentNumberSap;
+            }
+
+            if (!SaveExpectedMessage(parsedData, errorCode))
+            {
+                _Logger.Error($"Unexpected message of type {parsedData.GetType()} has been received");
             }
         }
 
