@@ -420,8 +420,8 @@ namespace LegacyController
                 case 0x54: // set system time: second, minute, hour, day, month, weekday, year; no reply
                     _TimeOffset = new DateTime(2000 + request[6], request[4], request[3], request[2], request[1], request[0]) - DateTime.Now;
                     return replies;
-                case 0x89: // touch display version
-                    p.AddRange(TEXT.GetBytes(request.Length > 0 && request[0] == 0 ? "V 7.2.802" : ""));
+                case 0x89: // touch display version; one display, the first
+                    p.AddRange(TEXT.GetBytes(request.Length > 0 && request[0] == 1 ? "V 7.2.802" : ""));
                     break;
                 case 0x5E: // status flags: bit 0 errors, bit 7 forcing
                     p.Add((byte)((_Errors.Any(x => x.Status == EVENT_ARRIVED) ? 0x01 : 0) | (_Forcing ? 0x80 : 0)));
