@@ -188,10 +188,17 @@ namespace LegacyController
                             var crc = Checksum(frame.Take(frame.Count - 1));
                             if (crc == frame[^1])
                             {
-                                List<byte[]> replies;
+                                var replies = new List<byte[]>();
                                 lock (_Lock)
                                 {
-                                    replies = Handle(session, frame[4], frame.Skip(5).Take(frame.Count - 6).ToArray());
+                                    try
+                                    {
+                                        replies = Handle(session, frame[4], frame.Skip(5).Take(frame.Count - 6).ToArray());
+                                    }
+                                    catch (Exception e) when (e is InvalidOperationException || e is IndexOutOfRangeException || e is ArgumentException)
+                                    {
+                                        // an unknown id or a malformed request stays unanswered
+                                    }
                                 }
 
                                 foreach (var reply in replies)
