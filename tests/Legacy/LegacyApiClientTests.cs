@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Common;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Components;
@@ -23,6 +24,8 @@ using Communication.Legacy.Util;
 using Communication.Medium;
 using LegacyController;
 using Xunit;
+using Permission = Communication.Common.Api.Requests.Permission;
+using Version = Communication.Common.Data.Version;
 
 namespace Visualization.Tests.Legacy
 {
@@ -34,20 +37,20 @@ namespace Visualization.Tests.Legacy
         private ControllerServer _Server;
         private ApiClient _Client;
 
-        private ApiClient Connect(bool ltc, int userCode = 1234)
+        private async Task<ApiClient> ConnectAsync(bool ltc, int userCode = 1234)
         {
             _Server = new ControllerServer(ltc);
             var type = ltc ? BoilerControllerType.Ltc3200 : BoilerControllerType.Sps4000;
             _Client = new ApiClient(new EthernetAdapter(IPAddress.Loopback, _Server.Port, TimeSpan.FromSeconds(2)), type);
             var arguments = new IpEndPointConnectArgumentsBuilder(type, Language.German, new IPEndPoint(IPAddress.Loopback, _Server.Port))
                 .SetLoginCredentials(new UserCodeCredentials(userCode)).SetDoDeleteCache(true).Build();
-            Assert.Equal(ConnectResultCode.Success, _Client.ConnectAsync(arguments, CancellationToken.None).Result);
+            Assert.Equal(ConnectResultCode.Success, await _Client.ConnectAsync(arguments, CancellationToken.None));
             return _Client;
         }
 
         public void Dispose()
         {
-            if (_Client != null && _Client.BoilerSoftwareVersion != Communication.Common.Data.Version.ZeroVersion)
+            if (_Client != null && _Client.BoilerSoftwareVersion != Version.ZeroVersion)
             {
                 CommunicationCacheManager.DeleteDirectory(new ConnectionCacheKey(_Client.BoilerSoftwareVersion, _Client.BoilerInformation.BoilerId), true, true, true);
             }
@@ -61,33 +64,53 @@ namespace Visualization.Tests.Legacy
         [Theory]
         [InlineData(true, ComponentType.HeatingCircuit)]
         [InlineData(false, ComponentType.MixedConfiguration)]
-        public void ConnectReadsVersionCustomerDataRightsAndComponents(bool ltc, ComponentType expectedType)
+        public async Task ConnectReadsVersionCustomerDataRightsAndComponents(bool ltc, ComponentType expectedType)
         {
-            var client = Connect(ltc);
+            var client = await ConnectAsync(ltc);
 
-            Assert.Equal(ltc ? new Communication.Common.Data.Version(53, 4, 5, 20) : new Communication.Common.Data.Version(2, 10, 0, 3), client.BoilerSoftwareVersion);
+            Assert.Equal(ltc ? new Version(53, 4, 5, 20) : new Version(2, 10, 0, 3), client.BoilerSoftwareVersion);
             Assert.Equal(5567, client.BoilerInformation.BoilerId);
-            Assert.Equal(Communication.Common.Api.Requests.Permission.Expert, client.CurrentPermission);
+            Assert.Equal(Permission.Expert, client.CurrentPermission);
             var components = client.ProcessRequest(new GetComponentsRequest()).Components;
             Assert.Contains(components, x => x.Type == expectedType);
             Assert.Contains(components, x => x.Type == (ltc ? ComponentType.Boiler : ComponentType.MixedConfiguration));
         }
 
         [Fact]
-        public void ConnectRefusesAnUnknownUserCode()
+        public async Task ConnectRefusesAnUnknownUserCode()
         {
             _Server = new ControllerServer(true);
             _Client = new ApiClient(new EthernetAdapter(IPAddress.Loopback, _Server.Port, TimeSpan.FromSeconds(2)), BoilerControllerType.Ltc3200);
             var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Ltc3200, Language.German, new IPEndPoint(IPAddress.Loopback, _Server.Port))
                 .SetLoginCredentials(new UserCodeCredentials(9999)).Build();
 
-            Assert.Equal(ConnectResultCode.InvalidLoginCredentials, _Client.ConnectAsync(arguments, CancellationToken.None).Result);
+            Assert.Equal(ConnectResultCode.InvalidLoginCredentials, await _Client.ConnectAsync(arguments, CancellationToken.None));
         }
 
         [Fact]
-        public void GetValuesReadsScaledCurrentValuesAndParameters()
+        public async Task ConnectRefusesAnOutdatedOrSilentController()
         {
-            var client = Connect(true);
+            _Server = new ControllerServer(false);
+            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Ltc3200, Language.German, new IPEndPoint(IPAddress.Loopback, _Server.Port)).Build();
+            using (var ltcClient = new ApiClient(new EthernetAdapter(IPAddress.Loopback, _Server.Port, TimeSpan.FromSeconds(2)), BoilerControllerType.Ltc3200))
+            {
+                Assert.Equal(ConnectResultCode.VersionIncompatibleDeviceProtocolOutdated, await ltcClient.ConnectAsync(arguments, CancellationToken.None));
+            }
+
+            var silentPeer = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            silentPeer.Start();
+            using (var client = new ApiClient(new EthernetAdapter(IPAddress.Loopback, ((IPEndPoint)silentPeer.LocalEndpoint).Port, TimeSpan.FromSeconds(2)), BoilerControllerType.Sps4000))
+            {
+                Assert.Equal(ConnectResultCode.NotReachable, await client.ConnectAsync(arguments, CancellationToken.None));
+            }
+
+            silentPeer.Stop();
+        }
+
+        [Fact]
+        public async Task GetValuesReadsScaledCurrentValuesAndParameters()
+        {
+            var client = await ConnectAsync(true);
 
             var response = client.ProcessRequest(new GetValuesRequest(new[]
             {
@@ -102,9 +125,9 @@ namespace Visualization.Tests.Legacy
         }
 
         [Fact]
-        public void SetValueWritesAParameterAndReturnsTheControllerValue()
+        public async Task SetValueWritesAParameterAndReturnsTheControllerValue()
         {
-            var client = Connect(false);
+            var client = await ConnectAsync(false);
             var id = Id(10, MenuEntryDisplayType.IntegerParameter);
 
             var response = client.ProcessRequest(new SetValueRequest(new IntValue(id, DateTime.Now, 80, true, IntValue.IntType.Int32T)));
@@ -115,9 +138,9 @@ namespace Visualization.Tests.Legacy
         }
 
         [Fact]
-        public void ErrorLogIsReadAndNewErrorsArriveWithTheRoutinePoll()
+        public async Task ErrorLogIsReadAndNewErrorsArriveWithTheRoutinePoll()
         {
-            var client = Connect(true);
+            var client = await ConnectAsync(true);
             var received = new ManualResetEventSlim();
             ErrorLogEntry newEntry = null;
             client.OnNewErrorLog += (_, e) => { newEntry = e.Entry; received.Set(); };
@@ -128,7 +151,7 @@ namespace Visualization.Tests.Legacy
             Assert.True(logs.Single(x => x.Error.Key.Id == 12).Error.IsSolved);
 
             _Server.AddError(51);
-            Thread.Sleep(2100);
+            await Task.Delay(2100);
             Assert.True(client.ProcessRequest(new PingRequest()).WasSuccessful);
             Assert.True(received.Wait(TimeSpan.FromSeconds(5)));
             Assert.Equal((51, Severity.Error), (newEntry.Error.Key.Id, newEntry.Error.Severity));
