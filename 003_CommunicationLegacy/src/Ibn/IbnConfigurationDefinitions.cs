@@ -25,15 +25,12 @@ namespace Communication.Legacy.Ibn
                     };
                 }
 
+                /// <summary>
+                /// The SPS displays use the same group names.
+                /// </summary>
                 public static Dictionary<int, string> Sps4000GroupNames()
                 {
-                    return new Dictionary<int, string>
-                    {
-                        { ConfigurationMenuDefinitions.BoilerOptions.CONFIG_CODES_INDEX, "Kesseloptionen" },
-                        { ConfigurationMenuDefinitions.HeatingCircuitOptions.CONFIG_CODES_INDEX, "Heizkreisoptionen" },
-                        { ConfigurationMenuDefinitions.BufferOptions.CONFIG_CODES_INDEX, "Pufferoptionen" },
-                        { ConfigurationMenuDefinitions.SolarOptions.CONFIG_CODES_INDEX, "Solaroptionen" },
-                    };
+                    return Ltc3200GroupNames();
                 }
             }
         }

@@ -1,4 +1,3 @@
-using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.System;
 using Communication.Common.Data;
 using Communication.Legacy.ProtocolImpl;
