@@ -35,6 +35,8 @@ namespace Communication.Common.Client
         LoginLicenseNoRootCA,
         LoginLicenseInvalidSignature,
         LoginLicenseLoadFailed,
-        LoginLicenseNotAllowedDomainRestriction
+        LoginLicenseNotAllowedDomainRestriction,
+        InvalidHost,
+        OtherProtocolLicensed
     }
 }

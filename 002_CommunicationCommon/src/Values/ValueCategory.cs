@@ -22,6 +22,8 @@ namespace Communication.Common.Values
         TimeSchedule,
         State,
         StaticValue,
-        CounterValue
+        CounterValue,
+        Statistics,
+        User
     }
 }

@@ -18,6 +18,9 @@ using OxyPlot.SkiaSharp.Wpf;
 using Visualization.App.View.SubContent.TrendSystem.Tracker;
 
 namespace Visualization.App.View.Controls {
+  // Imported here, inside the namespace, so its Latest() is found before the one of System.Reactive.Linq.
+  using Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot;
+
   /// <summary>
   /// WPF chart that reports IsUserInteracting while the user zooms or pans, clears it after
   /// IS_USER_INTERACTING_RESET_TIMEOUT_MS of no input, and turns zoom on axis 0 on only while the
@@ -228,10 +231,10 @@ namespace Visualization.App.View.Controls {
         var obs = _MouseMoveSubject
                         .Sample(TimeSpan.FromMilliseconds(MOUSE_MOVE_THROTTLE_MS))
                         .DistinctUntilChanged()
-                        .Latest(1)
+                        .Latest()
                         .SubscribeOn(TaskPoolScheduler.Default)
                         .OnErrorResumeNext(Observable.Return<OxyMouseEventArgs>(null))
-                        .ObserveOnDispatcher();
+                        .ObserveOn(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher));
         // Holding the subscription lets CleanupTimerAndSubjects stop delivery before the subject
         // itself is disposed.
         _MouseMoveSubscription = obs.Subscribe(OnMouseMoved, ex => Logger.Default().Error("_MouseMoveSubject", ex));

@@ -43,6 +43,20 @@ namespace Communication.Common.Api.Requests.Components
         HeatingCircuitErrorHistory,
         MixedConfiguration,
 
+        // Kinds the app's component icons distinguish
+        ErdTemp,
+        LoopValve,
+        AirValve,
+        RelayOutput,
+        PumpCtrl,
+        MultipleUsage,
+        Burner,
+        Module,
+        EcoPump,
+        FlowValve,
+        DoorContact,
+        RemoteExternal,
+
         /// <summary>
         /// Undefined is fixed at int.MaxValue, so adding new kinds before it never changes its
         /// value. Inserting before other members does shift theirs.

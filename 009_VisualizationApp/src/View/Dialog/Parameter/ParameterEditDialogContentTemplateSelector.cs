@@ -56,7 +56,7 @@ namespace Visualization.App.View.Dialog.Parameter
             {
                return this.DigitalParameterTemplate;
             }
-            if (item is TimeSchedule.TimeScheduleEditDialogViewModel)
+            if (item is ViewModel.Dialog.Parameter.TimeSchedule.TimeScheduleEditDialogViewModel)
             {
                return this.TimeScheduleParameterTemplate;
             }

@@ -86,7 +86,7 @@ namespace Visualization.App.View.Helper.ValueConverters
             // Statistics and User share the "other" text with Any.
             return category switch
             {
-                Communication.Common.Values.ValueCategory.Any => LOCALIZATION.TXT_VALUE_CATG_OTHER,
+                Communication.Common.Values.ValueCategory.Unknown => LOCALIZATION.TXT_VALUE_CATG_OTHER,
                 Communication.Common.Values.ValueCategory.CurrentValue => LOCALIZATION.TXT_VALUE_CATG_CURRENT_VALUE,
                 Communication.Common.Values.ValueCategory.DigitalInput => LOCALIZATION.TXT_VALUE_CATG_DIGITAL_INPUT,
                 Communication.Common.Values.ValueCategory.DigitalOutput => LOCALIZATION.TXT_VALUE_CATG_DIGITAL_OUTPUT,
@@ -94,10 +94,10 @@ namespace Visualization.App.View.Helper.ValueConverters
                 Communication.Common.Values.ValueCategory.ManualOperation => LOCALIZATION.TXT_VALUE_CATG_MANUAL_OPERATION,
                 Communication.Common.Values.ValueCategory.Parameter => LOCALIZATION.TXT_VALUE_CATG_PARAMETER,
                 Communication.Common.Values.ValueCategory.Statistics => LOCALIZATION.TXT_VALUE_CATG_OTHER,  // nicht verwenden: wird derzeit nicht produziert
-                Communication.Common.Values.ValueCategory.HeatingTime => LOCALIZATION.TXT_VALUE_HEATING_TIME,
-                Communication.Common.Values.ValueCategory.Status => LOCALIZATION.TXT_VALUE_CATG_STATE,
+                Communication.Common.Values.ValueCategory.TimeSchedule => LOCALIZATION.TXT_VALUE_HEATING_TIME,
+                Communication.Common.Values.ValueCategory.State => LOCALIZATION.TXT_VALUE_CATG_STATE,
                 Communication.Common.Values.ValueCategory.User => LOCALIZATION.TXT_VALUE_CATG_OTHER,             // nicht verwenden: wird derzeit nicht produziert
-                Communication.Common.Values.ValueCategory.Counters => LOCALIZATION.TXT_VALUE_CATG_COUNTERS,
+                Communication.Common.Values.ValueCategory.CounterValue => LOCALIZATION.TXT_VALUE_CATG_COUNTERS,
                 _ => category // default: return value as is
             };
         }
@@ -167,16 +167,16 @@ namespace Visualization.App.View.Helper.ValueConverters
             return connectResultCode switch
             {
                 Communication.Common.Client.ConnectResultCode.Success => string.Empty,
-                Communication.Common.Client.ConnectResultCode.Failed => LOCALIZATION.TXT_LOGIN_ERR_UNKNOWN,
+                Communication.Common.Client.ConnectResultCode.UnknownError => LOCALIZATION.TXT_LOGIN_ERR_UNKNOWN,
                 Communication.Common.Client.ConnectResultCode.InvalidHost => string.Empty,
-                Communication.Common.Client.ConnectResultCode.NetworkError => LOCALIZATION.TXT_LOGIN_ERR_CONNECTION_LOST,
-                Communication.Common.Client.ConnectResultCode.Timeout => LOCALIZATION.TXT_LOGIN_ERR_NO_CONNECTION,
-                Communication.Common.Client.ConnectResultCode.ProtocolViolation => LOCALIZATION.TXT_LOGIN_ERR_PROTOCOL_ERROR,
-                Communication.Common.Client.ConnectResultCode.IncompatibleDevice => LOCALIZATION.TXT_LOGIN_ERR_INCOMPATIBLE,
-                Communication.Common.Client.ConnectResultCode.InvalidCredentials => LOCALIZATION.TXT_LOGIN_ERR_WRONG_CREDENTIALS,
+                Communication.Common.Client.ConnectResultCode.ConnectionLost => LOCALIZATION.TXT_LOGIN_ERR_CONNECTION_LOST,
+                Communication.Common.Client.ConnectResultCode.NotReachable => LOCALIZATION.TXT_LOGIN_ERR_NO_CONNECTION,
+                Communication.Common.Client.ConnectResultCode.ProtocolError => LOCALIZATION.TXT_LOGIN_ERR_PROTOCOL_ERROR,
+                Communication.Common.Client.ConnectResultCode.ControllerTypeIncompatible => LOCALIZATION.TXT_LOGIN_ERR_INCOMPATIBLE,
+                Communication.Common.Client.ConnectResultCode.InvalidLoginCredentials => LOCALIZATION.TXT_LOGIN_ERR_WRONG_CREDENTIALS,
                 Communication.Common.Client.ConnectResultCode.Cancelled => string.Empty,
                 Communication.Common.Client.ConnectResultCode.LanguageFileError => LOCALIZATION.TXT_LOGIN_ERR_LANGUAGE_FILE,
-                Communication.Common.Client.ConnectResultCode.ConflictingConnection => LOCALIZATION.TXT_LOGIN_ERR_CONFLICTING_CONNECTION,
+                Communication.Common.Client.ConnectResultCode.ConflictingCacheKey => LOCALIZATION.TXT_LOGIN_ERR_CONFLICTING_CONNECTION,
                 Communication.Common.Client.ConnectResultCode.InterfaceError => LOCALIZATION.TXT_LOGIN_ERR_INTERFACE,
                 Communication.Common.Client.ConnectResultCode.NoLicense => LOCALIZATION.TXT_LOGIN_ERR_NO_LICENSE,
                 Communication.Common.Client.ConnectResultCode.OtherProtocolLicensed => string.Empty,
@@ -185,14 +185,14 @@ namespace Visualization.App.View.Helper.ValueConverters
 
                 Communication.Common.Client.ConnectResultCode.InvalidServerCertificate => LOCALIZATION.TXT_CONNECT_ERR_INVALID_SERVER_CERT,
 
-                Communication.Common.Client.ConnectResultCode.LicenseExpired => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_EXPIRED,
-                Communication.Common.Client.ConnectResultCode.LicenseNotYetValid => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_NOT_VALID_YET,
-                Communication.Common.Client.ConnectResultCode.LicenseInvalidContent => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_INVALID_CONTENT,
-                Communication.Common.Client.ConnectResultCode.LicenseInvalidCertificate => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_INVALID_CERTIFICATE,
-                Communication.Common.Client.ConnectResultCode.LicenseNoRootCA => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_NO_ROOT_CA,
-                Communication.Common.Client.ConnectResultCode.LicenseInvalidSignature => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_INVALID_SIGNATURE,
-                Communication.Common.Client.ConnectResultCode.LicenseLoadFailed => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_LOAD_FAILED,
-                Communication.Common.Client.ConnectResultCode.LicenseNotAllowedDomainRestriction => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_RESTRICTION_DOMAIN,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseExpired => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_EXPIRED,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseNotValidYet => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_NOT_VALID_YET,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseInvalidContent => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_INVALID_CONTENT,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseInvalidCertificate => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_INVALID_CERTIFICATE,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseNoRootCA => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_NO_ROOT_CA,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseInvalidSignature => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_INVALID_SIGNATURE,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseLoadFailed => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_LOAD_FAILED,
+                Communication.Common.Client.ConnectResultCode.LoginLicenseNotAllowedDomainRestriction => LOCALIZATION.TXT_LOGIN_ERR_LICENSE_RESTRICTION_DOMAIN,
 
                 _ => LOCALIZATION.TXT_LOGIN_ERR_UNKNOWN
             };
@@ -233,7 +233,7 @@ namespace Visualization.App.View.Helper.ValueConverters
         {
             return permission switch
             {
-                Communication.Common.Api.Requests.Permission.Everybody => LOCALIZATION.TXT_PERM_EVERYONE,
+                Communication.Common.Api.Requests.Permission.Everyone => LOCALIZATION.TXT_PERM_EVERYONE,
                 Communication.Common.Api.Requests.Permission.Customer => LOCALIZATION.TXT_PERM_CUSTOMER,
                 Communication.Common.Api.Requests.Permission.Expert => LOCALIZATION.TXT_PERM_EXPERT,
                 Communication.Common.Api.Requests.Permission.Service => LOCALIZATION.TXT_PERM_SERVICE,

@@ -14,7 +14,8 @@ namespace Visualization.App.View.SubContent.Home
 		/// </summary>
 		public HomeSubContentMainContextMenu()
 		{
-			// Loads the XAML definition, which declares no items of its own.
+			// Loads the XAML definition with the schema page items; they bind to the commands of the
+			// menu's data context.
 			InitializeComponent();
 		}
 

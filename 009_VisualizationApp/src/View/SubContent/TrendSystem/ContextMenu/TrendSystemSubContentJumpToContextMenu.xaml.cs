@@ -14,8 +14,8 @@ namespace Visualization.App.View.SubContent.TrendSystem.ContextMenu
 		/// </summary>
 		public TrendSystemSubContentJumpToContextMenu()
 		{
-			// Builds the menu declared in the XAML file, which declares no items, so a new menu
-			// starts empty.
+			// Builds the jump-to items declared in the XAML file; they bind to the commands of the
+			// menu's data context.
 			InitializeComponent();
 		}
 

@@ -14,8 +14,8 @@ namespace Visualization.App.View.SubContent.TrendSystem.ContextMenu
 		/// </summary>
 		public TrendSystemSubContentMainContextMenu()
 		{
-			// Loads the XAML definition, which declares no items, so any items must be added
-			// afterwards.
+			// Loads the export, import and configuration items declared in the XAML file; they bind
+			// to the commands of the menu's data context.
 			InitializeComponent();
 		}
 
