@@ -412,7 +412,7 @@ namespace Visualization.App.Utils
             // deliberately give an empty string.
             if (valueAndDescriptor?.Value == null || valueAndDescriptor.ValueDescriptor == null) return UNDEFINED_VALUE;
 
-            if (valueAndDescriptor.ValueDescriptor.ValueCategory == ValueCategory.OutputValue) return string.Empty;
+            if (valueAndDescriptor.ValueDescriptor.ValueCategory == ValueCategory.GroupingEntry) return string.Empty;
 
             if (culture == null)
             {
@@ -473,10 +473,10 @@ namespace Visualization.App.Utils
                 case AnalogOutputValueDescriptor _:
                 case StringValueDescriptor _:
                     // The marker is always followed by a space in the output. For a mode other
-                    // than Remote or Manual, the text therefore starts with a space.
+                    // than Automatic or Manual, the text therefore starts with a space.
                     var valueModeSpecifier = analogOutputValue.ValueMode switch
                     {
-                        ValueMode.Remote => "A",
+                        ValueMode.Automatic => "A",
                         ValueMode.Manual => "M",
                         _ => string.Empty
                     };
@@ -542,7 +542,7 @@ namespace Visualization.App.Utils
                     var valueString = boolValue ? ViewLocalizationManager.TXT_ON : ViewLocalizationManager.TXT_OFF;
                     var valueModeSpecifier = valueMode switch
                     {
-                        ValueMode.Remote => "A ",
+                        ValueMode.Automatic => "A ",
                         ValueMode.Manual => "M ",
                         _ => string.Empty
                     };
@@ -562,7 +562,7 @@ namespace Visualization.App.Utils
             // unknown mode adds nothing in front of the value.
             var valueModeSpecifier = manualFloatValue.Mode switch
             {
-                ValueMode.Remote => "A ",
+                ValueMode.Automatic => "A ",
                 ValueMode.Manual => "M ",
                 _ => string.Empty
             };
@@ -707,7 +707,7 @@ namespace Visualization.App.Utils
                     // An int shown under an analog descriptor is wrapped in Remote mode, so it
                     // renders with the "A" marker.
                     var analogDescriptorValue = new AnalogOutputValue(intValue.Id, intValue.Timestamp, analogIntValue,
-                        ValueMode.Remote, false);
+                        ValueMode.Automatic, false);
                     var valueAndDescriptorWithAnalogValue = new ValueAndDescriptor(analogOutputValueDescriptor,
                         valueAndDescriptor.ConnectionCacheKey, analogDescriptorValue);
                     return ConvertToString(in analogDescriptorValue, in valueAndDescriptorWithAnalogValue,
@@ -755,7 +755,7 @@ namespace Visualization.App.Utils
                 case StringSelectionValueDescriptor stringSelectValueDescriptor:
                     var modeMarker = stringSelectionValue.Mode switch
                     {
-                        ValueMode.Remote => "A",
+                        ValueMode.Automatic => "A",
                         ValueMode.Manual => "M",
                         _ => string.Empty
                     };
@@ -1107,7 +1107,7 @@ namespace Visualization.App.Utils
 		public static string GetDurationString(in double value, in Common.DurationUnit originalUnit, in Common.DurationUnit minUnit, in CultureInfo culture)
 		{
 			TimeSpan timeSpan;
-			if (originalUnit == Common.DurationUnit.MilliSeconds)
+			if (originalUnit == Common.DurationUnit.Milliseconds)
 			{
 				timeSpan = TimeSpan.FromMilliseconds(value);
 			}
@@ -1119,7 +1119,7 @@ namespace Visualization.App.Utils
 			{
 				timeSpan = TimeSpan.FromMinutes(value);
 			}
-			else if (originalUnit == Common.DurationUnit.Indeterminate)
+			else if (originalUnit == Common.DurationUnit.Microseconds)
 			{
 				// Indeterminate is treated as a count of microseconds: dividing by 1000 yields
 				// milliseconds. GetDurationUnitString maps it to the microsecond text as well.
@@ -1185,7 +1185,7 @@ namespace Visualization.App.Utils
 
 			if (appendGreaterUnits)
 			{
-				appendGreaterUnits = !(minUnit == Common.DurationUnit.MilliSeconds);
+				appendGreaterUnits = !(minUnit == Common.DurationUnit.Milliseconds);
 				timeSpan = AppendMilliseconds(in timeSpan, ref sb, in culture);
 			}
 
@@ -1220,8 +1220,8 @@ namespace Visualization.App.Utils
 			// text regardless of count. Any unit not listed yields an empty string.
 			return unit switch
 			{
-				Common.DurationUnit.Indeterminate            => ViewLocalizationManager.TXT_UNIT_MICROSECOND,
-				Common.DurationUnit.MilliSeconds             => ViewLocalizationManager.TXT_UNIT_MILLISECOND,
+				Common.DurationUnit.Microseconds            => ViewLocalizationManager.TXT_UNIT_MICROSECOND,
+				Common.DurationUnit.Milliseconds             => ViewLocalizationManager.TXT_UNIT_MILLISECOND,
 				Common.DurationUnit.Seconds                  => ViewLocalizationManager.TXT_UNIT_SECOND,
 				Common.DurationUnit.Minutes                  => ViewLocalizationManager.TXT_UNIT_MINUTE,
 				Common.DurationUnit.Hours                    => ViewLocalizationManager.TXT_UNIT_HOUR,
@@ -1408,7 +1408,7 @@ namespace Visualization.App.Utils
 				result = timeSpan.Subtract(TimeSpan.FromMilliseconds(milliseconds));
 
 				sb.Append(" ");
-				sb.Append(GetDurationUnitString(Common.DurationUnit.MilliSeconds, milliseconds == 1));
+				sb.Append(GetDurationUnitString(Common.DurationUnit.Milliseconds, milliseconds == 1));
 			}
 
 			return result;
@@ -1429,7 +1429,7 @@ namespace Visualization.App.Utils
 				sb.Append(microseconds.ToString("N0", culture));
 
 				sb.Append(" ");
-				sb.Append(GetDurationUnitString(Common.DurationUnit.Indeterminate, microseconds == 1));
+				sb.Append(GetDurationUnitString(Common.DurationUnit.Microseconds, microseconds == 1));
 			}
 		}
         

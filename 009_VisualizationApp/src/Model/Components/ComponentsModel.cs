@@ -192,7 +192,7 @@ namespace Visualization.App.Model.Components
                 return;
             }
 
-            connection.DataService.Register(observer, IValueDataService.NotifyMode.NormalUpdates);
+            connection.DataService.Register(observer, IValueDataService.NotifyMode.RequestedSamplingRate);
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
 
         public async Task<ConnectResult> CreateConnectionAsync(ConnectionSettings settings, EventHandler<ConnectProgressEventArgs> progressEventHandler, CancellationToken cancellationToken)
         {
-            if (settings.BoilerControllerType == BoilerControllerType.UNKNOWN)
+            if (settings.BoilerControllerType == BoilerControllerType.Unknown)
             {
                 throw new InvalidOperationException("This connection type is only intended to be used for development purposes!");
             }
@@ -590,11 +590,11 @@ namespace Visualization.App.Model.ConnectionEstablishment
 
                     switch (connectionSettings.BoilerControllerType)
                     {
-                        case BoilerControllerType.LTC3200:
-                        case BoilerControllerType.SPS4000:
-                        case BoilerControllerType.NXG:
+                        case BoilerControllerType.Ltc3200:
+                        case BoilerControllerType.Sps4000:
+                        case BoilerControllerType.Nxg:
                             return isBoilerIdAllowed || isManufacturerIdAllowed;
-                        case BoilerControllerType.UNKNOWN:
+                        case BoilerControllerType.Unknown:
                             return true;
                         default:
                             // Controller types outside these cases fail the serial check by
@@ -609,7 +609,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
 
         private async Task<ConnectResult> CreateConnectionInternalAsync(ConnectArguments connectArguments, ConnectionEntry connectionEntry, EventHandler<ConnectProgressEventArgs> progressEventHandler, CancellationToken cancellationToken)
         {
-            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Preparing));
+            progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Connecting));
 
             string alreadyRegisteredConnection = null;
 
@@ -635,7 +635,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                     }
 
                     var boilerConnection = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(openResult.DataSourceInfo.SourceId);
-                    progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.HandleTimeLicense));
+                    progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.CheckingTime));
                     // A null check result means "no objection" and keeps the successful open
                     // result.
                     var timeLicenseValidation = await HandleTimeLicenseChecksAsync(connectArguments.SynchronizeTime, boilerConnection, dataSrcManager, progressEventHandler, cancellationToken).ConfigureAwait(true) ?? openResult;
@@ -694,7 +694,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
             ConnectResult timeLicenseValidation = null;
             switch (timeSyncOption)
             {
-                case ConnectArguments.TimeSyncOption.SyncFirst:
+                case ConnectArguments.TimeSyncOption.SyncTimeOfController:
                     var response = await boilerConnection.GetSystemDateTimeAsync(new GetSystemDateTimeRequest(cancellationToken)).ConfigureAwait(true);
                     if (!response.WasSuccessful)
                     {
@@ -765,7 +765,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
                     break;
                 case ConnectArguments.TimeSyncOption.NoSync:
                     break;
-                case ConnectArguments.TimeSyncOption.PauseToConfirmSync:
+                case ConnectArguments.TimeSyncOption.JustValidate:
                     timeLicenseValidation = await ValidateLicenseWithControllerTimeAsync(boilerConnection, dataSrcManager, cancellationToken).ConfigureAwait(true);
                     break;
                 default:
@@ -1210,13 +1210,13 @@ namespace Visualization.App.Model.ConnectionEstablishment
                 switch (arguments.ControllerType)
                 {
                     case ControllerTypeEnum.Ltc3200:
-                        newSettings.BoilerControllerType = BoilerControllerType.LTC3200;
+                        newSettings.BoilerControllerType = BoilerControllerType.Ltc3200;
                         break;
                     case ControllerTypeEnum.Sps4000:
-                        newSettings.BoilerControllerType = BoilerControllerType.SPS4000;
+                        newSettings.BoilerControllerType = BoilerControllerType.Sps4000;
                         break;
                     case ControllerTypeEnum.Nxg:
-                        newSettings.BoilerControllerType = BoilerControllerType.NXG;
+                        newSettings.BoilerControllerType = BoilerControllerType.Nxg;
                         break;
                     default:
                         return null;

@@ -23,7 +23,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
         /// </summary>
         public DirectEthernetSettings DirectEthernetSettings { get; private set; } = new DirectEthernetSettings();
 
-        public TimeSyncOption TimeSyncOption { get; set; } = TimeSyncOption.NoTimeSync;
+        public TimeSyncOption TimeSyncOption { get; set; } = TimeSyncOption.NoSync;
 
         #region Constructors
 

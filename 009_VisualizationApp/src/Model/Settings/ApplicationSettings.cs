@@ -321,12 +321,12 @@ namespace Visualization.App.Model.Settings
                 switch (modeValue)
                 {
                     case TREND_EXPORT_MODE_SELECTION:
-                        return ITrendSystemSettings.ExportMode.ExportSelection;
+                        return ITrendSystemSettings.ExportMode.CurrentSelection;
                     case TREND_EXPORT_MODE_ALL_DATA:
-                        return ITrendSystemSettings.ExportMode.ExportAllIncludingUnselected;
+                        return ITrendSystemSettings.ExportMode.AllData;
                     default:
                         Logger.Default().Warn($"Invalid export mode integer found in settings ({modeValue})");
-                        return ITrendSystemSettings.ExportMode.ExportSelection;
+                        return ITrendSystemSettings.ExportMode.CurrentSelection;
                 }
             }
             set
@@ -336,10 +336,10 @@ namespace Visualization.App.Model.Settings
                 int modeValue;
                 switch (value)
                 {
-                    case ITrendSystemSettings.ExportMode.ExportSelection:
+                    case ITrendSystemSettings.ExportMode.CurrentSelection:
                         modeValue = TREND_EXPORT_MODE_SELECTION;
                         break;
-                    case ITrendSystemSettings.ExportMode.ExportAllIncludingUnselected:
+                    case ITrendSystemSettings.ExportMode.AllData:
                         modeValue = TREND_EXPORT_MODE_ALL_DATA;
                         break;
                     default:
@@ -408,13 +408,13 @@ namespace Visualization.App.Model.Settings
                 switch (Settings.Default.mailer_type)
                 {
                     case NOTIFICATION_MODE_IMMEDIATELY:
-                        return IMailerSettings.NotificationMode.Immediate;
+                        return IMailerSettings.NotificationMode.Immediately;
                     case NOTIFICATION_MODE_HOURLY:
                         return IMailerSettings.NotificationMode.Hourly;
                     case NOTIFICATION_MODE_HOURLY_IMMEDIATE_ALARM:
-                        return IMailerSettings.NotificationMode.HourlyWithImmediateAlarm;
+                        return IMailerSettings.NotificationMode.HourlyImmediateAlarms;
                     default:
-                        return IMailerSettings.NotificationMode.Immediate;
+                        return IMailerSettings.NotificationMode.Immediately;
                 }
             }
             set
@@ -426,9 +426,9 @@ namespace Visualization.App.Model.Settings
                 _IsMailerSettingsDirty = true;
                 Settings.Default.mailer_type = value switch
                 {
-                    IMailerSettings.NotificationMode.Immediate => NOTIFICATION_MODE_IMMEDIATELY,
+                    IMailerSettings.NotificationMode.Immediately => NOTIFICATION_MODE_IMMEDIATELY,
                     IMailerSettings.NotificationMode.Hourly => NOTIFICATION_MODE_HOURLY,
-                    IMailerSettings.NotificationMode.HourlyWithImmediateAlarm => NOTIFICATION_MODE_HOURLY_IMMEDIATE_ALARM,
+                    IMailerSettings.NotificationMode.HourlyImmediateAlarms => NOTIFICATION_MODE_HOURLY_IMMEDIATE_ALARM,
                     _ => NOTIFICATION_MODE_IMMEDIATELY
                 };
             }

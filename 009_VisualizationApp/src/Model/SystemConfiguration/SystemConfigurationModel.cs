@@ -275,9 +275,9 @@ namespace Visualization.App.Model.SystemConfiguration
                        // Filter by requested configuration type and the controller type
                        return configType switch
                        {
-                           ISystemConfiguration.ConfigurationType.Ibn => type == BoilerControllerType.B2C2 || type == BoilerControllerType.B3FamilyPlusA1A2 || type == BoilerControllerType.Unknown,
+                           ISystemConfiguration.ConfigurationType.Ibn => type == BoilerControllerType.Ltc3200 || type == BoilerControllerType.Sps4000 || type == BoilerControllerType.Unknown,
 
-                           ISystemConfiguration.ConfigurationType.Cfg => type == BoilerControllerType.B3FamilyPlusA1A2,
+                           ISystemConfiguration.ConfigurationType.Cfg => type == BoilerControllerType.Sps4000,
 
                            _ => false,
                        };

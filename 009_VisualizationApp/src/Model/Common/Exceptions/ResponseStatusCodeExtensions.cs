@@ -36,7 +36,7 @@ namespace Visualization.App.Model.Common.Exceptions
                 StatusCode.Cancelled => manager.TXT_RESPONSE_CODE_CANCELLED,
                 StatusCode.Timeout => manager.TXT_RESPONSE_CODE_TIMEOUT,
                 StatusCode.NotSupported => manager.TXT_RESPONSE_CODE_NOT_SUPPORTED,
-                StatusCode.NotAuthenticated => manager.TXT_RESPONSE_CODE_UNAUTHORIZED,
+                StatusCode.Unauthorized => manager.TXT_RESPONSE_CODE_UNAUTHORIZED,
                 StatusCode.Unauthorized => manager.TXT_RESPONSE_CODE_UNAUTHORIZED,
                 StatusCode.BadRequest => manager.TXT_RESPONSE_CODE_BAD_REQUEST,
                 StatusCode.InvalidResponse => manager.TXT_RESPONSE_CODE_INVALID_RESPONSE,

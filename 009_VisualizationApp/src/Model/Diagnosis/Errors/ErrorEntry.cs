@@ -64,7 +64,7 @@ namespace Visualization.App.Model.Diagnosis.Errors
                 case Severity.Info: type = ErrorEntryType.Info; break;
                 case Severity.Warning: type = ErrorEntryType.Warning; break;
                 case Severity.Error: type = ErrorEntryType.Error; break;
-                case Severity.Alert: type = ErrorEntryType.Alert; break;
+                case Severity.Alarm: type = ErrorEntryType.Alert; break;
             }
 
             var state = ErrorEntryState.Unknown;
@@ -84,7 +84,7 @@ namespace Visualization.App.Model.Diagnosis.Errors
             {
                 state = ErrorEntryState.Acknowledged;
             }
-            else if (log.EventFlags.HasFlag(ErrorLogEventFlags.Present))
+            else if (log.EventFlags.HasFlag(ErrorLogEventFlags.Created))
             {
                 state = ErrorEntryState.Present;
             }

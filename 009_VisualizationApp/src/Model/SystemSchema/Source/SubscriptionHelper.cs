@@ -336,7 +336,7 @@ namespace Visualization.App.Model.SystemSchema.Source
 
             // The observer is registered for connection-change notifications before the value
             // subscriptions are added in one batch.
-            dataService.Register(_ValueUpdatesCallback, IValueDataService.NotifyMode.ConnectionChanges);
+            dataService.Register(_ValueUpdatesCallback, IValueDataService.NotifyMode.OnChangesOnly);
             dataService.UpdateSubscriptionAdd(_ValueUpdatesCallback, valuesIdsList);
         }
 

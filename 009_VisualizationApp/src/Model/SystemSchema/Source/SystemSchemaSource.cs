@@ -338,15 +338,15 @@ namespace Visualization.App.Model.SystemSchema.Source
             switch (reason)
             {
                 //If components were added or removed, we must update the cache
-                case EventReason.ComponentsRemoved:
+                case EventReason.ComponentsChanged:
                 // Both reasons can change which values exist, so the cache is invalidated.
-                case EventReason.ConfigurationChanged:
+                case EventReason.VisibilityChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     return;
 
                 //If a component type was added or value class was added, we don't care
-                case EventReason.ComponentTypesChanged:
-                case EventReason.ValueClassesChanged:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     return;
 
                 default:
@@ -430,11 +430,10 @@ namespace Visualization.App.Model.SystemSchema.Source
             {
                 var currentDescriptor = descriptorNode.Value;
 
-                // Messages, status and fragments are skipped as sources, but returning true still
+                // States and grouping entries are skipped as sources, but returning true still
                 // lets traversal reach their children.
-                var isValidCategory = currentDescriptor.ValueCategory != ValueCategory.Message
-                                      && currentDescriptor.ValueCategory != ValueCategory.Status
-                                      && currentDescriptor.ValueCategory != ValueCategory.Fragment;
+                var isValidCategory = currentDescriptor.ValueCategory != ValueCategory.State
+                                      && currentDescriptor.ValueCategory != ValueCategory.GroupingEntry;
                 if (!isValidCategory) return true;
                 // False stops the traversal below a hidden value, so its children are skipped even
                 // if visible.

@@ -398,7 +398,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
             var severity = entry.Error.Severity;
             // Only warnings and fatal errors start or end an error export.
             if (severity != Communication.Common.Api.Requests.Errors.Severity.Warning &&
-                severity != Communication.Common.Api.Requests.Errors.Severity.FatalError)
+                severity != Communication.Common.Api.Requests.Errors.Severity.Alarm)
             {
                 return;
             }
@@ -415,9 +415,9 @@ namespace Visualization.App.Model.TrendSystem.Manager
 
             var errorKey = entry.Error.Key;
             var timeStamp = entry.TimeStamp;
-            var isNewErrorLog = entry.EventFlags.HasFlag(ErrorLogEventFlags.ErrorRaised);
-            var isErrorLogReset = entry.EventFlags.HasFlag(ErrorLogEventFlags.ClearAll) ||
-                                  entry.EventFlags.HasFlag(ErrorLogEventFlags.Reset);
+            var isNewErrorLog = entry.EventFlags.HasFlag(ErrorLogEventFlags.Created);
+            var isErrorLogReset = entry.EventFlags.HasFlag(ErrorLogEventFlags.Deleted) ||
+                                  entry.EventFlags.HasFlag(ErrorLogEventFlags.Solved);
 
             var settingsModel = SimpleIoc.Default.GetInstance<ISettingsModel>();
 
@@ -474,7 +474,7 @@ namespace Visualization.App.Model.TrendSystem.Manager
         {
             _Logger.Info($"[{nameof(OnScheduledAutoExportTimerElapsed)}] Reason: {reason}; Source: {associatedExportInfo.DataSource}");
 
-            if (reason == AutoExportInfo.ScheduleTimerReason.DataAgeElapsed)
+            if (reason == AutoExportInfo.ScheduleTimerReason.DataAgeThreshold)
             {
                 OnDataAgeThresholdTimerElapsed(associatedExportInfo);
             }

@@ -388,21 +388,21 @@ namespace Visualization.App.Model.TrendSystem.Source
 
             // The event defaults to Initialized. Created wins over Cleared when both flags are
             // set, because it is checked last.
-            TrendErrorEntry.ErrorEvent errorEvent = TrendErrorEntry.ErrorEvent.Initialized;
-            if (args.Entry.EventFlags.HasFlag(ErrorLogEventFlags.Cleared))
+            TrendErrorEntry.ErrorEvent errorEvent = TrendErrorEntry.ErrorEvent.Acknowledged;
+            if (args.Entry.EventFlags.HasFlag(ErrorLogEventFlags.Solved))
             {
-                errorEvent = TrendErrorEntry.ErrorEvent.Cleared;
+                errorEvent = TrendErrorEntry.ErrorEvent.Resolved;
             }
             if (args.Entry.EventFlags.HasFlag(ErrorLogEventFlags.Created))
             {
-                errorEvent = TrendErrorEntry.ErrorEvent.Occurred;
+                errorEvent = TrendErrorEntry.ErrorEvent.Appeared;
             }
 
             TrendErrorEntry.ErrorType type = args.Entry.Error.Severity switch
             {
-                Severity.Information => TrendErrorEntry.ErrorType.Information,
+                Severity.Info => TrendErrorEntry.ErrorType.Information,
                 Severity.Warning => TrendErrorEntry.ErrorType.Warning,
-                Severity.Fatal => TrendErrorEntry.ErrorType.Fatal,
+                Severity.Alarm => TrendErrorEntry.ErrorType.Alarm,
                 Severity.Error => TrendErrorEntry.ErrorType.Error,
                 _ => TrendErrorEntry.ErrorType.Error
             };
@@ -428,12 +428,12 @@ namespace Visualization.App.Model.TrendSystem.Source
         {
             switch (e.Reason)
             {
-                case EventReason.UserChanged:
+                case EventReason.VisibilityChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     break;
-                case EventReason.DataChanged:
-                case EventReason.DataChangedOnServerWhileWeAreDisconnected:
-                case EventReason.DataAccessible:
+                case EventReason.ComponentsChanged:
+                case EventReason.ComponentsChangingAborted:
+                case EventReason.ComponentsChanging:
                     break;
                 default:
                     Logger.Default().Fatal($"[{nameof(LiveTrendDataSource)}.{nameof(OnComponentsConfigurationChanged)}] Config change type '{e.Reason}' not implemented!");
@@ -1022,7 +1022,7 @@ namespace Visualization.App.Model.TrendSystem.Source
             // The timer only produces empty batches while the connection is neither Connected nor
             // Suspended. A tick that is already queued after reconnecting does nothing.
             if (_LastConnectionStatus == ConnectionStatus.Connected
-                || _LastConnectionStatus == ConnectionStatus.Suspended)
+                || _LastConnectionStatus == ConnectionStatus.ConnectedUnstable)
             {
                 return;
             }
@@ -1030,7 +1030,7 @@ namespace Visualization.App.Model.TrendSystem.Source
             // call onValuesReceived with empty value updates
             var args = new ValueChangedEventArgs(_Connection.ConnectionInfo.ConnectionId,
                 new List<IValue>(0),
-                IValueDataService.NotifyMode.OnValueDatabaseWrite,
+                IValueDataService.NotifyMode.RequestedSamplingRate,
                 DateTime.Now);
             OnValuesReceived(this, args);
         }
@@ -1061,8 +1061,8 @@ namespace Visualization.App.Model.TrendSystem.Source
         public static bool DoesHandleTimeDifference(BoilerControllerType type)
             => type switch
             {
-                BoilerControllerType.l_RTHAWK => false,
-                BoilerControllerType.l_RBK => false,
+                BoilerControllerType.Ltc3200 => false,
+                BoilerControllerType.Sps4000 => false,
                 _ => true
             };
 
@@ -1128,12 +1128,12 @@ namespace Visualization.App.Model.TrendSystem.Source
             }
 
             bool lastWasConnected = _LastConnectionStatus == ConnectionStatus.Connected
-                                    || _LastConnectionStatus == ConnectionStatus.Suspended;
+                                    || _LastConnectionStatus == ConnectionStatus.ConnectedUnstable;
 
             // Only changes between the connected group (Connected, Suspended) and the rest start
             // or stop the offline timer. Lost is handled only when the new status is Disconnected.
             if ((args.Status == ConnectionStatus.Connected
-                 || args.Status == ConnectionStatus.Suspended) != lastWasConnected)
+                 || args.Status == ConnectionStatus.ConnectedUnstable) != lastWasConnected)
             {
                 if (args.Status == ConnectionStatus.Disconnected)
                 {
@@ -1189,7 +1189,7 @@ namespace Visualization.App.Model.TrendSystem.Source
                 // Id mappings must exist in the database before values can arrive.
                 _TrendDao.EnsureIdMapping(ids);
 
-                _Connection.DataService.Register(this, IValueDataService.NotifyMode.OnValueDatabaseWrite);
+                _Connection.DataService.Register(this, IValueDataService.NotifyMode.RequestedSamplingRate);
                 UpdateSubscriptions();
 
                 return true;

@@ -185,7 +185,7 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
                 case BoilerControllerType.Sps4000:
                     controllerTypeValue = BOILER_CONTROLLER_TYPE_VALUE_SPS4000;
                     break;
-                case BoilerControllerType.NxG:
+                case BoilerControllerType.Nxg:
                     controllerTypeValue = BOILER_CONTROLLER_TYPE_VALUE_NXG;
                     break;
                 case BoilerControllerType.Unknown:
@@ -409,7 +409,7 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
                             boilerControllerType = BoilerControllerType.Ltc3200;
                             break;
                         case BOILER_CONTROLLER_TYPE_VALUE_NXG:
-                            boilerControllerType = BoilerControllerType.NxG;
+                            boilerControllerType = BoilerControllerType.Nxg;
                             break;
                         default:
                             boilerControllerType = null;

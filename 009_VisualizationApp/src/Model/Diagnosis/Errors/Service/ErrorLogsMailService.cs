@@ -369,7 +369,7 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
                     await SendNotificationAsync(entry).ConfigureAwait(false);
                     break;
 
-                case IMailerSettings.NotificationMode.AlmostImmediately:
+                case IMailerSettings.NotificationMode.Immediately:
                     // A null entry throws here. The other modes pass it on, and the drain loop
                     // logs it as invalid.
                     if (entry.Type == ErrorEntryType.Alert)
@@ -387,7 +387,7 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
                     }
                     break;
 
-                case IMailerSettings.NotificationMode.OnceHourly:
+                case IMailerSettings.NotificationMode.Hourly:
                 default:
                     // Use priority buffer.
 

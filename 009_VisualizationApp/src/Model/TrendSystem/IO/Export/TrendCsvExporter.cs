@@ -112,7 +112,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
 
                 switch (settings.Mode)
                 {
-                    case ExportSettings.ExportMode.MergeSelected:
+                    case ExportSettings.ExportMode.SelectedTrendLines:
                     {
                         // A provider missing from FilePaths gets a null path.
                         // MergeExportSelectedData uses the first non-empty path of all providers
@@ -152,7 +152,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
                         return MergeExportSelectedData(exportInfos, settings, overrideIfExists, configuration);
                     }
                     // Any unknown mode is treated as one file per source.
-                    case ExportSettings.ExportMode.SeparateFilesAll:
+                    case ExportSettings.ExportMode.AllAvailableData:
                     default:
                     {
                         // Only sources with an entry in FilePaths are exported. A path whose
@@ -573,23 +573,23 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
             {
                 var error = (TrendErrorEntry) errorOrEvent;
 
-                // Level names are shifted up one step: Meta is written as Info, Info as Warn, Warn
-                // as Error and Error as Alarm. Readers of the file depend on this mapping.
+                // The four levels are written as Info, Warn, Error and Alarm, the names the
+                // importer reads back.
                 string errorType = error.Type switch
                 {
-                    TrendErrorEntry.ErrorType.Meta => "Info",
-                    TrendErrorEntry.ErrorType.Info => "Warn",
-                    TrendErrorEntry.ErrorType.Warn => "Error",
-                    TrendErrorEntry.ErrorType.Error => "Alarm",
+                    TrendErrorEntry.ErrorType.Information => "Info",
+                    TrendErrorEntry.ErrorType.Warning => "Warn",
+                    TrendErrorEntry.ErrorType.Error => "Error",
+                    TrendErrorEntry.ErrorType.Alarm => "Alarm",
                     _ => "Unknown",
                 };
                 values.Add(errorType);
 
                 string errorEvent = error.Event switch
                 {
-                    TrendErrorEntry.ErrorEvent.Arrived => "Arrived",
+                    TrendErrorEntry.ErrorEvent.Appeared => "Arrived",
                     TrendErrorEntry.ErrorEvent.Resolved => "Resolved",
-                    TrendErrorEntry.ErrorEvent.Ack => "Ack",
+                    TrendErrorEntry.ErrorEvent.Acknowledged => "Ack",
                     _ => "Unknown"
                 };
                 values.Add(errorEvent);

@@ -1043,7 +1043,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                 TrendErrorEntry.ErrorType type;
                 if (errorType == "Info")
                 {
-                    type = TrendErrorEntry.ErrorType.Info;
+                    type = TrendErrorEntry.ErrorType.Information;
                 }
                 else if (errorType == "Warn")
                 {
@@ -1065,11 +1065,11 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                 TrendErrorEntry.ErrorEvent eEvent;
                 if (row[1] == "Arrived")
                 {
-                    eEvent = TrendErrorEntry.ErrorEvent.Arrived;
+                    eEvent = TrendErrorEntry.ErrorEvent.Appeared;
                 }
                 else if (row[1] == "Ack")
                 {
-                    eEvent = TrendErrorEntry.ErrorEvent.Ack;
+                    eEvent = TrendErrorEntry.ErrorEvent.Acknowledged;
                 }
                 else if (row[1] == "Resolved")
                 {
