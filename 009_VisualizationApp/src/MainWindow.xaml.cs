@@ -1,0 +1,51 @@
+/*
+ * The main window. Closing it runs the shutdown navigation, which asks the main view model and
+ * shuts it down, and then ends the application; while that runs, or when the navigation is
+ * refused, the window stays open.
+ */
+using System.ComponentModel;
+using System.Windows;
+using CDE.MVVM.Navigation;
+using GalaSoft.MvvmLight.Ioc;
+
+namespace Visualization.App
+{
+    public partial class MainWindow : Window
+    {
+        private bool _IsShutdownRunning;
+        private bool _IsShutdownDone;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+
+        private async void OnClosing(object sender, CancelEventArgs e)
+        {
+            if (_IsShutdownDone)
+            {
+                return;
+            }
+
+            e.Cancel = true;
+            if (_IsShutdownRunning)
+            {
+                return;
+            }
+
+            _IsShutdownRunning = true;
+            try
+            {
+                if (await SimpleIoc.Default.GetInstance<INavigationController>().NavigateAsync(new ShutdownNavigationState()).ConfigureAwait(true))
+                {
+                    _IsShutdownDone = true;
+                    Application.Current.Shutdown();
+                }
+            }
+            finally
+            {
+                _IsShutdownRunning = false;
+            }
+        }
+    }
+}
