@@ -607,7 +607,7 @@ namespace Visualization.App.Utils
             var trendValue = floatValue.AsTrendValue;
             // The value is rounded before the "N" format is applied. Example: 2 decimals turns
             // 12.345 into "12.35", shown with culture group separators.
-            trendValue = Math.Round(trendValue, decimalsAccuracy);
+            trendValue = (float)Math.Round(trendValue, decimalsAccuracy);
             var numberFormatString = "N" + decimalsAccuracy;
             if (doIncludeUnit)
             {

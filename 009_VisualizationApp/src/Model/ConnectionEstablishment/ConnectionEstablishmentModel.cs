@@ -22,6 +22,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Net;
+using IPNetwork = System.Net.IPNetwork2;
 using System.Threading;
 using System.Threading.Tasks;
 using Visualization.App.Model.Common.DataSources.Info;
@@ -79,7 +80,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
             // Without the multi-session feature, only one live data source is allowed, unless the
             // new credentials carry a licence with MultiSession set.
             if (!SimpleIoc.Default.GetInstance<ILicensedFeaturesHandler>().IsMultiSession && dsm.GetLiveDataSourceInfos().Any()
-                && settings.LoginCredentials is not LicenseCredentialsBase { LicenseContent.MultiSession: true })
+                && settings.LoginCredentials is not LicenseCredentialsBase { LicenseContent.MultiSession.Value: true })
             {
                 return ConnectResult.FromError(ConnectResultCode.TimeDifference, new ApplicationException());
             }

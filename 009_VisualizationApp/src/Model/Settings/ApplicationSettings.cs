@@ -685,11 +685,11 @@ namespace Visualization.App.Model.Settings
 
         private static SecureString GetSecureStringFromProtectedString(string protectedString)
         {
-            return protectedString.Unprotect();
+            return DataProtector.Unprotect(protectedString);
         }
         private static string GetProtectedStringFromSecureString(SecureString secureString)
         {
-            return secureString.Protect();
+            return DataProtector.Protect(secureString);
         }
 
         /// <summary>

@@ -31,5 +31,11 @@ namespace Visualization.App.Model.TrendSystem
         TrendScaleInfo DefaultTrendScaleInfo { get; }
 
         ValueCategory ValueCategory { get; }
+
+        /// <summary>The line shows on/off values.</summary>
+        bool IsBinary => ValueType == Type.Boolean || ValueType == Type.Digital;
+
+        /// <summary>The line records a text beside each key.</summary>
+        bool IsStringValue => ValueType == Type.StringList || ValueType == Type.IntStringPair;
     }
 }

@@ -671,7 +671,7 @@ namespace Visualization.App.Model.TrendSystem
                     }
 
                     var dataProvider = GetTrendExportData(settings, configurationModel, out var trendConfiguration);
-                    return await exporter.ExportAsync(settings, dataProvider, trendConfiguration).ConfigureAwait(false);
+                    return await exporter.ExportAsync(settings, dataProvider, trendConfiguration, true).ConfigureAwait(false);
                 }
                 catch (Exception e)
                 {

@@ -29,14 +29,13 @@ namespace Visualization.App.Model.Common.Exceptions
             // The singleton is fetched on every call, and no state is kept in this class.
             var manager = ViewLocalizationManager.Instance;
 
-            // NotAuthenticated and Unauthorized both map to the unauthorized text. Every other
-            // value, including a numeric value with no named member, takes the last arm.
+            // Every other value, including a numeric value with no named member, takes the last
+            // arm.
             return statusCode switch
             {
                 StatusCode.Cancelled => manager.TXT_RESPONSE_CODE_CANCELLED,
                 StatusCode.Timeout => manager.TXT_RESPONSE_CODE_TIMEOUT,
                 StatusCode.NotSupported => manager.TXT_RESPONSE_CODE_NOT_SUPPORTED,
-                StatusCode.Unauthorized => manager.TXT_RESPONSE_CODE_UNAUTHORIZED,
                 StatusCode.Unauthorized => manager.TXT_RESPONSE_CODE_UNAUTHORIZED,
                 StatusCode.BadRequest => manager.TXT_RESPONSE_CODE_BAD_REQUEST,
                 StatusCode.InvalidResponse => manager.TXT_RESPONSE_CODE_INVALID_RESPONSE,

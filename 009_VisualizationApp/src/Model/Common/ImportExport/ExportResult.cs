@@ -38,7 +38,7 @@ namespace Visualization.App.Model.Common.ImportExport
         /// <summary>
         /// Rejects Success, so every error result carries a failure code.
         /// </summary>
-        public static ExportResult FromError(ExportResultCode errorCode, Exception exception)
+        public static ExportResult FromError(ExportResultCode errorCode, Exception exception = null)
         {
             if (errorCode == ExportResultCode.Success)
                 throw new ArgumentException("Creating an error export result with result code success is invalid!", nameof(errorCode));

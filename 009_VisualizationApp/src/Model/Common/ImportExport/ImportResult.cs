@@ -38,7 +38,7 @@ namespace Visualization.App.Model.Common.ImportExport
         }
 
 
-        public static ImportResult FromError(ImportResultCode errorCode, Exception exception)
+        public static ImportResult FromError(ImportResultCode errorCode, Exception exception = null)
         {
             // Rejecting Success keeps an error result from reporting success. The exception itself
             // is not checked.

@@ -161,7 +161,7 @@ namespace Visualization.App.Model.Common.Licensing
                 using (var sr = new StreamReader(fs, Encoding.UTF8, false))
                 {
                     string fileContent = sr.ReadToEnd();
-                    string decryptedFileContent = AesOperation.DecryptString(key: COMPUTER_INFO_KEY, encrypted: fileContent);
+                    string decryptedFileContent = AesOperation.DecryptString(key: COMPUTER_INFO_KEY, cipherText: fileContent);
 
                     XDocument xmlDoc = XDocument.Parse(decryptedFileContent);
                     

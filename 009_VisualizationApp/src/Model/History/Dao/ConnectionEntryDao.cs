@@ -62,7 +62,7 @@ namespace Visualization.App.Model.History.Dao
                 document.Add(nameof(obj.Address), obj.Address.ToString());
                 document.Add(nameof(obj.Port), obj.Port);
                 return document;
-            }, bson => new IPEndPoint(IPAddress.Parse(bson["Address"]), bson["Port"].AsInt32));
+            }, bson => new IPEndPoint(IPAddress.Parse(bson["Address"].AsString), bson["Port"].AsInt32));
 
             BsonMapper.Global.RegisterType(obj =>
             {
@@ -71,7 +71,7 @@ namespace Visualization.App.Model.History.Dao
                 // key matches the one the reader looks up.
                 document.Add(nameof(obj.Address), obj.ToString());
                 return document;
-            }, bson => IPAddress.Parse(bson["Address"]));
+            }, bson => IPAddress.Parse(bson["Address"].AsString));
 
             BsonMapper.Global.RegisterType(obj =>
             {

@@ -9,6 +9,8 @@ namespace Visualization.App.Model.SystemSchema.PageData
         Default,
         BelowThreshold,
         AboveThreshold,
-        Equals
+        Equals,
+        /// <summary>A setting that came without a kind.</summary>
+        Undefined
     }
 }

@@ -146,7 +146,7 @@ namespace Visualization.App.Model.SystemSchema.PageData
             if (settings == null) return;
 
             // Check if the format settings came without a kind. Not allowed!
-            if (settings.All(x => x.FormatSettingsKind == SchemaItemFormatSettingsKind.Undefined)) return;
+            if (settings.All(x => x.FormatSettingsKind == FormatSettingsKind.Undefined)) return;
             
             // Each setting is cloned before the swap so later changes by the caller never reach
             // this item.

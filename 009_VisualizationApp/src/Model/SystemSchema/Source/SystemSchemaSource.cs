@@ -245,7 +245,7 @@ namespace Visualization.App.Model.SystemSchema.Source
                 {
                     var deserializer = new SystemSchemaXmlDeserializer();
                     var (importResult, deserializedSchema) = await deserializer.DeserializeSchemaAsync(schemaFilePath, 
-                                     importBackground: true, deleteExisting: true)
+                                     doCreateBackupOnException: true, doSaveMigratedFile: true)
                                     .ConfigureAwait(false);
 
                     if (!importResult.WasSuccessful)

@@ -141,7 +141,7 @@ namespace Visualization.App.Model.TrendSystem.Service
                 }
             }
             observer?.OnTrendStateChanged(new TrendServiceStateChangedEventArgs(State));
-            observer?.OnTrendData(new TrendDataEventArgs(AvailableRange));
+            observer?.OnTrendData(new TrendDataEventArgs(AvailableRange, null, null));
         }
 
         /// <summary>

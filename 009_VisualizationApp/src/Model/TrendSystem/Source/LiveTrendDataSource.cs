@@ -918,7 +918,7 @@ namespace Visualization.App.Model.TrendSystem.Source
             int countBefore = tlPairs.Count;
             // Duplicate value ids keep their first occurrence, which keeps the status values ahead
             // of component copies.
-            tlPairs = tlPairs.DistinctBy(x => x.ValueDescriptor.Id).ToList();
+            tlPairs = Enumerable.DistinctBy(tlPairs, x => x.ValueDescriptor.Id).ToList();
             int countAfter = tlPairs.Count;
             if (countBefore != countAfter)
             {

@@ -27,7 +27,7 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
 
         void Write(IReadOnlyCollection<string> entry);
 
-        void Write(string[] entry);
+        void Write(params string[] entry);
 
         void Write(IReadOnlyCollection<IReadOnlyCollection<string>> entries);
 

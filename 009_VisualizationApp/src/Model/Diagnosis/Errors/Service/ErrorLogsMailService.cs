@@ -369,7 +369,7 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
                     await SendNotificationAsync(entry).ConfigureAwait(false);
                     break;
 
-                case IMailerSettings.NotificationMode.Immediately:
+                case IMailerSettings.NotificationMode.HourlyImmediateAlarms:
                     // A null entry throws here. The other modes pass it on, and the drain loop
                     // logs it as invalid.
                     if (entry.Type == ErrorEntryType.Alert)

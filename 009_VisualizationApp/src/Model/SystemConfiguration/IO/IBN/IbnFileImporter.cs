@@ -425,11 +425,11 @@ namespace Visualization.App.Model.SystemConfiguration.IO.IBN
             // An empty code also gives 0.
             if (!long.TryParse(confCode, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long confCodeParsed))
             {
-                Visualization.Logging.Logger.Default().Error($"Could not parse configuration code: {confCode}");
+                Logging.Logger.Default().Error($"Could not parse configuration code: {confCode}");
             }
             if (!long.TryParse(optionCode, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long optionCodeParsed))
             {
-                Visualization.Logging.Logger.Default().Error($"Could not parse option code: {optionCode}");
+                Logging.Logger.Default().Error($"Could not parse option code: {optionCode}");
             }
 
             return new IbnFileConfigurationCodeEntry

@@ -249,7 +249,7 @@ namespace Visualization.App.Model.SystemConfiguration.IO.Shared
         /// </summary>
         protected AbstractSystemConfigurationCsvExporter()
         {
-            Logger = Visualization.App.Logging.Logger.Default();
+            Logger = Logging.Logger.Default();
         }
     }
 }

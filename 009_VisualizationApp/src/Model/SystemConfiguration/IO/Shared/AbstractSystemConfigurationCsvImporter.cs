@@ -20,7 +20,7 @@ namespace Visualization.App.Model.SystemConfiguration.IO.Shared
         private long _TotalRows;
 
 
-        protected readonly log4net.ILog Logger = Visualization.Logging.Logger.Default();
+        protected readonly log4net.ILog Logger = Logging.Logger.Default();
 
 
         /// <summary>

@@ -636,7 +636,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
                 {
                     // A failure while building the XML is only logged. The empty check below then
                     // skips the config block.
-                    var xml = tabConfiguration.GetXDocument(string.Empty);
+                    var xml = TrendConfigurationUtil.GetXDocument(tabConfiguration, string.Empty, false);
                     var settings = new XmlWriterSettings
                     {
                         Indent = false,

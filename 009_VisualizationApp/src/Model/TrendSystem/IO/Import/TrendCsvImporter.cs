@@ -21,6 +21,7 @@ using Visualization.App.Model.TrendSystem.Config.Tabs;
 using Visualization.App.Model.TrendSystem.Config.Util;
 using Visualization.App.Model.TrendSystem.Service.Data;
 using Visualization.App.Model.TrendSystem.Statistics;
+using Visualization.App.Utils;
 
 namespace Visualization.App.Model.TrendSystem.IO.Import
 {
@@ -147,7 +148,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                using (ChecksummingCsvImporter importer = new ChecksummingCsvImporter(ImportFilePath, Csv.Separator.Semicolon))
+                using (ChecksummingCsvImporter importer = new ChecksummingCsvImporter(ImportFilePath, Separator.Semicolon))
                 {
                     // Only the decimal separator of the chosen culture is taken from the file. The
                     // separator is then overwritten with the detected character, so that both

@@ -15,7 +15,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
         /// <summary>Initializes the result from imported trend lines.</summary>
         protected TrendImportResult(ImportResultCode resultCode, ImportedDataSourceInfo dataSourceInfo, Exception exception, IReadOnlyTrendDao trendDao,
-                                    IReadOnlyList<ITrendLine> trendLines, TrendValueStatistics statistics, TrendTabConfiguration trendConfiguration)
+                                    IReadOnlyList<ITrendLine> trendLines, TrendValueStatistics statistics, TrendTabConfiguration trendConfiguration = null)
             : base(resultCode, dataSourceInfo, exception)
         {
             // A success result must carry the data store, lines and statistics, so a null here
@@ -51,7 +51,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
         // Factory
 
         /// <summary>Creates an import result for an error with the specified error code.</summary>
-        public static TrendImportResult FromError(ImportResultCode errorCode, Exception exception)
+        public static TrendImportResult FromError(ImportResultCode errorCode, Exception exception = null)
         {
             // Error results never carry data, so allowing Success here would yield a success whose
             // data properties are all null.
@@ -74,7 +74,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
         /// <summary>Creates an import result for a successful import.</summary>
         public static TrendImportResult FromSuccess(ImportedDataSourceInfo dataSourceInfo, IReadOnlyTrendDao dao, IReadOnlyList<ITrendLine> trendLines,
-                                                    TrendValueStatistics statistics, TrendTabConfiguration trendConfiguration)
+                                                    TrendValueStatistics statistics, TrendTabConfiguration trendConfiguration = null)
         {
             // Only success results require a data source info; error and exception results leave
             // it null.

@@ -412,7 +412,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
             // Write remaining cached entries to the database -->
             if (cache.ImportCache.Count > 0)
             {
-                trendDao.BulkImportEntries(cache.ImportCache, updateCache: true);
+                trendDao.BulkImportEntries(cache.ImportCache, last: true);
                 cache.ImportCache.Clear();
             }
 
@@ -504,7 +504,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                     // For some reason when we import 1000 entries, and it bulk imports 1000 entries without retention
                     //   --> we get a performance drop afterwards. Therefore all but the last 2 entries are imported and those 2 stay cached.
                     var bulkModifier = cache.ImportCache.Count - 2;
-                    trendDao.BulkImportEntries(cache.ImportCache.Take(bulkModifier), updateCache:false);
+                    trendDao.BulkImportEntries(cache.ImportCache.Take(bulkModifier), last: false);
                     cache.ImportCache.RemoveRange(0, bulkModifier);
                 }
             }
@@ -597,7 +597,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
             if (trendlineMetadata.Statistics == null)
             {
-                var trendLineValue = new TrendLineValue(trendValue.TimeStampMs, trendValue.Value);
+                var trendLineValue = new TrendLineValue(trendValue.TimeStampMs, trendValue.Value, false);
                 trendlineMetadata.Statistics = new TrendValueStatisticItemUpdatable(trendValue.Id, trendLineValue);
             }
             else
