@@ -378,6 +378,7 @@ namespace Opc.UaFx
         }
     }
 
+    /// <summary>A variable holds null until it is given its first value.</summary>
     public abstract class OpcVariableNode : OpcInstanceNode
     {
         protected OpcVariableNode(IOpcNode parent, OpcName name, OpcNodeId id, object value) : base(parent, name, id)
@@ -400,7 +401,7 @@ namespace Opc.UaFx
 
     public class OpcDataVariableNode<T> : OpcDataVariableNode
     {
-        public OpcDataVariableNode(IOpcNode parent, OpcName name) : base(parent, name, null, default(T))
+        public OpcDataVariableNode(IOpcNode parent, OpcName name) : base(parent, name)
         {
         }
     }
@@ -491,7 +492,7 @@ namespace Opc.UaFx
 
     public class OpcAnalogItemNode<T> : OpcAnalogItemNode
     {
-        public OpcAnalogItemNode(IOpcNode parent, OpcName name) : base(parent, name, (object)default(T))
+        public OpcAnalogItemNode(IOpcNode parent, OpcName name) : base(parent, name)
         {
         }
     }

@@ -914,7 +914,7 @@ namespace Visualization.App.ViewModel
         }
 
         private void OpcUaPluginOnConnectedClientsChanged(object sender, ConnectedClientsChangedEventArgs e) {
-            string displayMessage = e.EventTrigger == ConnectedClientsChangedEventArgs.Trigger.ClientConnected 
+            string displayMessage = e.EventTrigger == ConnectedClientsChangedEventArgs.Trigger.Connect 
                 ? ViewLocalizationManager.Instance.NOTIFY_OPC_SERVER_CLIENT_CONNECT 
                 : ViewLocalizationManager.Instance.NOTIFY_OPC_SERVER_CLIENT_DISCONNECT;
             
