@@ -38,7 +38,7 @@ namespace Visualization.App.View.Controls
 			this.InitializeComponent();
 		}
 
-		internal
+		public
 			IList<ConnectionEntryViewModel> Connections
 		{
 			get
@@ -51,7 +51,7 @@ namespace Visualization.App.View.Controls
 			}
 		}
 
-		internal
+		public
 			IAsyncCommand<ConnectionEntryViewModel> QuickConnectCommand
 		{
 			get

@@ -89,7 +89,7 @@ namespace Visualization.App.View.Controls
 
         #region Properties
 
-        internal ISoftwareLicenseHandler SoftwareLicenseHandler
+        public ISoftwareLicenseHandler SoftwareLicenseHandler
         {
             get => (ISoftwareLicenseHandler)GetValue(LICENSE_HANDLER_PROPERTY);
             set => SetValue(LICENSE_HANDLER_PROPERTY, value);
