@@ -30,7 +30,7 @@ namespace Visualization.App.Model.ConnectionEstablishment
 
         Task<ChangeUserResult> ChangeUserAsync(IBoilerConnection connection, LoginCredentials credentials, CancellationToken cancellation);
 
-        Task<ChangeUserResult> LogoutUserAsync(IBoilerConnection connection, CancellationToken cancellation);
+        Task<ChangeUserResult> LogoutUserAsync(IBoilerConnection connection, CancellationToken cancellation = default);
 
         IEnumerable<SerialPort> GetAllComPorts();
 

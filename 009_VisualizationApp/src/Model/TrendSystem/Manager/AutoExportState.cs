@@ -79,17 +79,17 @@ namespace Visualization.App.Model.TrendSystem.Manager
 
     internal class AutoExportStateChangedEventArgs : EventArgs
     {
-        public AutoExportStateChangedEventArgs(AutoExportState addedExportState, AutoExportState removedExportState, AutoExportState changedExportState)
+        public AutoExportStateChangedEventArgs(AutoExportState addedExportState, AutoExportState removedExportState, AutoExportState updatedExportState)
         {
             AddedExportState = addedExportState;
             RemovedExportState = removedExportState;
-            ChangedExportState = changedExportState;
+            UpdatedExportState = updatedExportState;
         }
 
         public AutoExportState AddedExportState { get; }
 
         public AutoExportState RemovedExportState { get; }
 
-        public AutoExportState ChangedExportState { get; }
+        public AutoExportState UpdatedExportState { get; }
     }
 }

@@ -37,6 +37,8 @@ namespace Visualization.App.Model.Common.DataSources.Info
 
         public string FileName => Path.GetFileName(FilePath);
 
+        public string Directory => Path.GetDirectoryName(FilePath);
+
         public FileHeader FileHeader { get; }
     }
 }

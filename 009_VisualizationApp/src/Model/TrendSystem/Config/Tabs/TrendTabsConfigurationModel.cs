@@ -114,10 +114,9 @@ namespace Visualization.App.Model.TrendSystem.Config.Tabs
         }
 
         /// <summary>
-        /// The line settings of a tab for the given sources, with the tab's own sources only when
-        /// multi source is off.
+        /// The line settings of a tab for the given sources.
         /// </summary>
-        public IEnumerable<TrendLineConfiguration> GetLineConfigurations(int tabId, IEnumerable<string> sourceIds, bool onlySelected)
+        public IEnumerable<TrendLineConfiguration> GetLineConfigurations(int tabId, IEnumerable<string> sourceIds, bool onlySelected = false)
         {
             lock (_Lock)
             {
