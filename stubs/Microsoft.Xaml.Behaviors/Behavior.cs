@@ -1,7 +1,6 @@
 // Plain stand-in for the XAML behaviors library: a behavior attaches to one element, and the
 // Interaction.Behaviors attached collection attaches its behaviors to the element that holds it.
 using System;
-using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Media.Animation;
@@ -57,13 +56,18 @@ namespace Microsoft.Xaml.Behaviors
         }
     }
 
-    public class BehaviorCollection : ObservableCollection<Behavior>
+    /// <summary>A freezable collection, so the behaviors' bindings see the owner's data context.</summary>
+    public class BehaviorCollection : FreezableCollection<Behavior>
     {
         internal DependencyObject Owner { get; set; }
 
-        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+        public BehaviorCollection()
         {
-            base.OnCollectionChanged(e);
+            ((INotifyCollectionChanged)this).CollectionChanged += OnCollectionChanged;
+        }
+
+        private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
             if (Owner == null)
             {
                 return;
