@@ -1,7 +1,7 @@
 /*
  * The main window. Closing it runs the shutdown navigation, which asks the main view model and
- * shuts it down, and then ends the application; while that runs, or when the navigation is
- * refused, the window stays open.
+ * shuts it down, and then ends the application with the exit code of that shutdown; while that
+ * runs, or when the navigation is refused, the window stays open.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -36,10 +36,11 @@ namespace Visualization.App
             _IsShutdownRunning = true;
             try
             {
-                if (await SimpleIoc.Default.GetInstance<INavigationController>().NavigateAsync(new ShutdownNavigationState()).ConfigureAwait(true))
+                var navigationController = SimpleIoc.Default.GetInstance<INavigationController>();
+                if (await navigationController.NavigateAsync(new ShutdownNavigationState()).ConfigureAwait(true))
                 {
                     _IsShutdownDone = true;
-                    Application.Current.Shutdown();
+                    Application.Current.Shutdown(navigationController.ShutdownExitCode ?? 0);
                 }
             }
             finally

@@ -7,6 +7,7 @@ namespace Communication.Common.Client
         {
             switch (connectResult)
             {
+                case ConnectResultCode.Init:
                 case ConnectResultCode.Success:
                 case ConnectResultCode.Cancelled:
                     return false;

@@ -37,6 +37,11 @@ namespace CDE.MVVM.Navigation
         INavigationState CurrentState { get; }
 
         /// <summary>
+        /// The exit code that the handler's shutdown returned on the last shutdown navigation.
+        /// </summary>
+        int? ShutdownExitCode { get; }
+
+        /// <summary>
         /// Leaves the current state for <paramref name="destination"/> if the current state allows it; a
         /// <see cref="ShutdownNavigationState"/> shuts the handler down first. Returns whether it navigated.
         /// </summary>
@@ -48,6 +53,8 @@ namespace CDE.MVVM.Navigation
         public INavigationHandler Handler { get; set; }
 
         public INavigationState CurrentState { get; private set; }
+
+        public int? ShutdownExitCode { get; private set; }
 
         public async Task<bool> NavigateAsync(INavigationState destination)
         {
@@ -64,7 +71,7 @@ namespace CDE.MVVM.Navigation
 
             if (destination is ShutdownNavigationState)
             {
-                await handler.OnShutdownAsync().ConfigureAwait(true);
+                ShutdownExitCode = await handler.OnShutdownAsync().ConfigureAwait(true);
             }
 
             await handler.OnNavigateAsync(destination).ConfigureAwait(true);

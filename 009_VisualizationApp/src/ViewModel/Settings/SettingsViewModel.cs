@@ -1179,13 +1179,13 @@ namespace Visualization.App.ViewModel.Settings
 
     private List<LocalizedItem<Language>> GetLocalizedLanguageList()
     {
-      // The language list follows the order of the enum. Unknown is left out, so it can never be
+      // The language list follows the order of the enum. Default is left out, so it can never be
       // selected.
       var languages = ((Language[])Enum.GetValues(typeof(Language))).ToList();
       var localizedLanguages = new List<LocalizedItem<Language>>();
       foreach (var lang in languages)
       {
-        if (lang == Language.Unknown)
+        if (lang == Language.Default)
         {
           continue;
         }
@@ -1247,8 +1247,8 @@ namespace Visualization.App.ViewModel.Settings
       return mode switch
       {
         IMailerSettings.NotificationMode.Immediately => TimespanBehaviour.Immediately,
-        IMailerSettings.NotificationMode.PerHour => TimespanBehaviour.Hourly,
-        IMailerSettings.NotificationMode.PerHourAlarm => TimespanBehaviour.HourlyAlarm,
+        IMailerSettings.NotificationMode.Hourly => TimespanBehaviour.Hourly,
+        IMailerSettings.NotificationMode.HourlyImmediateAlarms => TimespanBehaviour.HourlyAlarm,
         _ => TimespanBehaviour.Immediately,
       };
     }
@@ -1258,8 +1258,8 @@ namespace Visualization.App.ViewModel.Settings
       return mode switch
       {
         TimespanBehaviour.Immediately => IMailerSettings.NotificationMode.Immediately,
-        TimespanBehaviour.Hourly => IMailerSettings.NotificationMode.PerHour,
-        TimespanBehaviour.HourlyAlarm => IMailerSettings.NotificationMode.PerHourAlarm,
+        TimespanBehaviour.Hourly => IMailerSettings.NotificationMode.Hourly,
+        TimespanBehaviour.HourlyAlarm => IMailerSettings.NotificationMode.HourlyImmediateAlarms,
         _ => IMailerSettings.NotificationMode.Immediately,
       };
     }

@@ -95,7 +95,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
         private string _BackingFieldConnectStageCounter = string.Empty;
 
         //--------------------------------------------------------------------------------------
-        private ConnectResult _BackingFieldConnectResult = ConnectResult.FromError(ConnectResultCode.None);
+        private ConnectResult _BackingFieldConnectResult = ConnectResult.FromError(ConnectResultCode.Init);
 
         //--------------------------------------------------------------------------------------
         private bool _BackingFieldAreAllFieldsValid;
@@ -144,7 +144,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             // Allow for changing the license control while there is no connection created.
             EnableApplicationLicenseIfAvailable();
 
-            // This must run after the license check, because for SCon the support for the
+            // This must run after the license check, because for Nxg the support for the
             // application license copies IsApplicationLicenseAvailable.
             EnableSupportedAuthenticationModes(_ConnectionSettings.BoilerControllerType);
             AutoFillInputFields(_ConnectionSettings);
@@ -187,25 +187,25 @@ namespace Visualization.App.ViewModel.Dialog.Connections
         //--------------------------------------------------------------------------------------
         private void EnableSupportedAuthenticationModes(BoilerControllerType type)
         {
-            // Only Mgc, Mmi and SCon are handled. Any other controller type throws, including from
+            // Only Ltc3200, Sps4000 and Nxg are handled. Any other controller type throws, including from
             // the constructor.
             switch (type)
             {
-                case BoilerControllerType.Mgc:
+                case BoilerControllerType.Ltc3200:
                     IsUserCodeSupported = true;
                     IsUsernameAndPasswordSupported = false;
                     IsLicenseSupported = false;
                     IsProgramLicenseSupported = false;
                     break;
 
-                case BoilerControllerType.Mmi:
+                case BoilerControllerType.Sps4000:
                     IsUserCodeSupported = true;
                     IsUsernameAndPasswordSupported = false;
                     IsLicenseSupported = false;
                     IsProgramLicenseSupported = false;
                     break;
 
-                case BoilerControllerType.SCon:
+                case BoilerControllerType.Nxg:
                     IsUserCodeSupported = false;
                     IsUsernameAndPasswordSupported = false;
                     IsLicenseSupported = true;
@@ -250,10 +250,10 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             switch (settings.LoginCredentials)
             {
                 case null:
-                    // For SCon without stored credentials, the installed application license is
+                    // For Nxg without stored credentials, the installed application license is
                     // preferred when one is available. It is also written into the settings right
                     // away.
-                    if (settings.BoilerControllerType == BoilerControllerType.SCon)
+                    if (settings.BoilerControllerType == BoilerControllerType.Nxg)
                     {
                         SelectedAuthenticationMode = IsApplicationLicenseAvailable
                             ? AuthenticationMode.ApplicationLicense
@@ -350,13 +350,13 @@ namespace Visualization.App.ViewModel.Dialog.Connections
         {
             // The result is reset before each attempt so error flags from a previous attempt are
             // cleared while the new one runs.
-            ConnectResult = ConnectResult.FromError(ConnectResultCode.None);
+            ConnectResult = ConnectResult.FromError(ConnectResultCode.Init);
             ConnectionSettings clonedSettings = null;
 
             try
             {
                 IsConnecting = true;
-                ConnectStage = Communication.Common.Client.ConnectStage.PreConnect;
+                ConnectStage = Communication.Common.Client.ConnectStage.Connecting;
                 ConnectStageCounter = string.Empty;
 
                 // Clone settings and work on a copy.
@@ -370,16 +370,16 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                 {
                     // At this point we clicked either connect or save or continue without authentication and all inputs
                     // were valid and no credentials could be created -> Create dummy error result and show to user.
-                    ConnectResultCode errorCode = ConnectResultCode.GeneralCredentialsInvalidError;
+                    ConnectResultCode errorCode = ConnectResultCode.InvalidLoginCredentials;
 
-                    // Both license modes report LicenseFileNotFoundError so the view can show a
+                    // Both license modes report LoginLicenseLoadFailed so the view can show a
                     // license-specific message. Every other mode falls back to
-                    // GeneralCredentialsInvalidError. Both codes are in the HasAuthenticationError
+                    // InvalidLoginCredentials. Both codes are in the HasAuthenticationError
                     // list.
                     if (SelectedAuthenticationMode == AuthenticationMode.ApplicationLicense
                         || SelectedAuthenticationMode == AuthenticationMode.LicenseFile)
                     {
-                        errorCode = ConnectResultCode.LicenseFileNotFoundError;
+                        errorCode = ConnectResultCode.LoginLicenseLoadFailed;
                     }
 
                     ConnectResult = ConnectResult.FromError(errorCode);
@@ -533,14 +533,14 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             ConnectResult result;
 
             // The exception type is matched by its simple name only, so a class with the same name
-            // in any namespace matches too. Everything else maps to GeneralError.
+            // in any namespace matches too. Everything else maps to UnknownError.
             if (e.GetType().Name == "ExtendedSocketException")
             {
-                result = ConnectResult.FromError(ConnectResultCode.ConnectionAttemptFailedError, e);
+                result = ConnectResult.FromError(ConnectResultCode.NotReachable, e);
             }
             else
             {
-                result = ConnectResult.FromError(ConnectResultCode.GeneralError, e);
+                result = ConnectResult.FromError(ConnectResultCode.UnknownError, e);
             }
 
             ConnectResult = result;
@@ -857,16 +857,16 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                 // errors through HasConnectError alone.
                 var authenticationErrors = new[]
                 {
-                    ConnectResultCode.GeneralCredentialsInvalidError,
-                    ConnectResultCode.LicenseFileNotFoundError,
+                    ConnectResultCode.InvalidLoginCredentials,
+                    ConnectResultCode.LoginLicenseLoadFailed,
 
-                    ConnectResultCode.MgcAuthNoCredentialsError,
-                    ConnectResultCode.MgcAuthUserCodeMalformedError,
-                    ConnectResultCode.MgcAuthNoResponseOnLoginError,
-                    ConnectResultCode.MgcAuthLoginError,
-                    ConnectResultCode.MgcAuthVersionNotSupportedError,
-                    ConnectResultCode.MgcAuthNoResponseOnVersionRequestError,
-                    ConnectResultCode.MgcAuthUserCodeRejectedError
+                    ConnectResultCode.InvalidLoginCredentials,
+                    ConnectResultCode.InvalidLoginCredentials,
+                    ConnectResultCode.InvalidLoginCredentials,
+                    ConnectResultCode.InvalidLoginCredentials,
+                    ConnectResultCode.InvalidLoginCredentials,
+                    ConnectResultCode.InvalidLoginCredentials,
+                    ConnectResultCode.InvalidLoginCredentials
                 };
 
                 return authenticationErrors.Contains(ConnectResultCode);

@@ -494,7 +494,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
         {
             switch (type)
             {
-                case BoilerControllerType.Sph3200:
+                case BoilerControllerType.Ltc3200:
                     IsUserCodeSupported = true;
                     IsUsernameAndPasswordSupported = false;
                     IsLicenseSupported = false;
@@ -506,7 +506,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                     IsLicenseSupported = false;
                     SelectedAuthenticationMode = AuthenticationMode.UserCode;
                     break;
-                case BoilerControllerType.NextGen:
+                case BoilerControllerType.Nxg:
                     IsUserCodeSupported = false;
                     IsUsernameAndPasswordSupported = false;
                     IsLicenseSupported = true;
@@ -515,7 +515,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                         : AuthenticationMode.LicenseFile;
                     break;
                 default:
-                    // Throws for any other controller type, including DevStub, so the dialog
+                    // Throws for any other controller type, including DevelopmentConnectionStub, so the dialog
                     // cannot be built for those connections.
                     throw new ArgumentOutOfRangeException(nameof(type), type, "Boiler controller type not supported!");
             }
@@ -526,7 +526,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             {
                 // The list covers every permission from the user's minimum to maximum. An empty
                 // range disables permission change entirely.
-                AvailablePermissions = loggedInUser.MinimumPermission.GetEnumValuesRange(loggedInUser.MaximumPermission)
+                AvailablePermissions = EnumExtensions.GetEnumValuesRange(loggedInUser.MinimumPermission, loggedInUser.MaximumPermission)
                     .ToList();
         
                 IsPermissionChangeSupported = AvailablePermissions.Any();

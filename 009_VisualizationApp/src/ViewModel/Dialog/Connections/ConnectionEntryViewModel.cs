@@ -207,10 +207,10 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             // construction of its row.
             ControllerTypeString = ConnectionEntry.BoilerControllerType switch
             {
-                Common.BoilerControllerType.Sph3200 => "S/P/H 3200",
+                Common.BoilerControllerType.Ltc3200 => "S/P/H 3200",
                 Common.BoilerControllerType.Sps4000 => "SPS 4000",
-                Common.BoilerControllerType.NextGen => "NxG",
-                Common.BoilerControllerType.DevStub => "Dev Stub",
+                Common.BoilerControllerType.Nxg => "NxG",
+                Common.BoilerControllerType.DevelopmentConnectionStub => "Dev Stub",
                 _ => throw new ArgumentOutOfRangeException(),
             };
             PlantName = connectionEntry.DeviceName;

@@ -4,7 +4,7 @@
  * to send. It then sends each value in turn as a set or force request over the connection, and
  * moves CurrentStatus and LocalizedMessage through processing, cancellation, success or failure.
  * CancelCommand and Dispose share one cancellation token source with the running apply, which
- * turns a cancelled wait into a CancelledByUser response. Success and cancellation close the
+ * turns a cancelled wait into a Cancelled response. Success and cancellation close the
  * dialog through Completion after a short delay. Full or partial failure leaves it open, so the
  * user can apply again.
  */
@@ -612,13 +612,13 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             catch (TaskCanceledException)
             {
                 // TaskCanceledException derives from OperationCanceledException. Both catch blocks
-                // produce the same CancelledByUser response, which
+                // produce the same Cancelled response, which
                 // CheckResponseForCancellationAsync recognises.
-                response = new ForceValueResponse(ResponseState.StatusCode.CancelledByUser);
+                response = new ForceValueResponse(ResponseState.StatusCode.Cancelled);
             }
             catch (OperationCanceledException)
             {
-                response = new ForceValueResponse(ResponseState.StatusCode.CancelledByUser);
+                response = new ForceValueResponse(ResponseState.StatusCode.Cancelled);
             }
 
             return response;
@@ -648,25 +648,25 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             }
             catch (TaskCanceledException)
             {
-                response = new SetValueResponse(ResponseState.StatusCode.CancelledByUser);
+                response = new SetValueResponse(ResponseState.StatusCode.Cancelled);
             }
             catch (OperationCanceledException)
             {
-                response = new SetValueResponse(ResponseState.StatusCode.CancelledByUser);
+                response = new SetValueResponse(ResponseState.StatusCode.Cancelled);
             }
 
             return response;
         }
 
         /// <summary>
-        /// Verifies if response is <see cref="ResponseState.StatusCode.CancelledByUser"/> and if it is - cancels the operation gracefully.
+        /// Verifies if response is <see cref="ResponseState.StatusCode.Cancelled"/> and if it is - cancels the operation gracefully.
         /// </summary>
         /// <param name="response">Response from device that we want to verify.</param>
         private async Task<bool> CheckResponseForCancellationAsync(AbstractResponse response)
         {
-            // Only CancelledByUser counts as cancellation here; any other failure code is left to
+            // Only Cancelled counts as cancellation here; any other failure code is left to
             // ApplyCommand's success counting.
-            var wasCancelled = response.StatusCode == ResponseState.StatusCode.CancelledByUser;
+            var wasCancelled = response.StatusCode == ResponseState.StatusCode.Cancelled;
             if (wasCancelled)
             {
                 // The message comes from the status code and is set before the status, so the
@@ -805,7 +805,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                             // lastResponse is set because the loop ran at least once. If responses
                             // failed with different codes, only the last code is shown.
                             this.LocalizedMessage = lastResponse?.StatusCode.GetLocalizedMessage()
-                                                  ?? ResponseState.StatusCode.CommunicationError.GetLocalizedMessage();
+                                                  ?? ResponseState.StatusCode.UnknownError.GetLocalizedMessage();
                         }
                         else
                         {
@@ -866,7 +866,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                             CurrentStatus = ParameterEditDialogStatus.Cancelling;
 
                             // Cancelling the token ends the minimum-progress wait with an
-                            // exception. The apply loop then receives a CancelledByUser response,
+                            // exception. The apply loop then receives a Cancelled response,
                             // sets Cancelled and closes the dialog after 1000 ms.
                             _CancellationTokenSource.Cancel();
                         }

@@ -57,7 +57,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                     DateTime.Now,
                     editedValue ? 1 : default,
                     true,
-                    IntValue.IntType.Boolean);
+                    IntValue.IntType.Int32T);
             }
 
             return new BooleanValue(

@@ -102,7 +102,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             // manual-operation, boolean or digital values unchanged in kind.
             if (originalValueType == typeof(IntValue))
             {
-                return new IntValue(valueId, DateTime.Now, IsEnabled ? 1 : default, true, IntValue.IntType.Boolean);
+                return new IntValue(valueId, DateTime.Now, IsEnabled ? 1 : default, true, IntValue.IntType.Int32T);
             }
 
             if (originalValueType == typeof(ManualOperationValue))
@@ -120,12 +120,12 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             if (HasValueMode)
             {
                 return ValueMode == ValueMode.Automatic
-                    ? DigitalValue.CreateAutomaticValue(valueId, DateTime.Now, isValid: true)
-                    : DigitalValue.CreateManualValue(valueId, DateTime.Now, IsEnabled, isValid: true);
+                    ? DigitalValue.CreateAutomaticValue(valueId, DateTime.Now, isEditable: true)
+                    : DigitalValue.CreateManualValue(valueId, DateTime.Now, IsEnabled, isEditable: true);
             }
 
             // Without a value mode, the value is sent with the default ValueMode.
-            return new DigitalValue(valueId, DateTime.Now, IsEnabled, default(ValueMode), isValid: true);
+            return new DigitalValue(valueId, DateTime.Now, IsEnabled, default(ValueMode), isEditable: true);
         }
 
         /// <inheritdoc />

@@ -215,7 +215,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 DateTime.Now,
                 ModuleValue,
                 AddressValue,
-                isValid: true);
+                isEditable: true);
         }
 
         /// <inheritdoc />
@@ -257,14 +257,14 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             addressMax = Int32.MinValue;
 
             if (castedValueDescriptor.HasStaticMinValue &&
-                castedValueDescriptor.MinValue.TryGet(out var minValue))
+                castedValueDescriptor.MinValue.TryGet(out ModuleConfigurationValue minValue))
             {
                 moduleMin = minValue.Value.Item1;
                 addressMin = minValue.Value.Item2;
             }
 
             if (castedValueDescriptor.HasStaticMaxValue &&
-                castedValueDescriptor.MaxValue.TryGet(out var maxValue))
+                castedValueDescriptor.MaxValue.TryGet(out ModuleConfigurationValue maxValue))
             {
                 moduleMax = maxValue.Value.Item1;
                 addressMax = maxValue.Value.Item2;

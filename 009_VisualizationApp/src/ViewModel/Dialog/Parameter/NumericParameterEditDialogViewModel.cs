@@ -259,7 +259,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 IntValue originalValue = this.ValueAndDescriptor.Value as IntValue;
                 // When the original is not an IntValue or has no type, Int32 is used.
-                IntValue.IntType intType = originalValue?.Type ?? IntValue.IntType.Int32;
+                IntValue.IntType intType = originalValue?.Type ?? IntValue.IntType.Int32T;
 
                 // As long as no frontend value editing is supported for unit size values of type 'int64' we can safely omit handling of this format here...
                 return new IntValue(valueId, DateTime.Now, Convert.ToInt64(this.EditableValue), true, intType);
@@ -270,14 +270,14 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 // In Auto mode no numeric value is sent; the boiler's automatic control is
                 // requested instead. The manual value is rounded by Convert.ToInt32, which rounds
                 // halves to even.
-                return this.ValueMode != ValueMode.Auto
+                return this.ValueMode != ValueMode.Automatic
                     ? AnalogOutputValue.CreateManualValue(valueId, DateTime.Now, Convert.ToInt32(this.EditableValue), true)
                     : AnalogOutputValue.CreateAutomaticValue(valueId, DateTime.Now, true);
             }
 
             if (originalValueType == typeof(ManualFloatValue))
             {
-                return this.ValueMode != ValueMode.Auto
+                return this.ValueMode != ValueMode.Automatic
                     ? ManualFloatValue.CreateManualValue(valueId, DateTime.Now, Convert.ToSingle(this.EditableValue), true)
                     : ManualFloatValue.CreateAutomaticValue(valueId, DateTime.Now, true);
             }
@@ -289,7 +289,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
 
         protected override void OnValueModeChanged(ValueMode oldMode, ValueMode newMode)
         {
-            if (newMode == ValueMode.Auto)
+            if (newMode == ValueMode.Automatic)
             {
                 // Leaving manual mode drops the user's edit so that the display again matches the
                 // current value.
@@ -386,7 +386,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             bool isExtendedInputAllowed = false;
             string extendedManualInputHint = string.Empty;
             // Only Developer permission or higher may type values beyond the configured limits.
-            bool canGetExtendedRange = connection.StatusInfo.CurrentPermission >= Communication.Settings.ApplicationsPermissions.ReadWritePermissionLevel.Developer;
+            bool canGetExtendedRange = connection.StatusInfo.CurrentPermission >= Communication.Common.Api.Requests.Permission.Developer;
 
             if (valueAndDescriptor.HasLimits)
             {
@@ -534,13 +534,13 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 switch (intValue.Type)
                 {
-                    case IntValue.IntType.Int32:
+                    case IntValue.IntType.Int32T:
                         minValue = int.MinValue;
                         maxValue = int.MaxValue;
                         formattedValueRange = $"Int32";
                         break;
 
-                    case IntValue.IntType.Int64:
+                    case IntValue.IntType.Int64T:
                         // A double cannot hold long/ulong limits exactly, so these bounds are only
                         // approximate.
                         minValue = long.MinValue;
@@ -548,13 +548,13 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                         formattedValueRange = $"Int64";
                         break;
 
-                    case IntValue.IntType.UInt32:
+                    case IntValue.IntType.UInt32T:
                         minValue = uint.MinValue;
                         maxValue = uint.MaxValue;
                         formattedValueRange = $"UInt32";
                         break;
 
-                    case IntValue.IntType.UInt64:
+                    case IntValue.IntType.UInt64T:
                         minValue = ulong.MinValue;
                         maxValue = ulong.MaxValue;
                         formattedValueRange = $"UInt64";

@@ -291,12 +291,12 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 if (valueAndDescriptor.ValueDescriptor is PointOfTimeValueDescriptor pointOfTimeValueDescriptor)
                 {
-                    if (pointOfTimeValueDescriptor.HasStaticMinValue && pointOfTimeValueDescriptor.MinValue.TryGet(out var minValueStatic))
+                    if (pointOfTimeValueDescriptor.HasStaticMinValue && pointOfTimeValueDescriptor.MinValue.TryGet(out PointOfTimeValue minValueStatic))
                     {
                         minValue = minValueStatic.Value;
                     }
 
-                    if (pointOfTimeValueDescriptor.HasStaticMaxValue && pointOfTimeValueDescriptor.MaxValue.TryGet(out var maxValueStatic))
+                    if (pointOfTimeValueDescriptor.HasStaticMaxValue && pointOfTimeValueDescriptor.MaxValue.TryGet(out PointOfTimeValue maxValueStatic))
                     {
                         maxValue = maxValueStatic.Value;
                     }

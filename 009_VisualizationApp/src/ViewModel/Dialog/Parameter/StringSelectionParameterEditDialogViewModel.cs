@@ -50,7 +50,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             }
 
             // Any other original type falls back to an IntValue carrying the key.
-            return new IntValue(valueId, DateTime.Now, currentSelection, true, IntValue.IntType.Float);
+            return new IntValue(valueId, DateTime.Now, currentSelection, true, IntValue.IntType.Int32T);
         }
 
         protected override bool VerifyIsInputValid()
@@ -68,17 +68,17 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             var defaultValue = GetDefaultOption(valueAndDescriptor);
             var currentOption = GetSelectedOption(valueAndDescriptor);
 
-            // T3 controllers filter by write permission and currently selectable keys; other
+            // Nxg controllers filter by write permission and currently selectable keys; other
             // controller types use the min/max key range.
             var availableOptions = connection.ConnectionInfo.ControllerType switch
             {
-                Common.BoilerControllerType.T3 => GetAvailableOptions(valueAndDescriptor, currentOption, defaultValue, connection.StatusInfo.CurrentPermission),
+                Common.BoilerControllerType.Nxg => GetAvailableOptions(valueAndDescriptor, currentOption, defaultValue, connection.StatusInfo.CurrentPermission),
                 _ => GetAvailableOptionsLegacy(valueAndDescriptor, currentOption, defaultValue)
             };
 
             if (availableOptions.Count == 0)
             {
-                Logger.Default().Error($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptions] Not a single option was returned!");
+                Logging.Logger.Default().Error($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptions] Not a single option was returned!");
             }
 
             return availableOptions;
@@ -111,7 +111,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             }
             else
             {
-                Logger.Default().Warn($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptions] Latest value is of type '{valueAndDescriptor.Value?.GetType().Name}'. Filtering for only selectable values not possible.");
+                Logging.Logger.Default().Warn($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptions] Latest value is of type '{valueAndDescriptor.Value?.GetType().Name}'. Filtering for only selectable values not possible.");
             }
 
             var languageManager = SimpleIoc.Default.GetInstance<ILanguageManager>();
@@ -145,7 +145,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 }
                 else
                 {
-                    Logger.Default().Warn($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptions] Current selection not in possible values list.");
+                    Logging.Logger.Default().Warn($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptions] Current selection not in possible values list.");
                 }
             }
 
@@ -169,12 +169,12 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
 
             if (valueAndDescriptor.HasLimits)
             {
-                if (valueDescriptor.HasStaticMinValue && valueDescriptor.MinValue.TryGet(out var minValueFromDescriptor))
+                if (valueDescriptor.HasStaticMinValue && valueDescriptor.MinValue.TryGet(out int minValueFromDescriptor))
                 {
                     minOption = minValueFromDescriptor;
                 }
 
-                if (valueDescriptor.HasStaticMaxValue && valueDescriptor.MaxValue.TryGet(out var maxValueFromDescriptor))
+                if (valueDescriptor.HasStaticMaxValue && valueDescriptor.MaxValue.TryGet(out int maxValueFromDescriptor))
                 {
                     maxOption = maxValueFromDescriptor;
                 }
@@ -214,7 +214,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
             {
                 if (!valueDescriptor.PossibleValues.TryGetValue(selectableOption, out var optionWithText))
                 {
-                    Logger.Default().Warn($"Did not find option for string selection value.");
+                    Logging.Logger.Default().Warn($"Did not find option for string selection value.");
                     continue;
                 }
 
@@ -240,7 +240,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 }
                 else
                 {
-                    Logger.Default().Warn($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptionsLegacy] Current selection not in possible values list.");
+                    Logging.Logger.Default().Warn($"[StringSelectionParameterEditDialogViewModel.GetAvailableOptionsLegacy] Current selection not in possible values list.");
                 }
             }
 

@@ -147,7 +147,7 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                 // a StringValue.
                 if (int.TryParse(Value, NumberStyles.Integer, ConverterCulture, out var intValue))
                 {
-                    return new IntValue(valueId, DateTime.Now, intValue, true, IntValue.IntType.Generic);                    
+                    return new IntValue(valueId, DateTime.Now, intValue, true, IntValue.IntType.Int32T);                    
                 }
             }
             else if (originalValueType == typeof(FloatValue))

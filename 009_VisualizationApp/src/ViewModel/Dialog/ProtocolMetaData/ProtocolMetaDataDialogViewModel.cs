@@ -546,7 +546,6 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
             // count only for a full controller; the IDs count for every known type.
             switch (_Connection.ConnectionInfo.ControllerType)
             {
-                case BoilerControllerType.None:
                 case BoilerControllerType.Unknown:
                     customerId = true;
                     boilerId = true;
@@ -557,7 +556,8 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
 
                     break;
 
-                case BoilerControllerType.RemoteControl:
+                case BoilerControllerType.Ltc3200:
+                case BoilerControllerType.Sps4000:
                     customerId = true;
                     boilerId = true;
                     manufacturerId = true;
@@ -567,7 +567,7 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
 
                     break;
 
-                case BoilerControllerType.Controller:
+                case BoilerControllerType.Nxg:
                     customerId = true;
                     boilerId = true;
                     manufacturerId = true;
@@ -687,7 +687,7 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
                 IsInputEnabled = false;
                 DialogState = ProtocolMetaDataDialogState.RefreshingValues;
 
-                IProtocolMetaData metaData = await ProtocolMetaDataHelper.GetUpdatedProtocolMetaDataAsync(_Connection, forceValue: true)
+                IProtocolMetaData metaData = await ProtocolMetaDataHelper.GetUpdatedProtocolMetaDataAsync(_Connection, doForceBackgroundUpdate: true)
                                                                          .ConfigureAwait(false);
                 if (metaData == null)
                 {

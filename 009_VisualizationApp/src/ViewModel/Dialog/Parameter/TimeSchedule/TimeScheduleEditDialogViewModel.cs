@@ -70,9 +70,9 @@ namespace Visualization.App.ViewModel.Dialog.Parameter.TimeSchedule
 
             BoilerControllerType controllerType = connection.ConnectionInfo.ControllerType;
 
-            // Cgb and Unknown controllers allow at most 4 phases per day. All other controllers
-            // allow 20.
-            _MaximumAmountOfPhases = (controllerType == BoilerControllerType.Cgb || controllerType == BoilerControllerType.Unknown) ? MAX_PHASES_LEGACY : MAX_PHASES_DEFAULT;
+            // Legacy (Ltc3200, Sps4000) and Unknown controllers allow at most 4 phases per day. All
+            // other controllers allow 20.
+            _MaximumAmountOfPhases = (controllerType == BoilerControllerType.Ltc3200 || controllerType == BoilerControllerType.Sps4000 || controllerType == BoilerControllerType.Unknown) ? MAX_PHASES_LEGACY : MAX_PHASES_DEFAULT;
 
             DayOfWeek startDay = dayToEdit;
             var valueDescriptor = valueAndDescriptor.ValueDescriptor;
