@@ -24,6 +24,7 @@ namespace Communication.Common.Values
         StaticValue,
         CounterValue,
         Statistics,
-        User
+        User,
+        Array
     }
 }

@@ -20,7 +20,7 @@ namespace Visualization.App.Model.TrendSystem
 
         event EventHandler<AvailableValuesChangedEventArgs> OnAvailableValuesChanged;
 
-        TimeSpan RequestInterval { get; }
+        TimeSpan RequestInterval { get; set; }
 
         TrendSystemHandle CreateHandle(string sourceId);
 

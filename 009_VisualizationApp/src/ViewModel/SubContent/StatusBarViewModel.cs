@@ -101,7 +101,7 @@ namespace Visualization.App.ViewModel.SubContent
 
     public bool IsConnected
     {
-      get => CurrentConnectionStatus == Communication.Common.Client.ConnectionStatus.Busy ||
+      get => CurrentConnectionStatus == Communication.Common.Client.ConnectionStatus.ConnectedUnstable ||
              CurrentConnectionStatus == Communication.Common.Client.ConnectionStatus.Connected;
     }
 
@@ -215,7 +215,7 @@ namespace Visualization.App.ViewModel.SubContent
       if (status?.BoilerStatusValue != null)
         BoilerStatusValue = new ValueAndDescriptor(status.BoilerStatusValue, key);
 
-      conn.DataService.Register(this, IValueDataService.NotifyMode.All);
+      conn.DataService.Register(this, IValueDataService.NotifyMode.RequestedSamplingRate);
       if (BoilerPlantStatusValue != null || BoilerStatusValue != null)
       {
         var subscribe = new List<string>(2);

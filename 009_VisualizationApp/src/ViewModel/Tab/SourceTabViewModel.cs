@@ -8,7 +8,9 @@ using System.Windows;
 using System.Windows.Threading;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
+using Common;
 using Communication.Common.Api;
+using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Forcing;
 using Communication.Common.Client;
 using Communication.Connection;
@@ -300,7 +302,7 @@ namespace Visualization.App.ViewModel.Tab
 
                 _BackingFieldIsReloadingComponents = value;
                 // The badge update is queued to the UI thread and not awaited. This makes the
-                // setter safe to call from the background task in the DataNew branch.
+                // setter safe to call from the background task in the ComponentsChanged branch.
                 _ = TaskUtilities.FireAndForgetSafeAsync(UpdateReloadingComponentsBadgeAsync(value), this);
                 RaisePropertyChanged();
             }
@@ -767,8 +769,8 @@ namespace Visualization.App.ViewModel.Tab
             if (connection != null)
             {
                 var controllerType = connection.ConnectionInfo.ControllerType;
-                DoShowManualOperationMenu = controllerType == BoilerControllerType.LMS_105K ||
-                                            controllerType == BoilerControllerType.SIMULATOR;
+                DoShowManualOperationMenu = controllerType == BoilerControllerType.Ltc3200 ||
+                                            controllerType == BoilerControllerType.DevelopmentConnectionStub;
             }
         }
 
@@ -776,7 +778,7 @@ namespace Visualization.App.ViewModel.Tab
         private static async Task NotifyModelsControllerConfigurationChangedAsync(ConfigurationChangedEventArgs e)
         {
             // Only allow if we are going to load new components (neither abort, begin nor stop are valid)
-            if (e.Reason != EventReason.DataNew) return;
+            if (e.Reason != EventReason.ComponentsChanged) return;
 
             var ioc = SimpleIoc.Default;
             // ContainsCreated avoids creating a model just to notify it. A model that was never
@@ -801,10 +803,10 @@ namespace Visualization.App.ViewModel.Tab
 
             if (connection != null)
             {
-                if (!connection.IsFeatureSupported(IBoilerApi.ApiFeature.FORCING))
+                if (!connection.IsFeatureSupported(IBoilerApi.ApiFeature.EnableForcing))
                     canForce = false;
                 
-                else if (connection.ConnectionInfo.ControllerType == BoilerControllerType.LMS_105K &&
+                else if (connection.ConnectionInfo.ControllerType == BoilerControllerType.Ltc3200 &&
                          connection.StatusInfo.CurrentPermission < Permission.Service)
                     canForce = false;
             }
@@ -829,7 +831,7 @@ namespace Visualization.App.ViewModel.Tab
             {
                 // Returns without subscribing when forcing is unsupported. IsForcing then keeps
                 // its last value.
-                if (!connection.IsFeatureSupported(IBoilerApi.ApiFeature.FORCING))
+                if (!connection.IsFeatureSupported(IBoilerApi.ApiFeature.EnableForcing))
                     return;
                 
                 var isForcingEnabled = connection.StatusInfo.IsForcingEnabled;
@@ -849,7 +851,7 @@ namespace Visualization.App.ViewModel.Tab
         {
             switch (e.Reason)
             {
-                case EventReason.DataBegin:
+                case EventReason.ComponentsChanging:
                     Logger.Info($"[{nameof(SourceTabViewModel)}.{nameof(OnConnectionConfigurationChanged)}] Components configuration is changing.");
 
                     IsReloadingComponents = true;
@@ -860,7 +862,7 @@ namespace Visualization.App.ViewModel.Tab
                     _ConfigChangeBusyModeHandle = BusyController.EnterBusyModeAsync().GetAwaiter().GetResult();
                     break;
 
-                case EventReason.DataAbort:
+                case EventReason.ComponentsChangingAborted:
                     Logger.Info($"[{nameof(SourceTabViewModel)}.{nameof(OnConnectionConfigurationChanged)}] Components configuration change aborted.");
 
                     _ConfigChangeBusyModeHandle?.Dispose();
@@ -868,7 +870,7 @@ namespace Visualization.App.ViewModel.Tab
                     IsReloadingComponents = false;
                     break;
 
-                case EventReason.DataNew:
+                case EventReason.ComponentsChanged:
                     Logger.Info($"[{nameof(SourceTabViewModel)}.{nameof(OnConnectionConfigurationChanged)}] Components configuration has changed.");
 
                     _ = TaskUtilities.FireAndForgetSafeAsync(Task.Run(async () =>
@@ -878,8 +880,8 @@ namespace Visualization.App.ViewModel.Tab
                         try
                         {
                             IsReloadingComponents = true;
-                            // Reuses the handle taken at DataBegin when one exists. A fresh busy
-                            // scope is entered only when DataNew arrives without a preceding
+                            // Reuses the handle taken at ComponentsChanging when one exists. A fresh busy
+                            // scope is entered only when ComponentsChanged arrives without a preceding
                             // begin.
                             if (_ConfigChangeBusyModeHandle == null)
                                 _ConfigChangeBusyModeHandle = await BusyController.EnterBusyModeAsync().ConfigureAwait(false);
@@ -908,7 +910,7 @@ namespace Visualization.App.ViewModel.Tab
                     }), this);
                     break;
 
-                case EventReason.None:
+                case EventReason.VisibilityChanged:
                     // not of interest
                     break;
 
@@ -939,11 +941,11 @@ namespace Visualization.App.ViewModel.Tab
         {
             // A badge is shown only for connected, connecting or error states. Any other status
             // removes it.
-            var doAddOrUpdate = e.Status == ConnectionStatus.CONNECTED ||
-                                e.Status == ConnectionStatus.CONNECTING ||
-                                e.Status == ConnectionStatus.CONNECTION_ERROR;
+            var doAddOrUpdate = e.Status == ConnectionStatus.Connected ||
+                                e.Status == ConnectionStatus.Connecting ||
+                                e.Status == ConnectionStatus.ConnectedUnstable;
 
-            var isWarning = e.Status == ConnectionStatus.CONNECTION_ERROR;
+            var isWarning = e.Status == ConnectionStatus.ConnectedUnstable;
                                 
             return ExecuteOnUiThreadAsync(() =>
             {

@@ -120,7 +120,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
 
                 // Only Actuator nodes are hidden when everything below them is hidden; other
                 // visible nodes stay shown even when empty.
-                bool isInactive = ValueDescriptor.ValueCategory == ValueCategory.Actuator;
+                bool isInactive = ValueDescriptor.ValueCategory == ValueCategory.ManualOperation;
 
                 // Update visibilities
                 foreach (ComponentTreeItemViewModel child in _AllChildren)
@@ -200,7 +200,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
             subNodes.Fork(
                 subNode => subNode.Children.Count == 0
                            && subNode.Values.Count == 0
-                           && !(subNode.ValueDescriptor.ValueCategory == ValueCategory.Actuator),
+                           && !(subNode.ValueDescriptor.ValueCategory == ValueCategory.ManualOperation),
                 out IEnumerable<ComponentTreeItemViewModel> parameter,
                 out IEnumerable<ComponentTreeItemViewModel> devices);
 

@@ -368,14 +368,14 @@ namespace Visualization.App.ViewModel.SubContent.Components
 
             switch (e.Reason)
             {
-                case EventReason.VisibilityChange:
+                case EventReason.VisibilityChanged:
                     OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     break;
-                case EventReason.UserChange:
-                case EventReason.PasswordChange:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                 // These reasons do not affect component visibility; user changes arrive through
                 // OnUserChanged instead.
-                case EventReason.UnknownChange:
+                case EventReason.ComponentsChanged:
                     break;
                 default:
                     Logging.Logger.Default().Fatal($"[{_LogClassName}.{nameof(OnComponentsConfigurationChanged)}] Config change type '{e.Reason}' not implemented!");
@@ -454,7 +454,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
                 return;
             }
 
-            if (!connection.IsFeatureSupported(ApiFeature.SetForcingEnabled))
+            if (!connection.IsFeatureSupported(Communication.Common.Api.IBoilerApi.ApiFeature.EnableForcing))
                 return;
             
             // The initial state is read before subscribing; a change between the two is still
@@ -561,7 +561,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
                 // component's own descriptor, placed first; html text and time schedule children
                 // stay directly below the root.
                 var imageChildren = treeNode.Children
-                    .Where(x => (x.Value.ValueCategory != ValueCategory.HtmlText) &&
+                    .Where(x => (x.Value.ValueCategory != ValueCategory.StaticValue) &&
                                 (x.Value.ValueCategory != ValueCategory.TimeSchedule))
                     .ToList();
 
@@ -734,7 +734,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
                 // Html text values carry no live data and hidden values must not be subscribed, so
                 // both are left out; Distinct keeps shared value ids from being added twice.
                 var newSubscriptions = componentValuesList
-                    .Where(x => x.ValueInfo.ValueDescriptor.ValueCategory != ValueCategory.HtmlText)
+                    .Where(x => x.ValueInfo.ValueDescriptor.ValueCategory != ValueCategory.StaticValue)
                     .Where(x => x.IsVisible)
                     .SelectMany(x => x.ValueInfo.ValueDescriptor.GetAllValueIds())
                     .Distinct()
@@ -999,7 +999,7 @@ namespace Visualization.App.ViewModel.SubContent.Components
         {
             // Only an error on this tab's connection resets values; other statuses and connections
             // are ignored.
-            if ((args.Status != ConnectionStatus.Error) ||
+            if ((args.Status != ConnectionStatus.Disconnected) ||
                 (args.ConnectionId is null) ||
                 !args.ConnectionId.Equals(TabSourceInfo.SourceId, StringComparison.Ordinal))
             {

@@ -505,9 +505,9 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
       }
 
       var controllerType = connection.ConnectionInfo.ControllerType;
-      // Only the TypeBai and TypeBhk controller types support this menu. Any other type hides it.
-      return controllerType == Common.BoilerControllerType.TypeBai ||
-             controllerType == Common.BoilerControllerType.TypeBhk;
+      // Only the legacy controller types support this menu. Any other type hides it.
+      return controllerType == Common.BoilerControllerType.Ltc3200 ||
+             controllerType == Common.BoilerControllerType.Sps4000;
     }
 
     /// <summary>
@@ -537,8 +537,8 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
 
       var controllerType = connection.ConnectionInfo.ControllerType;
       // The same controller types as the configuration file menu are allowed.
-      return controllerType == Common.BoilerControllerType.TypeBai ||
-             controllerType == Common.BoilerControllerType.TypeBhk;
+      return controllerType == Common.BoilerControllerType.Ltc3200 ||
+             controllerType == Common.BoilerControllerType.Sps4000;
     }
 
     /// <summary>

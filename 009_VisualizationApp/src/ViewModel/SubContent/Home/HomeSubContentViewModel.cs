@@ -1177,8 +1177,8 @@ namespace Visualization.App.ViewModel.SubContent.Home
 						//
 						var deserializer = new SystemSchemaXmlDeserializer();
 						var (result, schema) = await deserializer.DeserializeSchemaAsync(dialog.FileName, 
-						                                                                 doExecuteBackup: false, 
-						                                                                 throwExceptions: false)
+						                                                                 doCreateBackupOnException: false, 
+						                                                                 doSaveMigratedFile: false)
 						                                          .ConfigureAwait(false);
         
 						if (result.WasSuccessful)

@@ -46,6 +46,7 @@ using Timer = System.Threading.Timer;
 using OxyPlotModel = OxyPlot.PlotModel;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
+using Notification = Visualization.App.Model.Common.Progress.Notification;
 using Common;
 using Common.Data;
 using Common.Settings;
@@ -498,12 +499,12 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
                 // selected tab info and the vertical axis but does not reconfigure trend lines or
                 // subscriptions.
                 _OnSelectedStatisticTabChangedSubject = new Subject<SelectedTabChangeInfo>();
-                // Latest(1) keeps only the most recent selection change, so when the user clicks
+                // Latest keeps only the most recent selection change, so when the user clicks
                 // through several tabs quickly only the last pending one is processed;
                 // intermediate selections are dropped rather than queued. SubscribeOn moves the
                 // subscription work onto the default scheduler so that the setter of
                 // SelectedStatisticTab returns without doing the reconfiguration itself.
-                _OnSelectedStatisticTabChangedSubscription = _OnSelectedStatisticTabChangedSubject.Latest(1).SubscribeOn(Scheduler.Default).Subscribe(
+                _OnSelectedStatisticTabChangedSubscription = _OnSelectedStatisticTabChangedSubject.Latest(Scheduler.Default).SubscribeOn(Scheduler.Default).Subscribe(
                     OnSelectedStatisticTabChanged,
                     ex =>
                     {
@@ -823,7 +824,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
             ITrendSystemSettings s = SimpleIoc.Default.GetInstance<ISettingsModel>().AppSettings.TrendSystemSettings;
             ExportSettings settings = new ExportSettings
             {
-                Mode = s.LastUsedExportMode == ITrendSystemSettings.ExportMode.Plot ? ExportSettings.ExportMode.Plot : ExportSettings.ExportMode.Csv,
+                Mode = s.LastUsedExportMode == ITrendSystemSettings.ExportMode.CurrentSelection ? ExportSettings.ExportMode.SelectedTrendLines : ExportSettings.ExportMode.AllAvailableData,
                 ExportInterval = s.LastUsedExportInterval,
                 FilePaths = new Dictionary<string, string>(),
                 Range = _OxyPlotWrapper.GetHorizontalRange(),
@@ -880,7 +881,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
 
             // Materialized once because it is enumerated several times below, for unsubscribing,
             // for the plot wrapper and for grouping by source.
-            IEnumerable<(ITrendLine ValueInfo, TrendLineConfiguration ValueConfig)> selectedTrendLines = GetValueConfigurationsOfInterest(tabInfo).ToList();
+            IReadOnlyList<(ITrendLine ValueInfo, TrendLineConfiguration ValueConfig)> selectedTrendLines = GetValueConfigurationsOfInterest(tabInfo).ToList();
 
             // Clear old subscriptions (IF NOT tab changed)
             IImmutableDictionary<string, IReadOnlyList<string>> subscription = null;
@@ -1907,8 +1908,8 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
 
                             // Only these controller types, or an unknown type, offer a
                             // configurable request interval; imported sources never do.
-                            isConfigurableController = controllerType == BoilerControllerType.E2 ||
-                                                       controllerType == BoilerControllerType.E3 ||
+                            isConfigurableController = controllerType == BoilerControllerType.Ltc3200 ||
+                                                       controllerType == BoilerControllerType.Sps4000 ||
                                                        controllerType == BoilerControllerType.Unknown;
                         }
 
@@ -1990,7 +1991,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
                         {
                             ISettingsModel settingsModel = SimpleIoc.Default.GetInstance<ISettingsModel>();
                             settingsModel.AppSettings.TrendSystemSettings.LastUsedExportInterval = settings.ExportInterval;
-                            settingsModel.AppSettings.TrendSystemSettings.LastUsedExportMode = settings.Mode == ExportSettings.ExportMode.Csv ? ITrendSystemSettings.ExportMode.Csv : ITrendSystemSettings.ExportMode.Plot;
+                            settingsModel.AppSettings.TrendSystemSettings.LastUsedExportMode = settings.Mode == ExportSettings.ExportMode.AllAvailableData ? ITrendSystemSettings.ExportMode.AllData : ITrendSystemSettings.ExportMode.CurrentSelection;
                             settingsModel.SaveSettings();
                         }
                         catch (Exception ex)

@@ -21,7 +21,7 @@ namespace Visualization.App.ViewModel.ViewState.Data
         char GetChar(string key, char defaultValue);
         bool TryGetChar(string key, out char value);
 
-        string GetString(string key, string defaultValue);
+        string GetString(string key, string defaultValue = null);
         bool TryGetString(string key, out string value);
 
         float GetFloat(string key, float defaultValue);

@@ -91,8 +91,8 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                 // category throws, so the tab cannot be created.
                 _ConfigurationType = importedTab.DataSourceCategory switch
                 {
-                    ImportedDataSourceInfo.Category.ConfigurationIbn => ISystemConfiguration.ConfigurationType.IBN,
-                    ImportedDataSourceInfo.Category.ConfigurationCfg => ISystemConfiguration.ConfigurationType.CFG,
+                    ImportedDataSourceInfo.Category.ConfigurationIbn => ISystemConfiguration.ConfigurationType.Ibn,
+                    ImportedDataSourceInfo.Category.ConfigurationCfg => ISystemConfiguration.ConfigurationType.Cfg,
                     _ => throw new ArgumentException($"invalid data source type ({importedTab.DataSourceCategory}) for configuration file tab.")
                 };
 
@@ -107,13 +107,12 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                     .GetConnection(tabSourceInfo.SourceId);
 
                 _ControllerType = connection.ConnectionInfo.ControllerType;
-                // Live tabs support only R2, R3 and D3, all as IBN. Any other controller type, or
-                // a missing one, throws.
+                // Live tabs support only the legacy controllers, both as IBN. Any other controller
+                // type, or a missing one, throws.
                 _ConfigurationType = _ControllerType switch
                 {
-                    BoilerControllerType.R2 => ISystemConfiguration.ConfigurationType.IBN,
-                    BoilerControllerType.R3 => ISystemConfiguration.ConfigurationType.IBN,
-                    BoilerControllerType.D3 => ISystemConfiguration.ConfigurationType.IBN,
+                    BoilerControllerType.Ltc3200 => ISystemConfiguration.ConfigurationType.Ibn,
+                    BoilerControllerType.Sps4000 => ISystemConfiguration.ConfigurationType.Ibn,
                     _ => throw new NotSupportedException($"Configuration file tab not supported for controller type {_ControllerType}")
                 };
             }
@@ -330,7 +329,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
 
                         backgroundTaskHandle.SetIsRunning(new Notification(
                             viewLoc.NOTIFY_CONFIG_EXPORT_STARTED,
-                            description: "",
+                            message: "",
                             Notification.Type.Snackbar,
                             Severity.Info
                         ));
@@ -370,7 +369,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                                 .FromError(viewLoc.TXT_DIAG_EXPORT_CONFIG_ERROR_TITLE,
                                     ViewLocalizationManager.Instance.GetLocalizedErrorMessage(result.ResultCode)
                                 )
-                                .SetSeverity(result.ResultCode == ExportResultCode.ERROR ? Severity.Exception : Severity.Warning)
+                                .SetSeverity(result.ResultCode == ExportResultCode.UnknownError ? Severity.Exception : Severity.Warning)
                                 .SetException(ex)
                                 .Build();
 
@@ -385,7 +384,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                     {
                         backgroundTaskHandle.SetIsFinished(new Notification(
                             viewLoc.NOTIFY_CONFIG_EXPORT_FINISHED,
-                            description: "",
+                            message: "",
                             Notification.Type.Snackbar,
                             Severity.Info
                         ));
@@ -399,7 +398,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                         // => show notification
                         ViewLocalizationManager lm = ViewLocalizationManager.Instance;
                         string message = lm.GetLocalizedErrorMessage(result.ResultCode);
-                        Severity severity = result.ResultCode == ExportResultCode.ERROR
+                        Severity severity = result.ResultCode == ExportResultCode.UnknownError
                             ? Severity.Exception
                             : Severity.Warning;
 
@@ -757,6 +756,18 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
 
             await Task.WhenAll(cancelTask, transferTask).ConfigureAwait(true);
         }
+
+        /// <summary>
+        /// The entries shown in the tab, in their order. The target has the controller type of the
+        /// file (see <see cref="CompatibleConnections"/>), so they are transferred as they are.
+        /// </summary>
+        private IReadOnlyList<IbnFileMenuEntry> GetIbnTransferEntryValues(BoilerControllerType targetControllerType)
+        {
+            lock (_ConfigurationEntriesLock)
+            {
+                return ConfigurationEntries.Select(x => x.AsIbnEntry()).Where(x => x != null).ToList();
+            }
+        }
         #endregion Configuration Transfer
 
         #region Configuration Handling
@@ -782,15 +793,15 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
         {
             switch (e.Reason)
             {
-                case EventReason.CONFIGURATION_CHANGED:
-                case EventReason.CONFIGURATION_REMOVED:
+                case EventReason.VisibilityChanged:
+                case EventReason.ComponentsChanged:
                     OnReloadRequired();
                     break;
 
                 // These reasons need no reload. Any reason not listed is logged as fatal and
                 // throws.
-                case EventReason.UNREGISTER_PENDING:
-                case EventReason.DIAGNOSTIC_MASK_CHANGED:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     break;
 
                 default:
@@ -930,14 +941,14 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                 ExportFileNamingUtil.GetSuggestedSubDirectory(TabSourceInfo));
 
             // ensure the directory exists
-            baseDirectory.TryCreateDirectoryWithPermissions(out _);
+            DirectoryUtil.TryCreateDirectoryWithPermissions(baseDirectory, out _);
 
             string fileExtension = string.Empty;
             string fileSuffix = string.Empty;
             string fileFilter = string.Empty;
 
             // get metadata based on export subtype
-            if (exportType == ISystemConfiguration.ConfigurationType.IBN)
+            if (exportType == ISystemConfiguration.ConfigurationType.Ibn)
             {
                 fileExtension = "ibn";
                 fileSuffix = ViewLocalizationManager.Instance.TXT_EXPORT_SUFFIX_IBN_CONFIG;
@@ -1036,7 +1047,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
                         }
                     }
 
-                    IbnConfiguration configuration = new IbnConfiguration(ibnEntries);
+                    IbnConfiguration configuration = new IbnConfiguration(ibnEntries, _ControllerType);
                     FileHeader fileHeader = await GetFileHeaderInformationAsync().ConfigureAwait(false);
 
                     return (configuration as ISystemConfiguration, fileHeader);
@@ -1058,7 +1069,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.ConfigurationFile
             // The header is first fetched as an error-log header and then rebuilt with the
             // configuration file type. The file type must be replaced, or the export would carry
             // the wrong type.
-            fileHeader = (_ConfigurationType == ISystemConfiguration.ConfigurationType.IBN) ?
+            fileHeader = (_ConfigurationType == ISystemConfiguration.ConfigurationType.Ibn) ?
                 FileHeader.CreateBuilder(fileHeader)
                           .SetFileType(FileType.SystemConfigurationIbn)
                           .Build() :

@@ -270,12 +270,12 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.OpcServer
             // enum member has to be handled here.
             switch (e.Reason)
             {
-                case Communication.Common.Client.EventReason.Initial:
-                case Communication.Common.Client.EventReason.Updated:
+                case Communication.Common.Client.EventReason.VisibilityChanged:
+                case Communication.Common.Client.EventReason.ComponentsChanged:
                     TaskUtilities.FireAndForgetSafeAsync(ReloadAvailableValuesAndMappingAsync(), this);
                     break;
-                case Communication.Common.Client.EventReason.Disconnected:
-                case Communication.Common.Client.EventReason.Reconnected:
+                case Communication.Common.Client.EventReason.ComponentsChanging:
+                case Communication.Common.Client.EventReason.ComponentsChangingAborted:
                     break;
                 default:
                     var msgNotSupported = $"[{nameof(OpcSettingsSubContentViewModel)}.{nameof(OnComponentsConfigurationChanged)}] Config change type '{e.Reason}' not implemented!";
@@ -430,12 +430,12 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.OpcServer
                     {
                         // Returning false means the traversal does not descend into this node, so
                         // nothing below a node without write visibility is offered.
-                        if (!_Connection.IsValueVisible(descriptor, Permission.WRITE))
+                        if (!_Connection.IsValueVisible(descriptor, Permission.Developer))
                         {
                             return false;
                         }
 
-                        if (descriptor.ValueCategory == ValueCategory.Group
+                        if (descriptor.ValueCategory == ValueCategory.GroupingEntry
                             || descriptor.ValueCategory == ValueCategory.Array)
                         {
                             // traverse into this node, because group or array can't be assigned to static node
@@ -484,7 +484,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.OpcServer
                 // The same id can be added more than once, for example as a status and again
                 // during traversal. Only the first entry is kept, so each value has a single
                 // checkbox.
-                visibleValueDescriptors = visibleValueDescriptors.DistinctBy(x => x.Id).ToList();
+                visibleValueDescriptors = Enumerable.DistinctBy(visibleValueDescriptors, x => x.Id).ToList();
                 var cacheKey = _Connection.ConnectionInfo.CacheKey;
                 var sourceId = TabSourceInfo.SourceId;
                 var selectionVms = new List<OpcSettingsSelectionItemViewModel>(visibleValueDescriptors.Count);
@@ -679,7 +679,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.OpcServer
                     var readTask = Task.Run(async () =>
                     {
                         var deserializer = new OpcServerSettingsXmlDeserializer();
-                        var readResult = await deserializer.DeserializeAsync(filePath).ConfigureAwait(false);
+                        var readResult = await deserializer.DeserializeAsync(filePath, doCreateBackupOnException: false, doSaveMigratedFile: false).ConfigureAwait(false);
                         return readResult;
                     });
 

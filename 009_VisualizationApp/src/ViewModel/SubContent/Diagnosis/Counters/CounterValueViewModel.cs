@@ -251,7 +251,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
         {
             // Written to the field directly, so construction raises no property change before any
             // binding exists.
-            this._BackingFieldIsEditable = controllerType == BoilerControllerType.GenericBoiler ||
+            this._BackingFieldIsEditable = controllerType == BoilerControllerType.Ltc3200 ||
                                            controllerType == BoilerControllerType.Unknown;
 
             this.UpdateIsEditAllowed();
@@ -278,7 +278,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
             }
 
             // has reference but cannot be resolved -> do not allow editing
-            if (this._ValueInfo.HasReferencedValues && !this._ValueInfo.TryGetReferencedValues(out _, overwriteCachedValues: false))
+            if (this._ValueInfo.HasReferencedValues && !this._ValueInfo.TryGetReferencedValues(out _))
             {
                 this.IsEditAllowed = false;
                 return;

@@ -75,7 +75,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
             var controllerType = this._Connection.ConnectionInfo.ControllerType;
             // Only these two controller types permit overwriting; the same rule decides IsEditable
             // in each CounterValueViewModel.
-            this.IsOverwritingSupported = controllerType == BoilerControllerType.GenericBoiler || controllerType == BoilerControllerType.Unknown;
+            this.IsOverwritingSupported = controllerType == BoilerControllerType.Ltc3200 || controllerType == BoilerControllerType.Unknown;
         }
 
         public bool IsOverwritingSupported
@@ -218,9 +218,9 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
                     this.OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
                     return;
 
-                case EventReason.ElementsChanged:
-                case EventReason.ValueConfigChanged:
-                case EventReason.ControllerValuesChanged:
+                case EventReason.VisibilityChanged:
+                case EventReason.ComponentsChanging:
+                case EventReason.ComponentsChangingAborted:
                     // ignore
                     return;
             }
@@ -264,7 +264,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
                 var valueIds = valueViewModels.Select(x => x.ValueInfo.ValueDescriptor.Id).ToList();
                 // Registration and subscription happen after the new items are in place, so the
                 // first updates find their view models.
-                this._Connection.DataService.Register(this, IValueDataService.NotifyMode.Any);
+                this._Connection.DataService.Register(this, IValueDataService.NotifyMode.RequestedSamplingRate);
                 this._Connection.DataService.UpdateSubscriptionAdd(this, valueIds);
             }
             catch (Exception)
@@ -283,7 +283,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
             IReadOnlyCollection<Component>? components =
                 await SimpleIoc.Default
                     .GetInstance<IComponentsModel>()
-                    .GetComponentsAsync(this._Connection.ConnectionInfo.ConnectionId, withValues: true)
+                    .GetComponentsAsync(this._Connection.ConnectionInfo.ConnectionId, doIncludeComponents: true, doIncludeHardwareComponents: false)
                     .ConfigureAwait(false);
 
             var counterValueDescriptors = new List<IValueDescriptor>();
@@ -298,12 +298,12 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
 
                 component.Values.Traverse((valueDesc, _) => // _ = NestingLevel
                     {
-                        if (valueDesc.ValueCategory == ValueCategory.Group)
+                        if (valueDesc.ValueCategory == ValueCategory.GroupingEntry)
                         {
                             return this._Connection.IsValueVisible(valueDesc);
                         }
 
-                        if (valueDesc.ValueCategory == ValueCategory.Counter)
+                        if (valueDesc.ValueCategory == ValueCategory.CounterValue)
                         {
                             if (this._Connection.IsValueVisible(valueDesc))
                             {
@@ -318,9 +318,8 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
             var cacheKey = this._Connection.ConnectionInfo.CacheKey;
             // The same descriptor can be reached from more than one component or group, so it is
             // deduplicated by Id. Values start empty and are filled by later updates.
-            var counterValueViewModels = counterValueDescriptors
-                .DistinctBy(x => x.Id)
-                .Select(x => new CounterValueViewModel(new ValueAndDescriptor(x, cacheKey, valueOrNull: null)))
+            var counterValueViewModels = Enumerable.DistinctBy(counterValueDescriptors, x => x.Id)
+                .Select(x => new CounterValueViewModel(new ValueAndDescriptor(x, cacheKey, value: null)))
                 .ToList();
 
             return counterValueViewModels;

@@ -31,6 +31,7 @@ using Visualization.App.Utils;
 using Visualization.App.Model.Common.Licensing;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
+using Severity = Visualization.App.ViewModel.Dialog.Generic.Severity;
 
 namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
 {
@@ -374,7 +375,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
                 var isDirectoryCreated = false;
                 // The folder is created if it is missing, so the save dialog can open in it. If
                 // creation fails, the dialog still opens.
-                DirectoryUtil.TryCreateDirectoryWithPermissions(targetFolder, ref isDirectoryCreated);
+                DirectoryUtil.TryCreateDirectoryWithPermissions(targetFolder, out isDirectoryCreated);
 
                 var suffix = ViewLocalizationManager.Instance.TXT_EXPORT_SUFFIX_ERROR_LOGS;
 
@@ -423,7 +424,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
 
                 if (IsImport)
                 {
-                    if (FileHeader == null || FileHeader.ChecksumState == ChecksumState.None)
+                    if (FileHeader == null || FileHeader.ChecksumState == ChecksumState.Unverified)
                     {
                         mode = ChecksummingCsvExporter.ChecksumMode.None;
                     }
@@ -463,7 +464,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
             {
                 // ResultCode Error is shown as an error; every other failure code is shown as a
                 // warning.
-                progressHandle.SetIsFailed(new Notification(localizationManager.TXT_DIAG_EXPORT_ERR_TITLE, ViewLocalizationManager.Instance.GetLocalizedErrorMessage(exportResult.ResultCode), Notification.Type.Dialog, exportResult.ResultCode == ExportResultCode.Error ? Severity.Error : Severity.Warning));
+                progressHandle.SetIsFailed(new Notification(localizationManager.TXT_DIAG_EXPORT_ERR_TITLE, ViewLocalizationManager.Instance.GetLocalizedErrorMessage(exportResult.ResultCode), Notification.Type.Dialog, exportResult.ResultCode == ExportResultCode.UnknownError ? Severity.Error : Severity.Warning));
             }
         }, this));
 

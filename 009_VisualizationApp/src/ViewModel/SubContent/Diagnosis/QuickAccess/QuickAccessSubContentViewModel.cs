@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading.Tasks;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
+using Common;
 using Common.Settings;
 using Common.Util;
 using Communication.Connection;

@@ -139,8 +139,8 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 
 		public void OnConnectionStatusChanged(object sender, ConnectionStatusChangedEventArgs args)
 		{
-			// Only a change to Inactive clears values; every other status leaves them as they are.
-			if (args.Status != ConnectionStatus.Inactive)
+			// Only a change to Disconnected clears values; every other status leaves them as they are.
+			if (args.Status != ConnectionStatus.Disconnected)
 			{
 				return;
 			}
@@ -198,11 +198,11 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 				.ToList();
 
 			// Falls back when there are no overview values or none of them is visible: the first
-			// four visible non-Operation values of the flattened value tree.
+			// four visible non-ManualOperation values of the flattened value tree.
 			if (shownValues == null || shownValues.IsEmpty())
 			{
 				var defaultValues = Component.Values.Flatten()
-					.Where(v => v.ValueCategory != ValueCategory.Operation);
+					.Where(v => v.ValueCategory != ValueCategory.ManualOperation);
 
 				var visibleValues = new List<IValueDescriptor>(NUMBER_OF_VALUES_TO_SHOW);
 				foreach (IValueDescriptor defaultValue in defaultValues)

@@ -129,7 +129,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 		/// </summary>
 		private async Task<IReadOnlyList<Component>> GetVisibleComponentsAsync()
 		{
-			IReadOnlyCollection<Component>? components = await SimpleIoc.Default.GetInstance<IComponentsModel>().GetComponentsAsync(_ConnectionId, onlyVisibleComponents: true).ConfigureAwait(false);
+			IReadOnlyCollection<Component>? components = await SimpleIoc.Default.GetInstance<IComponentsModel>().GetComponentsAsync(_ConnectionId, doIncludeComponents: true, doIncludeHardwareComponents: false).ConfigureAwait(false);
 			if (components == null)
 			{
 				return new List<Component>(0);
@@ -152,7 +152,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 				{
 					component,
 					hasVisibleValues = component.Values.Flatten()
-						.Where(x => x.ValueCategory != ValueCategory.Operation)
+						.Where(x => x.ValueCategory != ValueCategory.ManualOperation)
 						.Any(x => conn.IsValueVisible(x))
 				})
 				.Where(a => a.hasVisibleValues)
@@ -207,16 +207,16 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 		{
 			switch (e.Reason)
 			{
-				case EventReason.NormalOperation:
+				case EventReason.VisibilityChanged:
 				{
 					OnUserOrComponentVisibilitiesChanged(e.ConnectionId);
 					break;
 				}
 
 				// These reasons trigger no reload here.
-				case EventReason.Reconnect:
-				case EventReason.ClosedByUser:
-				case EventReason.Error:
+				case EventReason.ComponentsChanging:
+				case EventReason.ComponentsChangingAborted:
+				case EventReason.ComponentsChanged:
 				{
 					break;
 				}

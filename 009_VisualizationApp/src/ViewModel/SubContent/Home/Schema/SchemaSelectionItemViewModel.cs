@@ -129,20 +129,19 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
             // ValueType.Unknown.
             switch (_ValueDescriptor.DescriptorType)
             {
-                // Analog gets threshold settings but keeps ValueType.Unknown.
-                case DescriptorType.Analog:
+                // AnalogOutput gets threshold settings but keeps ValueType.Unknown.
+                case DescriptorType.AnalogOutput:
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.AboveThreshold));
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.BelowThreshold));
                     break;
 
-                case DescriptorType.Float:
+                case DescriptorType.FloatValue:
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.AboveThreshold));
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.BelowThreshold));
                     valueType = ValueType.Float;
                     break;
 
-                case DescriptorType.Long32:
-                case DescriptorType.Long64:
+                case DescriptorType.IntValue:
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.AboveThreshold));
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.BelowThreshold));
                     valueType = ValueType.Integer;

@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 
@@ -10,10 +11,10 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
     internal static class ObservableExtensions
     {
         /// <summary>
-        /// Hands the values on from the task pool, one at a time; values that arrive while the observer is still busy
-        /// are dropped except the latest, which follows next.
+        /// Hands the values on from the task pool, or from <paramref name="schedulers"/> where given, one at a time;
+        /// values that arrive while the observer is still busy are dropped except the latest, which follows next.
         /// </summary>
-        public static IObservable<T> Latest<T>(this IObservable<T> source)
+        public static IObservable<T> Latest<T>(this IObservable<T> source, IScheduler schedulers = null)
         {
             return Observable.Create<T>(observer =>
             {
@@ -59,7 +60,14 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
                             isRunning = true;
                         }
 
-                        Task.Run(Drain);
+                        if (schedulers == null)
+                        {
+                            Task.Run(Drain);
+                        }
+                        else
+                        {
+                            schedulers.Schedule(Drain);
+                        }
                     },
                     observer.OnError,
                     observer.OnCompleted);
