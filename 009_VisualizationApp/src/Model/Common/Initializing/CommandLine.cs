@@ -183,7 +183,7 @@ namespace Visualization.App.Model.Common.Initializing
                 // The result is not checked here; it only decides whether FreeConsole is called
                 // later. Attaching comes after the empty check, so a plain start never touches the
                 // console.
-                attachedToConsole = AttachConsole(ATTACH_PARENT_PROCESS); // attach to console process (even if there is none)
+                attachedToConsole = OperatingSystem.IsWindows() && AttachConsole(ATTACH_PARENT_PROCESS); // attach to console process (even if there is none)
 
                 for (int i = 0; i < args.Length; i++)
                 {
