@@ -1,11 +1,8 @@
 using System.Net;
 using Common;
 using Communication.Common.Api.Requests.Login;
-using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
-using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Initializing;
-using Visualization.App.Model.Common.Licensing;
 using Visualization.App.Model.ConnectionEstablishment;
 using Visualization.App.Model.History.Dao;
 using Xunit;
@@ -15,21 +12,18 @@ namespace Visualization.Tests.App
     /// <summary>
     /// The command line of the start, turned into connect settings by the connection model.
     /// </summary>
+    [Collection("App")]
     public class CommandLineTests
     {
+
         private static readonly string[] README_EXAMPLE = { "--mode", "serial-network", "--type", "sps", "--host", "127.0.0.1", "--port", "4001", "--code", "1234" };
 
         [Fact]
         public void ReadmeExampleBecomesConnectSettings()
         {
             var arguments = CommandLine.ParseArguments(README_EXAMPLE);
-            // The services the connection model takes, registered as AppInitializer does (its whole
-            // start needs the WPF runtime).
-            if (!SimpleIoc.Default.IsRegistered<IBoilerConnectionsManager>()) SimpleIoc.Default.Register<IBoilerConnectionsManager>(() => new BoilerConnectionsManager());
-            if (!SimpleIoc.Default.IsRegistered<IDataSourceManager>()) SimpleIoc.Default.Register<IDataSourceManager>(() => new DataSourceManager());
-            if (!SimpleIoc.Default.IsRegistered<ILicensedFeaturesHandler>()) SimpleIoc.Default.Register<ILicensedFeaturesHandler>(() => new LicensedFeaturesHandler());
 
-            var settings = Assert.Single(new ConnectionEstablishmentModel().CreateConnectSettingsFromCommandLineArguments(arguments));
+            var settings = Assert.Single(SimpleIoc.Default.GetInstance<IConnectionEstablishmentModel>().CreateConnectSettingsFromCommandLineArguments(arguments));
             Assert.Equal(ConnectionType.LegacyOverEthernet, settings.ConnectMode);
             Assert.Equal(BoilerControllerType.Sps4000, settings.BoilerControllerType);
             Assert.Equal(IPAddress.Loopback, settings.DeviceIpAddress);
