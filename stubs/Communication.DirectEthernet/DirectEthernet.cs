@@ -25,7 +25,7 @@ namespace Communication.DirectEthernet
     /// <summary>
     /// The prefix length (CIDR) of the direct link's network.
     /// </summary>
-    public enum DirectEthernetNetmask : byte
+    public enum DirectEthernetNetmask
     {
         Cidr8 = 8,
         Cidr16 = 16,

@@ -2,12 +2,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO.Ports;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
-using Common;
-using Communication.Common.Api.Requests.Login;
 using GalaSoft.MvvmLight.Ioc;
 using Visualization.App.Model.Common.Initializing;
 using Visualization.App.Model.Common.Localization;
@@ -22,7 +19,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
     /// <summary>
     /// Picks a connection, from the history or entered anew, and hands it to the authentication dialog, which
     /// connects. The connected source gets a tab in the given split panel. Arguments from the command line
-    /// connect at once: an entry of the history, the autostart entries, or the given address and login.
+    /// connect at once: the given address and login, the autostart entries and an entry of the history.
     /// </summary>
     internal class ConnectionWizardDialogViewModel : AbstractDialogViewModel
     {
@@ -60,7 +57,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
         }
 
         public IAsyncCommand<ConnectionEntryViewModel> QuickConnectCommand => _QuickConnectCommand ??= new AsyncCommand<ConnectionEntryViewModel>(
-            entry => ConnectAsync(new ConnectionSettings(entry.ConnectionEntry, null), false), this);
+            entry => ConnectAsync(SimpleIoc.Default.GetInstance<IConnectionEstablishmentModel>().GetConnectionSettingsFromEntry(entry.ConnectionEntry), false), this);
 
         /// <summary>
         /// Starts entering a new connection of the given kind.
@@ -97,25 +94,13 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                 return;
             }
 
-            var entriesModel = SimpleIoc.Default.GetInstance<IConnectionEntriesModel>();
-            if (arguments.ConnectionEntryId.HasValue)
+            // The given address and login, the autostart entries and the entry of the history, the entries with their
+            // saved credentials; the dialog stays open until the last of them.
+            var settingsList = SimpleIoc.Default.GetInstance<IConnectionEstablishmentModel>().CreateConnectSettingsFromCommandLineArguments(arguments);
+            foreach (var settings in settingsList)
             {
-                var entry = entriesModel.GetEntryById(arguments.ConnectionEntryId.Value);
-                if (entry != null)
-                {
-                    await ConnectAsync(new ConnectionSettings(entry, null), true).ConfigureAwait(true);
-                }
-            }
-            else if (arguments.IsAutostart)
-            {
-                foreach (var entry in entriesModel.GetAutostartEntries())
-                {
-                    await ConnectAsync(new ConnectionSettings(entry, null) { DoAddFurtherConnection = true }, true).ConfigureAwait(true);
-                }
-            }
-            else if (arguments.HasValidConnectionParameters())
-            {
-                await ConnectAsync(CreateSettings(arguments), true).ConfigureAwait(true);
+                settings.DoAddFurtherConnection = settings != settingsList[^1];
+                await ConnectAsync(settings, true).ConfigureAwait(true);
             }
         }
 
@@ -161,44 +146,6 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             }
 
             Completion?.TrySetResult(DialogResult.OK);
-        }
-
-        private static ConnectionSettings CreateSettings(CommandLineArguments arguments)
-        {
-            var settings = new ConnectionSettings
-            {
-                BoilerControllerType = arguments.ControllerType switch
-                {
-                    ControllerTypeEnum.Sps4000 => BoilerControllerType.Sps4000,
-                    ControllerTypeEnum.Ltc3200 => BoilerControllerType.Ltc3200,
-                    _ => BoilerControllerType.Nxg
-                },
-                ConnectMode = arguments.ConnectionMode switch
-                {
-                    ConnectionModeEnum.Serial => ConnectionType.Legacy,
-                    ConnectionModeEnum.SerialOverEthernet => ConnectionType.LegacyOverEthernet,
-                    _ => ConnectionType.IpOverNetwork
-                },
-                SelectedSerialPort = arguments.ComPort,
-                Hostname = arguments.IpOrHostName,
-                NetworkPort = arguments.Port ?? 0
-            };
-
-            if (IPAddress.TryParse(arguments.IpOrHostName, out IPAddress address))
-            {
-                settings.DeviceIpAddress = address;
-            }
-
-            if (arguments.LoginUserCode.HasValue)
-            {
-                settings.LoginCredentials = new UserCodeCredentials(arguments.LoginUserCode.Value);
-            }
-            else if (!string.IsNullOrWhiteSpace(arguments.LoginUserName))
-            {
-                settings.LoginCredentials = new UserAndPasswordCredentials(arguments.LoginUserName, arguments.LoginUserPassword);
-            }
-
-            return settings;
         }
     }
 }
