@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
+using Communication.Manager;
+using GalaSoft.MvvmLight.Ioc;
 using Visualization.App.Model.Common.DataSources;
 using Visualization.App.Model.Common.DataSources.Info;
 
@@ -14,11 +17,16 @@ namespace Visualization.App.Model.ProtocolMetaData
         private readonly ConcurrentDictionary<string, IProtocolMetaData> _MetaData = new ConcurrentDictionary<string, IProtocolMetaData>();
 
         /// <summary>
-        /// A connection without saved data gets an empty set, which the caller fills in place.
+        /// A connection without saved data gets a set holding only the boiler and manufacturer
+        /// numbers the connection knows (not set stays 0), which the caller fills in place.
         /// </summary>
         public IProtocolMetaData GetMetaData(string connectionId)
         {
-            return _MetaData.GetOrAdd(connectionId, _ => new ProtocolMetaData());
+            return _MetaData.GetOrAdd(connectionId, id =>
+            {
+                var info = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(id)?.ConnectionInfo;
+                return new ProtocolMetaData { BoilerId = Math.Max(info?.BoilerId ?? 0, 0), ManufacturerId = Math.Max(info?.ManufacturerId ?? 0, 0) };
+            });
         }
 
         public void UpdateMetaData(string connectionId, IProtocolMetaData metaData)
