@@ -7,10 +7,12 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
+using Communication.Common.Values;
 using GalaSoft.MvvmLight.Ioc;
 using Microsoft.Win32;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Components;
+using Visualization.App.Model.SystemSchema;
 using Visualization.App.Model.SystemSchema.Events;
 using Visualization.App.Model.SystemSchema.PageData;
 using Visualization.App.Model.SystemSchema.Source;
@@ -21,7 +23,8 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
 {
     /// <summary>
     /// A schema page: its background and value items, shown live while resumed. In edit mode a working copy of
-    /// the page is kept, which cancelling puts back and saving drops after the schema is written.
+    /// the page is kept, which cancelling puts back and saving drops after the schema is written. While resumed it
+    /// hands the host the values that can be placed on it.
     /// </summary>
     internal class SchemaPageViewModel : AbstractPageViewModel, IExtendedLifecycleViewModel
     {
@@ -31,6 +34,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
         private readonly Guid _OwnerId = Guid.NewGuid();
         private bool _BackingFieldIsInEditMode;
         private bool _IsResumed;
+        private IReadOnlyDictionary<ConnectionAndValueKey, AvailableValueInfo> _AvailableValues = new Dictionary<ConnectionAndValueKey, AvailableValueInfo>();
 
         public SchemaPageViewModel(INavigationController navigationController, IBusyController busyController, Bundle savedInstance,
             ISchemaPage page, ISystemSchemaSource schemaSource, IHomeTabPageHost pageHost)
@@ -98,6 +102,8 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
             _IsResumed = true;
             Background.ExchangeBackground(_Page.Background);
             await Background.OnResumeAsync().ConfigureAwait(true);
+            SimpleIoc.Default.GetInstance<ISystemSchemaModel>().OnOverallAvailableValuesChanged += OnAvailableValuesChanged;
+            await LoadAvailableValuesAsync().ConfigureAwait(true);
             foreach (var item in ValueItems.ToList())
             {
                 await ResumeItemAsync(item).ConfigureAwait(true);
@@ -108,6 +114,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
         {
             LogOnSuspend(PageId);
             _IsResumed = false;
+            SimpleIoc.Default.GetInstance<ISystemSchemaModel>().OnOverallAvailableValuesChanged -= OnAvailableValuesChanged;
             await Background.OnSuspendAsync().ConfigureAwait(true);
             foreach (var item in ValueItems.ToList())
             {
@@ -196,6 +203,17 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// Places a value of the value list on the page at the given position.
+        /// </summary>
+        public void AddValueItem(SchemaSelectionItemViewModel selectionItem, double posX, double posY)
+        {
+            ISchemaValueItem item = selectionItem.CreateSchemaValueItem();
+            item.UpdatePosition(posX, posY);
+            _Page.AddItem(item);
+            _PageHost.UpdateAvailableValuesSelectionState(GetKey(item), true);
+        }
+
         #endregion Editing
 
         #region Items
@@ -211,7 +229,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
 
             foreach (ISchemaValueItem itemModel in _Page.ValueItems)
             {
-                var item = new SchemaValueItemViewModel(NavigationController, BusyController, itemModel, _PageHost, PageId);
+                var item = new SchemaValueItemViewModel(NavigationController, BusyController, itemModel, _PageHost, PageId, GetDescriptor(itemModel));
                 ValueItems.Add(item);
                 if (_IsResumed)
                 {
@@ -236,6 +254,41 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
         {
             SimpleIoc.Default.GetInstance<IComponentsModel>().UnregisterFromValueChanges(_SchemaSource.DataSourceInfo.SourceId, item);
             await item.OnSuspendAsync().ConfigureAwait(true);
+        }
+
+        /// <summary>
+        /// Hands the values that can be placed to the host, those on this page marked, and gives the page's items the
+        /// descriptors of their values.
+        /// </summary>
+        private async Task LoadAvailableValuesAsync()
+        {
+            _PageHost.UpdateIsLoadingAvailableValuesFlag(true);
+            _AvailableValues = await SimpleIoc.Default.GetInstance<ISystemSchemaModel>().GetAvailableValuesForAllSourcesAsync().ConfigureAwait(true);
+            foreach (var item in ValueItems.ToList())
+            {
+                item.SetValueDescriptor(GetDescriptor(item.GetWrappedItem()));
+            }
+
+            var placedKeys = _Page.ValueItems.Select(GetKey).ToHashSet();
+            _PageHost.ReplaceAvailableValues(_AvailableValues
+                .Select(x => new SchemaSelectionItemViewModel(x.Key.CacheKey, x.Value.ValueDescriptor) { IsAddedToPage = placedKeys.Contains(x.Key) })
+                .ToList());
+            _PageHost.UpdateIsLoadingAvailableValuesFlag(false);
+        }
+
+        private void OnAvailableValuesChanged()
+        {
+            TaskUtilities.FireAndForgetSafeAsync(LoadAvailableValuesAsync(), this);
+        }
+
+        private IValueDescriptor GetDescriptor(ISchemaValueItem item)
+        {
+            return _AvailableValues.TryGetValue(GetKey(item), out var info) ? info.ValueDescriptor : null;
+        }
+
+        private static ConnectionAndValueKey GetKey(ISchemaValueItem item)
+        {
+            return new ConnectionAndValueKey(item.ConnectionIdentifier, item.ValueId);
         }
 
         #endregion Items
