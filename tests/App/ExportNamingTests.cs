@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,7 +21,8 @@ namespace Visualization.Tests.App
     /// <summary>
     /// The export file name pattern of the settings is filled from a connection: date, boiler and
     /// manufacturer numbers and connection name right after the connect, the customer number once an
-    /// export has refreshed the protocol data; an unknown placeholder stays as written.
+    /// export has refreshed the protocol data; an unknown placeholder stays as written, and a taken
+    /// file name gets a number.
     /// </summary>
     [Collection("App")]
     public class ExportNamingTests
@@ -39,11 +41,16 @@ namespace Visualization.Tests.App
             var source = result.DataSourceInfo;
             var pattern = appSettings.ExportFileNamePattern;
             var connectionName = $"127.0.0.1{(OperatingSystem.IsWindows() ? '_' : ':')}{controller.Port}";
+            var dir = Directory.CreateTempSubdirectory().FullName;
             try
             {
                 appSettings.ExportFileNamePattern = "$DT:[yyyyMMdd]$ $BOILER_NR$-$BOILER_PNR$-$CUST_NR$ $CONN_NAME$ $NONE$";
                 Assert.Equal($"20240304 5567-900001- {connectionName} $NONE$_errors.csv", ExportFileNamingUtil.GetSuggestedFileName(source, "csv", new DateTime(2024, 3, 4), "_errors"));
                 Assert.Equal($"127.0.0.1_{controller.Port}", ExportFileNamingUtil.GetSuggestedSubDirectory(source));
+                var taken = Path.Combine(dir, $"127.0.0.1_{controller.Port}", $"20240304 5567-900001- {connectionName} $NONE$.csv");
+                Directory.CreateDirectory(Path.GetDirectoryName(taken));
+                File.WriteAllText(taken, string.Empty);
+                Assert.Equal(taken.Replace(".csv", "-1.csv"), ExportFileNamingUtil.GetSuggestedFilePath(source, dir, ".csv", new DateTime(2024, 3, 4)));
 
                 await ProtocolMetaDataHelper.GetUpdatedProtocolMetaDataAsync(source.SourceId, true);
                 Assert.Equal($"20240304 5567-900001-100234 {connectionName} $NONE$.fpr", ExportFileNamingUtil.GetSuggestedFileName(source, ".fpr", new DateTime(2024, 3, 4)));
@@ -52,6 +59,7 @@ namespace Visualization.Tests.App
             {
                 appSettings.ExportFileNamePattern = pattern;
                 await sources.CloseDataSourceAsync(source.SourceId, true, true);
+                Directory.Delete(dir, true);
             }
         }
 
