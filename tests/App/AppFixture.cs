@@ -32,7 +32,7 @@ namespace Visualization.Tests.App
         }
     }
 
-    [CollectionDefinition("App")]
+    [CollectionDefinition("App", DisableParallelization = true)]
     public class AppCollection : ICollectionFixture<AppFixture>
     {
     }
