@@ -2,9 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using CDE.MVVM.Command;
 using CDE.MVVM.Navigation;
+using GalaSoft.MvvmLight.Ioc;
 using Microsoft.Win32;
 using Visualization.App.Model.Common.DataSources.Info;
+using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
+using Visualization.App.Model.TrendSystem;
 using Visualization.App.Model.TrendSystem.IO.Export;
 
 namespace Visualization.App.ViewModel.Dialog.TrendSystem
@@ -20,8 +23,12 @@ namespace Visualization.App.ViewModel.Dialog.TrendSystem
         {
             ExportSettings = exportSettings;
             ExportSettings.FilePaths ??= new Dictionary<string, string>();
+            // The export finds and names each source's trend under its constant id.
+            ExportSettings.ResolvedSourceNames ??= sources.ToDictionary(x => GetConstantSourceId(x), x => SimpleIoc.Default.GetInstance<IDataSourceManager>().GetSourceName(x)?.Name);
             Sources = sources;
         }
+
+        private static string GetConstantSourceId(AbstractDataSourceInfo source) => SimpleIoc.Default.GetInstance<ITrendModel>().GetConstantSourceId(source.SourceId);
 
         public override string WindowTitle => ViewLocalizationManager.Instance.TXT_EXPORT_CONFIG;
 
@@ -44,11 +51,11 @@ namespace Visualization.App.ViewModel.Dialog.TrendSystem
                 return;
             }
 
-            ExportSettings.FilePaths[source.SourceId] = dialog.FileName;
+            ExportSettings.FilePaths[GetConstantSourceId(source)] = dialog.FileName;
             RaisePropertyChanged(nameof(ExportSettings));
             RaiseValidityChanged();
         }, this);
 
-        public override bool AreAllFieldsValid => Sources.All(x => ExportSettings.FilePaths.TryGetValue(x.SourceId, out string path) && !string.IsNullOrWhiteSpace(path));
+        public override bool AreAllFieldsValid => Sources.All(x => ExportSettings.FilePaths.TryGetValue(GetConstantSourceId(x), out string path) && !string.IsNullOrWhiteSpace(path));
     }
 }
