@@ -16,9 +16,9 @@ using Xunit;
 namespace Visualization.Tests.App
 {
     /// <summary>
-    /// The connection history in connections.db: an entry as the connection model stores it for saved credentials,
-    /// marked favourite in the connection list and autostart as the settings store it, read back by a new model, and
-    /// connected again as the start with --autostart does.
+    /// The connection history in connections.db: an entry as the connection model stores it with its saved login,
+    /// marked favourite in the connect dialog's list and autostart as the settings store it, read back by a new
+    /// model, and connected again as the start with --autostart does.
     /// </summary>
     [Collection("App")]
     public class ConnectionHistoryTests
@@ -32,7 +32,13 @@ namespace Visualization.Tests.App
             Assert.True(history.AddOrUpdateEntry(entry));
             try
             {
-                await new ConnectionEntryViewModel(entry).ToggleFavoriteCommand.ExecuteAsync();
+                var dialog = new ConnectionWizardDialogViewModel(null);
+                await dialog.OnResumeAsync();
+                var listed = dialog.Connections.Single(x => x.ConnectionEntry.Id == entry.Id);
+                await listed.ToggleFavoriteCommand.ExecuteAsync();
+                Assert.DoesNotContain(listed, dialog.Connections);
+                entry = dialog.Connections[0].ConnectionEntry;
+                Assert.True(entry.IsFavorite);
                 entry.IsAutostart = true;
                 history.AddOrUpdateEntry(entry);
 

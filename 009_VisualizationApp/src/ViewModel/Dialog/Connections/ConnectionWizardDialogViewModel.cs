@@ -110,13 +110,19 @@ namespace Visualization.App.ViewModel.Dialog.Connections
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// Favourites first, then the other entries of the history; an entry marked or deleted rebuilds the list.
+        /// </summary>
         private void ReloadConnections()
         {
-            var entries = SimpleIoc.Default.GetInstance<IConnectionEntriesModel>().GetHistoryEntries(IConnectionEntriesModel.MAX_HISTORY_ENTRIES);
+            var entriesModel = SimpleIoc.Default.GetInstance<IConnectionEntriesModel>();
+            var entries = entriesModel.GetFavoriteEntries().Concat(entriesModel.GetHistoryEntries(IConnectionEntriesModel.MAX_HISTORY_ENTRIES).Where(x => !x.IsFavorite));
             Connections.Clear();
             foreach (var entry in entries)
             {
-                Connections.Add(new ConnectionEntryViewModel(entry));
+                var entryViewModel = new ConnectionEntryViewModel(entry);
+                entryViewModel.ListUpdateNeeded += (_, _) => ReloadConnections();
+                Connections.Add(entryViewModel);
             }
         }
 
