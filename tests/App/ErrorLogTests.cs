@@ -132,7 +132,7 @@ namespace Visualization.Tests.App
         private static string Row(ErrorEntry x) => $"{x.Timestamp:dd.MM.yyyy HH:mm:ss};{x.Code};{x.Type};{x.State};{x.Scope};{x.Message}";
 
         /// <summary>
-        /// Imports the file as the main window's import does and reads it as the error log screen does.
+        /// Imports the file as the title bar's import does and reads it as the error log screen does.
         /// </summary>
         private static async Task<(System.Collections.Generic.IReadOnlyList<ErrorEntry> Entries, FileHeader Header)> ImportAsync(string file)
         {

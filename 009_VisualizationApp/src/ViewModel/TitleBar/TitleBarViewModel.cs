@@ -524,6 +524,36 @@ namespace Visualization.App.ViewModel.TitleBar
             }
         }
 
+        private IAsyncCommand _ImportFileCommand;
+
+        /// <summary>
+        /// The command to open a trend recording, error log or configuration file as a source of its
+        /// own; the split panels add its tab. A failed import is shown as a dialog.
+        /// </summary>
+        public IAsyncCommand ImportFileCommand
+        {
+            get
+            {
+                return this._ImportFileCommand ?? (this._ImportFileCommand = new AsyncCommand(
+                                                       /* execute = */
+                                                       async () =>
+                                                       {
+                                                           var fileDialog = new Microsoft.Win32.OpenFileDialog { Title = ViewLocalizationManager.Instance.TXT_IMPORT_FILE_DIALOG_TITLE, Filter = ViewLocalizationManager.Instance.TXT_IMPORT_FILE_FILTER };
+                                                           if (fileDialog.ShowDialogCentered() != DialogResult.OK)
+                                                           {
+                                                               return;
+                                                           }
+
+                                                           var result = await SimpleIoc.Default.GetInstance<IDataSourceManager>().ImportFileAsync(fileDialog.FileName, null, System.Threading.CancellationToken.None).ConfigureAwait(true);
+                                                           if (!result.WasSuccessful)
+                                                           {
+                                                               var dialog = Dialog.Generic.GenericDialogViewModel.FromError(ViewLocalizationManager.Instance.TXT_DIAG_IMPORT_ERR_TITLE, ViewLocalizationManager.Instance.GetLocalizedErrorMessage(result.ResultCode)).Build();
+                                                               await SimpleIoc.Default.GetInstance<IDialogController>().ShowDialogAsync(dialog).ConfigureAwait(false);
+                                                           }
+                                                       }, this));
+            }
+        }
+
         private IAsyncCommand _BackingFieldShowSettingsCommand;
 
         /// <summary>
