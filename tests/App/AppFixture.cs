@@ -32,7 +32,7 @@ namespace Visualization.Tests.App
         }
     }
 
-    [CollectionDefinition("App", DisableParallelization = true)]
+    [CollectionDefinition("App")]
     public class AppCollection : ICollectionFixture<AppFixture>
     {
     }
