@@ -1,18 +1,12 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
 using CDE.MVVM.Navigation;
-using Common;
-using Communication.Common.Api.Requests.Login;
-using Communication.Common.Client;
-using Communication.Common.Data;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
 using LegacyController;
 using Visualization.App.Model.Common.DataSources.Manager;
-using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Diagnosis.Utils;
 using Visualization.App.Model.Settings;
 using Visualization.App.ViewModel.SubContent.Diagnosis.QuickAccess;
@@ -37,10 +31,8 @@ namespace Visualization.Tests.App
         {
             using var controller = new ControllerServer(false);
             var appSettings = SimpleIoc.Default.GetInstance<ISettingsModel>().AppSettings;
-            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Sps4000, appSettings.CultureSettings.UiCulture.ToLanguage(), new IPEndPoint(IPAddress.Loopback, controller.Port))
-                .SetLoginCredentials(new UserCodeCredentials(1234)).Build();
             var sources = SimpleIoc.Default.GetInstance<IDataSourceManager>();
-            var result = await sources.OpenConnectionAsync(arguments, SimpleIoc.Default.GetInstance<ILanguageManager>(), null, null, CancellationToken.None);
+            var result = await ConnectTests.ConnectAsync(ConnectTests.SettingsFromCommandLine("sps", controller.Port, 1234));
             var tools = appSettings.ExternalToolsSettings;
             var (ftp, vnc) = (tools.FTPClientPath, tools.VNCViewerPath);
             var dir = Directory.CreateTempSubdirectory().FullName;

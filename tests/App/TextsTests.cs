@@ -1,9 +1,4 @@
-using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
-using Common;
-using Communication.Common.Api.Requests.Login;
-using Communication.Common.Client;
 using Communication.Common.Data;
 using Communication.Common.Data.Text;
 using Communication.Legacy.Util;
@@ -33,10 +28,8 @@ namespace Visualization.Tests.App
             using var controller = new ControllerServer(false);
             var manager = SimpleIoc.Default.GetInstance<ILanguageManager>();
             var language = SimpleIoc.Default.GetInstance<ISettingsModel>().AppSettings.CultureSettings.UiCulture.ToLanguage();
-            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Sps4000, language, new IPEndPoint(IPAddress.Loopback, controller.Port))
-                .SetLoginCredentials(new UserCodeCredentials(1234)).Build();
             var sources = SimpleIoc.Default.GetInstance<IDataSourceManager>();
-            var result = await sources.OpenConnectionAsync(arguments, manager, null, null, CancellationToken.None);
+            var result = await ConnectTests.ConnectAsync(ConnectTests.SettingsFromCommandLine("sps", controller.Port, 1234));
             var key = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(result.DataSourceInfo.SourceId).ConnectionInfo.CacheKey;
             var infoText = UniqueIdUtil.GetTextId(UniqueIdUtil.TextType.InfoText, 1);
             try
