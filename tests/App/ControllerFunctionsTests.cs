@@ -1,0 +1,88 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Communication.Common.Api.Requests.Components;
+using Communication.Common.Api.Requests.Forcing;
+using Communication.Common.Api.Requests.Info;
+using Communication.Common.Api.Requests.Lang;
+using Communication.Common.Api.Requests.Reset;
+using Communication.Common.Api.Requests.System;
+using Communication.Common.Api.Requests.Values;
+using Communication.Common.Data;
+using Communication.Common.Values;
+using Communication.Common.Values.Concrete;
+using Communication.Manager;
+using GalaSoft.MvvmLight.Ioc;
+using LegacyController;
+using Visualization.App.Model.Common.DataSources.Manager;
+using Visualization.App.Model.Components;
+using Visualization.App.ViewModel.SubContent.Components.Values;
+using Xunit;
+
+namespace Visualization.Tests.App
+{
+    /// <summary>
+    /// The controller functions on the connection that the app's connections manager holds, as its screens call
+    /// them (time sync, customer data dialog, factory reset, counters and forcing switch behind their licence
+    /// features), against the LTC controller stand-in with the service code.
+    /// </summary>
+    [Collection("App")]
+    public class ControllerFunctionsTests
+    {
+        public ControllerFunctionsTests(AppFixture fixture)
+        {
+        }
+
+        [Fact]
+        public async Task FunctionsReachTheControllerAndComeBack()
+        {
+            using var controller = new ControllerServer(true);
+            var sourceId = await ComponentsTests.ConnectAsync(controller, 4321);
+            try
+            {
+                var connection = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(sourceId);
+                var components = await SimpleIoc.Default.GetInstance<IComponentsModel>().GetComponentsAsync(sourceId, true, false);
+                var circuitState = components.Single(x => x.Type == ComponentType.HeatingCircuit).Status.Id;
+                var counter = components.SelectMany(x => x.Values.Children).Single(x => x.Value.ValueCategory == ValueCategory.CounterValue).Value.Id;
+                var output = components.SelectMany(x => x.Values.Children).First(x => x.Value.IsOverridable).Value;
+                async Task<IValue> ReadAsync(string id) => (await connection.GetValuesAsync(new GetValuesRequest(id))).Values.Single();
+
+                var time = DateTime.Today.AddDays(1).AddHours(8);
+                Assert.Equal(time, (await connection.SetSystemDateTimeAsync(new SetSystemDateTimeRequest(time))).DateTime);
+                Assert.Equal(time, (await connection.GetSystemDateTimeAsync(new GetSystemDateTimeRequest())).DateTime, TimeSpan.FromSeconds(5));
+
+                var customer = await connection.SetCustomerInfoAsync(new SetCustomerInfoRequest(new CustomerInformation { CustomerNumber = 42 }, new BoilerInformation { BoilerId = 5567, ManufacturerId = 77 }));
+                Assert.True(customer.WasSuccessful);
+                var read = await connection.GetCustomerInfoAsync(new GetCustomerInfoRequest());
+                Assert.Equal((42, 5567, 77), (read.CustomerInformation.CustomerNumber, read.BoilerInformation.BoilerId, read.BoilerInformation.ManufacturerId));
+
+                Assert.Equal(PowerState.Off, (await connection.RemoteControlAsync(new RemoteControlRequest(PowerState.Off))).State);
+                Assert.Equal("Off", ((IntStringPairValue)await ReadAsync(connection.StatusInfo.BoilerStatusValue.Id)).StringValue);
+                Assert.Equal(1, ((IntValue)await ReadAsync(circuitState)).Value);
+                Assert.Equal(BoilerReleaseCode.ActiveNotReleased, (await connection.SetBoilerReleaseCodeAsync(new SetBoilerReleaseCodeRequest(BoilerReleaseCode.ActiveNotReleased))).ReleaseCode);
+                Assert.True((await connection.SetBoilerLanguageAsync(new SetBoilerLanguageRequest(Language.English))).LanguageChanged);
+                Assert.Equal(Function.ChimneySweeperNominalLoad, (await connection.TriggerFunctionAsync(new TriggerFunctionRequest(Function.ChimneySweeperNominalLoad))).Function);
+
+                Assert.True((await connection.SetValueAsync(new SetValueRequest(new IntValue(counter, DateTime.Now, 1600, true)))).WasSuccessful);
+                Assert.Equal(1600, ((IntValue)await ReadAsync(counter)).Value);
+
+                // An overridable output becomes editable once forcing is on, as the components screen hands the change on.
+                var outputValue = new ComponentValueViewModel(new ValueAndDescriptor(output, connection.ConnectionInfo.CacheKey, null), connection.StatusInfo.IsForcingEnabled);
+                connection.OnForcingEnabledChanged += (_, e) => outputValue.OnIsForcingEnabledChanged(e.IsEnabled);
+                outputValue.UpdateValue(new[] { await ReadAsync(output.Id) });
+                Assert.False(outputValue.IsEditAllowed);
+                Assert.True((await connection.EnableForcingAsync(new EnableForcingRequest(true))).Enabled);
+                Assert.True(connection.StatusInfo.IsForcingEnabled && outputValue.IsEditAllowed && outputValue.IsOverwritable);
+                Assert.True((await connection.ForceValueAsync(new ForceValueRequest(new DigitalValue(output.Id, DateTime.Now, false, ValueMode.Manual, true)))).WasSuccessful);
+                Assert.Equal((false, ValueMode.Manual), ((DigitalValue)await ReadAsync(output.Id)).Value);
+                Assert.False((await connection.EnableForcingAsync(new EnableForcingRequest(false))).Enabled);
+
+                Assert.True((await connection.ResetAsync(new ResetRequest(ResetMethod.FactoryReset))).ResetSuccessful);
+            }
+            finally
+            {
+                await SimpleIoc.Default.GetInstance<IDataSourceManager>().CloseDataSourceAsync(sourceId);
+            }
+        }
+    }
+}
