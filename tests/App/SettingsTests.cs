@@ -1,4 +1,5 @@
 using Common.Util;
+using Communication.Common.Data;
 using GalaSoft.MvvmLight.Ioc;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Settings;
@@ -28,7 +29,7 @@ namespace Visualization.Tests.App
                 settings.ExportFileNamePattern = "$CONN_NAME$ test";
                 settings.OpcUaSettings.OpcUaServerPort = 4841;
                 settings.OpcUaSettings.OpcUaServerPassword = "secret".ToSecureString();
-                settings.CultureSettings.UiCultureCode = "de";
+                settings.CultureSettings.UiCultureCode = Language.German.ToLanguageCode();
                 model.SaveSettings();
                 culture = SimpleIoc.Default.GetInstance<ILanguageManager>().GetCulture().TwoLetterISOLanguageName;
 
@@ -43,8 +44,8 @@ namespace Visualization.Tests.App
             }
 
             Assert.Equal("de", culture);
-            Assert.Equal(new Saved("$CONN_NAME$ test", 4841, "secret", "de"), read);
-            Assert.Equal(language, SimpleIoc.Default.GetInstance<ILanguageManager>().GetCulture().TwoLetterISOLanguageName);
+            Assert.Equal(new Saved("$CONN_NAME$ test", 4841, "secret", "DE"), read);
+            Assert.Equal(language, SimpleIoc.Default.GetInstance<ILanguageManager>().GetCulture().TwoLetterISOLanguageName, ignoreCase: true);
         }
 
         private record Saved(string Pattern, int Port, string Password, string Language);
