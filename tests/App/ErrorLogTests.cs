@@ -140,7 +140,8 @@ namespace Visualization.Tests.App
             var result = await dataSources.ImportFileAsync(file, null, CancellationToken.None);
             Assert.True(result.WasSuccessful, result.ResultCode.ToString());
             var entries = await SimpleIoc.Default.GetInstance<IErrorLogsModel>().FetchErrorLogEntriesAsync(result.DataSourceInfo, CancellationToken.None);
-            await dataSources.CloseDataSourceAsync(result.DataSourceInfo.SourceId);
+            Assert.True((await dataSources.CloseDataSourceAsync(result.DataSourceInfo.SourceId)).WasSuccessful);
+            Assert.DoesNotContain(dataSources.GetImportedDataSourceInfos(), x => x.SourceId == result.DataSourceInfo.SourceId);
             return (entries, result.DataSourceInfo.FileHeader);
         }
     }

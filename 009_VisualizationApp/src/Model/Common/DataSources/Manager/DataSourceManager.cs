@@ -108,18 +108,20 @@ namespace Visualization.App.Model.Common.DataSources.Manager
             var isConnection = info.SourceType == global::Common.DataSourceType.ConnectedBoiler;
             ConnectionCacheKey? cacheKey = isConnection ? ConnectionsManager.GetConnection(sourceId)?.ConnectionInfo.CacheKey : null;
             var removeArgs = new DataSourceRemoveEventArgs(info, cacheKey);
-            await RaiseAsync(listener => listener.OnDataSourceRemoveAsync(removeArgs)).ConfigureAwait(false);
 
             CloseResult result;
             if (isConnection)
             {
+                await RaiseAsync(listener => listener.OnDataSourceRemoveAsync(removeArgs)).ConfigureAwait(false);
                 result = await ConnectionsManager.CloseConnectionAsync(sourceId, doBlockingConnectionDisposal).ConfigureAwait(false)
                     ? CloseResult.FromSuccess()
                     : CloseResult.FromError(CloseResultCodeFlags.UnknownError, null);
             }
             else
             {
+                // The import manager has the owning model close the file; the others hear of it afterwards.
                 result = await _ImportManager.CloseFileAsync(sourceId, doForce).ConfigureAwait(false);
+                await RaiseAsync(listener => listener.OnDataSourceRemoveAsync(removeArgs)).ConfigureAwait(false);
             }
 
             _SourceNames.TryRemove(sourceId, out _);
