@@ -325,9 +325,9 @@ namespace LegacyController
 
                     p.AddRange(ListEntry(session, replyId));
                     break;
-                case 0x56: // new errors, continued with the error list's next entry
-                    var news = _ErrorEvents.Skip(session.ErrorEventPosition).Distinct().Select(i => ErrorBytes(_Errors[i])).ToList();
-                    session.ErrorEventPosition = _ErrorEvents.Count;
+                case 0x56: // one new error a poll (the others stay pending), continued with the error list's next entry
+                    var news = _ErrorEvents.Skip(session.ErrorEventPosition).Take(1).Select(i => ErrorBytes(_Errors[i])).ToList();
+                    session.ErrorEventPosition += news.Count;
                     session.Lists[0x47] = (news, 0);
                     p.AddRange(ListEntry(session, 0x47));
                     break;

@@ -67,13 +67,17 @@ namespace Visualization.Tests.App
                 var entries = await model.FetchErrorLogEntriesAsync(info, CancellationToken.None);
                 Assert.Contains(entries, x => (x.Code, x.Type, x.State) == (35, ErrorEntryType.Warning, ErrorEntryState.Present));
 
-                var received = new TaskCompletionSource<ErrorEntryEventArgs>();
-                EventHandler<ErrorEntryEventArgs> onReceived = (_, e) => received.TrySetResult(e);
+                // Two errors that arrive together both reach the live list, one a poll.
+                var received = new System.Collections.Concurrent.ConcurrentQueue<ErrorEntryEventArgs>();
+                var both = new TaskCompletionSource();
+                EventHandler<ErrorEntryEventArgs> onReceived = (_, e) => { received.Enqueue(e); if (received.Count == 2) both.TrySetResult(); };
                 model.OnErrorLogReceived += onReceived;
                 controller.AddError(51);
-                var newError = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                controller.AddError(52, "Return temperature too low");
+                await both.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 model.OnErrorLogReceived -= onReceived;
-                Assert.Equal((51, ErrorEntryState.Present, sourceId), (newError.Entry.Code, newError.Entry.State, newError.SourceId));
+                var newError = received.First();
+                Assert.Equal(new[] { (51, ErrorEntryState.Present, sourceId), (52, ErrorEntryState.Present, sourceId) }, received.Select(x => (x.Entry.Code, x.Entry.State, x.SourceId)));
 
                 // The screen offers acknowledging for this controller; the licensed feature stays off, so
                 // the request is sent behind that check, as the screen sends it.
