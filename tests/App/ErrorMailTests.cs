@@ -1,5 +1,6 @@
 using System;
 using System.Buffers;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -90,6 +91,18 @@ namespace Visualization.Tests.App
                 manager.Shutdown();
                 using var service = new ErrorLogsMailService(mailer, appSettings.CultureSettings);
                 Assert.True(service.Start());
+                // The manager stops and starts the service again at once on a settings or licence
+                // change; no loop of an earlier run may spin on its cancelled token (a spinning loop
+                // takes a whole core; the checks meet a loop at different points of its start).
+                for (var i = 0; i < 1000; i++)
+                {
+                    Assert.True(service.Stop() && service.Start());
+                    Thread.SpinWait(i % 200 * 20);
+                }
+
+                var cpu = Process.GetCurrentProcess().TotalProcessorTime;
+                await Task.Delay(1000);
+                Assert.True(Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromSeconds(1));
                 using var controller = new ControllerServer(true);
                 await ErrorLogTests.RunConnectedAsync(controller, async (connection, sourceId) =>
                 {

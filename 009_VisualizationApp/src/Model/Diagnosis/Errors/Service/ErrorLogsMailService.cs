@@ -137,14 +137,15 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
                         catch(Exception ex)
                         {
                             // A crash restarts the loop only while the service should still run. A
-                            // cancellation caused by Stop ends the loop and is not logged.
-                            doRestartLoop = _ShouldBeRunning;
+                            // cancellation caused by Stop ends the loop and is not logged, also when
+                            // Start has already begun the next loop with its own token.
+                            doRestartLoop = _ShouldBeRunning && cancellationToken.IsCancellationRequested == false;
                             if (doRestartLoop || ex is OperationCanceledException == false)
                             {
                                 _Logger.Error($"[{nameof(ErrorLogsMailService)}] Message report loop crashed. Restart loop: {doRestartLoop}", ex);
                             }
                         }
-                    } while (doRestartLoop);
+                    } while (doRestartLoop && cancellationToken.IsCancellationRequested == false);
                 }, cancellationToken).ConfigureAwait(false);
                 // IsRunning is set last. Connection_OnErrorLogReceived drops events until it is
                 // true, so an event that arrives during Start is ignored.
