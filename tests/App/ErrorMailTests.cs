@@ -110,6 +110,9 @@ namespace Visualization.Tests.App
                     var mail = await inbox.Received.Task.WaitAsync(TimeSpan.FromSeconds(15));
                     Assert.Equal(("service@example.org", "boiler@example.org", "boiler:secret"), (mail.To.Mailboxes.Single().Address, mail.From.Mailboxes.Single().Address, inbox.User));
                     Assert.Contains("Flue gas temperature too high", mail.HtmlBody);
+                    // The error's type and state read as words in the table.
+                    Assert.Contains(">Error</td>", mail.HtmlBody);
+                    Assert.Contains(">Present</td>", mail.HtmlBody);
                 });
             }
             finally
