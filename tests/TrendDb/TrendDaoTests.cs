@@ -54,6 +54,9 @@ namespace Visualization.Tests.TrendDb
 
                 var before = dao.GetTrendData(T0 + 500_500, T0 + 502_000, true, idList: new[] { "a" });
                 Assert.Equal(new[] { T0 + 500_000, T0 + 501_000, T0 + 502_000 }, before.Entries.Select(e => e.Timestamp).TakeLast(3));
+                // The first value after the range is on disk, before the newest ones kept in memory.
+                var after = dao.GetTrendData(T0 + 202_500, T0 + 202_800, false, true, new[] { "a" });
+                Assert.Equal(T0 + 203_000, after.Entries.Single().Timestamp);
             }
 
             using (ITrendDao dao = TrendDaoFactory.CreateForImport(new LiteDbConnectionString(file, false), DbFileMode.Open))

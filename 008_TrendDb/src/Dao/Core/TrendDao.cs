@@ -958,21 +958,6 @@ namespace Trend.Db.Dao.Core
                             includeAfterIds.RemoveAll(x => lastEntry.Values.Any(v => v.Id == x));
                     }
 
-                    if (includeAfter)
-                    {
-                        foreach (var entry in _MemoryCache.SkipWhile(x => x.Timestamp <= endTimestamp))
-                        {
-                            if (includeAfterIds.Count == 0)
-                                break;
-                            var tmp = entry.GetFilteredEntry(includeAfterIds);
-                            if (tmp != null)
-                            {
-                                includeAfterIds.RemoveAll(x => tmp.Values.Any(v => v.Id == x));
-                                extraValues.Add(tmp);
-                            }
-                        }
-                    }
-
                 }
 
                 // query disk
@@ -1028,6 +1013,23 @@ namespace Trend.Db.Dao.Core
                         }
 
                         tmpStart += innerSearchRangeLimitMs;
+                    }
+                }
+
+                // The cache holds the newest entries, so it only supplies the ids that the disk
+                // search left without a following value.
+                if (includeAfter && !_IsImport)
+                {
+                    foreach (var entry in _MemoryCache.SkipWhile(x => x.Timestamp <= endTimestamp))
+                    {
+                        if (includeAfterIds.Count == 0)
+                            break;
+                        var tmp = entry.GetFilteredEntry(includeAfterIds);
+                        if (tmp != null)
+                        {
+                            includeAfterIds.RemoveAll(x => tmp.Values.Any(v => v.Id == x));
+                            resultList.Add(tmp);
+                        }
                     }
                 }
             }
