@@ -6,13 +6,16 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Common;
+using Common.Data;
 using Communication.Common.Api.Requests.Login;
 using Communication.Common.Client;
 using Communication.Common.Data;
+using Communication.Common.Values;
 using Communication.Legacy.ProtocolImpl;
 using Communication.Legacy.Util;
 using GalaSoft.MvvmLight.Ioc;
@@ -23,6 +26,11 @@ using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.ImportExport;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.TrendSystem;
+using Visualization.App.Model.TrendSystem.Config.Tabs;
+using Visualization.App.Model.TrendSystem.IO.Export;
+using Visualization.App.Model.TrendSystem.Service;
+using Visualization.App.Model.TrendSystem.Service.Callbacks;
+using Visualization.App.Model.TrendSystem.Service.Subscription;
 using Visualization.App.Model.TrendSystem.Source;
 using Visualization.Tests.Rest;
 using Xunit;
@@ -32,7 +40,9 @@ namespace Visualization.Tests.App
     /// <summary>
     /// The trend job through the trend model as the app registers it. The trend view reads a recording through a
     /// handle whose tab configuration holds WPF colours (TrendLineConfiguration.LineColor), which do not load here,
-    /// so the live source is taken from the model itself; export and the tab configuration need that type too.
+    /// so the live source and the view's loader service are taken from the model itself; the export gets a tab
+    /// configuration without lines, and writes its values before its configuration block needs that type.
+    /// .ci/run runs these tests outside UTC, as the app's users are.
     /// </summary>
     [Collection("App")]
     public class TrendTests
@@ -59,6 +69,23 @@ namespace Visualization.Tests.App
                 .GroupBy(x => x.TimeStamp).ToDictionary(x => x.Key, x => x.Last().Value);
         }
 
+        private sealed class ViewObserver : ITrendUpdatesObserver
+        {
+            public int Points;
+
+            public void OnTrendData(TrendDataEventArgs trendDataEventArgs)
+            {
+                foreach (var line in trendDataEventArgs.TrendLineUpdates ?? [])
+                {
+                    Points = Math.Max(Points, line.GetLineValues().ToArray().Count(x => !float.IsNaN(x.Value)));
+                }
+            }
+
+            public void OnTrendLoadingStateChanged(LoadingEventArgs loadingEventArgs) { }
+
+            public void OnTrendStateChanged(TrendServiceStateChangedEventArgs stateChangedEventArgs) { }
+        }
+
         private static async Task<IImportedDataSource> ImportAsync(string path)
         {
             var (result, source) = await Model.ImportTrendAsync(path, null, CancellationToken.None);
@@ -69,9 +96,9 @@ namespace Visualization.Tests.App
         [Fact]
         public async Task AConnectionRecordsTheControllersValues()
         {
-            using var controller = new ControllerServer(false);
+            using var controller = new ControllerServer(true);
             var manager = SimpleIoc.Default.GetInstance<IDataSourceManager>();
-            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Sps4000, Language.German, new IPEndPoint(IPAddress.Loopback, controller.Port))
+            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Ltc3200, Language.German, new IPEndPoint(IPAddress.Loopback, controller.Port))
                 .SetLoginCredentials(new UserCodeCredentials(1234)).Build();
             var result = await manager.OpenConnectionAsync(arguments, SimpleIoc.Default.GetInstance<ILanguageManager>(), null, null, CancellationToken.None);
             string sourceId = result.DataSourceInfo.SourceId;
@@ -79,7 +106,10 @@ namespace Visualization.Tests.App
             {
                 string constantId = Model.GetConstantSourceId(sourceId);
                 string temperatureId = UniqueIdUtil.ToUniqueId(1, MenuEntryDisplayType.IntegerReadonly);
-                Assert.Contains(Model.GetTrendLines(constantId, TrendLineFilter.Recording), x => x.ValueId == temperatureId && x.Name == "Boiler temperature");
+                var lines = Model.GetTrendLines(constantId, TrendLineFilter.Recording);
+                Assert.Contains(lines, x => x.ValueId == temperatureId && x.Name == "Boiler temperature");
+                // Menus and heating times have no trend number: they make no line.
+                Assert.DoesNotContain(lines, x => x.ValueCategory is ValueCategory.GroupingEntry or ValueCategory.TimeSchedule);
 
                 var source = GetSource(constantId);
                 Dictionary<DateTime, float> values = null;
@@ -91,6 +121,44 @@ namespace Visualization.Tests.App
 
                 Assert.True(values.Count >= 3);
                 Assert.All(values.Values, x => Assert.InRange(x, 60.9f, 69.1f));
+
+                // The view shows the last minutes up to now on the local clock.
+                var loader = (ITrendDataLoaderService)typeof(TrendModel).GetMethod("CreateNewTrendDataService", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Model, new object[] { source });
+                var observer = new ViewObserver();
+                loader.SetObserver(observer);
+                loader.UpdateSubscription(new TrendSubscriptionChangeInfo(constantId, TrendSubscriptionChangeInfo.SubscriptionMode.Subscribe, new[] { temperatureId }));
+                loader.RequestData(new TimeStampRange(DateTime.Now.AddMinutes(-10), DateTime.Now));
+                for (int i = 0; i < 25 && observer.Points < 3; i++)
+                {
+                    await Task.Delay(200);
+                }
+                loader.Dispose();
+                Assert.True(observer.Points >= 3);
+
+                // The export of the last minutes writes a row a second in local time, with a column for each line.
+                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+                var settings = new ExportSettings
+                {
+                    FilePaths = new Dictionary<string, string> { [constantId] = path },
+                    ExportInterval = TimeSpan.FromSeconds(1),
+                    Mode = ExportSettings.ExportMode.AllAvailableData,
+                    Range = new TimeStampRange(DateTime.Now.AddMinutes(-10), DateTime.Now)
+                };
+                var configuration = (TrendTabConfiguration)RuntimeHelpers.GetUninitializedObject(typeof(TrendTabConfiguration));
+                await new TrendCsvExporter().ExportAsync(settings, new[] { new TrendExportDataProvider(constantId, source.GetDataAccessObject(), lines) }, configuration, true);
+                try
+                {
+                    var rows = File.ReadAllLines(path, Encoding.Latin1).Select(x => x.Split(';')).ToList();
+                    var header = rows.First(x => x[0] == "Timestamp");
+                    Assert.Equal(lines.Count + 1 + lines.Count(x => x.ValueType is ITrendLine.Type.IntStringPair or ITrendLine.Type.StringList), header.Length);
+                    var times = rows.Skip(rows.IndexOf(header) + 1).TakeWhile(x => x[0] != string.Empty).Select(x => DateTime.ParseExact(x[0], "dd.MM.yyyy HH:mm:ss.fff", null)).ToList();
+                    Assert.True(times.Count >= 2);
+                    Assert.All(times, x => Assert.InRange(x, DateTime.Now.AddMinutes(-1), DateTime.Now));
+                }
+                finally
+                {
+                    File.Delete(path);
+                }
             }
             finally
             {
@@ -113,7 +181,9 @@ namespace Visualization.Tests.App
                 var source = (ITrendDataSource)await ImportAsync(path);
 
                 Assert.Equal(new[] { 65.5f, 65.6f, 65.8f }, GetValues(source, "65539").OrderBy(x => x.Key).Select(x => x.Value));
-                Assert.Equal(new DateTime(2026, 12, 18, 10, 0, 2).ToUniversalTime(), GetValues(source, "196611").Keys.Max());
+                // Each value counts for the time until the next one.
+                Assert.Equal(65.55, source.GetStatisticsForAllData(new[] { "65539" }, DateTime.MaxValue).Single().Average, 2);
+                Assert.Equal(new DateTime(2026, 12, 18, 10, 0, 2), GetValues(source, "196611").Keys.Max());
                 Assert.True(Model.CloseDataSource(source.DataSourceInfo.SourceId));
             }
             finally
@@ -134,18 +204,26 @@ namespace Visualization.Tests.App
                     writer.Write(text);
                 }
 
-                Add("UiStructure.json", TemplateConverterTests.UI_TEMPLATE);
+                Add("UiStructure.json", TemplateConverterTests.UI_TEMPLATE
+                    .Replace("'Max': 100 } ]", "'Max': 100 }, { '_Id': 'v-flow', 'Type': 'NumberValue', 'Name': 'flow', 'TextId': 'txt_flow', 'ValueCategory': 'LiveValue', 'ReadPermission': 'Customer', 'WritePermission': 'None', 'Decimal': 1, 'Min': 0, 'Max': 100 } ]")
+                    .Replace("{ 'ValueRef': 'v-temp' }", "{ 'ValueRef': 'v-temp' }, { 'ValueRef': 'v-flow' }")
+                    .Replace("'Value': 55.5 },", "'Value': 55.5 }, { '_Id': 'v-flow', 'Type': 'NumberValue', 'Editable': false, 'Value': 40 },"));
                 Add("de.json", "{ 'values': { 'text-txt_temp': 'Temperatur' } }");
-                Add("20261218_live_data_changes.csv", "2026-12-18T10:00:00.0000000+00:00,Boiler.0.temperature,55.5\n2026-12-18T10:00:05.0000000+00:00,Boiler.0.temperature,56.25\n");
+                Add("20261218_live_data_changes.csv", "2026-12-18T10:00:00.0000000+00:00,Boiler.0.temperature,55.5\n2026-12-18T10:00:00.0000000+00:00,Boiler.0.flow,40\n"
+                    + "2026-12-18T10:00:05.0000000+00:00,Boiler.0.temperature,56.25\n2026-12-18T10:00:10.0000000+00:00,Boiler.0.flow,41\n");
             }
 
             try
             {
                 var source = (ITrendDataSource)await ImportAsync(path);
 
-                Assert.Equal("Temperatur", Assert.Single(source.GetTrendLines(TrendLineFilter.None)).Name);
-                Assert.Equal(new Dictionary<DateTime, float> { [new DateTime(2026, 12, 18, 10, 0, 0, DateTimeKind.Utc)] = 55.5f, [new DateTime(2026, 12, 18, 10, 0, 5, DateTimeKind.Utc)] = 56.25f },
+                Assert.Contains(source.GetTrendLines(TrendLineFilter.None), x => x.Name == "Temperatur");
+                var start = new DateTime(2026, 12, 18, 10, 0, 0, DateTimeKind.Utc).ToLocalTime();
+                Assert.Equal(new Dictionary<DateTime, float> { [start] = 55.5f, [start.AddSeconds(5)] = 56.25f, [start.AddSeconds(10)] = 56.25f },
                     GetValues(source, "Boiler.0.temperature"));
+                // A line that did not change keeps its value until its next one.
+                Assert.Equal(new Dictionary<DateTime, float> { [start] = 40f, [start.AddSeconds(5)] = 40f, [start.AddSeconds(10)] = 41f },
+                    GetValues(source, "Boiler.0.flow"));
                 Assert.True(Model.CloseDataSource(source.DataSourceInfo.SourceId));
             }
             finally

@@ -18,6 +18,7 @@ namespace Communication.Common.Values
         StringValue,
         TimeSchedule,
         PointOfTime,
-        DateTime
+        DateTime,
+        Currency
     }
 }

@@ -25,6 +25,9 @@ namespace Communication.Common.Values
         CounterValue,
         Statistics,
         User,
-        Array
+        Array,
+        AppInternals_CustomImpulse,
+        AppInternals_Counter,
+        Internal
     }
 }

@@ -20,13 +20,17 @@ namespace Visualization.App.Model.TrendSystem
     /// </summary>
     class TrendlineBuilder
     {
-        private readonly static IReadOnlyList< DescriptorType> FILTER_VALUE_TYPES = new List<DescriptorType> { DescriptorType.StringSelection };
-        private readonly static IReadOnlyList<ValueCategory > FILTER_CATEGORIES_IMPORT_TREND =  new List<ValueCategory>();
         /// <summary>
-        /// The live filter holds the import filter, so every category dropped for import is also
-        /// dropped for live trends.
+        /// Types without a trend number: menus are string value descriptors with no value of their
+        /// own, and a heating-time schedule holds time frames.
         /// </summary>
-        private readonly static IReadOnlyList<ValueCategory > FILTER_CATEGORIES_LIVE_TREND = new List<ValueCategory>(FILTER_CATEGORIES_IMPORT_TREND);
+        private readonly static IReadOnlyList< DescriptorType> FILTER_VALUE_TYPES = new List<DescriptorType> { DescriptorType.Currency, DescriptorType.StringSelection, DescriptorType.TimeSchedule, DescriptorType.StringValue };
+        private readonly static IReadOnlyList<ValueCategory > FILTER_CATEGORIES_IMPORT_TREND =  new List<ValueCategory> { ValueCategory.AppInternals_CustomImpulse, ValueCategory.AppInternals_Counter , ValueCategory.Internal };
+        /// <summary>
+        /// The live filter is the import filter plus State, so every category dropped for import
+        /// is also dropped for live trends.
+        /// </summary>
+        private readonly static IReadOnlyList<ValueCategory > FILTER_CATEGORIES_LIVE_TREND = new List<ValueCategory>(FILTER_CATEGORIES_IMPORT_TREND) {ValueCategory.State};
 
 
         private readonly string? _SourceId;

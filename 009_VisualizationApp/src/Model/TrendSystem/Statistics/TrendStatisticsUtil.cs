@@ -107,7 +107,7 @@ namespace Visualization.App.Model.TrendSystem.Statistics
 
             // Weights the previous value by the time until this one, so the new value only counts
             // once a later update or UpdateNoChange follows.
-            TrendStatisticsUtil.UpdateAverageContinuously(convertedValue, valueTimestamp, _ActualValueUpdateTimestamp, ref _WeightedValuesSum, ref _WeightsSum);
+            TrendStatisticsUtil.UpdateAverageContinuously(LatestValue.Value, valueTimestamp, _ActualValueUpdateTimestamp, ref _WeightedValuesSum, ref _WeightsSum);
 
             Average = Convert.ToSingle(_WeightedValuesSum / _WeightsSum);
             _ActualValueUpdateTimestamp = valueTimestamp;

@@ -475,8 +475,6 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                     }
                 }
 
-                UpdateStatistics(metadata, entry);
-
                 // If timestamp is different we also do a bulk insert for all cached GUIs.
                 if (cache.CurrentValueTimestamp != entry.TimeStamp)
                 {
@@ -495,6 +493,9 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                     AddExtraValuesForValuesWithoutChanges(cache.ValuesPreviousTimestamp, cache.PreviousValueTimestamp, trendlineMetadataMap);
                 }
 
+                // Updated only now, so the unchanged lines of the previous timestamp were filled
+                // from the value before this one.
+                UpdateStatistics(metadata, entry);
                 cache.ValuesCurrentTimestamp.Add(entry);
 
                 // On 1000 entries we do a bulk insert.
