@@ -110,6 +110,9 @@ namespace Visualization.Tests.App
                 Assert.Contains(lines, x => x.ValueId == temperatureId && x.Name == "Boiler temperature");
                 // Menus and heating times have no trend number: they make no line.
                 Assert.DoesNotContain(lines, x => x.ValueCategory is ValueCategory.GroupingEntry or ValueCategory.TimeSchedule);
+                // The view's default tabs are named.
+                Assert.All(Enum.GetValues<TrendTabInfo.TabCategory>().Where(x => x != TrendTabInfo.TabCategory.UserDefined),
+                    x => Assert.False(string.IsNullOrEmpty(Visualization.App.Model.TrendSystem.Config.Util.TrendConfigurationUtil.GetDefaultTabName(x))));
 
                 var source = GetSource(constantId);
                 Dictionary<DateTime, float> values = null;
