@@ -154,7 +154,7 @@ namespace Visualization.Tests.App
                     var rows = File.ReadAllLines(path, Encoding.Latin1).Select(x => x.Split(';')).ToList();
                     var header = rows.First(x => x[0] == "Timestamp");
                     Assert.Equal(lines.Count + 1 + lines.Count(x => x.ValueType is ITrendLine.Type.IntStringPair or ITrendLine.Type.StringList), header.Length);
-                    var times = rows.Skip(rows.IndexOf(header) + 1).TakeWhile(x => x[0] != string.Empty).Select(x => DateTime.ParseExact(x[0], "dd.MM.yyyy HH:mm:ss.fff", null)).ToList();
+                    var times = rows.Skip(rows.IndexOf(header) + 1).TakeWhile(x => x[0] != string.Empty).Select(x => DateTime.ParseExact(x[0], "dd.MM.yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)).ToList();
                     Assert.True(times.Count >= 2);
                     Assert.All(times, x => Assert.InRange(x, DateTime.Now.AddMinutes(-1), DateTime.Now));
                 }
