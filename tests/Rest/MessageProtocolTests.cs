@@ -17,13 +17,13 @@ namespace Visualization.Tests.Rest
 {
     public class MessageProtocolTests
     {
-        private static async Task<IModelApiProtocol> GetProtocolAsync()
+        internal static async Task<IModelApiProtocol> GetProtocolAsync()
         {
             var converter = (IModelApiDtoConverter)await TemplateConverterTests.GetParserAsync();
             return ModelApiProtocolFactory.GetApi(new System.Version(0, 0, 1), converter);
         }
 
-        private static string Reply(JObject request, int messageType, JObject payload)
+        internal static string Reply(JObject request, int messageType, JObject payload)
         {
             return new JObject
             {

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Communication.Common.Api.Requests;
+using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.System;
 using Communication.REST.RestApi;
 using Communication.REST.RestApi.Shared;
@@ -58,6 +59,7 @@ namespace Visualization.Tests.Rest
                     "/api/v1/versions" => (200, "{ 'softwareVersion': '1.2.3', 'restApiVersion': '0.0.9', 'modelApiProtocolVersion': '0.0.1', 'modelApiDataVersion': '0.2.5' }"),
                     "/api/v1/dateTime" => (200, "{ 'success': true }"),
                     "/api/v1/deviceId" => (401, "{ 'error': 'AuthenticationRequired' }"),
+                    "/api/v1/modelApi" => (200, new JObject { { "message", ErrorHistoryReply(JObject.Parse((string)JObject.Parse(_Bodies[path])["message"])) } }.ToString()),
                     _ => (404, "")
                 };
                 var bytes = Encoding.UTF8.GetBytes(body.Replace('\'', '"'));
@@ -68,10 +70,24 @@ namespace Visualization.Tests.Rest
             }
         }
 
-        private IRestApi GetApi(int port)
+        /// <summary>
+        /// The device's answer to an error history request: one occurred error.
+        /// </summary>
+        private static string ErrorHistoryReply(JObject request)
+        {
+            var custom = (JObject)request["_Payload"]["_Custom"];
+            var error = JObject.Parse(@"{ '_Id': 'e', '_Type': 'Error', 'ErrorSeverity': 1, 'TimeStamp': 1700000000, 'ErrorDescription': 'txt_err',
+                'ErrorKey': { '_Id': 'k', '_Type': 'ErrorKey', 'ErrorOrigin': 'boiler/0', 'ErrorGroup': 1, 'ErrorId': 42 } }");
+            var history = new JObject { { "_Id", "h" }, { "_Type", "ErrorHistory" }, { "ErrorHistorySize", 1 }, { "ErrorHistoryEntries", new JArray(
+                new JObject { { "_Id", "he" }, { "_Type", "ErrorHistoryEntry" }, { "TimeStamp", 1700000000 }, { "ErrorEvent", 1 }, { "Error", error } }) } };
+            return MessageProtocolTests.Reply(request, 7, new JObject { { "_Custom", new JObject {
+                { "_CustomCode", custom["_CustomCode"] }, { "_CustomPayload", new JArray(history) }, { "_Result", new JObject { { "_ResultCode", 0 } } } } } });
+        }
+
+        private IRestApi GetApi(int port, Context context = null)
         {
             var configuration = new ApiConfiguration($"http://127.0.0.1:{port}/api/v1", "paired-key") { Timeout = TimeSpan.FromSeconds(5) };
-            return RestApiFactory.GetApi(RestApiFactory.LatestApiVersion, configuration, new Context());
+            return RestApiFactory.GetApi(RestApiFactory.LatestApiVersion, configuration, context ?? new Context());
         }
 
         [Fact]
@@ -110,6 +126,20 @@ namespace Visualization.Tests.Rest
         {
             Assert.Equal(ResponseState.StatusCode.Unauthorized, GetApi(_Port).ProcessRequest(new GetDeviceIdRequest()).StatusCode);
             Assert.Equal(ResponseState.StatusCode.Timeout, GetApi(FreePort()).ProcessRequest(new GetDeviceIdRequest()).StatusCode);
+        }
+
+        [Fact]
+        public async Task ErrorLogIsReadThroughTheModelApi()
+        {
+            var context = new Context { ModelApiImpl = await MessageProtocolTests.GetProtocolAsync() };
+
+            var response = GetApi(_Port, context).ProcessRequest(new GetErrorLogsRequest());
+
+            Assert.Equal(ResponseState.StatusCode.Success, response.StatusCode);
+            var entry = Assert.Single(response.ErrorLogs);
+            Assert.Equal(new ErrorEntryKey { Id = 42, Path = "boiler/0", Group = ErrorGroup.Boiler }, entry.Error.Key);
+            Assert.Equal(ErrorLogEventFlags.Created, entry.EventFlags);
+            Assert.Equal("POST", _Requests["/api/v1/modelApi"].HttpMethod);
         }
 
         public void Dispose()

@@ -62,8 +62,8 @@ namespace Communication.REST.Utils.Json
                 // read integer literal as long
                 long value = Convert.ToInt64(reader.Value, CultureInfo.InvariantCulture);
 
-                // this would overflow int, keep it as long
-                return value >= Int32.MinValue && value <= Int32.MaxValue ? (int)value : value;
+                // a long field, or a value that would overflow int, keeps the long
+                return objectType != INT64_TYPE && value >= Int32.MinValue && value <= Int32.MaxValue ? (object)(int)value : value;
             }
 
             // some other format than integer in JSON
