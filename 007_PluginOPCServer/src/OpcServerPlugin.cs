@@ -140,9 +140,9 @@ namespace Plugin.OPC.Server {
             _NodeManager = new NodeManager(ROOT_NODE_NAME);
             _OpcServer   = new OpcServer(Util.PathUtil.GetBaseUrl(_ServerSettings.AddressSettings), _NodeManager);
 
-            // With credentials set, only that user is let in; without, clients connect anonymously.
+            // With a user name set, only that user is let in; without, clients connect anonymously.
             var credentials = _ServerSettings.Credentials;
-            if (credentials != null) {
+            if (!string.IsNullOrEmpty(credentials?.UserName)) {
                 _OpcServer.Security.AllowAnonymous = false;
                 _OpcServer.Security.AddUser(credentials);
             }

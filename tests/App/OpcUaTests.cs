@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,8 +11,12 @@ using Communication.Connection;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
 using LegacyController;
+using Opc.UaFx;
+using Opc.UaFx.Server;
 using Plugin.OPC.Server;
 using Plugin.OPC.Server.Configuration;
+using Plugin.OPC.Server.Manager;
+using Plugin.OPC.Server.Nodes;
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Plugins;
@@ -57,7 +62,9 @@ namespace Visualization.Tests.App
             var dataSources = SimpleIoc.Default.GetInstance<IDataSourceManager>();
             manager.Initialize(null);
             typeof(OpcServerPlugin).GetField("_IsLicensed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-            var plugin = new OpcServerPlugin(null, new OpcServerSettings { AddressSettings = new OpcServerAddressSettings { ServerPort = 4840, UrlSuffix = IOpcUaPluginManager.SERVER_URL_SUFFIX } });
+            // With the credentials the manager reads from the settings (no user name by default).
+            var credentials = (NetworkCredential)typeof(OpcUaPluginManager).GetMethod("GetServerCredentialSettings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            var plugin = new OpcServerPlugin(null, new OpcServerSettings { AddressSettings = new OpcServerAddressSettings { ServerPort = 4840, UrlSuffix = IOpcUaPluginManager.SERVER_URL_SUFFIX }, Credentials = credentials });
             typeof(OpcUaPluginManager).GetField("_OpcUaServerPlugin", PRIVATE).SetValue(manager, plugin);
             using var controller = new ControllerServer(false);
             string connectionId = null;
@@ -72,6 +79,15 @@ namespace Visualization.Tests.App
                 (connectionId, cacheKey) = (connection.ConnectionInfo.ConnectionId, connection.ConnectionInfo.CacheKey);
                 WaitUntil(() => plugin.TryGetConnectionNodePath(connection, false, out _));
                 Assert.Equal("opc.tcp://localhost:4840/visu/000005567/staticValues/", manager.GetServerUrl(connection, true));
+
+                // An anonymous client is let in and counted; the boiler status node shows the controller's state.
+                ((Opc.UaFx.Server.OpcServer)typeof(OpcServerPlugin).GetField("_OpcServer", PRIVATE).GetValue(plugin)).OpenSession(new OpcIdentity(null));
+                Assert.Equal(1, manager.ConnectedClients);
+                var nodes = (NodeManager)typeof(OpcServerPlugin).GetField("_NodeManager", PRIVATE).GetValue(plugin);
+                var status = nodes.GetConnectionNodes().Single().Children().OfType<OpcVariableNode>().Single(x => ((OpcNodeMetaInfo)x.Tag).ValueDescriptor.Id == "boiler_status");
+                WaitUntil(() => status.Status.Code == OpcStatusCode.Good);
+                Assert.False(string.IsNullOrEmpty((string)status.Value));
+                Assert.Equal(SimpleIoc.Default.GetInstance<ILanguageManager>().GetString("TXT_GEN_HEADER_BOILERSTATE"), status.DisplayName);
 
                 var node = new StaticNodeConfiguration { Position = 3, Caption = "Flow", AssignedId = "no such value", InstrumentRangeMin = -0.5, InstrumentRangeMax = 120.25, Unit = "°C" };
                 var settings = new ExtendedOpcServerSettings(new[] { node });

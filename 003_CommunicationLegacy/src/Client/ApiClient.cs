@@ -75,10 +75,14 @@ namespace Communication.Legacy.Client
             IValueDescriptorWritable plantStatus = new IntStringPairValueDescriptor(ReservedValueIds.StatusValues.BOILER_PLANT_STATUS_VALUE_ID);
             plantStatus.ReadPermission = Permission.Everyone;
             plantStatus.WritePermission = Permission.None;
+            plantStatus.CaptionTextId = new AppResourceTextId("TXT_GEN_HEADER_SYSTEMSTATE");
+            plantStatus.ConfigurationInfo = ValueDescriptorUtil.GetAlwaysVisibleConfigurationInfo();
             BoilerPlantStatusValue = plantStatus;
             IValueDescriptorWritable boilerStatus = new IntStringPairValueDescriptor(ReservedValueIds.StatusValues.BOILER_STATUS_VALUE_ID);
             boilerStatus.ReadPermission = Permission.Everyone;
             boilerStatus.WritePermission = Permission.None;
+            boilerStatus.CaptionTextId = new AppResourceTextId("TXT_GEN_HEADER_BOILERSTATE");
+            boilerStatus.ConfigurationInfo = ValueDescriptorUtil.GetAlwaysVisibleConfigurationInfo();
             BoilerStatusValue = boilerStatus;
         }
 
