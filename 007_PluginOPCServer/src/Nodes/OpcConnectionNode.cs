@@ -397,7 +397,7 @@ namespace Plugin.OPC.Server.Nodes
 
             // Static-category descriptors are not mapped here; static slots are added to the map
             // only through ApplyStaticNodesConfiguration.
-            if (metaInfo.ValueDescriptor.ValueCategory == ValueCategory.GroupingEntry)
+            if (metaInfo.ValueDescriptor.ValueCategory == ValueCategory.StaticValue)
             {
                 return;
             }
@@ -545,7 +545,7 @@ namespace Plugin.OPC.Server.Nodes
 
             var atLeastOneChildVisible = false;
 
-            var isStaticNode = metaInfo.ValueDescriptor.ValueCategory == ValueCategory.GroupingEntry;
+            var isStaticNode = metaInfo.ValueDescriptor.ValueCategory == ValueCategory.StaticValue;
 
             foreach (var child in node.Children(_OpcContext))
             {
