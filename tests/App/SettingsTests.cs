@@ -28,7 +28,7 @@ namespace Visualization.Tests.App
             {
                 settings.ExportFileNamePattern = "$CONN_NAME$ test";
                 settings.OpcUaSettings.OpcUaServerPort = 4841;
-                settings.OpcUaSettings.OpcUaServerPassword = "secret".ToSecureString();
+                settings.OpcUaSettings.OpcUaServerPassword = "Geheim-42!Geheim-42!".ToSecureString();
                 settings.CultureSettings.UiCultureCode = Language.German.ToLanguageCode();
                 model.SaveSettings();
                 culture = SimpleIoc.Default.GetInstance<ILanguageManager>().GetCulture().TwoLetterISOLanguageName;
@@ -44,7 +44,7 @@ namespace Visualization.Tests.App
             }
 
             Assert.Equal("de", culture);
-            Assert.Equal(new Saved("$CONN_NAME$ test", 4841, "secret", "DE"), read);
+            Assert.Equal(new Saved("$CONN_NAME$ test", 4841, "Geheim-42!Geheim-42!", "DE"), read);
             Assert.Equal(language, SimpleIoc.Default.GetInstance<ILanguageManager>().GetCulture().TwoLetterISOLanguageName, ignoreCase: true);
         }
 

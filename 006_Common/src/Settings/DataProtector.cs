@@ -64,9 +64,9 @@ namespace Common.Settings {
                 using var memStrInput = new MemoryStream(byteArray);
                 using var csInput = new CryptoStream(memStrInput, decryptor, CryptoStreamMode.Read);
                 var checkByteArray = new byte[byteArray.Length];
-                csInput.Read(checkByteArray, 0, checkByteArray.Length);
+                var count = csInput.ReadAtLeast(checkByteArray, checkByteArray.Length, false);
                 var secureString = new SecureString();
-                var text = Encoding.Unicode.GetString(checkByteArray);
+                var text = Encoding.Unicode.GetString(checkByteArray, 0, count);
                 for (var pos = 0; pos < text.Length; ++pos) {
                     var letter = text[pos];
                     secureString.AppendChar(letter);
