@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using CDE.MVVM.Navigation;
 using Communication.Common.Api.Requests.Components;
 using Communication.Common.Api.Requests.Forcing;
 using Communication.Common.Api.Requests.Info;
@@ -15,7 +17,9 @@ using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
 using LegacyController;
 using Visualization.App.Model.Common.DataSources.Manager;
+using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Components;
+using Visualization.App.ViewModel.Dialog.ProtocolMetaData;
 using Visualization.App.ViewModel.SubContent.Components.Values;
 using Xunit;
 
@@ -55,6 +59,11 @@ namespace Visualization.Tests.App
                 Assert.True(customer.WasSuccessful);
                 var read = await connection.GetCustomerInfoAsync(new GetCustomerInfoRequest());
                 Assert.Equal((42, 5567, 77), (read.CustomerInformation.CustomerNumber, read.BoilerInformation.BoilerId, read.BoilerInformation.ManufacturerId));
+                // An export asks the service user for the customer data; cancelling that dialog cancels the export.
+                // (The dialog's texts come from the WPF text manager, whose initialising takes a WPF type: its manager is set here.)
+                typeof(ViewLocalizationManager).GetField("_LanguageManager", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ViewLocalizationManager.Instance, SimpleIoc.Default.GetInstance<ILanguageManager>());
+                SimpleIoc.Default.GetInstance<IDialogController>().Handler = new CancellingDialogHandler();
+                await Assert.ThrowsAsync<OperationCanceledException>(() => ProtocolMetaDataHelper.GetUpdatedProtocolMetaDataAsync(sourceId));
 
                 Assert.Equal(PowerState.Off, (await connection.RemoteControlAsync(new RemoteControlRequest(PowerState.Off))).State);
                 Assert.Equal("Off", ((IntStringPairValue)await ReadAsync(connection.StatusInfo.BoilerStatusValue.Id)).StringValue);
@@ -81,8 +90,21 @@ namespace Visualization.Tests.App
             }
             finally
             {
+                SimpleIoc.Default.GetInstance<IDialogController>().Handler = null;
                 await SimpleIoc.Default.GetInstance<IDataSourceManager>().CloseDataSourceAsync(sourceId);
             }
+        }
+
+        private sealed class CancellingDialogHandler : IDialogHandler
+        {
+            public async Task<DialogResult> OnShowDialogAsync(IDialog dialog)
+            {
+                dialog.Completion = new TaskCompletionSource<DialogResult>();
+                await ((ProtocolMetaDataDialogViewModel)dialog).CancelCommand.ExecuteAsync();
+                return await dialog.Completion.Task;
+            }
+
+            public Task OnShowExceptionAsync(Exception ex) => Task.CompletedTask;
         }
     }
 }

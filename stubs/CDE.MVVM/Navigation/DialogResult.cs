@@ -1,4 +1,4 @@
-// Stand-in for the maker's MVVM framework: the result of a dialog. The names of a confirming answer stand for one value.
+// Stand-in for the maker's MVVM framework: the result of a dialog. The names of a confirming answer stand for one value, Negative is a dialog's cancel.
 namespace CDE.MVVM.Navigation
 {
     public enum DialogResult
@@ -12,8 +12,8 @@ namespace CDE.MVVM.Navigation
         Positive = OkOrYes,
         Submit = OkOrYes,
         No,
-        Negative = No,
         Cancel,
+        Negative = Cancel,
         Back,
         Failed
     }

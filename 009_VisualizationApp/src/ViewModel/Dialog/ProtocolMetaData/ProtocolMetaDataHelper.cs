@@ -25,7 +25,7 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
         /// Permission that decides whether the metadata dialog is shown instead of the silent
         /// refresh.
         /// </summary>
-        private const Permission SHOW_DIALOG_FOR_PERMISSION = Permission.Developer;
+        private const Permission SHOW_DIALOG_FOR_PERMISSION = Permission.Service;
 
         /// <summary>
         /// Looks up the connection by ID and refreshes its metadata. Throws ArgumentException for a
@@ -49,7 +49,7 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
             }
 
             // A true value takes the silent path below, and false opens the dialog. So a forced
-            // background update, or any permission other than Developer, skips the dialog.
+            // background update, or any permission other than Service, skips the dialog.
             bool showDialog = doForceBackgroundUpdate || connection.StatusInfo.CurrentPermission != SHOW_DIALOG_FOR_PERMISSION;
             IProtocolMetaDataModel metaDataModel = SimpleIoc.Default.GetInstance<IProtocolMetaDataModel>();
             // The same instance is filled in place by both paths and then returned. Changes to it
@@ -221,9 +221,9 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
                     metaData.ManufacturerId = boilerInfo.ManufacturerId;
                 }
             }
-            // The technician name is looked up only under Developer. Every other permission gets
+            // The technician name is looked up only under Service. Every other permission gets
             // "?".
-            if (connection.StatusInfo.CurrentPermission == Permission.Developer)
+            if (connection.StatusInfo.CurrentPermission == Permission.Service)
             {
                 string serviceTechnician = GetServiceTechnicianName(connection.ConnectionInfo.ConnectionId);
                 // "?" stands in when no license user has a usable name, so the header field is
