@@ -61,5 +61,14 @@ namespace Visualization.Tests.App
                 Assert.True((await SimpleIoc.Default.GetInstance<IDataSourceManager>().CloseDataSourceAsync(sourceId, true, true)).WasSuccessful);
             }
         }
+
+        [Fact]
+        public async Task ASerialPortThatCannotBeOpenedIsAnInterfaceError()
+        {
+            var arguments = CommandLine.ParseArguments(new[] { "--mode", "serial", "--type", "ltc", "--port", "COM99", "--code", "1234" });
+            var settings = SimpleIoc.Default.GetInstance<IConnectionEstablishmentModel>().CreateConnectSettingsFromCommandLineArguments(arguments).Single();
+
+            Assert.Equal(ConnectResultCode.InterfaceError, (await ConnectAsync(settings)).ResultCode);
+        }
     }
 }

@@ -160,6 +160,10 @@ namespace Communication.Legacy.Client
 
                     return result;
                 }
+                catch (Medium.SerialPortOpeningException)
+                {
+                    return ConnectResultCode.InterfaceError;
+                }
                 catch (Exception ex)
                 {
                     _Logger.Error("[ApiClient.ConnectAsync] Connecting to the legacy controller failed.", ex);
