@@ -114,8 +114,9 @@ namespace LegacyController
             {
                 // the listener was stopped
             }
-            catch (ObjectDisposedException)
+            catch (Exception e) when (e is ObjectDisposedException || e is InvalidOperationException)
             {
+                // the stand-in was disposed before the loop began to listen
             }
         }
 
