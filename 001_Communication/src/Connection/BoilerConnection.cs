@@ -90,8 +90,8 @@ namespace Communication.Connection {
                 return dataService;
             });
 
-            // These four handlers are removed again in CloseConnectionAsync. Subscribe a new
-            // client event there too, or it keeps firing after close.
+            // These four handlers are removed again in CloseConnectionAsync and Dispose. Subscribe
+            // a new client event there too, or it keeps firing after close.
             _ApiClient.OnNewErrorLog += OnNewErrorLog;
             _ApiClient.OnConnectionStatusChanged += OnApiClientConnectionStatusChanged;
             _ApiClient.OnForcingEnabledChanged += OnApiClientForcingEnabledChanged;
@@ -414,6 +414,11 @@ namespace Communication.Connection {
             }
 
             _IsDisposed = true;
+
+            _ApiClient.OnConnectionStatusChanged -= OnApiClientConnectionStatusChanged;
+            _ApiClient.OnNewErrorLog -= OnNewErrorLog;
+            _ApiClient.OnForcingEnabledChanged -= OnApiClientForcingEnabledChanged;
+            _ApiClient.OnConfigurationChanged -= OnApiClientConfigurationChanged;
 
             if (_LazyDataService.IsValueCreated) {
                 _LazyDataService.Value?.SafeDispose();
