@@ -6,7 +6,7 @@ namespace Communication.Common.Api
 {
     public sealed class ApiExceptionHandler
     {
-        private static ApiExceptionHandler _Instance;
+        private static ApiExceptionHandler _Instance = new ApiExceptionHandler();
 
         private ApiExceptionHandler()
         {
