@@ -25,6 +25,6 @@ namespace Communication.Common.Api.Requests.System
 
         /// <inheritdoc />
         internal override IResponse CreateResponse(ResponseState.StatusCode statusCode)
-            => new SetSystemConfigurationResponse(statusCode);
+            => new GetSystemConfigurationResponse(statusCode);
     }
 }
