@@ -52,6 +52,6 @@ namespace Communication.Common.Api.Requests.System
 
         /// <inheritdoc />
         internal override IResponse CreateResponse(ResponseState.StatusCode statusCode)
-            => new GetSystemConfigurationResponse(statusCode);
+            => new SetSystemConfigurationResponse(statusCode);
     }
 }
