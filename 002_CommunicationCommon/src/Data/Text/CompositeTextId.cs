@@ -114,10 +114,15 @@ namespace Communication.Common.Data.Text
 		public override bool Equals(object obj) => ReferenceEquals(this, obj) || obj is CompositeTextId obj2 && this.Equals(obj2);
 
 		/// <summary>
-		/// Hashes the array reference, not its contents, so two equal composites built from
-		/// different arrays may hash differently.
+		/// Hashes the tokens in order, so equal composites built from different arrays hash alike.
 		/// </summary>
-		public override int GetHashCode() => HashCode.Combine(this._Tokens, this.IsEmpty);
+		public override int GetHashCode()
+		{
+			var hash = new HashCode();
+			foreach(var token in this._Tokens)
+				hash.Add(token);
+			return hash.ToHashCode();
+		}
 
 		public static bool operator ==(CompositeTextId left, CompositeTextId right) => Object.Equals(left, right);
 		public static bool operator !=(CompositeTextId left, CompositeTextId right) => !Object.Equals(left, right);
