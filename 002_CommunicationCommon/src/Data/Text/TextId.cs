@@ -52,10 +52,9 @@ namespace Communication.Common.Data.Text
 		#region Equality
 
 		/// <summary>
-		/// Only a string compares equal here, so Equals(object) returns false for another TextId;
-		/// use the typed Equals or the operator.
+		/// Another TextId of the same type or a string with the same key compares equal here.
 		/// </summary>
-		public override bool Equals(object obj) => obj is string str && (this._TextId ?? String.Empty).Equals(str, StringComparison.Ordinal);
+		public override bool Equals(object obj) => obj is TextId other ? other.GetType() == this.GetType() && this.Equals(other) : obj is string str && (this._TextId ?? String.Empty).Equals(str, StringComparison.Ordinal);
 
 		public override int GetHashCode()
 		{
