@@ -184,7 +184,16 @@ namespace Communication.Common.Values.Concrete
         /// <inheritdoc />
         public override int GetHashCode()
         {
-            return Value.GetHashCode();
+            // Value is compared with a tolerance, so only the exactly compared members are hashed.
+            unchecked
+            {
+                var hash = Timestamp.GetHashCode();
+                hash = (hash * 397) ^ DecimalsAccuracy;
+                hash = (hash * 397) ^ Minimum.GetHashCode();
+                hash = (hash * 397) ^ Maximum.GetHashCode();
+                hash = (hash * 397) ^ DefaultValue.GetHashCode();
+                return hash;
+            }
         }
 
         /// <summary>
