@@ -4,8 +4,8 @@
  * selectable keys and the default key to StringSelectionValue and only stores the manual id and
  * the mode itself. The factories create zeroed automatic or manual instances. AsTrendValue reports
  * whichever option id the mode selects, so trends show ids rather than texts. EqualsValueMembers
- * does its own comparison instead of calling the base one, adding the manual id to the value,
- * default key and key array.
+ * does its own comparison instead of calling the base one, adding the manual id and the mode to
+ * the value, default key and key array.
  */
 using System;
 using System.Linq;
@@ -108,7 +108,7 @@ namespace Communication.Common.Values.Concrete
 
         /// <summary>
         /// Compares the current option, the default key (two nulls count as equal for int?), the
-        /// manual option and the key arrays passed through object.Equals.
+        /// manual option, the mode and the key arrays passed through object.Equals.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private bool EqualsValueMembers(ManualStringSelectionValue other)
@@ -116,6 +116,7 @@ namespace Communication.Common.Values.Concrete
             return this.Value == other.Value
                    && this.DefaultValue == other.DefaultValue
                    && this.ManualValue == other.ManualValue
+                   && this.Mode == other.Mode
                    && object.Equals(this.SelectableValueKeys, other.SelectableValueKeys);
         }
 
