@@ -1,7 +1,7 @@
 /*
  * Holds a point of time as a whole number of minutes and reports that number directly as its trend
  * value. EqualsIgnoreTimestamp goes through the private EqualsValueMembers, while the typed Equals
- * compares the minute counts directly. The hash and the operators build on the same integer.
+ * also requires equal timestamps. The hash and the operators build on the same integer.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -52,7 +52,7 @@ namespace Communication.Common.Values.Concrete
 
             // Cannot use other.Equals: then we would get a recursive call.
             return ReferenceEquals(this, other)
-                   || this.Value.Equals(other.Value);
+                   || this.Timestamp == other.Timestamp && this.EqualsValueMembers(other);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
