@@ -92,7 +92,10 @@ namespace Communication.Common.Values.Concrete
             // The nullable default compares equal when both are null or both hold the same key.
             return this.Value == other.Value
                    && this.DefaultValue == other.DefaultValue
-                   && object.Equals(this.SelectableValueKeys, other.SelectableValueKeys);
+                   && (ReferenceEquals(this.SelectableValueKeys, other.SelectableValueKeys)
+                       || this.SelectableValueKeys != null
+                       && other.SelectableValueKeys != null
+                       && this.SelectableValueKeys.SequenceEqual(other.SelectableValueKeys));
         }
 
         /// <inheritdoc />
@@ -111,7 +114,7 @@ namespace Communication.Common.Values.Concrete
         {
             // Value is not part of the hash, so two instances that differ only in the selected id
             // share one.
-            return HashCode.Combine(this.SelectableValueKeys, this.DefaultValue);
+            return HashCode.Combine(this.SelectableValueKeys?.Length, this.DefaultValue);
         }
 
         /// <inheritdoc />
