@@ -56,8 +56,7 @@ namespace Communication.Common.Values.Descriptor
         }
 
         /// <summary>
-        /// Private; these constructors leave StepWidth at 0.0, not at the -1 "no step" value, since
-        /// it is never set here.
+        /// Private; these constructors set StepWidth to the -1 "no step" value.
         /// </summary>
         private FloatValueDescriptor(string id, int decimals, string minValueId, string maxValueId, float defaultValue) : base(id, minValueId, maxValueId, defaultValue)
         {
@@ -68,6 +67,7 @@ namespace Communication.Common.Values.Descriptor
             }
 
             Decimals = decimals;
+            StepWidth = -1;
         }
 
         /// <summary>
@@ -82,6 +82,7 @@ namespace Communication.Common.Values.Descriptor
             }
 
             Decimals = decimals;
+            StepWidth = -1;
         }
 
         /// <summary>
@@ -96,6 +97,7 @@ namespace Communication.Common.Values.Descriptor
             }
 
             Decimals = decimals;
+            StepWidth = -1;
         }
 
         /// <summary>
