@@ -218,12 +218,16 @@ namespace Communication.Common.Values.Service
 
         /// <summary>
         /// Locks are always taken subscriptions first, then subscribed ids; other code must keep
-        /// this order to avoid deadlock.
+        /// this order to avoid deadlock. The enabled flag is checked and set under both locks, but
+        /// the hooks run outside them: a derived service may wait in OnDisable for a poll whose
+        /// notifications take the subscriptions lock.
         /// </summary>
         private void RebuildValuesOfInterestList()
         {
             List<string>? idsChanged = null;
             List<string> oldSubscribedIds;
+            bool enable;
+            bool disable;
             lock (_SubscriptionsLock)
             {
                 lock (_SubscribedValueIdsLock)
@@ -244,18 +248,21 @@ namespace Communication.Common.Values.Service
                     {
                         idsChanged = _SubscribedValueIds.ToList();
                     }
+
+                    // True when the current list of subscribed ids is non-empty, whether or not it
+                    // changed.
+                    var bothCollectionsAreNotEmpty = _SubscribedValueIds.Count != 0;
+                    enable = bothCollectionsAreNotEmpty && !_IsEnabled;
+                    disable = !bothCollectionsAreNotEmpty && _IsEnabled;
+                    _IsEnabled = bothCollectionsAreNotEmpty;
                 }
             }
 
-            // True when the ids changed to a non-empty list, and also when nothing changed (null
-            // != 0); false only when the list became empty.
-            var bothCollectionsAreNotEmpty = idsChanged?.Count != 0;
             // Enable runs before OnSubscriptionsChanged so the derived service is active when it
             // gets the new ids; disable runs after it.
-            if (bothCollectionsAreNotEmpty && !_IsEnabled)
+            if (enable)
             {
                 Logger.Debug("Enabling value data service...");
-                _IsEnabled = true;
                 OnEnable();
             }
 
@@ -264,10 +271,9 @@ namespace Communication.Common.Values.Service
                 OnSubscriptionsChanged(oldSubscribedIds, idsChanged);
             }
 
-            if (!bothCollectionsAreNotEmpty && _IsEnabled)
+            if (disable)
             {
                 Logger.Debug("Disabling value data service...");
-                _IsEnabled = false;
                 OnDisable();
             }
         }
@@ -304,7 +310,10 @@ namespace Communication.Common.Values.Service
             var now = DateTime.Now;
             lock (_SubscriptionsLock)
             {
-                foreach (var observer in _Subscriptions)
+                // A copy is walked, so an observer may unregister or change its subscription from
+                // inside its callback; the lock stays held, so UnregisterObserver still waits for a
+                // running notification.
+                foreach (var observer in _Subscriptions.ToList())
                 {
                     var interestedIds = observer.SubscribedIds;
                     var mode = observer.NotifyMode;
