@@ -483,9 +483,8 @@ namespace Communication.Legacy.InternalApi
             var expectsCallbackByList = _ExpectedCallbackParamId == LIST_EXPECTED;
             // Here either condition is enough, unlike the heating time and parameter checks, which
             // need both the type and the ID to match.
-            if (shouldSaveExpected || expectsCallbackByList)
+            if ((shouldSaveExpected || expectsCallbackByList) && SaveExpectedMessage(parsedData, errorCode))
             {
-                SaveExpectedMessage(parsedData, errorCode);
                 return;
             }
 
