@@ -775,11 +775,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                     days = Convert.ToByte(DateTime.DaysInMonth(years + 2000, months));
                 }
 
-                if (hours < 1)
-                {
-                    hours = 1;
-                }
-                else if (hours > 23)
+                if (hours > 23)
                 {
                     hours = 23;
                 }
