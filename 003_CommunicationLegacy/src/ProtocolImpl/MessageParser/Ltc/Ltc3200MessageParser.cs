@@ -173,9 +173,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 			var msgData = new ParameterListEntryReply();
 			// Only Id (at offset 1) and the value (at offset 7) are read. Bytes 2 to 6 are skipped
 			// and bytes past 8 are ignored.
-			if (8 > payload.Length)
+			if (9 > payload.Length)
 			{
-				LogError("Unexpected payload length.", $"Expected minimum: 8, Actual: {payload.Length}");
+				LogError("Unexpected payload length.", $"Expected minimum: 9, Actual: {payload.Length}");
 				MessageCallback.Callback(msgData, ErrorCode.FormatError);
 				return false;
 			}
