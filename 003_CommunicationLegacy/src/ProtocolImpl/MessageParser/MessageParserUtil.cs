@@ -297,8 +297,10 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser
                     null);
                 target = LanguageIndex.English;
             }
-
-            target = (LanguageIndex)rawValue;
+            else
+            {
+                target = (LanguageIndex)rawValue;
+            }
             offset += 1;
         }
 
