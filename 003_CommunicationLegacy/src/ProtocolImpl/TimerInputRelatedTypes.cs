@@ -109,9 +109,9 @@ namespace Communication.Legacy.ProtocolImpl
             return "ErrorListEntryReply: " +
                             $"{nameof(Next)}={Next}, " +
                             $"{nameof(ErrorNr)}={ErrorNr}, " +
-                            $"{nameof(AreaTypeFlags)}={AreaTypeFlags}" +
-                            $"{nameof(Status)}={Status}" +
-                            $"{nameof(ErrorTimeStamp)}={ErrorTimeStamp}" +
+                            $"{nameof(AreaTypeFlags)}={AreaTypeFlags}, " +
+                            $"{nameof(Status)}={Status}, " +
+                            $"{nameof(ErrorTimeStamp)}={ErrorTimeStamp}, " +
                             $"ErrorText={ErrorText}";
         }
     }
@@ -403,7 +403,7 @@ namespace Communication.Legacy.ProtocolImpl
         public override string ToString()
         {
             var sb = new StringBuilder();
-            sb.AppendLine("AnalogOutputValuesByIdReply {");
+            sb.AppendLine("AnalogOutputValuesByIdCall {");
             Ids?.ForEach(x =>
             {
                 sb.Append("ID=");
