@@ -151,8 +151,8 @@ namespace Communication.Legacy.Service
             base.Dispose();
 
             //NOTE: Pause timer completely to ensure the timer callback doesn't fire anymore after timer has been disposed
-            _RequestTimer.UnsubscribeElapsed(TimerElapsedCallback);
-            _RequestTimer.Stop();
+            _RequestTimer?.UnsubscribeElapsed(TimerElapsedCallback);
+            _RequestTimer?.Stop();
             _RequestTimer = null;
             _ConnectionProxy = null;
 
