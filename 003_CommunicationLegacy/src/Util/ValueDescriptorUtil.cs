@@ -194,7 +194,7 @@ namespace Communication.Legacy.Util
                     isReadonly = false;
                     if(!string.IsNullOrEmpty(additionalErrorInfo))
                         {
-                        reportErrorAsError = true; // time schedules might support the scanned LTC version, but this legacy GSC version might not
+                        reportErrorAsError = false; // time schedules might support the scanned LTC version, but this legacy GSC version might not
                         }
 
                     break;
