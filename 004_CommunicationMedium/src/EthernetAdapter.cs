@@ -99,8 +99,7 @@ namespace Communication.Medium
         #region Public Methods
 
         /// <summary>
-        /// Idempotent through IsDisposed; Init sets neither IsDisposed back nor IsReady to false
-        /// here.
+        /// Idempotent through IsDisposed; also sets IsReady to false.
         /// </summary>
         public void Close()
         {
@@ -114,6 +113,7 @@ namespace Communication.Medium
                 // read exception as shutdown and does not log it.
                 IsDisposed = true;
                 _ReceiveThreadActive = false;
+                IsReady = false;
                 if (_TcpClient != null)
                 {
                     _TcpClient.Client?
@@ -143,8 +143,8 @@ namespace Communication.Medium
         }
 
         /// <summary>
-        /// Write errors are only logged, and DataSent is raised even when nothing was written or
-        /// the stream is null.
+        /// Write errors are only logged and suppress DataSent; DataSent is still raised when the
+        /// stream is null.
         /// </summary>
         public void Send(IReadOnlyList<byte> data)
         {
@@ -156,10 +156,11 @@ namespace Communication.Medium
             catch (Exception ex)
             {
                 _Logger.Error("Sending error", ex);
+                return;
             }
 
-            // Local time here, while received data is stamped in UTC.
-            DataSent?.Invoke(this, new AdapterDataEventArgs(data, DateTime.Now));
+            // Stamped in UTC, like received data.
+            DataSent?.Invoke(this, new AdapterDataEventArgs(data, DateTime.UtcNow));
         }
 
         public ICommunicationAdapter.ReestablishResult ReestablishConnection()
@@ -168,9 +169,10 @@ namespace Communication.Medium
             {
                 _Logger.Info($"{nameof(EthernetAdapter)} is starting a reconnection attempt");
 
-                // Close marks the adapter disposed; Init below reconnects but IsDisposed stays
-                // true afterwards.
+                // Close marks the adapter disposed; it is marked live again before Init below
+                // reconnects.
                 Close();
+                IsDisposed = false;
                 // Short pause between tearing down and reconnecting.
                 Thread.Sleep(500);
                 Init();
@@ -205,7 +207,16 @@ namespace Communication.Medium
         private void Init()
         {
             _TcpClient = new TcpClient();
-            _TcpClient.Connect(_EndPoint);
+            try
+            {
+                _TcpClient.Connect(_EndPoint);
+            }
+            catch
+            {
+                _TcpClient.Dispose();
+                _TcpClient = null;
+                throw;
+            }
             _TcpClient.NoDelay = true; // https://en.wikipedia.org/wiki/Nagle%27s_algorithm
 
             _Stream = _TcpClient.GetStream();
@@ -226,8 +237,7 @@ namespace Communication.Medium
 
         private void ReceiveLoop()
         {
-            // The buffer is reused for every read, so a full-buffer event hands handlers the live
-            // array that the next read overwrites.
+            // The buffer is reused for every read, so every event hands handlers a copy.
             byte[] readBuffer = new byte[READ_BUFFER_SIZE];
             try
             {
@@ -240,7 +250,7 @@ namespace Communication.Medium
 
                     if (numberOfRead == READ_BUFFER_SIZE)
                     {
-                        DataReceived?.Invoke(this, new AdapterDataEventArgs(readBuffer, timestamp));
+                        DataReceived?.Invoke(this, new AdapterDataEventArgs(readBuffer.ToArray(), timestamp));
                     }
                     else if (numberOfRead > 0)
                     {
@@ -250,16 +260,18 @@ namespace Communication.Medium
                     }
                     else
                     {
-                        // sleep a little to reduce CPU load
-                        Thread.Sleep(10);
+                        // the remote peer closed the connection
+                        _ReceiveThreadActive = false;
+                        IsReady = false;
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Any read error ends the thread for good; readiness is not reset and no reconnect
+                // Any read error ends the thread for good and clears readiness; no reconnect
                 // happens here.
                 if (_ReceiveThreadActive) _Logger.Error("Receive error", ex);
+                IsReady = false;
             }
         }
 
