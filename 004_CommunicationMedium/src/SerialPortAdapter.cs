@@ -258,7 +258,7 @@ namespace Communication.Medium
 
                         try
                         {
-                            openThread.Join();
+                            openThread.Join(1500);
                         }
                         catch (Exception)
                         {
@@ -674,13 +674,22 @@ namespace Communication.Medium
             {
                 _Logger.Info($"{nameof(SerialPortAdapter)} is starting a reconnection attempt");
 
-                Close();
-                Thread.Sleep(500);
-                // The result of the open is ignored, so Success is reported even if the port stays
-                // closed.
-                OpenSerialPort();
+                lock (_Lock)
+                {
+                    Close();
+                }
 
-                return ICommunicationAdapter.ReestablishResult.Success;
+                Thread.Sleep(500);
+                // Success is reported only if the port is open afterwards.
+                bool opened;
+                lock (_Lock)
+                {
+                    opened = OpenSerialPort();
+                }
+
+                return opened
+                    ? ICommunicationAdapter.ReestablishResult.Success
+                    : ICommunicationAdapter.ReestablishResult.Failed;
             }
             catch (Exception ex)
             {
