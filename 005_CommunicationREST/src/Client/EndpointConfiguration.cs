@@ -45,9 +45,11 @@ internal static class EndpointConfiguration
       if (arguments is IpEndPointConnectArguments ip)
       {
          // IPEndPoint.ToString puts IPv6 addresses in brackets when the port is included. The
-         // address alone has no brackets, so an IPv6 websocket address built from it has no
-         // brackets either.
-         return doIncludePort ? ip.IpEndPoint.ToString() : ip.IpEndPoint.Address.ToString();
+         // address alone has no brackets, so an IPv6 address is put in brackets here.
+         return doIncludePort ? ip.IpEndPoint.ToString()
+            : ip.IpEndPoint.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
+               ? $"[{ip.IpEndPoint.Address.ToString()}]"
+               : ip.IpEndPoint.Address.ToString();
       }
       if (arguments is HostnameEndPointConnectArguments hostname)
       {
