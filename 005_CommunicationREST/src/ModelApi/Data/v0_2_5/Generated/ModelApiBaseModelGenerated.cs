@@ -66,6 +66,10 @@ namespace Communication.REST.ModelApi.Data.v0_2_5.Generated
 
         public override Object ReadJson(JsonReader reader, Type objectType, Object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
             var json = JObject.Load(reader);
             if (!json.TryGetValue("_Type", StringComparison.Ordinal, out JToken jsonText))
             {
