@@ -22,8 +22,8 @@ namespace Communication.REST.ModelApi.Protocol
             }
 
             // ToString(3) throws if the version has fewer than three components, for example new
-            // Version(1, 0).
-            string versionString = version.ToString(3);
+            // Version(1, 0), so such a version is formatted with the components it has.
+            string versionString = version.Build >= 0 ? version.ToString(3) : version.ToString();
             Logger.Default().Debug($"[{nameof(ModelApiProtocolFactory)}.{nameof(GetApi)}] Requesting model API version " + versionString);
 
             IModelApiProtocol api = null;
