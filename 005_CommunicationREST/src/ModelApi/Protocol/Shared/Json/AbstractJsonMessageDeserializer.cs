@@ -57,11 +57,11 @@ namespace Communication.REST.ModelApi.Protocol.Shared.Json
                 throw new MandatoryValueException($"Key '{key}' not found. Caller: {caller}");
             }
             // A key present with a null token is treated like a missing key for mandatory values.
-            if (jToken == null & isMandatory)
+            if ((jToken == null || jToken.Type == JTokenType.Null) & isMandatory)
             {
                 throw new MandatoryValueException($"Value for '{key}' was null. Caller: {caller}");
             }
-            return jToken;
+            return jToken?.Type == JTokenType.Null ? null : jToken;
         }
 
         protected JObject GrabJObject(JObject jObject, string key, bool isMandatory, [CallerMemberName] string caller = null)
@@ -71,8 +71,8 @@ namespace Communication.REST.ModelApi.Protocol.Shared.Json
             {
                 return null;
             }
-            // Any present token that is not an object, including a JSON null token, is a type
-            // error rather than an absent value.
+            // Any present non-null token that is not an object is a type error rather than an
+            // absent value.
             if (!(jValue is JObject oValue))
             {
                 throw new TemplateParserException($"Value for '{key}' was of unexpected type. Expected: '{nameof(JObject)}', Actual: '{jValue.GetType().Name}'. Caller: {caller}");
