@@ -71,11 +71,11 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1
 
             DateTime timestamp = ConvertTimestamp(uiStructureMessage.Timestamp);
             // A timestamp at or before the epoch year, for example a zero or missing value, counts
-            // as invalid. The replacement is UTC while converted timestamps are local time.
+            // as invalid. The replacement is local time, like the converted timestamps.
             if (timestamp.Year <= DateTime.UnixEpoch.Year)
             {
                 Logger.Default().Fatal($"[{nameof(MessageInterpreter)}.{nameof(GetUiStructure)}] Invalid message timestamp: {timestamp}. Setting timestamp to now.");
-                timestamp = DateTime.UtcNow;
+                timestamp = DateTime.Now;
             }
             uiStructure = modelApiDtoConverter.ParseUiStructureJson(uiStructureJObject, timestamp);
             return result;
