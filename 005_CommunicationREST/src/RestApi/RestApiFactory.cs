@@ -53,7 +53,7 @@ namespace Communication.REST.RestApi
                 throw new ArgumentNullException(nameof(context));
             }
 
-            var textVersion = version.ToString(3);
+            var textVersion = version.Build >= 0 ? version.ToString(3) : version.ToString();
 
             Logger.Default().Debug($"[{nameof(RestApiFactory)}.{nameof(GetApi)}] Requesting REST API version " + textVersion);
 
