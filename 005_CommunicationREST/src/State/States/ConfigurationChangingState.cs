@@ -22,6 +22,7 @@ namespace Communication.REST.State.States
         private const int WAITING_FOR_UI_STRUCTURE_READY_POLLING_MS = 250;
 
         private CancellationTokenSource _TimeoutCancellationTokenSource;
+        private readonly object _TokenSourceLock = new object();
         private Task _ReloadTask;
         private volatile bool _DidReceiveUiStructureAvailableEvent;
         private ModelApiEvent _ReceivedUiStructureEvent;
@@ -40,12 +41,12 @@ namespace Communication.REST.State.States
 
             // The reload runs in the background so that entering the state does not block.
             // OnExitAsync waits for it to finish.
+            // The timeout covers only the wait for the event. It is replaced below before the
+            // reload starts.
+            _TimeoutCancellationTokenSource = new CancellationTokenSource(
+                TimeSpan.FromSeconds(WAITING_FOR_UI_STRUCTURE_READY_TIMEOUT_SEC));
             _ReloadTask = Task.Run(async () =>
             {
-                // The timeout covers only the wait for the event. It is replaced below before the
-                // reload starts.
-                _TimeoutCancellationTokenSource = new CancellationTokenSource(
-                    TimeSpan.FromSeconds(WAITING_FOR_UI_STRUCTURE_READY_TIMEOUT_SEC));
                 
                 if (!await WaitForUiStructureAvailableEventAsync(_TimeoutCancellationTokenSource.Token).ConfigureAwait(false))
                 {
@@ -55,10 +56,13 @@ namespace Communication.REST.State.States
                 }
                 
                 // Get new tokens
-                _TimeoutCancellationTokenSource.SafeDispose(nameof(OnEnterAsync));
-                // This fresh source has no timeout, so the reload is limited only by a cancel from
-                // OnExitAsync.
-                _TimeoutCancellationTokenSource = new CancellationTokenSource();
+                lock (_TokenSourceLock)
+                {
+                    _TimeoutCancellationTokenSource.SafeDispose(nameof(OnEnterAsync));
+                    // This fresh source has no timeout, so the reload is limited only by a cancel from
+                    // OnExitAsync.
+                    _TimeoutCancellationTokenSource = new CancellationTokenSource();
+                }
 
                 // The event payload is tried first. The REST request is the fallback when the
                 // payload is missing or incomplete.
@@ -82,7 +86,10 @@ namespace Communication.REST.State.States
 
             // Cancelling makes a pending wait or reload finish early, so the await below does not
             // hang for up to 60 seconds.
-            _TimeoutCancellationTokenSource?.Cancel();
+            lock (_TokenSourceLock)
+            {
+                _TimeoutCancellationTokenSource?.Cancel();
+            }
 
             var task = _ReloadTask;
             if (task != null) await task.ConfigureAwait(false);
