@@ -44,10 +44,12 @@ namespace Communication.REST.State.States
             try
             {
                 var shouldRetry = false;
+                var isRetry = false;
                 do
                 {
                     // This is reset on every pass so that a retry that succeeds, or fails without
                     // a key error, ends the loop.
+                    isRetry = shouldRetry;
                     shouldRetry = false;
                     try
                     {
@@ -58,7 +60,7 @@ namespace Communication.REST.State.States
                     catch (Org.BouncyCastle.Security.InvalidKeyException e)
                     {
                         Logger.Fatal("[InitialConnectState.OnEnterAsync] Invalid API key.", e);
-                        if (shouldRetry)
+                        if (isRetry)
                             throw;
 
                         Logger.Info($"[InitialConnectState.OnEnterAsync] Retry with a new pairing run.");
