@@ -57,10 +57,20 @@ namespace Communication.REST.Utils.Json
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            // Any Float token becomes float, even when the target type is double or decimal, so
-            // double precision is lost: 0.1 comes back as 0.1f widened to about 0.100000001.
+            // A Float token becomes float for float and untyped targets; double and decimal
+            // targets get their own type, so they keep their precision.
             if (reader.TokenType == JsonToken.Float)
             {
+                if (objectType == DOUBLE_TYPE)
+                {
+                    return Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
+                }
+
+                if (objectType == DECIMAL_TYPE)
+                {
+                    return Convert.ToDecimal(reader.Value, CultureInfo.InvariantCulture);
+                }
+
                 // convert from double literal to float
                 return Convert.ToSingle(reader.Value, CultureInfo.InvariantCulture);
             }
