@@ -64,7 +64,7 @@ namespace Communication.REST.WebSocket
 					: webSocketUrl, NumberStyles.Integer, CultureInfo.InvariantCulture);
 
 				// secure socket determined by url
-				bool isSecureWebSocket = webSocketUrl.StartsWith("wss://", StringComparison.Ordinal);
+				bool isSecureWebSocket = webSocketUrl.StartsWith("wss://", StringComparison.OrdinalIgnoreCase);
 
 				result = new WebSocketEndpointInfo(port, isSecureWebSocket, webSocketUrl);
 				return true;
