@@ -131,6 +131,19 @@ namespace Communication.REST.WebSocket
 				return false;
 			}
 
+			// stop worker threads left from a previous session before starting new ones; a worker
+			// that calls Connect itself is not joined, it ends on the cancelled token
+			if (_ReceiveThread != null || _ProcessThread != null)
+			{
+				_CancellationTokenSource?.Cancel();
+				if (_ReceiveThread != Thread.CurrentThread) _ReceiveThread?.Join();
+				if (_ProcessThread != Thread.CurrentThread) _ProcessThread?.Join();
+				_ReceiveThread = null;
+				_ProcessThread = null;
+				_CancellationTokenSource?.Dispose();
+				_CancellationTokenSource = null;
+			}
+
 			// create cancellation token source if not yet made
 			if (_CancellationTokenSource == null)
 			{
@@ -440,15 +453,20 @@ namespace Communication.REST.WebSocket
 						int bufCount = _ProcessBuffer.Count;
 						// Callbacks run on this thread, one after another, in receive order; a
 						// throwing callback skips the rest of the batch.
-						for (int i = 0; i < bufCount; i++)
+						try
 						{
-							WebSocketMessage message = _ProcessBuffer[i];
+							for (int i = 0; i < bufCount; i++)
+							{
+								WebSocketMessage message = _ProcessBuffer[i];
 
-							_ReceiveCallback.OnMessageReceived(in message);
+								_ReceiveCallback.OnMessageReceived(in message);
+							}
 						}
-
-						// done !
-						_ProcessBuffer.Clear();
+						finally
+						{
+							// done !
+							_ProcessBuffer.Clear();
+						}
 
 						// trim down
 						if (_ProcessBuffer.Capacity > DEFAULT_MESSAGE_BUFFERS_SIZE && bufCount < DEFAULT_MESSAGE_BUFFERS_SIZE)
