@@ -100,9 +100,9 @@ namespace Common.Email
 
                 foreach (Tuple<string, string> receiverNameAndAddress in receiverNamesAndAddresses)
                 {
-                    // Recipients without a display name are dropped silently even when the address
-                    // is present; a null tuple entry throws.
-                    if (!string.IsNullOrEmpty(receiverNameAndAddress.Item1) && !string.IsNullOrEmpty(receiverNameAndAddress.Item2))
+                    // Recipients without an address are skipped; a display name is optional; a
+                    // null tuple entry throws.
+                    if (!string.IsNullOrEmpty(receiverNameAndAddress.Item2))
                     {
                         mimeMessage.To.Add(new MailboxAddress(System.Text.Encoding.UTF8, receiverNameAndAddress.Item1, receiverNameAndAddress.Item2));
                     }
@@ -314,8 +314,8 @@ namespace Common.Email
                 // empty check.
                 foreach ((string addressName, string address) in receiverNamesAndAddresses)
                 {
-                    // Like the synchronous pair overload, an entry with an empty name is skipped.
-                    if (!string.IsNullOrEmpty(addressName) && !string.IsNullOrEmpty(address))
+                    // Like the synchronous pair overload, an entry with an empty address is skipped.
+                    if (!string.IsNullOrEmpty(address))
                     {
                         mimeMessage.To.Add(new MailboxAddress(System.Text.Encoding.UTF8, addressName, address));
                     }
