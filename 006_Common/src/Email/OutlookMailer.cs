@@ -62,7 +62,7 @@ namespace Common.Email
                 // First-fit: each file goes to the first batch it fits in. With files of 3000,
                 // 2000 and 1000 KB the batches become 3000+1000 and 2000. A single file of 4096 KB
                 // or more still gets its own batch.
-                foreach (KeyValuePair<string, double> kvp in fileWithSizes.Where(x => x.Value > 0))
+                foreach (KeyValuePair<string, double> kvp in fileWithSizes)
                 {
                     // Strict less-than, so a batch never reaches exactly MAXSIZE_MAIL.
                     AttachmentBatch batch = batches.FirstOrDefault(x => x.Size + kvp.Value < MAXSIZE_MAIL);
@@ -73,7 +73,7 @@ namespace Common.Email
                         batches.Add(batch);
                     }
 
-                    batch.Size += kvp.Value;
+                    batch.Size += Math.Max(kvp.Value, 0);
                     batch.Attachments.Add(kvp.Key);
                 }
 
@@ -85,7 +85,7 @@ namespace Common.Email
             }
             else
             {
-                // This path includes unreadable files, while the batched path drops them.
+                // This path includes unreadable files, as the batched path does.
                 SendEmailWithAttachments(outlook, subject, body, recipients, attachments, automaticSend);
             }
         }
@@ -119,7 +119,7 @@ namespace Common.Email
                 mailItem.HTMLBody = body;
                 mailItem.BodyFormat = Outlook.OlBodyFormat.olFormatHTML;
 
-                foreach (string element in attachments)
+                foreach (string element in attachments ?? new List<string>())
                 {
                     // olByValue embeds a copy of the file; a missing path throws from Outlook.
                     mailItem.Attachments.Add(element, Outlook.OlAttachmentType.olByValue, Type.Missing, Type.Missing);
