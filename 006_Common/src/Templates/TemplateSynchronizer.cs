@@ -35,6 +35,7 @@ namespace Common.Templates {
                 DirectoryUtil.TryCreateDirectoryWithPermissions(dirPath2, out bool _);
             }
 
+            bool copyFailed = false;
             foreach (string sourceFilePath in Directory.GetFiles(sourcePath, "*.*", SearchOption.AllDirectories)) {
                 string destFilePath = sourceFilePath.Replace(sourcePath, targetPath, StringComparison.Ordinal);
                 try {
@@ -42,10 +43,15 @@ namespace Common.Templates {
                     File.Copy(sourceFilePath, destFilePath, overwrite: true);
                 } catch (Exception e) {
                     Logger.Default().Error("Could not copy file " + sourceFilePath + " to " + destFilePath, e);
+                    copyFailed = true;
                 }
             }
 
             Logger.Default().Info("Finished to copy the files");
+
+            if (copyFailed) {
+                throw new IOException("Could not copy all template files to " + targetPath);
+            }
         }
 
         private static string AssemblyDirectory {
@@ -117,13 +123,20 @@ namespace Common.Templates {
                         logger.Warn("Failed to set version file hidden attribute.", e);
                     }
 
-                    // Copy schema templates
-                    logger.Info("Copy schema template files.");
-                    CopyData(templateFolderName, SCHEMA_TEMPLATES_SOURCE_NAME, schemaSubFolderName);
+                    try {
+                        // Copy schema templates
+                        logger.Info("Copy schema template files.");
+                        CopyData(templateFolderName, SCHEMA_TEMPLATES_SOURCE_NAME, schemaSubFolderName);
 
-                    // Copy trend templates
-                    logger.Info("Copy trend template files.");
-                    CopyData(templateFolderName, TREND_TEMPLATES_SOURCE_NAME, trendSubFolderName);
+                        // Copy trend templates
+                        logger.Info("Copy trend template files.");
+                        CopyData(templateFolderName, TREND_TEMPLATES_SOURCE_NAME, trendSubFolderName);
+                    } catch {
+                        // remove the version file so that the next run copies the templates again
+                        File.SetAttributes(destTemplateVersionPath, FileAttributes.Normal);
+                        File.Delete(destTemplateVersionPath);
+                        throw;
+                    }
                 }
             } catch (Exception e) {
                 logger.Error("Failed to copy template files.", e);
