@@ -8,6 +8,7 @@
 using System;
 using System.Threading;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace Common.Timer
 {
@@ -124,9 +125,10 @@ namespace Common.Timer
 
                 // The spacing error goes in as DelayMs and the lateness as TotalDelayMs. WaitOne
                 // holds the timer thread until the result from OnElapsed completes.
-                OnElapsed(this, new HighResolutionTimerElapsedEventArgs(timeFromLastCallMs, delay)).
-                    AsyncWaitHandle.WaitOne(); // Wait for everything to finish before we continue to the next iteration
-                                               // Which might be a expensive operation
+                IAsyncResult result = OnElapsed(this, new HighResolutionTimerElapsedEventArgs(timeFromLastCallMs, delay));
+                if (result is Task task) Task.WhenAny(task).Wait();
+                else result.AsyncWaitHandle.WaitOne(); // Wait for everything to finish before we continue to the next iteration
+                                                       // Which might be a expensive operation
 
                 if (!_IsRunning) return;
 
@@ -181,6 +183,7 @@ namespace Common.Timer
         public void Start()
         {
             if (_IsRunning) return;
+            _RaiseEarlyFlag = false;
             _IsRunning = true;
             _Thread = new Thread(ExecuteTimer)
             {
@@ -203,7 +206,7 @@ namespace Common.Timer
             RequestRaiseTimerElapsedEarly();
             // Join blocks until the timer thread returns, including any OnElapsed call still
             // running.
-            _Thread?.Join();
+            if (_Thread != Thread.CurrentThread) _Thread?.Join();
         }
 
         /// <summary>
