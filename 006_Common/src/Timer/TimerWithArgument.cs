@@ -47,6 +47,7 @@ namespace Common.Timer
             _RequestStop = false;
             // dueTime = Delay before invoking the callback
             // interval = The time interval between invocations of the callback. Specify System.Threading.Timeout.InfiniteTimeSpan to disable periodic signaling.
+            _Timer ??= new System.Threading.Timer(ElapsedWrapperWithParam);
             return _Timer!.Change(dueTime, interval);
         }
 
