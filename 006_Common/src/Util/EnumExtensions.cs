@@ -57,11 +57,20 @@ namespace Common.Util {
 
         public static bool IsFlagSet<T>(this T value, T flag) where T : struct {
             CheckIsEnum<T>(true);
-            // Both sides go through Int32. Value 5 (0b101) with flag 4 gives 4, so true; with flag
+            // Both sides go through their 64-bit pattern. Value 5 (0b101) with flag 4 gives 4, so true; with flag
             // 2 it gives 0, so false; flag 0 is always false.
-            var valueAsInt = Convert.ToInt32(value , CultureInfo.InvariantCulture);
-            var flagAsInt = Convert.ToInt32(flag , CultureInfo.InvariantCulture);
+            var valueAsInt = ToBits(value);
+            var flagAsInt = ToBits(flag);
             return ( valueAsInt & flagAsInt ) != 0;
+        }
+
+
+
+        private static ulong ToBits(object value) {
+            if (Type.GetTypeCode(value.GetType()) == TypeCode.UInt64) {
+                return Convert.ToUInt64(value , CultureInfo.InvariantCulture);
+            }
+            return unchecked((ulong)Convert.ToInt64(value , CultureInfo.InvariantCulture));
         }
 
 
