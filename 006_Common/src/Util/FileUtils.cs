@@ -223,6 +223,7 @@ namespace Common.Util {
                 }
             }
             catch ( Exception ) {
+                return rc;
             }
 
             return true;
@@ -270,6 +271,7 @@ namespace Common.Util {
                 }
             }
             catch ( Exception ) {
+                return rc;
             }
 
             return true;
