@@ -32,6 +32,7 @@ namespace Plugin.OPC.Server {
         private readonly Dictionary<string, OpcConnectionNode> _ConnectionNodes;
         private readonly object _StatusMapLock = new object();
         private readonly object _ConnectionNodesLock = new object();
+        private readonly HashSet<string> _ReservedNodeNames = new HashSet<string>();
 
         private ILanguageFileResolver _LanguageFileResolver;
         private IValueConversionUtil _ValueConversionUtil;
@@ -212,22 +213,35 @@ namespace Plugin.OPC.Server {
         public async Task AddConnectionAsync(IBoilerConnection connection) {
             string nodeName = GetNewConnectionNodeName(connection);
 
-            // _NodeManager and _OpcServer must already exist; calling this before the server is
-            // set up throws a NullReferenceException.
-            var connectionNode = new OpcConnectionNode(_NodeManager.GetRootNode(), connection, nodeName, _LanguageFileResolver, _ValueConversionUtil, _OpcServer.SystemContext, _NodeManager);
-            connectionNode.OnErrorLogReportedLocally += OnErrorLogReportedByConnection;
+            OpcConnectionNode connectionNode;
+            try {
+                // _NodeManager and _OpcServer must already exist; calling this before the server is
+                // set up throws a NullReferenceException.
+                connectionNode = new OpcConnectionNode(_NodeManager.GetRootNode(), connection, nodeName, _LanguageFileResolver, _ValueConversionUtil, _OpcServer.SystemContext, _NodeManager);
+                connectionNode.OnErrorLogReportedLocally += OnErrorLogReportedByConnection;
 
-            // InitializeAsync runs before the node is registered or attached, so clients never see
-            // a half-built machine node.
-            await connectionNode.InitializeAsync(ReportMachineEvent).ConfigureAwait(false);
-            _NodeManager.AddConnectionNode(connectionNode);
+                // InitializeAsync runs before the node is registered or attached, so clients never see
+                // a half-built machine node.
+                await connectionNode.InitializeAsync(ReportMachineEvent).ConfigureAwait(false);
+                _NodeManager.AddConnectionNode(connectionNode);
+            } finally {
+                lock (_ConnectionNodesLock) {
+                    _ReservedNodeNames.Remove(nodeName);
+                }
+            }
             _NodeManager.GetRootNode().AddNotifier(_OpcServer.SystemContext, connectionNode);
             connectionNode.ApplyChanges(_OpcServer.SystemContext, true);
 
+            OpcConnectionNode oldNode;
             lock (_ConnectionNodesLock) {
-                // An existing entry with the same connection ID is replaced without being removed
-                // from the server.
+                // An existing entry with the same connection ID is replaced and then removed from
+                // the server outside the lock.
+                _ConnectionNodes.TryGetValue(connection.ConnectionInfo.ConnectionId, out oldNode);
                 _ConnectionNodes[connection.ConnectionInfo.ConnectionId] = connectionNode;
+            }
+
+            if (oldNode != null && !ReferenceEquals(oldNode, connectionNode)) {
+                RemoveOpcConnectionNode(oldNode);
             }
 
             // MachineAdded is reported only after the node is registered and stored, so the event
@@ -416,8 +430,8 @@ namespace Plugin.OPC.Server {
         }
 
         /// <summary>
-        /// Synchronized locks this instance, so two concurrent adds cannot both pick the same free
-        /// name.
+        /// Synchronized locks this instance and the chosen name stays reserved until the node is
+        /// registered, so two concurrent adds cannot both pick the same free name.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private string GetNewConnectionNodeName(IBoilerConnection connection) {
@@ -425,17 +439,25 @@ namespace Plugin.OPC.Server {
 
             // Make sure, an existing node with that name doesn't exist yet. Append increasing counter otherwise.
             var existingNodeNames = _NodeManager.GetConnectionNodes().Select(x => x.Name.Value).ToList();
+            lock (_ConnectionNodesLock) {
+                existingNodeNames.AddRange(_ReservedNodeNames);
+            }
             var counter           = 1;
 
             // Names are tried as the plain ID, then "ID (1)", "ID (2)" and so on until one is
-            // free. The check uses the unsanitized name while the stored name is sanitized and
-            // truncated, so long names can still collide.
-            while (existingNodeNames.Contains(nodeName)) {
+            // free. The check uses the sanitized name, as it is stored; truncated long names can
+            // still collide.
+            while (existingNodeNames.Contains(Util.PathUtil.FixInvalidCharacters(nodeName, true))) {
                 nodeName = Util.PathUtil.GetConnectionNodeName(connection, counter);
                 counter++;
             }
 
-            return Util.PathUtil.FixInvalidCharacters(nodeName, true);
+            nodeName = Util.PathUtil.FixInvalidCharacters(nodeName, true);
+            lock (_ConnectionNodesLock) {
+                _ReservedNodeNames.Add(nodeName);
+            }
+
+            return nodeName;
         }
 
         private void OnErrorLogReportedByConnection(ErrorLogEventNode eventNode) {
