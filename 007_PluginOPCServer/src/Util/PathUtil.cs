@@ -53,10 +53,10 @@ namespace Plugin.OPC.Server.Util
             string baseUrl = GetBaseUrl(settings);
             connUrl.Append(baseUrl);
 
-            connUrl.Append(FixInvalidCharacters(connNodeName));
-            // The check is on the raw name; a name ending in "/" loses that slash during
-            // sanitizing, so the URL then has no separator.
-            if (!connNodeName.EndsWith("/", StringComparison.Ordinal)) {
+            string fixedNodeName = FixInvalidCharacters(connNodeName);
+            connUrl.Append(fixedNodeName);
+            // The check is on the sanitized name, since sanitizing replaces a trailing "/".
+            if (!fixedNodeName.EndsWith("/", StringComparison.Ordinal)) {
                 connUrl.Append("/");
             }
 
