@@ -103,13 +103,17 @@ namespace Trend.Db.Dao.Decorator
                         else
                         {
                             Logger.Default().Fatal($"[PeriodicDisposeDecorator.OnTimerCallback] Cannot re-open the database file anymore.", ex);
-                            // After the last retry the exception is rethrown from a timer thread;
-                            // the finally block still reschedules the timer with the short retry
-                            // interval first.
+                            // After the last retry the exception is rethrown to the outer handler,
+                            // which keeps it inside the callback; the finally block then reschedules
+                            // the timer with the short retry interval.
                             throw;
                         }
                     }
                 }
+            }
+            catch(Exception)
+            {
+                // Already logged as fatal above; the finally block schedules the next attempt.
             }
             finally
             {
