@@ -19,6 +19,7 @@ namespace Trend.Db.Util
         public class Indexer<T3, T4>
         {
             private readonly Dictionary<T3, T4> _Dictionary;
+            private readonly Dictionary<T4, T3> _Other;
 
             /// <summary>
             /// Constructor.
@@ -30,16 +31,41 @@ namespace Trend.Db.Util
             }
 
             /// <summary>
+            /// Constructor.
+            /// </summary>
+            /// <param name="dictionary">Dictionary that holds the values.</param>
+            /// <param name="other">Dictionary that holds the opposite direction.</param>
+            internal Indexer(Dictionary<T3, T4> dictionary, Dictionary<T4, T3> other)
+            {
+                _Dictionary = dictionary;
+                _Other = other;
+            }
+
+            /// <summary>
             /// Index setter and getter.
             /// </summary>
             /// <param name="index">Index, e.g. key of the used dictionary instance.</param>
             /// <returns>Mapped value.</returns>
             public T4 this[T3 index]
             {
-                // The setter writes to one side only, so the forward and reverse dictionaries can
-                // drift apart. Add and Remove keep both sides paired.
+                // The setter updates both sides, dropping any pair that the new one replaces.
+                // Add and Remove keep both sides paired.
                 get { return _Dictionary[index]; }
-                set { _Dictionary[index] = value; }
+                set
+                {
+                    if (_Other != null)
+                    {
+                        T3 oldKey;
+                        bool valueTaken = _Other.TryGetValue(value, out oldKey);
+                        T4 oldValue;
+                        if (_Dictionary.TryGetValue(index, out oldValue))
+                            _Other.Remove(oldValue);
+                        if (valueTaken)
+                            _Dictionary.Remove(oldKey);
+                        _Other[value] = index;
+                    }
+                    _Dictionary[index] = value;
+                }
             }
 
             /// <summary>
@@ -88,8 +114,8 @@ namespace Trend.Db.Util
             _Forward = new Dictionary<T1, T2>();
             _Reverse = new Dictionary<T2, T1>();
 
-            Forward = new Indexer<T1, T2>(_Forward);
-            Reverse = new Indexer<T2, T1>(_Reverse);
+            Forward = new Indexer<T1, T2>(_Forward, _Reverse);
+            Reverse = new Indexer<T2, T1>(_Reverse, _Forward);
         }
 
         /// <summary>
@@ -101,8 +127,8 @@ namespace Trend.Db.Util
             _Forward = new Dictionary<T1, T2>(initialCapacity);
             _Reverse = new Dictionary<T2, T1>(initialCapacity);
 
-            Forward = new Indexer<T1, T2>(_Forward);
-            Reverse = new Indexer<T2, T1>(_Reverse);
+            Forward = new Indexer<T1, T2>(_Forward, _Reverse);
+            Reverse = new Indexer<T2, T1>(_Reverse, _Forward);
         }
 
         /// <summary>
