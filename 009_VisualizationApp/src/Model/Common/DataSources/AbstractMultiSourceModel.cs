@@ -56,9 +56,9 @@ namespace Visualization.App.Model.Common.DataSources
             {
                 lock (_SourcesLock)
                 {
-                    // AsReadOnly returns a wrapper over the same list, not a snapshot, so later
-                    // adds and removes are visible through the returned object.
-                    return _Sources.AsReadOnly();
+                    // A copy is taken under the lock, so the returned object is a snapshot and
+                    // later adds and removes are not visible through it.
+                    return _Sources.ToList().AsReadOnly();
                 }
             }
         }
