@@ -70,13 +70,25 @@ namespace Visualization.App.Model.Common.ImportExport.Checksum
 
         protected override void Dispose(bool disposing)
         {
-            if (!_IsDisposed)
+            try
             {
-                WriteHashSection();
-                _IsDisposed = true;
-                _Checksum.Dispose();
+                if (!_IsDisposed)
+                {
+                    try
+                    {
+                        WriteHashSection();
+                    }
+                    finally
+                    {
+                        _IsDisposed = true;
+                        _Checksum.Dispose();
+                    }
+                }
             }
-            base.Dispose(disposing);
+            finally
+            {
+                base.Dispose(disposing);
+            }
         }
 
         public enum ChecksumMode
