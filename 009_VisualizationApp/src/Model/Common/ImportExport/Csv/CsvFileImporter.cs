@@ -381,19 +381,29 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
 
             StringBuilder word = new StringBuilder();
             bool insideQuotes = false;
+            bool closedQuote = false;
 
             foreach (char currentChar in line.ToCharArray())
             {
                 bool isQuote = currentChar == '"';
+                bool afterClosingQuote = closedQuote;
+                closedQuote = false;
                 // A quote opens quoting only at the very start of a field. A quote found mid-field
-                // is kept as text. Enclosing quotes are dropped from the value.
-                if (isQuote && !insideQuotes && word.Length == 0)
+                // is kept as text. Enclosing quotes are dropped from the value. A doubled quote
+                // inside quotes stands for one quote character.
+                if (isQuote && afterClosingQuote)
+                {
+                    word.Append(currentChar);
+                    insideQuotes = true;
+                }
+                else if (isQuote && !insideQuotes && word.Length == 0)
                 {
                     insideQuotes = true;
                 }
                 else if (isQuote && insideQuotes)
                 {
                     insideQuotes = false;
+                    closedQuote = true;
                 }
                 else if (!insideQuotes && currentChar == separatorChar)
                 {
