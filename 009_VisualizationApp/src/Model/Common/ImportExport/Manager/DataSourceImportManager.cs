@@ -92,7 +92,7 @@ namespace Visualization.App.Model.Common.ImportExport.Manager
 
             // dataSource is only used after a successful result, so a failed import leaves the map
             // unchanged.
-            if (!importResult.WasSuccessful) { return importResult; }
+            if (!importResult.WasSuccessful || dataSource is null) { return importResult; }
 
             // A duplicate SourceId keeps the existing entry and disposes the new source, but the
             // successful result is still returned.
