@@ -114,7 +114,8 @@ namespace Visualization.App.Model.Common.Localization
                 // Picking only the installed UI culture's language selects the installed culture
                 // itself, keeping its region: choosing "de" while "de-AT" is installed gives
                 // "de-AT".
-                if (cultureInfo.TwoLetterISOLanguageName.Equals(CultureInfo.InstalledUICulture.TwoLetterISOLanguageName,
+                if (cultureInfo.IsNeutralCulture &&
+                    cultureInfo.TwoLetterISOLanguageName.Equals(CultureInfo.InstalledUICulture.TwoLetterISOLanguageName,
                     StringComparison.OrdinalIgnoreCase))
                 {
                     cultureInfo = CultureInfo.InstalledUICulture;
@@ -280,9 +281,13 @@ namespace Visualization.App.Model.Common.Localization
                 return Task.FromResult(false);
             }
 
-            if (!_ConnectionCaches.TryRemove(cacheKey.Value, out _))
+            if (!_ConnectionCaches.TryRemove(cacheKey.Value, out var removedCache))
             {
                 _Logger.Warn("Failed to remove language cache from memory after connection was removed.");
+            }
+            else
+            {
+                removedCache?.Dispose();
             }
 
             return Task.FromResult(true);
