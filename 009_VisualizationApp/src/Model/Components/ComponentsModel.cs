@@ -30,6 +30,8 @@ namespace Visualization.App.Model.Components
 
         private readonly object _ComponentsCacheLock = new object();
 
+        private int _CacheVersion;
+
         private readonly ILog _Logger = Logger.Default();
 
         #endregion Fields
@@ -99,8 +101,10 @@ namespace Visualization.App.Model.Components
             }
 
             // Check cache first
+            int cacheVersion;
             lock (_ComponentsCacheLock)
             {
+                cacheVersion = _CacheVersion;
                 // Returns null for unregistered sources, so callers cannot tell this apart from a
                 // load failure.
                 if (!_ComponentsCache.ContainsKey(connectionId))
@@ -152,7 +156,10 @@ namespace Visualization.App.Model.Components
                 {
                     // Both lists are stored even if only one was requested, so later calls for
                     // either list are served from the cache.
-                    _ComponentsCache[connectionId] = (response.Components, response.HardwareComponents);
+                    if (cacheVersion == _CacheVersion && _ComponentsCache.ContainsKey(connectionId))
+                    {
+                        _ComponentsCache[connectionId] = (response.Components, response.HardwareComponents);
+                    }
                 }
 
                 // Return response
@@ -284,6 +291,7 @@ namespace Visualization.App.Model.Components
                 {
                     // Invalidate cache 
                     _ComponentsCache[e.ConnectionId] = (null, null);
+                    _CacheVersion++;
                 }
             }
 
@@ -314,6 +322,7 @@ namespace Visualization.App.Model.Components
                 // The entry is removed when removal is requested, before the source is actually
                 // removed, so lookups fail from then on.
                 _ComponentsCache.Remove(sourceInfo.SourceId);
+                _CacheVersion++;
             }
 
             return Task.FromResult(true);
