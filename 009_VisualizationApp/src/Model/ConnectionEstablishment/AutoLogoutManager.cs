@@ -229,7 +229,13 @@ namespace Visualization.App.Model.ConnectionEstablishment
                     _Logger.Warn("Auto logout failed. Rescheduling timer.");
                     // Retries on a shorter interval. This repeats every 2 minutes until a logout
                     // succeeds or the permission drops.
-                    SetupAutoLogoutTimer(connectionId, RESCHEDULE_ON_ERROR_MINUTES);
+                    lock (_LogoutTimersLock)
+                    {
+                        if (IsEnabled && !_IsDisposed)
+                        {
+                            SetupAutoLogoutTimer(connectionId, RESCHEDULE_ON_ERROR_MINUTES);
+                        }
+                    }
                 }
             }).FireAndForgetSafeAsync();
         }
