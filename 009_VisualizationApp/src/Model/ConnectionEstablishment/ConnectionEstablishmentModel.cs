@@ -430,15 +430,20 @@ namespace Visualization.App.Model.ConnectionEstablishment
                         {
                             if (nic2.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up)
                             {
-                                return -1;
+                                return 1;
                             }
 
-                            return 1;
+                            return -1;
                         }
                     default:
-                        // This comparer does not give a consistent order when both adapters are
-                        // neither up nor down, since each one reports itself as smaller.
-                        return -1;
+                        // Adapters that are neither up nor down sort after both, and by name
+                        // among themselves.
+                        if (nic2.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up || nic2.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Down)
+                        {
+                            return 1;
+                        }
+
+                        return result;
                 }
             });
 
