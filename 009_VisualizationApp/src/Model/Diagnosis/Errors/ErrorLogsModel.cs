@@ -43,15 +43,16 @@ namespace Visualization.App.Model.Diagnosis.Errors
                 var infos = SimpleIoc.Default.GetInstance<IDataSourceManager>().GetLiveDataSourceInfos();
                 var boilerConnectionsManager = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>();
 
-                // Sources created here are not subscribed to OnNewErrorEntryReceived, so their
-                // pushed entries never reach OnErrorLogReceived; only sources added later through
-                // OnSourceAddedInternalAsync are forwarded.
+                // Sources created here are subscribed to OnNewErrorEntryReceived, so their pushed
+                // entries reach OnErrorLogReceived like those of sources added later through
+                // OnSourceAddedInternalAsync.
                 foreach (var liveDataSourceInfo in infos)
                 {
                     var connection = boilerConnectionsManager.GetConnection(liveDataSourceInfo.SourceId);
                     var entriesSource = new LiveErrorEntriesDataSource(liveDataSourceInfo, connection);
                     
                     _DataSources.Add(entriesSource.DataSourceInfo.SourceId, entriesSource);
+                    entriesSource.OnNewErrorEntryReceived += DataSourceOnErrorEntryReceived;
                 }
             }
             catch (Exception ex)
