@@ -104,11 +104,12 @@ namespace Visualization.App.Model.Diagnosis.Errors.IO
             }
             catch (Exception e)
             {
-                // Errors are returned as a result, not thrown. The progress stays at 0, because no
-                // completion progress is ever raised.
+                // Errors are returned as a result, not thrown. No completion progress is raised
+                // for a failed export.
                 return ExportResult.FromException(e);
             }
 
+            OnProgressChanged?.Invoke(this, new ProgressChangedEventArgs(100.0d));
             return ExportResult.FromSuccess();
         }
 
@@ -125,6 +126,7 @@ namespace Visualization.App.Model.Diagnosis.Errors.IO
         private void ExportAllValues(ICsvFileExporter exporter, IReadOnlyList<ErrorEntry> entries)
         {
             _RowBuffer = new string[6];
+            int written = 0;
 
             foreach (var entry in entries)
             {
@@ -139,6 +141,8 @@ namespace Visualization.App.Model.Diagnosis.Errors.IO
                 _RowBuffer[5] = entry.Message ?? string.Empty;
 
                 exporter.Write(_RowBuffer);
+                written++;
+                OnProgressChanged?.Invoke(this, new ProgressChangedEventArgs(100.0d * written / entries.Count));
             }
         }
 
