@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Resources;
 using System.Text;
@@ -85,9 +86,9 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
                     // A one-pixel spacer row goes before each entry row to separate the coloured
                     // rows.
                     tbl += "<tr><td colspan=\"6\" height=\"1\"></td></tr>";
-                    // Code, scope and message are inserted without HTML encoding. Timestamps are
+                    // The message is HTML-encoded before insertion. Timestamps are
                     // shown in this machine's local time zone.
-                    tbl += "<tr" + bgColor + "><td align=\"right\" style=\"padding:2px;\">" + entry.Code + "</td><td align=\"right\" style=\"padding:2px;\">" + entry.Timestamp.ToLocalTime() + "</td><td align=\"center\" style=\"padding:2px;\">" + GetNameForErrorType(entry.Type) + "</td><td align=\"center\" style=\"padding:2px;\">" + GetNameForErrorState(entry.State) + "</td><td align=\"center\" style=\"padding:2px;\">" + entry.Scope + "</td><td align=\"left\" style=\"padding:2px;\">" + entry.Message + "</td></tr>";
+                    tbl += "<tr" + bgColor + "><td align=\"right\" style=\"padding:2px;\">" + entry.Code + "</td><td align=\"right\" style=\"padding:2px;\">" + entry.Timestamp.ToLocalTime() + "</td><td align=\"center\" style=\"padding:2px;\">" + GetNameForErrorType(entry.Type) + "</td><td align=\"center\" style=\"padding:2px;\">" + GetNameForErrorState(entry.State) + "</td><td align=\"center\" style=\"padding:2px;\">" + entry.Scope + "</td><td align=\"left\" style=\"padding:2px;\">" + WebUtility.HtmlEncode(entry.Message) + "</td></tr>";
                 }
             }
             tbl += "</table>";
