@@ -122,6 +122,11 @@ namespace Visualization.App.Model.Diagnosis.Utils
         private static string EscapeArgument(string arg)
         {
             // Basically we need to escape each directory with double quotes (e.g. /"C:\Temp/" ) but we must not place double quotes at the end since FTP will then crash!
+            if (arg.Contains("\\"))
+            {
+                // Windows paths are quoted as a whole; trailing backslashes are doubled so they do not escape the closing quote.
+                return "\"" + Regex.Replace(arg, @"(\\+)$", "$1$1") + "\"";
+            }
             arg = Regex.Replace(arg, @"/([^/]+)", @"/""$1""");
 
             return arg;
@@ -137,6 +142,8 @@ namespace Visualization.App.Model.Diagnosis.Utils
         private void ExecuteCmdCommand(string command, string arguments)
         {
             Task.Run(() => {
+                try
+                {
                 using (Process process = new Process())
                 {
 
@@ -158,6 +165,11 @@ namespace Visualization.App.Model.Diagnosis.Utils
                     var result = process.Start();
 
                     Logger.Default().Info($"{command} with arguments {arguments} returned {result}");
+                }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Default().Info($"failed to start {command} with arguments {arguments}: {ex}");
                 }
             } );
         }
