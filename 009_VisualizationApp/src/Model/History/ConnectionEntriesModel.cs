@@ -130,12 +130,12 @@ namespace Visualization.App.Model.History
                 {
                     using ConnectionEntryDao connectionEntryDao = GetEntryDao(false);
 
-                    // Returns false without trimming when the DAO call reports false.
+                    // Returns true without trimming when the DAO call reports false (an update).
                     // SetConnectionName reads a true result from the same call as a new insert, so
-                    // for a brand-new entry this method returns before any trimming.
+                    // only a brand-new entry goes on to trimming.
                     if (!connectionEntryDao.UpdateOrInsertConnectionEntry(entry))
                     {
-                        return false;
+                        return true;
                     }
 
                     // Reads through the public method, which takes the lock again. This works
