@@ -99,7 +99,7 @@ namespace Visualization.App.Model.Plugins.OpcServer.IO
             CreateMissingDirectories(Path.GetFullPath(targetFilePath));
             
             // The old file is removed so that the new document starts from a fresh file. A failed
-            // delete is only logged, and writing still goes ahead through File.OpenWrite.
+            // delete is only logged, and writing still goes ahead through File.Create.
             if (File.Exists(targetFilePath))
             {
                 try
@@ -112,7 +112,7 @@ namespace Visualization.App.Model.Plugins.OpcServer.IO
                 }
             }
 
-            var fileStream = File.OpenWrite(targetFilePath);
+            var fileStream = File.Create(targetFilePath);
             try
             {
                 var writer = new StreamWriter(fileStream);
