@@ -482,7 +482,7 @@ namespace Visualization.App.Model.Plugins.OpcServer
                                          .ConfigureAwait(false);
 
                 // Creates the plugin instance only once; it is reused until StopOpcServerAsync
-                // clears it.
+                // or a start failing on an address in use clears it.
                 if (_OpcUaServerPlugin == null)
                 {
                     Plugin.OPC.Server.Configuration.OpcServerSettings settings = new OpcServerSettings()
@@ -549,6 +549,11 @@ namespace Visualization.App.Model.Plugins.OpcServer
                 // Only this error is caught. The user gets a warning dialog and IsRunning stays
                 // false, so a later settings change can try again.
                 _Logger.Warn($"Attempted to start OPC server with an address that is already in use.");
+
+                // Cleared so the next start builds a new plugin with the current address.
+                _OpcUaServerPlugin.OnConnectedClientsChanged -= ServerPluginOnConnectedClientsChanged;
+                _OpcUaServerPlugin.OnHasStaticConfigurationErrorsChanged -= ServerPluginOnHasStaticConfigurationErrorsChanged;
+                _OpcUaServerPlugin = null;
 
                 string title = ViewLocalizationManager.Instance.DIAG_OPC_SERVER_ERROR_TITLE;
                 string msg = ViewLocalizationManager.Instance.DIAG_OPC_SERVER_ERROR_MSG_ALREADY_IN_USE;
