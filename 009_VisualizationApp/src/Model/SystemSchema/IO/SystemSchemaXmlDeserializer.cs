@@ -101,8 +101,15 @@ namespace Visualization.App.Model.SystemSchema.IO
                         // gets a backup; only well-formed files that fail later are copied.
                         if (doCreateBackupOnException && doc != null)
                         {
-                            await CreateBackupAsync(doc, filePath)
-                                .ConfigureAwait(false);
+                            try
+                            {
+                                await CreateBackupAsync(doc, filePath)
+                                    .ConfigureAwait(false);
+                            }
+                            catch (Exception backupException)
+                            {
+                                _Logger.Error("[DeserializeSchemaAsync] Failed to create schema backup.", backupException);
+                            }
                         }
 
                         // Every failure becomes an error result with a null schema; this method
@@ -947,10 +954,12 @@ namespace Visualization.App.Model.SystemSchema.IO
                     // The image is decoded only to read its pixel size and format; the stored
                     // bytes are passed on unchanged. Bytes that are not a readable image throw
                     // here and fail the whole load.
-                    var image = System.Drawing.Image.FromStream(stream);
-                    imageWidth = image.Width;
-                    imageHeight = image.Height;
-                    rawFormat = image.RawFormat;
+                    using (var image = System.Drawing.Image.FromStream(stream))
+                    {
+                        imageWidth = image.Width;
+                        imageHeight = image.Height;
+                        rawFormat = image.RawFormat;
+                    }
                 }
 
                 // Formats other than JPEG, BMP, PNG and GIF keep the JPEG type set at the start of
