@@ -4,8 +4,8 @@
  * services are taken from all available connections at construction and are then kept in step by
  * the data-source add and remove events this class listens to. Counts outlive a connection, so
  * when a connection with the same cache key is added again, its counted values are registered and
- * subscribed in one batch. The two locks are never held at once, and after Dispose the observer is
- * null, so later calls only update counts.
+ * subscribed in one batch. The data-services lock is never taken while the subscription lock is
+ * held, and after Dispose the observer is null, so later calls only update counts.
  */
 using System;
 using System.Collections.Generic;
@@ -251,6 +251,11 @@ namespace Visualization.App.Model.SystemSchema.Source
                 if (!_ConnectionDataServices.TryGetValue(key.CacheKey, out var dataService))
                 {
                     return;
+                }
+
+                lock (_SubscriptionInfosLock)
+                {
+                    removeRegistration = _SubscriptionInfos.Values.All(x => x.ConnectionCacheKey != key.CacheKey);
                 }
 
                
