@@ -51,6 +51,7 @@ namespace Visualization.App.Model.SystemSchema.Source
         /// </summary>
         private bool _IsAvailableValuesDirty = true;
         private readonly object _AvailableValuesCacheLock = new object();
+        private int _AvailableValuesVersion;
         private readonly object _WorkingCopiesLock = new object();
 
 
@@ -131,9 +132,13 @@ namespace Visualization.App.Model.SystemSchema.Source
         /// <param name="connectionId">The ID of the connection whose user/component visibility changed.</param>
         private void OnUserOrComponentVisibilitiesChanged(string connectionId)
         {
-            // Set without the cache lock; a refresh already running may later clear the flag again
-            // with data gathered before this change.
-            _IsAvailableValuesDirty = true;
+            // Set under the cache lock with a version bump, so a refresh already running does not
+            // clear the flag with data gathered before this change.
+            lock (_AvailableValuesCacheLock)
+            {
+                _IsAvailableValuesDirty = true;
+                _AvailableValuesVersion++;
+            }
 
             OnAvailableValuesChanged?.Invoke();
         }
@@ -366,6 +371,8 @@ namespace Visualization.App.Model.SystemSchema.Source
 
         private async Task<IReadOnlyDictionary<ConnectionAndValueKey, AvailableValueInfo>> RefreshAvailableValuesCacheAsync()
         {
+            int version;
+            lock (_AvailableValuesCacheLock) version = _AvailableValuesVersion;
             var getComponentsResponse = await _Connection
                 .GetComponentsAsync(new GetComponentsRequest())
                 .ConfigureAwait(false);
@@ -405,7 +412,7 @@ namespace Visualization.App.Model.SystemSchema.Source
             lock (_AvailableValuesCacheLock)
             {
                 _AvailableValuesCache = availableValuesMap;
-                _IsAvailableValuesDirty = false;
+                _IsAvailableValuesDirty = version != _AvailableValuesVersion;
             }
 
             return availableValuesMap;
