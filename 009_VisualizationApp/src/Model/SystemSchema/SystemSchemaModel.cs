@@ -148,6 +148,7 @@ namespace Visualization.App.Model.SystemSchema
         /// instead of returning the empty placeholder.
         /// </summary>
         private bool _IsAvailableValuesDirty = true;
+        private int _AvailableValuesChangeCount;
         private readonly object _AvailableValuesCacheLock = new object();
 
         private readonly ILog _Logger = Logger.Default();
@@ -179,14 +180,14 @@ namespace Visualization.App.Model.SystemSchema
                 // to load never enters the maps.
                 await schemaSource.LoadSchemaAsync().ConfigureAwait(false);
 
+                // This throws ArgumentException when the connection manager has no connection for
+                // this source id, and the catch below turns that into a logged false result.
+                var cacheKey = GetCacheKeyFromDataSource(liveSourceInfo);
+
                 lock (_SourcesMapLock)
                 {
                     _SourcesMap[liveSourceInfo.SourceId] = schemaSource;
                 }
-
-                // This throws ArgumentException when the connection manager has no connection for
-                // this source id, and the catch below turns that into a logged false result.
-                var cacheKey = GetCacheKeyFromDataSource(liveSourceInfo);
 
                 lock (_CacheKeysMapLock)
                 {
@@ -200,6 +201,7 @@ namespace Visualization.App.Model.SystemSchema
                 lock (_AvailableValuesCacheLock)
                 {
                     _IsAvailableValuesDirty = true;
+                    _AvailableValuesChangeCount++;
                 }
 
                 // Raised outside every lock, so handlers can call back into this model while no
@@ -254,6 +256,7 @@ namespace Visualization.App.Model.SystemSchema
             lock (_AvailableValuesCacheLock)
             {
                 _IsAvailableValuesDirty = true;
+                _AvailableValuesChangeCount++;
             }
 
             OnOverallAvailableValuesChanged?.Invoke();
@@ -385,6 +388,7 @@ namespace Visualization.App.Model.SystemSchema
             lock (_AvailableValuesCacheLock)
             {
                 _IsAvailableValuesDirty = true;
+                _AvailableValuesChangeCount++;
             }
 
             OnOverallAvailableValuesChanged?.Invoke();
@@ -394,6 +398,13 @@ namespace Visualization.App.Model.SystemSchema
         {
             // Attention: Conccurency Issues - make a copy of the collection!
             IReadOnlyList<ISystemSchemaSource> sources;
+
+            int changeCount;
+
+            lock (_AvailableValuesCacheLock)
+            {
+                changeCount = _AvailableValuesChangeCount;
+            }
 
             // The sources are copied to a list under the lock because GetAvailableValuesAsync is
             // awaited, and sources added or removed meanwhile must not disturb the loop.
@@ -427,7 +438,7 @@ namespace Visualization.App.Model.SystemSchema
                 // The cache and the flag are set together under one lock, so a reader never sees a
                 // clean flag paired with the old list.
                 _AvailableValuesCache = result;
-                _IsAvailableValuesDirty = false;
+                _IsAvailableValuesDirty = changeCount != _AvailableValuesChangeCount;
             }
 
             return result;
