@@ -75,7 +75,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
                     {
                         (string sourceId, MergedExportInfo mergedExportInfo) = x;
 
-                        return mergedExportInfo.TrendLines.Select(t => CreateTrendLineWithUniqueId(sourceId, t));
+                        return (mergedExportInfo.TrendLines ?? Enumerable.Empty<ITrendLine>()).Select(t => CreateTrendLineWithUniqueId(sourceId, t));
                     })
                     .ToList();
             }
