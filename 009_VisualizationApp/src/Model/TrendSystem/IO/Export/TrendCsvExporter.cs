@@ -215,11 +215,11 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
                 ExportMetaHeader(exporter, settings.FileHeaderInfo);
                 ExportDataMetaHeader(exporter, exportInfo.TrendLines, out var columnOrder);
                 ExportAllValues(exporter, exportInfo.DataAccessObject, settings, columnOrder);
-                // PurgeTrendConfig changes the shared tab configuration in place. In this mode the
-                // same instance is passed for every file, so each later file keeps only lines
-                // present in all earlier exports as well.
-                PurgeTrendConfig(tabConfiguration, columnOrder);
-                ExportTrendConfiguration(exporter, tabConfiguration);
+                // PurgeTrendConfig changes the tab configuration in place. In this mode the same
+                // instance is passed for every file, so each file purges a copy of it.
+                var fileConfiguration = (TrendTabConfiguration) tabConfiguration?.Clone();
+                PurgeTrendConfig(fileConfiguration, columnOrder);
+                ExportTrendConfiguration(exporter, fileConfiguration);
                 return ExportResult.FromSuccess();
             }
             finally
@@ -448,10 +448,10 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
                 // written between the sample rows where they happened.
                 var orderedEvents = new Queue<ITrendRecordingEntry>(allEventsInRange.OrderBy(x => x.Timestamp));
 
-                // A row is written only when a full interval still fits inside the fetched block.
+                // A row is written for every target timestamp up to the end of the fetched block.
                 // For example, from 0 with a 1000 ms interval and a block ending at 2500, rows are
-                // written at 0 and 1000, and 2000 waits for the next block.
-                while (currentTargetTs + targetInterval <= end)
+                // written at 0, 1000 and 2000, and 3000 waits for the next block.
+                while (currentTargetTs <= end)
                 {
                     // Each row shows the latest value at or before its timestamp: values are
                     // applied up to currentTargetTs, then the row is written.
