@@ -185,6 +185,11 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                     {
                     }
 
+                    if (_Format == TrendFileFormat.Unknown)
+                    {
+                        throw new FileFormatException("The file format of this trend recording is not known. Cannot import file.");
+                    }
+
                     // File format was found, process remaining rows
                     bool addedEntriesToDatabase = false;
                     bool configFound = false;
@@ -386,7 +391,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
             // Cloned so the invariant culture's shared NumberFormat is not modified.
             NumberFormatInfo formatInfo = (NumberFormatInfo) CultureInfo.InvariantCulture.NumberFormat.Clone();
-            formatInfo.NumberDecimalSeparator = decimalSeparator.ToString();
+            formatInfo.NumberDecimalSeparator = ((char) decimalSeparator).ToString();
 
             // The first entry in the row must be a valid date, everything else depends on that.
             // This gives us a big chance to filter unwanted files from trying to open them as a trend.
