@@ -603,7 +603,10 @@ namespace Visualization.App.Model.TrendSystem.Manager
                         ? exportEnd.Add(_AutoExportAfter)
                         : DateTime.Now.AddMilliseconds(RESCHEDULE_ON_FAILURE_OFFSET_MS);
 
-                    RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    if (associatedExportInfo.ExportState.IsEnabled)
+                    {
+                        RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    }
                 }
             }).FireAndForgetSafeAsync(ErrorHandler);
         }
@@ -666,16 +669,19 @@ namespace Visualization.App.Model.TrendSystem.Manager
 
             // Only one export at a time per source. A second call returns false right away instead
             // of waiting.
-            if (exportInfo.ExportState.IsCurrentlyExporting)
+            lock (_AutoExportInfosLock)
             {
-                _Logger.Warn($"[{nameof(ExportWithRetriesAsync)}] An auto export is already running.");
-                return false;
+                if (exportInfo.ExportState.IsCurrentlyExporting)
+                {
+                    _Logger.Warn($"[{nameof(ExportWithRetriesAsync)}] An auto export is already running.");
+                    return false;
+                }
+
+                exportInfo.ExportState.MarkCurrentlyExporting(true);
             }
 
             try
             {
-                exportInfo.ExportState.MarkCurrentlyExporting(true);
-
                 _Logger.Info($"[{nameof(ExportWithRetriesAsync)}] -> {filePath}");
                 return await Task.Run(async () =>
                 {
