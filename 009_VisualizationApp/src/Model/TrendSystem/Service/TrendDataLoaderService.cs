@@ -503,14 +503,14 @@ namespace Visualization.App.Model.TrendSystem.Service
         {
             if (_IsLatestStatisticsRequested)
             {
+                _IsLatestStatisticsRequested = false;
                 var overallStatistics = LoadAllOverallStatistics();
                 if (overallStatistics != null && overallStatistics.Count > 0)
                 {
                     NotifyDirtyTrendLines(AvailableRange, overallStatistics);
                 }
-                // The flag is cleared after loading, so a request made during loading is lost; its
-                // trigger still sets the event, though.
-                _IsLatestStatisticsRequested = false;
+                // The flag is cleared before loading, so a request made during loading is handled
+                // on the next run triggered by its event.
             }
 
             if (requestedVisibleRange == TimeStampRange.NULL_RANGE)
@@ -577,6 +577,7 @@ namespace Visualization.App.Model.TrendSystem.Service
                 if (ShouldShiftBins(oldLineRange, requestedVisibleRange))
                 {
                     RearrangeBins(newLineRange);
+                    oldLineRange = newLineRange;
                 }
                 HandleEqualZoomLevel(oldLineRange, availableRangeChanged, availableDataRange, ref loadingTimestamp);
             }
@@ -666,9 +667,9 @@ namespace Visualization.App.Model.TrendSystem.Service
                     lock (_NewValuesCacheLock)
                     {
                         _NewValuesCacheBuffer?.Clear();
-                        // This also clears the second buffer, which may be the one the service
-                        // thread is merging at the same moment.
-                        _NewValuesCacheBufferTwo?.Clear();
+                        // The second buffer is replaced rather than cleared, since the service
+                        // thread may be merging it at the same moment.
+                        _NewValuesCacheBufferTwo = new Dictionary<ITrendDataSource, List<TrendValuesEntry>>(1);
                     }
                 }
             }
@@ -738,15 +739,18 @@ namespace Visualization.App.Model.TrendSystem.Service
                     _TrendLines.TryGetValue(source, out linesPerSource);
                 }
 
-                // Lines go into the live dictionary outside _TrendLinesLock; the service thread is
-                // the only one here that adds lines.
+                // Lines go into the live dictionary under _TrendLinesLock, since unsubscribing
+                // removes lines from it on another thread.
                 if (linesPerSource != null)
                 {
-                    foreach (string valueId in valueIds)
+                    lock (_TrendLinesLock)
                     {
-                        var newLine = new SegmentedTrendLine(sourceId, valueId);
-                        newLine.UpdateRange(_TrendLinesRange);
-                        linesPerSource.TryAdd(valueId, newLine);
+                        foreach (string valueId in valueIds)
+                        {
+                            var newLine = new SegmentedTrendLine(sourceId, valueId);
+                            newLine.UpdateRange(_TrendLinesRange);
+                            linesPerSource.TryAdd(valueId, newLine);
+                        }
                     }
                 }
                 else
@@ -1228,8 +1232,8 @@ namespace Visualization.App.Model.TrendSystem.Service
         }
 
         /// <summary>
-        /// The first parameter receives the old line range from ExecuteService, not the visible
-        /// range; the gaps are measured against that range.
+        /// The first parameter receives the current line range (after any bin shift) from
+        /// ExecuteService, not the visible range; the gaps are measured against that range.
         /// </summary>
         private void HandleEqualZoomLevel(TimeStampRange requestRange, bool hasAvailableRangeChanged, TimeStampRange totalRange, ref DateTime loadingTimestamp)
         {
@@ -1413,6 +1417,10 @@ namespace Visualization.App.Model.TrendSystem.Service
 
             lock (_DataSourcesLock)
             {
+                foreach (ITrendDataSource src in _DataSources.Values)
+                {
+                    src.OnNewTrendData -= SourceOnNewTrendData;
+                }
                 _DataSources.Clear();
                 // Set to null, so calling the public source methods after Dispose would fail on a
                 // null dictionary.
