@@ -625,8 +625,20 @@ namespace Visualization.App.Model.TrendSystem
             }
             catch
             {
-                // On failure the source is disposed but stays in _DataSources, and the exception
+                // On failure the source is removed from _DataSources and disposed, and the exception
                 // goes to the caller.
+                if (source != null)
+                {
+                    lock (_DataSourcesLock)
+                    {
+                        if (_DataSources.TryGetValue(source.DataSourceInfo.SourceId, out var registered) &&
+                            ReferenceEquals(registered, source))
+                        {
+                            _DataSources.Remove(source.DataSourceInfo.SourceId);
+                        }
+                    }
+                }
+
                 source?.Dispose();
                 throw;
             }
@@ -1177,7 +1189,7 @@ namespace Visualization.App.Model.TrendSystem
 
             // _Handles is read without its lock. A handle's disposal calls back into
             // OnTrendSystemHandleDisposing, which removes it from the list.
-            foreach (var handle in _Handles)
+            foreach (var handle in _Handles.ToList())
             {
                 handle.Dispose();
             }
