@@ -1313,6 +1313,11 @@ namespace Visualization.App.Utils
 				// hours the singular form is requested.
 				if (timeSpan.TotalHours >= 0.1)
 				{
+					if (sb.Length != 0)
+					{
+						sb.Append(", ");
+					}
+
 					sb.Append(timeSpan.TotalHours.ToString("0.##", culture));
 					sb.Append(" ");
 					string unitString = GetDurationUnitString(Common.DurationUnit.Hours,
