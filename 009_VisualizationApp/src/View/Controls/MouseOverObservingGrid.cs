@@ -206,6 +206,7 @@ namespace Visualization.App.View.Controls
         public MouseOverObservingGrid()
         {
             Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
         }
 
         /// <summary>
@@ -217,6 +218,13 @@ namespace Visualization.App.View.Controls
             DependencyPropertyDescriptor
                 .FromProperty(IsMouseOverProperty, typeof(FrameworkElement))
                 .AddValueChanged(this, OnIsMouseOverChanged);
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            DependencyPropertyDescriptor
+                .FromProperty(IsMouseOverProperty, typeof(FrameworkElement))
+                .RemoveValueChanged(this, OnIsMouseOverChanged);
         }
 
         private void OnIsMouseOverChanged(object sender, EventArgs e)
