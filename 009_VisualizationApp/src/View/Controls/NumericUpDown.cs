@@ -29,6 +29,7 @@ namespace Visualization.App.View.Controls
         private TextBox _InputTextBox;
         private RepeatButton _CaretUp;
         private RepeatButton _CaretDown;
+        private bool _MouseWheelAttached;
 
         #endregion
 
@@ -97,8 +98,8 @@ namespace Visualization.App.View.Controls
                 Logger.Default().Warn("Did not resolved all parts for numeric up down control!");
             }
 
-            // Commands and events are attached each time the template is applied, so a reapplied
-            // template adds further command bindings and handlers.
+            // Commands and events are attached each time the template is applied. Control-level
+            // command bindings and the mouse wheel handler are kept to a single instance.
             this.SetupCommands();
 
             this.SetupEvents();
@@ -127,6 +128,15 @@ namespace Visualization.App.View.Controls
                 this._CaretDown.Command = this._DecreaseValueCommand;
             if (this._CaretUp != null)
                 this._CaretUp.Command = this._IncreaseValueCommand;
+
+            // Drop bindings from an earlier template application before adding them again.
+            foreach (var binding in this.CommandBindings.Cast<CommandBinding>()
+                .Where(b => b.Command == this._IncreaseValueCommand || b.Command == this._DecreaseValueCommand
+                    || b.Command == this._UpdateValueStringCommand || b.Command == this._CancelPendingChangesCommand)
+                .ToList())
+            {
+                this.CommandBindings.Remove(binding);
+            }
 
             // Add command bindings
             this.CommandBindings.Add(
@@ -237,6 +247,10 @@ namespace Visualization.App.View.Controls
                     this.Value = value;
                 };
             }
+
+            if (this._MouseWheelAttached)
+                return;
+            this._MouseWheelAttached = true;
 
             // Handle the mouse wheel event to increase or decrease the value like keyboard input
             this.MouseWheel += (sender, args) =>
