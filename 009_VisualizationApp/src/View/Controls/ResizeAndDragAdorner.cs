@@ -473,8 +473,8 @@ namespace Visualization.App.View.Controls
             _FrameBorder.Arrange(new Rect(
                 -FRAME_BORDER_THICKNESS / 2,
                 -FRAME_BORDER_THICKNESS / 2,
-                width + FRAME_BORDER_THICKNESS / 2,
-                height + FRAME_BORDER_THICKNESS / 2));
+                width + FRAME_BORDER_THICKNESS,
+                height + FRAME_BORDER_THICKNESS));
             _ThumbLeftTop.Arrange(new Rect(
                 -THUMB_SIZE / 2 - THUMB_MARGIN,
                 -THUMB_SIZE / 2 - THUMB_MARGIN,
