@@ -128,10 +128,11 @@ namespace Visualization.App.View.Controls
             }
             if (e != null && e.Key == Key.Enter)
             {
-                // In Delayed mode Enter searches at once; the pending timer is not stopped, so a
-                // second search can follow when it ticks.
+                // In Delayed mode Enter searches at once; the pending timer is stopped, so no
+                // second search follows when it would tick.
                 if (SearchMode == SearchMode.Delayed)
                 {
+                    _SearchEventDebounceTimer.Stop();
                     RaiseSearchEvent();
                     return;
                 }
