@@ -85,7 +85,7 @@ namespace Visualization.App.View.Controls
             // an error.
             if (values == null ||
                 values.Length < 2)
-                return 0;
+                return 0d;
 
             double width;
             var value = values[0];
@@ -95,12 +95,12 @@ namespace Visualization.App.View.Controls
             }
             else
             {
-                return 0;
+                return 0d;
             }
 
             if (double.IsNaN(width) ||
                 double.IsInfinity(width))
-                return 0;
+                return 0d;
 
             double percentage;
             value = values[1];
@@ -110,7 +110,7 @@ namespace Visualization.App.View.Controls
             }
             else
             {
-                return 0;
+                return 0d;
             }
 
             if (percentage < 0)
@@ -118,7 +118,7 @@ namespace Visualization.App.View.Controls
             if (percentage > 100)
                 percentage = 100;
 
-            var usableWidth = width - 2;
+            var usableWidth = Math.Max(0d, width - 2);
 
             return usableWidth * percentage / 100;
         }
