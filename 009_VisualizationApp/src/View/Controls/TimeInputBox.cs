@@ -148,7 +148,8 @@ namespace Visualization.App.View.Controls
         {
             // Focus on the control itself is passed to the hour box so typing starts there. If the
             // template has not been applied yet, the box is null and nothing happens.
-            _InputTextBoxHour?.Focus();
+            if (e.OriginalSource == this)
+                _InputTextBoxHour?.Focus();
 
             base.OnGotFocus(e);
         }
@@ -524,8 +525,9 @@ namespace Visualization.App.View.Controls
             if (_InputComboBoxAmPm == null || _InputComboBoxAmPm.Items.Count < 2)
                 return;
 
-            // 12 * 60 = 720 minutes, so values below noon select AM and 720 or more select PM.
-            _InputComboBoxAmPm.SelectedIndex = TotalMinutes < 12 * DefaultStepWidthMajor ? 0 : 1;
+            // 12 * 60 = 720 minutes, so values below noon select AM and 720 or more select PM;
+            // 24:00 selects AM, as CoerceValue shows it.
+            _InputComboBoxAmPm.SelectedIndex = TotalMinutes % (24 * DefaultStepWidthMajor) < 12 * DefaultStepWidthMajor ? 0 : 1;
         }
 
         public string TimeSeparator
@@ -625,13 +627,17 @@ namespace Visualization.App.View.Controls
                     // Strip time parts to get hour of the day
                     format = "#0";
 
-                    bool isAm = hours < 12;
+                    // 24:00 is the midnight that ends the day, so it shows as 12 AM.
+                    bool isAm = hours % 24 < 12;
 
                     if (timeInputBox._InputComboBoxAmPm?.Items.Count >= 2)
                         timeInputBox._InputComboBoxAmPm.SelectedIndex = isAm ? 0 : 1;
 
                     if (!isAm)
                         hours -= 12;
+
+                    if (hours % 12 == 0)
+                        hours = 12;
                 }
 
                 timeInputBox._InputTextBoxHour.Text = hours.ToString(format, CultureInfo.InvariantCulture);
@@ -828,12 +834,20 @@ namespace Visualization.App.View.Controls
             if (!Int32.TryParse(minuteValueString, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out int minutes))
                 return TotalMinutes;
 
+            // Hour 12 is the first hour of its half day in a 12-hour culture
+            if (!is24h && hours == 12)
+                hours = 0;
+
             // Add minutes for all previous hours
             var newMinutes = (hours * DefaultStepWidthMajor) + minutes;
 
             // Increase by half a day for PM
             if (!is24h && amPmSelectedIndex == 1)
                 newMinutes += 12 * DefaultStepWidthMajor;
+
+            // 12:00 AM also stands for 24:00, so a value at the end of the day keeps it
+            if (!is24h && newMinutes == 0 && TotalMinutes == DefaultMaxValue)
+                return TotalMinutes;
 
             return newMinutes;
         }
