@@ -96,9 +96,9 @@ namespace Visualization.App.View.Controls
             set => SetValue(IsEditButtonEnabledProperty, value);
         }
 
-        public int HeaderHourValues
+        public IReadOnlyList<int> HeaderHourValues
         {
-            get => (int) GetValue(HeaderHourValuesProperty);
+            get => (IReadOnlyList<int>) GetValue(HeaderHourValuesProperty);
             protected set => SetValue(HoursPerDayPropertyKey, value);
         }
 
