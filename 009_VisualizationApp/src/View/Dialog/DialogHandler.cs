@@ -406,6 +406,23 @@ namespace Visualization.App.View.Dialog
             }
         }
 
+        /// <summary>
+        /// Executes the passed asynchronous function on the UI thread and awaits its completion.
+        /// Async lambdas bind to this overload rather than to the Action one, so the resume and
+        /// suspend calls in OnShowDialogAsync are awaited and their exceptions reach its catch.
+        /// </summary>
+        private async Task ExecuteOnUiThreadAsync(Func<Task> func)
+        {
+            if (Application.Current.Dispatcher.CheckAccess())
+            {
+                await func().ConfigureAwait(true);
+            }
+            else
+            {
+                await Application.Current.Dispatcher.InvokeAsync(func, DispatcherPriority.Send).Task.Unwrap().ConfigureAwait(true);
+            }
+        }
+
         #endregion Utility
     }
 }
