@@ -155,7 +155,7 @@ namespace Visualization.App.View.Dialog
             }
 
             // Unregister window state change event
-            if (DataContext is AbstractDialogViewModel viewModel)
+            if (!e.Cancel && DataContext is AbstractDialogViewModel viewModel)
             {
                 viewModel.OnWindowStateChanged -= OnWindowStateChanged;
             }
