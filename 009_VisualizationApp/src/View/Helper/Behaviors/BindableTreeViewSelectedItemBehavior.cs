@@ -2,8 +2,8 @@
  * Makes a TreeView's selection bindable in both directions through the SelectedItem dependency
  * property, which binds two-way by default. From the tree to the source, SelectedItemChanged
  * copies the new item into SelectedItem. From the source to the tree, the change callback looks
- * for the item's generated TreeViewItem and clears the tree's current selection when none is
- * found. The search walks nested generators, because each tree level generates its own containers.
+ * for the item's generated TreeViewItem, selects it, and clears the tree's current selection when
+ * none is found. The search walks nested generators, because each tree level generates its own containers.
  */
 using System;
 using System.Windows;
@@ -46,13 +46,18 @@ namespace Visualization.App.View.Helper.Behaviors
             
             object? newValue = e.NewValue;
 
-            if (GetTreeViewItem(associatedObject, newValue) == null)
+            TreeViewItem? newContainer = GetTreeViewItem(associatedObject, newValue);
+            if (newContainer == null)
             {
                 TreeViewItem? container = GetTreeViewItem(associatedObject, associatedObject.SelectedItem);
                 if (container != null)
                 {
                     container.IsSelected = false;
                 }
+            }
+            else
+            {
+                newContainer.IsSelected = true;
             }
         }
         
