@@ -592,7 +592,7 @@ namespace Visualization.App.View.Helper.DragDrop
         /// </summary>
         private void DropTarget_PreviewDragOver(object sender, DragEventArgs e)
         {
-            if (e.Handled || !e.Data.GetDataPresent(_Format.Name))
+            if (e.Handled || _TargetItemsControl == null || !e.Data.GetDataPresent(_Format.Name))
             {
                 return;
             }
@@ -739,6 +739,7 @@ namespace Visualization.App.View.Helper.DragDrop
             {
                 // Across lists the item is removed from the source first and then added to the
                 // target; if removal fails, the target is never asked to add it.
+                var insertionIndex = _InsertionIndex;
                 Task.Run(async () =>
                 {
                     try
@@ -756,7 +757,7 @@ namespace Visualization.App.View.Helper.DragDrop
                             throw new Exception("Failed to remove dragged item from drop source!");
                         }
 
-                        if (!await targetHandler.OnDropAsync(draggedItem, _InsertionIndex).ConfigureAwait(true))
+                        if (!await targetHandler.OnDropAsync(draggedItem, insertionIndex).ConfigureAwait(true))
                         {
                             throw new Exception("Failed to drop item to drop target.");
                         }
