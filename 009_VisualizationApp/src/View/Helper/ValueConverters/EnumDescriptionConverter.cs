@@ -13,10 +13,10 @@ namespace Visualization.App.View.Helper.ValueConverters
         {
             // GetField returns null for a combined flags value or an undefined number, so the call
             // throws; Convert catches that and returns an empty string.
-            object[] attrib = enumObj.GetType().GetField(enumObj.ToString()).GetCustomAttributes(false);
+            object[] attrib = enumObj.GetType().GetField(enumObj.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false);
 
-            // The first attribute is taken, and a member whose only attribute is something other
-            // than DescriptionAttribute makes the cast throw.
+            // Only DescriptionAttribute instances are read, and a member without one
+            // shows its name.
             return attrib.Length == 0 ? enumObj.ToString() : ((DescriptionAttribute)attrib[0]).Description;
         }
 
