@@ -566,7 +566,7 @@ namespace Visualization.App.ViewModel.Dialog.Connections
                 // unloadable licence. This is reported without contacting the controller, as a
                 // licence failure for the licence modes and as invalid credentials for the rest.
                 ChangeUserResult = loginCredentials != null
-                    ? await _Model.ChangeUserAsync(settings, loginCredentials, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)
+                    ? await _Model.ChangeUserAsync(settings, loginCredentials, cancellationToken).ConfigureAwait(continueOnCapturedContext: true)
                         : new ChangeUserResult(SelectedAuthenticationMode == AuthenticationMode.ApplicationLicense || SelectedAuthenticationMode == AuthenticationMode.LicenseFile
                             ? ChangeUserState.LicenseLoadFailed
                             : ChangeUserState.InvalidCredentials);
