@@ -99,9 +99,14 @@ namespace Visualization.App.ViewModel.Dialog.Parameter.TimeSchedule
             foreach (TimeSchedulePhaseEntryViewModel entry in TimeSchedulePhases)
             {
                 // These handlers are attached on resume and detached on suspend. Weekday handlers
-                // are attached once, in InitializeWeekdayCheckboxes, but are detached here, so
-                // they do not come back after a later resume.
+                // are also attached in InitializeWeekdayCheckboxes, so they are detached first
+                // below to keep a single subscription per day.
                 entry.OnValidationResultChanged += TimingEntryOnValidationResultChanged;
+            }
+            foreach (TimeScheduleWeekDaySelectionViewModel additonalDay in AdditionalDays)
+            {
+                additonalDay.OnIsCheckedChanged -= OnDayIsCheckedChanged;
+                additonalDay.OnIsCheckedChanged += OnDayIsCheckedChanged;
             }
             IsInputValid = Validate();
 
