@@ -114,7 +114,21 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
         }
 
         // Order ID
-        public string OrderIdText { get; set; } = string.Empty;
+        private string _OrderIdText = string.Empty;
+        public string OrderIdText
+        {
+            get => _OrderIdText;
+            set
+            {
+                if (_OrderIdText == value)
+                {
+                    return;
+                }
+
+                _OrderIdText = value;
+                RaisePropertyChanged();
+            }
+        }
 
         private bool _IsInputEnabled;
         public bool IsInputEnabled
@@ -207,7 +221,21 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
         }
 
         // Fuel type
-        public LocalizedItem<FuelType> SelectedFuelType { get; set; }
+        private LocalizedItem<FuelType> _SelectedFuelType;
+        public LocalizedItem<FuelType> SelectedFuelType
+        {
+            get => _SelectedFuelType;
+            set
+            {
+                if (ReferenceEquals(_SelectedFuelType, value))
+                {
+                    return;
+                }
+
+                _SelectedFuelType = value;
+                RaisePropertyChanged();
+            }
+        }
 
         public IReadOnlyList<LocalizedItem<FuelType>> PossibleFuelTypes { get; } = GetLocalizedFuelTypeList();
 
@@ -365,10 +393,9 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
         {
             OrderIdText = _Model.OrderId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 
-            // The option list always holds a true entry, so First never throws here. Reloading
-            // always switches the option back to "customer ID available", whatever the model
-            // holds.
-            SelectedCustomerIdOption = PossibleCustomerIdOptions.First(x => x.Get());
+            // The option list always holds a true and a false entry, so First never throws here.
+            // Reloading selects "customer ID available" only when the model holds a customer ID.
+            SelectedCustomerIdOption = PossibleCustomerIdOptions.First(x => x.Get() == (_Model.CustomerId > 0));
 
             // A customer ID of zero or below, or null, shows as an empty field rather than as a
             // number.
@@ -423,7 +450,7 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
 
             // A country from the model that is not in the English list is appended at the end,
             // outside the sorted order, so the current value can still be shown and selected.
-            if (!PossibleCountries.Contains(_Model.CustomerCountry))
+            if (!string.IsNullOrWhiteSpace(_Model.CustomerCountry) && !PossibleCountries.Contains(_Model.CustomerCountry))
             {
                 PossibleCountries.Add(_Model.CustomerCountry);
             }
@@ -519,10 +546,14 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
             // "John Paul". An all-blank name yields an empty array, making customer[0] throw;
             // VerifyCustomerName is what keeps that case from reaching here.
             _Model.CustomerLastName = customer[0];
-            // With a single word the first name is left as it was in the model, not cleared.
+            // With a single word the first name is cleared.
             if (customer.Length == 2)
             {
                 _Model.CustomerFirstName = customer[1];
+            }
+            else
+            {
+                _Model.CustomerFirstName = string.Empty;
             }
 
             _Model.CustomerStreet = StreetText;
