@@ -603,6 +603,7 @@ namespace Visualization.App.ViewModel
         public void EnterBusyMode() {
             lock (_DelayedBusyModeProgressTimerLock) {
                 IsBusyMode = true;
+                _DelayedBusyModeProgressTimer?.Dispose();
 
                 // The progress indicator appears only if busy mode lasts longer than
                 // BUSY_MODE_VISIBLE_DELAY_MS (1500 ms), so short operations do not flash it. A
@@ -632,6 +633,7 @@ namespace Visualization.App.ViewModel
                 
                 IsBusyMode = true;
                 IsBusyModeCancelable = true;
+                _DelayedBusyModeProgressTimer?.Dispose();
 
                 // Same one-shot 1500 ms delay as the non-cancelable overload. The cancellation
                 // source is stored first, so CancelBusyTaskCommand can use it as soon as the
