@@ -47,7 +47,7 @@ namespace Visualization.App.ViewModel.Settings
 
         public override int GetHashCode()
         {
-            return _Model?.GetHashCode() ?? 0;
+            return _Model.Id.GetHashCode();
         }
 
 
