@@ -1268,7 +1268,7 @@ namespace Visualization.App.ViewModel.Settings
     {
       foreach (var connectionEntry in ConnectionHistoryEntries)
       {
-        await connectionEntry.OnSuspendAsync().ConfigureAwait(false);
+        await connectionEntry.OnSuspendAsync().ConfigureAwait(true);
       }
 
       ConnectionHistoryEntries.Clear();
@@ -1279,7 +1279,7 @@ namespace Visualization.App.ViewModel.Settings
       foreach (var connectionEntry in connectionEntries)
       {
         var vm = new ConnectionEntryViewModel(connectionEntry);
-        await vm.OnResumeAsync().ConfigureAwait(false);
+        await vm.OnResumeAsync().ConfigureAwait(true);
         ConnectionHistoryEntries.Add(vm);
       }
     }
@@ -1288,7 +1288,7 @@ namespace Visualization.App.ViewModel.Settings
     {
       foreach (var autoStartEntry in AutoStartEntries)
       {
-        await autoStartEntry.OnSuspendAsync().ConfigureAwait(false);
+        await autoStartEntry.OnSuspendAsync().ConfigureAwait(true);
       }
 
       AutoStartEntries.Clear();
@@ -1298,7 +1298,7 @@ namespace Visualization.App.ViewModel.Settings
       foreach (var autoStartEntry in autoStartEntries)
       {
         var vm = new ConnectionEntryViewModel(autoStartEntry);
-        await vm.OnResumeAsync().ConfigureAwait(false);
+        await vm.OnResumeAsync().ConfigureAwait(true);
         AutoStartEntries.Add(vm);
       }
     }
