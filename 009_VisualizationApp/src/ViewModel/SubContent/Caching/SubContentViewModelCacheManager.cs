@@ -276,6 +276,7 @@ namespace Visualization.App.ViewModel.SubContent.Caching
                     // The same timer object is reused when one already exists, so a repeated
                     // upsert of a non-kept-alive entry restarts its countdown rather than creating
                     // a second timer.
+                    cacheObject.Timer.Elapsed -= CacheExpiredTimerCallback;
                     cacheObject.Timer.Elapsed += CacheExpiredTimerCallback;
 
                     // The second argument is an infinite period, so the timer fires once after
