@@ -131,11 +131,14 @@ namespace Visualization.App.ViewModel.SubContent.Configuration
 
       if(!IsImport)
       {
-        // This assumes the manager still holds a connection for this source id when the view model
-        // is built. The availability checks below handle a missing connection with a warning
-        // instead.
+        // The connection may already be closed when the view model is built. In that case
+        // BoilerControllerType keeps its default. The availability checks below handle a missing
+        // connection with a warning.
         var connection = SimpleIoc.Default.GetInstance<IBoilerConnectionsManager>().GetConnection(TabSourceInfo.SourceId);
-        BoilerControllerType = connection.ConnectionInfo.ControllerType;
+        if(connection != null)
+        {
+          BoilerControllerType = connection.ConnectionInfo.ControllerType;
+        }
       }
     }
 
