@@ -182,6 +182,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Counters
             }
 
             SimpleIoc.Default.GetInstance<IComponentsModel>().OnComponentsReloaded -= this.OnComponentsReloaded;
+            this._Connection.DataService.UnregisterObserver(this);
 
             return Task.CompletedTask;
         }
