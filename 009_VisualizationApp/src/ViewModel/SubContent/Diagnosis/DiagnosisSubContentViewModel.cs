@@ -182,15 +182,12 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis
                                                                                                  // The busy scope is disposed when the lambda ends,
                                                                                                  // after the navigation task finishes, so the UI
                                                                                                  // stays busy for the whole switch.
-                                                                                                 using var _ = await BusyController.EnterBusyModeAsync().ConfigureAwait(false);
+                                                                                                 using var _ = await BusyController.EnterBusyModeAsync().ConfigureAwait(true);
 
-                                                                                                 // Navigation runs on a pool thread, so property
+                                                                                                 // Navigation stays on the calling context, so property
                                                                                                  // change notifications and sub view model lifecycle
-                                                                                                 // calls raised from it are not on the UI thread.
-                                                                                                 await Task.Run(async () =>
-                                                                                                 {
-                                                                                                     await NavigateToSubMenuAsync(target).ConfigureAwait(false);
-                                                                                                 }).ConfigureAwait(false);
+                                                                                                 // calls raised from it are on the UI thread.
+                                                                                                 await NavigateToSubMenuAsync(target).ConfigureAwait(true);
                                                                                              }, this));
 
         private void RestoreViewState(IReadOnlyBundle savedInstance, out DiagnosisSubContentNavigationState currentNavigationState)
@@ -232,7 +229,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis
 
             if (SelectedSubViewModel != null)
             {
-                await SelectedSubViewModel.OnSuspendAsync().ConfigureAwait(false);
+                await SelectedSubViewModel.OnSuspendAsync().ConfigureAwait(true);
             }
 
             if (targetState == DiagnosisSubContentNavigationState.Errors)
@@ -240,7 +237,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis
                 if (_ErrorsSubViewModel == null)
                 {
                     _ErrorsSubViewModel = new ErrorsSubContentViewModel(TabSourceInfo, _SavedInstanceBundle, NavigationController, BusyController);
-                    await _ErrorsSubViewModel.OnCreateAsync().ConfigureAwait(false);
+                    await _ErrorsSubViewModel.OnCreateAsync().ConfigureAwait(true);
                 }
 
                 SelectedSubViewModel = _ErrorsSubViewModel;
@@ -260,14 +257,14 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis
                 if (_CountersSubViewModel == null)
                 {
                     _CountersSubViewModel = new CountersSubContentViewModel(TabSourceInfo, _SavedInstanceBundle, NavigationController, BusyController);
-                    await _CountersSubViewModel.OnCreateAsync().ConfigureAwait(false);
+                    await _CountersSubViewModel.OnCreateAsync().ConfigureAwait(true);
                 }
 
                 SelectedSubViewModel = _CountersSubViewModel;
             }
 
             // Runs on every visit, both first and repeated, after the selection is set.
-            await SelectedSubViewModel.OnResumeAsync().ConfigureAwait(false);
+            await SelectedSubViewModel.OnResumeAsync().ConfigureAwait(true);
         }
 
         public void Dispose()
