@@ -611,6 +611,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
                 if (cancellationToken.IsCancellationRequested)
                 {
                     IsLoadingErrors = false;
+                    return;
                 }
 
                 // Ordering by latest timestamp because response might be unordered!
@@ -710,7 +711,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
                 var prevItem = _LogEntries.FirstOrDefault(l => l.Timestamp <= newEntry.Timestamp);
                 if (prevItem == null)
                 {
-                    _LogEntries.Insert(0, newEntry);
+                    _LogEntries.Add(newEntry);
                 }
                 else
                 {
@@ -738,7 +739,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.Errors
                 var prevVisibleItem = VisibleErrorLogEntries.FirstOrDefault(l => l.Timestamp <= newEntry.Timestamp);
                 if (prevVisibleItem == null)
                 {
-                    VisibleErrorLogEntries.Insert(0, newEntry);
+                    VisibleErrorLogEntries.Add(newEntry);
                 }
                 else
                 {
