@@ -260,7 +260,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.QuickAccess
 
                 var diagnoseUtilsModel = SimpleIoc.Default.GetInstance<IDiagnoseUtilsModel>();
                 // Always plain HTTP on the default port, whatever port the connection string held.
-                diagnoseUtilsModel.StartDefaultBrowser(new Uri($"http://{_TargetIpEndPoint.Address}/"));
+                diagnoseUtilsModel.StartDefaultBrowser(new UriBuilder(Uri.UriSchemeHttp, _TargetIpEndPoint.Address.ToString()).Uri);
             }, this));
     }
 }
