@@ -38,8 +38,8 @@ namespace Visualization.App.ViewModel.SubContent.Home
             protected set
             {
                 // Setting the same value raises no events. Null is stored as an empty string, so
-                // setting null again after that still raises events once.
-                if (_BackingFieldPageName == value) return;
+                // setting null when the name is already empty raises no events either.
+                if (_BackingFieldPageName == (value ?? string.Empty)) return;
 
                 _BackingFieldPageName = value ?? string.Empty;
                 RaisePropertyChanged();
