@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
@@ -30,6 +31,8 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 		private readonly string _ConnectionId;
 		private readonly ConnectionCacheKey _CacheKey;
 		private readonly object _ComponentViewModelsLock = new object();
+		private readonly SemaphoreSlim _ReloadSemaphore = new SemaphoreSlim(1, 1);
+		private bool _IsSuspended;
 
 		public DashboardPageViewModel(INavigationController navigationController, IBusyController busyController, Bundle savedInstance, string connectionId)
 			: base(navigationController, busyController, savedInstance)
@@ -64,6 +67,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 		{
 			LogOnResume();
 
+			_IsSuspended = false;
 			await ReloadComponentsAsync()
 				.ConfigureAwait(true);
 
@@ -76,18 +80,27 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 		{
 			LogOnSuspend();
 
-			// Unsubscribes before suspending tiles so an incoming event cannot rebuild the list
-			// while it is being torn down.
-			SubscribeForVisibilityChanges(_ConnectionId, false);
-			List<DashboardPageComponentItemViewModel> componentsCopy;
-			lock (_ComponentViewModelsLock)
+			await _ReloadSemaphore.WaitAsync().ConfigureAwait(true);
+			try
 			{
-				// A copy taken under the lock, so the tiles are suspended outside it and a
-				// concurrent replace cannot change the list during iteration.
-				componentsCopy = ComponentViewModels.ToList();
+				_IsSuspended = true;
+				// Unsubscribes before suspending tiles so an incoming event cannot rebuild the list
+				// while it is being torn down.
+				SubscribeForVisibilityChanges(_ConnectionId, false);
+				List<DashboardPageComponentItemViewModel> componentsCopy;
+				lock (_ComponentViewModelsLock)
+				{
+					// A copy taken under the lock, so the tiles are suspended outside it and a
+					// concurrent replace cannot change the list during iteration.
+					componentsCopy = ComponentViewModels.ToList();
+				}
+				await Task.WhenAll(componentsCopy.Select(x => x.OnSuspendAsync()))
+					.ConfigureAwait(true);
 			}
-			await Task.WhenAll(componentsCopy.Select(x => x.OnSuspendAsync()))
-				.ConfigureAwait(true);
+			finally
+			{
+				_ReloadSemaphore.Release();
+			}
 		}
 
 		public override PageType PageType => PageType.Dashboard;
@@ -98,29 +111,42 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 
 		private async Task ReloadComponentsAsync()
 		{
-			IReadOnlyList<Component> components = await GetVisibleComponentsAsync().ConfigureAwait(false);
-
-			var componentViewModels = new List<DashboardPageComponentItemViewModel>(
-				components
-					.Select(c => new DashboardPageComponentItemViewModel(_ConnectionId, c, _CacheKey)));
-
-			List<DashboardPageComponentItemViewModel> viewModelsToSuspend;
-			lock (_ComponentViewModelsLock)
+			await _ReloadSemaphore.WaitAsync().ConfigureAwait(false);
+			try
 			{
-				viewModelsToSuspend = ComponentViewModels.ToList();
-				// The whole list is swapped in one step under the lock; old tiles are suspended
-				// only afterwards, outside it.
-				ComponentViewModels.ReplaceRange(componentViewModels);
+				if (_IsSuspended)
+				{
+					return;
+				}
+
+				IReadOnlyList<Component> components = await GetVisibleComponentsAsync().ConfigureAwait(false);
+
+				var componentViewModels = new List<DashboardPageComponentItemViewModel>(
+					components
+						.Select(c => new DashboardPageComponentItemViewModel(_ConnectionId, c, _CacheKey)));
+
+				List<DashboardPageComponentItemViewModel> viewModelsToSuspend;
+				lock (_ComponentViewModelsLock)
+				{
+					viewModelsToSuspend = ComponentViewModels.ToList();
+					// The whole list is swapped in one step under the lock; old tiles are suspended
+					// only afterwards, outside it.
+					ComponentViewModels.ReplaceRange(componentViewModels);
+				}
+
+				foreach (DashboardPageComponentItemViewModel viewModelToSuspend in viewModelsToSuspend)
+				{
+					// Old tiles must unregister before the new ones register for the same connection.
+					await viewModelToSuspend.OnSuspendAsync().ConfigureAwait(true);
+				}
+				foreach (DashboardPageComponentItemViewModel viewModelToResume in componentViewModels)
+				{
+					await viewModelToResume.OnResumeAsync().ConfigureAwait(true);
+				}
 			}
-
-			foreach (DashboardPageComponentItemViewModel viewModelToSuspend in viewModelsToSuspend)
+			finally
 			{
-				// Old tiles must unregister before the new ones register for the same connection.
-				await viewModelToSuspend.OnSuspendAsync().ConfigureAwait(true);
-			}
-			foreach (DashboardPageComponentItemViewModel viewModelToResume in componentViewModels)
-			{
-				await viewModelToResume.OnResumeAsync().ConfigureAwait(true);
+				_ReloadSemaphore.Release();
 			}
 		}
 
@@ -196,7 +222,7 @@ namespace Visualization.App.ViewModel.SubContent.Home.Dashboard
 
 		private void OnUserOrComponentVisibilitiesChanged(string connectionId)
 		{
-			// Not awaited; a reload may overlap another, and the last ReplaceRange wins.
+			// Not awaited; reloads run one at a time and never overlap.
 			ReloadComponentsAsync().FireAndForgetSafeAsync(this);
 		}
 		private void OnComponentsReloaded()
