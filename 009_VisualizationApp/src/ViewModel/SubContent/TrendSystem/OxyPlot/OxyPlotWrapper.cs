@@ -359,10 +359,9 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
 
             lock (this.OxyPlotModel.SyncRoot)
             {
-                // An id that is already in the dictionary does not stop the series from being
-                // added to the model.
-                if (!this._TrendLines.ContainsKey(trendLineSeries.LineId) &&
-                    !this._TrendLines.TryAdd(trendLineSeries.LineId, trendLineSeries))
+                // An id that is already in the dictionary stops the series from being added to
+                // the model.
+                if (!this._TrendLines.TryAdd(trendLineSeries.LineId, trendLineSeries))
                 {
                     this._Logger.Error("Failed to add trend line configuration to current used configurations!");
                     return;
@@ -436,10 +435,9 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
                     {
                         this._Logger.Error(
                             "Failed to fetch trend line series, while updating it's configuration.");
-                        // A missing line ends the whole batch at this point. Earlier entries
-                        // already hold their new configuration, but the axis update and
-                        // invalidation below are skipped.
-                        return;
+                        // A missing line is skipped. The rest of the batch, the axis update and
+                        // the invalidation below still run.
+                        continue;
                     }
 
                     lineSeriesConfigurationUpdated = true;
