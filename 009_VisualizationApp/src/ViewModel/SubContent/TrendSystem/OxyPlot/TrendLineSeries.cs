@@ -531,9 +531,9 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
                                                 int lastValidPointIndexBefore,
                                                 bool doFillStringBuffer = false)
         {
-            // Starts at zero, so an empty update returns index zero even though that slot has been
-            // made undefined.
-            var indexOfLastValid = 0;
+            // Starts at minus one, so an empty update returns minus one because no slot holds a
+            // defined point.
+            var indexOfLastValid = -1;
 
             for (var i = 0; i < _Points.Length; i++)
             {
