@@ -135,6 +135,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
       {
         foreach ((_, var trendlineViewModel) in _TrendlineViewModelsDictionary)
         {
+          trendlineViewModel.OnTrendLineHighlightingRequested -= OnTrendLineHighlightingRequested;
           trendlineViewModel.OnTrendLineHighlightingRequested += OnTrendLineHighlightingRequested;
         }
       }
