@@ -451,7 +451,14 @@ namespace Visualization.App.ViewModel.Tab
                 // The suspend task is kept so its outcome can be checked after cleanup. Returns 0
                 // on success and 1 otherwise.
                 var awaitableSuspendSubViewModel = SubContentViewModel.OnSuspendAsync();
-                await awaitableSuspendSubViewModel.ConfigureAwait(true);
+                try
+                {
+                    await awaitableSuspendSubViewModel.ConfigureAwait(true);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error($"[{nameof(SourceTabViewModel)}.{nameof(OnShutdownAsync)}] {SourceInfo}; Suspending the sub content failed: {ex.Message}");
+                }
 
                 // OnDestroyAsync runs before Dispose, which matches the order used when a cache
                 // entry expires.
