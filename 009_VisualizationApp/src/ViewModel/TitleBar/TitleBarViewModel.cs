@@ -83,11 +83,11 @@ namespace Visualization.App.ViewModel.TitleBar
             this.SubscribeToOpcUaServerEvents(true);
 
             var autoExportManager = SimpleIoc.Default.GetInstance<IAutoTrendExportManager>();
-            var currentExportStates = autoExportManager.GetCurrentAutoExportStates();
             // The handler is attached before the initial states are copied in, so a state added
             // during the copy arrives as an event. The same state may then appear twice in
             // _InternalExportStates, which only matters for the Any() aggregation.
             autoExportManager.OnAutoExportStateChanged += this.AutoExportManagerOnAutoExportStateChanged;
+            var currentExportStates = autoExportManager.GetCurrentAutoExportStates();
 
             // Fill the UI collection with children
             if (currentExportStates != null && currentExportStates.Count > 0)
@@ -119,8 +119,8 @@ namespace Visualization.App.ViewModel.TitleBar
 
                 lock (this._InternalExportStatesLock)
                 {
-                    // Appended, not replaced, so entries left from an earlier resume remain.
-                    // Nothing in OnSuspendAsync clears this list or AutoExportStates.
+                    // Appended, not replaced; OnSuspendAsync clears this list and
+                    // AutoExportStates.
                     this._InternalExportStates.AddRange(currentExportStates);
                     this.UpdateOverallAutoExportState();
                 }
@@ -132,14 +132,21 @@ namespace Visualization.App.ViewModel.TitleBar
         {
             this.LogOnSuspend();
 
-            // Passing null also stores null in _SelectedSourceInfo, so OnResumeAsync restores
-            // nothing unless UpdateSourceAndUserInfo is called again with a source before
-            // resuming.
+            // Passing null also stores null in _SelectedSourceInfo, so the selected source is
+            // remembered here and stored again for OnResumeAsync to restore.
+            var selectedSourceInfo = this._SelectedSourceInfo;
             this.UpdateSourceAndUserInfo(null);
+            this._SelectedSourceInfo = selectedSourceInfo;
             this.SubscribeToOpcUaServerEvents(false);
 
             var autoExportManager = SimpleIoc.Default.GetInstance<IAutoTrendExportManager>();
             autoExportManager.OnAutoExportStateChanged -= this.AutoExportManagerOnAutoExportStateChanged;
+
+            lock (this._InternalExportStatesLock)
+            {
+                this._InternalExportStates.Clear();
+                this.UpdateOverallAutoExportState();
+            }
 
             // Suspend current viewModels
             await this.ExecuteOnUiThreadAsync(
@@ -151,6 +158,7 @@ namespace Visualization.App.ViewModel.TitleBar
                     lock (this._AutoExportStatesLock)
                     {
                         viewModels = this.AutoExportStates.ToList();
+                        this.AutoExportStates.Clear();
                     }
 
                     foreach (var viewModel in viewModels)
