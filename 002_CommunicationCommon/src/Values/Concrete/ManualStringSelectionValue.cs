@@ -108,7 +108,7 @@ namespace Communication.Common.Values.Concrete
 
         /// <summary>
         /// Compares the current option, the default key (two nulls count as equal for int?), the
-        /// manual option, the mode and the key arrays passed through object.Equals.
+        /// manual option, the mode and the keys in the arrays.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private bool EqualsValueMembers(ManualStringSelectionValue other)
@@ -117,7 +117,10 @@ namespace Communication.Common.Values.Concrete
                    && this.DefaultValue == other.DefaultValue
                    && this.ManualValue == other.ManualValue
                    && this.Mode == other.Mode
-                   && object.Equals(this.SelectableValueKeys, other.SelectableValueKeys);
+                   && (ReferenceEquals(this.SelectableValueKeys, other.SelectableValueKeys)
+                       || this.SelectableValueKeys != null
+                       && other.SelectableValueKeys != null
+                       && this.SelectableValueKeys.SequenceEqual(other.SelectableValueKeys));
         }
 
         /// <inheritdoc />
@@ -134,9 +137,9 @@ namespace Communication.Common.Values.Concrete
         /// <inheritdoc />
         public override int GetHashCode()
         {
-            // The hash uses only the key array and the default key, not Value or ManualValue, so
+            // The hash uses only the key count and the default key, not Value or ManualValue, so
             // instances that differ only in the selected option share a hash.
-            return HashCode.Combine(this.SelectableValueKeys, this.DefaultValue);
+            return HashCode.Combine(this.SelectableValueKeys?.Length, this.DefaultValue);
         }
 
         /// <inheritdoc />
