@@ -152,7 +152,9 @@ namespace Communication.Common.Values.Concrete
         /// <inheritdoc />
         public override int GetHashCode()
         {
-            return this.Value.GetHashCode();
+            // Value and ManualValue are compared with a tolerance, so only the base's exactly
+            // compared members are hashed.
+            return base.GetHashCode();
         }
 
         /// <inheritdoc />
