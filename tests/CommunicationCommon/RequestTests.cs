@@ -1,5 +1,8 @@
+using System;
 using Communication.Common.Api.Requests;
+using Communication.Common.Api.Requests.System;
 using Communication.Common.Api.Requests.Values;
+using Communication.Legacy.Ibn.Data;
 using Xunit;
 using static Communication.Common.Api.Requests.ResponseState;
 
@@ -29,6 +32,15 @@ namespace Visualization.Tests.CommunicationCommon
             var typed = Assert.IsType<GetValuesResponse>(response);
             Assert.Equal(StatusCode.UnknownError, typed.StatusCode);
             Assert.False(typed.WasSuccessful);
+        }
+
+        [Fact]
+        public void AFailingSystemConfigurationRequestAnswersWithItsOwnResponse()
+        {
+            var configuration = new IbnConfiguration(Array.Empty<IbnFileMenuEntry>(), null);
+
+            Assert.IsType<GetSystemConfigurationResponse>(new GetSystemConfigurationRequest().ProcessRequest());
+            Assert.IsType<SetSystemConfigurationResponse>(new SetSystemConfigurationRequest(configuration, null).ProcessRequest());
         }
     }
 }
