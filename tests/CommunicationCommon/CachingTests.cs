@@ -61,6 +61,15 @@ namespace Visualization.Tests.CommunicationCommon
             Assert.Single(observer.Received);
         }
 
+        [Fact]
+        public void ValueServiceStaysOffWhileNoIdIsSubscribed()
+        {
+            var service = new Service();
+
+            service.UpdateSubscriptionAdd(new Observer(), Array.Empty<string>());
+            Assert.False(service.Enabled);
+        }
+
         private class Observer : IValueObserver
         {
             public List<IValue> Received { get; } = new List<IValue>();
