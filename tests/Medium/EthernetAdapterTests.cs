@@ -38,5 +38,28 @@ namespace Visualization.Tests.Medium
             Assert.True(adapter.IsDisposed);
             listener.Stop();
         }
+
+        [Fact]
+        public void APeerThatClosesClearsReadinessAndTheReconnectedSocketIsReleased()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var notReady = new ManualResetEventSlim();
+
+            var adapter = new EthernetAdapter(IPAddress.Loopback, port, TimeSpan.FromSeconds(1));
+            adapter.IsReadyChanged += (_, e) => { if (!e.IsReady) notReady.Set(); };
+            listener.AcceptTcpClient().Close();
+            Assert.True(notReady.Wait(TimeSpan.FromSeconds(5)));
+            Assert.False(adapter.IsReady);
+
+            Assert.Equal(ICommunicationAdapter.ReestablishResult.Success, adapter.ReestablishConnection());
+            using var peer = listener.AcceptTcpClient();
+            Assert.True(adapter.IsReady);
+
+            adapter.Dispose();
+            Assert.True(peer.Client.Poll(5_000_000, SelectMode.SelectRead)); // closed by the adapter; it sent nothing
+            listener.Stop();
+        }
     }
 }
