@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -186,6 +187,52 @@ namespace Visualization.Tests.Legacy
             var (echo, error) = handler.Echo(new Echo { Text = text }, CancellationToken.None);
 
             Assert.Equal((ErrorCode.Success, text), (error, echo.Text));
+        }
+
+        [Fact]
+        public void AnErrorPushedDuringAListWalkReachesTheSubscriber()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var handler = new OperationHandler(new EthernetAdapter(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, TimeSpan.FromSeconds(2)), BoilerControllerType.Sps4000);
+            var pushed = new PushedMessages();
+            handler.Subscribe(pushed);
+            using var peer = listener.AcceptTcpClient();
+            var frames = new ReplyFrames();
+            var controller = Task.Run(() =>
+            {
+                peer.GetStream().Read(new byte[64], 0, 64);
+                var error = new byte[] { 0, 0, 51, 0x21, 1, 30, 15, 10, 5, 3, 24 }.Concat(System.Text.Encoding.Latin1.GetBytes("Flue gas"));
+                peer.GetStream().Write(frames.Reply(MessageBuilderDefs.CommandId.GetErrorsListEntry, error.ToArray())
+                    .Concat(frames.Reply(MessageBuilderDefs.CommandId.GetMenuListEntry, 0)).ToArray());
+            });
+
+            Assert.Equal(ErrorCode.EarlyEnd, handler.GetFirstListEntry(MessageBuilderDefs.CommandId.GetMenuListEntry, CancellationToken.None, out MenuListEntryReply _, 2000));
+            Assert.True(pushed.ErrorReceived.Wait(TimeSpan.FromSeconds(2)));
+            Assert.Equal((51, "Flue gas"), (pushed.Error.ErrorNr, pushed.Error.ErrorText));
+            controller.Wait();
+            listener.Stop();
+        }
+
+        private sealed class ReplyFrames : Sps4000MessageBuilder
+        {
+            public IReadOnlyList<byte> Reply(MessageBuilderDefs.CommandId id, params byte[] payload) => BuildFullMessage(id, payload);
+        }
+
+        private sealed class PushedMessages : IBoilerTriggeredMessageCallback
+        {
+            public readonly ManualResetEventSlim ErrorReceived = new ManualResetEventSlim();
+            public ErrorListEntryReply Error;
+
+            public void OnErrorLogReceived(ErrorListEntryReply errorListEntry)
+            {
+                Error = errorListEntry;
+                ErrorReceived.Set();
+            }
+
+            public void OnHeatingTimeUpdateReceived(HeatingTimeListEntryReply heatingTime) { }
+
+            public void OnParameterUpdateReceived(ParameterChangedReply parameter) { }
         }
 
         [Theory]
