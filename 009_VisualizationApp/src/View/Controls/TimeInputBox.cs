@@ -42,6 +42,7 @@ namespace Visualization.App.View.Controls
         private ComboBox _InputComboBoxAmPm;
         private RepeatButton _CaretUpRepeatButton;
         private RepeatButton _CaretDownRepeatButton;
+        private bool _MouseWheelAttached;
 
         public static readonly DependencyProperty UiCultureProperty = DependencyProperty.Register(
             nameof(UiCulture), typeof(CultureInfo), typeof(TimeInputBox), new PropertyMetadata(CultureInfo.DefaultThreadCurrentUICulture, OnUiCultureChanged));
@@ -439,6 +440,11 @@ namespace Visualization.App.View.Controls
                     }
                 };
             }
+
+            // A reapplied template must not add a second control-level wheel handler.
+            if (_MouseWheelAttached)
+                return;
+            _MouseWheelAttached = true;
 
             // Wheel input not consumed by a text box, for example over the buttons or the AM/PM
             // box, steps by the minor width.
