@@ -578,7 +578,8 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
                                                       int lastValidPointIndexBefore,
                                                       bool doFillStringBuffer = false)
         {
-            var indexOfLastValid = 0;
+            // As in the inclined mode, an empty update returns minus one.
+            var indexOfLastValid = -1;
             for (int i = 0, insertedPoints = 0; (i + insertedPoints) < _Points.Length; i++)
             {
                 if (i < update.Length)
