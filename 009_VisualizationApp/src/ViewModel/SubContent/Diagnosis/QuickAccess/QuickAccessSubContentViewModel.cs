@@ -223,7 +223,8 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.QuickAccess
                 }
 
 
-                diagnoseUtilsModel.StartFTPClient(externalSettings.FTPClientPath, _TargetIpEndPoint.Address.ToString(), userDocumentsPath);
+                // The host goes into an ftp:// address, so an IPv6 address is put in brackets.
+                diagnoseUtilsModel.StartFTPClient(externalSettings.FTPClientPath, new UriBuilder(Uri.UriSchemeFtp, _TargetIpEndPoint.Address.ToString()).Host, userDocumentsPath);
             }, this));
 
         private IAsyncCommand? _OpenVncViewerCommand;
