@@ -19,6 +19,7 @@ using LegacyController;
 using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Components;
+using Visualization.App.Model.ProtocolMetaData;
 using Visualization.App.ViewModel.Dialog.ProtocolMetaData;
 using Visualization.App.ViewModel.SubContent.Components.Values;
 using Xunit;
@@ -64,6 +65,14 @@ namespace Visualization.Tests.App
                 typeof(ViewLocalizationManager).GetField("_LanguageManager", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ViewLocalizationManager.Instance, SimpleIoc.Default.GetInstance<ILanguageManager>());
                 SimpleIoc.Default.GetInstance<IDialogController>().Handler = new CancellingDialogHandler();
                 await Assert.ThrowsAsync<OperationCanceledException>(() => ProtocolMetaDataHelper.GetUpdatedProtocolMetaDataAsync(sourceId));
+                // Exporting with a customer without ID and a name cut to one word: the dialog offers "no customer ID" and the
+                // first name goes.
+                var metaData = SimpleIoc.Default.GetInstance<IProtocolMetaDataModel>().GetMetaData(sourceId);
+                (metaData.CustomerId, metaData.BoilerId, metaData.ManufacturerId, metaData.FuelType) = (null, 5567, 77, FuelType.Pellets6);
+                (metaData.CustomerLastName, metaData.CustomerFirstName, metaData.CustomerStreet, metaData.CustomerZipCode, metaData.CustomerCity, metaData.CustomerCountry) = ("Doe", "John", "Main Street 1", "4020", "Linz", "Austria");
+                SimpleIoc.Default.GetInstance<IDialogController>().Handler = new ExportingDialogHandler();
+                Assert.Same(metaData, await ProtocolMetaDataHelper.GetUpdatedProtocolMetaDataAsync(sourceId));
+                Assert.Equal(("Smith", "", null), (metaData.CustomerLastName, metaData.CustomerFirstName, metaData.CustomerId));
 
                 Assert.Equal(PowerState.Off, (await connection.RemoteControlAsync(new RemoteControlRequest(PowerState.Off))).State);
                 Assert.Equal("Off", ((IntStringPairValue)await ReadAsync(connection.StatusInfo.BoilerStatusValue.Id)).StringValue);
@@ -101,6 +110,21 @@ namespace Visualization.Tests.App
             {
                 dialog.Completion = new TaskCompletionSource<DialogResult>();
                 await ((ProtocolMetaDataDialogViewModel)dialog).CancelCommand.ExecuteAsync();
+                return await dialog.Completion.Task;
+            }
+
+            public Task OnShowExceptionAsync(Exception ex) => Task.CompletedTask;
+        }
+
+        private sealed class ExportingDialogHandler : IDialogHandler
+        {
+            public async Task<DialogResult> OnShowDialogAsync(IDialog dialog)
+            {
+                dialog.Completion = new TaskCompletionSource<DialogResult>();
+                ((ProtocolMetaDataDialogViewModel)dialog).CustomerNameText = "Smith";
+                await ((ProtocolMetaDataDialogViewModel)dialog).StartExportCommand.ExecuteAsync();
+                // An export refused for invalid input leaves the dialog open; here that counts as cancelled.
+                dialog.Completion.TrySetResult(DialogResult.Cancel);
                 return await dialog.Completion.Task;
             }
 
