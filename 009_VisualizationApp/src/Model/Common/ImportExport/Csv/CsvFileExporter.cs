@@ -139,12 +139,18 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
             {
                 if (disposing)
                 {
-                    _StreamWriter?.Flush();
-                    _StreamWriter?.Close();
-                    _StreamWriter?.Dispose();
-
-                    _FileStream?.Close();
-                    _FileStream?.Dispose();
+                    try
+                    {
+                        _StreamWriter?.Flush();
+                        _StreamWriter?.Close();
+                        _StreamWriter?.Dispose();
+                    }
+                    finally
+                    {
+                        // Closed even when flushing fails (e.g. a full disk), so the locked file is released.
+                        _FileStream?.Close();
+                        _FileStream?.Dispose();
+                    }
                 }
 
                 _StreamWriter = null;
