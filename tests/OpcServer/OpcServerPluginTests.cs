@@ -163,6 +163,10 @@ namespace Visualization.Tests.OpcServer
             Assert.True(hasMappingErrors);
             Assert.Equal(new[] { connectionId }, _Plugin.GetStaticConfigurationErrorConnectionIds());
 
+            // Adding the connection again replaces its node on the server.
+            await _Plugin.AddConnectionAsync(connection);
+            Assert.NotSame(node, Assert.Single(nodeManager.GetConnectionNodes()));
+
             await _Plugin.RemoveConnectionAsync(connectionId);
 
             Assert.Empty(nodeManager.GetConnectionNodes());
