@@ -93,7 +93,9 @@ namespace Visualization.Tests.App
                 {
                     var header = FileHeader.CreateBuilder().SetBoilerId(connection.ConnectionInfo.BoilerId).Build();
                     var exported = entries.OrderBy(x => x.Timestamp).ToList();
-                    Assert.True((await model.ExportErrorLogsAsync(file, exported, header, ChecksummingCsvExporter.ChecksumMode.Append, null)).WasSuccessful);
+                    var progress = new System.Collections.Generic.List<double>();
+                    Assert.True((await model.ExportErrorLogsAsync(file, exported, header, ChecksummingCsvExporter.ChecksumMode.Append, (_, e) => progress.Add(e.Progress))).WasSuccessful);
+                    Assert.Equal(100d, progress.Last());
                     var (imported, importedHeader) = await ImportAsync(file);
                     Assert.Equal((ChecksumState.Valid, 5567L), (importedHeader.ChecksumState, importedHeader.BoilerId));
                     Assert.Equal(exported.Select(Row), imported.Select(Row));
