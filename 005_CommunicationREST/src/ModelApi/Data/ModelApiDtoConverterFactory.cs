@@ -29,9 +29,9 @@ namespace Communication.REST.ModelApi.Data
             {
                 throw new ArgumentNullException(nameof(version));
             }
-            // ToString(3) yields "major.minor.build"; a Version built with only two parts makes
-            // this call throw ArgumentException.
-            var versionStr = version.ToString(3);
+            // ToString(3) yields "major.minor.build"; a Version built with only two parts is
+            // formatted with the components it has, as ToString(3) would throw for it.
+            var versionStr = version.Build >= 0 ? version.ToString(3) : version.ToString();
             Logging.Logger.Default().Debug($"[{nameof(ModelApiDtoConverterFactory)}.{nameof(GetConverterAsync)}] Requesting template parser version {versionStr}");
 
             IModelApiDtoConverter dtoConverterImpl = null;

@@ -620,7 +620,7 @@ namespace Communication.REST.State.States
             if (restApi != null)
             {
                 Logger.Info($"[{GetType().Name}.{nameof(InitializeRestApi)}] Switching from version " +
-                             $"{restApi.Version.ToString(3) ?? "-"} to {version.ToString(3)}");
+                             $"{restApi.Version.ToString(3) ?? "-"} to {version}");
             }
 
             restApi = RestApiFactory.GetApi(version, configuration, Context);
@@ -662,7 +662,7 @@ namespace Communication.REST.State.States
             if (modelApi != null)
             {
                 Logger.Info($"[{GetType().Name}.{nameof(InitializeModelApiProtocol)}] Switching from version " +
-                             $"{modelApi.Version.ToString(3) ?? "-"} to {version.ToString(3)}");
+                             $"{modelApi.Version.ToString(3) ?? "-"} to {version}");
             }
             
             modelApi = ModelApiProtocolFactory.GetApi(version, modelApiDtoConverter);
@@ -691,7 +691,7 @@ namespace Communication.REST.State.States
             if (modelApiDataParser != null)
             {
                 Logger.Info($"[{GetType().Name}.{nameof(InitializeModelApiDtoConverterAsync)}] Switching from version " +
-                             $"{modelApiDataParser.Version.ToString(3) ?? "-"} to {version.ToString(3)}");
+                             $"{modelApiDataParser.Version.ToString(3) ?? "-"} to {version}");
             }
 
             var jsonSerialization = await ModelApiDtoConverterFactory.GetConverterAsync(version).ConfigureAwait(false);
