@@ -4,14 +4,20 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.System;
+using Communication.REST.Exceptions;
+using Communication.REST.ModelApi.Data;
+using Communication.REST.ModelApi.Data.Shared;
+using Communication.REST.ModelApi.Protocol;
 using Communication.REST.RestApi;
 using Communication.REST.RestApi.Shared;
 using Communication.REST.RestApi.Shared.Requests;
 using Communication.REST.State;
+using Communication.REST.WebSocket;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -26,6 +32,7 @@ namespace Visualization.Tests.Rest
         private readonly ConcurrentDictionary<string, HttpListenerRequest> _Requests = new ConcurrentDictionary<string, HttpListenerRequest>();
         private readonly ConcurrentDictionary<string, string> _Bodies = new ConcurrentDictionary<string, string>();
         private readonly int _Port = FreePort();
+        private readonly TaskCompletionSource _FirstMessageHandled = new TaskCompletionSource();
 
         public RestClientTests()
         {
@@ -51,6 +58,11 @@ namespace Visualization.Tests.Rest
                 try { context = await _Listener.GetContextAsync(); }
                 catch (Exception) { return; }
 
+                if (context.Request.IsWebSocketRequest)
+                {
+                    _ = ServeWebSocketAsync(context);
+                    continue;
+                }
                 var path = context.Request.Url.AbsolutePath;
                 _Requests[path] = context.Request;
                 _Bodies[path] = new StreamReader(context.Request.InputStream).ReadToEnd();
@@ -68,6 +80,40 @@ namespace Visualization.Tests.Rest
                 await context.Response.OutputStream.WriteAsync(bytes);
                 context.Response.Close();
             }
+        }
+
+        /// <summary>
+        /// The device's websocket: pushes "first", and "second" once the first has been handled.
+        /// </summary>
+        private async Task ServeWebSocketAsync(HttpListenerContext context)
+        {
+            var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+            await socket.SendAsync(Encoding.UTF8.GetBytes("first"), System.Net.WebSockets.WebSocketMessageType.Text, true, default);
+            await _FirstMessageHandled.Task;
+            await socket.SendAsync(Encoding.UTF8.GetBytes("second"), System.Net.WebSockets.WebSocketMessageType.Text, true, default);
+            try { await socket.ReceiveAsync(new byte[16], default); }
+            catch (Exception) { }
+        }
+
+        /// <summary>
+        /// Fails on every delivery of the first message, as a message the protocol cannot read does.
+        /// </summary>
+        private sealed class FailingOnFirstReceiver : IWebSocketReceiveCallback, IWebSocketStatusListener
+        {
+            public readonly ConcurrentQueue<string> Messages = new ConcurrentQueue<string>();
+            public readonly ManualResetEventSlim SecondReceived = new ManualResetEventSlim();
+            public TaskCompletionSource FirstHandled;
+
+            public void OnMessageReceived(in WebSocketMessage message)
+            {
+                Messages.Enqueue(message.JsonString);
+                if (message.JsonString == "second") SecondReceived.Set();
+                if (message.JsonString != "first") return;
+                FirstHandled.TrySetResult();
+                throw new InvalidOperationException("unreadable message");
+            }
+
+            public void OnWebSocketStateChanged(WebSocketState state) { }
         }
 
         /// <summary>
@@ -140,6 +186,31 @@ namespace Visualization.Tests.Rest
             Assert.Equal(new ErrorEntryKey { Id = 42, Path = "boiler/0", Group = ErrorGroup.Boiler }, entry.Error.Key);
             Assert.Equal(ErrorLogEventFlags.Created, entry.EventFlags);
             Assert.Equal("POST", _Requests["/api/v1/modelApi"].HttpMethod);
+        }
+
+        [Fact]
+        public async Task AVersionOfTwoPartsIsNotSupported()
+        {
+            var configuration = new ApiConfiguration($"http://127.0.0.1:{_Port}/api/v1", "paired-key");
+            var converter = (IModelApiDtoConverter)await TemplateConverterTests.GetParserAsync();
+
+            Assert.Throws<VersionNotSupportedException>(() => RestApiFactory.GetApi(new Version(0, 1), configuration, new Context()));
+            Assert.Throws<VersionNotSupportedException>(() => ModelApiProtocolFactory.GetApi(new Version(0, 1), converter));
+            await Assert.ThrowsAsync<VersionNotSupportedException>(() => ModelApiDtoConverterFactory.GetConverterAsync(new Version(0, 1)));
+        }
+
+        [Fact]
+        public void AWebSocketMessageWhoseHandlingFailsIsNotDeliveredAgain()
+        {
+            var receiver = new FailingOnFirstReceiver { FirstHandled = _FirstMessageHandled };
+            var socket = new WebSocketWrapper(receiver, receiver, null);
+
+            Assert.True(socket.Connect(new Uri($"ws://127.0.0.1:{_Port}/ws")));
+            var didReceiveSecond = receiver.SecondReceived.Wait(TimeSpan.FromSeconds(5));
+            socket.Disconnect("done");
+
+            Assert.True(didReceiveSecond);
+            Assert.Equal(new[] { "first", "second" }, receiver.Messages);
         }
 
         public void Dispose()
