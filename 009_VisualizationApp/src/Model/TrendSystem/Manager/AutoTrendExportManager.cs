@@ -547,12 +547,16 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 {
                     // On success the next run comes one full interval after the exported end. On
                     // failure it comes in 5 minutes. The finally block makes sure the timer is
-                    // always armed again, even when an exception is thrown.
+                    // armed again, even when an exception is thrown, unless auto export was
+                    // switched off meanwhile.
                     var scheduleNext = success
                         ? exportEnd.Add(_AutoExportAfter)
                         : DateTime.Now.AddMilliseconds(RESCHEDULE_ON_FAILURE_OFFSET_MS);
 
-                    RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    if (associatedExportInfo.ExportState.IsEnabled)
+                    {
+                        RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    }
                 }
             }).FireAndForgetSafeAsync(ErrorHandler);
         }
