@@ -196,6 +196,64 @@ namespace Visualization.Tests.App
         }
 
         [Fact]
+        public async Task AnSps4000RecordingWithDecimalCommasImportsItsColumns()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            File.WriteAllText(path, "Timestamp;Boiler;Flue gas;Outside\r\n18.12.2026 10:00:00;65,5;140,5;8,2\r\n18.12.2026 10:00:01;65,6;140,5;8,1\r\n", Encoding.Latin1);
+            try
+            {
+                var source = (ITrendDataSource)await ImportAsync(path);
+
+                Assert.Contains(source.GetTrendLines(TrendLineFilter.None), x => x.ValueId == "id_1" && x.Name == "Boiler");
+                Assert.Equal(new[] { 65.5f, 65.6f }, GetValues(source, "id_1").OrderBy(x => x.Key).Select(x => x.Value));
+                Assert.True(Model.CloseDataSource(source.DataSourceInfo.SourceId));
+
+                // A short CSV file without a data row is no trend recording.
+                File.WriteAllText(path, "Name;Value\r\nBoiler;65,5\r\n", Encoding.Latin1);
+                Assert.Equal(ImportResultCode.UnknownFileType, (await Model.ImportTrendAsync(path, null, CancellationToken.None)).Result.ResultCode);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public async Task AnExportRowShowsTheValueAtItsTimeUpToTheRangeEnd()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            string exportPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            File.WriteAllText(path, "ID;65539;131075;196611;262147\r\nValueType;Numeric;Numeric;Numeric;Numeric\r\nUnit;°C;°C;°C;°C\r\n\r\nTimestamp;Boiler;Flue gas;Outside;Flow\r\n"
+                + "18.12.2026 10:00:00.000;65,5;140,5;8,2;42,6\r\n18.12.2026 10:14:30.000;65,6;140,5;8,2;42,5\r\n"
+                + "18.12.2026 10:20:00.000;65,8;141,5;8,1;42,5\r\n18.12.2026 10:30:00.000;66,2;141,5;8,1;42,5\r\n", Encoding.Latin1);
+            try
+            {
+                var source = (ITrendDataSource)await ImportAsync(path);
+                var settings = new ExportSettings
+                {
+                    FilePaths = new Dictionary<string, string> { ["import"] = exportPath },
+                    ExportInterval = TimeSpan.FromMinutes(7),
+                    Mode = ExportSettings.ExportMode.AllAvailableData,
+                    Range = source.AvailableDataRange
+                };
+                var configuration = (TrendTabConfiguration)RuntimeHelpers.GetUninitializedObject(typeof(TrendTabConfiguration));
+                await new TrendCsvExporter().ExportAsync(settings, new[] { new TrendExportDataProvider("import", source.GetDataAccessObject(), source.GetTrendLines(TrendLineFilter.None)) }, configuration, true);
+                Assert.True(Model.CloseDataSource(source.DataSourceInfo.SourceId));
+
+                // A row every 7 minutes up to 10:30, the fetch block of 15 minutes included: 10:14 still shows the
+                // value of 10:00, not the one recorded at 10:14:30.
+                var rows = File.ReadAllLines(exportPath, Encoding.Latin1).Select(x => x.Split(';'))
+                    .Where(x => DateTime.TryParseExact(x[0], "dd.MM.yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _));
+                Assert.Equal(new[] { "10:00 65,5", "10:07 65,5", "10:14 65,5", "10:21 65,8", "10:28 65,8" }, rows.Select(x => x[0].Substring(11, 5) + " " + x[1]));
+            }
+            finally
+            {
+                File.Delete(path);
+                File.Delete(exportPath);
+            }
+        }
+
+        [Fact]
         public async Task AnNxgZipRecordingImportsWithItsValues()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
