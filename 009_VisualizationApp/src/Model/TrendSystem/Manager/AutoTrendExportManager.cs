@@ -547,12 +547,16 @@ namespace Visualization.App.Model.TrendSystem.Manager
                 {
                     // On success the next run comes one full interval after the exported end. On
                     // failure it comes in 5 minutes. The finally block makes sure the timer is
-                    // always armed again, even when an exception is thrown.
+                    // armed again, even when an exception is thrown, unless auto export was
+                    // switched off meanwhile.
                     var scheduleNext = success
                         ? exportEnd.Add(_AutoExportAfter)
                         : DateTime.Now.AddMilliseconds(RESCHEDULE_ON_FAILURE_OFFSET_MS);
 
-                    RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    if (associatedExportInfo.ExportState.IsEnabled)
+                    {
+                        RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    }
                 }
             }).FireAndForgetSafeAsync(ErrorHandler);
         }
@@ -603,7 +607,10 @@ namespace Visualization.App.Model.TrendSystem.Manager
                         ? exportEnd.Add(_AutoExportAfter)
                         : DateTime.Now.AddMilliseconds(RESCHEDULE_ON_FAILURE_OFFSET_MS);
 
-                    RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    if (associatedExportInfo.ExportState.IsEnabled)
+                    {
+                        RescheduleDataAgeTimer(associatedExportInfo, scheduleNext, !success);
+                    }
                 }
             }).FireAndForgetSafeAsync(ErrorHandler);
         }
@@ -666,16 +673,19 @@ namespace Visualization.App.Model.TrendSystem.Manager
 
             // Only one export at a time per source. A second call returns false right away instead
             // of waiting.
-            if (exportInfo.ExportState.IsCurrentlyExporting)
+            lock (_AutoExportInfosLock)
             {
-                _Logger.Warn($"[{nameof(ExportWithRetriesAsync)}] An auto export is already running.");
-                return false;
+                if (exportInfo.ExportState.IsCurrentlyExporting)
+                {
+                    _Logger.Warn($"[{nameof(ExportWithRetriesAsync)}] An auto export is already running.");
+                    return false;
+                }
+
+                exportInfo.ExportState.MarkCurrentlyExporting(true);
             }
 
             try
             {
-                exportInfo.ExportState.MarkCurrentlyExporting(true);
-
                 _Logger.Info($"[{nameof(ExportWithRetriesAsync)}] -> {filePath}");
                 return await Task.Run(async () =>
                 {

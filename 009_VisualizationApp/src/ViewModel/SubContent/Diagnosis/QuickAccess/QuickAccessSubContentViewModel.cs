@@ -223,7 +223,8 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.QuickAccess
                 }
 
 
-                diagnoseUtilsModel.StartFTPClient(externalSettings.FTPClientPath, _TargetIpEndPoint.Address.ToString(), userDocumentsPath);
+                // The host goes into an ftp:// address, so an IPv6 address is put in brackets.
+                diagnoseUtilsModel.StartFTPClient(externalSettings.FTPClientPath, new UriBuilder(Uri.UriSchemeFtp, _TargetIpEndPoint.Address.ToString()).Host, userDocumentsPath);
             }, this));
 
         private IAsyncCommand? _OpenVncViewerCommand;
@@ -260,7 +261,7 @@ namespace Visualization.App.ViewModel.SubContent.Diagnosis.QuickAccess
 
                 var diagnoseUtilsModel = SimpleIoc.Default.GetInstance<IDiagnoseUtilsModel>();
                 // Always plain HTTP on the default port, whatever port the connection string held.
-                diagnoseUtilsModel.StartDefaultBrowser(new Uri($"http://{_TargetIpEndPoint.Address}/"));
+                diagnoseUtilsModel.StartDefaultBrowser(new UriBuilder(Uri.UriSchemeHttp, _TargetIpEndPoint.Address.ToString()).Uri);
             }, this));
     }
 }
