@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Communication.Common.Api;
 using Communication.Common.Api.Requests.Lang;
 using Communication.Common.Caching;
 using Communication.Common.Client;
@@ -174,7 +175,7 @@ namespace Communication.Manager
             switch (arguments ?? throw new ArgumentNullException(nameof(arguments)))
             {
                 case SerialConnectArguments serial:
-                    return new SerialPortAdapter(serial.PortName, 57600, 8, Parity.None, StopBits.One,
+                    return new SerialPortAdapter(serial.PortName, ApiDefinitions.BAUD_RATE, ApiDefinitions.DATA_BITS, Parity.None, StopBits.One,
                         TimeSpan.FromMilliseconds(2000));
                 case IpEndPointConnectArguments ip:
                     return new EthernetAdapter(ip.IpEndPoint.Address, ip.IpEndPoint.Port,
