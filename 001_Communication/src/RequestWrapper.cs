@@ -16,7 +16,7 @@ namespace Communication
                 new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             // The callback always completes the task, so awaiting callers never hang; anything
-            // other than a real response becomes an internal-server-error response of the same
+            // other than a real response becomes an UnknownError response of the same
             // request type.
             var cmd = new RequestCommand(runType, request, r =>
             {

@@ -29,7 +29,7 @@ namespace Communication.Connection {
     /// <summary>
     /// Front for one boiler link. Every request is stamped with this connection's client and sent
     /// to the command queue under ConnectionId. Once closed or disposed, requests return a
-    /// DisposedConnection response instead of throwing.
+    /// Cancelled response instead of throwing.
     /// </summary>
     public sealed class BoilerConnection : IBoilerConnection, IBoilerConnectionInternal, IConnectionProxy {
 
@@ -106,7 +106,7 @@ namespace Communication.Connection {
         /// <inheritdoc />
         public Task<PongResponse> PingAsync(PingRequest request) {
             // Each public request checks closed or disposed first. It answers with a
-            // DisposedConnection response rather than throwing, so callers always get a response
+            // Cancelled response rather than throwing, so callers always get a response
             // object.
             if (_IsDisposed || _IsClosed) {
                 return Task.FromResult(new PongResponse(ResponseState.StatusCode.Cancelled));
@@ -378,30 +378,29 @@ namespace Communication.Connection {
                 return Task.CompletedTask;
             }
 
-            // Set before anything else, so requests issued from here on get DisposedConnection
+            // Set before anything else, so requests issued from here on get Cancelled
             // instead of being queued.
             _IsClosed = true;
 
-            string actionId = ConnectionId;
             // Cancels the queue action for this connection. The action itself is removed later by
             // Dispose.
-            ActionManager.Instance.GetAction(actionId)?.Cancel();
+            ActionManager.Instance.GetAction(ConnectionId)?.Cancel();
 
-            IApiClient connection = _ApiClient;
+            IApiClient apiClient = _ApiClient;
             // Dispose sets the client to null. Closing after Dispose then only cancels the action
             // and skips unhooking and CloseAsync.
-            if (connection is null) {
+            if (apiClient is null) {
                 return Task.CompletedTask;
             }
 
-            connection.OnConnectionStatusChanged -= OnApiClientConnectionStatusChanged;
-            connection.OnNewErrorLog -= OnNewErrorLog;
-            connection.OnForcingEnabledChanged -= OnApiClientForcingEnabledChanged;
-            connection.OnConfigurationChanged -= OnApiClientConfigurationChanged;
+            apiClient.OnConnectionStatusChanged -= OnApiClientConnectionStatusChanged;
+            apiClient.OnNewErrorLog -= OnNewErrorLog;
+            apiClient.OnForcingEnabledChanged -= OnApiClientForcingEnabledChanged;
+            apiClient.OnConfigurationChanged -= OnApiClientConfigurationChanged;
 
             // The returned task is the client's own close. Callers await it to know the link is
             // down.
-            return connection.CloseAsync();
+            return apiClient.CloseAsync();
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ public interface IBoilerConnection : IDisposable
     event EventHandler<ConnectionStatusChangedEventArgs>? OnConnectionStatusChanged;
     event EventHandler<ForcingEnabledChangedEventArgs>? OnForcingEnabledChanged;
     /// <summary>
-    /// Carries the new user name, or null when no user is logged in.
+    /// Raised after every login and logout; carries the id of this connection.
     /// </summary>
     event Action<string?>? OnUserChanged;
     event EventHandler<ConfigurationChangedEventArgs>? OnConfigurationChanged;
