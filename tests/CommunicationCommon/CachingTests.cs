@@ -16,7 +16,7 @@ namespace Visualization.Tests.CommunicationCommon
         [Fact]
         public void AFileCacheIsReadBackByTheNextCacheManager()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "h002-cache-" + Guid.NewGuid().ToString("N"));
+            var dir = Path.Combine(Path.GetTempPath(), "cache-test-" + Guid.NewGuid().ToString("N"));
             var policy = new CacheItemPolicy { SlidingExpiration = TimeSpan.FromSeconds(45) };
             try
             {

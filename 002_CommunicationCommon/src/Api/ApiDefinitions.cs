@@ -92,8 +92,7 @@ namespace Communication.Common.Api
 
             if (retry > RETRY_BACKOFF_MS.Length - 1)
             {
-                var array = RETRY_BACKOFF_MS;
-                return array[array.Length - 1];
+                return RETRY_BACKOFF_MS[RETRY_BACKOFF_MS.Length - 1];
             }
 
             return RETRY_BACKOFF_MS[retry];

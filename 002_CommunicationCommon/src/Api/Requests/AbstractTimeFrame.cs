@@ -47,9 +47,7 @@ namespace Communication.Common.Api.Requests
 
             int endHours = EndTotalMinutes / 60;
             int endMins = EndTotalMinutes % 60;
-            string toStringValue = $"TimeFrame {{start: {startHours:D2}:{startMins:D2}, end: {endHours:D2}:{endMins:D2}}}";
-
-            return toStringValue;
+            return $"TimeFrame {{start: {startHours:D2}:{startMins:D2}, end: {endHours:D2}:{endMins:D2}}}";
         }
 
 

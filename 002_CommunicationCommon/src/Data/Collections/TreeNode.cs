@@ -192,16 +192,16 @@ namespace Communication.Common.Data.Collections
 		/// <summary>Copies given node and it's children, but not child values!</summary>
 		public TreeNode<T> ShallowCopy()
 		{
-			var f = new TreeNode<T>(this.Value, this._Children.Count);
+			var copy = new TreeNode<T>(this.Value, this._Children.Count);
 			for(var i = 0; i < this._Children.Count; i++)
 			{
 				var oldChild = this._Children[i];
 				var newChild = new TreeNode<T>(oldChild.Value, oldChild._Children.Count);
 				this.ShallowCopyChildren(newChild, oldChild);
-				f.AddChild(newChild);
+				copy.AddChild(newChild);
 			}
 
-			return f;
+			return copy;
 		}
 
 		void ShallowCopyChildren(TreeNode<T> parent, TreeNode<T> original)

@@ -251,10 +251,10 @@ namespace Communication.Common.Values.Service
 
                     // True when the current list of subscribed ids is non-empty, whether or not it
                     // changed.
-                    var bothCollectionsAreNotEmpty = _SubscribedValueIds.Count != 0;
-                    enable = bothCollectionsAreNotEmpty && !_IsEnabled;
-                    disable = !bothCollectionsAreNotEmpty && _IsEnabled;
-                    _IsEnabled = bothCollectionsAreNotEmpty;
+                    var hasSubscribedIds = _SubscribedValueIds.Count != 0;
+                    enable = hasSubscribedIds && !_IsEnabled;
+                    disable = !hasSubscribedIds && _IsEnabled;
+                    _IsEnabled = hasSubscribedIds;
                 }
             }
 
@@ -313,10 +313,10 @@ namespace Communication.Common.Values.Service
                 // A copy is walked, so an observer may unregister or change its subscription from
                 // inside its callback; the lock stays held, so UnregisterObserver still waits for a
                 // running notification.
-                foreach (var observer in _Subscriptions.ToList())
+                foreach (var subscription in _Subscriptions.ToList())
                 {
-                    var interestedIds = observer.SubscribedIds;
-                    var mode = observer.NotifyMode;
+                    var interestedIds = subscription.SubscribedIds;
+                    var mode = subscription.NotifyMode;
                     var filtered = updates.Where(x => interestedIds.Contains(x.Id)).ToList();
 
                     // RequestedSamplingRate observers are notified on every update batch, even
@@ -324,7 +324,7 @@ namespace Communication.Common.Values.Service
                     if (filtered.Count > 0 || mode == IValueDataService.NotifyMode.RequestedSamplingRate)
                     {
                         var valueChangedEventArgs = new ValueChangedEventArgs(ConnectionId, filtered, mode, now);
-                        observer.Observer.OnValuesReceived(this, valueChangedEventArgs);
+                        subscription.Observer.OnValuesReceived(this, valueChangedEventArgs);
                     }
                 }
             }
