@@ -185,8 +185,7 @@ namespace Communication.Legacy.Caching
             lock (_MenuEntriesCacheLock)
             {
                 // The same flag is passed on every Set and Remove call in this class.
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_MENU_ENTRIES, listEntries, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_MENU_ENTRIES, listEntries, true);
             }
         }
 
@@ -196,8 +195,7 @@ namespace Communication.Legacy.Caching
             {
                 // On false the out list has no meaning and callers are expected to re-read from
                 // the device.
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_MENU_ENTRIES, out listEntries);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_MENU_ENTRIES, out listEntries);
             }
         }
 
@@ -217,8 +215,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_ParameterCacheLock)
             {
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_PARAMETER_ENTRIES, listEntries, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_PARAMETER_ENTRIES, listEntries, true);
             }
         }
 
@@ -226,8 +223,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_ParameterCacheLock)
             {
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_PARAMETER_ENTRIES, out listEntries);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_PARAMETER_ENTRIES, out listEntries);
             }
         }
 
@@ -247,8 +243,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_CurrentValuesMetaCacheLock)
             {
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_CURRENT_VALUE_ENTRIES, listEntries, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_CURRENT_VALUE_ENTRIES, listEntries, true);
             }
         }
 
@@ -256,8 +251,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_CurrentValuesMetaCacheLock)
             {
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_CURRENT_VALUE_ENTRIES, out listEntries);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_CURRENT_VALUE_ENTRIES, out listEntries);
             }
         }
 
@@ -277,8 +271,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_StringParameterTextsCacheLock)
             {
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_STRING_PARAMETER_TEXTS, listEntries, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_STRING_PARAMETER_TEXTS, listEntries, true);
             }
         }
 
@@ -286,8 +279,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_StringParameterTextsCacheLock)
             {
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_STRING_PARAMETER_TEXTS, out listEntries);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_STRING_PARAMETER_TEXTS, out listEntries);
             }
         }
 
@@ -307,8 +299,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_InfoTextsCacheLock)
             {
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_INFO_TEXTS, listEntries, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_INFO_TEXTS, listEntries, true);
             }
         }
 
@@ -316,8 +307,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_InfoTextsCacheLock)
             {
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_INFO_TEXTS, out listEntries);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_INFO_TEXTS, out listEntries);
             }
         }
 
@@ -337,8 +327,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_UnitTextsCacheLock)
             {
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_UNIT_TEXTS, listEntries, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_UNIT_TEXTS, listEntries, true);
             }
         }
 
@@ -346,8 +335,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_UnitTextsCacheLock)
             {
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_UNIT_TEXTS, out listEntries);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_UNIT_TEXTS, out listEntries);
             }
         }
 
@@ -367,8 +355,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_ValueDescriptorsLock)
             {
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_VALUE_DESCRIPTORS, descriptors, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_VALUE_DESCRIPTORS, descriptors, true);
             }
         }
 
@@ -376,8 +363,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_ValueDescriptorsLock)
             {
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_VALUE_DESCRIPTORS, out descriptors);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_VALUE_DESCRIPTORS, out descriptors);
             }
         }
 
@@ -447,8 +433,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_ComponentsLock)
             {
-                var setOperationSuccess = _CacheManager.Set(CACHE_NAME_COMPONENTS, components, true);
-                return setOperationSuccess;
+                return _CacheManager.Set(CACHE_NAME_COMPONENTS, components, true);
             }
         }
 
@@ -456,8 +441,7 @@ namespace Communication.Legacy.Caching
         {
             lock (_ComponentsLock)
             {
-                var getOperationSuccess = _CacheManager.Get(CACHE_NAME_COMPONENTS, out components);
-                return getOperationSuccess;
+                return _CacheManager.Get(CACHE_NAME_COMPONENTS, out components);
             }
         }
 

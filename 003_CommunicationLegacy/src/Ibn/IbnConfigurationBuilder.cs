@@ -138,16 +138,16 @@ namespace Communication.Legacy.Ibn
 			IReadOnlyTreeNode<ValueDescriptorLegacyWrapper> visibleTree = GetVisibleMenuTree();
 
 			// Construct some required typed info.
-			IReadOnlyDictionary<int, ConfigCodeInfo> cchIndicedConfigCodeInfo = BuildConfigurationCodeInfos(visibleTree);
+			IReadOnlyDictionary<int, ConfigCodeInfo> configCodeInfosByGroup = BuildConfigurationCodeInfos(visibleTree);
 
 			// First, come up with the leading list of code group designations.
-			BuildEnvironmentConfigurationInfoSection(entries, cchIndicedConfigCodeInfo);
+			BuildEnvironmentConfigurationInfoSection(entries, configCodeInfosByGroup);
 
 			// Then, add the tree menu entries.
 			BuildMenuSection(entries, visibleTree);
 
 			// Then, add codes and heating times.
-			BuildConfigCodesSection(entries, cchIndicedConfigCodeInfo);
+			BuildConfigCodesSection(entries, configCodeInfosByGroup);
 			// Sections are appended in file order. Reordering these calls reorders the output
 			// file.
 			BuildHeatingTimesSection(entries);
@@ -200,17 +200,17 @@ namespace Communication.Legacy.Ibn
 					// gets the 255 sentinel and contributes no caption.
 					switch (nodeVal.MenuEntry.NextLevel)
 					{
-						case 631:
-							configurationGroupForCurrent = 3;
+						case ConfigurationMenuDefinitions.BoilerOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.BoilerOptions.CONFIG_CODES_INDEX;
 							break;
-						case 641:
-							configurationGroupForCurrent = 4;
+						case ConfigurationMenuDefinitions.HeatingCircuitOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.HeatingCircuitOptions.CONFIG_CODES_INDEX;
 							break;
-						case 651:
-							configurationGroupForCurrent = 6;
+						case ConfigurationMenuDefinitions.BufferOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.BufferOptions.CONFIG_CODES_INDEX;
 							break;
-						case 661:
-							configurationGroupForCurrent = 7;
+						case ConfigurationMenuDefinitions.SolarOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.SolarOptions.CONFIG_CODES_INDEX;
 							break;
 						default:
 							configurationGroupForCurrent = 255;
@@ -229,17 +229,17 @@ namespace Communication.Legacy.Ibn
 					// entry's own ConfigurationGroup, so the option is never dropped.
 					switch (nodeVal.MenuEntry.CurrentLevel)
 					{
-						case 631:
-							configurationGroupForCurrent = 3;
+						case ConfigurationMenuDefinitions.BoilerOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.BoilerOptions.CONFIG_CODES_INDEX;
 							break;
-						case 641:
-							configurationGroupForCurrent = 4;
+						case ConfigurationMenuDefinitions.HeatingCircuitOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.HeatingCircuitOptions.CONFIG_CODES_INDEX;
 							break;
-						case 651:
-							configurationGroupForCurrent = 6;
+						case ConfigurationMenuDefinitions.BufferOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.BufferOptions.CONFIG_CODES_INDEX;
 							break;
-						case 661:
-							configurationGroupForCurrent = 7;
+						case ConfigurationMenuDefinitions.SolarOptions.NEXT_LEVEL:
+							configurationGroupForCurrent = ConfigurationMenuDefinitions.SolarOptions.CONFIG_CODES_INDEX;
 							break;
 						default:
 							configurationGroupForCurrent = configurationGroup;
@@ -663,10 +663,8 @@ namespace Communication.Legacy.Ibn
 
 			// Rows keep the reply order. The id is zero-padded to three digits, for example 5
 			// becomes "Window005".
-			foreach (HeatingTimeListEntryReply e in _HeatingTimes)
+			foreach (HeatingTimeListEntryReply entry in _HeatingTimes)
 			{
-				HeatingTimeListEntryReply entry = e;
-
 				string windowId = "Window" + entry.Id.ToString("D3", CultureInfo.InvariantCulture);
 
 				string windowCaption = GetHeatingTimesWindowCaption(entry.Id);

@@ -286,32 +286,31 @@ namespace Communication.Legacy.InternalApi
 
             if (IsCommandSupported(MessageBuilderDefs.CommandId.GetVisualizationStatusByte))
             {
-                var pollVersionAndSystemTimeStatusBitsResult =
+                var statusFlagsPollResult =
                     GetResponseWithoutRequestData<VisualizationStatusFlagReply>(
                         MessageBuilderDefs.CommandId.GetVisualizationStatusByte,
                         cancellationToken, null, checkForRoutineExecution:false);
                 // Only a timeout on the status poll counts as offline. Other error codes still go
                 // on to the ping and the error-log poll.
-                if (pollVersionAndSystemTimeStatusBitsResult.errorCode == ErrorCode.Timeout)
+                if (statusFlagsPollResult.errorCode == ErrorCode.Timeout)
                 {
-                    // version and system time not available or updated, controller offline
+                    // status flags not available, controller offline
                     return false;
                 }
             }
 
             if (IsCommandSupported(MessageBuilderDefs.CommandId.Ping))
             {
-                var receivedList = GetResponseWithoutRequestData<PingReply>(MessageBuilderDefs.CommandId.Ping,
+                GetResponseWithoutRequestData<PingReply>(MessageBuilderDefs.CommandId.Ping,
                     cancellationToken, null, checkForRoutineExecution: false);
             }
 
             if (IsCommandSupported(MessageBuilderDefs.CommandId.GetErrorsNew))
             {
-                var parsed = GetResponseWithoutRequestData<ErrorListEntryReply>(
+                var (errorListEntry, responseError) = GetResponseWithoutRequestData<ErrorListEntryReply>(
                     MessageBuilderDefs.CommandId.GetErrorsNew,
                     cancellationToken, null, checkForRoutineExecution: false, doExpectEarlyEndErrorCode: true);
 
-                var (errorListEntry, responseError) = parsed;
                 // Only a successful reply is forwarded. EarlyEnd and other errors are dropped
                 // without notifying the subscriber.
                 if (responseError == ErrorCode.Success)
@@ -550,8 +549,8 @@ namespace Communication.Legacy.InternalApi
                     if (SaveExpectedMessage(resultAsSet, errorCode))
                     {
                         // These byte values are used only for the text of the warning below.
-                        var receivedMessageId = StringUtils.ToHexString((byte)0x45);
-                        var expectedParamHex = StringUtils.ToHexString((byte)0x59);
+                        var receivedMessageId = StringUtils.ToHexString((byte)MessageParserDefs.MessageId.AnalogOutputsById);
+                        var expectedParamHex = StringUtils.ToHexString((byte)MessageParserDefs.MessageId.SetAnalogOutputValue);
                         _Logger.Warn($"Received message {receivedMessageId} (get analog output via " +
                                      $"ID) while expecting {expectedParamHex} (force analog output). " +
                                      "Transforming response to avoid timeout message.");
@@ -1255,7 +1254,7 @@ namespace Communication.Legacy.InternalApi
         {
             // Manual values above 100 percent are refused before anything is sent. Automatic mode
             // ignores this value.
-            if (!payload.IsAutomaticMode && payload.ManualOperationPercentage > 100)
+            if (!payload.IsAutomaticMode && payload.ManualOperationPercentage > MessageBuilderDefs.PayloadConstants.SetAnalogOutput.MANUAL_MAX)
             {
                 _Logger.Error($"Passed invalid analog output value '{payload.ManualOperationPercentage}' while trying to " +
                               $"set analog output. Aborting request.");
@@ -1340,8 +1339,8 @@ namespace Communication.Legacy.InternalApi
             _LastStatusErrorCodes.Enqueue(code);
 
             // calculate the rolling connection health (average of last states)
-            var success = _LastStatusErrorCodes.Average(c => c == ErrorCode.Success || c == ErrorCode.Cancellation ? 0 : 1);
-            var health = 1 - success;
+            var failureRate = _LastStatusErrorCodes.Average(c => c == ErrorCode.Success || c == ErrorCode.Cancellation ? 0 : 1);
+            var health = 1 - failureRate;
 
             ConnectionStatus newConnectionStatus;
             // With at most four stored codes, health can only be 0, 0.25, 0.5, 0.75 or 1 once the

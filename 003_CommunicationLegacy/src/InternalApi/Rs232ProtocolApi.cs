@@ -1589,11 +1589,11 @@ namespace Communication.Legacy.InternalApi
             }
             else if (type == MenuEntryDisplayType.TimeParameter)
             {
-                int id2 = (int)Math.Round(_RawValueScalingUtil.ConvertFromRawValue(RawValueScalingInformation.Category.Parameter,
+                int timeInMinutes = (int)Math.Round(_RawValueScalingUtil.ConvertFromRawValue(RawValueScalingInformation.Category.Parameter,
                         rawId,
                         rawValue.Value,
                         RawValueScalingUtil.ValueType.ActualValue));
-                return new PointOfTimeValue(id, timeStamp, id2, true);
+                return new PointOfTimeValue(id, timeStamp, timeInMinutes, true);
             }
 
             _Logger.Error($"Value interpretation (parameter) not implemented for type {((byte)type).ToHexString()} ({(byte)type})."
@@ -1623,7 +1623,7 @@ namespace Communication.Legacy.InternalApi
                 // Heating circuit IDs are 1-based and the wire numbers are 0-based. Only IDs 1 to
                 // 18 (wire 0 to 17) are sent, and other IDs are skipped with a warning.
                 int circuitNr = (int)heatingCircuitId - 1;
-                if (circuitNr < 0 || circuitNr > 17)
+                if (circuitNr < 0 || circuitNr > MessageBuilderDefs.PayloadConstants.StateValues.MAX_NUM_HEATING_CIRCUIT)
                 {
                     _Logger.Warn("Failed to request heating circuit status. Invalid heating circuit number " + circuitNr);
                     continue;
@@ -1679,7 +1679,7 @@ namespace Communication.Legacy.InternalApi
 
                 // Hot water tank IDs 1 to 8 map to wire numbers 0 to 7. Other IDs are skipped.
                 int boilerNr = (int)boilerId - 1;
-                if (boilerNr < 0 || boilerNr > 7)
+                if (boilerNr < 0 || boilerNr > MessageBuilderDefs.PayloadConstants.StateValues.MAX_NUM_HOT_WATER_TANK)
                 {
                     _Logger.Warn("Failed to request hot water tank status. Invalid hot water tank number " + boilerNr);
                     continue;
@@ -2065,7 +2065,7 @@ namespace Communication.Legacy.InternalApi
             string idForTimeScheduleValue = UniqueIdUtil.ToUniqueId(rawId, menuEntryDisplayType);
 
             // The legacy protocol always carries exactly four phases per day.
-            var rawTimeFrames = new List<TimeFrameLegacy>(4)
+            var rawTimeFrames = new List<TimeFrameLegacy>(MessageBuilderDefs.PayloadConstants.HeatingTimes.PHASES)
             {
                 receivedValueReply.Phase1.ToCommonType(),
                 receivedValueReply.Phase2.ToCommonType(),
@@ -2083,17 +2083,17 @@ namespace Communication.Legacy.InternalApi
 
             // Phases beyond the fourth are only warned about. The request below sends only the
             // first four.
-            int differenceToFourPhases = rawTimeFrames.Count - 4;
+            int differenceToFourPhases = rawTimeFrames.Count - MessageBuilderDefs.PayloadConstants.HeatingTimes.PHASES;
             if (differenceToFourPhases > 0)
             {
                 _Logger.Warn($"Tried to convert a heating time with more than "
-                    + $"{4} phases. "
+                    + $"{MessageBuilderDefs.PayloadConstants.HeatingTimes.PHASES} phases. "
                     + $"The legacy API only supports a fixed amount."
                     + $"\nRaw-ID: {rawId}"
                     + $"\nRaw-Value: {receivedValue}");
             }
             // Missing phases are filled with disabled 0-0 phases, so the call always has four.
-            while (rawTimeFrames.Count < 4)
+            while (rawTimeFrames.Count < MessageBuilderDefs.PayloadConstants.HeatingTimes.PHASES)
             {
                 rawTimeFrames.Add(new HeatingTimePhase
                 {

@@ -201,7 +201,7 @@ namespace Communication.Legacy.Util
             if (generationParams == null)
                 throw new ArgumentNullException(nameof(generationParams));
 
-            // A synthetic GROUPING root holds the visible top-level entries and does not take the
+            // A synthetic GroupingEntry root holds the visible top-level entries and does not take the
             // caption of any source node.
             var entryRootValueDescriptor = new StringValueDescriptor("root");
             ((IValueDescriptorWritable)entryRootValueDescriptor).ValueCategory = ValueCategory.GroupingEntry;
@@ -266,7 +266,7 @@ namespace Communication.Legacy.Util
             // 4. some second level menus are special because they do not lead to a component (like the holiday menu)
 
             // we are not expecting to get an exception here because we iterate through all the menu levels.
-            if (entry.CurrentLevel == 1)
+            if (entry.CurrentLevel == MenuTreeUtil.TreeGenerationDefinitions.MENU_TREE_ROOT_LEVEL)
             {
                 // Root-level entries are recognised by the menu level they open, because these
                 // menus carry no counter.
@@ -309,7 +309,7 @@ namespace Communication.Legacy.Util
                 {
                     // root: "value monitoring" menu entry
                     componentType = ComponentType.SystemInfo;
-                    // Value monitoring shares the OVERVIEW type, so counter 2 keeps it apart from
+                    // Value monitoring shares the SystemInfo type, so counter 2 keeps it apart from
                     // the general overview, whose counter is null.
                     counter = 2;
                 }
@@ -356,7 +356,7 @@ namespace Communication.Legacy.Util
         private static bool TryGetComponentTypeForSps4000(MenuListEntryReply entry, out ComponentType componentType,
             out int? counter)
         {
-            if (entry.CurrentLevel == 1)
+            if (entry.CurrentLevel == MenuTreeUtil.TreeGenerationDefinitions.MENU_TREE_ROOT_LEVEL)
             {
                 // On SPS4000 every root-level entry becomes one mixed configuration component, and
                 // no deeper entry becomes a component.
@@ -445,7 +445,7 @@ namespace Communication.Legacy.Util
         }
 
         /// <summary>
-        /// Builds a GROUPING component that copies caption, info, permissions and configuration
+        /// Builds a GroupingEntry component that copies caption, info, permissions and configuration
         /// from the top-level descriptor.
         /// </summary>
         private static bool TryGetComponent(MenuListEntryReply menuEntry,
@@ -464,7 +464,7 @@ namespace Communication.Legacy.Util
                 GetStatusValueDescriptorForComponent(componentType, counter, stringParameterTexts,
                     rootValueDescriptor.CaptionTextId), counter);
             IValueDescriptorWritable writableComponent = component;
-            // Example names: "HEATING_CIRCUIT.3" when there is a counter, "OVERVIEW" when there is
+            // Example names: "HeatingCircuit.3" when there is a counter, "SystemInfo" when there is
             // none.
             writableComponent.Name = counter != null ? $"{componentType}.{counter.Value}" : $"{componentType}";
             writableComponent.CaptionTextId = rootValueDescriptor.CaptionTextId;

@@ -129,15 +129,15 @@ namespace Communication.Legacy.Util
                  && ((configEntry.Options & menuConf.OptionAnd) > 0x00 || menuConf.OptionAnd == 0x00)
                  && ((configEntry.Options & menuConf.OptionClear) <= 0x00);
 
-            bool ocMode = passesVisibilityCheck;
+            bool isVisible = passesVisibilityCheck;
 
             // correct server mode for option menu entries
             if (!passesVisibilityCheck && codeMatches && UniqueIdUtil.TryGetTypeFromUniqueId(descriptor.Id, out MenuEntryDisplayType menuDisplayType) && menuDisplayType == MenuEntryDisplayType.ConfigurationMenu)
             {
-                ocMode = true;
+                isVisible = true;
             }
 
-            return ocMode;
+            return isVisible;
         }
     }
 }

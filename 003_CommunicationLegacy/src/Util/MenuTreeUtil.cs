@@ -66,7 +66,7 @@ namespace Communication.Legacy.Util
                     rootDescriptor,
                     new MenuListEntryReply {Caption = "root"}));
 
-            GenerateTreeRecursive(root, 1, menuEntries, type, parameterEntries, currentValueEntries, stringParameterTexts, counterValuesInformation);
+            GenerateTreeRecursive(root, TreeGenerationDefinitions.MENU_TREE_ROOT_LEVEL, menuEntries, type, parameterEntries, currentValueEntries, stringParameterTexts, counterValuesInformation);
             if (type == global::Common.BoilerControllerType.Ltc3200 && root.Children.Count > 0)
             {
                 // Hide the second level if it is a children from the Heating category and has no Caption.

@@ -19,8 +19,7 @@ namespace Communication.Legacy.Util
         public static TimeFrameLegacy ToCommonType(this HeatingTimePhase legacyType)
         {
             // Start and end are taken over unchanged as total minutes.
-            bool tmp = legacyType.IsEnabled;
-            return new TimeFrameLegacy(legacyType.StartTotalMinutes, legacyType.EndTotalMinutes, tmp);
+            return new TimeFrameLegacy(legacyType.StartTotalMinutes, legacyType.EndTotalMinutes, legacyType.IsEnabled);
         }
 
         /// <summary>

@@ -173,10 +173,10 @@ internal static class UniqueIdUtil
             case MenuEntryDisplayType.MenuSelectionSmallText:
                 return ValueCategory.StaticValue;
             default:
-                // Codes without an explicit case fall back to Selection, except 222 and 223, which
+                // Codes without an explicit case fall back to GroupingEntry, except 222 and 223, which
                 // get their own category.
                 byte code = (byte)displayType;
-                if (code == 222 || code == 223)
+                if (code == (byte)MenuEntryDisplayType.TimeScheduleReserved || code == (byte)MenuEntryDisplayType.TimeScheduleWindowReserved)
                 {
                     return ValueCategory.TimeSchedule;
                 }

@@ -278,7 +278,7 @@ namespace Communication.Legacy.Util
             // write permission.
             result.WritePermission = isReadonly ? Permission.None : result.ReadPermission;
 
-            // Only entries that ended up as InfoText can become counters. This runs after the
+            // Only entries that ended up as CurrentValue can become counters. This runs after the
             // category is assigned, because that assignment can change the category.
             if(counterValuesInformation != null && result.ValueCategory == ValueCategory.CurrentValue)
                 {
@@ -329,10 +329,10 @@ namespace Communication.Legacy.Util
                     }
 
                 // This overrides the range set just above, so it has to stay after it.
-                if(isFixedIdCounterValue && 113 == rawParamId)
+                if(isFixedIdCounterValue && ReservedValueIds.CounterValues.ID_PELLETS_FILL_LEVEL == rawParamId)
                     {
                     // 113 is Betriebsstunden in Prozent (BetrStdProz), whose max value is 100
-                    intResult.MaxValue = new Variant<long, string>(100);
+                    intResult.MaxValue = new Variant<long, string>(ReservedValueIds.CounterValues.PELLETS_FILL_LEVEL_MAX);
                     }
                 }
             else if(result is FloatValueDescriptor floatResult)
@@ -341,10 +341,10 @@ namespace Communication.Legacy.Util
                 floatResult.MaxValue = new Variant<float, string>(ushort.MaxValue);
 
                 // This has to come after the general range is set, so the cap of 100 wins.
-                if(isFixedIdCounterValue && 113 == rawParamId)
+                if(isFixedIdCounterValue && ReservedValueIds.CounterValues.ID_PELLETS_FILL_LEVEL == rawParamId)
                     {
                     // 113 is Betriebsstunden in Prozent (BetrStdProz), whose max value is 100
-                    floatResult.MaxValue = new Variant<float, string>(100.0f);
+                    floatResult.MaxValue = new Variant<float, string>(ReservedValueIds.CounterValues.PELLETS_FILL_LEVEL_MAX);
                     }
                 }
             else if(result is BooleanValueDescriptor boolResult)
@@ -414,7 +414,7 @@ namespace Communication.Legacy.Util
             {
             // Configuration group 255 with all other fields zero is used to mark an entry as shown
             // regardless of configuration.
-            return new ConfigurationInfo(255, 0, 0, 0, 0);
+            return new ConfigurationInfo(ComponentVisibilityUtil.MENU_GROUP_ALWAYS_VISIBLE, ComponentVisibilityUtil.MENU_CODE_ALWAYS_VISIBLE, 0, 0, 0);
             }
 
         private static IValueDescriptorWritable CreateStringValueDescriptor(string valueId)
@@ -431,7 +431,7 @@ namespace Communication.Legacy.Util
             IValueDescriptorWritable valueDescriptor = new StringValueDescriptor(valueId);
             valueDescriptor.IsOverridable = false;
             // With no next level there is no submenu, so the entry keeps its default category.
-            if(menuEntry.NextLevel == 0)
+            if(menuEntry.NextLevel == MenuTreeUtil.TreeGenerationDefinitions.MENU_ENTRY_NO_SUB_LEVEL)
                 {
                 skipDefaultValueCategoryAssignment = false;
                 return valueDescriptor; // no subsequent options
@@ -446,10 +446,10 @@ namespace Communication.Legacy.Util
             {
             // Only next levels in this returned set produce an option entry. Any other level makes
             // this return null.
-            var ignoredNextLevels = ConfigurationMenuDefinitions.GetNotIgnoredNextLevelsForOptionMenus();
+            var notIgnoredNextLevels = ConfigurationMenuDefinitions.GetNotIgnoredNextLevelsForOptionMenus();
 
             var nextLevelId = menuEntry.NextLevel;
-            if(ignoredNextLevels.Contains(nextLevelId))
+            if(notIgnoredNextLevels.Contains(nextLevelId))
                 {
                 IValueDescriptorWritable valueDescriptor = new StringValueDescriptor(valueId);
                 valueDescriptor.IsOverridable = false;
@@ -618,8 +618,8 @@ namespace Communication.Legacy.Util
                 return null;
                 }
 
-            var windows = new List<TimeScheduleWindow>(7);
-            for(var i = 0; i < 7; i++)
+            var windows = new List<TimeScheduleWindow>(HeatingTimesDefinitions.NUM_OF_WINDOWS);
+            for(var i = 0; i < HeatingTimesDefinitions.NUM_OF_WINDOWS; i++)
                 {
                 // The post-increment gives the seven windows consecutive IDs starting at the
                 // looked-up start ID. With a start of 40, Monday gets 40 and Sunday gets 46.

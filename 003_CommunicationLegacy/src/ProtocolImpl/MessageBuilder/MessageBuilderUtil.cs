@@ -24,10 +24,10 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder
         }
 
         /// <summary>
-        /// Creates a copy of the byte array. Reverts the ordering of the copy if necessary.
+        /// Reverts the ordering of the byte array in place if necessary.
         /// </summary>
         /// <param name="bytes">the bytes to respect</param>
-        /// <returns>same array if only 1 byte length, else the reverted byte array</returns>
+        /// <returns>the same array, reverted on a little-endian host unless it is only 1 byte long</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static byte[] RespectByteOrder(this byte[] bytes)
         {

@@ -145,7 +145,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser
             // Set offset to 1 after the last byte of the (sector) entry payload as it is specified in this message
             // We also dont check, whether the offset is consistent with the specified length
             // (respectively the string is 0-byte-terminated)
-            // (If the boiler sends to long text (like too long fault text, see Quality_W575WH304), there is no
+            // (If the boiler sends to long text (like too long fault text), there is no
             // 0-terminator and offset is off. By ignoring the specified length we get max length available.
             offset += length;
         }
@@ -472,7 +472,8 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser
 
             // A value above 240 in either slot disables the whole phase and zeroes both times, so
             // a disabled phase always reads 0 to 0 minutes.
-            if (start > 240 || end > 240)
+            if (start > Common.MessageParserDefs.PayloadConstants.HeatingTimes.HEATING_TIME_PHASE_MAX_VALUE
+                || end > Common.MessageParserDefs.PayloadConstants.HeatingTimes.HEATING_TIME_PHASE_MAX_VALUE)
             {
                 isEnabled = false;
                 startHour = 0;

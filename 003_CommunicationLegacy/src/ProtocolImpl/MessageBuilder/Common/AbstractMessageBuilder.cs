@@ -43,7 +43,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
         public IReadOnlyList<byte> BuildNextEntryCommand(MessageBuilderDefs.CommandId command, bool next = true)
         {
             // One flag byte is sent: 1 asks for the next entry, 0 does not.
-            return BuildFullMessage(command, new List<byte>(1) { (byte)(next ? 1 : 0) });
+            return BuildFullMessage(command, new List<byte>(1) { next ? LegacyProtocolDefinitions.NEXT_ENTRY : LegacyProtocolDefinitions.SAME_ENTRY });
         }
 
         public IReadOnlyList<byte> Build(HeatingTimeListEntryByIdCall payload)
@@ -54,7 +54,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
 
         public IReadOnlyList<byte> Build(CurrentValuesByIdCall payload)
         {
-            var payloadAsList = new List<byte>(payload.IdsAndTypes.Count * 2);
+            var payloadAsList = new List<byte>(payload.IdsAndTypes.Count * MessageBuilderDefs.PayloadConstants.CurrentValues.REQUEST_ENTRY_BYTE_COUNT);
             // Only Item1 of each pair, the ID, is sent; the type half stays local.
             for (var i = 0; i < payload.IdsAndTypes.Count; ++i)
             {
@@ -77,7 +77,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
 
         public IReadOnlyList<byte> Build(DigitalOutputValuesByIdCall payload)
         {
-            var payloadAsList = new List<byte>(payload.Ids.Count * 2);
+            var payloadAsList = new List<byte>(payload.Ids.Count * MessageBuilderDefs.PayloadConstants.DigitalOutputValues.REQUEST_ENTRY_BYTE_COUNT);
             for (var i = 0; i < payload.Ids.Count; ++i)
             {
                 MessageBuilderUtil.AppendBytes(payloadAsList, payload.Ids[i]);
@@ -88,7 +88,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
 
         public IReadOnlyList<byte> Build(DigitalInputValuesByIdsCall payload)
         {
-            var payloadAsList = new List<byte>(payload.Ids.Count * 2);
+            var payloadAsList = new List<byte>(payload.Ids.Count * MessageBuilderDefs.PayloadConstants.DigitalInputValues.REQUEST_ENTRY_BYTE_COUNT);
             for (var i = 0; i < payload.Ids.Count; ++i)
             {
                 MessageBuilderUtil.AppendBytes(payloadAsList, payload.Ids[i]);
@@ -99,7 +99,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
 
         public IReadOnlyList<byte> Build(DigitalManualOperationVariableByIdsCall payload)
         {
-            var payloadAsList = new List<byte>(payload.Ids.Count * 2);
+            var payloadAsList = new List<byte>(payload.Ids.Count * MessageBuilderDefs.PayloadConstants.DigitalManualOperationValues.REQUEST_ENTRY_BYTE_COUNT);
             for (var i = 0; i < payload.Ids.Count; ++i)
             {
                 MessageBuilderUtil.AppendBytes(payloadAsList, payload.Ids[i]);
@@ -140,21 +140,21 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
             var payloadAsList = new List<byte>(12);
 
             MessageBuilderUtil.AppendBytes(payloadAsList, payload.Id);
-            // Each phase is split into an hour byte and a minute byte. These are appended in phase
-            // order 1 to 4, hour before minute.
-            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase1, out var beginHour, out var beginMin);
-            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase2, out var endHour, out var endMin);
-            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase3, out var begin2Hour, out var begin2Min);
-            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase4, out var end2Hour, out var end2Min);
+            // Each phase is encoded as a start byte and an end byte. These are appended in phase
+            // order 1 to 4, start before end.
+            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase1, out var phase1Start, out var phase1End);
+            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase2, out var phase2Start, out var phase2End);
+            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase3, out var phase3Start, out var phase3End);
+            MessageBuilderUtil.ConvertFromHeatingTime(payload.Phase4, out var phase4Start, out var phase4End);
 
-            MessageBuilderUtil.AppendBytes(payloadAsList, beginHour);
-            MessageBuilderUtil.AppendBytes(payloadAsList, beginMin);
-            MessageBuilderUtil.AppendBytes(payloadAsList, endHour);
-            MessageBuilderUtil.AppendBytes(payloadAsList, endMin);
-            MessageBuilderUtil.AppendBytes(payloadAsList, begin2Hour);
-            MessageBuilderUtil.AppendBytes(payloadAsList, begin2Min);
-            MessageBuilderUtil.AppendBytes(payloadAsList, end2Hour);
-            MessageBuilderUtil.AppendBytes(payloadAsList, end2Min);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase1Start);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase1End);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase2Start);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase2End);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase3Start);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase3End);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase4Start);
+            MessageBuilderUtil.AppendBytes(payloadAsList, phase4End);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.SetHeatingTime, payloadAsList);
         }
@@ -320,7 +320,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
             MessageBuilderUtil.AppendBytes(payloadAsList, payload.Id);
             // The state goes as an ASCII character. Automatic mode wins over IsTurnedOn and sends
             // 'A'; otherwise '1' means on and '0' means off.
-            byte value = payload.Value.IsAutomaticMode ? (byte)0x41 : payload.Value.IsTurnedOn ? (byte)0x31 : (byte)0x30; // '0' or '1' or 'A'
+            byte value = payload.Value.IsAutomaticMode ? MessageBuilderDefs.PayloadConstants.DigitalOutputValues.MODE_AUTOMATIC : payload.Value.IsTurnedOn ? MessageBuilderDefs.PayloadConstants.DigitalOutputValues.MODE_MANUAL_ON : MessageBuilderDefs.PayloadConstants.DigitalOutputValues.MODE_MANUAL_OFF; // '0' or '1' or 'A'
             MessageBuilderUtil.AppendBytes(payloadAsList, value);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.SetDigitalOutputValue, payloadAsList);
@@ -330,7 +330,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
         {
             var payloadAsList = new List<byte>(3);
             MessageBuilderUtil.AppendBytes(payloadAsList, payload.Id);
-            byte value = payload.Value.IsAutomaticMode ? (byte)0x41 : payload.Value.IsTurnedOn ? (byte)0x31 : (byte)0x30; // '0' or '1' or 'A'
+            byte value = payload.Value.IsAutomaticMode ? MessageBuilderDefs.PayloadConstants.DigitalInputValues.MODE_AUTOMATIC : payload.Value.IsTurnedOn ? MessageBuilderDefs.PayloadConstants.DigitalInputValues.MODE_MANUAL_ON : MessageBuilderDefs.PayloadConstants.DigitalInputValues.MODE_MANUAL_OFF; // '0' or '1' or 'A'
             MessageBuilderUtil.AppendBytes(payloadAsList, value);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.SetDigitalInputValue, payloadAsList);
@@ -342,7 +342,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
             MessageBuilderUtil.AppendBytes(payloadAsList, payload.Id);
             // Automatic mode sends 0xFF in place of the percentage, so it overrides any
             // ManualOperationPercentage.
-            byte value = payload.IsAutomaticMode ? (byte)0xFF : payload.ManualOperationPercentage; // 0-100 or 0xFF == Auto mode (255)
+            byte value = payload.IsAutomaticMode ? MessageBuilderDefs.PayloadConstants.SetAnalogOutput.AUTOMATIC : payload.ManualOperationPercentage; // 0-100 or 0xFF == Auto mode (255)
             MessageBuilderUtil.AppendBytes(payloadAsList, value);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.SetAnalogOutputValue, payloadAsList);
@@ -352,7 +352,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
         {
             var payloadAsList = new List<byte>(3);
             MessageBuilderUtil.AppendBytes(payloadAsList, payload.Id);
-            byte value = payload.Value.IsTurnedOn ? (byte)0x31 : (byte)0x30; // '0' or '1'
+            byte value = payload.Value.IsTurnedOn ? MessageBuilderDefs.PayloadConstants.DigitalManualOperationValues.MODE_MANUAL_ON : MessageBuilderDefs.PayloadConstants.DigitalManualOperationValues.MODE_MANUAL_OFF; // '0' or '1'
             MessageBuilderUtil.AppendBytes(payloadAsList, value);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.SetDigitalManualOperationVariable, payloadAsList);
@@ -363,7 +363,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
             var payloadAsList = new List<byte>(3);
             // The first byte selects the ExternalCommand sub-function: 1 acknowledges an error, 2
             // triggers a display button, 3 sets the boiler release.
-            MessageBuilderUtil.AppendBytes(payloadAsList, (byte)1);
+            MessageBuilderUtil.AppendBytes(payloadAsList, MessageBuilderDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_ACK_ERROR);
             MessageBuilderUtil.AppendBytes(payloadAsList, payload.ErrorId);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.ExternalCommand, payloadAsList); 
@@ -372,7 +372,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
         public IReadOnlyList<byte> Build(TriggerMasterDisplayButtonCall payload)
         {
             var payloadAsList = new List<byte>(3);
-            MessageBuilderUtil.AppendBytes(payloadAsList, (byte)2);
+            MessageBuilderUtil.AppendBytes(payloadAsList, MessageBuilderDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_TRIGGER_BUTTON);
             MessageBuilderUtil.AppendBytes(payloadAsList, (ushort)payload.Function);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.ExternalCommand, payloadAsList);
@@ -381,7 +381,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
         public IReadOnlyList<byte> Build(SetBoilerReleaseCall payload)
         {
             var payloadAsList = new List<byte>(3);
-            MessageBuilderUtil.AppendBytes(payloadAsList, (byte)3);
+            MessageBuilderUtil.AppendBytes(payloadAsList, MessageBuilderDefs.PayloadConstants.ExternalFunctions.SUB_COMMAND_BOILER_RELEASE_CODE);
             MessageBuilderUtil.AppendBytes(payloadAsList, (ushort)payload.Code);
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.ExternalCommand, payloadAsList);
@@ -399,7 +399,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
         {
             var payloadAsList = new List<byte>(1);
             // Sub-code 100 asks for the whole counter array on the GetInternalCounter command.
-            MessageBuilderUtil.AppendBytes(payloadAsList, (byte)100); // full array of counters
+            MessageBuilderUtil.AppendBytes(payloadAsList, MessageBuilderDefs.PayloadConstants.CounterArray.REQUEST_FIXED_PAYLOAD_ID); // full array of counters
 
             return BuildFullMessage(MessageBuilderDefs.CommandId.GetInternalCounter, payloadAsList);
         }
@@ -412,7 +412,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
 
             // This limit keeps the length byte, 1 + payload length, within a byte. A null payload
             // counts as empty and builds a frame with only the command.
-            if (payload != null && payload.Count > 250)
+            if (payload != null && payload.Count > LegacyProtocolDefinitions.MAX_DATA_LEN)
             {
                 Logger.Fatal($"Command payload is too long! Command: {StringUtils.ToHexString((byte)command)} ({command}); Payload length={payload.Count}");
                 throw new InvalidOperationException("The payload length is more than allowed!");
@@ -421,11 +421,11 @@ namespace Communication.Legacy.ProtocolImpl.MessageBuilder.Common
             int payloadLength = payload?.Count ?? 0;
             // The capacity of 6 covers the five header bytes plus the checksum. Escaping may grow
             // the list past this.
-            var list = new List<byte>(6 + payloadLength)
+            var list = new List<byte>(LegacyProtocolDefinitions.FRAME_OVERHEAD + payloadLength)
             {
-                0x02,
-                0xFD,
-                0x00,
+                LegacyProtocolDefinitions.START_1,
+                LegacyProtocolDefinitions.START_2,
+                LegacyProtocolDefinitions.DEFAULT_MODE,
                 (byte)(1 + payloadLength),
                 (byte)command
             };

@@ -74,7 +74,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             // Start byte 1 followed by 0xFD always restarts framing, even in the middle of a
             // frame. Any partly received frame is dropped without being parsed.
             if (this._PreviousByte == LegacyProtocolDefinitions.START_1
-                && newByte == 0xFD)
+                && newByte == LegacyProtocolDefinitions.START_2)
             {
                 //The next byte shall be the Mode
                 this._State = ParserFrameState.Mode;
@@ -148,7 +148,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                     break;
                 case ParserFrameState.PayloadLength:
                     // The length byte also counts the message ID byte, so 0 is rejected because an
-                    // ID must always be present. Values above MAX_PAY_LENGTH are rejected as well.
+                    // ID must always be present. Values above MAX_DATA_LEN are rejected as well.
                     if (newByte > LegacyProtocolDefinitions.MAX_DATA_LEN || newByte < 1)
                     {
                         this.LogFrameError("Frame payload length exceeded allowed length.");
@@ -628,8 +628,8 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
         /// <summary>
         /// Apart from the one-byte end marker, the payload must be exactly
-        /// NUMBER_OF_HEATING_TIME_ENTRY_BYTES long. The layout is Next, Id, then four phases of an
-        /// hour byte followed by a minute byte. The two local bytes are reused for each phase.
+        /// HEATING_TIMES_LIST_ENTRY long. The layout is Next, Id, then four phases of a start byte
+        /// followed by an end byte. The two local bytes are reused for each phase.
         /// </summary>
         private ErrorCode ParseHeatingTimeEntryPayload(byte[] payload, out HeatingTimeListEntryReply result)
         {
@@ -648,23 +648,23 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 return ErrorCode.FormatError;
             }
 
-            byte hourByte   = 0;
-            byte minuteByte = 0;
+            byte startByte  = 0;
+            byte endByte    = 0;
 
             this.ParserUtil.Parse(payload, ref bytePtr, ref result.Next);
             this.ParserUtil.Parse(payload, ref bytePtr, ref result.Id);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref hourByte);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref minuteByte);
-            result.Phase1 = MessageParserUtil.ConvertHeatingTime(hourByte, minuteByte);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref hourByte);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref minuteByte);
-            result.Phase2 = MessageParserUtil.ConvertHeatingTime(hourByte, minuteByte);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref hourByte);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref minuteByte);
-            result.Phase3 = MessageParserUtil.ConvertHeatingTime(hourByte, minuteByte);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref hourByte);
-            this.ParserUtil.Parse(payload, ref bytePtr, ref minuteByte);
-            result.Phase4 = MessageParserUtil.ConvertHeatingTime(hourByte, minuteByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref startByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref endByte);
+            result.Phase1 = MessageParserUtil.ConvertHeatingTime(startByte, endByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref startByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref endByte);
+            result.Phase2 = MessageParserUtil.ConvertHeatingTime(startByte, endByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref startByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref endByte);
+            result.Phase3 = MessageParserUtil.ConvertHeatingTime(startByte, endByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref startByte);
+            this.ParserUtil.Parse(payload, ref bytePtr, ref endByte);
+            result.Phase4 = MessageParserUtil.ConvertHeatingTime(startByte, endByte);
 
             return ErrorCode.Success;
         }
@@ -1708,7 +1708,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
             this.ParserUtil.Parse(payload, ref bytePtr, ref modeB);
 
             // The mode byte is either the automatic marker or a manual percentage from 0 to
-            // ANALOG_OUTPUT_COMMAND_MAX. Any other value is rejected.
+            // SetAnalogOutput.MANUAL_MAX. Any other value is rejected.
             if (MessageParserDefs.PayloadConstants.AnalogOutputValues.MODE_AUTOMATIC == modeB)
             {
                 msg.IsAutomaticMode = true;
@@ -1890,7 +1890,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
                 IdMappings = mappings,
             };
 
-            // Each entry is a counter value followed by an ID index. The payload must be a whole
+            // Each entry is a raw ID followed by an internal ID. The payload must be a whole
             // multiple of the entry size. An empty payload passes this check, is logged as a
             // warning below, and is still reported as Success.
             if (0 != payload.Length % MessageParserDefs.PayloadLengths.COUNTER_ARRAY_MULTIPLE_OF)
@@ -1902,13 +1902,13 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Common
 
             while (bytePtr < payload.Length)
             {
-                byte idIndex     = 0;
-                short counterValue = 0;
-                // The counter value comes first in the payload, even though each mapping is stored
-                // as (index, value).
-                this.ParserUtil.Parse(payload, ref bytePtr, ref counterValue);
-                this.ParserUtil.Parse(payload, ref bytePtr, ref idIndex);
-                mappings.Add((idIndex, counterValue));
+                byte internalId = 0;
+                short rawId     = 0;
+                // The raw ID comes first in the payload, even though each mapping is stored as
+                // (internal ID, raw ID).
+                this.ParserUtil.Parse(payload, ref bytePtr, ref rawId);
+                this.ParserUtil.Parse(payload, ref bytePtr, ref internalId);
+                mappings.Add((internalId, rawId));
             }
 
             if (mappings.Count == 0)

@@ -5,11 +5,8 @@ using System.Collections.Generic;
 namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 {
 	/// <summary>
-	/// Implementation of the <see cref="IMessageParser"/> interface for the LTC3200XX DLA Version 1.3x.
+	/// Message parser for the LTC3200XX DLA Version 1.3x.
 	/// </summary>
-	/// <remarks>
-	/// Example definitions and schema files can be found in JIRA ticket COMDEV-13, attachment "protocolschema.xml".
-	/// </remarks>
 	internal sealed class Ltc3200MessageParser : AbstractMessageParser
 	{
 		/// <summary>
@@ -36,7 +33,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 		{
 			switch ((byte)msg)
 			{
-				case 0x1: // Ping
+				case (byte)Ltc3200MessageParserDefs.Ltc3200MessageId.Ping:
 					ParserUtil.SetLoggingInfo((byte)msg, "Ping");
 					return (true, ParsePingPayload(payload));
 				default:
@@ -58,9 +55,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 				MessageCallback.Callback(msgData, ErrorCode.EarlyEnd);
 				return true;
 			}
-			else if (18 != payload.Length)
+			else if (Ltc3200MessageParserDefs.PayloadLengths.PARAMETER_ENTRY != payload.Length)
 			{
-				LogError("Unexpected payload length.", $"Expected: 18, Actual: {payload.Length}");
+				LogError("Unexpected payload length.", $"Expected: {Ltc3200MessageParserDefs.PayloadLengths.PARAMETER_ENTRY}, Actual: {payload.Length}");
 				MessageCallback.Callback(msgData, ErrorCode.FormatError);
 				return false;
 			}
@@ -84,15 +81,15 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 			ParserUtil.Parse(payload, ref index, ref limitValue);
 			switch (limiter)
 			{
-				case 0: // No limits
+				case Ltc3200MessageParserDefs.PayloadConstants.ParameterEntry.NO_OFFSET: // No limits
 					msgData.LimitOffsetMax = 0;
 					msgData.LimitOffsetMin = 0;
 					break;
-				case 2: // Min limit offset
+				case Ltc3200MessageParserDefs.PayloadConstants.ParameterEntry.OFFSET_MIN: // Min limit offset
 					msgData.LimitOffsetMin = limitValue;
 					msgData.LimitOffsetMax = 0;
 					break;
-				case 1: // Max limit offset
+				case Ltc3200MessageParserDefs.PayloadConstants.ParameterEntry.OFFSET_MAX: // Max limit offset
 					msgData.LimitOffsetMin = 0;
 					msgData.LimitOffsetMax = limitValue;
 					break;
@@ -180,9 +177,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 				return false;
 			}
 
-			index = 1;
+			index = Ltc3200MessageParserDefs.PayloadConstants.ParameterById.ID_START_INDEX;
 			ParserUtil.Parse(payload, ref index, ref msgData.Id);
-			index = 7;
+			index = Ltc3200MessageParserDefs.PayloadConstants.ParameterById.RAW_VALUE_START_INDEX;
 			ParserUtil.Parse(payload, ref index, ref msgData.RawValue.Value);
 			MessageCallback.Callback(msgData, ErrorCode.Success);
 			return true;
@@ -378,7 +375,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Ltc
 					// warning is given only if the version is new enough for this message but
 					// older than the one that added that number.
 					if (ConnectedBoilerVersion < Ltc3200MessageParserDefs.VersionRestrictions.MIN_VERSION_BOILER_DATA_EQUIPMENT_SAP
-						&& 12 == payload.Length)
+						&& MessageParserDefs.PayloadLengths.CUSTOMER_BOILER_DATA_INCLUSIVE_SAP == payload.Length)
 					{
 						LogWarning("Message payload with the manufacturer ID (SAP equipment) number was not expected for this software version.", $"Minimum required version: {Ltc3200MessageParserDefs.VersionRestrictions.MIN_VERSION_BOILER_DATA_EQUIPMENT_SAP}, actual: {ConnectedBoilerVersion}");
 					}

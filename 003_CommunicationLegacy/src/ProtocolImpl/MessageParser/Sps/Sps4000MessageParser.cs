@@ -8,9 +8,6 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 	/// <summary>
 	/// Message parser implementation for the Rexroth sps 4000 control.
 	/// </summary>
-	/// <remarks>
-	/// Example definitions and schema files can be found in JIRA ticket COMDEV-77.
-	/// </remarks>
 	internal sealed class Sps4000MessageParser : AbstractMessageParser
 	{
 		/// <summary>
@@ -46,8 +43,8 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 		{
 			switch ((byte)msg)
 			{
-				case 0x83: // Config Boiler List Entry
-				case 0x84: // Boiler Code List
+				case Sps4000MessageParserDefs.CustomIds.BOILER_CONFIGURATION_ENTRY_LIST_FIRST: // Config Boiler List Entry
+				case Sps4000MessageParserDefs.CustomIds.BOILER_CONFIGURATION_ENTRY_LIST_FURTHER: // Boiler Code List
 					ParserUtil.SetLoggingInfo((byte)msg, "BoilerConfigurationListEntry");
 					return (true, ParseBoilerConfigurationListEntry(payload));
 
@@ -57,7 +54,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 		}
 
 		/// <remarks>
-		/// Although the SPS documentation for <see cref="MessageParserDefs.MessageId.ParameterEntry"/> says that if limitIndicators equals 100 (%) then there
+		/// Although the SPS documentation for <see cref="MessageParserDefs.MessageId.ParameterListEntry"/> says that if limitIndicators equals 100 (%) then there
 		/// is no Unit byte, that means the parameter is the free text string parameter.
 		/// Note: Currently (as of Aug/2023) the free text string parameter is fixed to parameter 21 (LFB Fernbedienung), but there are plans to make the
 		///       parameter 37 configurable. So using the limit indicators byte, which is a '%' in _ASCII_, is not sufficient, because parameter 37 could
@@ -76,9 +73,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 				MessageCallback.Callback(msgData, ErrorCode.EarlyEnd);
 				return true;
 			}
-			else if (4 > payload.Length)
+			else if (Sps4000MessageParserDefs.PayloadLengths.PARAMETER_ENTRY_MIN > payload.Length)
 			{
-				LogError("Unexpected payload length.", $"Expected min: 4, Actual: {payload.Length}");
+				LogError("Unexpected payload length.", $"Expected min: {Sps4000MessageParserDefs.PayloadLengths.PARAMETER_ENTRY_MIN}, Actual: {payload.Length}");
 				MessageCallback.Callback(msgData, ErrorCode.FormatError);
 				return false;
 			}
@@ -90,14 +87,14 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			ParserUtil.Parse(payload, ref index, ref msgData.Id);
 
 			ParserUtil.Parse(payload, ref index, ref unit);
-			var isStringParameter = (0x64 == unit); // String param
+			var isStringParameter = (Sps4000MessageParserDefs.PayloadConstants.ParameterEntry.UNIT_STRING_PARAMETER == unit); // String param
 			msgData.IsStringParameter = isStringParameter;
 
 			if (isStringParameter)
 			{
 				// For a string parameter the text starts at a fixed offset of 7, whatever was read
 				// before it.
-				index = 7;
+				index = Sps4000MessageParserDefs.PayloadConstants.ParameterEntry.STRING_PARAMETER_VALUE_START_INDEX;
 				// A payload of 6 bytes or fewer has no text. This is reported as Success with an
 				// empty string so that loading the parameter list does not stop on it.
 				if (index - 1 >= payload.Length)
@@ -114,9 +111,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 				MessageCallback.Callback(msgData, ErrorCode.Success);
 				return true;
 			}
-			else if (19 != payload.Length)
+			else if (Sps4000MessageParserDefs.PayloadLengths.PARAMETER_ENTRY != payload.Length)
 			{
-				LogError("Unexpected payload length.", $"Expected: 19, Actual: {payload.Length}");
+				LogError("Unexpected payload length.", $"Expected: {Sps4000MessageParserDefs.PayloadLengths.PARAMETER_ENTRY}, Actual: {payload.Length}");
 				MessageCallback.Callback(msgData, ErrorCode.FormatError);
 				return false;
 			}
@@ -177,7 +174,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 				return false;
 			}
 
-			var index = 1 + offset;
+			var index = Sps4000MessageParserDefs.PayloadConstants.ParameterById.ID_START_INDEX + offset;
 			ParserUtil.Parse(payload, ref index, ref msgData.Id);
 			bool isStringParameter;
 			lock (_FreeTextStringParameterIdsLock)
@@ -191,7 +188,7 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			{
 				// String data starts at 7 + offset, for example at 8 when the cycle time byte is
 				// present.
-				index = 7 + offset;
+				index = Sps4000MessageParserDefs.PayloadConstants.ParameterById.STRING_VALUE_START_INDEX + offset;
 				if (payload.Length <= index)
 				{
 					// The boiler will send empty string parameter bytes if this is the initial value, so no bytes will actually be transmitted.
@@ -209,16 +206,16 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			else
 			{
 				// A numeric value is read from 7 + offset and needs 9 + offset bytes in all.
-				if (9 + offset > payload.Length)
+				if (Sps4000MessageParserDefs.PayloadLengths.PARAMETER_BY_ID_MIN + offset > payload.Length)
 				{
 					LogError(
 						"Unexpected payload length.",
-						$"Expected minimum: {9 + offset}, Actual: {payload.Length}");
+						$"Expected minimum: {Sps4000MessageParserDefs.PayloadLengths.PARAMETER_BY_ID_MIN + offset}, Actual: {payload.Length}");
 					MessageCallback.Callback(msgData, ErrorCode.FormatError);
 					return false;
 				}
 
-				index = 7 + offset;
+				index = Sps4000MessageParserDefs.PayloadConstants.ParameterById.RAW_VALUE_START_INDEX + offset;
 				ParserUtil.Parse(payload, ref index, ref msgData.RawValue.Value);
 			}
 
@@ -236,9 +233,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			var msgData = new ParameterChangedReply();
 
 			// As specified in the SPS docs: Paramater-Change = Parameter-Id, Parameter-Data
-			if (2 > payload.Length)
+			if (Sps4000MessageParserDefs.PayloadLengths.PARAMETER_CHANGED_MIN > payload.Length)
 			{
-				LogError("Unexpected payload length.", $"Expected minimum: 2, Actual: {payload.Length}");
+				LogError("Unexpected payload length.", $"Expected minimum: {Sps4000MessageParserDefs.PayloadLengths.PARAMETER_CHANGED_MIN}, Actual: {payload.Length}");
 				MessageCallback.Callback(msgData, ErrorCode.FormatError);
 				return false;
 			}
@@ -257,9 +254,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			}
 			else
 			{
-				if (4 > payload.Length)
+				if (Sps4000MessageParserDefs.PayloadLengths.PARAMETER_CHANGED_NON_STRING > payload.Length)
 				{
-					LogError("Unexpected payload length.", $"Expected: 4, Actual: {payload.Length}");
+					LogError("Unexpected payload length.", $"Expected: {Sps4000MessageParserDefs.PayloadLengths.PARAMETER_CHANGED_NON_STRING}, Actual: {payload.Length}");
 					MessageCallback.Callback(msgData, ErrorCode.FormatError);
 					return false;
 				}
@@ -326,9 +323,9 @@ namespace Communication.Legacy.ProtocolImpl.MessageParser.Sps
 			var msg = new BoilerConfigurationEntry();
 
 			// A configuration entry must be exactly 10 bytes: next entry, group, code and options.
-			if (payload.Length != 10)
+			if (payload.Length != Sps4000MessageParserDefs.PayloadLengths.BOILER_CONFIGURATION_CODES_ENTRY)
 			{
-				LogError("Unexpected payload length.", $"Actual: {payload.Length}, Expected: 10");
+				LogError("Unexpected payload length.", $"Actual: {payload.Length}, Expected: {Sps4000MessageParserDefs.PayloadLengths.BOILER_CONFIGURATION_CODES_ENTRY}");
 				MessageCallback?.Callback(msg, ErrorCode.FormatError);
 				return false;
 			}
