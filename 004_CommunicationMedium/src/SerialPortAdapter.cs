@@ -560,10 +560,10 @@ namespace Communication.Medium
                     var partition = new byte[partitionSize];
                     for (int i = 0; i < fullPartitions; i++)
                     {
-                        int iA = partitionSize * i;
+                        int partitionStart = partitionSize * i;
                         for (int j = 0; j < partitionSize; j++)
                         {
-                            partition[j] = data[iA + j];
+                            partition[j] = data[partitionStart + j];
                         }
 
                         yield return partition;
