@@ -145,13 +145,12 @@ namespace Communication.REST.Client
             progressEventHandler?.Invoke(this, new ConnectProgressEventArgs(ConnectStage.Connecting));
 
             // Session setup runs on the thread pool; any exception it throws is logged and turned
-            // into Failed, so the returned task completes with a result code rather than faulting.
+            // into UnknownError, so the returned task completes with a result code rather than faulting.
             return Task.Run(async () =>
             {
                 try
                 {
-                    var result = await _SessionManager.InitAsync(arguments, progressEventHandler, cancellationToken).ConfigureAwait(false);
-                    return result;
+                    return await _SessionManager.InitAsync(arguments, progressEventHandler, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -185,8 +184,8 @@ namespace Communication.REST.Client
 
                 // Push the current connection status to the new service at once, so observers do
                 // not wait for the next status change to learn whether the link is up.
-                var (status, hz) = _Context.GetConnectionStatus();
-                dataService.NotifyObservers(new ConnectionStatusChangedEventArgs(status, hz));
+                var (status, health) = _Context.GetConnectionStatus();
+                dataService.NotifyObservers(new ConnectionStatusChangedEventArgs(status, health));
                 return dataService;
             }
             catch (Exception ex)

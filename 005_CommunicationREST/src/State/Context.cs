@@ -21,11 +21,11 @@ using Version = Communication.Common.Data.Version;
 namespace Communication.REST.State
 {
     /// <summary>
-    /// Represents the state based on which the current behaviour of a <see cref="LocalClient"/> is determined.
+    /// Represents the state based on which the current behaviour of a <see cref="Client.RestApiClient"/> is determined.
     /// </summary>
     /// <remarks>
     /// <para>
-    /// An instance is expected to be shared among all associated components (e.g. <see cref="AbstractState"/>, <see cref="LocalClient"/>).
+    /// An instance is expected to be shared among all associated components (e.g. <see cref="AbstractState"/>, <see cref="Client.RestApiClient"/>).
     /// However, instance members are not generally made thread-safe. There are synchronisation points for some
     /// critical read/write operations for specific members only.
     /// </para>

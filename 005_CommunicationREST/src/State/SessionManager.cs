@@ -14,7 +14,7 @@ namespace Communication.REST.State
 {
     using State = Communication.REST.State.States.State;
 
-    /// <summary> Manages the context and the state based on which the current behaviour of a <see cref="Client.LocalClient"/> is determined. </summary>
+    /// <summary> Manages the context and the state based on which the current behaviour of a <see cref="Client.RestApiClient"/> is determined. </summary>
     /// <remarks>
     /// <para> Since events are immutable and thus any state related change occurs in a serial fashion, this is inherently thread-safe by design. </para>
     /// </remarks>
@@ -299,7 +299,7 @@ namespace Communication.REST.State
         private Task ProcessQueueMessages(CancellationToken cancellationToken)
         {
             // Runs on the thread pool because Take blocks the thread while the queue is empty.
-            var task = Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 _Logger.Debug($"[{nameof(SessionManager)}.{nameof(ProcessQueueMessages)}] Enter");
 
@@ -358,7 +358,6 @@ namespace Communication.REST.State
                 }
                 _Logger.Debug($"[{nameof(SessionManager)}.{nameof(ProcessQueueMessages)}] Exit");
             });
-            return task;
         }
 
         /// <summary> Processes the next event from the processing queue asynchronously or for as long as there are no events available and the cancellation token is not triggered. </summary>

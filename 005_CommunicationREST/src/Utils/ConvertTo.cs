@@ -14,7 +14,7 @@ namespace Communication.REST.Utils
 		public static bool? Boolean(string strVal)
 		{
 			if (String.IsNullOrEmpty(strVal))
-				return (bool?)null;
+				return null;
 
 			switch (strVal.ToUpperInvariant())
 			{
@@ -31,7 +31,7 @@ namespace Communication.REST.Utils
 				case "Y":
 					return true;
 				default:
-					return (bool?)null;
+					return null;
 			}
 		}
 	}

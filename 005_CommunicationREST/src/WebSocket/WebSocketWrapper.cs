@@ -32,7 +32,7 @@ namespace Communication.REST.WebSocket
 		/// Pause before a crashed loop retries, so a failing socket does not spin the thread.
 		/// </summary>
 		private const int THREAD_RESTART_TIME_ON_ERROR_MS = 100;
-		private const int WEBSOCKET_CONNECT_TIMEOUT_MS_DEFAULT = 7000;
+		internal const int WEBSOCKET_CONNECT_TIMEOUT_MS_DEFAULT = 7000;
 		private const int WEBSOCKET_DISCONNECT_TIMEOUT_MS = 2000;
 		private readonly object _BuffersLock = new object();
 		private readonly ILog _Logger = Logger.Default();
@@ -282,9 +282,9 @@ namespace Communication.REST.WebSocket
 
 			// Collects the fragments of a single message; it is reset after each message and its
 			// capacity trimmed back.
-			using (var _MemoryStream = new MemoryStream())
+			using (var memoryStream = new MemoryStream())
 			{
-				_MemoryStream.Capacity = RECEIVE_BUFFER_DEFAULT_SIZE;
+				memoryStream.Capacity = RECEIVE_BUFFER_DEFAULT_SIZE;
 
 				CancellationToken ct = _CancellationTokenSource.Token;
 				CancellationToken localCt = _CancellationTokenSource.Token;
@@ -319,10 +319,10 @@ namespace Communication.REST.WebSocket
 							}
 
 							// clear memory stream
-							if (_MemoryStream.Position != 0)
+							if (memoryStream.Position != 0)
 							{
-								_MemoryStream.Seek(0, SeekOrigin.Begin);
-								_MemoryStream.SetLength(0);
+								memoryStream.Seek(0, SeekOrigin.Begin);
+								memoryStream.SetLength(0);
 							}
 
 							// load memory stream with data until _ct.IsCancellationRequested
@@ -338,7 +338,7 @@ namespace Communication.REST.WebSocket
 								// copy to write stream
 								if (result.Count > 0)
 								{
-									_MemoryStream.Write(buffer, 0, result.Count);
+									memoryStream.Write(buffer, 0, result.Count);
 								}
 
 								// receive lost, closing
@@ -356,10 +356,10 @@ namespace Communication.REST.WebSocket
 							} while (loopMore);
 
 							// received message length
-							int mbLen = (int)_MemoryStream.Length;
+							int messageLength = (int)memoryStream.Length;
 
 							// no data received
-							if (mbLen == 0)
+							if (messageLength == 0)
 							{
 								// Empty messages, such as a bare close frame, are dropped without
 								// being queued.
@@ -367,25 +367,25 @@ namespace Communication.REST.WebSocket
 							}
 
 							// we got some data in byte buffer
-							byte[] sbContent = _MemoryStream.GetBuffer();
+							byte[] messageBytes = memoryStream.GetBuffer();
 
 							// queue message for processing
-							WebSocketMessage message = new WebSocketMessage(in sbContent, mbLen);
+							WebSocketMessage message = new WebSocketMessage(in messageBytes, messageLength);
 							lock (_BuffersLock)
 							{
 								_ReceiveBuffer.Add(message);
 							}
 
 							// clear the stream
-							_MemoryStream.Seek(0, SeekOrigin.Begin);
-							_MemoryStream.SetLength(0);
+							memoryStream.Seek(0, SeekOrigin.Begin);
+							memoryStream.SetLength(0);
 
 							// trim buffer backing store to what is being used and no more
-							if (_MemoryStream.Capacity > RECEIVE_BUFFER_DEFAULT_SIZE && mbLen < RECEIVE_BUFFER_DEFAULT_SIZE)
+							if (memoryStream.Capacity > RECEIVE_BUFFER_DEFAULT_SIZE && messageLength < RECEIVE_BUFFER_DEFAULT_SIZE)
 							{
 								// Capacity is reduced only after a small message, so a run of
 								// large messages keeps its larger buffer.
-								_MemoryStream.Capacity = RECEIVE_BUFFER_DEFAULT_SIZE;
+								memoryStream.Capacity = RECEIVE_BUFFER_DEFAULT_SIZE;
 							}
 
 							// check if keep loop running

@@ -694,14 +694,14 @@ namespace Communication.REST.State.States
                              $"{modelApiDataParser.Version.ToString(3) ?? "-"} to {version}");
             }
 
-            var jsonSerialization = await ModelApiDtoConverterFactory.GetConverterAsync(version).ConfigureAwait(false);
+            var dtoConverter = await ModelApiDtoConverterFactory.GetConverterAsync(version).ConfigureAwait(false);
 
-            if (jsonSerialization == null)
+            if (dtoConverter == null)
             {
                 Logger.Fatal($"[{GetType().Name}.{nameof(InitializeModelApiDtoConverterAsync)}] Result was null.");
             }
 
-            return jsonSerialization;
+            return dtoConverter;
         }
 
         private bool DecodeJwtToken(string jwtToken, out string sessionId)

@@ -23,7 +23,7 @@ namespace Communication.REST.State.States
 
         /// <summary>
         /// Health below 0.1 posts RestApiRepeatedTimeouts. Health from 0.1 up to but not including
-        /// 0.9 only reports PartiallyConnected.
+        /// 0.9 only reports ConnectedUnstable.
         /// </summary>
         private const double TRIGGER_BAD_CONN_QUALITY_THRESHOLD = 0.9;
         private const double TRIGGER_REPEATED_TIMEOUT_CONN_QUALITY_THRESHOLD = 0.1;

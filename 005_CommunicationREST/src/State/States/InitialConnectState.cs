@@ -53,9 +53,8 @@ namespace Communication.REST.State.States
                     shouldRetry = false;
                     try
                     {
-                        var resultCode = await ConnectAsync(_ConnectArguments, ProgressListener, _CancellationToken)
+                        ResultCode = await ConnectAsync(_ConnectArguments, ProgressListener, _CancellationToken)
                             .ConfigureAwait(false);
-                        ResultCode = resultCode;
                     }
                     catch (Org.BouncyCastle.Security.InvalidKeyException e)
                     {
@@ -239,7 +238,7 @@ namespace Communication.REST.State.States
             var webSocketWrapper = Context.WebSocket;
             var endpointInfo = Context.WebSocketEndpointInfo;
             var webSocketEndpoint = Client.EndpointConfiguration.GetWebsocketEndpoint(arguments, endpointInfo.Port, endpointInfo.IsSecureWebSocket);
-            var ok = webSocketWrapper.Connect(new Uri(webSocketEndpoint, UriKind.Absolute), 7000);
+            var ok = webSocketWrapper.Connect(new Uri(webSocketEndpoint, UriKind.Absolute), WebSocketWrapper.WEBSOCKET_CONNECT_TIMEOUT_MS_DEFAULT);
             if (!ok)
                 return ConnectResultCode.NotReachable;
 
@@ -313,7 +312,7 @@ namespace Communication.REST.State.States
             // The cached language file is cleared before the request, so a failed fetch leaves no
             // stale language data.
             Context.Cache.UpdateLanguageFileCache(null);
-            var response = (Context.RestApiImpl as IRestApi).ProcessRequest(new GetLanguageFileRequest(arguments.Language, cancellationToken));
+            var response = Context.RestApiImpl.ProcessRequest(new GetLanguageFileRequest(arguments.Language, cancellationToken));
             return !response.WasSuccessful
                 ? ConvertResponseCodeToConnectResult(response.StatusCode, false)
                 : ConnectResultCode.Success;
@@ -327,9 +326,7 @@ namespace Communication.REST.State.States
             builder.SetLoginCredentials(null);
             builder.SetDoIgnoreInvalidCredentials(true);
             builder.SetValidControllerSerialsCallback(null);
-            var reconnectArguments = builder.Build();
-
-            Context.ReconnectArgumentsBase = reconnectArguments;
+            Context.ReconnectArgumentsBase = builder.Build();
         }
     }
 }

@@ -387,7 +387,7 @@ namespace Communication.REST.State.States
                     webSocket.Disconnect("Cleanup for reconnect.");
                 }
 
-                if ( !webSocket.Connect(new Uri(webSocketEndpoint), 7000) )
+                if ( !webSocket.Connect(new Uri(webSocketEndpoint), WebSocketWrapper.WEBSOCKET_CONNECT_TIMEOUT_MS_DEFAULT) )
                 {
                     Logger.Warn($"[{nameof(ReconnectState)}.{nameof(ReconnectAsync)}] Failed to connect web socket.");
                     return ConnectResultCode.NotReachable;
@@ -425,8 +425,7 @@ namespace Communication.REST.State.States
             var connectResponse = Context.RestApiImpl.ProcessRequest(authRequest);
             if ( !connectResponse.WasSuccessful )
             {
-                var resultCode = ConvertResponseCodeToConnectResult(connectResponse.StatusCode, false);
-                return resultCode;
+                return ConvertResponseCodeToConnectResult(connectResponse.StatusCode, false);
             }
 
             return ConnectResultCode.Success;
@@ -440,9 +439,9 @@ namespace Communication.REST.State.States
                 return ConnectResultCode.Cancelled;
             }
 
-            var (animatedComponents, remainingComponents) = Context.Cache.GetComponentsCache();
+            var (components, hardwareComponents) = Context.Cache.GetComponentsCache();
 
-            var valueIds = animatedComponents.Concat(remainingComponents)
+            var valueIds = components.Concat(hardwareComponents)
                                              .SelectMany(x => x.GetAllValueDescriptors())
                                              .Where(x => x.ValueCategory != ValueCategory.GroupingEntry)
                                              .Select(x => x.Id)

@@ -3,7 +3,7 @@ using System;
 namespace Communication.REST.State.States
 {
     /// <summary>
-    /// Data structure to use as key in <see cref="StateMachine" />.
+    /// Data structure to use as key in <see cref="SessionManager" />.
     /// </summary>
     internal readonly struct StateTransitionTrigger : IEquatable<StateTransitionTrigger>
     {

@@ -496,25 +496,25 @@ internal abstract class AbstractTemplateParser : ITemplateParser
    /// </summary>
    private static string GetValidationErrorLogMessage(ICollection<ValidationError> validationErrors, JsonSchema schema, in string? jsonData = null)
    {
-      var buffer1 = new StringBuilder();
-      buffer1.Append(value: "JSON validation failed. Schema ID: ");
-      buffer1.AppendLine(schema?.Id ?? "--");
-      buffer1.Append(validationErrors.Count);
-      buffer1.AppendLine(value: " validation errors:");
-      buffer1.AppendLine();
+      var summaryBuffer = new StringBuilder();
+      summaryBuffer.Append(value: "JSON validation failed. Schema ID: ");
+      summaryBuffer.AppendLine(schema?.Id ?? "--");
+      summaryBuffer.Append(validationErrors.Count);
+      summaryBuffer.AppendLine(value: " validation errors:");
+      summaryBuffer.AppendLine();
 
-      var buffer2 = new StringBuilder();
+      var jsonDetailsBuffer = new StringBuilder();
       
       int i = 1;
       foreach (ValidationError validationError in validationErrors)
       {
-         GetValidationErrorLogMessageRecursive(validationError, jsonData, buffer1, buffer2, depth: 0, $"{i}. ");
+         GetValidationErrorLogMessageRecursive(validationError, jsonData, summaryBuffer, jsonDetailsBuffer, depth: 0, $"{i}. ");
          i++;
       }
-      buffer1.AppendLine();
-      buffer1.AppendLine(buffer2.ToString());
+      summaryBuffer.AppendLine();
+      summaryBuffer.AppendLine(jsonDetailsBuffer.ToString());
       
-      return buffer1.ToString();
+      return summaryBuffer.ToString();
    }
 
    private static void GetValidationErrorLogMessageRecursive(ValidationError validationError, in string? jsonData,
@@ -587,8 +587,8 @@ internal abstract class AbstractTemplateParser : ITemplateParser
       }
       
       using var reader = new StringReader(jsonData);
-      int prependingEnd = errorLineNumber - prependExtraLines;
-      int appendingStart = errorLineNumber + appendExtraLines;
+      int firstExcerptLine = errorLineNumber - prependExtraLines;
+      int lastExcerptLine = errorLineNumber + appendExtraLines;
 
       int lineIndex = 0;
       var buffer = new StringBuilder();
@@ -599,7 +599,7 @@ internal abstract class AbstractTemplateParser : ITemplateParser
          lineIndex++;
          string? line = reader.ReadLine();
 
-         if (lineIndex >= prependingEnd && lineIndex <= appendingStart)
+         if (lineIndex >= firstExcerptLine && lineIndex <= lastExcerptLine)
          {
             buffer.Append(lineIndex == errorLineNumber ? "--> " : "    ");
             buffer.Append(lineIndex);
@@ -609,7 +609,7 @@ internal abstract class AbstractTemplateParser : ITemplateParser
 
          // Stops at the end of the text or after the last wanted line, so the rest of the text is
          // not read.
-         doContinue = line is not null && lineIndex < appendingStart;
+         doContinue = line is not null && lineIndex < lastExcerptLine;
       } while (doContinue);
 
       return buffer.ToString();

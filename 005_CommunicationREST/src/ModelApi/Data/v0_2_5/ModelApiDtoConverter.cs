@@ -122,12 +122,12 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
         {
             // The language file must have a top-level "values" object mapping text IDs to strings.
             // Its absence is a data error, not an empty result.
-            JObject valueScheduleJson = JObject.Parse(languageFileJson).Value<JObject>("values");
-            if (valueScheduleJson == null) { throw new ModelApiDataException("Failed to find JObject 'values' in the language file."); }
+            JObject valuesJson = JObject.Parse(languageFileJson).Value<JObject>("values");
+            if (valuesJson == null) { throw new ModelApiDataException("Failed to find JObject 'values' in the language file."); }
 
-            var texts = valueScheduleJson.Children<JProperty>().ToList();
+            var texts = valuesJson.Children<JProperty>().ToList();
 
-            var values = new Dictionary<TextId, string>(valueScheduleJson.Count);
+            var values = new Dictionary<TextId, string>(valuesJson.Count);
             // An indexed loop over the snapshot list, so the JObject is not enumerated while
             // entries are added.
             for (int i = 0; i < texts.Count; i++)
@@ -457,19 +457,17 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
         {
             Generated.V2.PointOfTime timeFrameStart = ConvertToDto(timeFrame.StartDay, timeFrame.StartTotalMinutes);
             Generated.V2.PointOfTime timeFrameEnd = ConvertToDto(timeFrame.EndDay, timeFrame.EndTotalMinutes);
-            var timeFrameDto = new Generated.V2.TimeFrame
+            return new Generated.V2.TimeFrame
             {
                 Id = GetNewModelId(),
                 StartTime = timeFrameStart,
                 StopTime = timeFrameEnd
             };
-
-            return timeFrameDto;
         }
 
         private static Generated.V2.PointOfTime ConvertToDto(System.DayOfWeek weekDay, int totalMinutes)
         {
-            var pointOfTime = new Generated.V2.PointOfTime()
+            return new Generated.V2.PointOfTime()
             {
                 Id = GetNewModelId(),
                 Hour = totalMinutes / 60,
@@ -486,7 +484,6 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                     _ => throw new ArgumentOutOfRangeException(nameof(weekDay))
                 }
             };
-            return pointOfTime;
         }
 
         /// <summary>
@@ -569,9 +566,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             ulong timeStamp = errorDto.TimeStamp;
             var timestampDate = DateTimeExtensions.DateTimeFromUtcSeconds(timeStamp);
 
-            var errorBo = new Error(errorKeyBo, severity, timestampDate, errorDto.IsSolved, errorDto.IsAcknowledged);
-
-            return errorBo;
+            return new Error(errorKeyBo, severity, timestampDate, errorDto.IsSolved, errorDto.IsAcknowledged);
         }
 
         /// <summary>
@@ -1172,7 +1167,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
             try
             {
                 // An unknown type string is not fatal. It is logged, counted and mapped to
-                // Unknown. "EmvTest" maps to Unknown deliberately, without an error.
+                // Undefined. "EmvTest" maps to Undefined deliberately, without an error.
                 type = parsedComponent.Type switch
                 {
                     "System" => ComponentType.SystemInfo,
@@ -2127,7 +2122,7 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                                                 .Unpack();
 
                 // Equal min and max are allowed and only logged.
-                if (Math.Abs(min - max) < 1e-6f)
+                if (Math.Abs(min - max) < FLOAT_TOLERANCE_MIN_MAX)
                 {
                     Logger.Warn($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildFloatValueDescriptor)}] Equal value for minimum and maximum: {min}");
                 }
@@ -2214,16 +2209,16 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
 
         private StringValueDescriptor BuildStringValueDescriptor(string valueId, ValueMetadata parsedValue, IValue initialValue)
         {
-            var initialFloatValue = initialValue as StringValue;
-            if (initialFloatValue == null && initialValue != null)
+            var initialStringValue = initialValue as StringValue;
+            if (initialStringValue == null && initialValue != null)
             {
                 Logger.Error($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildStringValueDescriptor)}] Unexpected initial value type '{initialValue.GetType().Name}'.");
             }
 
             // String lengths come from the initial value, not from the metadata. Both must be
             // present, otherwise the unbounded constructor is used.
-            int? minLength = initialFloatValue?.MinLength;
-            int? maxLength = initialFloatValue?.MaxLength;
+            int? minLength = initialStringValue?.MinLength;
+            int? maxLength = initialStringValue?.MaxLength;
 
             StringValueDescriptor valueDescriptor;
             if (minLength != null && maxLength != null)
@@ -2322,11 +2317,11 @@ namespace Communication.REST.ModelApi.Data.v0_2_5
                 Logger.Error($"[{nameof(ModelApiDtoConverter)}.{nameof(BuildBooleanValueDescriptor)}] Unexpected initial value type '{initialValue.GetType().Name}'.");
             }
 
-            var defaultValueAvailable = initialBoolValue?.DefaultValue;
+            var defaultValue = initialBoolValue?.DefaultValue;
 
             // The default is taken from the initial value only when one exists.
-            var valueDescriptor = defaultValueAvailable != null
-                ? new BooleanValueDescriptor(valueId, defaultValueAvailable.Value)
+            var valueDescriptor = defaultValue != null
+                ? new BooleanValueDescriptor(valueId, defaultValue.Value)
                 : new BooleanValueDescriptor(valueId);
 
             ApplyCommonValues(valueDescriptor, parsedValue);

@@ -65,8 +65,8 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1
             // of payload items.
             EnsureCustomPayloadSingleItem(customMessagePayload, out IBaseModel modelPayload);
             JObject uiStructureJObject = modelPayload.ToJObject();
-            // Validation runs before the timestamp check, so a rejected template fails before
-            // anything is parsed.
+            // Validation only logs what a rejected template lacks; the template is parsed all the
+            // same.
             modelApiDtoConverter.ValidateUiTemplateJson(uiStructureJObject);
 
             DateTime timestamp = ConvertTimestamp(uiStructureMessage.Timestamp);

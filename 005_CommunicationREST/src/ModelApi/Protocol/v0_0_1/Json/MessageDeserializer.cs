@@ -211,7 +211,7 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
             var jArray   = GrabJArray(payload, "_ModelsWithResults", isMandatory: true);
 
             var converter = EnsureModelApiDtoConverter();
-            var idWithRess = new List<ValueTuple<IBaseModel, Result>>(jArray.Count);
+            var modelsAndResults = new List<ValueTuple<IBaseModel, Result>>(jArray.Count);
 
             foreach (var token in jArray)
             {
@@ -222,10 +222,10 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
 
                 var model = converter.FromJson(jModel);
                 
-                idWithRess.Add((model, result));
+                modelsAndResults.Add((model, result));
             }
 
-            return new ModelsWithResultsMessage(messageDto, idWithRess);
+            return new ModelsWithResultsMessage(messageDto, modelsAndResults);
         }
 
         /// <summary>
@@ -240,15 +240,14 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
             var resCode = GrabIntValue(jResult, "_ResultCode", isMandatory: true, caller).Unpack();
             var resType = GrabIntValue(jResult, "_ResultType", isMandatory: false, caller);
             var message = GrabTextId  (jResult, "_Message", isMandatory: false, caller);
-            var debugMs = GrabStringValue(jResult, "_DebugMessage", isMandatory: false, caller);
+            var debugMessage = GrabStringValue(jResult, "_DebugMessage", isMandatory: false, caller);
 
             var resultCode = JsonDefs.ResultDefs.GetResultCodeFromInt(resCode);
             // The result type is passed on as read, so an absent type reaches the mapping as a
             // missing value rather than a default number.
             var resultType = JsonDefs.ResultDefs.GetResultTypeFromInt(resType);
 
-            var result = new Result(resultCode, resultType, message, debugMs);
-            return result;
+            return new Result(resultCode, resultType, message, debugMessage);
         }
 
         /// <summary>
@@ -263,8 +262,7 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
             var parentId   = GrabStringValue(jAccessor, "_ParentId",   isMandatory: true, caller);
             var memberName = GrabStringValue(jAccessor, "_MemberName", isMandatory: true, caller);
 
-            var accessor = new Accessor(parentId, memberName);
-            return accessor;
+            return new Accessor(parentId, memberName);
         }
     }
 }

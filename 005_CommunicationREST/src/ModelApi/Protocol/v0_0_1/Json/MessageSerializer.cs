@@ -80,8 +80,7 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
             messageHeader.Add("_Payload", payload);
 
             // ToString writes indented JSON.
-            string json = messageHeader.ToString();
-            return json;
+            return messageHeader.ToString();
         }
 
         private static string SerializeModelsMessage(ModelsMessage modelsMessage)
@@ -93,15 +92,12 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
                 // Each model writes its own JSON form; the array order follows BaseModels.
                 foreach (IBaseModel model in modelsMessage.BaseModels) 
                 {
-                    var modelJ = model.ToJObject();
-
-                    models.Add (modelJ);
+                    models.Add (model.ToJObject());
                 }
             payload.Add("_Models", models);
             messageHeader.Add("_Payload", payload);
 
-            string json = messageHeader.ToString();
-            return json;
+            return messageHeader.ToString();
         }
 
         private static string SerializeCustomMessage(CustomMessage customMessage)
@@ -120,16 +116,14 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
 
                     foreach (var customObject in customPayload) 
                     {
-                        var customWithCodeJ = customObject.ToJObject();
-                        values.Add(customWithCodeJ);
+                        values.Add(customObject.ToJObject());
                     }
                 custom.Add("_CustomPayload", values);
             }
             payload.Add("_Custom", custom);
             messageHeader.Add("_Payload", payload);
 
-            string json = messageHeader.ToString();
-            return json;
+            return messageHeader.ToString();
         }
 
         private static string SerializeModelIdsMessage(ModelIdsMessage modelIdsMessage)
@@ -146,8 +140,7 @@ namespace Communication.REST.ModelApi.Protocol.v0_0_1.Json
             payload.Add("_ModelIds", ids);
             messageHeader.Add("_Payload", payload);
 
-            string json = messageHeader.ToString();
-            return json;
+            return messageHeader.ToString();
         }
     }
 }
