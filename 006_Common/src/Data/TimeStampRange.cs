@@ -146,25 +146,25 @@ namespace Common.Data
             {
                 // Takes the later of the two starts and the earlier of the two ends, so
                 // 10:00–12:00 with 11:00–13:00 gives 11:00–12:00.
-                DateTime Start2 = Start;
-                DateTime End2 = End;
-                if (other.Start > Start2)
+                DateTime intersectionStart = Start;
+                DateTime intersectionEnd = End;
+                if (other.Start > intersectionStart)
                 {
-                    Start2 = other.Start;
+                    intersectionStart = other.Start;
                 }
 
-                if (other.End < End2)
+                if (other.End < intersectionEnd)
                 {
-                    End2 = other.End;
+                    intersectionEnd = other.End;
                 }
 
-                //End2 >= Start2  is always true because otherwise there is no overlap
-                if (Start2 > End2)
+                //intersectionEnd >= intersectionStart  is always true because otherwise there is no overlap
+                if (intersectionStart > intersectionEnd)
                 {
-                    return new TimeStampRange(End2, Start2);
+                    return new TimeStampRange(intersectionEnd, intersectionStart);
                 }
 
-                return new TimeStampRange(Start2, End2);
+                return new TimeStampRange(intersectionStart, intersectionEnd);
             }
 
             // Disjoint ranges give NULL_RANGE, which looks the same as a real intersection lying

@@ -30,9 +30,9 @@ namespace Common.Templates {
 
             // Copy all the files & Replaces any files with the same name
             foreach (string dirPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories)) {
-                string dirPath2 = dirPath.Replace(sourcePath, targetPath, StringComparison.Ordinal);
-                Logger.Default().Info("Creating directory " + dirPath2);
-                DirectoryUtil.TryCreateDirectoryWithPermissions(dirPath2, out bool _);
+                string targetDirPath = dirPath.Replace(sourcePath, targetPath, StringComparison.Ordinal);
+                Logger.Default().Info("Creating directory " + targetDirPath);
+                DirectoryUtil.TryCreateDirectoryWithPermissions(targetDirPath, out bool _);
             }
 
             bool copyFailed = false;

@@ -17,8 +17,8 @@ namespace Common.Util {
                 return true;
             }
 
-            var hourCount = info.DateTimeFormat.ShortTimePattern.Count(x => 't' == x);
-            return hourCount != 1 && hourCount != 2;
+            var designatorCount = info.DateTimeFormat.ShortTimePattern.Count(x => 't' == x);
+            return designatorCount != 1 && designatorCount != 2;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Common.Util {
 
 
         public static string NextAvailableFilename(string path) {
-            // Short-cut if already available
+            // Null, empty or blank paths are returned unchanged
             if (String.IsNullOrWhiteSpace(path)) {
                 return path;
             }

@@ -12,11 +12,11 @@ namespace Common.Util {
     public static class ObservableCollectionExtension {
         [Obsolete("Seems not to be used.")]
         public static ObservableCollection<T> RemoveAll<T>(this ObservableCollection<T> collection, Func<T, bool> predicate) {
-            var first = collection.ToList();
+            var remainingItems = collection.ToList();
             var itemsToRemove = collection.Where(predicate).ToList();
 
-            first.RemoveAll(i => itemsToRemove.Contains(i));
-            collection = new ObservableCollection<T>(first);
+            remainingItems.RemoveAll(i => itemsToRemove.Contains(i));
+            collection = new ObservableCollection<T>(remainingItems);
 
             return collection;
         }
