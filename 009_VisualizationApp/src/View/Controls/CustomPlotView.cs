@@ -132,7 +132,7 @@ namespace Visualization.App.View.Controls {
     }
 
     public CustomPlotView() {
-      Loaded += act;
+      Loaded += OnLoaded;
 
       Unloaded += (object sender, RoutedEventArgs args) => {
         // Clearing the binding runs CurrentPlotModelChanged with null, which unsubscribes the
@@ -147,7 +147,7 @@ namespace Visualization.App.View.Controls {
 
     }
 
-    private void act(object sender, RoutedEventArgs args) {
+    private void OnLoaded(object sender, RoutedEventArgs args) {
       // The private property follows Model, so replacing the model moves the mouse-move
       // subscription through CurrentPlotModelChanged.
       var b = new Binding() {

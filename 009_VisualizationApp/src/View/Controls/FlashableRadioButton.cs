@@ -41,7 +41,7 @@ namespace Visualization.App.View.Controls
             nameof(IsFlashing),
             typeof(bool),
             typeof(FlashableRadioButton),
-            new FrameworkPropertyMetadata((bool)false, FrameworkPropertyMetadataOptions.AffectsRender, OnIsFlashingChanged));
+            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender, OnIsFlashingChanged));
 
         /// <summary>
         /// <para>Gets or sets if this <see cref="FlashableRadioButton"/> should flash when checked.</para>

@@ -22,7 +22,7 @@ namespace Visualization.App.View.Controls
     {
         // Using a DependencyProperty as the backing store for IsIconVisible.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty IsIconVisibleProperty =
-            DependencyProperty.Register("IsIconVisible", typeof(Boolean), typeof(IconButtonBase), new FrameworkPropertyMetadata((Boolean)true));
+            DependencyProperty.Register("IsIconVisible", typeof(Boolean), typeof(IconButtonBase), new FrameworkPropertyMetadata(true));
 
         /// <summary>
         /// Defaults to true. The registered name is a string literal and must stay equal to this
@@ -36,7 +36,7 @@ namespace Visualization.App.View.Controls
 
         // Using a DependencyProperty as the backing store for IconHeight.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty IconHeightProperty =
-            DependencyProperty.Register("IconHeight", typeof(Double), typeof(IconButtonBase), new FrameworkPropertyMetadata((Double)0.0));
+            DependencyProperty.Register("IconHeight", typeof(Double), typeof(IconButtonBase), new FrameworkPropertyMetadata(0.0));
 
         /// <summary>
         /// Defaults to 0.0, as IconWidth does, so a template that binds icon size straight to these
@@ -50,7 +50,7 @@ namespace Visualization.App.View.Controls
 
         // Using a DependencyProperty as the backing store for IconWidth.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty IconWidthProperty =
-            DependencyProperty.Register("IconWidth", typeof(Double), typeof(IconButtonBase), new FrameworkPropertyMetadata((Double)0.0));
+            DependencyProperty.Register("IconWidth", typeof(Double), typeof(IconButtonBase), new FrameworkPropertyMetadata(0.0));
 
         public Double IconWidth
         {
@@ -60,7 +60,7 @@ namespace Visualization.App.View.Controls
 
         // Using a DependencyProperty as the backing store for IconMargin.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty IconMarginProperty =
-            DependencyProperty.Register("IconMargin", typeof(Thickness), typeof(IconButtonBase), new FrameworkPropertyMetadata((Thickness)new Thickness()));
+            DependencyProperty.Register("IconMargin", typeof(Thickness), typeof(IconButtonBase), new FrameworkPropertyMetadata(new Thickness()));
 
         /// <summary>
         /// Defaults to a Thickness with every side zero, so no extra space is added around the
@@ -132,7 +132,7 @@ namespace Visualization.App.View.Controls
         /// out alike.
         /// </summary>
         public static readonly DependencyProperty IsIconVisibleProperty =
-            DependencyProperty.Register("IsIconVisible", typeof(Boolean), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata((Boolean)true));
+            DependencyProperty.Register("IsIconVisible", typeof(Boolean), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata(true));
 
         public Boolean IsIconVisible
         {
@@ -145,7 +145,7 @@ namespace Visualization.App.View.Controls
         /// template binds straight to them.
         /// </summary>
         public static readonly DependencyProperty IconHeightProperty =
-            DependencyProperty.Register("IconHeight", typeof(Double), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata((Double)0.0));
+            DependencyProperty.Register("IconHeight", typeof(Double), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata(0.0));
 
         public Double IconHeight
         {
@@ -154,7 +154,7 @@ namespace Visualization.App.View.Controls
         }
 
         public static readonly DependencyProperty IconWidthProperty =
-            DependencyProperty.Register("IconWidth", typeof(Double), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata((Double)0.0));
+            DependencyProperty.Register("IconWidth", typeof(Double), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata(0.0));
 
         public Double IconWidth
         {
@@ -163,7 +163,7 @@ namespace Visualization.App.View.Controls
         }
 
         public static readonly DependencyProperty IconMarginProperty =
-            DependencyProperty.Register("IconMargin", typeof(Thickness), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata((Thickness)new Thickness()));
+            DependencyProperty.Register("IconMargin", typeof(Thickness), typeof(SvgIconRepeatButton), new FrameworkPropertyMetadata(new Thickness()));
 
         public Thickness IconMargin
         {

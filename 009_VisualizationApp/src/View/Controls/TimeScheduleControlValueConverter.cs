@@ -96,8 +96,7 @@ namespace Visualization.App.View.Controls
             // 0.04 is 1/25, the width of one hour slot as a share of the whole. Example: width
             // 500, hour 6 and label width 20 give 500 × 0.24 − 10 = 110.
             var single = total * (0.04 * index);
-            var result = single - labelSize / 2;
-            return result;
+            return single - labelSize / 2;
         }
 
         /// <summary>
@@ -213,8 +212,7 @@ namespace Visualization.App.View.Controls
 
             var absoluteStart = tuple.Start.TotalSeconds;
             // Example: width 500 and start 06:00 (21600 s) give 500 × 21600 / 90000 = 120.
-            var result = total * (absoluteStart / (25 * 60 * 60));
-            return result;
+            return total * (absoluteStart / (25 * 60 * 60));
         }
 
         private static object? CalculatePhaseLength(object[] values)

@@ -778,8 +778,8 @@ namespace Visualization.App.ViewModel.TitleBar
 
                 async Task NewViewModelTask()
                 {
-                    var state = e.AddedExportState.SourceInfo;
-                    var viewModel = new AutoExportStateItemViewModel(state);
+                    var sourceInfo = e.AddedExportState.SourceInfo;
+                    var viewModel = new AutoExportStateItemViewModel(sourceInfo);
                     lock (this._AutoExportStatesLock)
                     {
                         this.AutoExportStates.Add(viewModel);

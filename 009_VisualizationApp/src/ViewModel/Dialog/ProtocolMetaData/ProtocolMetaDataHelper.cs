@@ -136,8 +136,7 @@ namespace Visualization.App.ViewModel.Dialog.ProtocolMetaData
             {
                 // The awaited call resumes on the captured context, so the dialog view model is
                 // disposed there rather than on a pool thread.
-                DialogResult dialogResult = await dialogController.ShowDialogAsync(dialog).ConfigureAwait(true);
-                return dialogResult;
+                return await dialogController.ShowDialogAsync(dialog).ConfigureAwait(true);
             }
         }
 

@@ -175,11 +175,11 @@ namespace Visualization.App.ViewModel.SubContent.Components
 
             if (TabSourceInfo.SourceType == DataSourceType.ConnectedBoiler)
             {
-                var configHandler = SimpleIoc.Default.GetInstance<Communication.Manager.IBoilerConnectionsManager>().GetConnection(TabSourceInfo.SourceId);
+                var connection = SimpleIoc.Default.GetInstance<Communication.Manager.IBoilerConnectionsManager>().GetConnection(TabSourceInfo.SourceId);
                 // Unsubscribing here pairs with the subscription in SetupForcing, which every
                 // resume performs again; without it the handler would be attached once per resume.
-                if (configHandler != null)
-                    configHandler.OnForcingEnabledChanged -= this.ConnectionOnForcingEnabledChanged;
+                if (connection != null)
+                    connection.OnForcingEnabledChanged -= this.ConnectionOnForcingEnabledChanged;
             }
 
             return Task.CompletedTask;

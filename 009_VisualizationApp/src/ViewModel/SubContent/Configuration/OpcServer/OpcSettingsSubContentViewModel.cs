@@ -679,8 +679,7 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.OpcServer
                     var readTask = Task.Run(async () =>
                     {
                         var deserializer = new OpcServerSettingsXmlDeserializer();
-                        var readResult = await deserializer.DeserializeAsync(filePath, doCreateBackupOnException: false, doSaveMigratedFile: false).ConfigureAwait(false);
-                        return readResult;
+                        return await deserializer.DeserializeAsync(filePath, doCreateBackupOnException: false, doSaveMigratedFile: false).ConfigureAwait(false);
                     });
 
                     var (deserializeResult, importedSettings) = await readTask.ConfigureAwait(false);

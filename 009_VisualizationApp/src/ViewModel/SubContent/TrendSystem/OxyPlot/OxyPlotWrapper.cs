@@ -757,7 +757,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem.OxyPlot
             }
 
             var currentDataPoint =
-                (DataPoint) Axis.InverseTransform(trackerScreenPoint.Value, this.OxyPlotModel.Axes[1],
+                Axis.InverseTransform(trackerScreenPoint.Value, this.OxyPlotModel.Axes[1],
                     this.OxyPlotModel.Axes[0]);
             // A screen point outside the transformable area yields an undefined point. It is
             // reported the same way as "no tracker".
