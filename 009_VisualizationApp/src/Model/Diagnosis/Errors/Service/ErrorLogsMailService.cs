@@ -239,10 +239,10 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
         {
             while (cancellationToken.IsCancellationRequested == false)
             {
-                var attempEndDelay = GetIntervalToNextFullHour();
+                var delayToNextFullHour = GetIntervalToNextFullHour();
                 // Cancellation from Stop ends the delay with an exception, which the wrapper in
                 // Start treats as a deliberate stop.
-                await Task.Delay(attempEndDelay, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(delayToNextFullHour, cancellationToken).ConfigureAwait(false);
 
                 if (cancellationToken.IsCancellationRequested == false && InNotificationTimespan())
                 {
@@ -305,15 +305,15 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
         private bool InNotificationTimespan()
         {
             _Logger.Debug($"[{nameof(ErrorLogsMailService)}] Check notification timespan: {_MailerSettings.SmtpNotificationTimeframeBegin} and {_MailerSettings.SmtpNotificationTimeframeEnd}");
-            var beginTimeFantasy = _MailerSettings.SmtpNotificationTimeframeBegin;
-            var endTimeFanstasy = _MailerSettings.SmtpNotificationTimeframeEnd;
+            var beginTime = _MailerSettings.SmtpNotificationTimeframeBegin;
+            var endTime = _MailerSettings.SmtpNotificationTimeframeEnd;
             // A begin below one minute together with an end below one minute or at 23:59 or later
             // counts as the whole day. This covers the default values and the latest time that can
             // be entered.
-            if (beginTimeFantasy.TotalMinutes < 1)
+            if (beginTime.TotalMinutes < 1)
             {
-                if (endTimeFanstasy.TotalMinutes < 1 ||
-                    endTimeFanstasy.TotalMinutes >= 1439)
+                if (endTime.TotalMinutes < 1 ||
+                    endTime.TotalMinutes >= 1439)
                 {
                     // Begin and end used without time parameters is used.
                     // End is default or is latest given time.
@@ -326,17 +326,17 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
             // into a time span therefore comparisons could be done between timespan
             // values.
             var currentTime = DateTime.Now;
-            var currentTimeFantasy = new TimeSpan(0,
-                                                  currentTime.Hour,
-                                                  currentTime.Minute,
-                                                  currentTime.Second,
-                                                  currentTime.Millisecond);
+            var currentTimeOfDay = new TimeSpan(0,
+                                                currentTime.Hour,
+                                                currentTime.Minute,
+                                                currentTime.Second,
+                                                currentTime.Millisecond);
             // Both bounds are inclusive. With 08:00 to 17:00, the times 08:00:00 and 17:00:00 are
             // both inside.
-            if (beginTimeFantasy <= endTimeFanstasy)
+            if (beginTime <= endTime)
             {
                 // The time span is not overlapping the date boundaries.
-                return beginTimeFantasy <= currentTimeFantasy && endTimeFanstasy >= currentTimeFantasy;
+                return beginTime <= currentTimeOfDay && endTime >= currentTimeOfDay;
             }
             else
             {
@@ -344,7 +344,7 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
 
                 // If we are on the right side of the limit, then we're not in timeframe
                 // If we are not on the right side of the limit, then we are in timeframe
-                return ((beginTimeFantasy >= currentTimeFantasy) && (endTimeFanstasy <= currentTimeFantasy)) == false;
+                return ((beginTime >= currentTimeOfDay) && (endTime <= currentTimeOfDay)) == false;
             }
         }
 
