@@ -133,8 +133,7 @@ namespace Visualization.App.Model.SystemConfiguration
 
             // The source's task is returned directly; the lock is not held while the configuration
             // loads.
-            Task<ISystemConfiguration> configTask = source.GetSystemConfigurationAsync(cancellationToken);
-            return configTask;
+            return source.GetSystemConfigurationAsync(cancellationToken);
         }
 
         /// <summary>

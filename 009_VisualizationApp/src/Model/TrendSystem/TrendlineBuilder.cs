@@ -144,9 +144,7 @@ namespace Visualization.App.Model.TrendSystem
             {
                 return string.Empty;
             }
-            string unit = this._LanguageManager.GetString(key, this._LanguageManagerCacheKey);
-         
-            return unit;
+            return this._LanguageManager.GetString(key, this._LanguageManagerCacheKey);
         }
 
         private string ResolveCaption(ITextId key)

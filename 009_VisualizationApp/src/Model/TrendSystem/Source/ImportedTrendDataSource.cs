@@ -193,9 +193,7 @@ namespace Visualization.App.Model.TrendSystem.Source
             long startTicks = DateTimeUtilities.DateTimeToUnixMs(start),
                 endTicks = DateTimeUtilities.DateTimeToUnixMs(end);
 
-            TrendDataBlock result = _TrendDao.GetTrendData(startTicks, endTicks, includeBefore, includeAfter, valueIds);
-
-            return result;
+            return _TrendDao.GetTrendData(startTicks, endTicks, includeBefore, includeAfter, valueIds);
         }
 
         public IReadOnlyList<ITrendLine> GetTrendLines(TrendLineFilter mode)

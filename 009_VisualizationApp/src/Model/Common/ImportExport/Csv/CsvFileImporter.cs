@@ -368,8 +368,7 @@ namespace Visualization.App.Model.Common.ImportExport.Csv
             {
                 // Plain split keeps empty fields, so "a;b;" gives three parts with the last one
                 // empty.
-                var parts = line.Split(_SeparatorChar);
-                return parts;
+                return line.Split(_SeparatorChar);
             }
 
             return SplitLineWithQuotedValues(line, _SeparatorChar);

@@ -45,13 +45,10 @@ namespace Visualization.App.Model.SystemConfiguration.IO.Shared
             // synchronously does not hold a pool thread. If the token is already cancelled, the
             // task is cancelled before Import runs, and awaiting it throws instead of returning a
             // failed result.
-            Task<(ImportResult, ISystemConfiguration)> task = Task.Factory.StartNew(() =>
+            return Task.Factory.StartNew(() =>
             {
-                var res = Import(filePath, cancellationToken);
-                return res;
+                return Import(filePath, cancellationToken);
             }, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-
-            return task;
         }
 
         /// <summary>

@@ -287,8 +287,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Export
             // ToDictionary throws on a duplicate SourceId. The merge relies on each provider
             // having a distinct Id.
             var mergedInfos = exportInfos.ToDictionary(x => x.SourceId, x => new MergedTrendExportDataProvider.MergedExportInfo(x.DataAccessObject, x.TrendLines, x.SourceName));
-            var mergedView = new MergedTrendExportDataProvider(mergedInfos);
-            return mergedView;
+            return new MergedTrendExportDataProvider(mergedInfos);
         }
 
         private static void ExportMetaHeader(ICsvFileExporter exporter, FileHeader metaData)

@@ -565,8 +565,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                 return null;
             }
 
-            var entry = new TrendValue(valueName, value, timestamp.ToUnixMs());
-            return entry;
+            return new TrendValue(valueName, value, timestamp.ToUnixMs());
         }
 
         private static void AddExtraValuesForValuesWithoutChanges(List<TrendValue> values, DateTime valuesTimestamp, Dictionary<string, TrendlineMetadata> trendlineMetadataMap)
