@@ -387,7 +387,7 @@ namespace Visualization.App.Model.SystemSchema.IO
                     formatSettingElement.TryGetString("Color", out var colorString);
                     if (string.IsNullOrWhiteSpace(colorString))
                     {
-                        colorString = "#222222";
+                        colorString = SchemaItemFormatSettings.DEFAULT_FONT_COLOR_HEX;
                     }
                     formatSettingElement.TryGetDouble("Threshold", out var threshold);
 
@@ -802,7 +802,7 @@ namespace Visualization.App.Model.SystemSchema.IO
                     formatSettingElement.TryGetString("FontColor", out var colorString);
                     if (string.IsNullOrWhiteSpace(colorString))
                     {
-                        colorString = "#222222";
+                        colorString = SchemaItemFormatSettings.DEFAULT_FONT_COLOR_HEX;
                     }
 
                     // Version 0 options carry no threshold, so every threshold read from this
@@ -824,8 +824,8 @@ namespace Visualization.App.Model.SystemSchema.IO
                 if (list.Count == 1)
                 {
                     Logging.Logger.Default().Warn("Did not find any conditional format settings. Adding below and above threshold setting. Actual type of the correct settings cannot be inferred.");
-                    list.Add(new SchemaItemFormatSettings(FormatSettingsKind.AboveThreshold, false, "#222222", false, 0.0));
-                    list.Add(new SchemaItemFormatSettings(FormatSettingsKind.BelowThreshold, false, "#222222", false, 0.0));
+                    list.Add(new SchemaItemFormatSettings(FormatSettingsKind.AboveThreshold, false, SchemaItemFormatSettings.DEFAULT_FONT_COLOR_HEX, false, 0.0));
+                    list.Add(new SchemaItemFormatSettings(FormatSettingsKind.BelowThreshold, false, SchemaItemFormatSettings.DEFAULT_FONT_COLOR_HEX, false, 0.0));
                 }
 
                 return list;

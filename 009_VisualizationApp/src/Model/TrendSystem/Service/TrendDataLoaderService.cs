@@ -928,7 +928,7 @@ namespace Visualization.App.Model.TrendSystem.Service
                     // slice always reports.
                     if (!reachedEnd)
                     {
-                        if ((DateTime.Now - loadingTimestamp).TotalMilliseconds < 2200)
+                        if ((DateTime.Now - loadingTimestamp).TotalMilliseconds < TrendDataLoaderServiceDefs.INTERMEDIATE_NOTIFY_AFTER_MS)
                         {
                             continue;
                         }

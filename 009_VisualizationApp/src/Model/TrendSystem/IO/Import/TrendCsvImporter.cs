@@ -95,7 +95,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
         public TrendCsvImporter(string filePath) : base(filePath)
         {
             _Logger = Logging.Logger.Default();
-            _ImportCache = new List<TrendValuesEntry>(1000);
+            _ImportCache = new List<TrendValuesEntry>(ImportExportDefinitions.BULK_IMPORT_CACHE_SIZE);
             _UnprocessedRows = new List<IReadOnlyList<string>>();
             _LastTrendValues = new Dictionary<int, TrendValue>();
             _TempValueChanges = new Dictionary<int, TrendValue>();
@@ -232,7 +232,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
                         ProcessRow(x);
 
-                        if (_ImportCache.Count >= 1000)
+                        if (_ImportCache.Count >= ImportExportDefinitions.BULK_IMPORT_CACHE_SIZE)
                         {
                             addedEntriesToDatabase = true;
                         }
@@ -366,7 +366,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
 
                 // Gives up once 100 lines (including the file header lines) produced no known data
                 // row. This keeps non-trend CSV files from being buffered completely.
-                if (_ProcessedLines >= 100)
+                if (_ProcessedLines >= ImportExportDefinitions.ABORT_IMPORT_AFTER_UNKNOWN_ROWS)
                 {
                     _UnprocessedRows.Clear();
                     throw new FileFormatException("The file format of this trend recording is not known. Cannot import file.");

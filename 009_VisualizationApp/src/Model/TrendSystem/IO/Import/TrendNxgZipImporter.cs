@@ -52,7 +52,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
         private class ValueImportCaches
         {
             // Contains all imported trend value entries.
-            public List<TrendValuesEntry> ImportCache { get; } = new List<TrendValuesEntry>(1000);
+            public List<TrendValuesEntry> ImportCache { get; } = new List<TrendValuesEntry>(ImportExportDefinitions.BULK_IMPORT_CACHE_SIZE);
 
             // Contains all values of the current timestamp.
             public List<TrendValue> ValuesCurrentTimestamp { get; set; } = new List<TrendValue>(0);
@@ -499,7 +499,7 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                 cache.ValuesCurrentTimestamp.Add(entry);
 
                 // On 1000 entries we do a bulk insert.
-                if (cache.ImportCache.Count >= 1000)
+                if (cache.ImportCache.Count >= ImportExportDefinitions.BULK_IMPORT_CACHE_SIZE)
                 {
                     // With LiteDb a bulk import is faster than multiple single imports!
                     // For some reason when we import 1000 entries, and it bulk imports 1000 entries without retention
