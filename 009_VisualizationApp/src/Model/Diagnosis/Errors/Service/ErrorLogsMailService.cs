@@ -331,8 +331,8 @@ namespace Visualization.App.Model.Diagnosis.Errors.Service
                                                 currentTime.Minute,
                                                 currentTime.Second,
                                                 currentTime.Millisecond);
-            // Both bounds are inclusive. With 08:00 to 17:00, the times 08:00:00 and 17:00:00 are
-            // both inside.
+            // A window within one day includes both bounds. With 08:00 to 17:00, the times
+            // 08:00:00 and 17:00:00 are both inside.
             if (beginTime <= endTime)
             {
                 // The time span is not overlapping the date boundaries.
