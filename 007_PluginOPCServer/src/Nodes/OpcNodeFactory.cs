@@ -235,7 +235,7 @@ namespace Plugin.OPC.Server.Nodes
             // one.
             return descriptor switch
             {
-                IntValueDescriptor id => CreateIntegerValueNode(parent, name, id),  // Analog integer (or word) value
+                IntValueDescriptor iv => CreateIntegerValueNode(parent, name, iv),  // Analog integer (or word) value
                 FloatValueDescriptor f => CreateFloatValueNode(parent, name, f),    // Analog floating point value
                 AnalogOutputValueDescriptor aoutD => CreateAnalogOutputValueNode(parent, name, aoutD),    // Analog output value
                 ManualOperationValueDescriptor mv => CreateDigitalValueNode(parent, name, mv),  // Manual value
@@ -277,12 +277,12 @@ namespace Plugin.OPC.Server.Nodes
         /// Analog outputs are exposed as integers with a unit but no precision, unlike float
         /// values.
         /// </summary>
-        private IOpcNode CreateAnalogOutputValueNode(IOpcNode parent, in string name, AnalogOutputValueDescriptor floatValueDescriptor)
+        private IOpcNode CreateAnalogOutputValueNode(IOpcNode parent, in string name, AnalogOutputValueDescriptor analogOutputValueDescriptor)
         {
             return new OpcAnalogItemNode<long>(parent, name)
             {
                 DataType = OpcDataType.Integer,
-                EngineeringUnit = GetEngineeringUnit(floatValueDescriptor),
+                EngineeringUnit = GetEngineeringUnit(analogOutputValueDescriptor),
             };
         }
 
@@ -296,7 +296,7 @@ namespace Plugin.OPC.Server.Nodes
             return new OpcDataVariableNode<Digital>(parent, name) { DataType = OpcDataType.ExtensionObject };
         }
 
-        private IOpcNode CreateDigitalValueNode(IOpcNode parent, in string name, ManualOperationValueDescriptor digitalValueDescriptor)
+        private IOpcNode CreateDigitalValueNode(IOpcNode parent, in string name, ManualOperationValueDescriptor manualOperationValueDescriptor)
         {
             return new OpcDataVariableNode<Digital>(parent, name) { DataType = OpcDataType.ExtensionObject };
         }
@@ -318,7 +318,7 @@ namespace Plugin.OPC.Server.Nodes
             return new OpcDataVariableNode<string>(parent, name) { DataType = OpcDataType.LocalizedText };
         }
 
-        private IOpcNode CreateStringValueNode(IOpcNode parent, in string name, IntStringPairValueDescriptor stringValueDescriptor)
+        private IOpcNode CreateStringValueNode(IOpcNode parent, in string name, IntStringPairValueDescriptor intStringPairValueDescriptor)
         {
             return new OpcDataVariableNode<string>(parent, name) { DataType = OpcDataType.LocalizedText };
         }
