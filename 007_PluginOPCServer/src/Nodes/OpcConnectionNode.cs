@@ -447,7 +447,7 @@ namespace Plugin.OPC.Server.Nodes
             }
         }
 
-        private void OnUserOrComponentVisibilitiesChanged(string obj)
+        private void OnUserOrComponentVisibilitiesChanged(string connectionId)
         {
             // The visibility update runs off the event thread, and its exceptions are logged
             // because nothing awaits the task.
