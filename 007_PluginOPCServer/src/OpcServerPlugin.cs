@@ -490,8 +490,7 @@ namespace Plugin.OPC.Server {
         }
 
         private MachineEventNode InitMachineEventNode(IOpcNode parent) {
-            var name = (OpcName)MACHINE_EVENTS_NODE_NAME;
-            var eventNode = new MachineEventNode(parent, name);
+            var eventNode = new MachineEventNode(parent, MACHINE_EVENTS_NODE_NAME);
             parent.AddNotifier(_OpcServer.SystemContext, eventNode);
             return eventNode;
         }

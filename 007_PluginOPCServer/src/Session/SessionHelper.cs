@@ -53,8 +53,7 @@ namespace Plugin.OPC.Server.Session {
                 return;
             }
 
-            var        sessionIdValue = session.Id;
-            string     id             = sessionIdValue.ValueAsString;
+            string     id             = session.Id.ValueAsString;
 
             // Adding the same ID twice overwrites the entry, so the count does not grow.
             _Sessions[id] = session;
@@ -65,8 +64,7 @@ namespace Plugin.OPC.Server.Session {
                 return false;
             }
 
-            var       sessionIdValue = session.Id;
-            string    id             = sessionIdValue.ValueAsString;
+            string    id             = session.Id.ValueAsString;
 
             return _Sessions.Remove(id);
         }
