@@ -17,7 +17,7 @@ namespace Plugin.OPC.Server.Configuration
       _NodesConfigurationsLock = new object();
       // The initial capacity matches the 30 reserved values per connection. More entries still
       // fit, because nothing here limits the count.
-      _NodesConfigurations = new List<StaticNodeConfigurationEntry>(30);
+      _NodesConfigurations = new List<StaticNodeConfigurationEntry>(IOpcServerPlugin.STATIC_RESERVED_VALUES_PER_CONNECTION);
     }
 
     public IReadOnlyList<StaticNodeConfigurationEntry> GetNodesConfigurations()

@@ -1174,7 +1174,7 @@ namespace Plugin.OPC.Server.Nodes
             var factory = new OpcNodeFactory(_LanguageFileResolver, _CacheKey, _ValueConversionUtil);
             // Creates 30 mapped value slots; the loop in ApplyStaticNodesConfiguration assumes
             // positions 1 to 30.
-            var staticNodesRoot = factory.CreateStaticNodes("staticValues", "value", 30, this);
+            var staticNodesRoot = factory.CreateStaticNodes("staticValues", "value", IOpcServerPlugin.STATIC_RESERVED_VALUES_PER_CONNECTION, this);
 
             lock (_StaticNodesRootLock)
             {
@@ -1337,7 +1337,7 @@ namespace Plugin.OPC.Server.Nodes
             // Positions run from 1 to 30, matching the 30 static nodes created in
             // SetupStaticOpcNodes. Any slot not named by a valid entry is reset, so slots dropped
             // from the configuration do not keep stale values.
-            for (var i = 1; i <= 30; i++)
+            for (var i = 1; i <= IOpcServerPlugin.STATIC_RESERVED_VALUES_PER_CONNECTION; i++)
             {
                 if (!processedPositions.Contains(i) && staticNodesDictionary.TryGetValue(i, out var staticOpcNode))
                 {
