@@ -85,8 +85,6 @@ namespace Plugin.OPC.Server.Nodes
             ValueId = default;
 
             Status.Update(OpcStatusCode.BadOutOfService);
-            // Throws InvalidCastException if Tag is not a StaticOpcNodeMetaInfo, which the nodes
-            // built by CreateStaticNodes always carry.
             Value = default;
             InstrumentRange = null;
 
@@ -97,6 +95,8 @@ namespace Plugin.OPC.Server.Nodes
             ValuePrecision = default;
             DataType = default;
 
+            // Throws InvalidCastException if Tag is not a StaticOpcNodeMetaInfo, which the nodes
+            // built by CreateStaticNodes always carry.
             ((StaticOpcNodeMetaInfo)Tag).UpdateValueDescriptor(null);
         }
 
