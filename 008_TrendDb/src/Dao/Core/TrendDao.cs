@@ -935,11 +935,11 @@ namespace Trend.Db.Dao.Core
                             if (includeBeforeIds.Count == 0)
                                 break;
                             
-                            var tmp = entry.GetFilteredEntry(includeBeforeIds);
-                            if (tmp != null)
+                            var filteredEntry = entry.GetFilteredEntry(includeBeforeIds);
+                            if (filteredEntry != null)
                             {
-                                includeBeforeIds.RemoveAll(x => tmp.Values.Any(v => v.Id == x));
-                                extraValues.Add(tmp);
+                                includeBeforeIds.RemoveAll(x => filteredEntry.Values.Any(v => v.Id == x));
+                                extraValues.Add(filteredEntry);
                             }
                         }
                     }
@@ -1024,11 +1024,11 @@ namespace Trend.Db.Dao.Core
                     {
                         if (includeAfterIds.Count == 0)
                             break;
-                        var tmp = entry.GetFilteredEntry(includeAfterIds);
-                        if (tmp != null)
+                        var filteredEntry = entry.GetFilteredEntry(includeAfterIds);
+                        if (filteredEntry != null)
                         {
-                            includeAfterIds.RemoveAll(x => tmp.Values.Any(v => v.Id == x));
-                            resultList.Add(tmp);
+                            includeAfterIds.RemoveAll(x => filteredEntry.Values.Any(v => v.Id == x));
+                            resultList.Add(filteredEntry);
                         }
                     }
                 }
