@@ -630,7 +630,7 @@ namespace Trend.Db.Dao.Core
             long minTimestampInMemory = 0;
             if (_MemoryCache.Count != 0) minTimestampInMemory = _MemoryCache[0].Timestamp;
 
-            bool exceptionHappened = false;
+            bool conflictsWithDatabase = false;
             // Zero means the cache is empty. A timestamp older than the oldest cached entry may
             // belong to a page on disk, but only if it is not newer than the newest stored page
             // max.
@@ -641,11 +641,11 @@ namespace Trend.Db.Dao.Core
                     // we have a conflict with already written data
                     var maxDbTimestamp = _DbValuePages.Max(x => x.MaxTimestamp);
                     if (toMergeEntry.Timestamp <= maxDbTimestamp)
-                        exceptionHappened = true;
+                        conflictsWithDatabase = true;
                 }
             }
 
-            if (exceptionHappened)
+            if (conflictsWithDatabase)
             {
                 ResolveMergeConflictInDatabase(toMergeEntry);
                 return;
