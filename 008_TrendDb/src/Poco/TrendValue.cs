@@ -74,11 +74,11 @@ namespace Trend.Db.Poco
         /// <returns>String representation.</returns>
         public override string ToString()
         {
-            const string formatProvider = "N2";
+            const string format = "N2";
             // When the timestamp is 0, the value is shown as "--" as well, not only the date.
             string valueStr = TimeStampMs == 0
                 ? "--"
-                : Value.ToString(formatProvider, System.Globalization.CultureInfo.InvariantCulture);  // just to make sure floats are shown with a point instead of comma (de-de)
+                : Value.ToString(format, System.Globalization.CultureInfo.InvariantCulture);  // just to make sure floats are shown with a point instead of comma (de-de)
 
             string dateTimeStr = TimeStampMs == 0
                 ? "--"
