@@ -20,7 +20,7 @@ namespace Trend.Db.Dao.Decorator
 
         //Access synchronizing
         private const int ALLOWED_ACCESS_MAX = 10;
-        private const int REOPEN_RETIRES = 10;
+        private const int REOPEN_RETRIES = 10;
         private const int FATAL_RETRY_BACKOFF_TIME_MS = 2000;
 
         private readonly SizeLimitReachedHandlerCollection _SizeHandlerCollection;
@@ -76,7 +76,7 @@ namespace Trend.Db.Dao.Decorator
             {
                 int retries = 0;
                 int retryBackOffMs = 100;
-                while(!reopenSucceeded && retries < REOPEN_RETIRES)
+                while(!reopenSucceeded && retries < REOPEN_RETRIES)
                 {
                     retries++;
                     try
@@ -90,7 +90,7 @@ namespace Trend.Db.Dao.Decorator
                     }
                     catch(Exception ex)
                     {
-                        if(retries < REOPEN_RETIRES)
+                        if(retries < REOPEN_RETRIES)
                         {
                             // Backoff grows by 1.5 per failure before sleeping: 100 becomes 150,
                             // 225, 337 and so on, so nine retries wait roughly 11 seconds in
