@@ -25,7 +25,7 @@ namespace Trend.Db.Dao.Decorator
 
         private readonly SizeLimitReachedHandlerCollection _SizeHandlerCollection;
         private readonly ILiteDbTrendDaoImpl _Dao;
-        private readonly TimeSpan _DefaultReopenDefaultInterval;
+        private readonly TimeSpan _DefaultReopenInterval;
         private readonly TimeSpan _SizeHandlingDueTime;
         private readonly Timer _ReopenDatabaseTimer;
         protected readonly SemaphoreSlim AccessSemaphore;
@@ -51,13 +51,13 @@ namespace Trend.Db.Dao.Decorator
 
             _IsReopenEnabled = true;
 
-            _DefaultReopenDefaultInterval = defaultInterval;
+            _DefaultReopenInterval = defaultInterval;
             _SizeHandlingDueTime = afterSizeHandlingDueTime;
             AccessSemaphore = new SemaphoreSlim(ALLOWED_ACCESS_MAX, ALLOWED_ACCESS_MAX);
 
             // One-shot timer; each callback reschedules itself in its finally block, so a slow
             // reopen can never overlap the next tick.
-            _ReopenDatabaseTimer = new Timer(OnTimerCallback, null, _DefaultReopenDefaultInterval, Timeout.InfiniteTimeSpan);
+            _ReopenDatabaseTimer = new Timer(OnTimerCallback, null, _DefaultReopenInterval, Timeout.InfiniteTimeSpan);
             _CallbackLock = new object();
         }
 
@@ -127,7 +127,7 @@ namespace Trend.Db.Dao.Decorator
                 {
                     // A failed reopen is retried after two seconds instead of the full interval.
                     TimeSpan timerInterval = reopenSucceeded
-                        ? _DefaultReopenDefaultInterval
+                        ? _DefaultReopenInterval
                         // in case of exception retry as soon as possible (otherwise data might get lost)
                         : TimeSpan.FromMilliseconds(FATAL_RETRY_BACKOFF_TIME_MS);
                     _ReopenDatabaseTimer.Change(timerInterval, Timeout.InfiniteTimeSpan);
