@@ -287,20 +287,20 @@ namespace Trend.Db.Dao.Decorator
                     _Dao.AddValueEntries(_InsertCache);
                 }
 
-                int newSize = _InsertCache.Count;
-                int oldSize = _InsertCache.Capacity;
+                int usedCount = _InsertCache.Count;
+                int capacity = _InsertCache.Capacity;
                 _InsertCache.Clear();
 
                 // Capacity is halved only after ten consecutive calls that used at most half of it
                 // with more than ten entries; for example capacity 400 and 150 entries each time
                 // gives 200 after the tenth call.
-                if(newSize > INSERT_CACHE_MIN_CAPACITY && newSize <= oldSize * 0.5)
+                if(usedCount > INSERT_CACHE_MIN_CAPACITY && usedCount <= capacity * 0.5)
                 {
                     _ShrinkCounter++;
                     if(_ShrinkCounter >= SHRINK_AFTER)
                     {
                         _ShrinkCounter = 0;
-                        _InsertCache.Capacity = (int)((oldSize * 0.5) + 0.5);
+                        _InsertCache.Capacity = (int)((capacity * 0.5) + 0.5);
                     }
                 }
                 else
