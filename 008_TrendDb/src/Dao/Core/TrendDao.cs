@@ -513,7 +513,7 @@ namespace Trend.Db.Dao.Core
         private bool IsSizeLimitReachedException(LiteException liteException)
         {
             var code = liteException.ErrorCode;
-            return (105 == code || liteException.Message.StartsWith("Maximum data file size has been reached:", StringComparison.OrdinalIgnoreCase));
+            return (LiteException.FILE_SIZE_EXCEEDED == code || liteException.Message.StartsWith("Maximum data file size has been reached:", StringComparison.OrdinalIgnoreCase));
         }
 
         private void OpenDatabaseFile(LiteDbConnectionString connectionString, long maxSizeInBytes = -1)
@@ -744,7 +744,7 @@ namespace Trend.Db.Dao.Core
             }
 
             // duplicate key exception
-            if (110 == liteException.ErrorCode)
+            if (LiteException.INDEX_DUPLICATE_KEY == liteException.ErrorCode)
             {
                 // the database has been updated in the meantime with the current timestamp! fix it!
 
