@@ -306,7 +306,7 @@ namespace Trend.Db.Dao.Decorator
 
             _IsDisposed = true;
             _IsReopenEnabled = false;
-            _ReopenDatabaseTimer.Change(-1, -1);
+            _ReopenDatabaseTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _ReopenDatabaseTimer.Dispose();
 
             AccessSemaphore.Dispose();
@@ -325,7 +325,7 @@ namespace Trend.Db.Dao.Decorator
         public void OnTrendDaoSizeLimitReachedEnter()
         {
             _IsReopenEnabled = false;
-            _ReopenDatabaseTimer.Change(-1, -1);
+            _ReopenDatabaseTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         public void OnTrendDaoSizeLimitReachedExit()
