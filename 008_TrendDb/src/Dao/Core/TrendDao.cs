@@ -605,8 +605,7 @@ namespace Trend.Db.Dao.Core
 
             // The full id list plus the new id is passed in, but EnsureIdMapping inserts only the
             // unknown one.
-            var enumerable = currentIdMappings.Concat(actualId.Yield());
-            EnsureIdMapping(enumerable);
+            EnsureIdMapping(currentIdMappings.Concat(actualId.Yield()));
 
             if (_IdMap.Forward.TryGet(actualId, out ushort internalId))
                 return internalId;
@@ -777,10 +776,9 @@ namespace Trend.Db.Dao.Core
 
         private void UpdateAvailableRangeTimestamps(long min, long max)
         {
-            var unixEpochMs = UNIX_EPOCH_MS;
             // Timestamps before the epoch are ignored, which includes the long.MaxValue/MinValue
             // defaults when no page was built.
-            if (min >= unixEpochMs)
+            if (min >= UNIX_EPOCH_MS)
             {
                 if (min < this.StartTimestamp || this.StartTimestamp == 0)
                 {
@@ -788,7 +786,7 @@ namespace Trend.Db.Dao.Core
                 }
             }
 
-            if (max >= unixEpochMs)
+            if (max >= UNIX_EPOCH_MS)
             {
                 if (max > this.EndTimestamp || this.EndTimestamp == 0)
                 {
