@@ -316,7 +316,7 @@ namespace Trend.Db.Dao.Decorator
 
         #endregion
 
-        #region TDB_HANDLER_COLLECTION Members
+        #region ISizeLimitReachedHandler Members
 
         /// <summary>
         /// While the size limit is being handled, reopening is switched off and the timer stopped

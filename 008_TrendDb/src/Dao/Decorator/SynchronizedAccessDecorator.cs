@@ -131,7 +131,7 @@ namespace Trend.Db.Dao.Decorator
         }
         #endregion
 
-        #region TDB_HANDLER_COLLECTION Members
+        #region ISizeLimitReachedHandler Members
         /// <summary>
         /// The handling code calls back into the store while the lock may already be held
         /// elsewhere, so locking is switched off until Exit.
