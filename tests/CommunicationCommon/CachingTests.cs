@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Caching;
 using Communication.Common.Caching;
+using Communication.Common.Caching.FileHandling;
 using Communication.Common.Client;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
@@ -32,6 +34,24 @@ namespace Visualization.Tests.CommunicationCommon
 
                 Assert.True(second.Remove("entries", true));
                 Assert.False(second.Exists("entries"));
+            }
+            finally
+            {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void AFileCacheHoldingATypeNoCacheWritesIsNotRead()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "cache-test-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Assert.True(new BinaryFileHandler().TrySerialize(dir, "entries" + CacheManager.CACHE_FILE_EXTENSION, new Hashtable { ["a"] = "b" }));
+
+                using var cache = new CacheManager("foreign", new CacheItemPolicy(), dir);
+                Assert.False(cache.Get("entries", out object read));
+                Assert.Null(read);
             }
             finally
             {

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using log4net;
@@ -35,7 +38,7 @@ namespace Communication.Common.Caching.FileHandling
                     }
                     else
                     {
-                        var bf = new BinaryFormatter();
+                        var bf = new BinaryFormatter { Binder = new CacheTypesBinder() };
                         item = (T) bf.Deserialize(stream);
                         deserializeResult = true;
                     }
@@ -89,6 +92,44 @@ namespace Communication.Common.Caching.FileHandling
             }
 
             return serializeResult;
+        }
+
+        /// <summary>
+        /// Lets a file bring back only the types that caches hold: those of this library and of the
+        /// assemblies built on it, enums, primitives and the few system types they carry. Any other
+        /// type stops the read before an object of it is made.
+        /// </summary>
+        private sealed class CacheTypesBinder : SerializationBinder
+        {
+            private static readonly Type[] SYSTEM_TYPES =
+            {
+                typeof(string), typeof(DateTimeOffset), typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>),
+                typeof(ValueTuple<,>), EqualityComparer<int>.Default.GetType().GetGenericTypeDefinition()
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsCacheType(type))
+                {
+                    throw new SerializationException("Type not allowed in a cache file: " + typeName);
+                }
+
+                return type;
+            }
+
+            private static bool IsCacheType(Type type)
+            {
+                if (type.IsArray) return IsCacheType(type.GetElementType());
+                if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                {
+                    return IsCacheType(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsCacheType);
+                }
+
+                var ownAssembly = typeof(BinaryFileHandler).Assembly;
+                return type.IsPrimitive || type.IsEnum || SYSTEM_TYPES.Contains(type) || type.Assembly == ownAssembly
+                       || type.Assembly.GetReferencedAssemblies().Any(a => a.Name == ownAssembly.GetName().Name);
+            }
         }
 
     }
