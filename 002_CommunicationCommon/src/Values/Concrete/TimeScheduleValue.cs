@@ -1,8 +1,9 @@
 /*
  * Holds a schedule as an ordered read-only list of time frames and has no numeric trend. Equality
- * compares the lists element by element in order, using each AbstractTimeFrame's own Equals. The
- * hash folds in every element's hash in the same order, and ToString prints each frame on its own
- * line inside braces.
+ * compares the timestamps and the lists element by element in order, using each
+ * AbstractTimeFrame's own Equals; EqualsIgnoreTimestamp compares only the lists. The hash folds in
+ * every element's hash in the same order, and ToString prints each frame on its own line inside
+ * braces.
  */
 using System;
 using System.Collections.Generic;
@@ -58,7 +59,7 @@ namespace Communication.Common.Values.Concrete
 
             // Cannot use other.Equals: then we would get a recursive call.
             return ReferenceEquals(this, other)
-                   || this.Value.SequenceEqual(other.Value);
+                   || this.Timestamp == other.Timestamp && this.EqualsValueMembers(other);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
