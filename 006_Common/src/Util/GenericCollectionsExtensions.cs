@@ -43,7 +43,7 @@ namespace Common.Util {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static bool IsEmpty<T>(this ICollection<T>? collection) {
             if ( collection == null ) {
-                return false;
+                return true;
             }
 
             return collection.Count == 0;
@@ -54,7 +54,7 @@ namespace Common.Util {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static bool IsNotEmpty<T>(this ICollection<T>? collection) {
             if ( collection == null ) {
-                return true;
+                return false;
             }
 
             return collection.Count != 0;
