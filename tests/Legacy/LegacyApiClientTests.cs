@@ -136,6 +136,12 @@ namespace Visualization.Tests.Legacy
             Assert.True(response.WasSuccessful);
             Assert.Equal(80, ((IntValue)response.Value).Value);
             Assert.Equal(80, ((IntValue)client.ProcessRequest(new GetValuesRequest(id)).Values.Single()).Value);
+
+            var sensorId = Id(10, MenuEntryDisplayType.SensorConfigurationMenu);
+            var sensor = (ModuleConfigurationValue)client.ProcessRequest(new GetValuesRequest(sensorId)).Values.Single();
+            var written = client.ProcessRequest(new SetValueRequest(new ModuleConfigurationValue(sensorId, DateTime.Now, sensor.Value.Module, 10, true)));
+            Assert.True(written.WasSuccessful);
+            Assert.Equal((5, 10), ((ModuleConfigurationValue)written.Value).Value);
         }
 
         [Fact]

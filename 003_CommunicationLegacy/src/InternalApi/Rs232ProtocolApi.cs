@@ -2411,7 +2411,8 @@ namespace Communication.Legacy.InternalApi
                 }
                 onlyTypeError = true;
             }
-            else if (type == MenuEntryDisplayType.PumpConfigurationMenu)
+            else if (type == MenuEntryDisplayType.PumpConfigurationMenu
+                  || type == MenuEntryDisplayType.SensorConfigurationMenu)
             {
                 //hack: (up till now) identical hack: the value is internally mapped to multiple SPS parameters/raw-values,.
                 if (parameterValue is ModuleConfigurationValue stringListValue)
