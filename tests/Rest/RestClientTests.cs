@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.System;
+using Communication.Common.Client;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Data;
 using Communication.REST.ModelApi.Data.Shared;
@@ -18,6 +19,7 @@ using Communication.REST.RestApi.Shared;
 using Communication.REST.RestApi.Shared.Requests;
 using Communication.REST.State;
 using Communication.REST.WebSocket;
+using Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -211,6 +213,16 @@ namespace Visualization.Tests.Rest
 
             Assert.True(didReceiveSecond);
             Assert.Equal(new[] { "first", "second" }, receiver.Messages);
+        }
+
+        [Fact]
+        public async Task ShutdownEndsAfterAConnectCancelledAtItsStart()
+        {
+            using var manager = new SessionManager();
+            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Nxg, Communication.Common.Data.Language.English, new IPEndPoint(IPAddress.Loopback, FreePort())).Build();
+
+            Assert.Equal(ConnectResultCode.Cancelled, await manager.InitAsync(arguments, null, new CancellationToken(true)));
+            await manager.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(5));
         }
 
         public void Dispose()

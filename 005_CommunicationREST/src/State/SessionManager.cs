@@ -93,8 +93,8 @@ namespace Communication.REST.State
             _IsShuttingDown = true;
 
             // Posting CloseRequested also completes the queue, which lets the consumer loop end
-            // and the awaited task finish.
-            if (_CurrentState.State != State.Closed)
+            // and the awaited task finish; a Closed state entered without it still needs it.
+            if (!_ProcessingQueue.IsAddingCompleted)
             {
                 PostEvent(Event.CloseRequested);
             }
