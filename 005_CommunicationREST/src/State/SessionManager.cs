@@ -76,7 +76,9 @@ namespace Communication.REST.State
             // Read after the consumer has started, so a queued event may already be moving the
             // state machine away from the initial state.
             var connectResultCode = initialState.ResultCode;
-            if (connectResultCode != ConnectResultCode.Success)
+            // A failed connect has mostly queued CloseRequested, which the consumer turns into the
+            // move to Closed; moving here as well would run two state changes at once.
+            if (connectResultCode != ConnectResultCode.Success && !_ProcessingQueue.IsAddingCompleted)
             {
                 // Move to closed state.
                 var closedState = InitializeState(State.Closed);
