@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -35,6 +36,7 @@ namespace Visualization.Tests.Rest
         private readonly ConcurrentDictionary<string, string> _Bodies = new ConcurrentDictionary<string, string>();
         private readonly int _Port = FreePort();
         private readonly TaskCompletionSource _FirstMessageHandled = new TaskCompletionSource();
+        private int _ErrorHistorySize = 1;
 
         public RestClientTests()
         {
@@ -119,14 +121,15 @@ namespace Visualization.Tests.Rest
         }
 
         /// <summary>
-        /// The device's answer to an error history request: one occurred error.
+        /// The device's answer to an error history request: one occurred error of a history of
+        /// <see cref="_ErrorHistorySize"/> entries.
         /// </summary>
-        private static string ErrorHistoryReply(JObject request)
+        private string ErrorHistoryReply(JObject request)
         {
             var custom = (JObject)request["_Payload"]["_Custom"];
             var error = JObject.Parse(@"{ '_Id': 'e', '_Type': 'Error', 'ErrorSeverity': 1, 'TimeStamp': 1700000000, 'ErrorDescription': 'txt_err',
                 'ErrorKey': { '_Id': 'k', '_Type': 'ErrorKey', 'ErrorOrigin': 'boiler/0', 'ErrorGroup': 1, 'ErrorId': 42 } }");
-            var history = new JObject { { "_Id", "h" }, { "_Type", "ErrorHistory" }, { "ErrorHistorySize", 1 }, { "ErrorHistoryEntries", new JArray(
+            var history = new JObject { { "_Id", "h" }, { "_Type", "ErrorHistory" }, { "ErrorHistorySize", _ErrorHistorySize }, { "ErrorHistoryEntries", new JArray(
                 new JObject { { "_Id", "he" }, { "_Type", "ErrorHistoryEntry" }, { "TimeStamp", 1700000000 }, { "ErrorEvent", 1 }, { "Error", error } }) } };
             return MessageProtocolTests.Reply(request, 7, new JObject { { "_Custom", new JObject {
                 { "_CustomCode", custom["_CustomCode"] }, { "_CustomPayload", new JArray(history) }, { "_Result", new JObject { { "_ResultCode", 0 } } } } } });
@@ -176,15 +179,20 @@ namespace Visualization.Tests.Rest
             Assert.Equal(ResponseState.StatusCode.Timeout, GetApi(FreePort()).ProcessRequest(new GetDeviceIdRequest()).StatusCode);
         }
 
-        [Fact]
-        public async Task ErrorLogIsReadThroughTheModelApi()
+        [Theory]
+        [InlineData(1, 1)]
+        [InlineData(101, 2)]
+        public async Task ErrorLogIsReadThroughTheModelApiPageByPage(int historySize, int pages)
         {
+            _ErrorHistorySize = historySize;
             var context = new Context { ModelApiImpl = await MessageProtocolTests.GetProtocolAsync() };
 
             var response = GetApi(_Port, context).ProcessRequest(new GetErrorLogsRequest());
 
             Assert.Equal(ResponseState.StatusCode.Success, response.StatusCode);
-            var entry = Assert.Single(response.ErrorLogs);
+            // The device answers each page of up to 100 entries with one entry.
+            Assert.Equal(pages, response.ErrorLogs.Count);
+            var entry = response.ErrorLogs.First();
             Assert.Equal(new ErrorEntryKey { Id = 42, Path = "boiler/0", Group = ErrorGroup.Boiler }, entry.Error.Key);
             Assert.Equal(ErrorLogEventFlags.Created, entry.EventFlags);
             Assert.Equal("POST", _Requests["/api/v1/modelApi"].HttpMethod);

@@ -860,7 +860,7 @@ namespace Communication.REST.RestApi.v0_0_9
                         firstIndex = lastIndex + 1;
                         lastIndex = firstIndex + 99;
                         lastIndex = (lastIndex > totalCount - 1) ? totalCount - 1 : lastIndex;
-                        requestMore = firstIndex < totalCount - 1 && firstIndex <= lastIndex;
+                        requestMore = firstIndex < totalCount && firstIndex <= lastIndex;
                     } while(requestMore);
                     
                     errorLogEntries.Reverse();
