@@ -19,6 +19,7 @@ using Communication.REST.RestApi;
 using Communication.REST.RestApi.Shared;
 using Communication.REST.RestApi.Shared.Requests;
 using Communication.REST.State;
+using Communication.REST.State.States;
 using Communication.REST.WebSocket;
 using Common;
 using Newtonsoft.Json.Linq;
@@ -231,6 +232,30 @@ namespace Visualization.Tests.Rest
 
             Assert.Equal(ConnectResultCode.Cancelled, await manager.InitAsync(arguments, null, new CancellationToken(true)));
             await manager.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        }
+
+        /// <summary>
+        /// A connect state that runs the time step of a connect on its own.
+        /// </summary>
+        private sealed class TimeSyncState : AbstractConnectState
+        {
+            public TimeSyncState(Context context) : base(context) { }
+            public override State State => State.Connected;
+            public ConnectResultCode Synchronize(ConnectArguments arguments) => ConnectSynchronizeTime(arguments, null, default);
+        }
+
+        [Fact]
+        public void AFailedTimeSyncKeepsTheTimeDifference()
+        {
+            var context = new Context();
+            context.RestApiImpl = GetApi(FreePort(), context);
+            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Nxg, Communication.Common.Data.Language.English, new IPEndPoint(IPAddress.Loopback, _Port))
+                .SetSynchronizeTime(ConnectArguments.TimeSyncOption.SyncTimeOfController).Build();
+            Context.TimeDifference = TimeSpan.Zero;
+
+            new TimeSyncState(context).Synchronize(arguments);
+
+            Assert.Equal(TimeSpan.Zero, Context.TimeDifference);
         }
 
         public void Dispose()

@@ -372,7 +372,11 @@ namespace Communication.REST.State.States
             var startTimeNow = DateTime.UtcNow;
             var synchronizeTimeRequest = new SetSystemDateTimeRequest(startTimeNow, cancellationToken);
             var synchronizeTimeResponse = api.ProcessRequest(synchronizeTimeRequest);
-            Context.TimeDifference = synchronizeTimeResponse.DateTime.Subtract(startTimeNow);
+            // A failed or cancelled request carries no device time, so the difference is kept.
+            if (synchronizeTimeResponse.WasSuccessful)
+            {
+                Context.TimeDifference = synchronizeTimeResponse.DateTime.Subtract(startTimeNow);
+            }
 
             if (synchronizeTimeResponse.StatusCode == ResponseState.StatusCode.Cancelled)
             {
