@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,10 +12,12 @@ using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.System;
 using Communication.Common.Client;
+using Communication.REST.Client;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Data;
 using Communication.REST.ModelApi.Data.Shared;
 using Communication.REST.ModelApi.Protocol;
+using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.RestApi;
 using Communication.REST.RestApi.Shared;
 using Communication.REST.RestApi.Shared.Requests;
@@ -232,6 +235,22 @@ namespace Visualization.Tests.Rest
 
             Assert.Equal(ConnectResultCode.Cancelled, await manager.InitAsync(arguments, null, new CancellationToken(true)));
             await manager.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        }
+
+        [Fact]
+        public async Task AnErrorLogMessageOfTheDeviceRaisesTheNewErrorLogEvent()
+        {
+            using var client = new RestApiClient();
+            var context = (Context)typeof(RestApiClient).GetField("_Context", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+            context.ModelApiImpl = await MessageProtocolTests.GetProtocolAsync();
+            ErrorLogEntry received = null;
+            client.OnNewErrorLog += (_, e) => received = e.Entry;
+            var push = Encoding.UTF8.GetBytes(ErrorHistoryReply(new JObject { { "_MessageCode", 9 }, { "_MessageId", null },
+                { "_Payload", new JObject { { "_Custom", new JObject { { "_CustomCode", (int)ModelApiEventCode.ErrorsChanged } } } } } }));
+
+            ((IWebSocketReceiveCallback)client).OnMessageReceived(new WebSocketMessage(push, push.Length));
+
+            Assert.Equal(42, received?.Error.Key.Id);
         }
 
         /// <summary>

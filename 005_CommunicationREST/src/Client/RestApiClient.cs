@@ -20,6 +20,7 @@ using Communication.Common.Data.Text;
 using Communication.Common.Values;
 using Communication.Common.Values.Service;
 using Communication.REST.ModelApi.Data.Shared;
+using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.ModelApi.Protocol.Shared.Def;
 using Communication.REST.ModelApi.Protocol.Shared.Dto;
 using Communication.REST.ModelApi.Protocol.v0_0_1.Messages;
@@ -697,9 +698,18 @@ namespace Communication.REST.Client
             var models = customEventMessage.Payload?.ToList();
 
             var modelApiEvent = parser.GetEvent(eventCode, timestamp, models);
-            // The event goes to the session manager, which decides how it is raised to
-            // subscribers.
+            // The event goes to the session manager, which decides how it is raised to the
+            // context's subscribers.
             _SessionManager.OnModelApiEvent(modelApiEvent);
+
+            // An error log message carries error history entries; each is raised as a new error log.
+            if (modelApiEvent.EventCode == ModelApiEventCode.ErrorsChanged && models != null)
+            {
+                foreach (var entry in models.SelectMany(model => parser.ToErrorLogs(model, out _)))
+                {
+                    OnNewErrorLog?.Invoke(this, new NewErrorLogEventArgs(entry));
+                }
+            }
         }
 
         #endregion - ModelAPI -
