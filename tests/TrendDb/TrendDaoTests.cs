@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Common.Data;
 using Common.Util;
 using Org.BouncyCastle.Utilities.Date;
@@ -122,6 +123,22 @@ namespace Visualization.Tests.TrendDb
             var block = dao.GetTrendData(dao.StartTimestamp, dao.EndTimestamp, false, idList: new[] { "a" });
             Assert.Equal(dao.StartTimestamp, block.Entries[0].Timestamp);
             for (int i = 0; i < 50; i++) dao.AddValueEntries(new[] { Entry(3000 + i, text) });
+        }
+
+        [Fact]
+        public void DisposeWaitsForAReadStillRunningOnAnotherThread()
+        {
+            using ITrendDao dao = TrendDaoFactory.CreateForImport(Temp(), DbFileMode.AutoFlush);
+            dao.AddBoilerErrorEntry(new TrendErrorEntry { Timestamp = T0, ErrorId = 1 });
+            dao.AddBoilerErrorEntry(new TrendErrorEntry { Timestamp = T0 + 1, ErrorId = 2 });
+            using var reader = dao.GetErrorEntries(T0, T0 + 1).GetEnumerator();
+            Assert.True(reader.MoveNext());
+
+            var dispose = Task.Run(dao.Dispose);
+            Assert.False(dispose.Wait(200));
+            Assert.True(reader.MoveNext());
+            Assert.False(reader.MoveNext());
+            Assert.True(dispose.Wait(5000));
         }
 
         [Theory]

@@ -161,8 +161,9 @@ namespace Trend.Db.Dao.Decorator
             }
             finally
             {
-                // The semaphore is disposed in Dispose, so slots are not released after disposal.
-                if(!_IsDisposed && acquiredCount > 0) AccessSemaphore.Release(acquiredCount);
+                // Dispose waits for this callback before it disposes the semaphore, so the slots
+                // are always given back.
+                if(acquiredCount > 0) AccessSemaphore.Release(acquiredCount);
             }
         }
 
@@ -308,6 +309,13 @@ namespace Trend.Db.Dao.Decorator
             _IsReopenEnabled = false;
             _ReopenDatabaseTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _ReopenDatabaseTimer.Dispose();
+
+            // Like a reopen, take every access slot, so the store is disposed only after running
+            // reads, writes and a running reopen have finished.
+            lock(_CallbackLock)
+            {
+                for(int i = 0; i < ALLOWED_ACCESS_MAX; i++) AccessSemaphore.Wait();
+            }
 
             AccessSemaphore.Dispose();
             _SizeHandlerCollection.RemoveHandler(this);
