@@ -884,9 +884,10 @@ namespace Trend.Db.Dao.Core
                 if (readerStartTimestampPage.Read())
                     parametersDoc["0"] = readerStartTimestampPage["min"];
 
-                // The scan stops at the first page whose min exceeds the end timestamp. Breaking
-                // early this way is only correct while pages come back in ascending min order.
-                using (var reader = _Database.Execute("SELECT $.min, ARRAY($.val[*]) FROM rec WHERE $.min >= @0;", parametersDoc))
+                // The scan stops at the first page whose min exceeds the end timestamp. Pages come
+                // back in ascending min order, also without the min index, where a last-value page
+                // stored again after trimming would otherwise come after the newer pages.
+                using (var reader = _Database.Execute("SELECT $.min, ARRAY($.val[*]) FROM rec WHERE $.min >= @0 ORDER BY $.min;", parametersDoc))
                 {
                     while (reader.Read())
                     {
