@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Common;
 using Common.Data;
+using Common.Util;
 using Communication.Common.Api.Requests.Login;
 using Communication.Common.Client;
 using Communication.Common.Data;
@@ -28,6 +29,7 @@ using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.TrendSystem;
 using Visualization.App.Model.TrendSystem.Config.Tabs;
 using Visualization.App.Model.TrendSystem.IO.Export;
+using Visualization.App.Model.TrendSystem.IO.Import;
 using Visualization.App.Model.TrendSystem.Service;
 using Visualization.App.Model.TrendSystem.Service.Callbacks;
 using Visualization.App.Model.TrendSystem.Service.Subscription;
@@ -290,6 +292,40 @@ namespace Visualization.Tests.App
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public async Task ACancelledNxgZipImportLeavesNoDatabaseBehind()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
+            string dbPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (var (name, text) in new[] { ("UiStructure.json", TemplateConverterTests.UI_TEMPLATE), ("de.json", "{ 'values': {} }"),
+                    ("20261218_live_data_changes.csv", "2026-12-18T10:00:00.0000000+00:00,Boiler.0.temperature,55.5\n"),
+                    ("20261219_live_data_changes.csv", "2026-12-19T10:00:00.0000000+00:00,Boiler.0.temperature,56\n") })
+                {
+                    using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                    writer.Write(text);
+                }
+            }
+
+            try
+            {
+                // The user cancels once the first day's values are read.
+                using var cancel = new CancellationTokenSource();
+                var importer = new TrendNxgZipImporter(path);
+                importer.OnProgressChanged += (_, e) => { if (e.Progress > 15) cancel.Cancel(); };
+                var result = await importer.ImportAsync(new LiteDbConnectionString(dbPath, false), cancel.Token);
+
+                Assert.False(result.WasSuccessful);
+                Assert.False(File.Exists(dbPath));
+            }
+            finally
+            {
+                File.Delete(path);
+                File.Delete(dbPath);
             }
         }
     }

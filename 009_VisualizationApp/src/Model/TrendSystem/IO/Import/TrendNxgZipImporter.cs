@@ -388,37 +388,46 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
             cancellationToken.ThrowIfCancellationRequested();
 
             ITrendDao trendDao = TrendDaoFactory.CreateForImport(importDbConnectionString, DbFileMode.AutoFlush);
-            trendDao.EnsureIdMapping(trendlineMetadataMap.Keys);
-
-            var cache = new ValueImportCaches();
-
-            for (var i = 0; i < csvFiles.Length; i++)
+            try
             {
-                FileInfo changeValueFile = csvFiles[i];
-                _Logger.Info($"[{nameof(TrendNxgZipImporter)}.{nameof(ImportValues)}] Importing file {i+1}/{csvFiles.Length}: {changeValueFile.Name}");
+                trendDao.EnsureIdMapping(trendlineMetadataMap.Keys);
 
-                using (var csvImporter = new CsvFileImporter(changeValueFile.FullName, CSV_SEPARATOR))
+                var cache = new ValueImportCaches();
+
+                for (var i = 0; i < csvFiles.Length; i++)
                 {
-                    SetProgressRangeForCsvFile(csvFiles.Length, i, csvImporter.TotalLines);
-                    ImportValuesFromCsvFile(csvImporter, trendlineMetadataMap, trendDao, cache, cancellationToken);
+                    FileInfo changeValueFile = csvFiles[i];
+                    _Logger.Info($"[{nameof(TrendNxgZipImporter)}.{nameof(ImportValues)}] Importing file {i+1}/{csvFiles.Length}: {changeValueFile.Name}");
 
-                    if (i == csvFiles.Length - 1)
+                    using (var csvImporter = new CsvFileImporter(changeValueFile.FullName, CSV_SEPARATOR))
                     {
-                        FinalizeTrendLinesAndStatistics(trendlineMetadataMap, cache);
+                        SetProgressRangeForCsvFile(csvFiles.Length, i, csvImporter.TotalLines);
+                        ImportValuesFromCsvFile(csvImporter, trendlineMetadataMap, trendDao, cache, cancellationToken);
+
+                        if (i == csvFiles.Length - 1)
+                        {
+                            FinalizeTrendLinesAndStatistics(trendlineMetadataMap, cache);
+                        }
                     }
                 }
-            }
 
-            // Write remaining cached entries to the database -->
-            if (cache.ImportCache.Count > 0)
+                // Write remaining cached entries to the database -->
+                if (cache.ImportCache.Count > 0)
+                {
+                    trendDao.BulkImportEntries(cache.ImportCache, last: true);
+                    cache.ImportCache.Clear();
+                }
+
+                trendDao.FlushCache();
+
+                return trendDao;
+            }
+            catch
             {
-                trendDao.BulkImportEntries(cache.ImportCache, last: true);
-                cache.ImportCache.Clear();
+                // The caller never gets this DAO, so it is closed and its file deleted here.
+                CleanupInErrorCase(trendDao);
+                throw;
             }
-
-            trendDao.FlushCache();
-
-            return trendDao;
         }
 
         private void SetProgressRangeForCsvFile(int csvFilesCount, int csvFileIndex, long csvFileLines)
