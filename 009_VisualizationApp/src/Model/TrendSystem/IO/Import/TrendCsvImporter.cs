@@ -356,8 +356,11 @@ namespace Visualization.App.Model.TrendSystem.IO.Import
                 }
             }
 
+            if (_Format == TrendFileFormat.Unknown)
+            {
+                _Format = TryDetectTrendFileFormat(row, decimalSeparator);
+            }
             // Post-increment reports the count before this row, so progress lags one line behind.
-            _Format = TryDetectTrendFileFormat(row, decimalSeparator);
             UpdateProgress(_ProcessedLines++);
 
             if (_Format == TrendFileFormat.Unknown)
