@@ -774,9 +774,26 @@ namespace Visualization.App.ViewModel.ViewState.Data
             {
                 using (GZipStream compressionStream = new GZipStream(ms, CompressionMode.Decompress, true))
                 {
-                    BinaryFormatter formatter = new BinaryFormatter();
+                    BinaryFormatter formatter = new BinaryFormatter { Binder = new BundleSerializationBinder() };
                     return (T)formatter.Deserialize(compressionStream);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Lets the formatter read only the types a bundle stores: its key-value pairs and nested
+        /// bundles. Plain values, strings and byte arrays are read without asking the binder. Any
+        /// other type is refused.
+        /// </summary>
+        private sealed class BundleSerializationBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == typeof(KeyValuePair<string, object>) || type == typeof(KeyValuePair<string, object>[]) || type == typeof(Bundle))
+                    return type;
+
+                throw new SerializationException("Type not allowed in a bundle: " + typeName);
             }
         }
 
