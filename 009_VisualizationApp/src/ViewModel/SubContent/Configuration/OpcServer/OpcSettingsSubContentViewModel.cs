@@ -599,15 +599,15 @@ namespace Visualization.App.ViewModel.SubContent.Configuration.OpcServer
         private void FilterAvailableItemsBySearchTerm(string? filterTerm)
         {
             var available = new List<OpcSettingsSelectionItemViewModel>(0);
-            lock (_AvailableValuesLock)
+            // The bound collection is copied on the UI thread. Matching then runs on the copy,
+            // off the UI thread.
+            ExecuteOnUiThread(() =>
             {
-                // The bound collection is copied on the UI thread. Matching then runs on the copy,
-                // off the UI thread.
-                ExecuteOnUiThread(() =>
+                lock (_AvailableValuesLock)
                 {
                     available = AvailableValues.ToList();
-                }, System.Windows.Threading.DispatcherPriority.Normal);
-            }
+                }
+            }, System.Windows.Threading.DispatcherPriority.Normal);
 
             foreach (var vm in available)
             {
