@@ -13,6 +13,7 @@ using Communication.Common.Client;
 using Communication.Common.Data;
 using Communication.Common.Values;
 using Communication.Common.Values.Concrete;
+using Communication.Common.Values.Descriptor;
 using Communication.Common.Values.Service;
 using Communication.Manager;
 using GalaSoft.MvvmLight.Ioc;
@@ -21,6 +22,7 @@ using Visualization.App.Model.Common.DataSources.Manager;
 using Visualization.App.Model.Common.Localization;
 using Visualization.App.Model.Components;
 using Visualization.App.Utils;
+using Visualization.App.ViewModel.Dialog.Parameter;
 using Visualization.App.ViewModel.SubContent.Components.Values;
 using Xunit;
 
@@ -98,6 +100,10 @@ namespace Visualization.Tests.App
                 Assert.InRange(await NextValueAsync(flow), 41.9f, 48.1f);
                 roomSet.UpdateVisibility(connection);
                 Assert.True(roomSet.IsEditable && roomSet.IsEditAllowed);
+                // A time of day parameter without limits is edited over the whole day.
+                var time = new PointOfTimeParameterEditDialogViewModel(connection, new ValueAndDescriptor(new PointOfTimeValueDescriptor("t"), cacheKey, new PointOfTimeValue("t", DateTime.Now, 450, true)), false);
+                Assert.Equal((0, 1440), (time.MinValue, time.MaxValue));
+                Assert.Empty(time[nameof(time.EditableValue)]);
 
                 var id = roomSet.ValueInfo.ValueDescriptor.Id;
                 var response = await connection.SetValueAsync(new SetValueRequest(new FloatValue(id, DateTime.Now, 23f, true)));

@@ -32,8 +32,8 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
         public PointOfTimeParameterEditDialogViewModel(IBoilerConnection connection, ValueAndDescriptor valueAndDescriptor, bool doUseForcingRequest)
             : base(connection, valueAndDescriptor, doUseForcingRequest)
         {
-            // Without limits MinValue, MaxValue and the manual input bounds keep their default of
-            // 0, so the slider range collapses to 0..0 and validation accepts only 0.
+            // Without limits MinValue, MaxValue and the manual input bounds span the full data
+            // type range, 00:00 to 24:00.
             if (valueAndDescriptor.HasLimits)
             {
                 GetMinAndMaxValue(valueAndDescriptor, out var minValue, out var maxValue);
@@ -53,6 +53,11 @@ namespace Visualization.App.ViewModel.Dialog.Parameter
                     // and DATA_TYPE_MAX_VALUE.
                     ExtendedManualInputHint = string.Format(CultureInfo.InvariantCulture, hintWithPlaceholders, "00:00 - 24:00");
                 }
+            }
+            else
+            {
+                ManualInputMaxValue = DATA_TYPE_MAX_VALUE;
+                MaxValue = DATA_TYPE_MAX_VALUE;
             }
 
             // Throws if the value is not a PointOfTimeValue, so the dialog cannot be built for
