@@ -7,6 +7,7 @@ using Communication.Common.Api.Requests.Login;
 using Communication.Common.Client;
 using Communication.Common.Data;
 using Communication.Common.Values;
+using Communication.Common.Values.Descriptor;
 using GalaSoft.MvvmLight.Ioc;
 using LegacyController;
 using Visualization.App.Model.Common.DataSources.Manager;
@@ -36,6 +37,7 @@ namespace Visualization.Tests.App
             var page = source.GetSchema().AddNewSchemaPage("Boiler");
             page.ReplaceBackground(new SchemaBackground(ISchemaBackground.BackgroundImageType.Png, 640, 480, new byte[] { 1, 2, 3 }, 0, 0));
             var item = new SchemaSelectionItemViewModel(key.CacheKey, info.ValueDescriptor).CreateSchemaValueItem();
+            Assert.Equal(ValueType.Integer, new SchemaSelectionItemViewModel(key.CacheKey, new AnalogOutputValueDescriptor("a")).CreateSchemaValueItem().ValueType);
             item.UpdatePosition(120, 45);
             item.UpdateFontSize(FontSize.Large);
             item.FormatSettings[1].SetThreshold(62.5);

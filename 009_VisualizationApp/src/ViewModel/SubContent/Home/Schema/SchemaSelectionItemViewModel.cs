@@ -129,10 +129,11 @@ namespace Visualization.App.ViewModel.SubContent.Home.Schema
             // ValueType.Unknown.
             switch (_ValueDescriptor.DescriptorType)
             {
-                // AnalogOutput gets threshold settings but keeps ValueType.Unknown.
+                // An analog output holds a whole percentage, so it is an Integer item.
                 case DescriptorType.AnalogOutput:
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.AboveThreshold));
                     formatSettings.Add(new SchemaItemFormatSettings(FormatSettingsKind.BelowThreshold));
+                    valueType = ValueType.Integer;
                     break;
 
                 case DescriptorType.FloatValue:
