@@ -2339,7 +2339,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
                 // Check if removed TabInfo is selected TabInfo, if yes switch auto to previous tab to keep UI in a valid state
                 TrendStatisticTabViewModel removeTabViewModel = SelectedStatisticTab;
                 // When the removed tab is selected, the tab before it becomes selected (or the
-                // first one) before it is removed, so the selection never points to a removed tab.
+                // next one) before it is removed, so the selection never points to a removed tab.
                 if (removeTabViewModel?.TabId == e.TabInfo.TabId)
                 {
                     lock (_StatisticTabViewModelsLock)
@@ -2348,7 +2348,7 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
 
                         SelectedStatisticTab = removeIndex >= 1
                             ? StatisticTabViewModels[removeIndex - 1]  // Select nearest entry to removed on in the list
-                            : StatisticTabViewModels.FirstOrDefault(); // Or first entry if the removed was already first
+                            : StatisticTabViewModels.ElementAtOrDefault(1); // Or next entry if the removed was already first
                     }
                 }
                 else
@@ -2365,6 +2365,12 @@ namespace Visualization.App.ViewModel.SubContent.TrendSystem
                     lock (_StatisticTabViewModelsLock)
                     {
                         StatisticTabViewModels.Remove(removeTabViewModel);
+                    }
+
+                    // With the only tab removed, no tab is left to select.
+                    if (ReferenceEquals(SelectedStatisticTab, removeTabViewModel))
+                    {
+                        SelectedStatisticTab = null;
                     }
 
                     // The removed tab is suspended, destroyed and disposed in the background after
