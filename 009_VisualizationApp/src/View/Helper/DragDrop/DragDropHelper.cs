@@ -74,7 +74,7 @@ namespace Visualization.App.View.Helper.DragDrop
             return (UIElement)obj?.GetValue(CustomDragSourceElementProperty);
         }
 
-        public static void SetCustomDragSourceElement(DependencyObject obj, string value)
+        public static void SetCustomDragSourceElement(DependencyObject obj, UIElement value)
         {
             obj?.SetValue(CustomDragSourceElementProperty, value);
         }
