@@ -140,7 +140,7 @@ namespace Visualization.App.View.Helper.DragDrop
             return (UIElement)obj?.GetValue(CustomDropTargetElementProperty);
         }
 
-        public static void SetCustomDropTargetElement(DependencyObject obj, string value)
+        public static void SetCustomDropTargetElement(DependencyObject obj, UIElement value)
         {
             obj?.SetValue(CustomDropTargetElementProperty, value);
         }
