@@ -1,23 +1,30 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Communication.Common.Api.Requests;
 using Communication.Common.Api.Requests.Errors;
 using Communication.Common.Api.Requests.System;
+using Communication.Common.Client;
+using Communication.REST.Client;
 using Communication.REST.Exceptions;
 using Communication.REST.ModelApi.Data;
 using Communication.REST.ModelApi.Data.Shared;
 using Communication.REST.ModelApi.Protocol;
+using Communication.REST.ModelApi.Protocol.Shared;
 using Communication.REST.RestApi;
 using Communication.REST.RestApi.Shared;
 using Communication.REST.RestApi.Shared.Requests;
 using Communication.REST.State;
+using Communication.REST.State.States;
 using Communication.REST.WebSocket;
+using Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -33,6 +40,7 @@ namespace Visualization.Tests.Rest
         private readonly ConcurrentDictionary<string, string> _Bodies = new ConcurrentDictionary<string, string>();
         private readonly int _Port = FreePort();
         private readonly TaskCompletionSource _FirstMessageHandled = new TaskCompletionSource();
+        private int _ErrorHistorySize = 1;
 
         public RestClientTests()
         {
@@ -117,14 +125,15 @@ namespace Visualization.Tests.Rest
         }
 
         /// <summary>
-        /// The device's answer to an error history request: one occurred error.
+        /// The device's answer to an error history request: one occurred error of a history of
+        /// <see cref="_ErrorHistorySize"/> entries.
         /// </summary>
-        private static string ErrorHistoryReply(JObject request)
+        private string ErrorHistoryReply(JObject request)
         {
             var custom = (JObject)request["_Payload"]["_Custom"];
             var error = JObject.Parse(@"{ '_Id': 'e', '_Type': 'Error', 'ErrorSeverity': 1, 'TimeStamp': 1700000000, 'ErrorDescription': 'txt_err',
                 'ErrorKey': { '_Id': 'k', '_Type': 'ErrorKey', 'ErrorOrigin': 'boiler/0', 'ErrorGroup': 1, 'ErrorId': 42 } }");
-            var history = new JObject { { "_Id", "h" }, { "_Type", "ErrorHistory" }, { "ErrorHistorySize", 1 }, { "ErrorHistoryEntries", new JArray(
+            var history = new JObject { { "_Id", "h" }, { "_Type", "ErrorHistory" }, { "ErrorHistorySize", _ErrorHistorySize }, { "ErrorHistoryEntries", new JArray(
                 new JObject { { "_Id", "he" }, { "_Type", "ErrorHistoryEntry" }, { "TimeStamp", 1700000000 }, { "ErrorEvent", 1 }, { "Error", error } }) } };
             return MessageProtocolTests.Reply(request, 7, new JObject { { "_Custom", new JObject {
                 { "_CustomCode", custom["_CustomCode"] }, { "_CustomPayload", new JArray(history) }, { "_Result", new JObject { { "_ResultCode", 0 } } } } } });
@@ -174,15 +183,20 @@ namespace Visualization.Tests.Rest
             Assert.Equal(ResponseState.StatusCode.Timeout, GetApi(FreePort()).ProcessRequest(new GetDeviceIdRequest()).StatusCode);
         }
 
-        [Fact]
-        public async Task ErrorLogIsReadThroughTheModelApi()
+        [Theory]
+        [InlineData(1, 1)]
+        [InlineData(101, 2)]
+        public async Task ErrorLogIsReadThroughTheModelApiPageByPage(int historySize, int pages)
         {
+            _ErrorHistorySize = historySize;
             var context = new Context { ModelApiImpl = await MessageProtocolTests.GetProtocolAsync() };
 
             var response = GetApi(_Port, context).ProcessRequest(new GetErrorLogsRequest());
 
             Assert.Equal(ResponseState.StatusCode.Success, response.StatusCode);
-            var entry = Assert.Single(response.ErrorLogs);
+            // The device answers each page of up to 100 entries with one entry.
+            Assert.Equal(pages, response.ErrorLogs.Count);
+            var entry = response.ErrorLogs.First();
             Assert.Equal(new ErrorEntryKey { Id = 42, Path = "boiler/0", Group = ErrorGroup.Boiler }, entry.Error.Key);
             Assert.Equal(ErrorLogEventFlags.Created, entry.EventFlags);
             Assert.Equal("POST", _Requests["/api/v1/modelApi"].HttpMethod);
@@ -211,6 +225,56 @@ namespace Visualization.Tests.Rest
 
             Assert.True(didReceiveSecond);
             Assert.Equal(new[] { "first", "second" }, receiver.Messages);
+        }
+
+        [Fact]
+        public async Task ShutdownEndsAfterAConnectCancelledAtItsStart()
+        {
+            using var manager = new SessionManager();
+            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Nxg, Communication.Common.Data.Language.English, new IPEndPoint(IPAddress.Loopback, FreePort())).Build();
+
+            Assert.Equal(ConnectResultCode.Cancelled, await manager.InitAsync(arguments, null, new CancellationToken(true)));
+            await manager.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        }
+
+        [Fact]
+        public async Task AnErrorLogMessageOfTheDeviceRaisesTheNewErrorLogEvent()
+        {
+            using var client = new RestApiClient();
+            var context = (Context)typeof(RestApiClient).GetField("_Context", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+            context.ModelApiImpl = await MessageProtocolTests.GetProtocolAsync();
+            ErrorLogEntry received = null;
+            client.OnNewErrorLog += (_, e) => received = e.Entry;
+            var push = Encoding.UTF8.GetBytes(ErrorHistoryReply(new JObject { { "_MessageCode", 9 }, { "_MessageId", null },
+                { "_Payload", new JObject { { "_Custom", new JObject { { "_CustomCode", (int)ModelApiEventCode.ErrorsChanged } } } } } }));
+
+            ((IWebSocketReceiveCallback)client).OnMessageReceived(new WebSocketMessage(push, push.Length));
+
+            Assert.Equal(42, received?.Error.Key.Id);
+        }
+
+        /// <summary>
+        /// A connect state that runs the time step of a connect on its own.
+        /// </summary>
+        private sealed class TimeSyncState : AbstractConnectState
+        {
+            public TimeSyncState(Context context) : base(context) { }
+            public override State State => State.Connected;
+            public ConnectResultCode Synchronize(ConnectArguments arguments) => ConnectSynchronizeTime(arguments, null, default);
+        }
+
+        [Fact]
+        public void AFailedTimeSyncKeepsTheTimeDifference()
+        {
+            var context = new Context();
+            context.RestApiImpl = GetApi(FreePort(), context);
+            var arguments = new IpEndPointConnectArgumentsBuilder(BoilerControllerType.Nxg, Communication.Common.Data.Language.English, new IPEndPoint(IPAddress.Loopback, _Port))
+                .SetSynchronizeTime(ConnectArguments.TimeSyncOption.SyncTimeOfController).Build();
+            Context.TimeDifference = TimeSpan.Zero;
+
+            new TimeSyncState(context).Synchronize(arguments);
+
+            Assert.Equal(TimeSpan.Zero, Context.TimeDifference);
         }
 
         public void Dispose()
