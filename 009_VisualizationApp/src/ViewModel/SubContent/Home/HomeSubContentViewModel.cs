@@ -808,13 +808,13 @@ namespace Visualization.App.ViewModel.SubContent.Home
 		{
 			List<SchemaSelectionItemViewModel> availableValues = new List<SchemaSelectionItemViewModel>(0);
 
-			lock (_AvailableValuesLock)
+			ExecuteOnUiThread(() =>
 			{
-				ExecuteOnUiThread(() =>
+				lock (_AvailableValuesLock)
 				{
 					availableValues = AvailableValues.ToList();
-				}, System.Windows.Threading.DispatcherPriority.Normal);
-			}
+				}
+			}, System.Windows.Threading.DispatcherPriority.Normal);
 
 			foreach (var item in availableValues)
 			{
@@ -1293,9 +1293,9 @@ namespace Visualization.App.ViewModel.SubContent.Home
 				}
 			}
 
-			lock (_AvailableValuesLock)
+			ExecuteOnUiThread(() =>
 			{
-				ExecuteOnUiThread(() =>
+				lock (_AvailableValuesLock)
 				{
 					if (viewModels == null)
 					{
@@ -1305,8 +1305,8 @@ namespace Visualization.App.ViewModel.SubContent.Home
 					{
 						AvailableValues.ReplaceRange(viewModels);
 					}
-				}, System.Windows.Threading.DispatcherPriority.Normal);
-			}
+				}
+			}, System.Windows.Threading.DispatcherPriority.Normal);
 		}
 
 		/// <summary>
@@ -1314,9 +1314,9 @@ namespace Visualization.App.ViewModel.SubContent.Home
 		/// </summary>
 		public void UpdateAvailableValuesSelectionState(ConnectionAndValueKey key, bool isSelected)
 		{
-			lock (_AvailableValuesLock)
+			ExecuteOnUiThread(() =>
 			{
-				ExecuteOnUiThread(() =>
+				lock (_AvailableValuesLock)
 				{
 					foreach (var vm in AvailableValues)
 					{
@@ -1325,8 +1325,8 @@ namespace Visualization.App.ViewModel.SubContent.Home
 							vm.IsAddedToPage = isSelected;
 						}
 					}
-				}, System.Windows.Threading.DispatcherPriority.Normal);
-			}
+				}
+			}, System.Windows.Threading.DispatcherPriority.Normal);
 		}
 		#endregion
 	}
